@@ -1,0 +1,120 @@
+using System.Runtime.Serialization;
+namespace JalveBex.Core.Cloud.Models
+{
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("Kiota", "1.0.0")]
+    public enum ProtectedObjectType
+    {
+        [EnumMember(Value = "CONTACT_V2")]
+        CONTACT_V2,
+        [EnumMember(Value = "ROOT")]
+        ROOT,
+        [EnumMember(Value = "FILE")]
+        FILE,
+        [EnumMember(Value = "DIRECTORY")]
+        DIRECTORY,
+        [EnumMember(Value = "EMAIL")]
+        EMAIL,
+        [EnumMember(Value = "OFFICE365_CALENDAR")]
+        OFFICE365_CALENDAR,
+        [EnumMember(Value = "OFFICE365_CALENDAR_EVENT")]
+        OFFICE365_CALENDAR_EVENT,
+        [EnumMember(Value = "CONTACT_LISTS_DIRECTORY")]
+        CONTACT_LISTS_DIRECTORY,
+        [EnumMember(Value = "CONTACT_LISTS")]
+        CONTACT_LISTS,
+        [EnumMember(Value = "TEAMS_RESTORE")]
+        TEAMS_RESTORE,
+        [EnumMember(Value = "TEAMS_GROUP")]
+        TEAMS_GROUP,
+        [EnumMember(Value = "GROUP")]
+        GROUP,
+        [EnumMember(Value = "SHAREPOINT_SITE")]
+        SHAREPOINT_SITE,
+        [EnumMember(Value = "SHAREPOINT_SITE_NAVIGATION")]
+        SHAREPOINT_SITE_NAVIGATION,
+        [EnumMember(Value = "SHAREPOINT_SITE_GROUP_USER")]
+        SHAREPOINT_SITE_GROUP_USER,
+        [EnumMember(Value = "SHAREPOINT_LIB_FILE")]
+        SHAREPOINT_LIB_FILE,
+        [EnumMember(Value = "SHAREPOINT_LIB_DIRECTORY")]
+        SHAREPOINT_LIB_DIRECTORY,
+        [EnumMember(Value = "SHAREPOINT_LIST")]
+        SHAREPOINT_LIST,
+        [EnumMember(Value = "SHAREPOINT_LIST_ITEM")]
+        SHAREPOINT_LIST_ITEM,
+        [EnumMember(Value = "SHAREPOINT_LIST_TEMPLATE")]
+        SHAREPOINT_LIST_TEMPLATE,
+        [EnumMember(Value = "SHAREPOINT_PAGE_DIRECTORY")]
+        SHAREPOINT_PAGE_DIRECTORY,
+        [EnumMember(Value = "SHAREPOINT_PAGE_FILE")]
+        SHAREPOINT_PAGE_FILE,
+        [EnumMember(Value = "SHAREPOINT_PAGE_ASSET")]
+        SHAREPOINT_PAGE_ASSET,
+        [EnumMember(Value = "SHAREPOINT_PAGE_ASSET_DIRECTORY")]
+        SHAREPOINT_PAGE_ASSET_DIRECTORY,
+        [EnumMember(Value = "SHAREPOINT_SUBSITE_DIR")]
+        SHAREPOINT_SUBSITE_DIR,
+        [EnumMember(Value = "SHAREPOINT_SITE_DESIGN")]
+        SHAREPOINT_SITE_DESIGN,
+        [EnumMember(Value = "SHAREPOINT_PLAN")]
+        SHAREPOINT_PLAN,
+        [EnumMember(Value = "SHAREPOINT_PLAN_ITEM")]
+        SHAREPOINT_PLAN_ITEM,
+        [EnumMember(Value = "ARCHIVE_EMAIL")]
+        ARCHIVE_EMAIL,
+        [EnumMember(Value = "ARCHIVE_DIRECTORY")]
+        ARCHIVE_DIRECTORY,
+        [EnumMember(Value = "USER_CHAT_DIRECTORY")]
+        USER_CHAT_DIRECTORY,
+        [EnumMember(Value = "USER_CHAT_MEMBER_ITEM")]
+        USER_CHAT_MEMBER_ITEM,
+        [EnumMember(Value = "USER_CHAT_TAB_ITEM")]
+        USER_CHAT_TAB_ITEM,
+        [EnumMember(Value = "USER_CHAT_FILE_ITEM")]
+        USER_CHAT_FILE_ITEM,
+        [EnumMember(Value = "USER_CHAT_MESSAGE_ITEM")]
+        USER_CHAT_MESSAGE_ITEM,
+        [EnumMember(Value = "TEAMS_MEMBER_DIRECTORY")]
+        TEAMS_MEMBER_DIRECTORY,
+        [EnumMember(Value = "TEAMS_MEMBER_ITEM")]
+        TEAMS_MEMBER_ITEM,
+        [EnumMember(Value = "TEAMS_INSTALLED_APP_DIRECTORY")]
+        TEAMS_INSTALLED_APP_DIRECTORY,
+        [EnumMember(Value = "TEAMS_INSTALLED_APP_ITEM")]
+        TEAMS_INSTALLED_APP_ITEM,
+        [EnumMember(Value = "TEAMS_CHAT_DIRECTORY")]
+        TEAMS_CHAT_DIRECTORY,
+        [EnumMember(Value = "TEAMS_CHAT_MEMBER_ITEM")]
+        TEAMS_CHAT_MEMBER_ITEM,
+        [EnumMember(Value = "TEAMS_CHAT_TAB_ITEM")]
+        TEAMS_CHAT_TAB_ITEM,
+        [EnumMember(Value = "TEAMS_CHAT_FILE_ITEM")]
+        TEAMS_CHAT_FILE_ITEM,
+        [EnumMember(Value = "TEAMS_MESSAGE_DIRECTORY")]
+        TEAMS_MESSAGE_DIRECTORY,
+        [EnumMember(Value = "TEAMS_MESSAGE_ITEM")]
+        TEAMS_MESSAGE_ITEM,
+        [EnumMember(Value = "TEAMS_CHANNEL_DIRECTORY")]
+        TEAMS_CHANNEL_DIRECTORY,
+        [EnumMember(Value = "TEAMS_CHANNEL_TAB_ITEM")]
+        TEAMS_CHANNEL_TAB_ITEM,
+        [EnumMember(Value = "TEAMS_CHANNEL_MEMBER_ITEM")]
+        TEAMS_CHANNEL_MEMBER_ITEM,
+        [EnumMember(Value = "TEAMS_CHANNEL_FILE_ITEM")]
+        TEAMS_CHANNEL_FILE_ITEM,
+        [EnumMember(Value = "TEAMS_LIB_FILE")]
+        TEAMS_LIB_FILE,
+        [EnumMember(Value = "TEAMS_LIB_DIRECTORY")]
+        TEAMS_LIB_DIRECTORY,
+        [EnumMember(Value = "TEAMS_LIST_DIRECTORY")]
+        TEAMS_LIST_DIRECTORY,
+        [EnumMember(Value = "TEAMS_LIST_ITEM")]
+        TEAMS_LIST_ITEM,
+        [EnumMember(Value = "TEAMS_LIST_TEMPLATE")]
+        TEAMS_LIST_TEMPLATE,
+        [EnumMember(Value = "TEAMS_PAGE_FILE")]
+        TEAMS_PAGE_FILE,
+        [EnumMember(Value = "TEAMS_PAGE_DIRECTORY")]
+        TEAMS_PAGE_DIRECTORY,
+    }
+}

@@ -1,0 +1,22 @@
+using System.Runtime.Serialization;
+namespace JalveBex.Core.Cloud.Models
+{
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("Kiota", "1.0.0")]
+    public enum TaskStateType
+    {
+        [EnumMember(Value = "COMPLETED")]
+        COMPLETED,
+        [EnumMember(Value = "FAILED")]
+        FAILED,
+        [EnumMember(Value = "CANCELLED")]
+        CANCELLED,
+        [EnumMember(Value = "TRANSFER_COMPLETED")]
+        TRANSFER_COMPLETED,
+        [EnumMember(Value = "RUNNING")]
+        RUNNING,
+        [EnumMember(Value = "QUEUED")]
+        QUEUED,
+        [EnumMember(Value = "THROTTLED")]
+        THROTTLED,
+    }
+}

@@ -1,0 +1,16 @@
+using Newtonsoft.Json;
+
+namespace JalveBex.Core.DTO;
+
+/// <summary>
+/// The routingKey key must be present and non-null.
+/// </summary>
+[JsonObject(MemberSerialization.OptIn)]
+public class Rpc
+{
+    /// <summary>
+    /// Gets or sets the routing key parameter identifying RabbitMQ exchange in the cluster
+    /// </summary>
+    [JsonProperty(PropertyName = "routingKey", Required = Required.Always)]
+    public string RoutingKey { get; set; } = default!;
+}

@@ -1,0 +1,10 @@
+namespace JalveBex.Core.Office365.Features.Sharepoint;
+
+/// <summary>
+/// Values contain spaces and must match the page type text exactly.
+/// </summary>
+internal static class PageType
+{
+    public const string SitePage = "Site Page";
+    public const string WikiPage = "Wiki Page";
+}

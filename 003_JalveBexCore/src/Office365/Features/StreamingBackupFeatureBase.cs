@@ -1,0 +1,11 @@
+using JalveBex.Core.Office365.Providers.StageProviders;
+
+namespace JalveBex.Core.Office365.Features;
+
+/// <summary>
+/// Adds no members of its own; every behaviour comes from BackupFeatureBase with the same three
+/// dependencies.
+/// </summary>
+public class StreamingBackupFeatureBase(IStageProvider stageProvider, FeatureHelper featureHelper, Services.Api.IPublicCloudRestService restService) : BackupFeatureBase(stageProvider, featureHelper, restService)
+{
+}

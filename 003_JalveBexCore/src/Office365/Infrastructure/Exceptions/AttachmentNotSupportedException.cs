@@ -1,0 +1,8 @@
+namespace JalveBex.Core.Office365.Infrastructure.Exceptions;
+
+public class AttachmentNotSupportedException : NotSupportedException
+{
+    public AttachmentNotSupportedException()
+    {
+    }
+}

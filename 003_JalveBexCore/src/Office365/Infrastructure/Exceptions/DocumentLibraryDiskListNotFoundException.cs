@@ -1,0 +1,9 @@
+namespace JalveBex.Core.Office365.Infrastructure.Exceptions;
+
+public class DocumentLibraryDiskListNotFoundException : Exception
+{
+    public DocumentLibraryDiskListNotFoundException(string message)
+        : base(message)
+    {
+    }
+}

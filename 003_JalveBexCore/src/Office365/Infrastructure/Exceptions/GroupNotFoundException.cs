@@ -1,0 +1,7 @@
+using System;
+
+namespace JalveBex.Core.Office365.Infrastructure.Exceptions;
+
+public class GroupNotFoundException : Exception
+{
+}

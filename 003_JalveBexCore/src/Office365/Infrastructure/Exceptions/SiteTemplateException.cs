@@ -1,0 +1,9 @@
+namespace JalveBex.Core.Office365.Infrastructure.Exceptions;
+
+public class SiteTemplateException : Exception
+{
+    public SiteTemplateException(string message)
+        : base(message)
+    {
+    }
+}

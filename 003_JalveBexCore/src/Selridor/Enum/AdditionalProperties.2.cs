@@ -1,0 +1,3 @@
+namespace JalveBex.Core.Selridor.Enum
+{
+}

@@ -1,0 +1,11 @@
+namespace JalveBex.Core.Selridor
+{
+    public interface IServiceFeatureConfig
+    {
+        /// <summary>
+        /// Feature identity from the server configuration.
+        /// </summary>
+        string FeatureId { get; }
+        string FeatureName { get; }
+    }
+}
