@@ -3,7 +3,7 @@ using JalveBex.Core.Infrastructure.Helpers;
 using JalveBex.Core.SelridorRestCommunication.DTO.Response;
 using JalveBex.Core.SelridorRestCommunication.Extensions;
 using JalveBex.Core.SelridorRestCommunication.RequestHandlers;
-using JalveBex.Core.SelridorRestCommunication.RestClient;
+using static JalveBex.Core.SelridorRestCommunication.RestClient;
 using JalveBex.Core.Services;
 using Serilog;
 using System;

@@ -25,4 +25,12 @@ namespace JalveBex.Core.Infrastructure.Feature
         Task ExecuteTaskAsync(T cloudTask, IPublicCloudRestService restService, Configuration configuration,
             ErrorHandler errorHandler, ITaskProgressSender taskProgressSender, Akka.Streams.ActorMaterializer actorMaterializer);
     }
+
+    /// <summary>
+    /// A feature as the scanner finds it and the container resolves it by name: it runs any cloud
+    /// task.
+    /// </summary>
+    public interface IFeature : IFeature<ICloudTask>
+    {
+    }
 }

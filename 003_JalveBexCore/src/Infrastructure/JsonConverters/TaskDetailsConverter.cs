@@ -12,7 +12,7 @@ using JalveBex.Core.Infrastructure.Exceptions;
 using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Selridor.Enum;
 using JalveBex.Core.Office365.DTO;
-using JalveBex.Core.Office365.TaskDetails.ImportTaskDetails;
+using static JalveBex.Core.Office365.TaskDetails.ImportTaskDetails;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

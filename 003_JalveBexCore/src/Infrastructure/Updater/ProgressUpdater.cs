@@ -1,4 +1,4 @@
-using JalveBex.Core.SelridorRestCommunication.SelridorRestService;
+using static JalveBex.Core.SelridorRestCommunication.SelridorRestService;
 using Serilog;
 using System;
 using System.Reactive;

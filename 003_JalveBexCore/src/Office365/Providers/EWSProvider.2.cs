@@ -7,7 +7,7 @@ using JalveBex.Core.Data.Mappers;
 using JalveBex.Core.Infrastructure.Configs;
 using JalveBex.Core.Infrastructure.Constants;
 using JalveBex.Core.Infrastructure.Extensions;
-using JalveBex.Core.Infrastructure.Helpers.DebugHelper;
+using static JalveBex.Core.Infrastructure.Helpers.DebugHelper;
 using JalveBex.Core.Infrastructure.Providers.Interfaces;
 using JalveBex.Core.Infrastructure.Services;
 using JalveBex.Core.Office365.DTO.Constants;

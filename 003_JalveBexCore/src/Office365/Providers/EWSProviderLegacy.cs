@@ -1,5 +1,5 @@
 using JalveBex.Core.DTO;
-using JalveBex.Core.Infrastructure.Helpers.DebugHelper;
+using static JalveBex.Core.Infrastructure.Helpers.DebugHelper;
 using JalveBex.Core.Infrastructure.Extensions;
 using JalveBex.Core.Infrastructure.Helpers;
 using JalveBex.Core.Office365.DTO;

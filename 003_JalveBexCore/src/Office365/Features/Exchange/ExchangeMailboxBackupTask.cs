@@ -15,7 +15,7 @@ using JalveBex.Core.Office365.Features.Exchange.Helpers;
 using JalveBex.Core.Office365.Features.Exchange.Strategies;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers;
-using JalveBex.Core.Office365.Providers.ProviderBase;
+using static JalveBex.Core.Office365.Providers.ProviderBase;
 using JalveBex.Core.Office365.Services;
 using JalveBex.Core.Services.Api;
 using Microsoft.Graph;

@@ -1,7 +1,7 @@
 using Akka;
 using Akka.Streams.Dsl;
 using JalveBex.Core.Cloud.Models;
-using JalveBex.Core.Constants;
+using static JalveBex.Core.Constants;
 using JalveBex.Core.Data.Enums;
 using JalveBex.Core.Exceptions;
 using JalveBex.Core.Infrastructure.Extensions;

@@ -8,7 +8,7 @@ using JalveBex.Core.Office365.Infrastructure;
 using JalveBex.Core.Office365.Infrastructure.Exceptions;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers;
-using JalveBex.Core.Office365.Providers.MSGraphProvider;
+using static JalveBex.Core.Office365.Providers.MSGraphProvider;
 using JalveBex.Core.Office365.Providers.SharePointProvider;
 using JalveBex.Core.Office365.Services;
 using JalveBex.Core.Services.Api;

@@ -13,7 +13,7 @@ using JalveBex.Core.Office365.Features.Sharepoint;
 using JalveBex.Core.Office365.Infrastructure.Exceptions;
 using JalveBex.Core.Office365.Providers;
 using JalveBex.Core.Office365.Providers.DriveItemProvider;
-using JalveBex.Core.Office365.Providers.MSGraphProvider;
+using static JalveBex.Core.Office365.Providers.MSGraphProvider;
 using JalveBex.Core.Office365.Providers.SharePointProvider;
 using JalveBex.Core.Services;
 using Microsoft.Graph;

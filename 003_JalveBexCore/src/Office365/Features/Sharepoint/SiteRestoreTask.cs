@@ -10,7 +10,7 @@ using JalveBex.Core.Office365.Infrastructure;
 using JalveBex.Core.Office365.Infrastructure.Exceptions;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers;
-using JalveBex.Core.Office365.Providers.MSGraphProvider;
+using static JalveBex.Core.Office365.Providers.MSGraphProvider;
 using JalveBex.Core.Office365.Providers.SharePointProvider;
 using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;

@@ -5,7 +5,7 @@ using JalveBex.Core.Infrastructure.Extensions;
 using JalveBex.Core.Infrastructure.Helpers;
 using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Office365.DTO.SelridorRest;
-using JalveBex.Core.Office365.DTO.SelridorRest.EmailMetadata;
+using static JalveBex.Core.Office365.DTO.SelridorRest.EmailMetadata;
 using JalveBex.Core.Office365.DTO.Teams;
 using JalveBex.Core.Office365.Enums;
 using JalveBex.Core.Office365.Features.Teams.Restore;

@@ -1,4 +1,4 @@
-using JalveBex.Core.Office365.DTO.SelridorRest.Teams.TeamsChatMetadata;
+using static JalveBex.Core.Office365.DTO.SelridorRest.Teams.TeamsChatMetadata;
 using Microsoft.Graph;
 
 namespace JalveBex.Core.Office365.Infrastructure.Extension;

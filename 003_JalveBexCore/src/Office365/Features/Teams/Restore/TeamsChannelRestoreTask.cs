@@ -6,7 +6,7 @@ using JalveBex.Core.Infrastructure.Feature;
 using JalveBex.Core.Selridor.DTO.Request;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers;
-using JalveBex.Core.Office365.Providers.MSGraphProvider;
+using static JalveBex.Core.Office365.Providers.MSGraphProvider;
 using JalveBex.Core.Office365.Providers.StageProviders;
 using JalveBex.Core.Office365.Services;
 using JalveBex.Core.Office365.Validators;

@@ -19,7 +19,7 @@ using System.Collections.Immutable;
 using System.Threading.Tasks;
 using Serilog;
 using JalveBex.Core.Office365.Infrastructure.Exceptions;
-using JalveBex.Core.Office365.Infrastructure.SharePointContext;
+using static JalveBex.Core.Office365.Infrastructure.SharePointContext;
 using JalveBex.Core.Office365.Providers.SharePointProvider;
 
 namespace JalveBex.Core.Office365.Features.Teams.Restore

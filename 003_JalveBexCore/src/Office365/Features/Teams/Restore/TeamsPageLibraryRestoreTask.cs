@@ -10,7 +10,7 @@ using JalveBex.Core.Office365.Features.Sharepoint;
 using JalveBex.Core.Office365.Infrastructure.Attributes;
 using JalveBex.Core.Office365.Infrastructure.Exceptions;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
-using JalveBex.Core.Office365.Infrastructure.SharePointContext;
+using static JalveBex.Core.Office365.Infrastructure.SharePointContext;
 using JalveBex.Core.Office365.Providers;
 using JalveBex.Core.Office365.Providers.SharePointProvider;
 using JalveBex.Core.Office365.Providers.StageProviders;
