@@ -8,7 +8,7 @@ using JalveBex.Core.Cloud.Models;
 using JalveBex.Core.DTO;
 using JalveBex.Core.Infrastructure.Enums;
 using JalveBex.Core.Infrastructure.FeatureToggles;
-using static JalveBex.Core.Selridor.CloudRestService;
+using JalveBex.Core.Selridor;
 using JalveBex.Core.Selridor.Enum;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Services;

@@ -18,5 +18,15 @@ namespace JalveBex.Core.Cloud.Models
         QUEUED,
         [EnumMember(Value = "THROTTLED")]
         THROTTLED,
+        // The names the agent's code reads; the agent-only Sent marks a state already reported.
+        [EnumMember(Value = "QUEUED")]
+        Waiting = QUEUED,
+        [EnumMember(Value = "COMPLETED")]
+        Success = COMPLETED,
+        [EnumMember(Value = "FAILED")]
+        Error = FAILED,
+        [EnumMember(Value = "FAILED")]
+        Failure = FAILED,
+        Sent = 100,
     }
 }

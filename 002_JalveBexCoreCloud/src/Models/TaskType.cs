@@ -30,5 +30,18 @@ namespace JalveBex.Core.Cloud.Models
         PREVIEW,
         [EnumMember(Value = "BACKUP_CLEANUP")]
         BACKUP_CLEANUP,
+        // The names the agent's code reads.
+        [EnumMember(Value = "USER")]
+        UserTask = USER,
+        [EnumMember(Value = "IMPORT")]
+        ImportTask = IMPORT,
+        [EnumMember(Value = "SITE")]
+        SharePointTask = SITE,
+        [EnumMember(Value = "GROUP")]
+        GroupTask = GROUP,
+        [EnumMember(Value = "TEAMS")]
+        TeamsTask = TEAMS,
+        [EnumMember(Value = "DATA_VERIFICATION")]
+        VerificationTask = DATA_VERIFICATION,
     }
 }

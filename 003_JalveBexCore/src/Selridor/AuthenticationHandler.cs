@@ -11,6 +11,7 @@ using JalveBex.Core.Selridor.DTO.Request;
 using JalveBex.Core.Selridor.DTO.Response;
 using Newtonsoft.Json;
 using Serilog;
+using JsonWebToken = JalveBex.Core.SelridorRestCommunication.JsonWebToken;
 
 namespace JalveBex.Core.Selridor;
 

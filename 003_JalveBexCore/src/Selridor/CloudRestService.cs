@@ -20,6 +20,11 @@ using JalveBex.Core.Services;
 using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;
 using Version = System.Version;
+using HttpHeaderKey = JalveBex.Core.SelridorRestCommunication.HttpHeaderKey;
+using TaskState = JalveBex.Core.Tasks.TaskState;
+using FilterObjects = JalveBex.Core.Cloud.Models.FilterObjects;
+using ProgressDetails = JalveBex.Core.SelridorRestCommunication.DTO.ProgressDetails;
+using ProgressDTO = JalveBex.Core.SelridorRestCommunication.DTO.ProgressDTO;
 
 namespace JalveBex.Core.Selridor;
 
@@ -1006,6 +1011,7 @@ public class CloudRestService : ICloudRestService
             var url = $"agent/tasks/{taskId}/progress";
             ProgressDTO progressDto = new()
             {
+                Value = progress,
                 Type = "PROGRESS",
                 ProgressDetails = data
             };

@@ -12,7 +12,7 @@ using JalveBex.Core.Office365.Mappers;
 using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;
 using Serilog;
-using HttpHeaderKey = JalveBex.Core.Selridor.HttpHeaderKey;
+using HttpHeaderKey = JalveBex.Core.SelridorRestCommunication.HttpHeaderKey;
 
 namespace JalveBex.Core.Services;
 

@@ -17,6 +17,7 @@ using JalveBex.Core.Selridor.DTO.Request;
 using JalveBex.Core.Selridor.DTO.Response;
 using JalveBex.Core.Services.Api;
 using Serilog;
+using BaseHttpMessageHandler = JalveBex.Core.SelridorRestCommunication.BaseHttpMessageHandler;
 
 namespace JalveBex.Core.Services
 {

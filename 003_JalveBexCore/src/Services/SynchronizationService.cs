@@ -10,8 +10,7 @@ using JalveBex.Core.Infrastructure.Feature;
 using JalveBex.Core.Infrastructure.FeatureToggles;
 using JalveBex.Core.Infrastructure.Helpers;
 using JalveBex.Core.Infrastructure.Reports;
-using JalveBex.Core.Infrastructure.Reports.Interfaces;
-using static JalveBex.Core.Selridor.CloudRestService;
+using JalveBex.Core.Selridor;
 using JalveBex.Core.Selridor.DTO.Request;
 using JalveBex.Core.Office365.Features;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
@@ -24,6 +23,7 @@ using Serilog;
 using System.Diagnostics;
 using JalveBex.Core.Office365.Services;
 using IServiceProvider = JalveBex.Core.Infrastructure.Feature.IServiceProvider;
+using ServiceFeature = JalveBex.Core.Infrastructure.Feature.ServiceFeature;
 
 namespace JalveBex.Core.Services;
 

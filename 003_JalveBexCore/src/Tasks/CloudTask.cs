@@ -7,6 +7,8 @@ using System.Text.Json.Nodes;
 
 namespace JalveBex.Core.Tasks;
 using StagePath = String;
+using TaskType = JalveBex.Core.Cloud.Models.TaskType;
+using TaskStateType = JalveBex.Core.Cloud.Models.TaskStateType;
 
 /// <summary>
 /// Task built from a server-sent description; subtypes add the target user, site, group or team and
@@ -146,7 +148,7 @@ public class CloudTask : ICloudTask
     /// Import tasks have no staging path or change tokens, so both stay unset for them.
     /// </summary>
     private void InitializeNonImportProperties(TaskDTO taskDto) {
-        if (taskDto.Type == TaskType.import) {
+        if (taskDto.Type == TaskType.IMPORT) {
             return;
         }
 

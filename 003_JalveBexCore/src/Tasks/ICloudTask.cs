@@ -6,6 +6,8 @@ using JalveBex.Core.Services.Api;
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using TaskType = JalveBex.Core.Cloud.Models.TaskType;
+using TaskStateType = JalveBex.Core.Cloud.Models.TaskStateType;
 
 namespace JalveBex.Core.Tasks
 {

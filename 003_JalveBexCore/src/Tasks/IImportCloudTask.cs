@@ -1,4 +1,3 @@
-using JalveBex.Core.DTO.Task;
 using System.Collections.Generic;
 using System;
 

@@ -1,6 +1,7 @@
 using JalveBex.Core.Cloud.Models;
 using JalveBex.Core.DTO;
 using JalveBex.Core.Office365.Mappers;
+using TaskSettingsDTO = JalveBex.Core.Cloud.Models.TaskSettingsDTO;
 
 namespace JalveBex.Core.Tasks;
 

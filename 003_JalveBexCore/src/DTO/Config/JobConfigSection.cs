@@ -1,4 +1,4 @@
-using JalveBex.Core.Configuration;
+using static JalveBex.Core.DTO.Configuration;
 using Newtonsoft.Json;
 
 namespace JalveBex.Core.DTO.Config;

@@ -6,6 +6,7 @@ using JalveBex.Core.Selridor.DTO.Response;
 using Microsoft.Kiota.Abstractions.Authentication;
 using Newtonsoft.Json;
 using Serilog;
+using JsonWebToken = JalveBex.Core.SelridorRestCommunication.JsonWebToken;
 
 namespace JalveBex.Core.Infrastructure.Cloud;
 

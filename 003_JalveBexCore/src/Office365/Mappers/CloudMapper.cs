@@ -10,6 +10,8 @@ using JalveBex.Core.Tasks;
 using Newtonsoft.Json;
 using Serilog;
 using GuidAndNameDTO = JalveBex.Core.Cloud.Models.GuidAndNameDTO;
+using TaskState = JalveBex.Core.Tasks.TaskState;
+using ErrorCodeCount = JalveBex.Core.Tasks.ErrorCodeCount;
 
 namespace JalveBex.Core.Office365.Mappers;
 

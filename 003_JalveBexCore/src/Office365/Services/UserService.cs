@@ -8,6 +8,7 @@ using JalveBex.Core.Office365.Providers;
 using JalveBex.Core.Tasks;
 using Microsoft.Graph;
 using Serilog;
+using UserRequest = JalveBex.Core.Selridor.DTO.Request.UserRequest;
 
 namespace JalveBex.Core.Office365.Services;
 

@@ -9,6 +9,7 @@ using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;
 using Microsoft.Graph;
 using Serilog;
+using UserRequest = JalveBex.Core.Selridor.DTO.Request.UserRequest;
 
 namespace JalveBex.Core.Office365.Services;
 

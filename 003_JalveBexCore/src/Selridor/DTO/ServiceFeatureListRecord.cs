@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using JalveBex.Core.DTO;
 using JalveBex.Core.Selridor.DTO.Request;
 using Newtonsoft.Json;
+using CustomParameterKeyDetails = JalveBex.Core.SelridorRestCommunication.DTO.CustomParameterKeyDetails;
 
 namespace JalveBex.Core.Selridor.DTO
 {

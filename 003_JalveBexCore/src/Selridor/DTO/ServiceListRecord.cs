@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using JalveBex.Core.DTO;
 using Newtonsoft.Json;
+using CustomParameterKeyDetails = JalveBex.Core.SelridorRestCommunication.DTO.CustomParameterKeyDetails;
 
 namespace JalveBex.Core.Selridor.DTO
 {

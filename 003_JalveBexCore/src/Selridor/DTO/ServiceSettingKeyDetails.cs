@@ -2,6 +2,7 @@ using JalveBex.Core.Selridor.Enum;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using System.Collections.Generic;
+using ConstraintDetails = JalveBex.Core.SelridorRestCommunication.DTO.ConstraintDetails;
 
 namespace JalveBex.Core.Selridor.DTO
 {

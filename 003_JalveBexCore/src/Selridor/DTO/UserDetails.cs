@@ -1,6 +1,6 @@
 using System;
 using Newtonsoft.Json;
-using JalveBex.Core.Infrastructure.Json.Converters;
+using JalveBex.Core.Infrastructure.JsonConverters;
 
 namespace JalveBex.Core.Selridor.DTO
 {
@@ -26,7 +26,7 @@ namespace JalveBex.Core.Selridor.DTO
         /// Server sends Unix milliseconds; the converter maps them to DateTime.
         /// </summary>
         [JsonProperty("dateCreated")]
-        [JsonConverter(typeof(UnixMillisecondsTimeConverter))]
+        [JsonConverter(typeof(UnixMilisecondsTimeConverter))]
         public DateTime? CreateDate { get; set; }
 
         [JsonProperty("externalSourceId")]

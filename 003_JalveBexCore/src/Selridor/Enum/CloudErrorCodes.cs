@@ -7,6 +7,7 @@ namespace JalveBex.Core.Selridor.Enum
     public enum CloudErrorCodes
     {
         OK = 0,
+        NoError = OK,
         Unauthorized = -1,
         UnexpectedError = -2,
         /// <summary>

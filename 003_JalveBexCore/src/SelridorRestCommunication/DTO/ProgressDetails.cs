@@ -1,4 +1,3 @@
-using JalveBex.Core.SelridorRestCommunication.DTO.ExecutionReportDetails;
 using JalveBex.Core.SelridorRestCommunication.Enum;
 using Newtonsoft.Json;
 

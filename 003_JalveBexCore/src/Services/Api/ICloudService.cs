@@ -22,7 +22,7 @@ namespace JalveBex.Core.Services.Api
 		/// <returns>
 		/// The task object built given its type from server or null if there are no more tasks.
 		/// </returns>
-		Task<(ICloudTask task, List<string> errors, CloudErrorCodes cloudErrorCode, List<NextTaskFeatureToggleDTO> featureToggles)> GetNextTaskAsync(
+		Task<(ICloudTask NextTask, List<string> RunningTasks, CloudErrorCodes ErrorCode, List<NextTaskFeatureToggleDTO> FeatureToggles)> GetNextTaskAsync(
 			string agentGuid,
 			CancellationToken token = default);
 

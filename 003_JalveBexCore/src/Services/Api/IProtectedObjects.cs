@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using ProtectedObjectRequest = JalveBex.Core.Selridor.DTO.Request.ProtectedObjectRequest;
 
 namespace JalveBex.Core.Services.Api
 {
@@ -58,7 +59,7 @@ namespace JalveBex.Core.Services.Api
         /// Returns both counts in one tuple, gathered through nested containers rather than direct
         /// children only.
         /// </summary>
-        Task<(int failed, int notAnalyzed)> GetProtectedObjectContainerCountRecursive(string protectedObjectGuid,
+        Task<(int DirsCount, int FilesCount)> GetProtectedObjectContainerCountRecursive(string protectedObjectGuid,
             CancellationToken cancellationToken);
 
         public Task<List<ProtectedObjectDetails>> GetEventOccurrencesAsync(string seriesMasterGuid,

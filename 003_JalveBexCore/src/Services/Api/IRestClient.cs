@@ -24,7 +24,7 @@ namespace JalveBex.Core.Services.Api
             CancellationToken cancellationToken);
 
         Task<RestResponseObject<TResponse>> SendRequestWithRestResponseAsync<TRequest, TResponse>(string url,
-            HttpMethod method, TRequest requestBody, CancellationToken cancellationToken);
+            HttpMethod method, TRequest requestBody = default, CancellationToken cancellationToken = default);
 
         Task<RestResponseObject<TResponse>> SendRequestWithRestResponseAsync<TRequest, TResponse>(string url,
             HttpMethod method, TRequest requestBody, Dictionary<string, string> headers, CancellationToken cancellationToken);

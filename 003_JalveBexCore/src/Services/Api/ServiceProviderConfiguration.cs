@@ -1,5 +1,4 @@
 using JalveBex.Core.Cloud.Models;
-using JalveBex.Core.Plugin;
 
 namespace JalveBex.Core.Services.Api;
 

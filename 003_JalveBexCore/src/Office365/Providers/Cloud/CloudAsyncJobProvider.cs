@@ -2,7 +2,7 @@ namespace JalveBex.Core.Office365.Providers.Cloud;
 
 using JalveBex.Core.Cloud;
 using global::Autofac;
-using Interfaces;
+using JalveBex.Core.Infrastructure.Services;
 using Microsoft.Kiota.Abstractions;
 using Serilog;
 using Status = JalveBex.Core.Cloud.Models.Status;

@@ -9,6 +9,7 @@ using JalveBex.Core.Selridor.DTO.Response;
 using JalveBex.Core.Office365.Mappers;
 using JalveBex.Core.Cloud.Api.Agent.ProtectedObjects.ReadyToStore;
 using Serilog;
+using JalveBex.Core.Infrastructure.Services;
 
 namespace JalveBex.Core.Office365.Providers.Cloud
 {

@@ -7,6 +7,8 @@ using JalveBex.Core.Selridor.Enum;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using AsyncJobGuidResponse = JalveBex.Core.Selridor.DTO.Response.AsyncJobGuidResponse;
+using FileMetadataRequest = JalveBex.Core.Selridor.DTO.Request.FileMetadataRequest;
 
 namespace JalveBex.Core.Office365.Providers.Cloud
 {

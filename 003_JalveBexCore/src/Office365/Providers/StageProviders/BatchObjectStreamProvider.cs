@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using JalveBex.Core.Infrastructure.Exceptions;
 using JalveBex.Core.Infrastructure.Extensions;
-using JalveBex.Core.Selridor.API;
 using JalveBex.Core.Services.Api;
 using Serilog;
 

@@ -6,6 +6,7 @@ using JalveBex.Core.Office365.Providers;
 using JalveBex.Core.Tasks;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using IServiceProvider = JalveBex.Core.Infrastructure.Feature.IServiceProvider;
 
 namespace JalveBex.Core.Office365.Services.Api
 {

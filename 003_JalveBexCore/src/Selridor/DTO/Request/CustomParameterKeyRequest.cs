@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using ConstraintDetails = JalveBex.Core.SelridorRestCommunication.DTO.ConstraintDetails;
 
 namespace JalveBex.Core.Selridor.DTO.Request
 {

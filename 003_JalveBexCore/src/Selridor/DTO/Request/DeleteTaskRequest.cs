@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using DeleteTaskProtectedObjectWithVersion = JalveBex.Core.SelridorRestCommunication.DTO.DeleteTaskProtectedObjectWithVersion;
 
 namespace JalveBex.Core.Selridor.DTO.Request
 {

@@ -1,5 +1,4 @@
 using JalveBex.Core.Cloud.Models;
-using JalveBex.Core.Extensions;
 using JalveBex.Core.Infrastructure.Feature;
 using Newtonsoft.Json;
 

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using JalveBex.Core.Cloud.Models;
 using Newtonsoft.Json;
+using DeleteTaskProtectedObjectWithVersion = JalveBex.Core.SelridorRestCommunication.DTO.DeleteTaskProtectedObjectWithVersion;
 
 namespace JalveBex.Core.Selridor.DTO.Response
 {
