@@ -11,7 +11,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System;
 using System.Linq;
-using JalveBex.Core.Exceptions;
 
 namespace JalveBex.Core.Office365.Providers
 {
