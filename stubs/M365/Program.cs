@@ -66,9 +66,8 @@ app.MapTokens(store, tokens);
 app.MapGraph(store, tokens);
 app.MapEws(store, tokens);
 app.MapDriveDownloads(store);
-// SharePoint CSOM / REST endpoints (<tenant>.sharepoint.com, -admin, -my) come in their own file
-// (Endpoints/SharePointClientEndpoints.cs) as an extension method on WebApplication; add this line with it:
-// app.MapSharePointClient(store);
+// SharePoint CSOM (SharePointClientEndpoints.cs), answering from the tenant through SharePointClientStore.cs.
+app.MapSharePointClient(new SharePointClientStore(store));
 
 app.MapGet("/_standin/health", () => Results.Json(new { tenantId = store.TenantId, users = store.Users.Count }));
 app.MapFallback((HttpContext context) =>

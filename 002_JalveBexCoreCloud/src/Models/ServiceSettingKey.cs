@@ -22,5 +22,20 @@ namespace JalveBex.Core.Cloud.Models
         IMPORT_SITES,
         [EnumMember(Value = "IMPORT_TEAMS")]
         IMPORT_TEAMS,
+        // The names the agent's code reads.
+        [EnumMember(Value = "CLIENT_ID")]
+        OAuthClientID = CLIENT_ID,
+        [EnumMember(Value = "CLIENT_SECRET")]
+        OAuthSecret = CLIENT_SECRET,
+        [EnumMember(Value = "TENANT_ID")]
+        OAuthDomain = TENANT_ID,
+        [EnumMember(Value = "IMPORT_USERS")]
+        USER = IMPORT_USERS,
+        [EnumMember(Value = "IMPORT_GROUPS")]
+        GROUP = IMPORT_GROUPS,
+        [EnumMember(Value = "IMPORT_SITES")]
+        SITE = IMPORT_SITES,
+        [EnumMember(Value = "IMPORT_TEAMS")]
+        TEAM = IMPORT_TEAMS,
     }
 }

@@ -7,6 +7,7 @@ using Serilog.Core;
 using Serilog.Events;
 using Serilog.Sinks.File;
 using Serilog.Templates;
+using HttpMessageLoggingHandler = JalveBex.Core.SelridorRestCommunication.HttpMessageLoggingHandler;
 
 namespace JalveBex.Core.Infrastructure.Logging
 {
@@ -81,8 +82,15 @@ namespace JalveBex.Core.Infrastructure.Logging
 			CreateDirectoryIfNotExists(path);
 			CreateDirectoryIfNotExists(!string.IsNullOrEmpty(logConfig.PathCompressedLogs) ? logConfig.PathCompressedLogs : Directory.GetCurrentDirectory());
 
-			// Level parsing ignores case; an unknown or empty value falls back to Error.
-			var level = Enum.TryParse<LogEventLevel>(logConfig.Level, true, out var parsedLevel) ? parsedLevel : LogEventLevel.Error;
+			// The properties file names levels TRACE, DEBUG, INFO, WARN, ERROR and FATAL; names are
+			// also parsed as Serilog's, ignoring case. An unknown or empty value falls back to Error.
+			var level = logConfig.Level?.ToUpperInvariant() switch
+			{
+				"TRACE" => LogEventLevel.Verbose,
+				"INFO" => LogEventLevel.Information,
+				"WARN" => LogEventLevel.Warning,
+				_ => Enum.TryParse<LogEventLevel>(logConfig.Level, true, out var parsedLevel) ? parsedLevel : LogEventLevel.Error
+			};
 
 			LevelSwitch.MinimumLevel = level;
 

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using JalveBex.Core.Office365.DTO;
 using Microsoft.Graph;
+using UserPurpose = JalveBex.Core.Office365.DTO.Graph.UserPurpose;
 
 namespace JalveBex.Core.Office365.Providers
 {

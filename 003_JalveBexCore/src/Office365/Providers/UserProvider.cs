@@ -8,9 +8,9 @@ using JalveBex.Core.Office365.DTO;
 using JalveBex.Core.Office365.DTO.Graph;
 using JalveBex.Core.Office365.Infrastructure.Extension;
 using JalveBex.Core.Office365.Infrastructure.Helpers;
-using JalveBex.Core.Office365.Models;
 using Microsoft.Graph;
 using Serilog;
+using UserPurpose = JalveBex.Core.Office365.DTO.Graph.UserPurpose;
 
 namespace JalveBex.Core.Office365.Providers
 {

@@ -24,6 +24,6 @@ namespace JalveBex.Core.Office365.Services.Api
             ICloudTask cloudTask,
             ICloudRestService restService,
             IAsyncEnumerable<Office365GroupRequest> groupRequestsAsyncEnumerable,
-            bool onlyTeamsGroup);
+            bool onlyTeamsGroup = false);
     }
 }
