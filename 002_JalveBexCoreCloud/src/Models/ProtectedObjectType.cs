@@ -116,5 +116,12 @@ namespace JalveBex.Core.Cloud.Models
         TEAMS_PAGE_FILE,
         [EnumMember(Value = "TEAMS_PAGE_DIRECTORY")]
         TEAMS_PAGE_DIRECTORY,
+        // The names the agent's code reads.
+        [EnumMember(Value = "FILE")]
+        File = FILE,
+        [EnumMember(Value = "FILE")]
+        OneDriveV4File = FILE,
+        [EnumMember(Value = "DIRECTORY")]
+        Folder = DIRECTORY,
     }
 }

@@ -27,6 +27,14 @@ namespace JalveBex.Core.Cloud.Models
         Error = FAILED,
         [EnumMember(Value = "FAILED")]
         Failure = FAILED,
+        [EnumMember(Value = "RUNNING")]
+        Continue = RUNNING,
+        [EnumMember(Value = "FAILED")]
+        Failed = FAILED,
+        [EnumMember(Value = "COMPLETED")]
+        Completed = COMPLETED,
+        [EnumMember(Value = "FAILED")]
+        CompletedWithFailures = FAILED,
         Sent = 100,
     }
 }

@@ -12,5 +12,12 @@ namespace JalveBex.Core.Cloud.Models
         CORRUPTED,
         [EnumMember(Value = "FIXED")]
         FIXED,
+        // The names the agent's code reads.
+        [EnumMember(Value = "NOT_VERIFIED")]
+        Unknown = NOT_VERIFIED,
+        [EnumMember(Value = "CORRUPTED")]
+        Corrupted = CORRUPTED,
+        [EnumMember(Value = "FIXED")]
+        Fixed = FIXED,
     }
 }

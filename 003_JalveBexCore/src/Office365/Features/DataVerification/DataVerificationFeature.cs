@@ -377,7 +377,7 @@ public class DataVerificationFeature(Configuration configuration, ILogger logger
     private async IAsyncEnumerable<PipelineRecord> GetAllProtectedObjectVersionsAsync(string containerId,
         string stagePath, [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
-        await foreach (var protectedObject in _cloudRestService.GetProtectedObjectsChildrenWithVersionAsync(containerId, cancellationToken: cancellationToken))
+        await foreach (var protectedObject in _cloudRestService.GetProtectedObjectsChildrenWithVersionAsync(containerId, null, cancellationToken))
         {
             if (protectedObject.Type == ProtectedObjectType.Folder)
             {

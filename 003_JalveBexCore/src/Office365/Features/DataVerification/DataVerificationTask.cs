@@ -5,7 +5,6 @@ using JalveBex.Core.Infrastructure.Builders;
 using JalveBex.Core.Infrastructure.Diagnostics;
 using JalveBex.Core.Infrastructure.Feature;
 using JalveBex.Core.Selridor.DTO.Request;
-using JalveBex.Core.Office365.Constants;
 using JalveBex.Core.Office365.DTO.Exchange.Enum;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers;
@@ -15,6 +14,7 @@ using JalveBex.Core.Tasks;
 using JetBrains.Annotations;
 using Microsoft.Graph;
 using Serilog;
+using User = Microsoft.Graph.User;
 
 namespace JalveBex.Core.Office365.Features.DataVerification
 {
@@ -63,7 +63,7 @@ namespace JalveBex.Core.Office365.Features.DataVerification
             return default;
         }
 
-        public async Task ExecuteTaskAsync(ICloudTask task, IPublicCloudRestService restService, DTO.Configuration configuration, ErrorHandler errorHandler, ITaskProgressSender taskProgressSender,
+        public async Task ExecuteTaskAsync(ICloudTask task, IPublicCloudRestService restService, JalveBex.Core.DTO.Configuration configuration, ErrorHandler errorHandler, ITaskProgressSender taskProgressSender,
             ActorMaterializer actorMaterializer)
         {
             var featureHelper = _featureHelperFactory(task.Guid, task.FeatureId, errorHandler, taskProgressSender, actorMaterializer);
