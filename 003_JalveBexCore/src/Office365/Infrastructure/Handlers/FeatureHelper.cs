@@ -1,4 +1,5 @@
 using Akka.Streams;
+using JalveBex.Core.Cloud.Models;
 using JalveBex.Core.Infrastructure.Diagnostics;
 using JalveBex.Core.Office365.Providers.StageProviders;
 using JalveBex.Core.Selridor;
@@ -49,5 +50,17 @@ public sealed class FeatureHelper
     public IStageProvider GetStageProvider(ICloudTask task)
     {
         return _stageProviderFactory(Logger, _restServiceFactory(_taskId, _featureId), task.StagePath);
+    }
+
+    /// <summary>
+    /// Adds to the task's progress: bytes transferred, objects and directories found, and the
+    /// counter of objects and directories done or skipped. The progress sender adds these up and
+    /// sends them every minute and at the end.
+    /// </summary>
+    public void SetProgress(ICloudTask task, long? transferSize = null, int? totalObjects = null,
+        int? totalDirectories = null, Counter? counter = null, TaskStateType? stateType = null)
+    {
+        TaskProgressSender.SetProgress(new DiagnosticData(task.Guid, task.FeatureId ?? _featureId, task.CancellationSource,
+            counter, new TotalCounter(transferSize, totalObjects, totalDirectories), stateType ?? TaskStateType.RUNNING));
     }
 }
