@@ -107,7 +107,7 @@ namespace JalveBex.Core.Office365.Providers.StageProviders
             {
                 // Any exception, including from a failed restore request or a null job id, stops
                 // the worker for good and queued callers are never released.
-                _logger.ErrorWithSource(e, "throws an exception");
+                _logger.ErrorWithSource(e, "throws an exception", nameof(BatchObjectStreamProvider), nameof(Worker));
             }
         }
 
@@ -119,7 +119,7 @@ namespace JalveBex.Core.Office365.Providers.StageProviders
                 // Awaited one job at a time, so a slow job holds up the rest of the pass.
                 bool taskResult = await _cloudService.WaitForFinishTaskAsync(serverAsyncTask, cancellationToken);
                 if (!taskResult)
-                    _logger.ErrorWithSource("Server fail async task with Id = '{jobId}'", serverAsyncTask);
+                    _logger.ErrorWithSource("Server fail async task with Id = '{jobId}'", nameof(BatchObjectStreamProvider), nameof(CheckServerAsyncTasksFinishAsync), serverAsyncTask);
 
                 // A failed job is still removed and its waiters released, so callers go on to look
                 // for the file.

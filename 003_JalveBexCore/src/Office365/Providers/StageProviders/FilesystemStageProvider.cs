@@ -6,6 +6,7 @@ using JalveBex.Core.Infrastructure.Encryption;
 using JalveBex.Core.Infrastructure.Extensions;
 using JalveBex.Core.Selridor.DTO.Response;
 using JalveBex.Core.Office365.Infrastructure.Helpers;
+using JalveBex.Core.Office365.Infrastructure.Streams;
 using JalveBex.Core.Services.Api;
 using JalveBex.Core.Services.StagingMonitor;
 using Serilog;
@@ -148,7 +149,7 @@ namespace JalveBex.Core.Office365.Providers.StageProviders
             }
             catch (Exception e)
             {
-                logger.ErrorWithSource(e, "has thrown an exception");
+                logger.ErrorWithSource(e, "has thrown an exception", nameof(FilesystemStageProvider), nameof(RemoveFileIfExists));
             }
         }
 
