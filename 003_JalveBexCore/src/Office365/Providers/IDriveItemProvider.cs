@@ -22,5 +22,5 @@ public interface IDriveItemProvider : IProviderBase<DriveItem>, IDisposable
     /// <summary>
     /// Results are tuples, so each item stays paired with its string key from the batch.
     /// </summary>
-    Task<List<(string, DriveItem)>> GetEntitiesBatchAsync(string userId, List<string> ids);
+    Task<List<(string raw, DriveItem cloudEntity)>> GetEntitiesBatchAsync(string userId, List<string> ids);
 }
