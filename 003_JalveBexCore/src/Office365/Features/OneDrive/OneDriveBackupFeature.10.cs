@@ -2,14 +2,11 @@ using Akka;
 using Akka.Streams.Dsl;
 using JalveBex.Core.Cloud.Models;
 using static JalveBex.Core.Constants;
-using JalveBex.Core.Data.Enums;
-using JalveBex.Core.Exceptions;
 using JalveBex.Core.Infrastructure.Extensions;
 using JalveBex.Core.Infrastructure.Feature;
 using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Selridor.DTO.Response;
 using JalveBex.Core.Office365.Enums;
-using JalveBex.Core.Office365.Extensions;
 using JalveBex.Core.Office365.Infrastructure.Exceptions;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers;
@@ -17,6 +14,8 @@ using JalveBex.Core.Office365.Providers.StageProviders;
 using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;
 using Microsoft.Graph;
+using User = Microsoft.Graph.User;
+using Serilog;
 
 namespace JalveBex.Core.Office365.Features.OneDrive;
 public sealed partial class OneDriveBackupFeature : BackupFeatureAkkaBase<DriveItem, DriveItem>, IBackupTask

@@ -6,17 +6,15 @@ using Akka;
 using Akka.Actor;
 using Akka.Streams;
 using Akka.Streams.Dsl;
-using JalveBex.Core.Office365.Code;
 using JalveBex.Core.Infrastructure.Extensions;
 using JalveBex.Core.Infrastructure.Feature;
 using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Office365.Enums;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
-using JalveBex.Core.Office365.Model.Cache;
-using JalveBex.Core.Office365.Model.ElasticSearch;
 using JalveBex.Core.Services.Api;
 using Microsoft.Graph;
 using Microsoft.Kiota.Abstractions;
+using Serilog;
 
 namespace JalveBex.Core.Office365.Features.OneDrive;
 

@@ -2,25 +2,14 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using Akka;
 using Akka.Streams.Dsl;
-using JalveBex.Core.Agent.Utilities;
-using JalveBex.Core.Data.Entities;
-using JalveBex.Core.Extensions;
 using JalveBex.Core.Infrastructure.Collections;
 using JalveBex.Core.Infrastructure.Feature;
-using JalveBex.Core.Infrastructure.Graph;
-using JalveBex.Core.Infrastructure.Utilities;
 using JalveBex.Core.Selridor;
 using JalveBex.Core.Selridor.DTO;
-using JalveBex.Core.Office365.Data;
 using JalveBex.Core.Office365.Enums;
-using JalveBex.Core.Office365.Extensions;
-using JalveBex.Core.Office365.Infrastructure.Requests;
-using JalveBex.Core.Office365.Interfaces;
-using JalveBex.Core.Office365.Tasks;
 using JalveBex.Core.Tasks;
 using Microsoft.Graph;
 using Akka.Streams.Dsl.Internal;
-using JalveBex.Core.Office365.Data.OneDrive;
 using Akka.Util;
 using ProtectedObjectDetails = JalveBex.Core.Selridor.DTO.ProtectedObjectDetails;
 
@@ -28,6 +17,9 @@ namespace JalveBex.Core.Office365.Features.OneDrive;
 
 public sealed partial class OneDriveBackupFeature : BackupFeatureAkkaBase<Microsoft.Graph.DriveItem, Microsoft.Graph.DriveItem>, IBackupTask
 {
+    // Another version of ExecuteDriveFolderAction, written for change types and store calls this code does not
+    // have; the one built is in OneDriveBackupFeature.4.cs (the helpers below are built).
+#if ONEDRIVE_FOLDER_CHANGE_FLOW
     /// <summary>
     /// Runs each folder change one at a time (parallelism 1) and turns every failure into a result
     /// tuple, so one bad folder never fails the stream.
@@ -66,6 +58,7 @@ public sealed partial class OneDriveBackupFeature : BackupFeatureAkkaBase<Micros
                     return (entry.Folder, entry.ChangeType, false, false, ex);
                 }
             });
+#endif
 
 
     private static bool IsDeleted(DriveItem item)

@@ -1,17 +1,15 @@
-using JalveBex.Core.Data.FileSystem.Enums;
 using JalveBex.Core.DTO;
-using JalveBex.Core.Exceptions;
 using JalveBex.Core.Infrastructure.Extensions;
 using JalveBex.Core.Infrastructure.Feature;
 using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Office365.Enums;
-using JalveBex.Core.Office365.Features.OneDrive.Actions;
-using JalveBex.Core.Office365.Infrastructure.Extensions;
+using JalveBex.Core.Office365.Infrastructure.Extension;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers;
 using JalveBex.Core.Office365.Providers.StageProviders;
 using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;
+using Serilog;
 
 namespace JalveBex.Core.Office365.Features.OneDrive;
 

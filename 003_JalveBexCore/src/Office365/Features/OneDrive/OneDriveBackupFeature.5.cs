@@ -10,16 +10,9 @@ using Akka.Actor;
 using Akka.Streams;
 using Akka.Streams.Dsl;
 
-using JalveBex.Core.Caching;
-using JalveBex.Core.Cloud.Enums;
-using JalveBex.Core.Concurrency;
-using JalveBex.Core.Data.ObjectModel;
 using JalveBex.Core.Infrastructure.Collections;
 using JalveBex.Core.Infrastructure.Feature;
 using JalveBex.Core.Selridor.DTO;
-using JalveBex.Core.Office365.Extentions;
-using JalveBex.Core.Office365.Factories;
-using JalveBex.Core.Plugins;
 using JalveBex.Core.Tasks;
 using JalveBex.Core.Office365.Services;
 
@@ -28,7 +21,6 @@ using Microsoft.Graph;
 using MimeKit;
 
 using static Microsoft.Graph.CoreConstants;
-using static JalveBex.Core.Tasks.CloudTaskItemErrorLogger;
 using JalveBex.Core.Office365.Enums;
 using System.IO;
 

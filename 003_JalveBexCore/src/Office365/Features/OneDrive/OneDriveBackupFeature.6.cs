@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Akka;
 using Akka.Streams;
 using Akka.Streams.Dsl;
-using JalveBex.Core.Cloud.Enums;
 using JalveBex.Core.Cloud.Models;
 using JalveBex.Core.Infrastructure.Collections;
 using JalveBex.Core.Infrastructure.Extensions;
@@ -15,24 +14,23 @@ using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Selridor.DTO.Request;
 using JalveBex.Core.Office365.DTO;
 using JalveBex.Core.Office365.Enums;
-using JalveBex.Core.Office365.Health.OneDrive;
-using JalveBex.Core.Office365.Health.SharePoint;
 using JalveBex.Core.Office365.Infrastructure.Exceptions;
 using JalveBex.Core.Office365.Infrastructure.Extension;
-using JalveBex.Core.Office365.Models;
 using JalveBex.Core.Office365.Providers;
 using JalveBex.Core.Office365.Services;
-using JalveBex.Core.Pipeline.Extensions;
 using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;
 using Microsoft.Graph;
+using FileMetadataRequest = JalveBex.Core.Selridor.DTO.Request.FileMetadataRequest;
+using TaskState = JalveBex.Core.Tasks.TaskState;
+using Serilog;
 
 namespace JalveBex.Core.Office365.Features.OneDrive;
 
 public sealed partial class OneDriveBackupFeature : BackupFeatureAkkaBase<DriveItem, DriveItem>, IBackupTask
 {
-    private readonly IDriveItemProvider _driveItemProvider;
-    private readonly IPublicCloudRestService _cloudRestService;
+    private readonly IDriveItemProvider _driveItemProvider = driveItemProvider;
+    private readonly IPublicCloudRestService _cloudRestService = cloudRestService;
 
     /// <summary>
     /// Splits decorated folders by change type. Folders with a known change type run their folder
@@ -61,9 +59,10 @@ public sealed partial class OneDriveBackupFeature : BackupFeatureAkkaBase<DriveI
 
             var filterInDriveFolders = Flow.Create<(DriveItem driveItem, Office365ChangeType singOffice365ChangeType, ProtectedObjectDetails protectedObjectDetails, ProtectedObjectDetails containerProtectedObjectDetails)>().Where(current => current.Item2 == Office365ChangeType.Unknown).Select(current => (current.Item1, current.Item2, false, false, (Exception) null));
 
-            var decorateDriveFolderWithAction = DecorateDriveFolderWithAction(workingContainers, task);
+            var decorateDriveFolderWithAction = Flow.FromFunction(DecorateDriveFolderWithAction(workingContainers, task));
 
-            var driveFolderAction = ExecuteDriveFolderAction(task, workingContainers);
+            var driveFolderAction = Flow.Create<(DriveItem driveItem, Office365ChangeType singOffice365ChangeType, ProtectedObjectDetails protectedObjectDetails, ProtectedObjectDetails containerProtectedObjectDetails)>()
+                .SelectAsync(1, ExecuteDriveFolderAction);
             
             // Both branches meet in mergeFinal, so the output carries every input item, whether
             // its action ran or not.

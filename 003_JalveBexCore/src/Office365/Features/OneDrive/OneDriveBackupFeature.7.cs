@@ -6,12 +6,11 @@ using JalveBex.Core.Infrastructure.Extensions;
 using JalveBex.Core.Infrastructure.Feature;
 using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Office365.Enums;
-using JalveBex.Core.Office365.Features.Base;
 using JalveBex.Core.Office365.Infrastructure.Extension;
 using JalveBex.Core.Office365.Providers;
-using JalveBex.Core.Office365.Utilities;
 using JalveBex.Core.Tasks;
 using Microsoft.Graph;
+using Serilog;
 
 // ReSharper disable InconsistentNaming
 
@@ -19,12 +18,6 @@ namespace JalveBex.Core.Office365.Features.OneDrive;
 
 public sealed partial class OneDriveBackupFeature : BackupFeatureAkkaBase<DriveItem, DriveItem>, IBackupTask
 {
-    #region Class and constructor
-
-    private readonly IDriveItemProvider _driveItemProvider;
-
-    #endregion
-
     protected override Flow<ProtectedObjectDetails, (ProtectedObjectDetails container, DriveItem driveItem), NotUsed>
         GetItemsFlow(ICloudTask task, User sourceAccount)
     {
@@ -60,7 +53,7 @@ public sealed partial class OneDriveBackupFeature : BackupFeatureAkkaBase<DriveI
                 }
             })
             .SelectMany(a => a)
-            .Where(current => current.driveItem.File != null);
+            .Where(current => current.Item2.File != null);
     }
 
     protected override Flow<(ProtectedObjectDetails containerDetails, DriveItem source), (ProtectedObjectDetails container, DriveItem driveItem, Office365ChangeType changeType, bool contentIsUploaded,
@@ -70,7 +63,7 @@ public sealed partial class OneDriveBackupFeature : BackupFeatureAkkaBase<DriveI
             .Select(s => (s.container, s.driveItem, Office365ChangeType.Update, previousContainer: (ProtectedObjectDetails)null))
             // Upload with Office 365 process
             .Via(UploadFilesToBackup(task, sourceAccount))
-            .Select(s => (s.containerDetails, s.source, s.changeType, s.contentIsUploaded, s.metadataIsUploaded, s.exception));
+            .Select(s => (s.Item1, s.Item2, s.Item3, s.Item4, s.Item5, s.Item6));
     }
 
     protected override Flow<(ProtectedObjectDetails container, DriveItem driveItem, Office365ChangeType changeType,

@@ -1,12 +1,9 @@
 using System.Collections.Immutable;
-using JalveBex.Core.Cloud.Contracts;
 using JalveBex.Core.Cloud.Models;
 using JalveBex.Core.Infrastructure.Builders;
 using JalveBex.Core.Infrastructure.Feature;
-using JalveBex.Core.Office365.Extensions;
 using JalveBex.Core.Office365.Infrastructure.Exceptions;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
-using JalveBex.Core.Office365.Models;
 using JalveBex.Core.Office365.Providers;
 using JalveBex.Core.Office365.Services;
 using JalveBex.Core.Services.Api;
