@@ -56,7 +56,7 @@ public sealed class OneDriveRestoreTask : IFeature, IFeature<ICloudTask>
     private readonly OneDriveUploadSessionHandler _uploadSessionHandler;
     private readonly ContactProvider.Factory _contactProviderFactory;
     private readonly EventProvider.Factory _eventProviderFactory;
-    private readonly ProviderBase<DriveItem>.Factory _providerBaseFactory;
+    private readonly ProviderBase.Factory<DriveItem> _providerBaseFactory;
     private readonly MSGraphProvider.GraphFactory _graphFactory;
     private readonly FeatureHelper.Factory _featureHelperFactory;
     private readonly SharePointContext.CreateSharePointContextFactoryAsync _createSharePointContextFactory;
@@ -70,7 +70,7 @@ public sealed class OneDriveRestoreTask : IFeature, IFeature<ICloudTask>
         OneDriveUploadSessionHandler uploadSessionHandler,
         ContactProvider.Factory contactProviderFactory,
         EventProvider.Factory eventProviderFactory,
-        ProviderBase<DriveItem>.Factory providerBase,
+        ProviderBase.Factory<DriveItem> providerBase,
         FeatureHelper.Factory featureHelperFactory,
         MSGraphProvider.GraphFactory graphFactory,
         Configuration configuration,
