@@ -16,21 +16,35 @@
 //     {"path":[{"property":"Web"}],"select":["WebTemplate","AllProperties"]}
 //   ]}
 //
-//   path    how to reach the object from the context: "property" steps (Web, Site, AllProperties, File) and
-//           "method" steps with their arguments (EnsureUser), in order.
+//   path    how to reach the object from the context: "property" steps (Web, Site, AllProperties, File, Lists,
+//           RootFolder, Navigation, QuickLaunch...; "Tenant" first on the admin site) and "method" steps with their
+//           arguments (EnsureUser, GetById, GetItemById, GetNodeById, GetByUrl, SetProperty, SetFieldValue, Update,
+//           DeleteObject...), in order. Arguments: strings, numbers, booleans, Guids as strings; a creation info as a
+//           JSON object of its properties; a client object as {"path":[...]}; a stream as base64.
+//           A method step that makes an object (AddItem, Add, CreateSite...) or runs an action once carries
+//           "id":<number>: within one request the server runs it once, and later queries of the request that repeat
+//           it reach the object it made. Its result holds "path", the object's own path (e.g.
+//           [{"property":"Web"},{"property":"Lists"},{"method":"GetById","args":["<guid>"]},{"method":"GetItemById","args":[7]}]),
+//           which the client sends instead of the creation step from then on.
 //   select  null: evaluate the path only (the method runs, nothing comes back);
-//           []: load the object's default scalar properties;
+//           []: load the object's default scalar properties (of each element, for a collection), or, for a
+//               method that returns a value (OpenBinaryStream, GetSiteScriptFromWeb), that value;
 //           ["A","B.C"]: load these properties; a dotted name loads a property of an object-valued property.
 //
-// The server runs the queries in order and answers 200 with one result per query (null for select null):
+// The server runs the queries in order and answers 200 with one result per query (null for select null, except
+// {"isNull":false,"path":[...]} when the path ends with a creation step):
 //
 //   {"results":[null,
 //     {"isNull":false,"properties":{"Id":7,"Title":"Alice","LoginName":"i:0#.f|membership|alice@contoso.com",...}},
 //     {"isNull":false,"properties":{"WebTemplate":"GROUP",
 //                                   "AllProperties":{"isNull":false,"properties":{"GroupType":"Public"}}}}]}
 //
-// Scalar values are JSON strings, numbers and booleans (Guids as strings, enums as numbers). An object-valued
-// property comes back as a nested result; a PropertyValues object's properties are its field values.
+// Scalar values are JSON strings, numbers and booleans (Guids and ResourcePaths as strings, dates as ISO 8601
+// strings, enums as numbers). An object-valued property comes back as a nested result; a PropertyValues object's
+// properties, and a list item's "FieldValues", are field values. A collection's result holds "items": one result per
+// element, each with its "path" (an element without one is reached as GetByIndex(i) of the collection). A method
+// that returns a value answers {"isNull":false,"value":...} (binary content as a base64 string).
+//
 // A query that fails on the server stops the batch and the answer is 200 with
 //
 //   {"error":{"code":-2146232832,"typeName":"Microsoft.SharePoint.SPException","message":"..."}}
@@ -57,6 +71,7 @@ namespace Microsoft.SharePoint.Client
 
         private readonly object _pendingLock = new();
         private readonly List<PendingQuery> _pending = new();
+        private readonly Dictionary<long, JsonArray> _createdPaths = new();
         private bool _disposed;
 
         protected ClientRuntimeContext(string webFullUrl)
@@ -100,6 +115,7 @@ namespace Microsoft.SharePoint.Client
                 select.Add(MemberPath(retrieval));
             }
 
+            clientObject.LoadedSelect = select;
             AddQuery(clientObject.Path, select, clientObject);
         }
 
@@ -119,7 +135,12 @@ namespace Microsoft.SharePoint.Client
                 return;
             }
 
-            var body = BuildRequestBody(batch);
+            string body;
+            lock (_pendingLock)
+            {
+                body = BuildRequestBody(batch, _createdPaths);
+            }
+
             var request = (HttpWebRequest)WebRequest.Create(Url + ProcessQueryPath);
             request.Method = "POST";
             request.ContentType = "application/json; charset=utf-8";
@@ -170,6 +191,7 @@ namespace Microsoft.SharePoint.Client
             lock (_pendingLock)
             {
                 _pending.Clear();
+                _createdPaths.Clear();
             }
 
             _disposed = true;
@@ -208,7 +230,7 @@ namespace Microsoft.SharePoint.Client
             return string.Join(".", names);
         }
 
-        private static string BuildRequestBody(List<PendingQuery> batch)
+        private static string BuildRequestBody(List<PendingQuery> batch, IReadOnlyDictionary<long, JsonArray> createdPaths)
         {
             var queries = new JsonArray();
             foreach (var query in batch)
@@ -221,7 +243,7 @@ namespace Microsoft.SharePoint.Client
 
                 queries.Add(new JsonObject
                 {
-                    ["path"] = query.Path.ToJson(),
+                    ["path"] = query.Path.ToJson(createdPaths),
                     ["select"] = select
                 });
             }
@@ -229,7 +251,7 @@ namespace Microsoft.SharePoint.Client
             return new JsonObject { ["queries"] = queries }.ToJsonString();
         }
 
-        private static void ApplyAnswer(List<PendingQuery> batch, string answer)
+        private void ApplyAnswer(List<PendingQuery> batch, string answer)
         {
             JsonNode root;
             try
@@ -256,10 +278,21 @@ namespace Microsoft.SharePoint.Client
 
             for (var i = 0; i < batch.Count; i++)
             {
-                if (batch[i].Target != null && results[i] is JsonObject result)
+                if (results[i] is not JsonObject result)
                 {
-                    batch[i].Target.ApplyResult(result);
+                    continue;
                 }
+
+                // The object a creation step made is reached by its own path from now on.
+                if (batch[i].Path.CreationId is { } creationId && result["path"] is JsonArray createdPath)
+                {
+                    lock (_pendingLock)
+                    {
+                        _createdPaths[creationId] = (JsonArray)createdPath.DeepClone();
+                    }
+                }
+
+                batch[i].Target?.ApplyResult(result);
             }
         }
 

@@ -1,6 +1,7 @@
 // Replacement for Microsoft.SharePoint.Client (SharePoint Online CSOM, not served here): only the members the agent calls, written from its callers.
 // Utilities.PrincipalType, and the namespaces that the agent's files import without using any of their types: a C#
-// namespace exists only through a type, so each of those holds one internal placeholder.
+// namespace exists only through a type, so each of those holds one internal placeholder (TenantAdministration is in
+// Tenant.cs).
 
 namespace Microsoft.SharePoint.Client.Utilities
 {
@@ -39,13 +40,6 @@ namespace Microsoft.SharePoint.Client.Taxonomy
 }
 
 namespace Microsoft.SharePoint.Client.Sharing
-{
-    internal static class NamespacePlaceholder
-    {
-    }
-}
-
-namespace Microsoft.Online.SharePoint.TenantAdministration
 {
     internal static class NamespacePlaceholder
     {

@@ -5,18 +5,59 @@ using Microsoft.SharePoint.Client.Utilities;
 
 namespace Microsoft.SharePoint.Client
 {
-    /// <summary>A SharePoint web (site). Default load: Title, Url, WebTemplate.</summary>
+    /// <summary>
+    /// A SharePoint web (site). Default load: Id, Title, Description, Url, ServerRelativeUrl, WebTemplate, SiteLogoUrl.
+    /// Set properties are saved by <see cref="Update"/>.
+    /// </summary>
     public class Web : ClientObject
     {
         private PropertyValues _allProperties;
+        private ListCollection _lists;
+        private WebCollection _webs;
+        private Folder _rootFolder;
+        private Navigation _navigation;
 
         internal Web(ClientRuntimeContext context, ObjectPath path) : base(context, path)
         {
         }
 
-        public string Title => GetProperty<string>(nameof(Title));
+        public Guid Id => GetProperty<Guid>(nameof(Id));
+
+        public string Title
+        {
+            get => GetProperty<string>(nameof(Title));
+            set => SetProperty(nameof(Title), value);
+        }
+
+        public string Description
+        {
+            get => GetProperty<string>(nameof(Description));
+            set => SetProperty(nameof(Description), value);
+        }
+
+        /// <summary>The URL of the site logo.</summary>
+        public string SiteLogoUrl
+        {
+            get => GetProperty<string>(nameof(SiteLogoUrl));
+            set => SetProperty(nameof(SiteLogoUrl), value);
+        }
 
         public string Url => GetProperty<string>(nameof(Url));
+
+        /// <summary>The web's path on its host, e.g. /sites/team.</summary>
+        public string ServerRelativeUrl => GetProperty<string>(nameof(ServerRelativeUrl));
+
+        /// <summary>The lists and libraries of the web.</summary>
+        public ListCollection Lists => _lists ??= new ListCollection(Context, Path.Property(nameof(Lists)));
+
+        /// <summary>The subwebs of the web.</summary>
+        public WebCollection Webs => _webs ??= new WebCollection(Context, Path.Property(nameof(Webs)));
+
+        /// <summary>The web's root folder (its welcome page).</summary>
+        public Folder RootFolder => _rootFolder ??= new Folder(Context, Path.Property(nameof(RootFolder)));
+
+        /// <summary>The quick launch and the top navigation bar.</summary>
+        public Navigation Navigation => _navigation ??= new Navigation(Context, Path.Property(nameof(Navigation)));
 
         /// <summary>The template name, e.g. STS, GROUP, SITEPAGEPUBLISHING.</summary>
         public string WebTemplate => GetProperty<string>(nameof(WebTemplate));
@@ -40,13 +81,39 @@ namespace Microsoft.SharePoint.Client
             return user;
         }
 
-        internal override ClientObject GetChildObject(string propertyName) =>
-            propertyName == nameof(AllProperties) ? AllProperties : null;
+        /// <summary>A gallery of the web, by its <see cref="ListTemplateType"/> (e.g. the list template gallery).</summary>
+        public List GetCatalog(int typeCatalog) => new(Context, Path.Method(nameof(GetCatalog), typeCatalog));
+
+        /// <summary>The file at a server-relative path (e.g. an attachment of a list item).</summary>
+        public File GetFileByServerRelativePath(ResourcePath serverRelativePath)
+        {
+            ArgumentNullException.ThrowIfNull(serverRelativePath);
+            return new File(Context, Path.Method(nameof(GetFileByServerRelativePath), serverRelativePath.DecodedUrl));
+        }
+
+        /// <summary>Saves the properties set on the web; runs with the next ExecuteQueryAsync.</summary>
+        public void Update() => Invoke(nameof(Update));
+
+        internal override ClientObject GetChildObject(string propertyName) => propertyName switch
+        {
+            nameof(AllProperties) => AllProperties,
+            nameof(Lists) => Lists,
+            nameof(Webs) => Webs,
+            nameof(RootFolder) => RootFolder,
+            nameof(Navigation) => Navigation,
+            _ => null
+        };
     }
 
-    /// <summary>A site collection. Default load: Id, Url.</summary>
+    /// <summary>
+    /// A site collection. Default load: Id, Url, ShareByEmailEnabled, Classification. Set properties are saved with
+    /// the next ExecuteQueryAsync.
+    /// </summary>
     public class Site : ClientObject
     {
+        private User _owner;
+        private Web _rootWeb;
+
         internal Site(ClientRuntimeContext context, ObjectPath path) : base(context, path)
         {
         }
@@ -54,6 +121,40 @@ namespace Microsoft.SharePoint.Client
         public Guid Id => GetProperty<Guid>(nameof(Id));
 
         public string Url => GetProperty<string>(nameof(Url));
+
+        /// <summary>Whether files may be shared by e-mail with people outside the organization.</summary>
+        public bool ShareByEmailEnabled
+        {
+            get => GetProperty<bool>(nameof(ShareByEmailEnabled));
+            set => SetProperty(nameof(ShareByEmailEnabled), value);
+        }
+
+        /// <summary>The site's classification label.</summary>
+        public string Classification
+        {
+            get => GetProperty<string>(nameof(Classification));
+            set => SetProperty(nameof(Classification), value);
+        }
+
+        /// <summary>The owner (primary administrator) of the site collection.</summary>
+        public User Owner => _owner ??= new User(Context, Path.Property(nameof(Owner)));
+
+        /// <summary>The top web of the site collection.</summary>
+        public Web RootWeb => _rootWeb ??= new Web(Context, Path.Property(nameof(RootWeb)));
+
+        /// <summary>The list templates saved in the site's list template gallery that <paramref name="web"/> can use.</summary>
+        public ListTemplateCollection GetCustomListTemplates(Web web)
+        {
+            ArgumentNullException.ThrowIfNull(web);
+            return new ListTemplateCollection(Context, Path.Method(nameof(GetCustomListTemplates), web));
+        }
+
+        internal override ClientObject GetChildObject(string propertyName) => propertyName switch
+        {
+            nameof(Owner) => Owner,
+            nameof(RootWeb) => RootWeb,
+            _ => null
+        };
     }
 
     /// <summary>A user or group of a web.</summary>
@@ -120,7 +221,7 @@ namespace Microsoft.SharePoint.Client
             _fieldValues = values;
         }
 
-        private static object ToClrValue(JsonNode node)
+        internal static object ToClrValue(JsonNode node)
         {
             if (node is not JsonValue value)
             {

@@ -6,7 +6,6 @@ using Microsoft.Graph;
 using JalveBex.Core.Office365.DTO;
 using JalveBex.Core.Office365.Features;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
-using JalveBex.Core.Office365.Providers.Exceptions;
 using JalveBex.Core.Office365.Providers.SharePointProvider;
 using Serilog;
 

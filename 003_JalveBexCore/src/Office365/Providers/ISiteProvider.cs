@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using JalveBex.Core.DTO.SharePoint;
 using JalveBex.Core.Tasks;
 using Microsoft.Graph;
+using Site = Microsoft.Graph.Site;
 
 namespace JalveBex.Core.Office365.Providers
 {

@@ -10,7 +10,6 @@ using PnP.Core.Services;
 
 using Microsoft.Graph;
 
-using JalveBex.Core.Cloud.DTO;
 using JalveBex.Core.Infrastructure.Extensions;
 
 using JalveBex.Core.DTO.SharePoint;

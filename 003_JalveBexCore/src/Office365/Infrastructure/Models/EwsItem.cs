@@ -2,6 +2,7 @@ using JalveBex.Core.Infrastructure.Extensions;
 using Microsoft.Exchange.WebServices.Data;
 using Microsoft.Graph;
 using Serilog;
+using ChangeType = Microsoft.Exchange.WebServices.Data.ChangeType;
 
 namespace JalveBex.Core.Office365.Infrastructure.Models;
 
