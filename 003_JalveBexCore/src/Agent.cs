@@ -19,6 +19,7 @@ using System;
 using System.Threading.Tasks.Dataflow;
 using JalveBex.Core.Services.StagingMonitor;
 using JalveBex.Core.Tasks;
+using TaskStateType = JalveBex.Core.Cloud.Models.TaskStateType;
 
 namespace JalveBex.Core
 {
@@ -292,7 +293,7 @@ namespace JalveBex.Core
             // STAGING_MIN_FREE_SPACE is read as whole megabytes, for example "2048" gives 2048. A
             // missing or non-integer value leaves the monitor unchanged.
             var parsingResult = int.TryParse(cloudTask.AdditionalProperties
-                .GetValueOrDefault(AdditionalProperties.STAGING_MIN_FREE_SPACE)?.ToString(), out var minFreeSpaceMb);
+                .GetValueOrDefault(AdditionalProperties.STAGING_MIN_FREE_SPACE)?.ToString(), out int minFreeSpaceMb);
 
             if (parsingResult == false)
             {

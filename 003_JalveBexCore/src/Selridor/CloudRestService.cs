@@ -25,6 +25,10 @@ using TaskState = JalveBex.Core.Tasks.TaskState;
 using FilterObjects = JalveBex.Core.Cloud.Models.FilterObjects;
 using ProgressDetails = JalveBex.Core.SelridorRestCommunication.DTO.ProgressDetails;
 using ProgressDTO = JalveBex.Core.SelridorRestCommunication.DTO.ProgressDTO;
+using Serilog;
+using FileMetadataResponseDTO = JalveBex.Core.Cloud.Models.FileMetadataResponseDTO;
+using NameAndGuidListRecord = JalveBex.Core.DTO.NameAndGuidListRecord;
+using ProtectedObjectType = JalveBex.Core.Cloud.Models.ProtectedObjectType;
 
 namespace JalveBex.Core.Selridor;
 
@@ -900,7 +904,7 @@ public class CloudRestService : ICloudRestService
         uint size = 100)
     {
         return _cloudProtectedObjectProvider.GetChildrenWithVersionsAsync(containerGuid, filterObject,
-            cancellationToken: cancellationToken, size: size);
+            token: cancellationToken, size: size);
     }
 
     public async Task<ProtectedObjectDetails> UpdateExternalSourceIdAsync(string guid, string? externalSourceId,
@@ -1065,7 +1069,7 @@ public class CloudRestService : ICloudRestService
     public IAsyncEnumerable<UnprotectedObjectRequest> GetAllUnprotectedObjectsAsync(
         IReadOnlyCollection<string>? types = null, CancellationToken cancellationToken = default)
     {
-        return _cloudUnprotectedObjectProvider.GetAllUnprotectedObjectsAsync(types, batchSize: 100, cancellationToken);
+        return _cloudUnprotectedObjectProvider.GetAllUnprotectedObjectsAsync(types, size: 100, cancellationToken);
     }
 
     public Task<bool> SendUnprotectedObjectsAsync(IReadOnlyCollection<UnprotectedObjectRequest> body,

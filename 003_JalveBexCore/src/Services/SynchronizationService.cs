@@ -24,6 +24,7 @@ using System.Diagnostics;
 using JalveBex.Core.Office365.Services;
 using IServiceProvider = JalveBex.Core.Infrastructure.Feature.IServiceProvider;
 using ServiceFeature = JalveBex.Core.Infrastructure.Feature.ServiceFeature;
+using IApiService = JalveBex.Core.Services.Api.IApiService;
 
 namespace JalveBex.Core.Services;
 

@@ -112,8 +112,8 @@ internal class CloudAccessTokenProvider : DelegatingHandler, IAccessTokenProvide
 
                     throw new AuthenticationException(
                         message: "Login response has a non-successful status code",
-                        responseMessage: response,
-                        serverResponse: error
+                        response: response,
+                        content: error
                     );
                 }
 

@@ -1,5 +1,3 @@
-using JalveBex.Core.Features.Plugin;
-using JalveBex.Core.Features.Plugin.Manager.Metadata;
 using System.Collections;
 
 namespace JalveBex.Core.Infrastructure.Extensions;

@@ -52,7 +52,7 @@ public static class Container
         // The management server
         builder.RegisterInstance<HttpMessageHandlerFactory>((_, _) => BaseHttpMessageHandler.Create(configuration.IgnoreCertificate));
         builder.RegisterInstance<RestClient.Factory>((server, logger) => new RestClient(server, logger,
-            new AuthenticationHandler(logger, BaseHttpMessageHandler.Create(configuration.IgnoreCertificate), authenticationOptions)));
+            new Selridor.AuthenticationHandler(logger, BaseHttpMessageHandler.Create(configuration.IgnoreCertificate), authenticationOptions)));
         builder.RegisterInstance<RestClient.WithHandler>((server, logger, handlerFactory) => new RestClient(server, logger, handlerFactory));
         builder.RegisterType<CloudClientFactory>().SingleInstance();
         builder.Register<CloudClientFactory.Factory>(c => c.Resolve<CloudClientFactory>().Create);
@@ -167,6 +167,8 @@ public static class Container
             return new SharePointContext(contexts.CreateClientContext(siteUrl ?? tenant.Url, false),
                 contexts.GetClientContextForTenantAdmin(), graphConfig, tenant);
         });
+        builder.RegisterInstance<Office365.Providers.SharePointProvider.SharePointProvider.Factory>((sharePointContext, logger, graphProvider, errorHandler) =>
+            new Office365.Providers.SharePointProvider.SharePointProvider(sharePointContext, logger, graphProvider, errorHandler));
         builder.Register<SiteProvider.Factory>(c =>
         {
             var context = c.Resolve<IComponentContext>();

@@ -9,6 +9,10 @@ public record TaskSummary : ISummary
     /// UserEmailAccount and Action have private setters and are not set in the constructor, so they
     /// stay null.
     /// </summary>
+    public TaskSummary()
+    {
+    }
+
     public TaskSummary
         (
         int totalObjects,

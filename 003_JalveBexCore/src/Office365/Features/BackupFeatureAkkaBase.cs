@@ -395,12 +395,12 @@ public abstract class BackupFeatureAkkaBase<TContainer, TItem> : IBackupTask
                 _featureHelper.SetProgress(task, totalObjects: 1);
                 if (current.contentIsUploaded)
                 {
-                    _featureHelper.SetProgress(task, counter: new Counter(successfulObjects: 1));
+                    _featureHelper.SetProgress(task, diagnosticsCounter: new Counter(successfulObjects: 1));
                     ErrorHandler.ClearError(current.driveItem.Id);
                 }
                 else if (current.skipContainerDeleteCompletion)
                 {
-                    _featureHelper.SetProgress(task, counter: new Counter(skippedObjects: 1));
+                    _featureHelper.SetProgress(task, diagnosticsCounter: new Counter(skippedObjects: 1));
                 }
 
                 TrackUnprotectedItem(current.driveItem, current.contentIsUploaded || current.skipContainerDeleteCompletion);

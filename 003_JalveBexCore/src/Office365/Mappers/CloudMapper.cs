@@ -98,7 +98,7 @@ public class CloudMapper
     {
         return new TaskStateErrorCodeDTO
         {
-            Code = errorCode.Code,
+            Code = (int)errorCode.Code,
             Count = errorCode.Count
         };
     }
@@ -386,22 +386,19 @@ public class CloudMapper
     }
 
     /// <summary>
-    /// SharePoint and Task types yield no task, so callers must handle a null result; a null or
-    /// unlisted type falls back to the generic CloudTask.
+    /// A null or unlisted type falls back to the generic CloudTask.
     /// </summary>
     public ICloudTask? Map(TaskDTO taskDto, Configuration config)
     {
         return taskDto.Type switch
         {
-            TaskType.TeamsSite => new SharePointCloudTask(taskDto, config),
-            TaskType.Exchange => new UserCloudTask(taskDto, config),
-            TaskType.GSuite => new TeamsCloudTask(taskDto, config),
-            TaskType.GSuiteUser => new ImportCloudTask(taskDto, config),
-            TaskType.DataVerification => new DataVerificationCloudTask(taskDto, config),
-            TaskType.OneDrive => new GroupCloudTask(taskDto, config),
-            TaskType.Download => new DownloadCloudTask(taskDto, config),
-            TaskType.SharePoint => null,
-            TaskType.Task => null,
+            TaskType.SITE => new SharePointCloudTask(taskDto, config),
+            TaskType.USER => new UserCloudTask(taskDto, config),
+            TaskType.TEAMS => new TeamsCloudTask(taskDto, config),
+            TaskType.IMPORT => new ImportCloudTask(taskDto, config),
+            TaskType.DATA_VERIFICATION => new DataVerificationCloudTask(taskDto, config),
+            TaskType.GROUP => new GroupCloudTask(taskDto, config),
+            TaskType.DOWNLOAD => new DownloadCloudTask(taskDto, config),
             null => new CloudTask(taskDto, config),
             _ => new CloudTask(taskDto, config)
         };

@@ -1,3 +1,4 @@
+using JalveBex.Core.Office365.Infrastructure.Helpers;
 using JalveBex.Core.Office365.DTO;
 using JalveBex.Core.Office365.DTO.Exchange.Enum;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
@@ -167,7 +168,7 @@ public sealed class DriveItemProvider : IDriveItemProvider
 
         if (page.AdditionalData != null && page.AdditionalData.TryGetValue(DeltaLinkKey, out var deltaLink) && deltaLink != null)
         {
-            SynchronizationToken = new SynchronizationToken { DeltaToken = GetTokenOfLink(deltaLink.ToString()) };
+            SynchronizationToken = new SynchronizationToken { DeltaToken = SynchronizationTokenHelper.GetTokenOfLink(deltaLink.ToString()) };
         }
     }
 
@@ -232,26 +233,4 @@ public sealed class DriveItemProvider : IDriveItemProvider
             : throw new InvalidOperationException($"Drive item '{item.Id}' has no download url");
     }
 
-    /// <summary>
-    /// The token parameter of a delta link (…/root/delta?token=abc), or the link itself when it has none.
-    /// </summary>
-    private static string GetTokenOfLink(string deltaLink)
-    {
-        var queryStart = deltaLink.IndexOf('?');
-        if (queryStart < 0)
-        {
-            return deltaLink;
-        }
-
-        foreach (var parameter in deltaLink[(queryStart + 1)..].Split('&'))
-        {
-            var parts = parameter.Split('=', 2);
-            if (parts.Length == 2 && (parts[0] == "token" || parts[0] == "$deltatoken" || parts[0] == "$skiptoken"))
-            {
-                return Uri.UnescapeDataString(parts[1]);
-            }
-        }
-
-        return deltaLink;
-    }
 }

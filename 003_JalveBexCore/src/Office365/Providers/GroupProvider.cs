@@ -80,7 +80,7 @@ public class GroupProvider : ExchangeProvider<Group>, IGroupProvider
         {
             if (!exceptions.Add(item.Id))
             {
-                Logger.DebugWithSource("Group '{GroupId}' is already returned. Skip", source: nameof(GetGroupAsync), object1: item.Id);
+                Logger.DebugWithSource("Group '{GroupId}' is already returned. Skip", nameof(GroupProvider), nameof(GetGroupAsync), item.Id);
                 continue;
             }
 
@@ -102,7 +102,7 @@ public class GroupProvider : ExchangeProvider<Group>, IGroupProvider
             {
                 if (!exceptions.Add(item.Id))
                 {
-                    Logger.DebugWithSource("Group '{GroupId}' is already returned. Skip", source: nameof(GetGroupAsync), object1: item.Id);
+                    Logger.DebugWithSource("Group '{GroupId}' is already returned. Skip", nameof(GroupProvider), nameof(GetGroupAsync), item.Id);
                     continue;
                 }
 

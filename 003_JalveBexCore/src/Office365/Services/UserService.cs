@@ -9,6 +9,7 @@ using JalveBex.Core.Tasks;
 using Microsoft.Graph;
 using Serilog;
 using UserRequest = JalveBex.Core.Selridor.DTO.Request.UserRequest;
+using UserPurpose = JalveBex.Core.Office365.DTO.Graph.UserPurpose;
 
 namespace JalveBex.Core.Office365.Services;
 

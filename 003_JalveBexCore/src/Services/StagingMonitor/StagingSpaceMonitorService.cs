@@ -64,7 +64,7 @@ internal sealed class StagingSpaceMonitorService(
         var volume = FindVolumeForStagingPath(stagingPath);
         if (volume == null)
         {
-            logger.WarningWithSource("Couldn't get volume status for staging path `{StagingPath}`", stagingPath);
+            logger.WarningWithSource("Couldn't get volume status for staging path `{StagingPath}`", nameof(StagingSpaceMonitorService), nameof(IsStagingSpaceSufficient), stagingPath);
             // An unknown volume counts as having enough space, so a caller is never blocked when
             // its status can't be read.
             return true;
@@ -87,7 +87,7 @@ internal sealed class StagingSpaceMonitorService(
         {
             logger
                 .WarningWithSource("No space on staging `{Volume}`, waiting for \"{Delay}\" [{Retry}/{RetryLimit}]",
-                    stagingPath, _waitForStagingInterval, retry, _retryLimit);
+                    nameof(StagingSpaceMonitorService), nameof(CheckAndWaitForStagingSpace), stagingPath, _waitForStagingInterval, retry, _retryLimit);
 
             // The wait is not tied to the service's token, so Stop does not cut short a caller
             // that is already waiting.
@@ -98,11 +98,11 @@ internal sealed class StagingSpaceMonitorService(
 
     public void UpdateMinFreeSpace(string stagingPath, int stagingMinFree)
     {
-        logger.DebugWithSource("Updating minimum staging space for `{StagingPath}` to `{MinFree}%`", stagingPath, stagingMinFree);
+        logger.DebugWithSource("Updating minimum staging space for `{StagingPath}` to `{MinFree}%`", nameof(StagingSpaceMonitorService), nameof(UpdateMinFreeSpace), stagingPath, stagingMinFree);
         var volume = FindVolumeForStagingPath(stagingPath);
         if (volume == null)
         {
-            logger.WarningWithSource("Couldn't get volume status for staging path `{StagingPath}`", stagingPath);
+            logger.WarningWithSource("Couldn't get volume status for staging path `{StagingPath}`", nameof(StagingSpaceMonitorService), nameof(UpdateMinFreeSpace), stagingPath);
             return;
         }
 
@@ -133,7 +133,7 @@ internal sealed class StagingSpaceMonitorService(
 
     private void UpdateVolumesInfo()
     {
-        logger.DebugWithSource("Updating `{Count}` volume status info", _volumes.Count);
+        logger.DebugWithSource("Updating `{Count}` volume status info", nameof(StagingSpaceMonitorService), nameof(UpdateVolumesInfo), _volumes.Count);
         for (var i = 0; i < _volumes.Count; i++)
             _volumes[i] = volumeStatusProvider.Refresh(_volumes[i]);
     }
@@ -145,6 +145,6 @@ internal sealed class StagingSpaceMonitorService(
         var toCleanup = _volumes.FindAll(v => DateTime.UtcNow - v.LastTimeNeeded > _cleanupOlderThan);
 
         _volumes.RemoveAll(v => toCleanup.Contains(v));
-        logger.DebugWithSource("Cleaned up `{Count}` volumes", toCleanup.Count);
+        logger.DebugWithSource("Cleaned up `{Count}` volumes", nameof(StagingSpaceMonitorService), nameof(CleanupUnusedVolumes), toCleanup.Count);
     }
 }

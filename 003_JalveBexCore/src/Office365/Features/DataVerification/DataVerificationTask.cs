@@ -36,7 +36,7 @@ namespace JalveBex.Core.Office365.Features.DataVerification
     }
 
     [Feature(typeof(DataVerificationTaskMetadata), typeof(Office365Service))]
-    public class DataVerificationTask : IFeature<ICloudTask>
+    public class DataVerificationTask : IFeature, IFeature<ICloudTask>
     {
         readonly FeatureHelper.Factory _featureHelperFactory;
         readonly MSGraphProvider.GraphFactory _graphFactory;

@@ -1,6 +1,7 @@
 using JalveBex.Core.Selridor.DTO.Request;
 using Microsoft.Graph;
 using Microsoft.SharePoint.Client;
+using UserRequest = JalveBex.Core.Selridor.DTO.Request.UserRequest;
 
 namespace JalveBex.Core.Office365.Infrastructure.Extension;
 

@@ -58,9 +58,9 @@ public sealed class FeatureHelper
     /// sends them every minute and at the end.
     /// </summary>
     public void SetProgress(ICloudTask task, long? transferSize = null, int? totalObjects = null,
-        int? totalDirectories = null, Counter? counter = null, TaskStateType? stateType = null)
+        int? totalDirectories = null, Counter? diagnosticsCounter = null, TaskStateType? stateType = null)
     {
         TaskProgressSender.SetProgress(new DiagnosticData(task.Guid, task.FeatureId ?? _featureId, task.CancellationSource,
-            counter, new TotalCounter(transferSize, totalObjects, totalDirectories), stateType ?? TaskStateType.RUNNING));
+            diagnosticsCounter, new TotalCounter(transferSize, totalObjects, totalDirectories), stateType ?? TaskStateType.RUNNING));
     }
 }

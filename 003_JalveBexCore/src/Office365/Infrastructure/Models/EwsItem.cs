@@ -73,7 +73,7 @@ public class EwsItem : Entity
         }
         catch (Exception e)
         {
-            logger.WarningWithSource(e, "Can't get field value");
+            logger.WarningWithSource(e, "Can't get field value", nameof(EwsItem), nameof(GetItemField));
             return default;
         }
     }

@@ -53,6 +53,18 @@ namespace JalveBex.Core.Office365.Providers.Cloud
             return await _restClient.Api!.Agent.ProtectedObjects.File.Metadata.PostAsync(mapped, null, token);
         }
 
+        public async Task<ProtectedObjectDetails> SendFileMetadataAsync(string externalSourceId, string name, long? lastWriteTime,
+            long? contentLength, string? metadata, Dictionary<string, object?> additionalData, JalveBex.Core.DTO.NameAndGuidListRecord parent,
+            CancellationToken token)
+        {
+            var response = await SendFileMetadataAsync([
+                new Selridor.DTO.Request.FileMetadataRequest(externalSourceId, name, parent.Guid, ProtectedObjectType.FILE, null,
+                    lastWriteTime, size: contentLength)
+            ], token);
+            var poGuid = response?.FirstOrDefault()?.PoGuid ?? throw new InvalidOperationException("Missing response");
+            return await GetAsync(poGuid, null, token) ?? throw new InvalidOperationException("Missing response");
+        }
+
         public async Task<ProtectedObjectDetails> SendDirMetadataAsync(string? externalSourceId, string? name, string? displayName, string? parentGuid, string? parentName,
             ProtectedObjectType? type, string? metadata, long? lastWriteTime, Dictionary<string, object>? additionalData, CancellationToken token)
         {
@@ -141,7 +153,7 @@ namespace JalveBex.Core.Office365.Providers.Cloud
                 // list.
                 if (items == null)
                 {
-                    throw new Infrastructure.Exceptions.CloudServiceException();
+                    throw new Core.Infrastructure.Exceptions.CloudServiceException();
                 }
 
                 foreach (var item in items.OrEmptyIfNull())

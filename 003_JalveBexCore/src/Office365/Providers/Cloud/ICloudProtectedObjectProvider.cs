@@ -43,6 +43,13 @@ namespace JalveBex.Core.Office365.Providers.Cloud
         public Task<List<FileMetadataResponseDTO>> SendFileMetadataAsync(List<FileMetadataRequest> items, CancellationToken token);
 
         /// <summary>
+        /// Creates one file under the parent and returns it as the server holds it.
+        /// </summary>
+        public Task<ProtectedObjectDetails> SendFileMetadataAsync(string externalSourceId, string name, long? lastWriteTime,
+            long? contentLength, string? metadata, Dictionary<string, object?> additionalData, JalveBex.Core.DTO.NameAndGuidListRecord parent,
+            CancellationToken token);
+
+        /// <summary>
         /// Searches for the entity given its ExternalSourceId.
         /// </summary>
         /// <param name="externalSourceId">The external source id of the entity used in Office 365.</param>

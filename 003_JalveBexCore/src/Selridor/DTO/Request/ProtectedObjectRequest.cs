@@ -49,6 +49,9 @@ namespace JalveBex.Core.Selridor.DTO.Request
         [JsonProperty(PropertyName = "lastWriteTime", NullValueHandling = NullValueHandling.Ignore)]
         public long? LastWriteTime { get; set; }
 
+        [JsonProperty(PropertyName = "contentLength", NullValueHandling = NullValueHandling.Ignore)]
+        public long? ContentLength { get; set; }
+
         /// <summary>
         /// Required.Always together with the required keyword: it must be set and non-null when
         /// serialized.
