@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Text.Json;
 
@@ -13,9 +14,26 @@ public sealed class AgentRun : IDisposable
 {
     private readonly List<Process> _processes = [];
 
-    public AgentRun(string tasksJson)
+    public const string TenantId = "4a1f6c52-9d8b-4c7e-b1a2-3f5e6d7c8b90";
+    public const string ClientId = "8d3c2f4e-6b1a-4f5d-9c7e-2a1b3c4d5e6f";
+    public const string ClientSecret = "sample-secret-Jx8~Qw2";
+
+    private Process? _agent;
+
+    /// <summary>
+    /// With <paramref name="withMicrosoft365" /> the Microsoft 365 stand-in is started too, on its
+    /// sample tenant (stubs/M365/setup.sh must have run).
+    /// </summary>
+    public AgentRun(string tasksJson, bool withMicrosoft365 = false)
     {
         WorkDirectory = Directory.CreateTempSubdirectory("jalvebex-test-").FullName;
+        if (withMicrosoft365)
+        {
+            var m365 = Built("stubs/M365", "M365.dll");
+            Start(m365, $"\"{Path.Combine(Root, "stubs/M365/sample-tenant.json")}\" --certs \"{Path.Combine(Root, "stubs/M365/certs")}\"");
+            WaitForPort(443);
+        }
+
         var port = FreePort();
         File.WriteAllText(Path.Combine(WorkDirectory, "tasks.json"), tasksJson);
         File.WriteAllText(Path.Combine(WorkDirectory, "jalvebex.properties"),
@@ -34,27 +52,55 @@ public sealed class AgentRun : IDisposable
     /// </summary>
     public List<JsonElement> RunAgentUntil(Func<List<JsonElement>, bool> done, TimeSpan timeout)
     {
-        var agent = Start(Built("001_JalveBex", "JalveBex.dll"), "");
+        var records = WaitFor(done, timeout);
+        _agent!.Kill(true);
+        _agent.WaitForExit();
+        return records;
+    }
+
+    /// <summary>
+    /// Waits, starting the program when it is not running yet, until the record holds what the
+    /// condition looks for.
+    /// </summary>
+    public List<JsonElement> WaitFor(Func<List<JsonElement>, bool> done, TimeSpan timeout)
+    {
+        _agent ??= Start(Built("001_JalveBex", "JalveBex.dll"), "");
         var stopwatch = Stopwatch.StartNew();
-        while (stopwatch.Elapsed < timeout && !agent.HasExited)
+        while (stopwatch.Elapsed < timeout && !_agent.HasExited)
         {
             var records = Records();
             if (done(records))
             {
-                agent.Kill(true);
-                agent.WaitForExit();
                 return records;
             }
 
             Thread.Sleep(500);
         }
 
-        if (!agent.HasExited)
-        {
-            agent.Kill(true);
-        }
-
         throw new TimeoutException($"The agent did not get there in {timeout}; record:\n{string.Join('\n', Records())}");
+    }
+
+    /// <summary>
+    /// Replaces the tasks the stand-in hands out; it re-reads the file.
+    /// </summary>
+    public void SetTasks(string tasksJson) => File.WriteAllText(Path.Combine(WorkDirectory, "tasks.json"), tasksJson);
+
+    /// <summary>
+    /// A call to the Microsoft 365 stand-in's Graph, as the tenant's app.
+    /// </summary>
+    public static HttpResponseMessage Graph(HttpMethod method, string path, HttpContent? content = null)
+    {
+        using var client = new HttpClient();
+        var token = client.PostAsync($"https://login.microsoftonline.com/{TenantId}/oauth2/v2.0/token",
+            new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["grant_type"] = "client_credentials", ["client_id"] = ClientId, ["client_secret"] = ClientSecret,
+                ["scope"] = "https://graph.microsoft.com/.default",
+            })).Result.Content.ReadAsStringAsync().Result;
+        var request = new HttpRequestMessage(method, $"https://graph.microsoft.com/v1.0/{path}") { Content = content };
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer",
+            JsonDocument.Parse(token).RootElement.GetProperty("access_token").GetString());
+        return client.Send(request);
     }
 
     public List<JsonElement> Records() =>
@@ -91,17 +137,23 @@ public sealed class AgentRun : IDisposable
         return process;
     }
 
-    private static string Built(string project, string dll)
+    private static string Root
     {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "JalveBex.sln")))
+        get
         {
-            root = Path.GetDirectoryName(root) ?? throw new InvalidOperationException("JalveBex.sln not found");
-        }
+            var root = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "JalveBex.sln")))
+            {
+                root = Path.GetDirectoryName(root) ?? throw new InvalidOperationException("JalveBex.sln not found");
+            }
 
-        return Directory.GetFiles(Path.Combine(root, project, "bin"), dll, SearchOption.AllDirectories)
-            .OrderByDescending(File.GetLastWriteTimeUtc).First();
+            return root;
+        }
     }
+
+    private static string Built(string project, string dll) =>
+        Directory.GetFiles(Path.Combine(Root, project, "bin"), dll, SearchOption.AllDirectories)
+            .OrderByDescending(File.GetLastWriteTimeUtc).First();
 
     private static int FreePort()
     {

@@ -214,6 +214,7 @@ public static class GraphDriveEndpoints
                 {
                     ["sha1Hash"] = Convert.ToHexString(SHA1.HashData(content)),
                     ["sha256Hash"] = Convert.ToHexString(SHA256.HashData(content)),
+                    ["quickXorHash"] = QuickXorHash.Compute(content),
                 },
             };
             var host = drive.DriveType == "business" ? r.Store.SharePointMyHost : r.Store.SharePointHost;

@@ -234,7 +234,13 @@ public sealed class GraphRouter(TenantStore store, TokenService tokens)
 
     private async Task DispatchAsync(HttpContext http, string version, string path, TokenService.Claims claims)
     {
-        var segments = Normalize(path).Split('/', StringSplitOptions.RemoveEmptyEntries);
+        // A function's parameters in the path, as in "delta(token='abc')", are read as its query.
+        var normalized = FunctionParameters.Replace(Normalize(path), m =>
+        {
+            http.Request.QueryString = http.Request.QueryString.Add(m.Groups[2].Value, Uri.UnescapeDataString(m.Groups[3].Value));
+            return m.Groups[1].Value;
+        });
+        var segments = normalized.Split('/', StringSplitOptions.RemoveEmptyEntries);
         var method = http.Request.Method.ToUpperInvariant();
         var candidates = _routes
             .Select(r => (Route: r, Values: Match(r.Segments, segments)))
@@ -413,6 +419,8 @@ public sealed class GraphRouter(TenantStore store, TokenService tokens)
     /// ".../root:/a/b.txt:/content" -> ".../root/itemByPath/a%2Fb.txt/content";
     /// "sites/{host}:/sites/x:/lists" -> "sites/byPath/{host}/sites%2Fx/lists".
     /// </summary>
+    private static readonly Regex FunctionParameters = new(@"(\w+)\((\w+)='([^']*)'\)");
+
     private static string Normalize(string path)
     {
         path = "/" + (path ?? string.Empty).TrimStart('/');
@@ -422,7 +430,8 @@ public sealed class GraphRouter(TenantStore store, TokenService tokens)
             var inner = Uri.UnescapeDataString(m.Groups[2].Value).Trim('/');
             return $"/{m.Groups[1].Value}/itemByPath/{Uri.EscapeDataString(inner)}";
         });
-        return path.TrimEnd(':');
+        // Functions may be named with their namespace, as the v4 SDK does ("root/microsoft.graph.delta").
+        return path.TrimEnd(':').Replace("/microsoft.graph.", "/", StringComparison.OrdinalIgnoreCase);
     }
 
     private static Dictionary<string, string> Match(string[] template, string[] segments)

@@ -1,49 +1,73 @@
 namespace JalveBex.Core.Infrastructure.Encryption;
 
 /// <summary>
-/// A file stream that computes the QuickXorHash of everything written through it, so a staged file
-/// is checked without being read again.
+/// A file written through a stream that computes the QuickXorHash of everything written, so a
+/// staged file is checked without being read again.
 /// </summary>
-public sealed class ChecksumFileStream : FileStream
+public sealed class ChecksumFileStream(string path, FileMode mode, FileAccess access) : Stream
 {
+    private readonly FileStream _file = new(path, mode, access);
     private readonly QuickXorHash _hash = new();
-
-    public ChecksumFileStream(string path, FileMode mode, FileAccess access)
-        : base(path, mode, access)
-    {
-    }
 
     /// <summary>
     /// Base64 QuickXorHash of the bytes written so far.
     /// </summary>
     public string QuickXorHash => _hash.GetHashBase64();
 
-    public override void Write(byte[] buffer, int offset, int count)
+    public override bool CanRead => false;
+
+    public override bool CanSeek => false;
+
+    public override bool CanWrite => true;
+
+    public override long Length => _file.Length;
+
+    public override long Position
     {
-        _hash.Append(buffer.AsSpan(offset, count));
-        base.Write(buffer, offset, count);
+        get => _file.Position;
+        set => throw new NotSupportedException();
     }
+
+    public override void Write(byte[] buffer, int offset, int count) => Write(buffer.AsSpan(offset, count));
 
     public override void Write(ReadOnlySpan<byte> buffer)
     {
         _hash.Append(buffer);
-        base.Write(buffer);
+        _file.Write(buffer);
     }
 
-    public override void WriteByte(byte value)
-    {
-        _hash.Append([value]);
-        base.WriteByte(value);
-    }
-
-    public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
-    {
-        return WriteAsync(buffer.AsMemory(offset, count), cancellationToken).AsTask();
-    }
+    public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) =>
+        WriteAsync(buffer.AsMemory(offset, count), cancellationToken).AsTask();
 
     public override ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default)
     {
         _hash.Append(buffer.Span);
-        return base.WriteAsync(buffer, cancellationToken);
+        return _file.WriteAsync(buffer, cancellationToken);
+    }
+
+    public override void Flush() => _file.Flush();
+
+    public override Task FlushAsync(CancellationToken cancellationToken) => _file.FlushAsync(cancellationToken);
+
+    public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+
+    public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+
+    public override void SetLength(long value) => throw new NotSupportedException();
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing)
+        {
+            _file.Dispose();
+        }
+
+        base.Dispose(disposing);
+    }
+
+    public override async ValueTask DisposeAsync()
+    {
+        await _file.DisposeAsync();
+        await base.DisposeAsync();
     }
 }

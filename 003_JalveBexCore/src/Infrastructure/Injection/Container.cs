@@ -177,6 +177,13 @@ public static class Container
                 context.Resolve<Office365.Providers.SharePointProvider.SharePointProvider.Factory>(), graphProvider, errorHandler);
         });
 
+        // What the features take
+        builder.RegisterType<TransferTimeHandler>();
+        builder.RegisterInstance<DriveItemProvider.Factory>((logger, graphProvider, errorHandler, graphConfig, ownerId, driveName) =>
+            new DriveItemProvider(logger, graphProvider, errorHandler, graphConfig, ownerId, driveName));
+        builder.RegisterInstance<ProviderBase.Factory<DriveItem>>((logger, graphProvider, graphConfig, userId, _, _, _, featureHelper, _, driveName) =>
+            new DriveItemProvider(logger, graphProvider, featureHelper.ErrorHandler, graphConfig, userId, driveName));
+
         // Services and features found by the scanner
         foreach (var serviceProvider in startupConfiguration.ServiceProviders)
         {
