@@ -292,7 +292,7 @@ namespace JalveBex.Core
         {
             // STAGING_MIN_FREE_SPACE is read as whole megabytes, for example "2048" gives 2048. A
             // missing or non-integer value leaves the monitor unchanged.
-            var parsingResult = int.TryParse(cloudTask.AdditionalProperties
+            var parsingResult = int.TryParse((string?)cloudTask.AdditionalProperties
                 .GetValueOrDefault(AdditionalProperties.STAGING_MIN_FREE_SPACE)?.ToString(), out int minFreeSpaceMb);
 
             if (parsingResult == false)

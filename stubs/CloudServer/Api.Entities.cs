@@ -22,7 +22,7 @@ public sealed partial class Api
             UpsertEntity(kind, (JsonObject)item.DeepClone(), onlyIfNew: false);
         }
 
-        Log($"protected-entity/{kind}: {items.Count} kept ({_s.Entities[kind].Count} known)");
+        Log($"protected-entity/{kind}: {items.Count} kept ({(_s.Entities.TryGetValue(kind, out var known) ? known.Count : 0)} known)");
         return new JsonObject();
     }
 
