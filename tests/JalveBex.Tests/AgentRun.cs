@@ -3,6 +3,10 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Text.Json;
+using Xunit;
+
+// The job tests start the Microsoft 365 stand-in on 127.0.0.1:443, which only one can hold at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace JalveBex.Tests;
 
