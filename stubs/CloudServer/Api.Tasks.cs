@@ -349,5 +349,23 @@ public sealed partial class Api
         {
             UpsertEntity("group", (JsonObject)g.DeepClone(), onlyIfNew: true);
         }
+
+        // The task's feature container, when the entry names one the server does not hold yet: a container of
+        // that guid, named after the feature's first word ("SHAREPOINT BACKUP" -> "sharepoint"), below the
+        // protected entity.
+        var containerGuid = settings.Str("featureContainerGuid");
+        if (containerGuid != null && !_s.Objects.ContainsKey(containerGuid))
+        {
+            var entityGuid = settings.Get("site").Str("guid") ?? settings.Get("teams").Str("guid") ?? settings.Get("group").Str("guid")
+                             ?? settings.Get("user").Str("guid");
+            var name = (settings.Get("serviceFeature").Str("name") ?? "feature").Split(' ')[0].ToLowerInvariant();
+            var po = new PoRec
+            {
+                Guid = containerGuid, ParentGuid = entityGuid, Name = name, Type = "DIRECTORY", IsContainer = true, Seq = ++_s.Sequence
+            };
+            _s.Objects[po.Guid] = po;
+            _s.IndexParent(po);
+            NewVersion(po, null).Stored = true;
+        }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the agent's management server, for running and testing the agent here; not the real server.
 // The calls of shared/cloud-api.md. Every answer is built from what the agent (or the tasks file) stored;
-// the only fixed values are the agent-config numbers cloud-api.md gives and the server version "1.0".
+// the only fixed values are the agent-config numbers cloud-api.md gives and the server version "3.18".
 
 using System.Security.Cryptography;
 using System.Text;
@@ -227,7 +227,7 @@ public sealed partial class Api
 
     public JsonNode AgentConfig(Req r) => AgentConfigOf(AgentOf(r.Route("guid")));
 
-    public JsonNode ServerVersion(Req r) => J.O(("value", "1.0"));
+    public JsonNode ServerVersion(Req r) => J.O(("value", "3.18"));
 
     private AgentRec AgentOf(string guid)
     {

@@ -13,12 +13,17 @@ namespace Microsoft.SharePoint.Client
         private readonly Dictionary<string, object> _setValues = new(StringComparer.Ordinal);
         private File _file;
         private AttachmentCollection _attachmentFiles;
+        private ContentType _contentType;
+        private ListItemVersionCollection _versions;
 
         internal ListItem(ClientRuntimeContext context, ObjectPath path) : base(context, path)
         {
         }
 
         public int Id => GetProperty<int>(nameof(Id));
+
+        /// <summary>The item's title as lists show it (the file name for a library item).</summary>
+        public string DisplayName => GetProperty<string>(nameof(DisplayName));
 
         /// <summary>
         /// The loaded field values by internal field name (strings, numbers, booleans, nulls), with the values set since;
@@ -68,6 +73,13 @@ namespace Microsoft.SharePoint.Client
         public AttachmentCollection AttachmentFiles =>
             _attachmentFiles ??= new AttachmentCollection(Context, Path.Property(nameof(AttachmentFiles)));
 
+        /// <summary>The item's content type.</summary>
+        public ContentType ContentType => _contentType ??= new ContentType(Context, Path.Property(nameof(ContentType)));
+
+        /// <summary>The item's versions.</summary>
+        public ListItemVersionCollection Versions =>
+            _versions ??= new ListItemVersionCollection(Context, Path.Property(nameof(Versions)));
+
         /// <summary>Saves the field values set on the item; runs with the next ExecuteQueryAsync.</summary>
         public void Update() => Invoke(nameof(Update));
 
@@ -75,8 +87,52 @@ namespace Microsoft.SharePoint.Client
         {
             nameof(File) => File,
             nameof(AttachmentFiles) => AttachmentFiles,
+            nameof(ContentType) => ContentType,
+            nameof(Versions) => Versions,
             _ => null
         };
+    }
+
+    /// <summary>A content type. Default load: Id, Name.</summary>
+    public class ContentType : ClientObject
+    {
+        internal ContentType(ClientRuntimeContext context, ObjectPath path) : base(context, path)
+        {
+        }
+
+        public ContentTypeId Id => GetProperty<ContentTypeId>(nameof(Id));
+
+        public string Name => GetProperty<string>(nameof(Name));
+    }
+
+    /// <summary>The id of a content type, e.g. 0x0101009D1CB255DA76424F860D91F20E6C4118.</summary>
+    public class ContentTypeId
+    {
+        public string StringValue { get; set; }
+
+        public override string ToString() => StringValue;
+    }
+
+    /// <summary>A version of a list item. Default load: VersionLabel, IsCurrentVersion.</summary>
+    public class ListItemVersion : ClientObject
+    {
+        internal ListItemVersion(ClientRuntimeContext context, ObjectPath path) : base(context, path)
+        {
+        }
+
+        /// <summary>The version number, e.g. 1.0.</summary>
+        public string VersionLabel => GetProperty<string>(nameof(VersionLabel));
+
+        public bool IsCurrentVersion => GetProperty<bool>(nameof(IsCurrentVersion));
+    }
+
+    /// <summary>The versions of a list item.</summary>
+    public class ListItemVersionCollection : ClientObjectCollection<ListItemVersion>
+    {
+        internal ListItemVersionCollection(ClientRuntimeContext context, ObjectPath path)
+            : base(context, path, (c, p) => new ListItemVersion(c, p))
+        {
+        }
     }
 
     /// <summary>Items of a list (List.GetItems).</summary>
@@ -89,13 +145,23 @@ namespace Microsoft.SharePoint.Client
     }
 
     /// <summary>
-    /// A file in a library. Default load: UniqueId, Name, ServerRelativeUrl, Exists, Level, CheckOutType.
+    /// A file in a library. Default load: UniqueId, Name, ServerRelativeUrl, Exists, Level, CheckOutType,
+    /// TimeLastModified.
     /// </summary>
     public class File : ClientObject
     {
+        private ListItem _listItemAllFields;
+
         internal File(ClientRuntimeContext context, ObjectPath path) : base(context, path)
         {
         }
+
+        /// <summary>When the file last changed (UTC).</summary>
+        public DateTime TimeLastModified => GetProperty<DateTime>(nameof(TimeLastModified));
+
+        /// <summary>The list item of the file, with all its fields.</summary>
+        public ListItem ListItemAllFields =>
+            _listItemAllFields ??= new ListItem(Context, Path.Property(nameof(ListItemAllFields)));
 
         public Guid UniqueId => GetProperty<Guid>(nameof(UniqueId));
 
@@ -123,6 +189,9 @@ namespace Microsoft.SharePoint.Client
 
         /// <summary>Deletes the file.</summary>
         public void DeleteObject() => Invoke(nameof(DeleteObject));
+
+        internal override ClientObject GetChildObject(string propertyName) =>
+            propertyName == nameof(ListItemAllFields) ? ListItemAllFields : null;
     }
 
     /// <summary>Files of a folder.</summary>

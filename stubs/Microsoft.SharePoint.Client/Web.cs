@@ -62,6 +62,9 @@ namespace Microsoft.SharePoint.Client
         /// <summary>The template name, e.g. STS, GROUP, SITEPAGEPUBLISHING.</summary>
         public string WebTemplate => GetProperty<string>(nameof(WebTemplate));
 
+        /// <summary>The web's language (LCID), e.g. 1033.</summary>
+        public uint Language => GetProperty<uint>(nameof(Language));
+
         /// <summary>The web's property bag; load it with <c>Load(web, w =&gt; w.AllProperties)</c>.</summary>
         public PropertyValues AllProperties => _allProperties ??= new PropertyValues(Context, Path.Property(nameof(AllProperties)));
 
@@ -89,6 +92,20 @@ namespace Microsoft.SharePoint.Client
         {
             ArgumentNullException.ThrowIfNull(serverRelativePath);
             return new File(Context, Path.Method(nameof(GetFileByServerRelativePath), serverRelativePath.DecodedUrl));
+        }
+
+        /// <summary>The file at a server-relative URL (e.g. /sites/team/SitePages/Home.aspx).</summary>
+        public File GetFileByServerRelativeUrl(string serverRelativeUrl)
+        {
+            ArgumentException.ThrowIfNullOrWhiteSpace(serverRelativeUrl);
+            return new File(Context, Path.Method(nameof(GetFileByServerRelativeUrl), serverRelativeUrl));
+        }
+
+        /// <summary>The list or library at a URL (absolute or server-relative, e.g. https://contoso.sharepoint.com/SitePages).</summary>
+        public List GetList(string strUrl)
+        {
+            ArgumentException.ThrowIfNullOrWhiteSpace(strUrl);
+            return new List(Context, Path.Method(nameof(GetList), strUrl));
         }
 
         /// <summary>Saves the properties set on the web; runs with the next ExecuteQueryAsync.</summary>

@@ -123,5 +123,19 @@ namespace JalveBex.Core.Cloud.Models
         OneDriveV4File = FILE,
         [EnumMember(Value = "DIRECTORY")]
         Folder = DIRECTORY,
+        [EnumMember(Value = "SHAREPOINT_SITE")]
+        SharepointSite = SHAREPOINT_SITE,
+        [EnumMember(Value = "SHAREPOINT_SITE")]
+        Site = SHAREPOINT_SITE,
+        [EnumMember(Value = "SHAREPOINT_LIB_DIRECTORY")]
+        DocumentCollection = SHAREPOINT_LIB_DIRECTORY,
+        [EnumMember(Value = "SHAREPOINT_PAGE_DIRECTORY")]
+        sharepoint_doc_library = SHAREPOINT_PAGE_DIRECTORY,
+        [EnumMember(Value = "SHAREPOINT_PAGE_FILE")]
+        sharepoint_page = SHAREPOINT_PAGE_FILE,
+        [EnumMember(Value = "TEAMS_PAGE_DIRECTORY")]
+        sharepoint_drive = TEAMS_PAGE_DIRECTORY,
+        [EnumMember(Value = "TEAMS_PAGE_FILE")]
+        sharepoint_site_page = TEAMS_PAGE_FILE,
     }
 }

@@ -13,8 +13,9 @@ public static class GraphDriveEndpoints
 {
     public static void MapGraphDrives(this GraphRouter graph)
     {
-        // A drive is reached as drives/{drive}, users/{user}/drive, sites/{site}/drive (its default library).
-        foreach (var prefix in new[] { "drives/{drive}", "users/{user}/drive", "sites/{site}/drive", "groups/{group}/drive" })
+        // A drive is reached as drives/{drive}, users/{user}/drive, sites/{site}/drive (its default library),
+        // sites/{site}/drives/{drive}.
+        foreach (var prefix in new[] { "drives/{drive}", "users/{user}/drive", "sites/{site}/drive", "sites/{site}/drives/{drive}", "groups/{group}/drive" })
         {
             graph.Get(prefix, r => WithDrive(r, d => r.Json(r.Select(Drive(r.Store, d)))));
             graph.Get(prefix + "/root", r => WithDrive(r, d => r.Json(r.Select(Item(r, d, d.Items[d.RootId])))));

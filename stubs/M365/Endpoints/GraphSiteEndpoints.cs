@@ -1,5 +1,6 @@
 // Stand-in for Microsoft 365 (Graph, EWS, tokens) for running and testing the agent here; not the real service.
-// Graph: SharePoint sites (root, by id, by path, search, a group's site), their lists, list items and columns.
+// Graph: SharePoint sites (root, by id, by path, search, a group's site), their lists, list items (read, fields
+// changed) and columns.
 // (Site libraries as drives are in GraphDriveEndpoints; SharePoint's own CSOM endpoints come in a separate file.)
 using System.Text.Json.Nodes;
 using M365.Store;
@@ -30,7 +31,29 @@ public static class GraphSiteEndpoints
             var group = store.FindGroup(r["group"]) ?? throw GraphUsersEndpoints.NotFound(r["group"]);
             return store.FindSite(group.SiteId);
         }, s => r.Json(r.Select(Site(r.Store, s)))));
-        graph.Get("sites/{site}", r => WithSite(r, store => store.FindSite(r["site"]), s => r.Json(r.Select(Site(r.Store, s)))));
+        graph.Get("sites/{site}", r =>
+        {
+            lock (r.Store.Gate)
+            {
+                // A user's personal site (its OneDrive's site), known by the siteId its drive items give.
+                var owner = r.Store.FindSite(r["site"]) == null
+                    ? r.Store.Users.FirstOrDefault(u => u.Drive != null && string.Equals(u.Drive.SiteId, r["site"], StringComparison.OrdinalIgnoreCase))
+                    : null;
+                if (owner != null)
+                {
+                    return r.Json(r.Select(new JsonObject
+                    {
+                        ["id"] = owner.Drive.SiteId,
+                        ["name"] = owner.DisplayName,
+                        ["displayName"] = owner.DisplayName,
+                        ["webUrl"] = owner.Drive.WebUrl[..owner.Drive.WebUrl.LastIndexOf('/')],
+                        ["siteCollection"] = new JsonObject { ["hostname"] = r.Store.SharePointMyHost },
+                    }));
+                }
+            }
+
+            return WithSite(r, store => store.FindSite(r["site"]), s => r.Json(r.Select(Site(r.Store, s))));
+        });
         graph.Get("sites/{site}/sites", r => WithSite(r, store => store.FindSite(r["site"]), _ => r.Json(r.Page(new List<JsonObject>(), "sites"))));
 
         graph.Get("sites/{site}/lists", r => WithSite(r, store => store.FindSite(r["site"]),
@@ -55,6 +78,26 @@ public static class GraphSiteEndpoints
             var items = list.Items.Where(i => !i.Deleted).Select(i => ListItem(r, s, list, i)).ToList();
             return r.Json(r.Page(items, "listItems", defaultPageSize: 200));
         }));
+        // PATCH .../items/{item}/fields {"Name": value, ...}: sets the fields; the item is modified now.
+        graph.Patch("sites/{site}/lists/{list}/items/{item}/fields", async r =>
+        {
+            var body = await r.BodyAsync();
+            await WithSite(r, store => store.FindSite(r["site"]), s =>
+            {
+                var list = ListOf(s, r["list"]);
+                var item = list.Items.FirstOrDefault(i => !i.Deleted && i.Id.ToString() == r["item"])
+                           ?? throw new GraphException(404, "itemNotFound", "The specified list item was not found.");
+                foreach (var (name, value) in body)
+                {
+                    item.Fields[name] = value?.DeepClone();
+                }
+
+                item.Modified = DateTimeOffset.UtcNow;
+                item.Version++;
+                item.ChangeSeq = ++list.Seq;
+                return r.Json(ListItem(r, s, list, item)["fields"] as JsonObject ?? item.Fields.DeepClone().AsObject());
+            });
+        });
         graph.Get("sites/{site}/lists/{list}/items/{item}", r => WithSite(r, store => store.FindSite(r["site"]), s =>
         {
             var list = ListOf(s, r["list"]);

@@ -129,6 +129,7 @@ public sealed class ListItemEntry
     public long Version { get; set; } = 1;
     public long ChangeSeq { get; set; }
     public bool Deleted { get; set; }
+    public List<AttachmentEntry> Attachments { get; } = new();
 }
 
 /// <summary>A modern page of a site (a file of its Site Pages library).</summary>

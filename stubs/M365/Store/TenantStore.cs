@@ -154,8 +154,10 @@ public sealed class TenantStore
             {
                 var host = store.SharePointMyHost;
                 var personal = upn.Replace('@', '_').Replace('.', '_');
+                // The drive is the library of the user's personal site (on the -my host).
                 user.Drive = NewDrive($"user:{user.Id}", (string)drive["name"] ?? "OneDrive", "business",
-                    $"https://{host}/personal/{personal}/Documents", user.Id, null, Guid.Empty);
+                    $"https://{host}/personal/{personal}/Documents", user.Id,
+                    $"{host},{Ids.Guid("personal:" + user.Id)},{Ids.Guid("personal-web:" + user.Id)}", Guid.Empty);
                 LoadDriveItems(user.Drive, user.Drive.RootId, Array(drive, "items"), user.Id);
             }
         }
@@ -437,7 +439,7 @@ public sealed class TenantStore
                 };
                 foreach (var itemSpec in Array(listSpec, "items"))
                 {
-                    list.Items.Add(new ListItemEntry
+                    var item = new ListItemEntry
                     {
                         Id = list.NextItemId++,
                         Fields = itemSpec["fields"]?.DeepClone().AsObject() ?? new JsonObject(),
@@ -446,7 +448,21 @@ public sealed class TenantStore
                         CreatedByUserId = owner,
                         ModifiedByUserId = owner,
                         ChangeSeq = ++list.Seq,
-                    });
+                    };
+                    // Attachments of a list item: {"name", "text" or "base64"}.
+                    foreach (var a in Array(itemSpec, "attachments"))
+                    {
+                        item.Attachments.Add(new AttachmentEntry
+                        {
+                            Id = $"{item.Id}:{item.Attachments.Count}",
+                            Name = Required(a, "name"),
+                            ContentType = ContentTypeOf(Required(a, "name")),
+                            Content = a["base64"] != null ? Convert.FromBase64String((string)a["base64"]) : Encoding.UTF8.GetBytes(Text(a["text"]) ?? string.Empty),
+                            Modified = item.Created,
+                        });
+                    }
+
+                    list.Items.Add(item);
                 }
 
                 site.Lists.Add(list);

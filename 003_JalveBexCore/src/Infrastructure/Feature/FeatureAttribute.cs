@@ -38,12 +38,38 @@ public sealed class FeatureAttribute : Attribute
     }
 
     /// <summary>
+    /// Creates new instance of <see cref="FeatureAttribute"/> for the named form,
+    /// <c>[Feature(FeatureType = typeof(...), ServiceType = typeof(...))]</c>
+    /// </summary>
+    public FeatureAttribute()
+    {
+    }
+
+    /// <summary>
     /// Type of the metadata
     /// </summary>
-    public Type MetadataType { get; }
+    public Type MetadataType { get; private set; }
 
     /// <summary>
     /// Type of the service provider
     /// </summary>
-    public Type ServiceProviderType { get; }
+    public Type ServiceProviderType { get; private set; }
+
+    /// <summary>
+    /// Type of the metadata, as the named form sets it
+    /// </summary>
+    public Type FeatureType
+    {
+        get => MetadataType;
+        set => MetadataType = value;
+    }
+
+    /// <summary>
+    /// Type of the service provider, as the named form sets it
+    /// </summary>
+    public Type ServiceType
+    {
+        get => ServiceProviderType;
+        set => ServiceProviderType = value;
+    }
 }

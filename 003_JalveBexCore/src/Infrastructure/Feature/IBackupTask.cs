@@ -1,9 +1,9 @@
 namespace JalveBex.Core.Infrastructure.Feature;
 
 /// <summary>
-/// A feature that backs up: it runs a cloud task like any feature, and features and helpers tell
-/// a backup from a restore by this interface (a task summary counts directories only for backups).
+/// Marks a backup: a backup feature, its metadata and the parts it runs carry it, so that features
+/// and helpers tell a backup from a restore by this interface.
 /// </summary>
-public interface IBackupTask : IFeature
+public interface IBackupTask
 {
 }

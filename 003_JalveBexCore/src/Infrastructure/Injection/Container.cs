@@ -8,6 +8,7 @@ using JalveBex.Core.Infrastructure.FeatureToggles;
 using JalveBex.Core.Infrastructure.Services;
 using JalveBex.Core.Infrastructure.Staging;
 using JalveBex.Core.Office365.DTO.SharePoint;
+using JalveBex.Core.Office365.Features.Sharepoint;
 using JalveBex.Core.Office365.Infrastructure;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Mappers;
@@ -181,6 +182,12 @@ public static class Container
         builder.RegisterType<TransferTimeHandler>();
         builder.RegisterInstance<DriveItemProvider.Factory>((logger, graphProvider, errorHandler, graphConfig, ownerId, driveName) =>
             new DriveItemProvider(logger, graphProvider, errorHandler, graphConfig, ownerId, driveName));
+        builder.Register<DocumentLibraryFeatureHelper.Factory>(c =>
+        {
+            var featureHelperFactory = c.Resolve<FeatureHelper.Factory>();
+            return (taskId, featureId, errorHandler, progressSender, materializer) =>
+                new DocumentLibraryFeatureHelper(featureHelperFactory(taskId, featureId, errorHandler, progressSender, materializer));
+        });
         builder.RegisterInstance<ProviderBase.Factory<DriveItem>>((logger, graphProvider, graphConfig, userId, _, _, _, featureHelper, _, driveName) =>
             new DriveItemProvider(logger, graphProvider, featureHelper.ErrorHandler, graphConfig, userId, driveName));
 

@@ -43,6 +43,7 @@ public class SiteMetadata : IMetadata
     public CommunicationSiteDesign SiteDesign { get; set; }
     public NavigationMetadata Navigation { get; set; }
     public string ServerRelativeUrl { get; set; }
+    public bool IsPersonal { get; set; }
 }
 
 public class SiteUserMetadata

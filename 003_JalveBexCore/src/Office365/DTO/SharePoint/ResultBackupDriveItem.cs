@@ -9,7 +9,7 @@ namespace JalveBex.Core.Office365.DTO.SharePoint;
 /// </summary>
 public class ResultBackupDriveItem
 {
-    public ResultBackupDriveItem(Drive drive, DriveItem driveItem, Office365ChangeType action, bool backup, long size,
+    public ResultBackupDriveItem(Drive drive, DriveItem driveItem, Office365ChangeType action, bool backup = false, long size = 0,
         Exception exception = null)
     {
         Drive = drive;

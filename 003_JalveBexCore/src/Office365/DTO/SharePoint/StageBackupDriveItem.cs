@@ -10,7 +10,7 @@ namespace JalveBex.Core.Office365.DTO.SharePoint;
 /// <summary>
 /// Drive item after staging, with the result, ids and stage file name.
 /// </summary>
-public class StageBackupDriveItem : IStageObject
+public class StageBackupDriveItem : Providers.StageProviders.IStageObject
 {
     public StageBackupDriveItem(Drive drive, DriveItem driveItem, Office365ChangeType action, bool backup, string guid,
         string versionGuid,

@@ -6,7 +6,7 @@ namespace JalveBex.Core.Office365.DTO.SharePoint;
 /// <summary>
 /// SharePoint list row after staging; source id is the row's unique item id.
 /// </summary>
-public class StageBackupListItem : IStageObject
+public class StageBackupListItem : Providers.StageProviders.IStageObject
 {
     public StageBackupListItem(ListItemsRow listItem, ChangeType action, bool backup, string guid,
         string versionGuid, string stageFilename, long size)

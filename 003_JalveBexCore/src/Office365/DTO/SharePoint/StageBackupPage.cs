@@ -6,7 +6,7 @@ namespace JalveBex.Core.Office365.DTO.SharePoint;
 /// <summary>
 /// Page after staging, keyed by the page's source id.
 /// </summary>
-public class StageBackupPage : IStageObject
+public class StageBackupPage : Providers.StageProviders.IStageObject
 {
     public StageBackupPage(SitePage page, ChangeType action, bool backup, string guid, string versionGuid,
         string stageFilename, long size, bool skipped = false)

@@ -27,7 +27,7 @@ public sealed class OneDriveBackupTaskMetadata : FeatureMetadata
 }
 
 [Feature(typeof(OneDriveBackupTaskMetadata), typeof(Services.Office365Service))]
-public sealed class OneDriveBackupTask : IBackupTask
+public sealed class OneDriveBackupTask : IFeature, IBackupTask
 {
     private readonly DriveItemProvider.Factory _driveItemProviderFactory;
     private readonly ProviderBase.Factory<DriveItem> _providerBaseFactory;

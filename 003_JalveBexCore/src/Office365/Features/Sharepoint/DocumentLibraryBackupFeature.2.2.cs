@@ -1,6 +1,22 @@
+using System.Collections.Concurrent;
+using Akka.Streams.Dsl;
+using JalveBex.Core.Infrastructure.Extensions;
+using JalveBex.Core.Infrastructure.Feature;
+using JalveBex.Core.Office365.DTO;
+using JalveBex.Core.Office365.DTO.SharePoint;
+using JalveBex.Core.Office365.Enums;
+using JalveBex.Core.Office365.Infrastructure.Extension;
+using JalveBex.Core.Office365.Infrastructure.Handlers;
+using JalveBex.Core.Selridor.DTO;
+using JalveBex.Core.Selridor.DTO.Request;
+using JalveBex.Core.Services.Api;
+using JalveBex.Core.Tasks;
+using Microsoft.Graph;
+using Newtonsoft.Json;
+
 namespace JalveBex.Core.Office365.Features.Sharepoint;
 
-public class DocumentLibraryBackupFeature : IAsyncDisposable, IBackupTask
+public partial class DocumentLibraryBackupFeature : IAsyncDisposable, IBackupTask
 {
     private const string UnprotectedAtKey = "UnprotectedAtKey";
 

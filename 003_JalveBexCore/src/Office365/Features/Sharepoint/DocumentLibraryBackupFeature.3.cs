@@ -2,11 +2,9 @@ using Akka;
 using Akka.Streams;
 using Akka.Streams.Dsl;
 using JalveBex.Core.Cloud.Models;
-using JalveBex.Core.Infrastructure.Backup;
 using JalveBex.Core.Infrastructure.Diagnostics;
 using JalveBex.Core.Infrastructure.Extensions;
 using JalveBex.Core.Infrastructure.Feature;
-using JalveBex.Core.Infrastructure.Feature.Flow;
 using JalveBex.Core.Infrastructure.Helpers;
 using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Office365.DTO;
@@ -15,6 +13,7 @@ using JalveBex.Core.Office365.Enums;
 using JalveBex.Core.Office365.Infrastructure.Extension;
 using JalveBex.Core.Tasks;
 using Microsoft.Graph;
+using Serilog;
 using Microsoft.SharePoint.Client.Sharing;
 using System;
 using System.Collections.Concurrent;
@@ -129,7 +128,7 @@ namespace JalveBex.Core.Office365.Features.Sharepoint
                         // Progress counts only deletes that succeeded.
                         if (result.BackedUp)
                         {
-                            _featureHelper.SetProgress(cloudTask, progress: new Counter(add: 1));
+                            _featureHelper.SetProgress(cloudTask, diagnosticsCounter: new Counter(successfulObjects: 1));
                         }
                         return result;
                     });
@@ -154,7 +153,7 @@ namespace JalveBex.Core.Office365.Features.Sharepoint
                         var list = await SendConfirmationSavedFiles(items.ToList(), cloudTask.CancellationSource.Token);
                         foreach (var result in list.Where(result => result.BackedUp))
                         {
-                            _featureHelper.SetProgress(cloudTask, result.Size, progress: new Counter(add: 1));
+                            _featureHelper.SetProgress(cloudTask, result.Size, diagnosticsCounter: new Counter(successfulObjects: 1));
                         }
                         return list;
                     })
@@ -197,7 +196,7 @@ namespace JalveBex.Core.Office365.Features.Sharepoint
                                 _featureHelper.Logger.DebugWithSource($"Couldn't find not deleted last version for external Id '{x.ExternalSourceId}', skipping.", nameof(DocumentLibraryBackupFeature), "BackupFlow");
                                 // If no live version is found, the item is counted in the third
                                 // progress slot and dropped, so it produces no result.
-                                _featureHelper.SetProgress(cloudTask, progress: new Counter(null, null, 1));
+                                _featureHelper.SetProgress(cloudTask, diagnosticsCounter: new Counter(null, null, 1));
                             }
 
                             // Item2 is true when the item should be skipped. The Where below

@@ -2,22 +2,14 @@ using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;
 using Autofac;
 using JalveBex.Core.Cloud.Models;
-using JalveBex.Core.Extensions;
 using JalveBex.Core.Infrastructure;
 using JalveBex.Core.Infrastructure.Diagnostics;
+using JalveBex.Core.Infrastructure.Feature;
 using JalveBex.Core.Selridor.DTO;
-using JalveBex.Core.Office365.Annotations;
 using JalveBex.Core.Office365.DTO;
 using JalveBex.Core.Office365.DTO.Exchange.Enum;
 using JalveBex.Core.Office365.DTO.SharePoint;
 using JalveBex.Core.Office365.Enums;
-using JalveBex.Core.Office365.Extensions;
-using JalveBex.Core.Office365.Features.Sharepoint.Helpers;
-using JalveBex.Core.Office365.Features.Sharepoint.Managers;
-using JalveBex.Core.Office365.Helpers;
-using JalveBex.Core.Office365.Models;
-using JalveBex.Core.Office365.Models.SharePoint;
-using JalveBex.Core.Office365.Services.SharePoint.Client.Contracts;
 using JalveBex.Core.Tasks;
 using Microsoft.Graph;
 using Newtonsoft.Json;
@@ -25,9 +17,6 @@ using Encoding = System.Text.Encoding;
 using JsonSerializer = System.Text.Json.JsonSerializer;
 using File = System.IO.File;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
-using JalveBex.Core.Office365.Services.SharePoint.Commands;
-using JalveBex.Core.Office365.Services.SharePoint.Queries;
-using ContainerState = JalveBex.Core.Selridor.DTO.ContainerState;
 
 namespace JalveBex.Core.Office365.Features.Sharepoint;
 
@@ -78,7 +67,7 @@ public partial class DocumentLibraryBackupFeature : IAsyncDisposable, IBackupTas
                             // place rather than creating a duplicate. SingleOrDefault throws if
                             // more than one container matches, and that lands in the catch below.
                             var deleteFolder = protectedContainers.SingleOrDefault(x =>
-                                x.Parent == decoratedDriveItem.Parent.Guid &&
+                                x.ParentGuid == decoratedDriveItem.Parent.Guid &&
                                 x.Name == decoratedDriveItem.LastVersion.Name);
 
                             if (deleteFolder is {Deleted: true})
@@ -180,7 +169,7 @@ public partial class DocumentLibraryBackupFeature : IAsyncDisposable, IBackupTas
                     // Items with no change count as Ended instead of Modified and return early,
                     // skipping the Modified counter below.
                     case Office365ChangeType.None:
-                        _featureHelper.SetProgress(cloudTask, counter: new Counter(Ended: 1));
+                        _featureHelper.SetProgress(cloudTask, diagnosticsCounter: new Counter(skippedDirectories: 1));
                         var actionError1 = new ResultBackupDriveItem(drive, decoratedDriveItem.DriveItem, decoratedDriveItem.Action, true);
                         return actionError1;
                     default:
@@ -190,7 +179,7 @@ public partial class DocumentLibraryBackupFeature : IAsyncDisposable, IBackupTas
 
             // At most one Modified tick per item, no matter how many containers were touched.
             if (modified)
-                _featureHelper.SetProgress(cloudTask, counter: new Counter(Modified: 1));
+                _featureHelper.SetProgress(cloudTask, diagnosticsCounter: new Counter(successfulDirectories: 1));
 
             var actionSuccess = new ResultBackupDriveItem(drive, decoratedDriveItem.DriveItem, decoratedDriveItem.Action, modified);
             return actionSuccess;

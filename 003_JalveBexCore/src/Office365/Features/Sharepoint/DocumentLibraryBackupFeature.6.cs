@@ -14,6 +14,7 @@ using JalveBex.Core.Office365.Providers.SharePointProvider;
 using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;
 using Microsoft.Graph;
+using Site = Microsoft.Graph.Site;
 using Serilog;
 using Drive = Microsoft.Graph.Drive;
 
@@ -40,12 +41,12 @@ public partial class DocumentLibraryBackupFeature : IAsyncDisposable, IBackupTas
         {
             // SingleOrDefaultAsync returns null when there is no "teamsChannel" child and throws
             // when there are several.
-            var teamsChannelsRoot = await _cloudRestService.GetProtectedObjectsChildrenAsync(restoredSharePointContainer.Guid, cancellationToken: cloudTask.CancellationSource.Token).Where(x => x.Name == "teamsChannel").SingleOrDefaultAsync();
+            var teamsChannelsRoot = await _cloudRestService.GetProtectedObjectsChildrenAsync(restoredSharePointContainer.Guid, null, null, cloudTask.CancellationSource.Token).Where(x => x.Name == "teamsChannel").SingleOrDefaultAsync();
             // Several protected objects can share a channel name. Only the one with the newest
             // LastVersion.CreationDate is kept, so its Deleted flag decides the channel's state.
             var protectedChannels = teamsChannelsRoot == null
                 ? null
-                : (await _cloudRestService.GetProtectedObjectsChildrenAsync(teamsChannelsRoot.Guid, cancellationToken: cloudTask.CancellationSource.Token).ToListAsync())
+                : (await _cloudRestService.GetProtectedObjectsChildrenAsync(teamsChannelsRoot.Guid, null, null, cloudTask.CancellationSource.Token).ToListAsync())
                 .GroupBy(x => x.Name)
                 .Select(x => x.OrderByDescending(y => y.LastVersion.CreationDate).First())
                 .ToList();
@@ -76,9 +77,9 @@ public partial class DocumentLibraryBackupFeature : IAsyncDisposable, IBackupTas
                 if (!isSkipDriveItem)
                 {
                     if (item.driveItem.IsDriveFile())
-                        _featureHelper.SetProgress(cloudTask, null, null, null, new Counter(total: 1));
+                        _featureHelper.SetProgress(cloudTask, null, null, null, new Counter(skippedObjects: 1));
                     else
-                        _featureHelper.SetProgress(cloudTask, null, null, null, new Counter(totalFolders: 1));
+                        _featureHelper.SetProgress(cloudTask, null, null, null, new Counter(skippedDirectories: 1));
                 }
 
                 return isSkipDriveItem;
@@ -101,9 +102,9 @@ public partial class DocumentLibraryBackupFeature : IAsyncDisposable, IBackupTas
                 if (!isSkipDriveItem)
                 {
                     if (item.driveItem.IsDriveFile())
-                        _featureHelper.SetProgress(cloudTask, null, null, null, new Counter(total: 1));
+                        _featureHelper.SetProgress(cloudTask, null, null, null, new Counter(skippedObjects: 1));
                     else
-                        _featureHelper.SetProgress(cloudTask, null, null, null, new Counter(totalFolders: 1));
+                        _featureHelper.SetProgress(cloudTask, null, null, null, new Counter(skippedDirectories: 1));
                 }
 
                 return isSkipDriveItem;

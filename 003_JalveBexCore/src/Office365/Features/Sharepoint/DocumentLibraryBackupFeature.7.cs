@@ -1,86 +1,78 @@
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.Collections.Immutable;
-using System.IO;
-using System.Linq;
+using System.Collections.Concurrent;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
-using System.Threading;
-using System.Threading.Tasks;
-using JalveBex.Core.DTO;
-using JalveBex.Core.Enums;
+using JalveBex.Core.Cloud.Models;
 using JalveBex.Core.Infrastructure.Diagnostics;
-using JalveBex.Core.Infrastructure.Exceptions;
 using JalveBex.Core.Infrastructure.Extensions;
+using JalveBex.Core.Infrastructure.Feature;
 using JalveBex.Core.Infrastructure.Helpers;
-using JalveBex.Core.SelridorRestCommunication;
-using JalveBex.Core.SelridorRestCommunication.DTO;
-using JalveBex.Core.SelridorRestCommunication.DTO.Request;
-using JalveBex.Core.SelridorRestCommunication.DTO.Response;
-using JalveBex.Core.SelridorRestCommunication.Enum;
 using JalveBex.Core.Office365.DTO;
 using JalveBex.Core.Office365.DTO.Exchange.Enum;
 using JalveBex.Core.Office365.DTO.SharePoint;
 using JalveBex.Core.Office365.Enums;
-using JalveBex.Core.Office365.Exceptions;
-using JalveBex.Core.Office365.Extensions;
-using JalveBex.Core.Office365.Features.Sharepoint;
 using JalveBex.Core.Office365.Infrastructure.Exceptions;
 using JalveBex.Core.Office365.Infrastructure.Extension;
-using JalveBex.Core.Office365.Infrastructure.Helpers;
+using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Infrastructure.Streams;
 using JalveBex.Core.Office365.Providers;
+using JalveBex.Core.Office365.Providers.SharePointProvider;
 using JalveBex.Core.Office365.Providers.StageProviders;
-using JalveBex.Core.Office365.Providers.StorageProviders;
-using JalveBex.Core.Office365.Services;
-using JalveBex.Core.Services;
+using JalveBex.Core.Selridor.DTO;
+using JalveBex.Core.Selridor.DTO.Response;
+using JalveBex.Core.Services.Api;
+using JalveBex.Core.Tasks;
 using Microsoft.Graph;
-using Newtonsoft.Json;
 using Serilog;
-using Serilog.Events;
-using Serilog.Parsing;
-using DeltaRequest = JalveBex.Core.DTO.ProtectedObjectUserSearchRequest;
+using FileMetadataRequest = JalveBex.Core.Selridor.DTO.Request.FileMetadataRequest;
+using Site = Microsoft.Graph.Site;
 
-namespace JalveBex.Core.Office365.Features.SharePoint
+namespace JalveBex.Core.Office365.Features.Sharepoint
 {
-  public class DocumentLibraryBackupFeature : IAsyncDisposable
+  public partial class DocumentLibraryBackupFeature : IAsyncDisposable, IBackupTask
   {
-    private const string UnprotectedAtKey   = "UnprotectedAtKey";
     private const string TokenParameterName = "token=";
     private const string DeltaLink          = "@odata.deltaLink";
     private const string NextLink           = "@odata.nextLink";
 
     private readonly IDriveItemProvider                                      _driveItemProvider;
-    private readonly IGraphServiceClient                                     _graphClient;
-    private readonly IPublicSelridorRestService                                  _selridorRestService;
-    
+    private readonly ISharePointProvider _sharePointProvider;
 
-    private readonly FeatureHelper _featureHelper;
-    private readonly DocumentLibraryFeatureHelper _documentLibraryFeatureHelper;
     private IStageProvider StageProvider { get; }
-    private IStorageProvider StorageProvider { get; }
 
     public DocumentLibraryBackupFeature(IDriveItemProvider driveItemProvider, 
-      IGraphServiceClient graphClient, IPublicSelridorRestService selridorRestService,
-      IStageProvider stageProvider, IStorageProvider storageProvider,
+      GraphServiceClient graphClient, ISharePointProvider sharePointProvider, IPublicCloudRestService cloudRestService,
+      IStageProvider stageProvider,
       FeatureHelper featureHelper, DocumentLibraryFeatureHelper documentLibraryFeatureHelper)
     {
       _driveItemProvider = driveItemProvider;
       _graphClient       = graphClient;
-      _selridorRestService   = selridorRestService;
+      _sharePointProvider = sharePointProvider;
+      _cloudRestService   = cloudRestService;
       StageProvider = stageProvider;
-      StorageProvider = storageProvider;
 
       _featureHelper = featureHelper;
       _documentLibraryFeatureHelper = documentLibraryFeatureHelper;
     }
 
-    private readonly string _rootPath = "/office365/sharepoint";
+    /// <summary>
+    /// Path of the container of the document libraries: the path and name of the container it sits in.
+    /// </summary>
+    private string RootPath { get; set; }
+
+    /// <summary>
+    /// Name of the container of the document libraries, and the type of its containers (libraries
+    /// and folders).
+    /// </summary>
+    private string FeatureName { get; } = "documentlibraries";
+
+    private ProtectedObjectType DocumentLibraryDirectory { get; } = ProtectedObjectType.SHAREPOINT_LIB_DIRECTORY;
 
     #region SynchronizationToken
 
-    private SynchronizationToken SynchronizationToken { get; set; }
+    /// <summary>
+    /// The token of each drive: the one the listing started from, then the last one the delta listing gave.
+    /// </summary>
+    private ConcurrentDictionary<string, SynchronizationToken> SynchronizationTokens { get; } = new();
 
     public ValueTask DisposeAsync()
     {
@@ -93,7 +85,7 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 
     #region BackupObjects
 
-    internal async Task BackupDocumentLibrariesAsync(HttpMessageHandler httpMessageHandler, Site site, SharePointTaskDetails taskDetails, ProtectedObjectDetails restoredSharePointContainer)
+    internal async Task BackupDocumentLibrariesAsync(HttpMessageHandler httpMessageHandler, Site site, ISharePointCloudTask cloudTask, ProtectedObjectDetails restoredSharePointContainer)
     { 
       var processedSynchronizationTokens = new Dictionary<string, SynchronizationToken>();
       try
@@ -103,261 +95,65 @@ namespace JalveBex.Core.Office365.Features.SharePoint
         {
           _featureHelper.Logger.Information("The JalveBex has {Count} to backup from last backup document libraries", unprotectedBackupObjects.Count);
         }
-        var restoredSharePointDocumentLibrariesContainer = await _featureHelper.RestoreContainerAsync(taskDetails, restoredSharePointContainer, "documentlibraries", FileType.SHAREPOINT_LIB_DIRECTORY);
 
-        // The libraries container is undeleted before it is used as the parent of the drive
-        // containers.
-        if (restoredSharePointDocumentLibrariesContainer.Deleted)
-        {
-          var protectedObjectsPatchRequest = new ProtectedObjectsPatchRequest
-          {
-            Deleted          = false,
-            ExternalSourceId = restoredSharePointDocumentLibrariesContainer.ExternalSourceId
-          };
-          restoredSharePointDocumentLibrariesContainer = await _featureHelper.UpdateContainerAsync(taskDetails, restoredSharePointDocumentLibrariesContainer.Guid, protectedObjectsPatchRequest);
-        }
-
-        var protectedContainers = await _featureHelper.GetSynchronizedContainersAsync(taskDetails, restoredSharePointDocumentLibrariesContainer, FileType.SHAREPOINT_LIB_DIRECTORY).ToListAsync();
-        // A forced full backup keeps only the "documentlibraries" root container. Every drive and
-        // item then looks new and is decorated as Add.
-        if (taskDetails.Options.ForceFullBackup)
-        {
-          protectedContainers = new List<ProtectedObjectDetails>(protectedContainers.Where(c => c.Path == _rootPath && c.Name == "documentlibraries"));
-        }
+        RootPath = $"{restoredSharePointContainer.Path?.TrimEnd('/')}/{restoredSharePointContainer.Name}";
+        var protectedContainers = await PrepareProtectedContainersList(cloudTask, restoredSharePointContainer);
 
         // An empty dictionary here makes every drive start from an empty token, i.e. a full delta
         // listing.
-        var sourceSynchronizationTokens = taskDetails.Options.ForceFullBackup
+        var sourceSynchronizationTokens = cloudTask.Options.ForceFullBackup
           ? new Dictionary<string, SynchronizationToken>()
-          : LoadSynchronizationTokens(taskDetails, protectedContainers);
+          : LoadSynchronizationTokens(cloudTask, protectedContainers);
 
-        var drives = await GetRootDrivesAsync(protectedContainers, taskDetails, site.Id);
-        
+        var drives = (await GetRootDrivesAsync(protectedContainers, cloudTask, site, RootPath)).ToList();
+
+        var backupDriveItemsList = await BackupDriveItemsList(httpMessageHandler, cloudTask, restoredSharePointContainer, false, drives,
+          sourceSynchronizationTokens, (unprotectedBackupObjects, new Dictionary<string, DriveItem>()), protectedContainers);
+
         foreach (var drive in drives)
-        {          
-          var synchronizationToken = GetGlobalSynchronizationTokenOrEmpty(drive.Id, sourceSynchronizationTokens);
-          // Sorting by IsDriveFile puts folders (false) before files (true), so containers exist
-          // before their files are decorated and looked up by parent.
-          var driveItems           = (await GetSourceAsync(unprotectedBackupObjects, taskDetails, drive.Id, synchronizationToken)).OrderBy(c => c.IsDriveFile()).ToList();
-
-          var backupDriveItemsList = await BackupIncrementalChangesDriveItemsAsync(driveItems, protectedContainers, taskDetails, httpMessageHandler, synchronizationToken, drive);
-          // SynchronizationToken is the instance field last written by the delta listing, not the
-          // local token passed in. It is stored only when set, so a drive whose listing produced
-          // no token keeps its previous token unchanged on the server.
-          if (SynchronizationToken is { IsSet: true })
+        {
+          // The token is the last one the delta listing of the drive gave. It is stored only when
+          // set, so a drive whose listing produced no token keeps its previous token unchanged on
+          // the server.
+          if (SynchronizationTokens.TryGetValue(drive.Id, out var synchronizationToken) && synchronizationToken is { IsSet: true })
           {
-            processedSynchronizationTokens[OptionalPropertiesNames.GlobalSynchronizationToken + drive.Id] = SynchronizationToken;
+            processedSynchronizationTokens[OptionalPropertiesNames.GlobalSynchronizationToken + drive.Id] = synchronizationToken;
           }
-          var (unprotected, protect) = PartitionDriveItemsByStatus(backupDriveItemsList, unprotectedBackupObjects);
-          await SendUnprotectedDriveItemAsync(taskDetails, unprotected, protect);
         }
+
+        var (unprotected, protect) = PartitionDriveItemsByStatus(backupDriveItemsList.ToList(), unprotectedBackupObjects);
+        await SendUnprotectedDriveItemAsync(cloudTask, unprotected, protect);
       }
       finally
       {
         // Runs in finally, so tokens for drives already processed are saved even when a later
         // drive throws. A failure therefore resumes from the last completed drive.
-        await SendSynchronizationTokensAsync(processedSynchronizationTokens, taskDetails);
+        await SendSynchronizationTokensAsync(processedSynchronizationTokens, cloudTask);
       }
     }
 
-    private async Task<IEnumerable<Drive>> GetRootDrivesAsync(IReadOnlyCollection<ProtectedObjectDetails> protectedContainers, SharePointTaskDetails taskDetails, string siteId)
+    /// <summary>
+    /// Every drive paired with its token and each of its items: the changes since the token (all items
+    /// without one) and the items that earlier runs could not back up, folders first.
+    /// </summary>
+    private async IAsyncEnumerable<(Drive, SynchronizationToken, DriveItem)> GetSourceWithDriveAsync(ISharePointCloudTask cloudTask,
+      IEnumerable<Drive> drives, IReadOnlyDictionary<string, SynchronizationToken> sourceSynchronizationTokens,
+      IReadOnlyDictionary<string, DriveItem> unprotectedItems)
     {
-      // First throws if no "documentlibraries" container under the root path is in the list. The
-      // container is restored above, so it is expected to be present.
-      var parent = protectedContainers.First(v => v.Path == _rootPath && v.Name == "documentlibraries");
-
-      var rootDrives = await _documentLibraryFeatureHelper.GetAllRootDrivesAsync(_graphClient, siteId, taskDetails.CancellationSource.Token).ToListAsync(taskDetails.CancellationSource.Token);
-      var systemDrives = await _documentLibraryFeatureHelper.GetSystemDrivesAsync(_graphClient, siteId, taskDetails.CancellationSource.Token)
-        .ToListAsync(taskDetails.CancellationSource.Token);
-      var drives = rootDrives.Concat(systemDrives);      
-
-      // Delete containers that are registered but don't exist in DocumentLibraries. Respects hierarchy
-      foreach (var m in protectedContainers
-         .Where(m => !m.Deleted
-                     && m.Name != parent.Name
-                     && m.Parent.Name == parent.Name
-                     && drives.All(i => i.Id != m.ExternalSourceId)))
+      foreach (var drive in drives)
       {
-        if (_featureHelper.RemoveContainer(taskDetails, m))
+        var synchronizationToken = GetGlobalSynchronizationTokenOrEmpty(drive.Id, sourceSynchronizationTokens);
+        var driveUnprotectedItems = unprotectedItems.Where(i => i.Value.ParentReference?.DriveId == drive.Id)
+          .ToDictionary(i => i.Key, i => i.Value);
+        // Sorting by IsDriveFile puts folders (false) before files (true), so containers exist
+        // before their files are decorated and looked up by parent.
+        var driveItems           = (await GetSourceAsync(driveUnprotectedItems, cloudTask, drive.Id, synchronizationToken)).OrderBy(c => c.IsDriveFile()).ToList();
+
+        foreach (var driveItem in driveItems)
         {
-          _featureHelper.Logger.Information("{DriveItemType} '{ExternalSourceId}', action '{Action}', status completed", DriveItemType.Folder, m.ExternalSourceId, Office365ChangeType.Delete);
+          yield return (drive, synchronizationToken, driveItem);
         }
       }
-
-      return drives;
-    }
-
-
-    /// <summary>
-    /// Loads unprotected objects from last backup from SelridorCloud 
-    /// and returns a dictionary where key is 'ExternalSourceId' and the value is DriveItem
-    /// </summary>
-    /// <returns></returns>
-    private async Task<IReadOnlyDictionary<string, DriveItem>> LoadUnprotectedObjectsAsync()
-    {
-      return (await _selridorRestService.GetAllUnprotectedObjectsAsync(new[] { "DriveItem", "DriveItem" })
-        .Select(uo =>
-        {
-          var unprotectedFormat = JsonConvert.DeserializeObject<UnprotectedObject<DriveItem, DriveItem>>(uo.Metadata);
-
-          // Entries whose metadata does not deserialise to an item become default tuples, which
-          // the Where below drops.
-          if (unprotectedFormat?.Item == null)
-          {
-            return default;
-          }
-
-          return (unprotectedFormat.UnprotectedAt, unprotectedFormat.Item);
-        })
-        .Where(i =>
-        {
-          var (unprotectedAt, driveItem) = i;
-          // A tuple survives if either field is set. Only the all-default tuple from the branch
-          // above is filtered out.
-          return unprotectedAt != 0 || driveItem != null;
-        })
-        .OrderBy(tuple => tuple.Item1)
-        .ToDictionaryAsync(kvp => kvp.Item2.Id, kvp => kvp.Item2));
-    }
-
-    /// <summary>
-    /// Send unprotected and protected files
-    /// to the SelridorCloud
-    /// </summary>
-    /// <param name="taskDetails"></param>
-    /// <param name="unprotectedItems">Send DriveItem</param>
-    /// <param name="protectedItems">Delete DriveItem</param>
-    /// <returns></returns>
-    private async Task SendUnprotectedDriveItemAsync(SharePointTaskDetails taskDetails, IReadOnlyDictionary<string, DriveItem> unprotectedItems, IReadOnlyDictionary<string, DriveItem> protectedItems)
-    {
-      if (unprotectedItems.Any())
-      {
-        await SendUnprotectedObjects(taskDetails, unprotectedItems);
-      }
-
-      if (protectedItems.Any())
-      {
-        await DeleteUnprotectedObjectsAsync(taskDetails, protectedItems);
-      }
-    }
-    /// <summary>
-    /// Send unprotected files 
-    /// to the SelridorCloud
-    /// </summary>
-    /// <param name="task"></param>
-    /// <param name="unprotectedItems"></param>
-    /// <returns></returns>
-    private Task<bool> SendUnprotectedObjects(SharePointTaskDetails task, IReadOnlyDictionary<string, DriveItem> unprotectedItems)
-    {
-      var unprotTmp = unprotectedItems.Select(ui => new UnprotectedObjectRequest
-      {
-        ExternalSourceId = ui.Key,
-        Metadata         = JsonConvert.SerializeObject(new UnprotectedObject<DriveItem, DriveItem> { Container = null, Item = ui.Value, UnprotectedAt = (long)ui.Value.AdditionalData[UnprotectedAtKey] }),
-        Type             = "DriveItem"
-      });
-      return _selridorRestService.SendUnprotectedObjectsAsync(unprotTmp, task.CancellationSource.Token);
-    }
-
-    /// <summary>
-    /// Send protected files (Deleted = true)
-    /// to the SelridorCloud
-    /// </summary>
-    /// <param name="task"></param>
-    /// <param name="protectedItems"></param>
-    /// <returns></returns>
-    private Task<bool> DeleteUnprotectedObjectsAsync(SharePointTaskDetails task, IReadOnlyDictionary<string, DriveItem> protectedItems)
-    {
-      var protTmp = protectedItems.Select(ui => new UnprotectedObjectRequest { ExternalSourceId = ui.Key });
-      return _selridorRestService.DeleteUnprotectedObjectAsync(protTmp, task.CancellationSource.Token);
-    }
-
-    /// <summary>
-    /// Decorates the DriveItems with actions, executes folder actions
-    /// and backs up changed files in chunks.
-    /// </summary>
-    internal async Task<ICollection<ResultBackupDriveItem>> BackupIncrementalChangesDriveItemsAsync(ICollection<DriveItem> sourceDriveItemsList,
-      ICollection<ProtectedObjectDetails> protectedObjects, SharePointTaskDetails taskDetails, HttpMessageHandler httpMessageHandler,
-      SynchronizationToken synchronizationToken = null, Drive drive = null)
-    {
-      var decoratedDriveItems = sourceDriveItemsList
-        .ToAsyncEnumerable()
-        .SelectAwait(async driveItem => await DecorateDriveItemWithActionAsync(protectedObjects, taskDetails, driveItem, drive))
-        .Select(driveItem =>
-        {
-          var driveItemType = driveItem.DriveItem.IsDriveFile() ? DriveItemType.File : DriveItemType.Folder;
-
-          if (driveItem.Action == Office365ChangeType.Unknown)
-          {
-            // Items that failed decoration are returned as not backed up, so they are kept as
-            // unprotected and retried.
-            return new { Item = driveItem, Value = new ResultBackupDriveItem(driveItem.DriveItem, driveItem.Action, false, driveItem.MetadataResponse?.TempGuid) };
-          }
-
-          // An unchanged file needs no transfer and counts as backed up.
-          if (driveItem.Action == Office365ChangeType.None && driveItemType == DriveItemType.File)
-          {
-            return new { Item = driveItem, Value = new ResultBackupDriveItem(driveItem.DriveItem, driveItem.Action, true, driveItem.MetadataResponse?.TempGuid) };
-          }
-
-          if (driveItemType == DriveItemType.Folder)
-          {
-            return new { Item = driveItem, Value = ExecuteDriveFolderAction(protectedObjects, driveItem, taskDetails) };
-          }
-
-          // A null Value marks a file that still has to be transferred. The lookup below splits on
-          // that.
-          return new { Item = driveItem, Value = (ResultBackupDriveItem)null };
-        });
-
-      // Key true holds files to back up, key false holds items already resolved, including folders
-      // whose action already ran.
-      var mapped = await decoratedDriveItems.ToLookupAsync(k => k?.Value == null);
-
-      var containersToReprocess = mapped[false]
-        .Where(c => c.Value.ContainersToReProcess != null)
-        .SelectMany(i => i.Value.ContainersToReProcess)
-        .ToList();
-
-      // Folders that were recreated lose their old file records. Their current children are
-      // fetched directly and queued as updates so the files are stored again under the new
-      // container.
-      var filesToReprocess = await GetSourceContainersToReprocessAsync(containersToReprocess, taskDetails, drive?.Id, synchronizationToken);
-
-      var synchronizedDriveItems = mapped[false].ToList();
-
-      var backedUpFiles = await mapped[true]
-        .Where(item => item.Item.DriveItem.IsDriveFile() && item.Item.Action != Office365ChangeType.Unknown)
-        .Select(c => c.Item)
-        .Concat(filesToReprocess)
-        .Buffer(25)
-        .ToAsyncEnumerable()
-        .SelectMany(chunk => ExecuteDriveFileOnFileSystem(chunk, taskDetails, httpMessageHandler))
-        .ToListAsync();
-
-      return synchronizedDriveItems.Select(s => s.Value).Concat(backedUpFiles).ToList();
-    }
-
-    /// <summary>
-    /// Returns files of the recreated containers, which must be backed up again
-    /// </summary>
-    private async Task<List<DetailsBackupDriveItem>> GetSourceContainersToReprocessAsync(IReadOnlyCollection<ProtectedObjectDetails> containersToReprocess,
-      SharePointTaskDetails taskDetails, string driveId, SynchronizationToken synchronizationToken)
-    {
-      var filesToSynchronize = new List<DetailsBackupDriveItem>();
-
-      foreach (var container in containersToReprocess.Where(item => !item.Deleted))
-      {
-        // Passes an empty unprotected set so earlier failures are not appended twice. Only entries
-        // with a File facet are kept, so subfolders are not reprocessed here.
-        var files = (await GetSourceAsync(new Dictionary<string, DriveItem>(), taskDetails, driveId, synchronizationToken, container.ExternalSourceId))
-          .ToList()
-          .Where(driveItem => driveItem.File != null)
-          .Select(file => new DetailsBackupDriveItem(file, Office365ChangeType.Update, container, new ProtectedObjectDetails()));
-
-        filesToSynchronize.AddRange(files);
-      }
-
-      return filesToSynchronize;
     }
 
     #endregion
@@ -365,82 +161,48 @@ namespace JalveBex.Core.Office365.Features.SharePoint
     #region Delta
 
     /// <summary>
-    /// Execute delta synchronization and returns series of DriveItems
-    /// with changes from last synchronization.
-    ///
-    /// Note: This is an asynchronous iterator (IAsyncEnumerable) which is available only in C# 8.0.
-    /// The IAsyncEnumerable<DriveItem> returned from GetIncremental() 
-    /// is directly iterated by await foreach statement.
+    /// The drive's changes since the query's token (everything without one), page by page; the
+    /// token of the last page read is kept for the drive. A token the service no longer takes
+    /// ("resyncRequired") ends the listing, which then restarts without a token, i.e. a full listing.
     /// </summary>
-    /// <param name="siteId"></param>
-    /// <param name="driveId"></param>
-    /// <param name="parentFolderId"></param>
-    /// <param name="synchronizationToken"></param>
-    /// <param name="token">Cancellation token</param>
-    private async IAsyncEnumerable<DriveItem> GetIncrementalChangesAsync(string siteId, string driveId, string parentFolderId = null, SynchronizationToken synchronizationToken = null,
-      CancellationToken? token = default)
+    private async IAsyncEnumerable<DriveItem> DriveChangesServiceAsync(string siteId, string driveId, List<Option> options,
+      [EnumeratorCancellation] CancellationToken token = default)
     {
-      _featureHelper.Logger.Debug("Method: {@methodName}", "GetIncrementalChangesAsync");
-
       var oneNoteFolders = new HashSet<string>();
-
-      var options    = new List<Option>();
       var uniqueHashSet = new HashSet<string>();
 
-      // The token is tested with a separate delta call before use. An expired or rejected token
-      // makes this false and the delta query runs without a token, i.e. a full listing.
-      var exceptionHandled = synchronizationToken is { IsSet: true } && await IsTokenValidAsync(siteId, driveId, synchronizationToken);
-      if (exceptionHandled)
+      bool isError = false;
+      // A failure while listing with the token sets isError. A "resyncRequired" error is logged
+      // and ends the stream; any other error also stops it, and the listing is then restarted
+      // below without a token.
+      await foreach (var item in AsyncHelper.AsyncEnumerableWithTry(GetIncrementalChangesAsync(options), exception => {
+        isError = true;
+        if (exception is ServiceException e && e.IsMatch("resyncRequired"))
+        {
+          _featureHelper.Logger.WarningWithSource(e, "throws exception", nameof(DocumentLibraryBackupFeature), nameof(GetIncrementalChangesAsync));
+          return false;
+        }
+        return true;
+      }, token))
       {
-        SynchronizationToken = synchronizationToken;
-        options.Add(GetQueryOption(SynchronizationToken, WellKnownDriveName.SharePoint));
+        yield return item;
       }
 
-      // With a parent folder id, only the folder's children are listed and no delta is used. This
-      // path serves containers that must be reprocessed after being recreated.
-      if (!string.IsNullOrEmpty(parentFolderId))
+      // Restarts with no options, giving a full listing. Items already yielded are not yielded
+      // again because uniqueHashSet is shared with the first pass.
+      if (isError)
       {
-        await foreach (var item in _documentLibraryFeatureHelper.GetDriveChildrenAsync(_graphClient, siteId, driveId, parentFolderId))
-        {
-          yield return item;
-        }        
-      }
-      else
-      {
-        bool isError = false;
-        // A failure while listing with the token sets isError. A "resyncRequired" error is logged
-        // and ends the stream; any other error also stops it, and the listing is then restarted
-        // below without a token.
-        await foreach (var item in AsyncHelper.AsyncEnumerableWithTry(GetIncrementalChangesAsync(options), exception => {
-          isError = true;
-          if (exception is ServiceException e && e.IsMatch("resyncRequired"))
-          {
-            _featureHelper.Logger.WarningWithSource(e, "throws exception", nameof(DocumentLibraryBackupFeature), nameof(GetIncrementalChangesAsync));
-            return false;
-          }
-          return true;
-        }, token ?? CancellationToken.None))
+        await foreach (var item in GetIncrementalChangesAsync(new List<Option>()))
         {
           yield return item;
         }
-
-        // Restarts with no options, giving a full listing. Items already yielded are not yielded
-        // again because uniqueHashSet is shared with the first pass.
-        if (isError)
-        {
-          await foreach (var item in GetIncrementalChangesAsync(null))
-          {
-            yield return item;
-          }
-        }
-        
       }
-      
+
       // Local iterator shared by both the token and no-token paths. It captures oneNoteFolders and
       // uniqueHashSet, so state persists across a restart within one outer call.
       async IAsyncEnumerable<DriveItem> GetIncrementalChangesAsync(List<Option> options)
       {
-        var delta = await _graphClient.Sites[siteId].Drives[driveId].Root.Delta().Request(options).GetAsync(token ?? CancellationToken.None);
+        var delta = await _graphClient.Sites[siteId].Drives[driveId].Root.Delta().Request(options).GetAsync(token);
 
         foreach (var item in delta.CurrentPage)
         {
@@ -455,7 +217,7 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 
           // Don't return anything that came from within a OneNote folder, since OneNote ingestion uses the
           // Onenote API to get structured information
-          if (oneNoteFolders.Contains(item.ParentReference.Id))
+          if (item.ParentReference?.Id != null && oneNoteFolders.Contains(item.ParentReference.Id))
           {
             // The child's own id is added too, so grandchildren of a OneNote package are skipped
             // when they arrive later in the page order.
@@ -478,14 +240,14 @@ namespace JalveBex.Core.Office365.Features.SharePoint
         while (delta?.NextPageRequest != null)
         {
           // Records the skip token of the page just read before asking for the next one, so a
-          // failure mid-listing leaves SynchronizationToken pointing at the last page already
+          // failure mid-listing leaves the drive's token pointing at the last page already
           // yielded.
           if (TrySetToken(delta, out var pageToken))
           {
-            SynchronizationToken = pageToken;
+            SynchronizationTokens[driveId] = pageToken;
           }
 
-          delta = await delta.NextPageRequest.GetAsync(token ?? CancellationToken.None);
+          delta = await delta.NextPageRequest.GetAsync(token);
 
           foreach (var item in delta.CurrentPage)
           {
@@ -498,7 +260,7 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 
             // Don't return anything that came from within a OneNote folder, since OneNote ingestion uses the
             // Onenote API to get structured information
-            if (oneNoteFolders.Contains(item.ParentReference.Id))
+            if (item.ParentReference?.Id != null && oneNoteFolders.Contains(item.ParentReference.Id))
             {
               oneNoteFolders.Add(item.Id);
               continue;
@@ -517,278 +279,15 @@ namespace JalveBex.Core.Office365.Features.SharePoint
         // If we don't have any combination of delta/skip tokens, we finished synchronization with Graph
         if (delta != null && TrySetToken(delta, out var lastToken))
         {
-          SynchronizationToken = lastToken;
+          SynchronizationTokens[driveId] = lastToken;
         }
       }
     }
 
     #endregion
 
-    /// <summary>
-    /// Execute operation of backup object to the file system on remote server.
-    /// This method returns series of ResultBackupDriveItem
-    ///
-    /// Note: This is an asynchronous iterator (IAsyncEnumerable) which is available only in C# 8.0.
-    /// The result of ExecuteDriveFileOnFileSystem() is directly iterated by await foreach statement.
-    /// </summary>
-    /// <param name="executeDriveItems"></param>
-    /// <param name="taskDetails"></param>
-    /// <param name="httpMessageHandler"></param>
-    /// <returns></returns>
-    private async IAsyncEnumerable<ResultBackupDriveItem> ExecuteDriveFileOnFileSystem(
-      IEnumerable<DetailsBackupDriveItem> executeDriveItems, SharePointTaskDetails taskDetails, HttpMessageHandler httpMessageHandler)
-    {
-      ResultBackupDriveItem DeleteItem(DetailsBackupDriveItem deleteItem)
-        => DeleteDriveItem(deleteItem, taskDetails);
-
-      async ValueTask<StageBackupDriveItem> StoreItemToStageProvider(DetailsBackupDriveItem files)
-        => await SaveFilesToFileSystem(files, taskDetails, httpMessageHandler);
-
-      var itemList = executeDriveItems.ToList();
-
-      // Items with action None are dropped here. Unknown is already excluded by the caller, so the
-      // rest are Add, Update, Move, Rename or Undelete files.
-      var dItems = itemList.Where(w => w.Action != Office365ChangeType.None && w.Action != Office365ChangeType.Delete).ToList();
-      var removeDItems = itemList.Where(w => w.Action == Office365ChangeType.Delete).ToList();
-      
-      // Deletes run before any content is stored, and each result is yielded as soon as the
-      // container is removed.
-      foreach (var resultDriveItem in removeDItems.Select(DeleteItem))
-      {
-        if (resultDriveItem.BackedUp)
-        {
-          _featureHelper.PushDiagnosticData(
-            taskDetails,
-            deltaCounter: new DeltaCounter(1),
-            counter: new Counter(1));
-        }
-        yield return resultDriveItem;
-      }
-      
-      var listMetadataResults = await SendMetadataFiles(dItems, taskDetails.CancellationSource.Token);
-      var splittedStored = await listMetadataResults.ToAsyncEnumerable().SelectAwait(StoreItemToStageProvider).ToListAsync();
-      // CancellationToken.None is passed, so storing a staged batch is not interrupted by task
-      // cancellation once staging finished.
-      var resultSavedDriveItems = await StorageProvider.StoreObjectsAsync<StoreBackupDriveItem>(splittedStored, CancellationToken.None)
-        .ToListAsync();
-
-      var resultDriveItems = await SendConfirmationSavedFiles(resultSavedDriveItems, taskDetails.CancellationSource.Token);
-
-
-      foreach (var resultDriveItem in resultDriveItems)
-      {
-        if (resultDriveItem.BackedUp)
-        {
-          _featureHelper.PushDiagnosticData(
-            taskDetails,
-            deltaCounter: new DeltaCounter(1),
-            counter: new Counter(1));
-        }
-
-        
-        yield return resultDriveItem;
-      }
-    }
-
-    /// <summary>
-    /// Execute operation of creating container on remote server
-    /// </summary>
-    private ResultBackupDriveItem ExecuteDriveFolderAction(ICollection<ProtectedObjectDetails> protectedObjects, DetailsBackupDriveItem decoratedDriveItem, SharePointTaskDetails taskDetails)
-    {
-      var createdContainer = new List<ProtectedObjectDetails>();
-
-      try
-      {
-        var success = false;
-        switch (decoratedDriveItem.Action)
-        {
-          case Office365ChangeType.None:
-
-            _featureHelper.PushDiagnosticData(
-              taskDetails,
-              counter: new Counter(null, null, null, null, null, 1));
-
-            return new ResultBackupDriveItem(decoratedDriveItem.DriveItem, decoratedDriveItem.Action, true);
-
-          case Office365ChangeType.Add:
-            decoratedDriveItem.LastVersion = _featureHelper.CreateContainer(taskDetails, decoratedDriveItem.Parent, decoratedDriveItem.DriveItem.Name,
-              decoratedDriveItem.DriveItem.LastModifiedDateTime.Value.UtcDateTime.ToUnixTimeMilliseconds(), FileType.SHAREPOINT_LIB_DIRECTORY, decoratedDriveItem.DriveItem.Id);
-
-            if (IsExists(decoratedDriveItem.LastVersion))
-            {
-              protectedObjects.Add(decoratedDriveItem.LastVersion);
-              success = true;
-            }
-
-            break;
-
-          case Office365ChangeType.Move:
-          case Office365ChangeType.Rename:            
-            // Container in database by our ID/Guid
-            var lastVersionPath = $"{decoratedDriveItem.LastVersion.Path}/{decoratedDriveItem.LastVersion.Name}";
-            // Descendants of the moved folder, ordered by number of "/" in the path so parents are
-            // recreated before their children. Example: "/a/b" (2) comes before "/a/b/c" (3).
-            // ToDictionary throws if two containers share a Guid.
-            var subContainers = protectedObjects.Where(c => !c.Deleted && c.Path.StartsWith(lastVersionPath)).OrderBy(c => c.Path.Count(ch => ch == "/"[0])).ToDictionary(kvp => kvp.Guid, kvp => kvp); // Sort so we start with root
-            
-
-            // Remove existing container with ID/Guid
-            var removeFolder = _featureHelper.RemoveContainer(taskDetails, decoratedDriveItem.LastVersion);
-            if (removeFolder)
-            {
-              protectedObjects.Remove(decoratedDriveItem.LastVersion);
-
-              // Check if folder with same parentId and name was previously deleted
-              var deletedContainer =
-                protectedObjects.SingleOrDefault(s =>
-                  string.Equals(s.Name, decoratedDriveItem.DriveItem.Name, StringComparison.OrdinalIgnoreCase) &&
-                  s.Parent.Guid == decoratedDriveItem.Parent.Guid);
-
-              if (deletedContainer != null && deletedContainer.Deleted)
-              {
-                // Undelete container in database and set new ExternalSourceId
-                decoratedDriveItem.LastVersion = _featureHelper.UpdateContainer(taskDetails, deletedContainer.Guid, ContainerState.Other,
-                  decoratedDriveItem.DriveItem.Id);
-
-                if (IsExists(decoratedDriveItem.LastVersion))
-                {
-                  protectedObjects.Add(decoratedDriveItem.LastVersion);
-                  success = true;
-                  createdContainer.Add(decoratedDriveItem.LastVersion);
-                }
-              }
-              else
-              {
-                // Add new folder with ID/Guid
-                decoratedDriveItem.LastVersion = _featureHelper.CreateContainer(taskDetails, decoratedDriveItem.Parent, decoratedDriveItem.DriveItem.Name,
-                  decoratedDriveItem.DriveItem.LastModifiedDateTime.Value.UtcDateTime.ToUnixTimeMilliseconds(), FileType.SHAREPOINT_LIB_DIRECTORY, decoratedDriveItem.DriveItem.Id);
-
-                createdContainer.Add(decoratedDriveItem.LastVersion);
-
-
-                if (IsExists(decoratedDriveItem.LastVersion))
-                {
-                  protectedObjects.Add(decoratedDriveItem.LastVersion);
-
-                  // Container guid to new container
-                  Dictionary<string, ProtectedObjectDetails> currentDictionary = new Dictionary<string, ProtectedObjectDetails>
-                  {
-                    [decoratedDriveItem.LastVersion.Guid] = decoratedDriveItem.LastVersion
-                  };
-
-                  // Create sub containers for them since they don't have the parent id change
-                  foreach (var (subContainerGuid, object1) in subContainers)
-
-                  {
-                    ProtectedObjectDetails parentContainer;
-
-                    if (!currentDictionary.TryGetValue(object1.Parent.Guid, out parentContainer))
-                    {
-                      parentContainer = decoratedDriveItem.LastVersion;
-                    }
-
-                    var newContainer = _featureHelper.CreateContainer(taskDetails, parentContainer, object1.Name,
-                      object1.LastVersion.LastWriteDate, FileType.SHAREPOINT_LIB_DIRECTORY,
-                      object1.ExternalSourceId);
-
-                    // A child whose creation failed is skipped. Its old record stays in
-                    // protectedObjects, and its own children fall back to the moved folder as
-                    // parent.
-                    if (!IsExists(newContainer))
-                    {
-                      continue;
-                    }
-
-                    _featureHelper.Logger.Information(
-                      "{DriveItemType} '{createdContainer.Name}', path '{Path}{PathSeparator}{Name}', action '{Action}' status 'succeeded'", DriveItemType.Folder, newContainer.Name, parentContainer.Path,
-                      "/", parentContainer.Name, Office365ChangeType.Add);
-
-                    protectedObjects.Remove(object1);
-                    protectedObjects.Add(newContainer);
-                    currentDictionary[subContainerGuid] = newContainer;
-                    createdContainer.Add(newContainer);
-                  }
-
-
-                  success = true;
-                }
-              }
-            }
-
-            break;
-
-          case Office365ChangeType.Delete:
-            var deleteFolder = _featureHelper.RemoveContainer(taskDetails, decoratedDriveItem.LastVersion);
-            if (deleteFolder)
-            {
-              protectedObjects.Remove(decoratedDriveItem.LastVersion);
-              decoratedDriveItem.LastVersion.Deleted = true;
-              // The container is put back flagged as deleted so later lookups in this run still
-              // find it, for example when an Undelete arrives.
-              protectedObjects.Add(decoratedDriveItem.LastVersion); // for recursive deletion
-              var lastVersionPath = $"{decoratedDriveItem.LastVersion.Path}/{decoratedDriveItem.LastVersion.Name}";
-              // Marks every descendant by path prefix only in memory. The prefix also matches
-              // siblings whose name starts with the same text, e.g. "/x/ab" for "/x/a".
-              foreach (var c in protectedObjects)
-              {
-                if (c.Path.StartsWith(lastVersionPath))
-                {
-                  c.Deleted = true;
-                  _featureHelper.Logger.Information("{DriveItemType} '{Name}', path '{Path}', action '{Action}' status 'succeeded'",
-                    DriveItemType.Folder, c.Name, c.Path, Office365ChangeType.Delete);
-                }
-              }
-
-              success = true;
-            }
-
-            break;
-
-          case Office365ChangeType.Undelete:
-            // Undelete removed container
-
-            var dettachContainer = protectedObjects.Remove(decoratedDriveItem.LastVersion);
-            if (dettachContainer)
-            {
-              // Undelete container in database and set new ExternalSourceId
-              decoratedDriveItem.LastVersion = _featureHelper.UpdateContainer(taskDetails, decoratedDriveItem.LastVersion.Guid, ContainerState.Other,
-                decoratedDriveItem.DriveItem.Id);
-
-              if (IsExists(decoratedDriveItem.LastVersion))
-              {
-                protectedObjects.Add(decoratedDriveItem.LastVersion);
-                createdContainer.Add(decoratedDriveItem.LastVersion);
-                success = true;
-              }
-            }
-
-            break;
-        }
-
-        if (success)
-        {
-          _featureHelper.PushDiagnosticData(
-            taskDetails,
-            counter: new Counter(null, 1));
-        }
-        
-        // createdContainer lists recreated or undeleted folders. The caller refetches their files.
-        return new ResultBackupDriveItem(decoratedDriveItem.DriveItem, decoratedDriveItem.Action, success, containersToReProcess: createdContainer);
-      }
-      catch (SelridorTaskCanceledException)
-      {
-        throw;
-      }
-      catch (Exception exception)
-      {
-        _featureHelper.Logger.Error(exception, "{FeatureName} --- {MethodName} has thrown an exception", nameof(DocumentLibraryBackupFeature), nameof(ExecuteDriveFolderAction));
-        _featureHelper.ErrorHandler.SetError(decoratedDriveItem.DriveItem.Id, exception);
-        return new ResultBackupDriveItem(decoratedDriveItem.DriveItem, decoratedDriveItem.Action, false, decoratedDriveItem.MetadataResponse?.TempGuid);
-      }
-    }
-
-    private async Task<DetailsBackupDriveItem> DecorateDriveItemWithActionAsync(ICollection<ProtectedObjectDetails> protectedObjects,
-      SharePointTaskDetails taskDetails, DriveItem driveItem, Drive drive = null)
+    private async Task<DetailsBackupDriveItem> DecorateDriveItemWithActionAsync(ConcurrentQueue<ResultBackupDriveItem> concurrentBackupResult,
+      ICollection<ProtectedObjectDetails> protectedObjects, ISharePointCloudTask cloudTask, DriveItem driveItem, Drive drive)
     {
       try
       {
@@ -803,7 +302,7 @@ namespace JalveBex.Core.Office365.Features.SharePoint
         if (driveItem.Root != null)
         {
           parent = protectedObjects
-            .FirstOrDefault(protectedObject => protectedObject.Name == "documentlibraries" && !protectedObject.Deleted);
+            .FirstOrDefault(protectedObject => protectedObject.Name == FeatureName && !protectedObject.Deleted);
           
           // The drive root is matched to its container by drive id, not by the root item id. The
           // root item then takes the drive's name and id so it maps onto the drive container.
@@ -816,9 +315,9 @@ namespace JalveBex.Core.Office365.Features.SharePoint
             driveItem.Id = drive.Id;
           }
 
-          if (taskDetails.Options.ForceFullBackup)
+          if (cloudTask.Options.ForceFullBackup)
           {
-            return new DetailsBackupDriveItem(driveItem, Office365ChangeType.Add, parent);
+            return new DetailsBackupDriveItem(drive, driveItem, Office365ChangeType.Add, parent);
           }
         }
         else
@@ -829,17 +328,16 @@ namespace JalveBex.Core.Office365.Features.SharePoint
                      .FirstOrDefault(protectedObject => protectedObject.ExternalSourceId == driveItem.ParentReference.Id && !protectedObject.Deleted) ??
                    protectedObjects.FirstOrDefault(protectedObject => protectedObject.ExternalSourceId == driveItem.ParentReference.DriveId && !protectedObject.Deleted);
 
-          if (taskDetails.Options.ForceFullBackup)
+          if (cloudTask.Options.ForceFullBackup)
           {
-            return new DetailsBackupDriveItem(driveItem, Office365ChangeType.Add, parent);
+            return new DetailsBackupDriveItem(drive, driveItem, Office365ChangeType.Add, parent);
           }          
 
           if (driveItem.IsDriveFile())
           {
             // File versions come from the backup service by external id. The last one not deleted
             // is used as the current version.
-            var lastVersions = await GetAllItemsByExternalSourceIdAsync(taskDetails, driveItem)
-              .ToListAsync();
+            var lastVersions = await _cloudRestService.GetProtectedObjectsByExternalIdAsync(driveItem.Id, cloudTask.CancellationSource.Token);
 
             lastVersion = lastVersions.LastOrDefault(v => !v.Deleted);
           }
@@ -869,7 +367,7 @@ namespace JalveBex.Core.Office365.Features.SharePoint
             _featureHelper.Logger.Error("Parent '{ParentReferenceId}' not exists", driveItem.ParentReference.Id);
             // With no known parent the item can't be placed. Unknown makes it fail and be retried
             // next run.
-            return new DetailsBackupDriveItem(driveItem, Office365ChangeType.Unknown, parent, lastVersion);
+            return new DetailsBackupDriveItem(drive, driveItem, Office365ChangeType.Unknown, parent, lastVersion);
           }
           if (IsExists(lastVersion))
           {
@@ -903,8 +401,8 @@ namespace JalveBex.Core.Office365.Features.SharePoint
           else
           {
             // Looks for an existing container of the same name under the parent. For a file this
-            // also sets LastVersion, so SaveFilesToFileSystem removes it before storing.
-            lastVersion = protectedObjects.FirstOrDefault(c => c.Name == driveItem.Name && c.Parent.Guid == parent.Guid);
+            // also sets LastVersion, so SaveFileToFileSystem removes it before storing.
+            lastVersion = protectedObjects.FirstOrDefault(c => c.Name == driveItem.Name && c.ParentGuid == parent.Guid);
             // File or folder was added
             action = Office365ChangeType.Add;
           }
@@ -912,39 +410,42 @@ namespace JalveBex.Core.Office365.Features.SharePoint
         
         if (action == Office365ChangeType.None && driveItem.IsDriveFile())
         {
-          _featureHelper.PushDiagnosticData(
-            taskDetails,
-            counter: new Counter(null, null, null, 1)
-          );
+          _featureHelper.SetProgress(cloudTask, diagnosticsCounter: new Counter(skippedObjects: 1));
         }
 
-        return new DetailsBackupDriveItem(driveItem, action, parent, lastVersion);
-      }
-      catch (SelridorTaskCanceledException)
-      {
-        throw;
+        return new DetailsBackupDriveItem(drive, driveItem, action, parent, lastVersion);
       }
       catch (Exception exception)
       {
+        if (TaskStateHandler.ShouldInterruptTask(exception))
+        {
+          throw;
+        }
+
         _featureHelper.Logger.Error(exception, "{FeatureName} --- {MethodName} has thrown an exception", nameof(DocumentLibraryBackupFeature), nameof(DecorateDriveItemWithActionAsync));
         _featureHelper.ErrorHandler.SetError(driveItem.Id, exception);
-        return new DetailsBackupDriveItem(driveItem, Office365ChangeType.Unknown);
+        return new DetailsBackupDriveItem(drive, driveItem, Office365ChangeType.Unknown);
       }
     }
 
-    private ResultBackupDriveItem DeleteDriveItem(DetailsBackupDriveItem deleteDriveItem, SharePointTaskDetails task)
+    private async Task<ResultBackupDriveItem> DeleteDriveItemAsync(DetailsBackupDriveItem deleteDriveItem, ISharePointCloudTask task)
     {
       try
       {
-        var success = _featureHelper.RemoveContainer(task, deleteDriveItem.LastVersion);
-        return new ResultBackupDriveItem(deleteDriveItem.DriveItem, deleteDriveItem.Action, success, deleteDriveItem.MetadataResponse?.TempGuid);
+        var success = await _featureHelper.RemoveContainerAsync(task, deleteDriveItem.LastVersion);
+        return new ResultBackupDriveItem(deleteDriveItem.Drive, deleteDriveItem.DriveItem, deleteDriveItem.Action, success, 0);
 
       }
       catch (Exception exception)
       {
-        _featureHelper.Logger.Error(exception, "{FeatureName} --- {MethodName} has thrown an exception", nameof(DocumentLibraryBackupFeature), nameof(DeleteDriveItem));
+        if (TaskStateHandler.ShouldInterruptTask(exception))
+        {
+          throw;
+        }
+
+        _featureHelper.Logger.Error(exception, "{FeatureName} --- {MethodName} has thrown an exception", nameof(DocumentLibraryBackupFeature), nameof(DeleteDriveItemAsync));
         _featureHelper.ErrorHandler.SetError(deleteDriveItem.DriveItem.Id, exception);
-        return new ResultBackupDriveItem(deleteDriveItem.DriveItem, deleteDriveItem.Action, false, deleteDriveItem.MetadataResponse?.TempGuid);
+        return new ResultBackupDriveItem(deleteDriveItem.Drive, deleteDriveItem.DriveItem, deleteDriveItem.Action, false, 0);
       }
 
     }
@@ -964,14 +465,15 @@ namespace JalveBex.Core.Office365.Features.SharePoint
         var results = tmp.SelectMany(s => s.Duplicates).Select(s =>
         {
           _featureHelper.Logger.Warning("Skip send metadata for duplicate {item}", s.DriveItem.Id);
-          return new DetailsBackupDriveItem(s.DriveItem, s.Action, null, s.LastVersion, new FileMetadataResponse { IsValid = false });
+          return new DetailsBackupDriveItem(s.Drive, s.DriveItem, s.Action, null, s.LastVersion, NotValid(s.DriveItem.Id));
         }).ToList();
         var decorateItems = tmp.Select(s => s.Item).ToList().ToDictionary(g => g.DriveItem.Id);
 
 
-        var sendMetadataFiles = _selridorRestService.SendMetadataFilesAsync(decorateItems.Values
-          .Select(file => new FileMetadataRequest(file.DriveItem.Id, file.DriveItem.Name, file.Parent.Guid, FileType.SHAREPOINT_LIB_FILE, string.Empty,
-            file.DriveItem.LastModifiedDateTime.Value.UtcDateTime.ToUnixTimeMilliseconds(), string.IsNullOrEmpty(file.DriveItem.File.Hashes?.QuickXorHash)? file.LastVersion?.LastVersion?.QuickXorHash: file.DriveItem.File.Hashes?.QuickXorHash)).ToList(), cancellationToken);
+        var sendMetadataFiles = _cloudRestService.SendMetadataFilesAsync(decorateItems.Values
+          .Select(file => new FileMetadataRequest(file.DriveItem.Id, file.DriveItem.Name, file.Parent.Guid, ProtectedObjectType.SHAREPOINT_LIB_FILE, string.Empty,
+            file.DriveItem.LastModifiedDateTime.Value.ToUnixTimeMilliseconds(), string.IsNullOrEmpty(file.DriveItem.File.Hashes?.QuickXorHash)? file.LastVersion?.LastVersion?.QuickXorHash: file.DriveItem.File.Hashes?.QuickXorHash,
+            size: file.DriveItem.Size)).ToList(), cancellationToken);
         
         await foreach (var fileMetadataResponse in sendMetadataFiles)
         {
@@ -979,17 +481,18 @@ namespace JalveBex.Core.Office365.Features.SharePoint
           // marks every item in the batch failed.
           var file = decorateItems[fileMetadataResponse.ExternalSourceId];
           results.Add(
-            new DetailsBackupDriveItem(file.DriveItem, file.Action, null, file.LastVersion, fileMetadataResponse)
+            new DetailsBackupDriveItem(file.Drive, file.DriveItem, file.Action, file.Parent, file.LastVersion, fileMetadataResponse)
           );
         }
         return results;
       }
-      catch (SelridorTaskCanceledException)
-      {
-        throw;
-      }
       catch (Exception ex)
       {
+        if (TaskStateHandler.ShouldInterruptTask(ex))
+        {
+          throw;
+        }
+
         _featureHelper.Logger.Error(ex, "{FeatureName} --- {MethodName} has thrown an exception",
           nameof(DocumentLibraryBackupFeature), nameof(SendMetadataFiles));
 
@@ -998,178 +501,146 @@ namespace JalveBex.Core.Office365.Features.SharePoint
         return decoratedDriveItemsList.Select(s =>
         {
           _featureHelper.ErrorHandler.SetError(s.DriveItem.Id, ex);
-          return new DetailsBackupDriveItem(s.DriveItem, s.Action, null, s.LastVersion, new FileMetadataResponse { IsValid = false });
+          return new DetailsBackupDriveItem(s.Drive, s.DriveItem, s.Action, null, s.LastVersion, NotValid(s.DriveItem.Id));
         }).ToList();
       }
+
+      static FileMetadataResponse NotValid(string externalSourceId) => new()
+      {
+        IsValid = false,
+        ExternalSourceId = externalSourceId,
+        ProtectedObjectGuid = string.Empty,
+        ProtectedObjectVersionGuid = string.Empty
+      };
     }
-    private async Task<StageBackupDriveItem> SaveFilesToFileSystem(DetailsBackupDriveItem decoratedDriveItem, SharePointTaskDetails taskDetails,
+    private async Task<StageBackupDriveItem> SaveFileToFileSystem(DetailsBackupDriveItem decoratedDriveItem, ISharePointCloudTask cloudTask,
       HttpMessageHandler httpMessageHandler)
     {
+      var metadata = decoratedDriveItem.MetadataResponse;
 
       try
       {
 
-        var metadata = decoratedDriveItem.MetadataResponse;
         if (metadata == null || !metadata.IsValid)
         {
-          return new StageBackupDriveItem(decoratedDriveItem.DriveItem, decoratedDriveItem.Action, false,
-            decoratedDriveItem.MetadataResponse?.TempGuid, decoratedDriveItem.MetadataResponse?.ProtectedObjectGuid);
+          return new StageBackupDriveItem(decoratedDriveItem.Drive, decoratedDriveItem.DriveItem, decoratedDriveItem.Action, false,
+            null, null, null, 0);
         }
 
-        // Removes the previous record of the file before the new content is staged.
-        if (decoratedDriveItem.LastVersion?.ExternalSourceId != null)
+        // Removes the previous record of the file before the new content is staged, when it is
+        // another object than the one the metadata went to.
+        if (decoratedDriveItem.LastVersion?.ExternalSourceId != null && decoratedDriveItem.LastVersion.Guid != metadata.ProtectedObjectGuid)
         {
-          _featureHelper.RemoveContainer(taskDetails, decoratedDriveItem.LastVersion);
+          await _featureHelper.RemoveObjectAsync(decoratedDriveItem.LastVersion, cloudTask.CancellationSource.Token);
         }
 
         // Empty files skip the download and are staged from Stream.Null.
         var fileContent =
           decoratedDriveItem.DriveItem.Size > 0
-            ? GetDriveItemContentStream(taskDetails, taskDetails.SiteExternalSourceId, decoratedDriveItem.DriveItem, httpMessageHandler, taskDetails.CancellationSource.Token)
+            ? await GetDriveItemContentStream(cloudTask.SiteExternalSourceId, decoratedDriveItem.DriveItem, cloudTask.CancellationSource.Token)
             : Stream.Null;
 
         await using (fileContent)
         {
-          await StageProvider.SaveAsync(fileContent, decoratedDriveItem.MetadataResponse,
-            decoratedDriveItem.DriveItem.File.Hashes?.QuickXorHash, taskDetails.CancellationSource.Token);
-
-          _featureHelper.PushDiagnosticData(
-            taskDetails,
-            deltaCounter: new DeltaCounter(null, fileContent.Length));
+          await StageProvider.SaveAsync(fileContent, metadata,
+            decoratedDriveItem.DriveItem.File.Hashes?.QuickXorHash, cloudTask.CancellationSource.Token);
 
           return new StageBackupDriveItem(
+            decoratedDriveItem.Drive,
             decoratedDriveItem.DriveItem, 
             decoratedDriveItem.Action, 
             true, 
-            decoratedDriveItem.MetadataResponse?.TempGuid,
-            decoratedDriveItem.MetadataResponse?.ProtectedObjectGuid
+            metadata.ProtectedObjectGuid,
+            metadata.ProtectedObjectVersionGuid,
+            StageProvider.GetStageFilename(metadata.ProtectedObjectGuid, metadata.ProtectedObjectVersionGuid),
+            decoratedDriveItem.DriveItem.Size ?? 0
           );
         }
       }
       catch (InvalidFileSizeException)
       {
-        _featureHelper.Logger.Error("Files size don't match. File details: Name={DriveItemName}, TempGuid={TempGuid}, Id={DriveItemId}",
-          decoratedDriveItem.DriveItem.Name, decoratedDriveItem.MetadataResponse?.TempGuid, decoratedDriveItem.DriveItem.Id);
+        _featureHelper.Logger.Error("Files size don't match. File details: Name={DriveItemName}, Guid={Guid}, Id={DriveItemId}",
+          decoratedDriveItem.DriveItem.Name, metadata?.ProtectedObjectGuid, decoratedDriveItem.DriveItem.Id);
 
-        return new StageBackupDriveItem(
-          decoratedDriveItem.DriveItem, 
-          decoratedDriveItem.Action, 
-          false, 
-          decoratedDriveItem.MetadataResponse?.TempGuid,
-          decoratedDriveItem.MetadataResponse?.ProtectedObjectGuid
-        );
+        return NotStaged(null);
       }
       catch (HashMismatchException exception)
       {
         _featureHelper.Logger.Error(exception, "Hash mismatch for file: {Id}", decoratedDriveItem.DriveItem.Id);
 
-        return new StageBackupDriveItem(
-          decoratedDriveItem.DriveItem, 
-          decoratedDriveItem.Action, 
-          false, 
-          decoratedDriveItem.MetadataResponse?.TempGuid,
-          decoratedDriveItem.MetadataResponse?.ProtectedObjectGuid
-        );
+        return NotStaged(null);
       }
       catch (DeviceOutOfSpaceException)
       {
         throw;
       }
-      catch (SelridorTaskCanceledException)
-      {
-        throw;
-      }
       catch (Exception exception)
       {
-        _featureHelper.Logger.Error(exception, "{FeatureName} --- {MethodName} has thrown an exception", nameof(DocumentLibraryBackupFeature), nameof(SaveFilesToFileSystem));
+        if (TaskStateHandler.ShouldInterruptTask(exception))
+        {
+          throw;
+        }
+
+        _featureHelper.Logger.Error(exception, "{FeatureName} --- {MethodName} has thrown an exception", nameof(DocumentLibraryBackupFeature), nameof(SaveFileToFileSystem));
 
         _featureHelper.ErrorHandler.SetError(decoratedDriveItem.DriveItem.Id, exception);
 
-        return new StageBackupDriveItem(
-          decoratedDriveItem.DriveItem, 
-          decoratedDriveItem.Action, 
-          false, 
-          decoratedDriveItem.MetadataResponse?.TempGuid,
-          decoratedDriveItem.MetadataResponse?.ProtectedObjectGuid
-        );
+        return NotStaged(exception);
       }
 
+      // The version made for the file is confirmed as not stored.
+      StageBackupDriveItem NotStaged(Exception exception) => new(
+        decoratedDriveItem.Drive,
+        decoratedDriveItem.DriveItem, 
+        decoratedDriveItem.Action, 
+        false, 
+        metadata?.ProtectedObjectGuid,
+        metadata?.ProtectedObjectVersionGuid,
+        null,
+        0,
+        exception: exception
+      );
     }
 
     private async Task<List<ResultBackupDriveItem>> SendConfirmationSavedFiles(
-        List<StoreBackupDriveItem> resultSavedDriveItemsList,
+        List<StageBackupDriveItem> resultSavedDriveItemsList,
         CancellationToken cancellationToken)
     {
       try
       {
+        // Items that have a version go to confirmation, whether staged or not; the others are
+        // returned as they are.
+        var resultBackupDriveItemsToConfirmation = resultSavedDriveItemsList
+          .Where(savedDriveItem => !string.IsNullOrEmpty(savedDriveItem.VersionGuid))
+          .ToList();
 
+        var notFound = resultBackupDriveItemsToConfirmation.Count == 0
+          ? new List<string>()
+          : await _cloudRestService.SendConfirmationSavedFilesToFileSystemAsync(
+            resultBackupDriveItemsToConfirmation.Select(c => c.ToConfirmationSaveFileRequest()).ToList(), cancellationToken);
 
-        var tmpBackupItems = resultSavedDriveItemsList
-          .Select(savedDriveItem =>
-          {
-            // Items that have a TempGuid or were backed up go to confirmation. Backed-up items
-            // without a TempGuid get a null key and join the unconfirmed group.
-            return !string.IsNullOrEmpty(savedDriveItem.TempGuid) || savedDriveItem.BackedUp
-              ? new {Key = savedDriveItem.TempGuid, Value = savedDriveItem}
-              : new {Key = (string) null, Value = savedDriveItem};
-          })
-            .ToLookup(k => k?.Key != null);
-
-        var resultBackupDriveItems = tmpBackupItems[false]
-          .Select(
-            item =>
-              new ResultBackupDriveItem(item.Value.DriveItem, item.Value.Action, item.Value.BackedUp, item.Value.TempGuid)
-          )
-        .ToList();
-
-        var resultBackupDriveItemsToConfirmation = tmpBackupItems[true].Select(s => s.Value).ToList();
-
-        var confirmationSaveFiles = resultBackupDriveItemsToConfirmation.Select(c => new ConfirmationSaveFileRequest
-        {
-          IsSuccess = c.BackedUp,
-          ProtectedObjectGuid = c.Guid,
-          ProtectedObjectVersionGuid = c.VersionGuid,
-          ProtectedObjectTempGuid = c.TempGuid,
-          IsNewFile = c.IsNewFile,
-          FileSize = c.DriveItem.Size.GetValueOrDefault()
-        }).ToList();
-
-        await _selridorRestService.SendConfirmationSavedFilesToFileSystemAsync(confirmationSaveFiles, cancellationToken);
-
-
-
-        var resultDriveItems = resultBackupDriveItemsToConfirmation
-            .Select(s => new ResultBackupDriveItem(s.DriveItem, s.Action, s.BackedUp, s.TempGuid))
-            .ToList();
-
-        return resultBackupDriveItems.Concat(resultDriveItems).ToList();
-      }
-      catch (SelridorTaskCanceledException)
-      {
-        throw;
+        return resultSavedDriveItemsList
+          .Select(s => new ResultBackupDriveItem(s.Drive, s.DriveItem, s.Action, s.BackedUp && !notFound.Contains(s.VersionGuid), s.Size, s.Exception))
+          .ToList();
       }
       catch (Exception ex)
       {
+        if (TaskStateHandler.ShouldInterruptTask(ex))
+        {
+          throw;
+        }
+
         _featureHelper.Logger.ErrorWithSource(ex, "has thrown an exception",
           nameof(DocumentLibraryBackupFeature), nameof(SendConfirmationSavedFiles));
 
         return resultSavedDriveItemsList.Select(s =>
         {
           _featureHelper.ErrorHandler.SetError(s.DriveItem.Id, ex);
-          return new ResultBackupDriveItem(s.DriveItem, s.Action, false, s.TempGuid);
+          return new ResultBackupDriveItem(s.Drive, s.DriveItem, s.Action, false, s.Size);
         }).ToList();
       }
     }
     #region CheckUtils
-
-    private async IAsyncEnumerable<ProtectedObjectDetails> GetAllItemsByExternalSourceIdAsync(SharePointTaskDetails task, DriveItem item)
-    {
-      var request = new ProtectedObjectUserSearchRequest { ExternalSourceIds = new[] { item.Id }, Types = new List<FileType> { FileType.SHAREPOINT_LIB_FILE } };
-      await foreach(var v in _selridorRestService.GetAllProtectedObjectsAsync(request, 25, task.CancellationSource.Token))
-      {
-        yield return v;
-      }
-    }
 
     /// <summary>
     /// IsDeleted returns true when item was deleted on MS Graph.
@@ -1186,7 +657,7 @@ namespace JalveBex.Core.Office365.Features.SharePoint
     private bool IsExists(ProtectedObjectDetails lastVersion) => lastVersion != null;
 
     private bool IsMoved(DriveItem item, ProtectedObjectDetails lastVersion, ProtectedObjectDetails parent) =>
-      item.Id == lastVersion.ExternalSourceId && lastVersion.Parent.Guid != parent.Guid;
+      item.Id == lastVersion.ExternalSourceId && lastVersion.ParentGuid != parent.Guid;
 
     private bool IsRenamed(DriveItem item, ProtectedObjectDetails lastVersion, ProtectedObjectDetails parent) =>
       item.Id == lastVersion.ExternalSourceId && item.Name != lastVersion.Name;
@@ -1200,7 +671,7 @@ namespace JalveBex.Core.Office365.Features.SharePoint
           && item.Name == lastVersion.Name
           && item.Deleted != null == lastVersion.Deleted
           && (item.ParentReference.Id == parent.ExternalSourceId || item.ParentReference.DriveId == parent.ExternalSourceId)
-          && lastVersion.Parent.Guid == parent.Guid)
+          && lastVersion.ParentGuid == parent.Guid)
       {
         if (item.Folder != null) //  Is folder
           return true;
@@ -1209,7 +680,7 @@ namespace JalveBex.Core.Office365.Features.SharePoint
         {
           // Uses FileSystemInfo time, while new containers use LastModifiedDateTime, so the two
           // times must agree to avoid repeat updates.
-          return item.FileSystemInfo.LastModifiedDateTime.Value.UtcDateTime.ToUnixTimeMilliseconds() == lastVersion.LastVersion.LastWriteDate;
+          return item.FileSystemInfo.LastModifiedDateTime.Value.ToUnixTimeMilliseconds() == lastVersion.LastVersion.LastWriteDate;
         }
       }
 
@@ -1220,18 +691,18 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 
     #region Synchronization Token
 
-    private IReadOnlyDictionary<string, SynchronizationToken> LoadSynchronizationTokens(SharePointTaskDetails task, IReadOnlyCollection<ProtectedObjectDetails> containers)
+    private IReadOnlyDictionary<string, SynchronizationToken> LoadSynchronizationTokens(ISharePointCloudTask task, IReadOnlyCollection<ProtectedObjectDetails> containers)
     {
-      _featureHelper.Logger.Verbose("Optional properties from task: {OptionalProperties}", task.Settings.OptionalProperties);
+      _featureHelper.Logger.Verbose("Optional properties from task: {OptionalProperties}", task.OptionalProperties);
 
       // Keys are the GlobalSynchronizationToken prefix plus a drive id. Tokens for drives without
       // a known container are dropped.
-      var dictSynchronizationTokens = task.Settings.OptionalProperties.Where(dict => dict.Key.StartsWith(OptionalPropertiesNames.GlobalSynchronizationToken))
+      var dictSynchronizationTokens = task.OptionalProperties.Where(dict => dict.Key.StartsWith(OptionalPropertiesNames.GlobalSynchronizationToken))
         .Select(optionalProperty =>
         {
           var (key, _) = optionalProperty;
 
-          var globalToken = new SynchronizationToken(_featureHelper.Logger, task.Settings.OptionalProperties[key]);
+          var globalToken = new SynchronizationToken(task.OptionalProperties[key]);
 
           if (globalToken.IsSet)
           {
@@ -1244,7 +715,7 @@ namespace JalveBex.Core.Office365.Features.SharePoint
           else
           {
             _featureHelper.Logger.Error("Could not load {GlobalSynchronizationToken}. Last value is {LastGlobalSynchronizationToken}",
-              OptionalPropertiesNames.GlobalSynchronizationToken, task.Settings.OptionalProperties[key]);
+              OptionalPropertiesNames.GlobalSynchronizationToken, task.OptionalProperties[key]);
           }
 
           return default;
@@ -1259,7 +730,7 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 
     private SynchronizationToken GetGlobalSynchronizationTokenOrEmpty(string externalSourceId, IReadOnlyDictionary<string, SynchronizationToken> dictSynchronizationTokens)
     {
-      var synchronizationToken = new SynchronizationToken(_featureHelper.Logger);
+      var synchronizationToken = new SynchronizationToken();
       if (dictSynchronizationTokens.ContainsKey(GlobalSynchronizationTokenKey(externalSourceId)))
       {
         synchronizationToken = dictSynchronizationTokens[OptionalPropertiesNames.GlobalSynchronizationToken + externalSourceId];
@@ -1268,11 +739,15 @@ namespace JalveBex.Core.Office365.Features.SharePoint
       return synchronizationToken;
     }
 
-    private async Task SendSynchronizationTokensAsync(IReadOnlyDictionary<string, SynchronizationToken> dictSynchronizationTokens, SharePointTaskDetails task)
+    private async Task SendSynchronizationTokensAsync(IReadOnlyDictionary<string, SynchronizationToken> dictSynchronizationTokens, ISharePointCloudTask task)
     {
       _featureHelper.Logger.Verbose("Sending synchronization tokens {DictSynchronizationTokens}", dictSynchronizationTokens);
+      if (dictSynchronizationTokens.Count == 0)
+      {
+        return;
+      }
 
-      if (await _selridorRestService.SendOptionalPropertiesAsync(task.Guid, dictSynchronizationTokens.ToDictionary(kvp => kvp.Key, kvp => kvp.Value.ToString()), HttpMethod.Patch))
+      if (await _cloudRestService.SendOptionalPropertiesAsync(task.Guid, dictSynchronizationTokens.ToDictionary(kvp => kvp.Key, kvp => kvp.Value.ToString()), HttpMethod.Patch, task.CancellationSource.Token))
       {
         _featureHelper.Logger.Verbose("Agent has sent {Count} synchronization tokens", dictSynchronizationTokens.Count);
       }
@@ -1286,9 +761,9 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 
     #region Utils
 
-    private async Task<IEnumerable<DriveItem>> GetSourceAsync(IReadOnlyDictionary<string, DriveItem> unprotectedItems, SharePointTaskDetails taskDetails, string diveId, SynchronizationToken synchronizationToken, string parentFolderId = null)
+    private async Task<IEnumerable<DriveItem>> GetSourceAsync(IReadOnlyDictionary<string, DriveItem> unprotectedItems, ISharePointCloudTask cloudTask, string diveId, SynchronizationToken synchronizationToken, string parentFolderId = null)
     {
-      var sourceItems = await GetIncrementalChangesAsync(taskDetails.SiteExternalSourceId, diveId, parentFolderId, synchronizationToken, taskDetails.CancellationSource.Token).ToListAsync(taskDetails.CancellationSource.Token);
+      var sourceItems = await GetIncrementalChangesAsync(cloudTask.SiteExternalSourceId, diveId, parentFolderId, synchronizationToken, cloudTask.CancellationSource.Token).ToListAsync(cloudTask.CancellationSource.Token);
       // Unprotected items deleted in this listing are not retried, because the delta already
       // carries their deletion.
       var deletedItemsId = sourceItems.Where(w => w.Deleted?.State == "deleted").Select(s => s.Id);
@@ -1296,10 +771,10 @@ namespace JalveBex.Core.Office365.Features.SharePoint
       var unprocessedItems = unprotectedItems.Values.Where(w => !deletedItemsId.Contains(w.Id));
       var drives = sourceItems.Count(x => x.IsDriveFile());
       var folders = sourceItems.Count(x => x.IsDriveFolder());
-      _featureHelper.PushDiagnosticData(
-        taskDetails,
-        drives: drives,
-        folders: folders);
+      _featureHelper.SetProgress(
+        cloudTask,
+        totalObjects: drives,
+        totalDirectories: folders);
       // Earlier failures follow the fresh items, so for the same id the fresh item comes first.
       return sourceItems.Concat(unprocessedItems);
     }
@@ -1326,7 +801,7 @@ namespace JalveBex.Core.Office365.Features.SharePoint
             protectedItems.TryAdd(backupDriveItem.DriveItem.Id, null);
           }
 
-          _featureHelper.Logger.Information("{FileType} '{DriveItemId}', action '{Action}', status 'completed'", backupDriveItem.DriveItem.File != null ? FileType.SHAREPOINT_LIB_FILE : FileType.SHAREPOINT_LIB_DIRECTORY, backupDriveItem.DriveItem.Id, backupDriveItem.Action);
+          _featureHelper.Logger.Information("{FileType} '{DriveItemId}', action '{Action}', status 'completed'", backupDriveItem.DriveItem.File != null ? ProtectedObjectType.SHAREPOINT_LIB_FILE : ProtectedObjectType.SHAREPOINT_LIB_DIRECTORY, backupDriveItem.DriveItem.Id, backupDriveItem.Action);
         }
         else
         {
@@ -1339,7 +814,7 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 
           unprotectedItems.TryAdd(backupDriveItem.DriveItem.Id, backupDriveItem.DriveItem);
 
-          _featureHelper.Logger.Information("{FileType} '{DriveItemId}', action '{Action}', status 'failed'", backupDriveItem.DriveItem.File != null ? FileType.SHAREPOINT_LIB_FILE : FileType.SHAREPOINT_LIB_DIRECTORY, backupDriveItem.DriveItem.Id, backupDriveItem.Action);
+          _featureHelper.Logger.Information("{FileType} '{DriveItemId}', action '{Action}', status 'failed'", backupDriveItem.DriveItem.File != null ? ProtectedObjectType.SHAREPOINT_LIB_FILE : ProtectedObjectType.SHAREPOINT_LIB_DIRECTORY, backupDriveItem.DriveItem.Id, backupDriveItem.Action);
         }
       }
 
@@ -1349,10 +824,13 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 
     #region Graph Api provider
 
-    private Stream GetDriveItemContentStream(SharePointTaskDetails taskDetails, string siteExternalSourceId, DriveItem item, HttpMessageHandler httpMessageHandler, CancellationToken? cancellationToken = default)
+    /// <summary>
+    /// The content of the item, read from the library (drive) it is in.
+    /// </summary>
+    private async Task<Stream> GetDriveItemContentStream(string siteExternalSourceId, DriveItem item, CancellationToken cancellationToken = default)
     {
-      var downloadUrl = _driveItemProvider.GetDownloadUrl(siteExternalSourceId, item, cancellationToken);
-      return new OneDriveReadOnlyAsyncStream(_featureHelper.Logger, _driveItemProvider, httpMessageHandler, item, siteExternalSourceId, downloadUrl);
+      var content = await _graphClient.Sites[siteExternalSourceId].Drives[item.ParentReference.DriveId].Items[item.Id].Content.Request().GetAsync(cancellationToken);
+      return new OneDriveReadOnlyAsyncStream(content, item.Size ?? 0, item.File?.MimeType);
     }
 
     #endregion
@@ -1448,7 +926,7 @@ namespace JalveBex.Core.Office365.Features.SharePoint
         return false;
       }
 
-      token = new SynchronizationToken(_featureHelper.Logger)
+      token = new SynchronizationToken
       {
         DeltaToken = null,
         SkipToken = skipToken
@@ -1465,7 +943,7 @@ namespace JalveBex.Core.Office365.Features.SharePoint
         return false;
       }
 
-      token = new SynchronizationToken(_featureHelper.Logger)
+      token = new SynchronizationToken
       {
         DeltaToken = deltaToken,
         SkipToken = null
@@ -1485,11 +963,11 @@ namespace JalveBex.Core.Office365.Features.SharePoint
       string token = null;
       try
       {
-        // The key is checked before the value is cast with "as string". A missing or non-string
-        // value therefore leaves the token null rather than throwing.
+        // The key is checked before the value is read as text. A missing value therefore leaves
+        // the token null rather than throwing.
         if (delta.AdditionalData.ContainsKey(oDataType) && (!string.IsNullOrWhiteSpace(oDataType)))
         {
-          var odataLink = delta.AdditionalData[oDataType] as string;
+          var odataLink = delta.AdditionalData[oDataType]?.ToString();
           if (odataLink != null)
           {
             var tokenStartPosition = odataLink.IndexOf(TokenParameterName, StringComparison.Ordinal);

@@ -8,15 +8,11 @@ using Akka.Streams;
 using Autofac;
 using JalveBex.Core.Infrastructure.Diagnostics;
 using JalveBex.Core.Infrastructure.Extensions;
-using JalveBex.Core.Infrastructure.pubsub.Requests;
-using JalveBex.Core.Office365.Actors.Data;
-using JalveBex.Core.Office365.Actors.Data.TaskStorageActor.Messages.QueryMessages;
-using JalveBex.Core.Office365.Features.Sharepoint.Helpers;
 using JalveBex.Core.Office365.Infrastructure.Exceptions;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
-using JalveBex.Core.Office365.Infrastructure.Reports;
 using JalveBex.Core.Office365.Providers.SharePointProvider;
 using Microsoft.Graph;
+using Serilog;
 
 namespace JalveBex.Core.Office365.Features.Sharepoint
 {

@@ -1,73 +1,55 @@
-using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
-using System.IO;
-using System.Linq;
-using System.Net.Http;
-using System.Runtime.CompilerServices;
 using System.Text;
-using System.Threading;
-using System.Threading.Tasks;
+using JalveBex.Core.Cloud.Models;
 using JalveBex.Core.DTO.SharePoint;
-using JalveBex.Core.Extensions;
+using JalveBex.Core.Infrastructure.Collections;
 using JalveBex.Core.Infrastructure.Diagnostics;
-using JalveBex.Core.Infrastructure.Exceptions;
 using JalveBex.Core.Infrastructure.Extensions;
-using JalveBex.Core.SelridorRestCommunication;
-using JalveBex.Core.SelridorRestCommunication.DTO;
-using JalveBex.Core.SelridorRestCommunication.DTO.Request;
-using JalveBex.Core.SelridorRestCommunication.DTO.Response;
-using JalveBex.Core.SelridorRestCommunication.Enum;
-using JalveBex.Core.SelridorRestCommunication.Model;
-using JalveBex.Core.Office365.DTO;
 using JalveBex.Core.Office365.DTO.SelridorRest;
 using JalveBex.Core.Office365.DTO.SharePoint;
-using JalveBex.Core.Office365.Features.Sharepoint;
+using JalveBex.Core.Office365.Infrastructure.Extension;
+using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers.SharePointProvider;
 using JalveBex.Core.Office365.Providers.StageProviders;
-using JalveBex.Core.Office365.Providers.StorageProviders;
-using JalveBex.Core.Office365.Providers.StorageProviders.Serializers.Json.Handlers;
-using MediatR;
-using Microsoft.Graph;
+using JalveBex.Core.Selridor.DTO;
+using JalveBex.Core.Selridor.DTO.Request;
+using JalveBex.Core.Selridor.DTO.Response;
+using JalveBex.Core.Services.Api;
+using JalveBex.Core.Tasks;
 using Newtonsoft.Json;
 using Serilog;
+using FileMetadataRequest = JalveBex.Core.Selridor.DTO.Request.FileMetadataRequest;
 using ChangeType = Microsoft.SharePoint.Client.ChangeType;
+using Site = Microsoft.Graph.Site;
 
 // ReSharper disable StringLiteralTypo
 
-namespace JalveBex.Core.Office365.Features.SharePoint
+namespace JalveBex.Core.Office365.Features.Sharepoint
 {
     public sealed partial class ListBackupFeature : IAsyncDisposable
     {
         #region Fields
-        private readonly IGraphServiceClient _graphClient;
-        private readonly IPublicSelridorRestService _selridorRestService;
+        private readonly IPublicCloudRestService _selridorRestService;
         private readonly ISharePointProvider _sharePointProvider;
-        private readonly string _rootPath = "/office365/sharepoint";
+        private string _rootPath;
         private readonly FeatureHelper _featureHelper;
-        private readonly ListFeatureHelper _listFeatureHelper;
         #endregion
 
 
         #region Properties
         private IStageProvider StageProvider { get; set; }
-        private IStorageProvider StorageProvider { get; set; }
         #endregion
 
 
         #region Con-/Destructors
-        public ListBackupFeature(IGraphServiceClient graphClient, IPublicSelridorRestService selridorRestService,
-            ISharePointProvider sharePointProvider, IStageProvider stageProvider, IStorageProvider storageProvider,
-            FeatureHelper featureHelper, ListFeatureHelper listFeatureHelper)
+        public ListBackupFeature(IPublicCloudRestService selridorRestService,
+            ISharePointProvider sharePointProvider, IStageProvider stageProvider,
+            FeatureHelper featureHelper)
         {
             _featureHelper = featureHelper;
-            _listFeatureHelper = listFeatureHelper;
-            _graphClient = graphClient;
             _selridorRestService = selridorRestService;
             _sharePointProvider = sharePointProvider;
             StageProvider = stageProvider;
-            StorageProvider = storageProvider;
         }
 
 
@@ -84,15 +66,16 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 
 
         #region Methods
-        internal async Task BackupListsAsync(SharePointTaskDetails taskDetails, Site site,
+        internal async Task BackupListsAsync(ISharePointCloudTask taskDetails, Site site,
             ProtectedObjectDetails restoredSharePointContainer)
         {
             try
             {
+                _rootPath = $"{restoredSharePointContainer.Path?.TrimEnd('/')}/{restoredSharePointContainer.Name}";
                 // Gets the root "lists" container for the site. Every list container is created
                 // under it.
                 var restoreContainer = await _featureHelper.RestoreContainerAsync(taskDetails,
-                    restoredSharePointContainer, "lists", FileType.SHAREPOINT_LIST);
+                    restoredSharePointContainer, "lists", ProtectedObjectType.SHAREPOINT_LIST);
                 // A root container marked deleted is undeleted first so that the list containers
                 // below it are treated as live again.
                 if (restoreContainer.Deleted)
@@ -102,13 +85,13 @@ namespace JalveBex.Core.Office365.Features.SharePoint
                         Deleted = false, ExternalSourceId = restoreContainer.ExternalSourceId
                     };
                     restoreContainer = await _featureHelper.UpdateContainerAsync(taskDetails, restoreContainer.Guid,
-                        patchRequest);
+                        patchRequest, restoreContainer.Path);
                 }
 
                 // Containers already marked deleted are left out, so they can never be matched to
                 // a live list below.
                 var protectedContainers = await _featureHelper
-                    .GetSynchronizedContainersAsync(taskDetails, restoreContainer, FileType.SHAREPOINT_LIST)
+                    .GetSynchronizedContainersAsync(restoreContainer, ProtectedObjectType.SHAREPOINT_LIST, token: taskDetails.CancellationSource.Token)
                     .Where(c => c.Deleted == false)
                     .ToListAsync();
 
@@ -121,10 +104,12 @@ namespace JalveBex.Core.Office365.Features.SharePoint
                         c.Path == _rootPath && c.Name == "lists"));
                 }
 
+                // The document libraries, the Site Pages library among them, are backed up by their
+                // own parts of the site backup.
                 var cloudSourceList =
-                    await _listFeatureHelper
-                        .GetListsAsync(_graphClient, taskDetails.SiteExternalSourceId, taskDetails.CancellationSource.Token)
-                        .ToListAsync();
+                    (await _sharePointProvider.GetListsAsync(site.WebUrl))
+                        .Where(list => list.Template != Microsoft.SharePoint.Client.BaseType.DocumentLibrary)
+                        .ToList();
                 // Brings the stored list containers in step with the live lists before any item
                 // work. The returned set is what items are matched against.
                 var synchronizedContainers = await SynchronizeListContainersStructureAsync(protectedContainers,
@@ -137,7 +122,7 @@ namespace JalveBex.Core.Office365.Features.SharePoint
                 if (taskDetails.Options.ForceFullBackup == false)
                 {
                     protectedListItems = await _featureHelper
-                        .GetSynchronizedContainersAsync(taskDetails, restoreContainer, FileType.SHAREPOINT_LIST_ITEM)
+                        .GetSynchronizedContainersAsync(restoreContainer, ProtectedObjectType.SHAREPOINT_LIST_ITEM, token: taskDetails.CancellationSource.Token)
                         .Where(c => c.Deleted == false)
                         .ToListAsync();
                 }
@@ -152,15 +137,14 @@ namespace JalveBex.Core.Office365.Features.SharePoint
                     StringComparer.OrdinalIgnoreCase);
                 foreach (var list in cloudSourceList)
                 {
-                    var listItemsSource = await GetListItemsAsync(taskDetails.SiteExternalSourceId, list,
-                        taskDetails.CancellationSource.Token).ToListAsync();
+                    var listItemsSource = GetListItems(list).ToList();
                     // Unique ids of the items now in this list. A stored item under this list's
                     // container whose id is not here is removed from the backup.
-                    var listItemsSourceIds = new HashSet<string>(listItemsSource.Select(s => s.SharepointIds.ListItemUniqueId), StringComparer.OrdinalIgnoreCase);
+                    var listItemsSourceIds = new HashSet<string>(listItemsSource.Select(s => s.ItemUniqueId), StringComparer.OrdinalIgnoreCase);
                     // Matches by id or by name, in the same way as the sync step. A list with no
                     // live container gets no item backup this run.
                     var parentContainer = synchronizedContainers.FirstOrDefault(protectedObject =>
-                        (protectedObject.ExternalSourceId == list.Id || protectedObject.Name == list.Name) &&
+                        (protectedObject.ExternalSourceId == list.Id.ToString() || protectedObject.Name == list.Title) &&
                         protectedObject.Deleted == false);
                     if (parentContainer != null)
                     {
@@ -168,7 +152,7 @@ namespace JalveBex.Core.Office365.Features.SharePoint
                         var deletedListItemIds = await protectedListItems
                             .ToAsyncEnumerable()
                             .Where(protectedListItem =>
-                                protectedListItem.Parent.Guid == parentContainer.Guid &&
+                                protectedListItem.ParentGuid == parentContainer.Guid &&
                                 listItemsSourceIds.Contains(protectedListItem.ExternalSourceId) == false)
                             .SelectAwait(async protectedListItem =>
                             {
@@ -178,18 +162,17 @@ namespace JalveBex.Core.Office365.Features.SharePoint
                                 {
                                     _featureHelper.Logger.Information(
                                         "{ListType} '{ExternalSourceId}', action '{Action}', status failed",
-                                        ListType.ListItem,
+                                        ListType.SHAREPOINT_LIST_ITEM,
                                         protectedListItem?.ExternalSourceId, ChangeType.DeleteObject);
                                     return null;
                                 }
 
                                 _featureHelper.Logger.Information(
                                     "{ListType} '{ExternalSourceId}', action '{Action}', status completed",
-                                    ListType.ListItem,
+                                    ListType.SHAREPOINT_LIST_ITEM,
                                     protectedListItem?.ExternalSourceId ?? "", ChangeType.DeleteObject);
-                                _featureHelper.PushDiagnosticData(taskDetails,
-                                    counter: new Counter(1, null, null),
-                                    deltaCounter: new DeltaCounter(1, null));
+                                _featureHelper.SetProgress(taskDetails,
+                                    diagnosticsCounter: new Counter(1, null, null));
                                 return protectedListItem;
                             })
                             .Where(listItem => listItem != null)
@@ -198,8 +181,8 @@ namespace JalveBex.Core.Office365.Features.SharePoint
                         // Live items with no stored counterpart by unique id are queued as Add.
                         var deletedListItems = listItemsSource
                             .Where(cloudListItem =>
-                                protectedListItemIds.Contains(cloudListItem.SharepointIds.ListItemUniqueId) == false)
-                            .Select(listItem => new DetailsBackupListItem(listItem, ChangeType.Add));
+                                protectedListItemIds.Contains(cloudListItem.ItemUniqueId) == false)
+                            .Select(listItem => new DetailsBackupListItem(listItem, ChangeType.Add, parentContainer));
 
                         // A stored item counts as changed when its live modified time, in Unix
                         // milliseconds, differs from the stored LastWriteDate. For example, stored
@@ -208,7 +191,7 @@ namespace JalveBex.Core.Office365.Features.SharePoint
                         var updatedListItems = listItemsSource
                             .Where(cloudListItem => protectedListItems.Any(protectedListItem =>
                             {
-                                var result = cloudListItem.SharepointIds.ListItemUniqueId == protectedListItem.ExternalSourceId;
+                                var result = cloudListItem.ItemUniqueId == protectedListItem.ExternalSourceId;
                                 if (result)
                                 {
                                     if (cloudListItem.LastModifiedDateTime.HasValue == false)
@@ -224,7 +207,7 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 
                                 return result;
                             }))
-                            .Select(listItem => new DetailsBackupListItem(listItem, ChangeType.Update));
+                            .Select(listItem => new DetailsBackupListItem(listItem, ChangeType.Update, parentContainer));
 
                         // Only Add and Update entries are built here. Source-side deletions were
                         // already handled above.
@@ -232,7 +215,7 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 
                         // The total counter includes both the queued items and the successful
                         // removals.
-                        _featureHelper.PushDiagnosticData(taskDetails, null,
+                        _featureHelper.SetProgress(taskDetails, totalObjects:
                             allListItems.Count + deletedListItemIds.Count());
 
                         // ToListAsync forces the lazy pipeline to run. Without it no item would be
@@ -241,10 +224,6 @@ namespace JalveBex.Core.Office365.Features.SharePoint
                             .ToListAsync();
                     }
                 }
-            }
-            catch (SelridorTaskCanceledException)
-            {
-                throw;
             }
             catch (Exception ex)
             {
@@ -259,8 +238,8 @@ namespace JalveBex.Core.Office365.Features.SharePoint
         /// id or by name.
         /// </summary>
         private async Task<List<ProtectedObjectDetails>> SynchronizeListContainersStructureAsync(
-            IReadOnlyCollection<ProtectedObjectDetails> protectedContainers, IReadOnlyCollection<List> cloudList,
-            SharePointTaskDetails taskDetails)
+            IReadOnlyCollection<ProtectedObjectDetails> protectedContainers, IReadOnlyCollection<ListDefinition> cloudList,
+            ISharePointCloudTask taskDetails)
         {
             // The working set is changed from inside the async select below, so a locking list is
             // used.
@@ -272,25 +251,25 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 
             //Remove from system old containers
             foreach (var protectedObject in
-                     workingContainers.Where(protectedObject => protectedObject.Guid != parent.Guid && (cloudList.FirstOrDefault(c => protectedObject.ExternalSourceId == c.Id || protectedObject.Name == c.Name) == null)))
+                     workingContainers.Where(protectedObject => protectedObject.Guid != parent.Guid && (cloudList.FirstOrDefault(c => protectedObject.ExternalSourceId == c.Id.ToString() || protectedObject.Name == c.Title) == null)).ToList())
             {
                 // Counts the container as processed before removal is tried. The completed counter
                 // further down is pushed even after a failed removal.
-                _featureHelper.PushDiagnosticData(taskDetails, null, null, 1);
+                _featureHelper.SetProgress(taskDetails, null, null, 1);
 
-                if (_featureHelper.RemoveContainer(taskDetails, protectedObject) == false)
+                if (await _featureHelper.RemoveContainerAsync(taskDetails, protectedObject) == false)
                 {
                     _featureHelper.Logger.Error(
                         "{ListType} '{ListId}', action '{Action}'', status failed",
-                        ListType.List,
+                        ListType.SHAREPOINT_LIST,
                         protectedObject.ExternalSourceId, ChangeType.DeleteObject);
                 }
 
                 _featureHelper.Logger.Information("{ListType} '{ExternalSourceId}', action '{Action}', status completed",
-                    ListType.List,
+                    ListType.SHAREPOINT_LIST,
                     protectedObject?.ExternalSourceId ?? "", ChangeType.DeleteObject);
-                _featureHelper.PushDiagnosticData(taskDetails,
-                    counter: new Counter(null, 1));
+                _featureHelper.SetProgress(taskDetails,
+                    diagnosticsCounter: new Counter(null, 1));
                 workingContainers.Remove(protectedObject);
             }
 
@@ -301,7 +280,7 @@ namespace JalveBex.Core.Office365.Features.SharePoint
                     // Each live list is handled one at a time in order. The first container
                     // matching by id or name decides whether to create, update or skip.
                     var container = workingContainers.FirstOrDefault(c =>
-                        c.ExternalSourceId == list.Id || c.Name == list.Name);
+                        c.ExternalSourceId == list.Id.ToString() || c.Name == list.Title);
 
                     var date = list.LastModifiedDateTime.Value.UtcDateTime;
                     var lastWriteTime = new DateTimeOffset(date).ToUnixTimeMilliseconds();
@@ -311,24 +290,24 @@ namespace JalveBex.Core.Office365.Features.SharePoint
                     // for item backup.
                     if (container == null)
                     {
-                        _featureHelper.PushDiagnosticData(taskDetails, null, null, 1);
+                        _featureHelper.SetProgress(taskDetails, null, null, 1);
                         var metadataDictionary = new Dictionary<string, object>
                         {
                             ["ListMetadata"] = CreateMetadata(list)
                         };
                         var newContainer =
-                            _featureHelper.CreateContainer(taskDetails, parent, list.DisplayName, lastWriteTime,
-                                FileType.SHAREPOINT_LIST, list.Id, metadataDictionary);
+                            await _featureHelper.CreateContainer(taskDetails, parent, list.Title, lastWriteTime,
+                                ProtectedObjectType.SHAREPOINT_LIST, list.Id.ToString(), JsonConvert.SerializeObject(metadataDictionary));
 
                         if (newContainer != null)
                         {
                             _featureHelper.Logger.Information(
                                 "{ListType} '{ExternalSourceId}', action '{Action}', status completed",
-                                ListType.List,
+                                ListType.SHAREPOINT_LIST,
                                 newContainer.ExternalSourceId,
                                 ChangeType.Add);
-                            _featureHelper.PushDiagnosticData(taskDetails,
-                                counter: new Counter(null, 1));
+                            _featureHelper.SetProgress(taskDetails,
+                                diagnosticsCounter: new Counter(null, 1));
 
                             workingContainers.Add(newContainer);
                             return (new ResultBackupList(newContainer, ChangeType.Add, true));
@@ -336,37 +315,37 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 
                         _featureHelper.Logger.Information(
                             "{ListType} '{ExternalSourceId}', action '{Action}', status failed",
-                            ListType.List,
+                            ListType.SHAREPOINT_LIST,
                             list.Id, ChangeType.Add);
                     }
                     else if (list.LastModifiedDateTime.HasValue && lastWriteTime != container.LastVersion.LastWriteDate)
                     {
-                        _featureHelper.PushDiagnosticData(taskDetails, null, null, 1);
+                        _featureHelper.SetProgress(taskDetails, null, null, 1);
 
                         // A display name that differs, ignoring case, cannot be patched. The
                         // container is removed and created again with the new name. If removal
                         // fails, the old container stays in the working set.
-                        if (container.Name.Equals(list.DisplayName, StringComparison.InvariantCultureIgnoreCase) == false)
+                        if (container.Name.Equals(list.Title, StringComparison.InvariantCultureIgnoreCase) == false)
                         {
-                            if (_featureHelper.RemoveContainer(taskDetails, container) == false)
+                            if (await _featureHelper.RemoveContainerAsync(taskDetails, container) == false)
                             {
                                 return null;
                             }
 
                             _featureHelper.Logger.Information(
                                 "{ListType} '{ExternalSourceId}', action '{Action}', status completed",
-                                ListType.List,
+                                ListType.SHAREPOINT_LIST,
                                 container.ExternalSourceId, ChangeType.DeleteObject);
 
                             workingContainers.Remove(container);
 
                             var newContainer =
-                                _featureHelper.CreateContainer(taskDetails, parent, list.DisplayName,
-                                    lastWriteTime, FileType.SHAREPOINT_LIST, list.Id,
-                                    new Dictionary<string, object>
+                                await _featureHelper.CreateContainer(taskDetails, parent, list.Title,
+                                    lastWriteTime, ProtectedObjectType.SHAREPOINT_LIST, list.Id.ToString(),
+                                    JsonConvert.SerializeObject(new Dictionary<string, object>
                                     {
                                         ["ListMetadata"] = CreateMetadata(list)
-                                    });
+                                    }));
                             if (newContainer == null)
                             {
                                 return null;
@@ -375,10 +354,10 @@ namespace JalveBex.Core.Office365.Features.SharePoint
                             workingContainers.Add(newContainer);
                             _featureHelper.Logger.Information(
                                 "{ListType} '{ExternalSourceId}', action '{Action}', status completed",
-                                ListType.List,
+                                ListType.SHAREPOINT_LIST,
                                 newContainer.ExternalSourceId, ChangeType.Add);
-                            _featureHelper.PushDiagnosticData(taskDetails,
-                                counter: new Counter(null, 1));
+                            _featureHelper.SetProgress(taskDetails,
+                                diagnosticsCounter: new Counter(null, 1));
                         }
                         else
                         {
@@ -386,10 +365,10 @@ namespace JalveBex.Core.Office365.Features.SharePoint
                                 new ProtectedObjectsPatchRequest
                                 {
                                     LastWriteTime = lastWriteTime,
-                                    Metadata = new Dictionary<string, object>
+                                    Metadata = JsonConvert.SerializeObject(new Dictionary<string, object>
                                     {
                                         ["ListMetadata"] = CreateMetadata(list)
-                                    }
+                                    })
                                 };
 
                             // The old entry is taken out before patching and replaced with the
@@ -398,15 +377,15 @@ namespace JalveBex.Core.Office365.Features.SharePoint
                             workingContainers.Remove(container);
                             var updatedContainer = await _featureHelper.UpdateContainerAsync(taskDetails,
                                 container.Guid,
-                                patchRequest);
+                                patchRequest, container.Path);
                             if (updatedContainer != null)
                             {
                                 _featureHelper.Logger.Information(
                                     "{ListType} '{ExternalSourceId}', action '{Action}', status completed",
-                                    ListType.List,
+                                    ListType.SHAREPOINT_LIST,
                                     updatedContainer.ExternalSourceId, ChangeType.Update);
-                                _featureHelper.PushDiagnosticData(taskDetails,
-                                    counter: new Counter(null, 1));
+                                _featureHelper.SetProgress(taskDetails,
+                                    diagnosticsCounter: new Counter(null, 1));
 
                                 workingContainers.Add(updatedContainer);
 
@@ -414,7 +393,7 @@ namespace JalveBex.Core.Office365.Features.SharePoint
                             }
                             _featureHelper.Logger.Information(
                                 "{ListType} '{ExternalSourceId}', action '{Action}', status failed",
-                                ListType.List,
+                                ListType.SHAREPOINT_LIST,
                                 list.Id, ChangeType.Update);
                         }
                     }
@@ -428,11 +407,11 @@ namespace JalveBex.Core.Office365.Features.SharePoint
         }
 
         /// <summary>
-        /// Items are handled in chunks of 25. Each chunk makes its own metadata, staging, storage
-        /// and confirmation round trip.
+        /// Items are handled in chunks of 25. Each chunk makes its own metadata, staging and
+        /// confirmation round trip.
         /// </summary>
         internal IAsyncEnumerable<ResultBackupListItem> BackupListItemsAsync(
-            List<DetailsBackupListItem> sourceListItemsList, SharePointTaskDetails taskDetails,
+            List<DetailsBackupListItem> sourceListItemsList, ISharePointCloudTask taskDetails,
             ProtectedObjectDetails container)
         {
             var chunks = sourceListItemsList.Buffer(25);
@@ -441,12 +420,12 @@ namespace JalveBex.Core.Office365.Features.SharePoint
         }
 
         /// <summary>
-        /// Order per chunk: deletions first, then metadata registration, then staging, storing and
-        /// confirming. Staging needs the TempGuid returned by the metadata call, and confirmation
-        /// needs the stored result.
+        /// Order per chunk: deletions first, then metadata registration, then staging and
+        /// confirming. Staging needs the version returned by the metadata call, and confirmation
+        /// needs the staged result.
         /// </summary>
         private async IAsyncEnumerable<ResultBackupListItem> ExecuteListFileOnFileSystem(
-            List<DetailsBackupListItem> executeListItems, SharePointTaskDetails taskDetails,
+            List<DetailsBackupListItem> executeListItems, ISharePointCloudTask taskDetails,
             ProtectedObjectDetails container)
         {
             {
@@ -461,8 +440,7 @@ namespace JalveBex.Core.Office365.Features.SharePoint
                 {
                     if (result.BackedUp)
                     {
-                        _featureHelper.PushDiagnosticData(taskDetails, counter: new Counter(1),
-                            deltaCounter: new DeltaCounter(1, null));
+                        _featureHelper.SetProgress(taskDetails, diagnosticsCounter: new Counter(1));
                     }
                     yield return result;
                 }
@@ -473,27 +451,23 @@ namespace JalveBex.Core.Office365.Features.SharePoint
                 var addOrUpdateListItems = await decoratedListItemsList.ToAsyncEnumerable()
                     .SelectAwait(async files => await SaveFilesToFileSystem(files, taskDetails)).ToListAsync();
 
-                var savedResult = await StorageProvider
-                    .StoreObjectsAsync<StoreBackupListItem>(addOrUpdateListItems, CancellationToken.None)
-                    .ToListAsync();
                 var resultSavedListItemsToFileSystem =
-                    await SendConfirmationSavedFiles(savedResult, taskDetails.CancellationSource.Token);
+                    await SendConfirmationSavedFiles(addOrUpdateListItems, taskDetails.CancellationSource.Token);
 
                 foreach (var result in resultSavedListItemsToFileSystem)
                 {
                     if (result.BackedUp)
                     {
-                        _featureHelper.PushDiagnosticData(taskDetails, counter: new Counter(1),
-                            deltaCounter: new DeltaCounter(1, null));
+                        _featureHelper.SetProgress(taskDetails, diagnosticsCounter: new Counter(1));
                         _featureHelper.Logger.Information(
                             "{ListType} '{ListItemUniqueId}', action '{Action}', status 'completed'",
-                            ListType.ListItem, result.ListItem.SharepointIds.ListItemUniqueId, result.Action);
+                            ListType.SHAREPOINT_LIST_ITEM, result.ListItem.ItemUniqueId, result.Action);
                     }
                     else
                     {
                         _featureHelper.Logger.Information(
                             "{ListType} '{ListItemUniqueId}', action '{Action}', status 'failed'",
-                            ListType.ListItem, result.ListItem.SharepointIds.ListItemUniqueId, result.Action);
+                            ListType.SHAREPOINT_LIST_ITEM, result.ListItem.ItemUniqueId, result.Action);
                     }
                     yield return result;
                 }
@@ -506,26 +480,27 @@ namespace JalveBex.Core.Office365.Features.SharePoint
         /// unique id and returned as not backed up.
         /// </summary>
         private async Task<ResultBackupListItem> DeleteListItemAsync(
-            SharePointTaskDetails taskDetails,
+            ISharePointCloudTask taskDetails,
             DetailsBackupListItem deleteListItem)
         {
             try
             {
                 var result = await RemoveItem(taskDetails, deleteListItem.Parent, deleteListItem.ListItem);
                 return new ResultBackupListItem(deleteListItem.ListItem, deleteListItem.Action,
-                    result, deleteListItem.MetadataResponse?.ProtectedObjectGuid);
-            }
-            catch (SelridorTaskCanceledException)
-            {
-                throw;
+                    result);
             }
             catch (Exception ex)
             {
+                if (TaskStateHandler.ShouldInterruptTask(ex))
+                {
+                    throw;
+                }
+
                 _featureHelper.Logger.Error(ex, "{FeatureName} --- {MethodName} has thrown an exception",
                     nameof(ListBackupFeature), nameof(DeleteListItemAsync));
-                _featureHelper.ErrorHandler.SetError(deleteListItem.ListItem.SharepointIds.ListItemUniqueId, ex);
+                _featureHelper.ErrorHandler.SetError(deleteListItem.ListItem.ItemUniqueId, ex);
                 return new ResultBackupListItem(deleteListItem.ListItem, deleteListItem.Action,
-                    false, deleteListItem.MetadataResponse?.ProtectedObjectGuid);
+                    false);
             }
         }
 
@@ -537,35 +512,35 @@ namespace JalveBex.Core.Office365.Features.SharePoint
                 // Entries sharing a unique id are grouped, and only the newest by modified time is
                 // sent. For example, three entries with one id send one request, and the other two
                 // are returned with invalid metadata so they are never staged.
-                var grouped = decoratedListItemsList.GroupBy(g => g.ListItem.SharepointIds.ListItemUniqueId).Select(s =>
+                var grouped = decoratedListItemsList.GroupBy(g => g.ListItem.ItemUniqueId).Select(s =>
                     {
                         var items = s.OrderByDescending(o => o.ListItem.LastModifiedDateTime).ToArray();
                         return new { Item = items[0], Duplicates = items[1..] };
                     }
-                );
+                ).ToList();
 
                 var results = grouped
                     .SelectMany(s => s.Duplicates)
                     .Select(s =>
                     {
-                        _featureHelper.Logger.Warning("Skip send metadata for duplicate {item}", s.ListItem.SharepointIds.ListItemUniqueId);
-                        return new DetailsBackupListItem(s.ListItem, s.Action, s.Parent, new FileMetadataResponse { IsValid = false});
+                        _featureHelper.Logger.Warning("Skip send metadata for duplicate {item}", s.ListItem.ItemUniqueId);
+                        return new DetailsBackupListItem(s.ListItem, s.Action, s.Parent, NotValid(s.ListItem.ItemUniqueId));
                     })
                     .ToList();
                 // Each group yields one Item, so the dictionary keys are unique.
                 var tmp = grouped.Select(s => s.Item)
-                    .ToDictionary(d => d.ListItem.SharepointIds.ListItemUniqueId);
+                    .ToDictionary(d => d.ListItem.ItemUniqueId);
 
                 var metadataFiles = tmp.Values
                     .Select(item =>
-                        new FileMetadataRequest(item.ListItem.SharepointIds.ListItemUniqueId,
-                            $"{item.ListItem.SharepointIds.ListItemUniqueId}.json",
-                            container.Guid, FileType.SHAREPOINT_LIST_ITEM, string.Empty,
-                            item.ListItem.LastModifiedDateTime?.UtcDateTime.ToUnixTimeMilliseconds(),
+                        new FileMetadataRequest(item.ListItem.ItemUniqueId,
+                            $"{item.ListItem.ItemUniqueId}.json",
+                            container.Guid, ProtectedObjectType.SHAREPOINT_LIST_ITEM, string.Empty,
+                            item.ListItem.LastModifiedDateTime?.ToUnixTimeMilliseconds(),
                             null, new ListItemMetadata
                             {
-                                Title= item.ListItem.Fields.AdditionalData.ContainsKey("Title") ?
-                                        (string)item.ListItem.Fields.AdditionalData["Title"] : null
+                                Title= item.ListItem.Columns.TryGetValue(ColumnNameList.Title, out var title) ?
+                                        title?.ToString() : null
                             }))
                     .ToList();
 
@@ -579,79 +554,85 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 
                 return results;
             }
-            catch (SelridorTaskCanceledException)
-            {
-                throw;
-            }
             catch (Exception ex)
             {
+                if (TaskStateHandler.ShouldInterruptTask(ex))
+                {
+                    throw;
+                }
+
                 _featureHelper.Logger.Error(ex, "{FeatureName} --- {MethodName} has thrown an exception",
                     nameof(ListBackupFeature), nameof(SendMetadataFiles));
                 // On failure every item in the chunk gets invalid metadata. Staging then skips
                 // them, so the failure does not stop the run.
                 return decoratedListItemsList.Select(s =>
                 {
-                    _featureHelper.ErrorHandler.SetError(s.ListItem.SharepointIds.ListItemUniqueId, ex);
-                    return new DetailsBackupListItem(s.ListItem, s.Action, s.Parent, new FileMetadataResponse { IsValid = false });
+                    _featureHelper.ErrorHandler.SetError(s.ListItem.ItemUniqueId, ex);
+                    return new DetailsBackupListItem(s.ListItem, s.Action, s.Parent, NotValid(s.ListItem.ItemUniqueId));
                 }).ToList();
             }
+
+            static FileMetadataResponse NotValid(string externalSourceId) => new()
+            {
+                IsValid = false,
+                ExternalSourceId = externalSourceId,
+                ProtectedObjectGuid = string.Empty,
+                ProtectedObjectVersionGuid = string.Empty
+            };
         }
 
         private async Task<StageBackupListItem> SaveFilesToFileSystem(
-            DetailsBackupListItem decoratedListItem, SharePointTaskDetails taskDetails)
+            DetailsBackupListItem decoratedListItem, ISharePointCloudTask taskDetails)
         {
+            var metadata = decoratedListItem.MetadataResponse;
             try
             {
                 // Items without valid metadata have nothing to stage against. They are passed on
-                // as not backed up with whatever GUIDs are known.
-                if (decoratedListItem.MetadataResponse == null || decoratedListItem.MetadataResponse.IsValid == false)
+                // as not backed up.
+                if (metadata == null || metadata.IsValid == false)
                 {
                     return new StageBackupListItem(decoratedListItem.ListItem, decoratedListItem.Action, false,
-                        decoratedListItem.MetadataResponse?.TempGuid, decoratedListItem.MetadataResponse?.ProtectedObjectGuid);
+                        null, null, null, 0);
                 }
 
                 List<AttachmentListItemFile> listAttachmentFiles = null;
 
                 // Attachments are fetched only when the Attachments field is present and true. The
                 // value is cast directly to bool.
-                if (decoratedListItem.ListItem.Fields.AdditionalData.TryGetValue("Attachments", out var attachments) &&
+                if (decoratedListItem.ListItem.Columns.TryGetValue(ColumnNameList.Attachments, out var attachments) &&
                     (bool) attachments)
                 {
-                    listAttachmentFiles = await GetAttachmentFilesForListItem(
-                        decoratedListItem.ListItem.SharepointIds.SiteUrl,
-                        decoratedListItem.ListItem.SharepointIds.ListId, decoratedListItem.ListItem.Id).ToListAsync();
+                    listAttachmentFiles = await _sharePointProvider.GetAttachmentFilesForListItem(
+                        Guid.Parse(decoratedListItem.Parent.ExternalSourceId), decoratedListItem.ListItem.Id.ToString()).ToListAsync();
                 }
 
 
                 var attachmentJsonString = JsonConvert.SerializeObject(
                     new SharePointListItem(decoratedListItem.ListItem, listAttachmentFiles));
                 var bytes = Encoding.UTF8.GetBytes(attachmentJsonString);
-                decoratedListItem.ListItem.AdditionalData ??= new Dictionary<string, object>();
-                // The JSON byte size is kept on the item. The confirmation request later reads it
-                // as FileSize.
-                decoratedListItem.ListItem.AdditionalData["Size"] = (long) bytes.Length;
 
                 // A zero-length payload is staged as Stream.Null instead of an empty memory
                 // stream.
                 var stream = bytes.Length > 0 ? new MemoryStream(bytes) : Stream.Null;
                 await using var _ = stream;
-                await StageProvider.SaveAsync(stream, decoratedListItem.MetadataResponse, null,
+                await StageProvider.SaveAsync(stream, metadata, null,
                     taskDetails.CancellationSource.Token);
-                // Adds the staged byte count to the delta counter, for example 2048 for a
+                // Adds the staged byte count to the transferred size, for example 2048 for a
                 // 2048-byte JSON body.
-                _featureHelper.PushDiagnosticData(taskDetails, deltaCounter: new DeltaCounter(null, stream.Length));
+                _featureHelper.SetProgress(taskDetails, bytes.Length);
                 return new StageBackupListItem(decoratedListItem.ListItem, decoratedListItem.Action, true,
-                    decoratedListItem.MetadataResponse?.TempGuid, decoratedListItem.MetadataResponse?.ProtectedObjectGuid);
+                    metadata.ProtectedObjectGuid, metadata.ProtectedObjectVersionGuid,
+                    StageProvider.GetStageFilename(metadata.ProtectedObjectGuid, metadata.ProtectedObjectVersionGuid), bytes.Length);
             }
             catch (InvalidFileSizeException)
             {
                 _featureHelper.Logger.Error(
-                    $"Files size don't match. File details: Name={{ListItemUniqueId}}.json, TempGuid={{TempGuid}}, Id={{ListItemUniqueId}}",
-                    decoratedListItem.ListItem.SharepointIds.ListItemUniqueId,
-                    decoratedListItem.MetadataResponse?.TempGuid,
-                    decoratedListItem.ListItem.SharepointIds.ListItemUniqueId);
+                    $"Files size don't match. File details: Name={{ListItemUniqueId}}.json, Guid={{Guid}}, Id={{ListItemUniqueId}}",
+                    decoratedListItem.ListItem.ItemUniqueId,
+                    metadata?.ProtectedObjectGuid,
+                    decoratedListItem.ListItem.ItemUniqueId);
                 return new StageBackupListItem(decoratedListItem.ListItem, decoratedListItem.Action, false,
-                    decoratedListItem.MetadataResponse?.TempGuid, decoratedListItem.MetadataResponse?.ProtectedObjectGuid);
+                    metadata?.ProtectedObjectGuid, metadata?.ProtectedObjectVersionGuid, null, 0);
             }
             catch (DeviceOutOfSpaceException)
             {
@@ -659,83 +640,68 @@ namespace JalveBex.Core.Office365.Features.SharePoint
             }
             catch (Exception ex)
             {
+                if (TaskStateHandler.ShouldInterruptTask(ex))
+                {
+                    throw;
+                }
+
                 _featureHelper.Logger.Error(ex, "{FeatureName} --- {MethodName} has thrown an exception",
                     nameof(ListBackupFeature), nameof(SaveFilesToFileSystem));
-                _featureHelper.ErrorHandler.SetError(decoratedListItem.ListItem.SharepointIds.ListItemUniqueId, ex);
+                _featureHelper.ErrorHandler.SetError(decoratedListItem.ListItem.ItemUniqueId, ex);
                 return new StageBackupListItem(decoratedListItem.ListItem, decoratedListItem.Action, false,
-                    decoratedListItem.MetadataResponse?.TempGuid, decoratedListItem.MetadataResponse?.ProtectedObjectGuid);
+                    metadata?.ProtectedObjectGuid, metadata?.ProtectedObjectVersionGuid, null, 0);
             }
         }
 
         private async Task<List<ResultBackupListItem>> SendConfirmationSavedFiles(
-           List<StoreBackupListItem> resultSavedListItemsList, CancellationToken cancellationToken)
+           List<StageBackupListItem> resultSavedListItemsList, CancellationToken cancellationToken)
         {
             try
             {
-                // An item goes to confirmation only when its key is non-null. That happens when it
-                // has a non-empty TempGuid, or when it is backed up with a non-null TempGuid. All
-                // other items are returned directly with their current state.
-                var sendingFiles = resultSavedListItemsList.Select(savedListItem =>
-                        !string.IsNullOrEmpty(savedListItem.TempGuid) || savedListItem.BackedUp
-                            ? new { Key = savedListItem.TempGuid, Value = savedListItem }
-                            : new { Key = (string)null, Value = savedListItem })
-                    .ToLookup(f => f.Key != null);
-                var resultBackupListItems = sendingFiles[false].Select(item =>
-                        new ResultBackupListItem(item.Value.ListItem, item.Value.Action, item.Value.BackedUp,
-                            item.Value.TempGuid))
-                    .ToList();
-                var resultSavedListItemsToConfirmation = sendingFiles[true]
-                    .Select(s => s.Value)
-                    .ToList();
-                var cfListItems = resultSavedListItemsToConfirmation
-                    .Select(c => new ConfirmationSaveFileRequest
-                            {
-                                IsSuccess = c.BackedUp, 
-                                ProtectedObjectGuid = c.Guid, 
-                                ProtectedObjectVersionGuid = c.VersionGuid,
-                                ProtectedObjectTempGuid = c.TempGuid,
-                                IsNewFile = c.IsNewFile,
-                                FileSize = c.ListItem.AdditionalData.ContainsKey("Size") ? (long)c.ListItem.AdditionalData["Size"] : 0
-
-                            })
+                // An item goes to confirmation when it has a version, staged or not; the others
+                // are returned directly with their current state.
+                var resultSavedListItemsToConfirmation = resultSavedListItemsList
+                    .Where(savedListItem => !string.IsNullOrEmpty(savedListItem.VersionGuid))
                     .ToList();
                 // Successful and failed saves are both confirmed in one call, each flagged with
                 // IsSuccess.
-                await _selridorRestService.SendConfirmationSavedFilesToFileSystemAsync(cfListItems, cancellationToken);
+                var notFound = resultSavedListItemsToConfirmation.Count == 0
+                    ? new List<string>()
+                    : await _selridorRestService.SendConfirmationSavedFilesToFileSystemAsync(
+                        resultSavedListItemsToConfirmation.Select(c => c.ToConfirmationSaveFileRequest()).ToList(), cancellationToken);
 
-                var result = resultSavedListItemsToConfirmation
-                    .Select(s => new ResultBackupListItem(s.ListItem, s.Action, s.BackedUp, s.TempGuid)).ToList();
-
-                return resultBackupListItems.Concat(result).ToList();
-            }
-            catch (SelridorTaskCanceledException)
-            {
-                throw;
+                return resultSavedListItemsList
+                    .Select(s => new ResultBackupListItem(s.ListItem, s.Action, s.BackedUp && !notFound.Contains(s.VersionGuid))).ToList();
             }
             catch (Exception ex)
             {
+                if (TaskStateHandler.ShouldInterruptTask(ex))
+                {
+                    throw;
+                }
+
                 // If confirmation fails, every item in the chunk is reported as not backed up,
                 // even if it was stored.
                 _featureHelper.Logger.Error(ex, "{FeatureName} --- {MethodName} has thrown an exception",
                     nameof(ListBackupFeature), nameof(SendConfirmationSavedFiles));
                 return resultSavedListItemsList.Select(s =>
                 {
-                    _featureHelper.ErrorHandler.SetError(s.ListItem.SharepointIds.ListItemUniqueId, ex);
-                    return new ResultBackupListItem(s.ListItem, s.Action, false, s.TempGuid);
+                    _featureHelper.ErrorHandler.SetError(s.ListItem.ItemUniqueId, ex);
+                    return new ResultBackupListItem(s.ListItem, s.Action, false);
                 }).ToList();
             }
         }
 
         /// <summary>
         /// Deletes by external id. A container is deleted by its ExternalSourceId, and a list item
-        /// by its ListItemUniqueId when one is passed. Returns false on failure and throws only on
+        /// by its ItemUniqueId when one is passed. Returns false on failure and throws only on
         /// cancellation.
         /// </summary>
         [SuppressMessage("ReSharper", "IdentifierTypo")]
-        private async Task<bool> RemoveItem(SharePointTaskDetails taskDetails, ProtectedObjectDetails container,
-            ListItem listItem = null)
+        private async Task<bool> RemoveItem(ISharePointCloudTask taskDetails, ProtectedObjectDetails container,
+            ListItemsRow listItem = null)
         {
-            var externalId = listItem == null ? container.ExternalSourceId : listItem.SharepointIds.ListItemUniqueId;
+            var externalId = listItem == null ? container.ExternalSourceId : listItem.ItemUniqueId;
 
             try
             {
@@ -743,95 +709,53 @@ namespace JalveBex.Core.Office365.Features.SharePoint
                     taskDetails.CancellationSource.Token);
                 return true;
             }
-            catch (SelridorTaskCanceledException)
-            {
-                throw;
-            }
             catch (Exception ex)
             {
+                if (TaskStateHandler.ShouldInterruptTask(ex))
+                {
+                    throw;
+                }
+
                 _featureHelper.Logger.Warning(ex, "Can't delete object with externalId '{id}'", externalId);
                 return false;
             }
         }
 
-        private ListMetadata CreateMetadata(List list)
+        private ListMetadata CreateMetadata(ListDefinition list)
         {
             return new ListMetadata
             {
                 Description = list.Description,
-                ContentTypesEnabled = list.ListInfo.ContentTypesEnabled,
-                Hidden = list.ListInfo.Hidden,
-                Template = list.ListInfo.Template,
-                ColumnDefinitions = list.Columns,
+                Name = list.Title,
+                ContentTypesEnabled = list.ContentTypesEnabled,
+                Hidden = list.Hidden,
+                Template = list.Template.ToString(),
+                ListTemplateType = list.TemplateType,
+                TemplateFeatureId = list.TemplateFeatureId,
+                ShowInSiteNavigation = list.ShowInSiteNavigation,
             };
         }
 
         /// <summary>
-        /// Returns the items of one list page by page. Fields are trimmed to the list's columns,
-        /// and repeat unique ids across pages are dropped.
+        /// Returns the rows of one list; repeat unique ids are dropped.
         /// </summary>
-        private IAsyncEnumerable<ListItem> GetListItemsAsync(string siteId, List list,
-            CancellationToken? token = null)
+        private IEnumerable<ListItemsRow> GetListItems(ListDefinition list)
         {
-            async IAsyncEnumerable<ListItem> GetItemsAsync(IListItemsCollectionPage collectionPage,
-                HashSet<string> returnedIds)
+            _featureHelper.Logger.Debug("Method: {@methodName}", "GetListItemsAsync");
+
+            // The id set uses the default case-sensitive comparer, so an item returned again is
+            // skipped with a warning.
+            var returnedIds = new HashSet<string>();
+            foreach (var item in list.ItemsRow)
             {
-                foreach (var item in collectionPage.CurrentPage)
+                if (returnedIds.Add(item.ItemUniqueId) == false)
                 {
-                    // Keeps only the fields whose key is a column name of the list. This is what
-                    // is compared, sent as the Title and serialized.
-                    var filteredDictionary = item.Fields.AdditionalData
-                        .Where(c => list.Columns.Any(d => d.Name == c.Key))
-                        .ToDictionary(pair => pair.Key, pair => pair.Value);
-                    item.Fields.AdditionalData = filteredDictionary;
-                    // The id set is shared across all pages, so an item returned again on a later
-                    // page is skipped with a warning. It uses the default case-sensitive comparer.
-                    if (returnedIds.Add(item.SharepointIds.ListItemUniqueId) == false)
-                    {
-                        _featureHelper.Logger.WarningWithSource("GraphApi returned object more than once: {id}",
-                            nameof(ListBackupFeature), nameof(GetListItemsAsync),
-                            item.SharepointIds.ListItemUniqueId);
-                        continue;
-                    }
-
-                    yield return item;
-                }
-            }
-
-            return GetListItemsAsyncInt();
-
-            async IAsyncEnumerable<ListItem> GetListItemsAsyncInt()
-            {
-                _featureHelper.Logger.Debug("Method: {@methodName}", "GetListItemsAsync");
-
-                // sharepointIds must be expanded. ListItemUniqueId, SiteUrl and ListId are read
-                // from it all through the backup.
-                var options = new List<QueryOption>{new("expand", "sharepointIds")};
-                var returnedIds = new HashSet<string>();
-
-                var resultRequest = await _graphClient.Sites[siteId].Lists[list.Id].Items
-                    .Request(options)
-                    .GetAsync(token ?? CancellationToken.None);
-
-                var resultCollectionPage = resultRequest;
-
-                await foreach (var result in GetItemsAsync(resultCollectionPage, returnedIds))
-                {
-                    yield return result;
+                    _featureHelper.Logger.WarningWithSource("SharePoint returned object more than once: {id}",
+                        nameof(ListBackupFeature), nameof(GetListItems), item.ItemUniqueId);
+                    continue;
                 }
 
-                // Follows NextPageRequest until the service stops returning one, yielding each
-                // page as it arrives.
-                while (resultCollectionPage.NextPageRequest != null)
-                {
-                    resultCollectionPage =
-                        await resultCollectionPage.NextPageRequest.GetAsync(token ?? CancellationToken.None);
-
-                    await foreach (var result in GetItemsAsync(resultCollectionPage, returnedIds))
-                    {
-                        yield return result;
-                    }
-                }
+                yield return item;
             }
         }
     }

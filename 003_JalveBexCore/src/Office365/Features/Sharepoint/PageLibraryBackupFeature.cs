@@ -1,86 +1,80 @@
-using JalveBex.Core.DTO;
-using JalveBex.Core.Infrastructure.Exceptions;
-using JalveBex.Core.SelridorRestCommunication;
-using JalveBex.Core.SelridorRestCommunication.DTO;
-using JalveBex.Core.SelridorRestCommunication.DTO.Request;
-using JalveBex.Core.SelridorRestCommunication.DTO.Response;
-using JalveBex.Core.SelridorRestCommunication.Enum;
+using System.Text;
+using JalveBex.Core.Cloud.Models;
+using JalveBex.Core.Infrastructure.Diagnostics;
+using JalveBex.Core.Infrastructure.Extensions;
 using JalveBex.Core.Office365.DTO.SelridorRest;
 using JalveBex.Core.Office365.DTO.SharePoint;
 using JalveBex.Core.Office365.Enums;
-using JalveBex.Core.Office365.Providers.SharePointProvider;
+using JalveBex.Core.Office365.Infrastructure;
+using JalveBex.Core.Office365.Infrastructure.Extension;
+using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers.StageProviders;
-using JalveBex.Core.Office365.Providers.StorageProviders;
+using JalveBex.Core.Selridor.DTO;
+using JalveBex.Core.Selridor.DTO.Request;
+using JalveBex.Core.Selridor.DTO.Response;
+using JalveBex.Core.Services.Api;
+using JalveBex.Core.Tasks;
 using Microsoft.SharePoint.Client;
 using Serilog;
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Text;
-using System.Threading;
-using System.Threading.Tasks;
-using JalveBex.Core.Infrastructure.Extensions;
-using JalveBex.Core.Infrastructure.Diagnostics;
+using FileMetadataRequest = JalveBex.Core.Selridor.DTO.Request.FileMetadataRequest;
 using File = Microsoft.SharePoint.Client.File;
 
-namespace JalveBex.Core.Office365.Features.SharePoint
+namespace JalveBex.Core.Office365.Features.Sharepoint
 {
 	/// <summary>
 	/// Backs up one site's SitePages library. Each run reads every page, removes backup objects
 	/// whose pages are gone, then sends new or changed pages in batches through four steps:
-	/// register metadata, stage, store and confirm.
+	/// register metadata, stage and confirm.
 	/// </summary>
 	public sealed class PageLibraryBackupFeature : IAsyncDisposable
 	{
 		private const string ParentUniqueId = "ParentUniqueId";
 		private readonly FeatureHelper _featureHelper;
-		private readonly IPublicSelridorRestService _selridorRestService;
-		private readonly ISharePointProvider _sharePointProvider;
+		private readonly IPublicCloudRestService _selridorRestService;
+		private readonly SharePointContext _sharePointContext;
 
-		public PageLibraryBackupFeature(IPublicSelridorRestService selridorRestService, ISharePointProvider sharePointProvider, IStageProvider stageProvider, IStorageProvider storageProvider, FeatureHelper featureHelper)
+		public PageLibraryBackupFeature(SharePointContext sharePointContext, IPublicCloudRestService selridorRestService, IStageProvider stageProvider, FeatureHelper featureHelper)
 		{
 			_featureHelper = featureHelper;
 			_selridorRestService = selridorRestService;
-			_sharePointProvider = sharePointProvider;
+			_sharePointContext = sharePointContext;
 			StageProvider = stageProvider;
-			StorageProvider = storageProvider;
 		}
 
 		private IStageProvider StageProvider { get; }
-		private IStorageProvider StorageProvider { get; }
 
 		public ValueTask DisposeAsync()
 		{
 			return default;
 		}
 
-		internal async Task BackupPagesAsync(Microsoft.Graph.Site site, SharePointTaskDetails taskDetails, ProtectedObjectDetails restoredSharePointContainer)
+		internal async Task BackupPagesAsync(Microsoft.Graph.Site site, ISharePointCloudTask taskDetails, ProtectedObjectDetails restoredSharePointContainer)
 		{
 			try
 			{
-				var restoredContainer = await _featureHelper.RestoreContainerAsync(taskDetails, restoredSharePointContainer, "pagelibrary", FileType.SHAREPOINT_PAGE_DIRECTORY);
+				var restoredContainer = await _featureHelper.RestoreContainerAsync(taskDetails, restoredSharePointContainer, "pagelibrary", ProtectedObjectType.SHAREPOINT_PAGE_DIRECTORY);
 
 				if (restoredContainer.Deleted)
 				{
 					var patchRequest = new ProtectedObjectsPatchRequest { Deleted = false, ExternalSourceId = restoredContainer.ExternalSourceId };
 
-					restoredContainer = await _featureHelper.UpdateContainerAsync(taskDetails, restoredContainer.Guid, patchRequest);
+					restoredContainer = await _featureHelper.UpdateContainerAsync(taskDetails, restoredContainer.Guid, patchRequest, restoredContainer.Path);
 				}
 
 				await BackupSitePagesLibraryAsync(restoredContainer, site, taskDetails);
 			}
-			catch (SelridorTaskCanceledException)
-			{
-				throw;
-			}
 			catch (Exception ex)
 			{
+				if (TaskStateHandler.ShouldInterruptTask(ex))
+				{
+					throw;
+				}
+
 				_featureHelper.Logger.Error(ex, nameof(BackupPagesAsync));
 			}
 		}
 
-		private async Task<IEnumerable<ResultBackupPage>> BackupSitePagesLibraryAsync(ProtectedObjectDetails restoredContainer, Microsoft.Graph.Site site, SharePointTaskDetails taskDetails)
+		private async Task<IEnumerable<ResultBackupPage>> BackupSitePagesLibraryAsync(ProtectedObjectDetails restoredContainer, Microsoft.Graph.Site site, ISharePointCloudTask taskDetails)
 		{
 			var workingPagesItems = await GetSitePagesLibraryAsync(site.WebUrl, taskDetails.CancellationSource.Token);
 			var cloudPageSource = workingPagesItems
@@ -91,7 +85,7 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 
 			if (!taskDetails.Options.ForceFullBackup)
 			{
-				protectedPageItems = await GetSynchronizedContainersAsync(taskDetails, restoredContainer, FileType.SHAREPOINT_PAGE_FILE)
+				protectedPageItems = await _featureHelper.GetSynchronizedContainersAsync(restoredContainer, ProtectedObjectType.SHAREPOINT_PAGE_FILE, token: taskDetails.CancellationSource.Token)
 					.Where(c => !c.Deleted)
 					.ToListAsync();
 			}
@@ -113,18 +107,17 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 				.ToAsyncEnumerable()
 				.SelectAwait(async protectedPageItem =>
 				{
-					_featureHelper.PushDiagnosticData(taskDetails, progressCount: 1);
+					_featureHelper.SetProgress(taskDetails, totalObjects: 1);
 					if (!await RemovePageItemAsync(taskDetails, container: protectedPageItem))
 					{
-						_featureHelper.Logger.Information("{PageType} '{ExternalSourceId}', action '{Action}', status failed", FileType.SHAREPOINT_PAGE_FILE, protectedPageItem?.ExternalSourceId ?? "", Office365ChangeType.Delete);
+						_featureHelper.Logger.Information("{PageType} '{ExternalSourceId}', action '{Action}', status failed", ProtectedObjectType.SHAREPOINT_PAGE_FILE, protectedPageItem?.ExternalSourceId ?? "", Office365ChangeType.Delete);
 						return null;
 					}
 
-					_featureHelper.PushDiagnosticData(taskDetails,
-						backupCount: new Counter(count: 1),
-						backupDeltaCount: new DeltaCounter(count: 1));
+					_featureHelper.SetProgress(taskDetails,
+						diagnosticsCounter: new Counter(successfulObjects: 1));
 
-					_featureHelper.Logger.Information("{PageType} '{ExternalSourceId}', action '{Action}', status completed", FileType.SHAREPOINT_PAGE_FILE, protectedPageItem?.ExternalSourceId ?? "", Office365ChangeType.Delete);
+					_featureHelper.Logger.Information("{PageType} '{ExternalSourceId}', action '{Action}', status completed", ProtectedObjectType.SHAREPOINT_PAGE_FILE, protectedPageItem?.ExternalSourceId ?? "", Office365ChangeType.Delete);
 
 					return protectedPageItem;
 				})
@@ -171,17 +164,17 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 			return result;
 		}
 
-		public IAsyncEnumerable<ResultBackupPage> BackupPageItemsAsync(IEnumerable<DetailsBackupPage> sourcePageItems, SharePointTaskDetails taskDetails, ProtectedObjectDetails container)
+		public IAsyncEnumerable<ResultBackupPage> BackupPageItemsAsync(IEnumerable<DetailsBackupPage> sourcePageItems, ISharePointCloudTask taskDetails, ProtectedObjectDetails container)
 		{
 			// Pages move through the pipeline in batches of 25. Each batch finishes its delete,
-			// metadata, stage, store and confirm steps before the next batch starts.
+			// metadata, stage and confirm steps before the next batch starts.
 			return sourcePageItems
 				.Buffer(25)
 				.ToAsyncEnumerable()
 				.SelectMany(backupPages => ExecutePageFileOnFileSystem(backupPages.ToList(), taskDetails, container));
 		}
 
-		private async IAsyncEnumerable<ResultBackupPage> ExecutePageFileOnFileSystem(IReadOnlyCollection<DetailsBackupPage> executePageItems, SharePointTaskDetails taskDetails, ProtectedObjectDetails container)
+		private async IAsyncEnumerable<ResultBackupPage> ExecutePageFileOnFileSystem(IReadOnlyCollection<DetailsBackupPage> executePageItems, ISharePointCloudTask taskDetails, ProtectedObjectDetails container)
 		{
 			#region Delete files
 
@@ -198,14 +191,13 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 
 			await foreach (var result in deletePageItems)
 			{
-				_featureHelper.PushDiagnosticData(taskDetails, progressCount: 1);
+				_featureHelper.SetProgress(taskDetails, totalObjects: 1);
 				if (result.BackedUp)
 				{
-					_featureHelper.PushDiagnosticData(taskDetails,
-						backupCount: new Counter(count: 1),
-						backupDeltaCount: new DeltaCounter(count: 1));
+					_featureHelper.SetProgress(taskDetails,
+						diagnosticsCounter: new Counter(successfulObjects: 1));
 
-					_featureHelper.Logger.Information("{PageType} '{ExternalSourceId}', action '{Action}', status completed", FileType.SHAREPOINT_PAGE_FILE, result.Page.ExternalSourceId, ChangeType.DeleteObject);
+					_featureHelper.Logger.Information("{PageType} '{ExternalSourceId}', action '{Action}', status completed", ProtectedObjectType.SHAREPOINT_PAGE_FILE, result.Page.ExternalSourceId, ChangeType.DeleteObject);
 				}
 
 				yield return result;
@@ -216,40 +208,34 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 			#region Save files on file system
 
 			// The order matters. Each page must first get a metadata response, which supplies
-			// TempGuid and ProtectedObjectGuid. Staging uses that response, and confirmation uses
-			// the ids returned from storing.
+			// ProtectedObjectGuid and its version. Staging uses that response, and confirmation
+			// uses the staged result.
 			var details = await SendMetadataFiles(taskDetails, needDelete, container);
 
 			var stagesPageItems = await details.ToAsyncEnumerable()
 				.SelectAwait(async files => await SaveFilesToFileSystem(files, taskDetails))
 				.ToListAsync();
 
-
-			// Storing runs with CancellationToken.None, so objects already staged are always
-			// stored even after the task is cancelled.
-			var storePageItems = await StorageProvider.StoreObjectsAsync<StoreBackupPage>(stagesPageItems, CancellationToken.None).ToListAsync();
-			var confirmedPageItems = await SendConfirmationSavedFiles(taskDetails, storePageItems);
+			var confirmedPageItems = await SendConfirmationSavedFiles(taskDetails, stagesPageItems);
 
 			foreach (var result in confirmedPageItems)
 			{
-				_featureHelper.PushDiagnosticData(taskDetails, progressCount: 1);
+				_featureHelper.SetProgress(taskDetails, totalObjects: 1);
 				if (result.BackedUp)
 				{
-					_featureHelper.PushDiagnosticData(taskDetails,
-						backupCount: new Counter(count: 1),
-						backupDeltaCount: new DeltaCounter(count: 1));
+					_featureHelper.SetProgress(taskDetails,
+						diagnosticsCounter: new Counter(successfulObjects: 1));
 
 					_featureHelper.Logger.Information("{PageType} '{ExternalSourceId}', action '{Action}', status completed",
-						FileType.SHAREPOINT_PAGE_FILE,
+						ProtectedObjectType.SHAREPOINT_PAGE_FILE,
 						result.Page.ExternalSourceId,
 						ChangeType.Add);
 				}
 				else
 				{
 
-					// A page that is not backed up counts only in the fourth Counter argument, and
-					// its delta count is left unchanged.
-					_featureHelper.PushDiagnosticData(taskDetails, backupCount: new Counter(null, null, null, 1));
+					// A page that is not backed up counts only in the fourth Counter argument.
+					_featureHelper.SetProgress(taskDetails, diagnosticsCounter: new Counter(null, null, null, 1));
 				}
 
 				yield return result;
@@ -258,57 +244,40 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 			#endregion
 		}
 
-		private async Task<List<ResultBackupPage>> SendConfirmationSavedFiles(SharePointTaskDetails taskDetails, IEnumerable<StoreBackupPage> resultSavedPages)
+		private async Task<List<ResultBackupPage>> SendConfirmationSavedFiles(ISharePointCloudTask taskDetails, IReadOnlyCollection<StageBackupPage> resultSavedPages)
 		{
 			try
 			{
 
-				// Pages with a TempGuid are reported to the service for confirmation. Pages
-				// without one go straight into the result unconfirmed. A backed-up page with a
-				// null TempGuid still gets a null key, so it also skips confirmation.
-				var itemGroups = resultSavedPages.Select(backupPage => !string.IsNullOrEmpty(backupPage.TempGuid) || backupPage.BackedUp
-					? new { Key = backupPage.TempGuid, Value = backupPage }
-					: new { Key = (string)null, Value = backupPage }).ToLookup(k => k.Key != null);
+				// Pages with a version are reported to the service for confirmation, staged or
+				// not. Pages without one go straight into the result unconfirmed.
+				var resultSavedPageItemsToConfirmation = resultSavedPages.Where(backupPage => !string.IsNullOrEmpty(backupPage.VersionGuid)).ToList();
 
-				var resultBackupPageItems = itemGroups[false].Select(item => new ResultBackupPage(item.Value.Page, item.Value.Action, item.Value.BackedUp, item.Value.TempGuid)).ToList();
-				var resultSavedPageItemsToConfirmation = itemGroups[true].Select(s => s.Value).ToList();
+				var notFound = resultSavedPageItemsToConfirmation.Count == 0
+					? new List<string>()
+					: await _selridorRestService.SendConfirmationSavedFilesToFileSystemAsync(
+						resultSavedPageItemsToConfirmation.Select(c => c.ToConfirmationSaveFileRequest()).ToList(), taskDetails.CancellationSource.Token);
 
-				var dataLocations = resultSavedPageItemsToConfirmation.Select(c =>
-					new ConfirmationSaveFileRequest
-					{
-						IsSuccess = c.BackedUp,
-						ProtectedObjectGuid = c.Guid,
-						ProtectedObjectVersionGuid = c.VersionGuid,
-						ProtectedObjectTempGuid = c.TempGuid,
-						IsNewFile = c.IsNewFile,
-						FileSize = c.Page.FileSize
-					}).ToList();
-
-				await _selridorRestService.SendConfirmationSavedFilesToFileSystemAsync(dataLocations, taskDetails.CancellationSource.Token);
-
-				var finishedPageItems = resultSavedPageItemsToConfirmation
-					.Select(s => new ResultBackupPage(s.Page, s.Action, s.BackedUp, s.TempGuid))
+				return resultSavedPages
+					.Select(s => new ResultBackupPage(s.Page, s.Action, s.BackedUp && !notFound.Contains(s.VersionGuid), s.Size, s.Skipped))
 					.ToList();
-
-				// Unconfirmed pages come first in the result, then the confirmed ones. The input
-				// order is not kept.
-				return resultBackupPageItems.Concat(finishedPageItems).ToList();
-			}
-			catch (SelridorTaskCanceledException)
-			{
-				throw;
 			}
 			catch (Exception exception)
 			{
+				if (TaskStateHandler.ShouldInterruptTask(exception))
+				{
+					throw;
+				}
+
 				_featureHelper.Logger.Error(exception, "{FeatureName} --- {MethodName} has thrown an exception", nameof(PageLibraryBackupFeature), nameof(SendConfirmationSavedFiles));
 
 				// If confirmation fails, every page in the batch is reported as not backed up,
 				// including pages that were stored.
-				return resultSavedPages.Select(s => new ResultBackupPage(s.Page, s.Action, false, s.TempGuid)).ToList();
+				return resultSavedPages.Select(s => new ResultBackupPage(s.Page, s.Action, false, s.Size)).ToList();
 			}
 		}
 
-		private async Task<List<DetailsBackupPageItem>> SendMetadataFiles(SharePointTaskDetails taskDetails, IReadOnlyCollection<DetailsBackupPage> decoratedPageItems, ProtectedObjectDetails container)
+		private async Task<List<DetailsBackupPageItem>> SendMetadataFiles(ISharePointCloudTask taskDetails, IReadOnlyCollection<DetailsBackupPage> decoratedPageItems, ProtectedObjectDetails container)
 		{
 			try
 			{
@@ -328,7 +297,7 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 					.Select(s =>
 					{
 						_featureHelper.Logger.Warning("Skip send metadata for duplicate {item}", s.Page.ExternalSourceId);
-						return new DetailsBackupPageItem(s.Page, s.Action, null, new FileMetadataResponse { IsValid = false });
+						return new DetailsBackupPageItem(s.Page, s.Action, null, NotValid(s.Page.ExternalSourceId));
 					}).ToList();
 
 				var filtered = duplicateItems.Select(s => s.Item).ToList();
@@ -339,7 +308,7 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 						item.Page.ExternalSourceId,
 						item.Page.FileName,
 						container.Guid,
-						FileType.SHAREPOINT_PAGE_FILE,
+						ProtectedObjectType.SHAREPOINT_PAGE_FILE,
 						string.Empty,
 						new DateTimeOffset(item.Page.LastModifiedDateTime.Value).ToUnixTimeMilliseconds(),
 						metadata: CreateMetadata(item.Page)))
@@ -355,37 +324,47 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 
 				return results;
 			}
-			catch (SelridorTaskCanceledException)
-			{
-				throw;
-			}
 			catch (Exception ex)
 			{
+				if (TaskStateHandler.ShouldInterruptTask(ex))
+				{
+					throw;
+				}
+
 				_featureHelper.Logger.Error(ex, "{FeatureName} --- {MethodName} has thrown an exception", nameof(PageLibraryBackupFeature), nameof(SendMetadataFiles));
 
 				return decoratedPageItems
-					.Select(s => new DetailsBackupPageItem(s.Page, s.Action, null, new FileMetadataResponse { IsValid = false }))
+					.Select(s => new DetailsBackupPageItem(s.Page, s.Action, null, NotValid(s.Page.ExternalSourceId)))
 					.ToList();
 			}
+
+			static FileMetadataResponse NotValid(string externalSourceId) => new()
+			{
+				IsValid = false,
+				ExternalSourceId = externalSourceId,
+				ProtectedObjectGuid = string.Empty,
+				ProtectedObjectVersionGuid = string.Empty
+			};
 		}
 
-		private async Task<StageBackupPage> SaveFilesToFileSystem(DetailsBackupPageItem decoratedPageItem, SharePointTaskDetails taskDetails)
+		private async Task<StageBackupPage> SaveFilesToFileSystem(DetailsBackupPageItem decoratedPageItem, ISharePointCloudTask taskDetails)
 		{
+			var metadata = decoratedPageItem.MetadataResponse;
 			try
 			{
 				// Without a valid metadata response there is nowhere to stage the content, so the
 				// page is reported as not staged.
-				if (decoratedPageItem.MetadataResponse == null ||
-					!decoratedPageItem.MetadataResponse.IsValid)
+				if (metadata == null ||
+					!metadata.IsValid)
 				{
-					return new StageBackupPage(decoratedPageItem.Page, decoratedPageItem.Action, false, null);
+					return new StageBackupPage(decoratedPageItem.Page, decoratedPageItem.Action, false, null, null, null, 0);
 				}
 
 				// Empty content is only logged. The page is still staged as a zero-length file.
 				if (string.IsNullOrEmpty(decoratedPageItem.Page.WikiField) && string.IsNullOrEmpty(decoratedPageItem.Page.CanvasContent1))
 				{
 					_featureHelper.Logger.Information("{PageType} '{ExternalSourceId}', action '{Action}', status content_empty",
-						FileType.SHAREPOINT_PAGE_FILE,
+						ProtectedObjectType.SHAREPOINT_PAGE_FILE,
 						decoratedPageItem.Page.ExternalSourceId,
 						Office365ChangeType.None);
 				}
@@ -414,21 +393,21 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 					// Set before saving, because the confirmation request later reads FileSize
 					// from the page.
 					decoratedPageItem.Page.FileSize = pageStream.Length;
-					await StageProvider.SaveAsync(fileStream, decoratedPageItem.MetadataResponse, cancellationToken: taskDetails.CancellationSource.Token);
-					_featureHelper.PushDiagnosticData(taskDetails,
-						backupDeltaCount: new DeltaCounter(sizeInBytes: fileStream.Length));
+					await StageProvider.SaveAsync(fileStream, metadata, taskDetails.CancellationSource.Token);
+					_featureHelper.SetProgress(taskDetails, fileStream.Length);
 				}
 
-				return new StageBackupPage(decoratedPageItem.Page, decoratedPageItem.Action, true, decoratedPageItem.MetadataResponse?.TempGuid, decoratedPageItem.MetadataResponse?.ProtectedObjectGuid);
+				return new StageBackupPage(decoratedPageItem.Page, decoratedPageItem.Action, true, metadata.ProtectedObjectGuid, metadata.ProtectedObjectVersionGuid,
+					StageProvider.GetStageFilename(metadata.ProtectedObjectGuid, metadata.ProtectedObjectVersionGuid), pageStream.Length);
 			}
 			catch (InvalidFileSizeException)
 			{
-				_featureHelper.Logger.Error("Files size don't match. File details: Name={FileName}.aspx, TempGuid={TempGuid}, Id={ExternalSourceId}",
+				_featureHelper.Logger.Error("Files size don't match. File details: Name={FileName}.aspx, Guid={Guid}, Id={ExternalSourceId}",
 					decoratedPageItem.Page.FileName,
-					decoratedPageItem.MetadataResponse?.TempGuid,
+					metadata?.ProtectedObjectGuid,
 					decoratedPageItem.Page.ExternalSourceId);
 
-				return new StageBackupPage(decoratedPageItem.Page, decoratedPageItem.Action, false, decoratedPageItem.MetadataResponse?.TempGuid, decoratedPageItem.MetadataResponse?.ProtectedObjectGuid);
+				return new StageBackupPage(decoratedPageItem.Page, decoratedPageItem.Action, false, metadata?.ProtectedObjectGuid, metadata?.ProtectedObjectVersionGuid, null, 0);
 			}
 			catch (DeviceOutOfSpaceException)
 			{
@@ -436,32 +415,37 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 			}
 			catch (Exception ex)
 			{
+				if (TaskStateHandler.ShouldInterruptTask(ex))
+				{
+					throw;
+				}
+
 				_featureHelper.ErrorHandler.SetError(decoratedPageItem.Page.UniqueId.ToString(), ex);
 				_featureHelper.Logger.Error(ex, "{FeatureName} --- {MethodName} has thrown an exception", nameof(PageLibraryBackupFeature), nameof(SaveFilesToFileSystem));
 
-				return new StageBackupPage(decoratedPageItem.Page, decoratedPageItem.Action, false, decoratedPageItem.MetadataResponse?.TempGuid, decoratedPageItem.MetadataResponse?.ProtectedObjectGuid);
+				return new StageBackupPage(decoratedPageItem.Page, decoratedPageItem.Action, false, metadata?.ProtectedObjectGuid, metadata?.ProtectedObjectVersionGuid, null, 0);
 			}
 		}
 
-		private async Task<ResultBackupPage> DeletePageItemAsync(SharePointTaskDetails taskDetails, DetailsBackupPage detailsBackupPage)
+		private async Task<ResultBackupPage> DeletePageItemAsync(ISharePointCloudTask taskDetails, DetailsBackupPage detailsBackupPage)
 		{
 			try
 			{
 				var removePageItemAsync = await RemovePageItemAsync(taskDetails, null, detailsBackupPage.Page);
-				return new ResultBackupPage(detailsBackupPage.Page, detailsBackupPage.Action, removePageItemAsync);
-			}
-			catch (SelridorTaskCanceledException)
-			{
-				throw;
+				return new ResultBackupPage(detailsBackupPage.Page, detailsBackupPage.Action, removePageItemAsync, 0);
 			}
 			catch (Exception ex)
 			{
+				if (TaskStateHandler.ShouldInterruptTask(ex))
+				{
+					throw;
+				}
 
 				_featureHelper.ErrorHandler.SetError(detailsBackupPage.Page.UniqueId.ToString(), ex);
 				_featureHelper.Logger.Error(ex, "{FeatureName} --- {MethodName} has thrown an exception", nameof(PageLibraryBackupFeature), nameof(DeletePageItemAsync));
 
 
-				return new ResultBackupPage(detailsBackupPage.Page, detailsBackupPage.Action, false);
+				return new ResultBackupPage(detailsBackupPage.Page, detailsBackupPage.Action, false, 0);
 			}
 		}
 
@@ -469,7 +453,7 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 		/// When both are given, the container's ExternalSourceId is used. Any failure other than
 		/// cancellation is logged and returns false.
 		/// </summary>
-		private async Task<bool> RemovePageItemAsync(SharePointTaskDetails taskDetails, ProtectedObjectDetails container, SitePage item = null)
+		private async Task<bool> RemovePageItemAsync(ISharePointCloudTask taskDetails, ProtectedObjectDetails container, SitePage item = null)
 		{
 			var externalSourceId = container?.ExternalSourceId ?? item?.ExternalSourceId;
 
@@ -478,12 +462,13 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 				await _selridorRestService.DeleteProtectedObjectByExternalIdAsync(externalSourceId, taskDetails.CancellationSource.Token);
 				return true;
 			}
-			catch (SelridorTaskCanceledException)
-			{
-				throw;
-			}
 			catch (Exception ex)
 			{
+				if (TaskStateHandler.ShouldInterruptTask(ex))
+				{
+					throw;
+				}
+
 				_featureHelper.Logger.Warning(ex, "Can't delete object with externalId '{id}'", externalSourceId);
 				return false;
 			}
@@ -504,29 +489,26 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 			};
 		}
 
-		private IAsyncEnumerable<ProtectedObjectDetails> GetSynchronizedContainersAsync(SharePointTaskDetails taskDetails, ProtectedObjectDetails parent, FileType fileType)
-		{
-			var request = new ProtectedObjectUserSearchRequest
-			{
-				Parent = new NameAndGuidListRecord { Guid = parent.Guid, Name = parent.Name },
-				Recursive = true,
-				Types = new List<FileType> { fileType }
-			};
-
-			// Stored objects are fetched in pages of 25. Recursive matches everything under the
-			// container, not just its direct children.
-			var result = _selridorRestService.GetAllProtectedObjectsAsync(request, batchSize: 25, cancellationToken: taskDetails.CancellationSource.Token);
-			return result;
-		}
-
 		private async Task<List<SitePage>> GetSitePagesLibraryAsync(string siteUrl, CancellationToken token = default)
 		{
-			var context = _sharePointProvider.GetClientContextForSite(siteUrl);
+			var context = _sharePointContext.ClientContext;
 
 			// Loads every item of the SitePages list in one query.
 			ListItemCollection items = context.Web.GetList($"{siteUrl}/SitePages").GetItems(CamlQuery.CreateAllItemsQuery());
 
 			context.Load(items);
+			await context.ExecuteQueryAsync();
+
+			// The content type, file and versions of each item, and its display name, are loaded
+			// in one more query.
+			foreach (var listItem in items)
+			{
+				context.Load(listItem, i => i.DisplayName);
+				context.Load(listItem.ContentType);
+				context.Load(listItem.File);
+				context.Load(listItem.Versions);
+			}
+
 			await context.ExecuteQueryAsync();
 
 			var uniqueHashSet = new HashSet<string>();
@@ -546,12 +528,12 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 						return await CreateSitePageAsync(context, listItem);
 					}
 
-					if (!listItem.File.ServerObjectIsNull() && listItem.File.Exists)
+					if (listItem.File.ServerObjectIsNull == false && listItem.File.Exists)
 					{
 						return await CreateSitePageAsync(context, listItem);
 					}
 
-					_featureHelper.Logger.Information("{PageType} '{ExternalSourceId}', action '{Action}', status completed", FileType.SHAREPOINT_PAGE_FILE, listItem["UniqueId"]?.ToString() ?? "", Office365ChangeType.Ignore);
+					_featureHelper.Logger.Information("{PageType} '{ExternalSourceId}', action '{Action}', status completed", ProtectedObjectType.SHAREPOINT_PAGE_FILE, listItem["UniqueId"]?.ToString() ?? "", Office365ChangeType.Ignore);
 					return new SitePage { PageLayoutType = "Undefined" };
 				})
 				.Where(w =>
@@ -595,7 +577,7 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 			};
 
 			// Without a backing file the page has no Url, FileName or LastModifiedDateTime.
-			if (listItem.File.ServerObjectIsNull())
+			if (listItem.File.ServerObjectIsNull != false)
 			{
 				return page;
 			}
@@ -634,7 +616,7 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 			File file = context.Web.GetFileByServerRelativeUrl(serverRelativeUrl);
 
 			// The Web object is loaded in the same round trip if it has not been loaded yet.
-			if (context.Web.ServerObjectIsNull())
+			if (context.Web.ServerObjectIsNull == null)
 			{
 				context.Load(context.Web);
 			}
@@ -659,7 +641,7 @@ namespace JalveBex.Core.Office365.Features.SharePoint
 
 			try
 			{
-				ClientContext context = _sharePointProvider.GetClientContextForSite(siteUrl);
+				ClientContext context = _sharePointContext.ClientContext;
 				File file = context.Web.GetFileByServerRelativeUrl(serverRelativeUrl);
 				ClientResult<Stream> stream = file.OpenBinaryStream();
 

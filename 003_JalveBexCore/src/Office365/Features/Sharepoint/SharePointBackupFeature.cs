@@ -20,6 +20,8 @@ using Microsoft.Graph;
 using Serilog;
 using JalveBex.Core.Office365.DTO.Exchange.Enum;
 using JalveBex.Core.Office365.Providers.StageProviders;
+using Configuration = JalveBex.Core.DTO.Configuration;
+using Site = Microsoft.Graph.Site;
 
 namespace JalveBex.Core.Office365.Features.Sharepoint;
 
@@ -29,11 +31,11 @@ namespace JalveBex.Core.Office365.Features.Sharepoint;
 public sealed class SharePointBackupFeatureMetadata : FeatureMetadata, IBackupTask
 {
     public SharePointBackupFeatureMetadata() : base(new FeatureName("SHAREPOINT BACKUP"), "sharepoint", true,
-        [
+        (
             new CustomParameterKeyRequestBuilder()
                 .SetForceFullBackup()
                 .Build()
-        ].ToImmutableArray())
+        ).ToImmutableArray())
     {
     }
 }
@@ -43,7 +45,7 @@ public sealed class SharePointBackupFeatureMetadata : FeatureMetadata, IBackupTa
 /// into one protected-object container.
 /// </summary>
 [Feature(FeatureType = typeof(SharePointBackupFeatureMetadata), ServiceType = typeof(Office365Service))]
-public sealed class SharePointBackupFeature : IFeature<ICloudTask>, IBackupTask
+public sealed class SharePointBackupFeature : IFeature, IFeature<ICloudTask>, IBackupTask
 {
     private readonly DocumentLibraryFeatureHelper.Factory _documentLibraryFeatureHelperFactory;
     private readonly DriveItemProvider.Factory _driveItemProviderFactory;
@@ -176,8 +178,8 @@ public sealed class SharePointBackupFeature : IFeature<ICloudTask>, IBackupTask
         ArgumentException.ThrowIfNullOrWhiteSpace(task.FeatureContainerGuid);
 
         var backedupContainer =
-            await cloudRestService.GetProtectedObjectWithPathAsync(task.FeatureContainerGuid,
-                token: task.CancellationSource.Token);
+            await cloudRestService.GetProtectedObjectWithPathAsync(task.FeatureContainerGuid, null,
+                task.CancellationSource.Token);
         return backedupContainer ?? throw new InvalidOperationException(
             $"Can't get protected object with path with id '{task.FeatureContainerGuid}'");
     }

@@ -2,6 +2,7 @@ using JalveBex.Core.Infrastructure.Extensions;
 using JalveBex.Core.Office365.Infrastructure.Exceptions;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using Microsoft.Graph;
+using Serilog;
 using Newtonsoft.Json;
 using System.Net;
 

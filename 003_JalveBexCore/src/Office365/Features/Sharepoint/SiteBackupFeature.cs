@@ -1,14 +1,15 @@
-using System;
-using System.Threading.Tasks;
-using JalveBex.Core.Enums;
-using JalveBex.Core.SelridorRestComunication;
-using JalveBex.Core.SelridorRestComunication.DTO.Request.SharePoint;
-using JalveBex.Core.Office365.DTO.SharePoint;
+using JalveBex.Core.Office365.Infrastructure;
+using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers.SharePointProvider;
+using JalveBex.Core.Office365.Providers.StageProviders;
+using JalveBex.Core.Selridor.DTO;
+using JalveBex.Core.Selridor.DTO.Request.SharePoint;
+using JalveBex.Core.Services.Api;
+using JalveBex.Core.Tasks;
 using Microsoft.Graph;
 using Newtonsoft.Json;
 
-namespace JalveBex.Core.Office365.Features.SharePoint
+namespace JalveBex.Core.Office365.Features.Sharepoint
 {
     /// <summary>
     /// Collects site metadata and sends it to the REST service. It holds nothing that needs
@@ -17,10 +18,16 @@ namespace JalveBex.Core.Office365.Features.SharePoint
     public class SiteBackupFeature : IAsyncDisposable
     {
         private readonly FeatureHelper _featureHelper;
+        private readonly IPublicCloudRestService _cloudRestService;
+        private readonly ISharePointProvider _sharePointProvider;
 
-        public SiteBackupFeature(FeatureHelper featureHelper)
+        public SiteBackupFeature(SharePointContext sharePointContext, GraphServiceClient graphClient,
+            IPublicCloudRestService cloudRestService, ISharePointProvider sharePointProvider, FeatureHelper featureHelper,
+            IStageProvider stageProvider)
         {
             _featureHelper = featureHelper;
+            _cloudRestService = cloudRestService;
+            _sharePointProvider = sharePointProvider;
         }
 
         public ValueTask DisposeAsync()
@@ -32,24 +39,29 @@ namespace JalveBex.Core.Office365.Features.SharePoint
         /// Failures are recorded against the site GUID and logged, not thrown, so one failing site
         /// does not stop the caller.
         /// </summary>
-        public async Task BackupSiteAsync(Site site, ISharePointProvider provider, SharePointTaskDetails taskDetails, IPublicSelridorRestService restService)
+        public async Task BackupSiteAsync(ProtectedObjectDetails restoredContainer, Site site, ISharePointCloudTask task)
         {
             try
             {
-                var details = await provider.GetSiteMetadataAsync(site, taskDetails.CancellationSource.Token);
+                var details = await _sharePointProvider.GetSiteMetadataAsync(site, task.CancellationSource.Token);
 
                 // Navigation is fetched only for non-personal sites; personal sites are sent with
                 // Navigation left unset.
                 if (!details.IsPersonal)
                 {
-                    details.Navigation = await provider.GetNavigationItemsAsync(site.WebUrl);
+                    details.Navigation = await _sharePointProvider.GetNavigationItemsAsync(site.WebUrl);
                 }
 
-                await SendSiteMetadataAsync(taskDetails, restService, details);
+                await SendSiteMetadataAsync(task, _cloudRestService, details);
             }
             catch (Exception ex)
             {
-                _featureHelper.ErrorHandler.SetError(taskDetails.SiteGuid, ex);
+                if (TaskStateHandler.ShouldInterruptTask(ex))
+                {
+                    throw;
+                }
+
+                _featureHelper.ErrorHandler.SetError(task.SiteGuid, ex);
                 _featureHelper.Logger.Error(ex, nameof(BackupSiteAsync));
             }
         }
@@ -57,13 +69,16 @@ namespace JalveBex.Core.Office365.Features.SharePoint
         /// <summary>
         /// Metadata is sent as compact JSON in a single string field.
         /// </summary>
-        private static async Task SendSiteMetadataAsync(SharePointTaskDetails task, IPublicSelridorRestService selridorRestService, SelridorRestComunication.DTO.SharePointSiteDetails details)
+        private static async Task SendSiteMetadataAsync(ISharePointCloudTask task, IPublicCloudRestService cloudRestService, SiteMetadata details)
         {
-            await selridorRestService.AddSharePointSiteAsync(new SiteSharePointRequest
+            if (!await cloudRestService.TryAddSiteAsync(new SiteSharePointRequest
             {
                 Guid = task.SiteGuid,
                 SiteMetadata = JsonConvert.SerializeObject(details, Formatting.None)
-            }, task.CancellationSource.Token);
+            }, task.CancellationSource.Token))
+            {
+                throw new InvalidOperationException($"The metadata of site '{task.SiteGuid}' was not taken");
+            }
         }
     }
 }

@@ -19,10 +19,25 @@ namespace JalveBex.Core.Office365.Providers.SharePointProvider
 	public interface ISharePointProvider : IAsyncDisposable
 	{
 		/// <summary>
-		/// Get lists in the root site
+		/// Get the lists of the site, each with its rows
 		/// </summary>
 		/// <returns>list</returns>
 		Task<List<ListDefinition>> GetListsAsync(string siteUrl);
+
+		/// <summary>
+		/// Gets the metadata of a site: its Graph description and the settings of its web
+		/// </summary>
+		/// <param name="site">The site, as Microsoft Graph gives it</param>
+		/// <param name="token">The cancellation token which cancels pending asynchronous calls.</param>
+		/// <returns>The site metadata; navigation is not set</returns>
+		Task<SiteMetadata> GetSiteMetadataAsync(Microsoft.Graph.Site site, CancellationToken token);
+
+		/// <summary>
+		/// Gets the quick launch and the top navigation bar of a site, with their children
+		/// </summary>
+		/// <param name="siteUrl">Url site</param>
+		/// <returns>The navigation of the site</returns>
+		Task<NavigationMetadata> GetNavigationItemsAsync(string siteUrl);
 
 
 		/// <summary>

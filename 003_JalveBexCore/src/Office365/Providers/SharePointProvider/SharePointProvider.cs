@@ -103,7 +103,82 @@ namespace JalveBex.Core.Office365.Providers.SharePointProvider
             context.Load(lists);
             await context.ExecuteQueryRetryAsync(RetryCount);
 
-            return lists.Select(ToListDefinition).ToList();
+            // The rows of every list are read in one more request.
+            var rows = lists.Select(list => (List: list, Items: list.GetItems(CamlQuery.CreateAllItemsQuery()))).ToList();
+            rows.ForEach(row => context.Load(row.Items));
+            await context.ExecuteQueryRetryAsync(RetryCount);
+
+            return rows.Select(row =>
+            {
+                var definition = ToListDefinition(row.List);
+                definition.ItemsRow = row.Items.Select(item => ToListItemsRow(siteUrl, item)).ToList();
+                return definition;
+            }).ToList();
+        }
+
+        public async Task<SiteMetadata> GetSiteMetadataAsync(GraphSite site, CancellationToken token)
+        {
+            ArgumentNullException.ThrowIfNull(site);
+            Logger.DebugWithSource("Site: {SiteUrl}", nameof(SharePointProvider), nameof(GetSiteMetadataAsync), site.WebUrl);
+
+            using var context = CreateClientContext(site.WebUrl);
+            var web = context.Web;
+            var owner = context.Site.Owner;
+            context.Load(web, w => w.Description, w => w.WebTemplate, w => w.Language, w => w.SiteLogoUrl,
+                w => w.ServerRelativeUrl, w => w.RootFolder.WelcomePage, w => w.AllProperties);
+            context.Load(context.Site, s => s.ShareByEmailEnabled, s => s.Classification);
+            context.Load(owner);
+            await context.ExecuteQueryRetryAsync(RetryCount);
+
+            var properties = web.AllProperties.FieldValues;
+            return new SiteMetadata
+            {
+                DisplayName = FirstNonEmpty(site.DisplayName, site.Name, site.WebUrl),
+                SiteId = site.Id,
+                CreatedDateTime = site.CreatedDateTime?.UtcDateTime ?? default,
+                LastModifiedDateTime = site.LastModifiedDateTime?.UtcDateTime ?? default,
+                Description = web.Description,
+                WebTemplate = web.WebTemplate,
+                Language = web.Language,
+                WebUrl = site.WebUrl,
+                ServerRelativeUrl = web.ServerRelativeUrl,
+                SiteLogoUrl = web.SiteLogoUrl,
+                WelcomePage = web.RootFolder.WelcomePage,
+                ShareByEmailEnabled = context.Site.ShareByEmailEnabled,
+                Classification = context.Site.Classification,
+                IsPublic = properties.TryGetValue("GroupType", out var groupType) && "Public".Equals(groupType?.ToString(), StringComparison.OrdinalIgnoreCase),
+                Alias = properties.TryGetValue("GroupAlias", out var alias) ? alias?.ToString() : null,
+                Owner = owner.ServerObjectIsNull == true ? null : new Selridor.DTO.SiteUserMetadata
+                {
+                    DisplayName = owner.Title,
+                    Email = owner.Email,
+                    Title = owner.Title,
+                    UserPrincipalName = owner.UserPrincipalName,
+                    LoginName = owner.LoginName,
+                    PrincipalType = owner.PrincipalType,
+                    IsSiteAdmin = owner.IsSiteAdmin
+                },
+                IsPersonal = IsPersonalSite(site)
+            };
+        }
+
+        public async Task<NavigationMetadata> GetNavigationItemsAsync(string siteUrl)
+        {
+            ArgumentException.ThrowIfNullOrWhiteSpace(siteUrl);
+
+            using var context = CreateClientContext(siteUrl);
+            var navigation = context.Web.Navigation;
+            context.Load(navigation, n => n.UseShared);
+            context.Load(navigation.QuickLaunch);
+            context.Load(navigation.TopNavigationBar);
+            await context.ExecuteQueryRetryAsync(RetryCount);
+
+            return new NavigationMetadata
+            {
+                UseShared = navigation.UseShared,
+                QuickLaunch = await GetNavigationNodesAsync(context, navigation.QuickLaunch),
+                TopNavigationBar = await GetNavigationNodesAsync(context, navigation.TopNavigationBar)
+            };
         }
 
         /// <summary>
@@ -1072,6 +1147,51 @@ namespace JalveBex.Core.Office365.Providers.SharePointProvider
             ShowInSiteNavigation = list.OnQuickLaunch,
             LastModifiedDateTime = new DateTimeOffset(DateTime.SpecifyKind(list.LastItemModifiedDate, DateTimeKind.Utc))
         };
+
+        private static ListItemsRow ToListItemsRow(string siteUrl, SPListItem item)
+        {
+            var fields = item.FieldValues;
+            return new ListItemsRow
+            {
+                Id = item.Id,
+                ItemUniqueId = fields.TryGetValue("UniqueId", out var uniqueId) ? uniqueId?.ToString() : null,
+                SiteUrl = siteUrl,
+                LastModifiedDateTime = fields.TryGetValue("Modified", out var modified) && DateTimeOffset.TryParse(modified?.ToString(), out var time) ? time : null,
+                Columns = fields
+            };
+        }
+
+        /// <summary>The nodes of a navigation collection, their children below them, one request per level.</summary>
+        private static async Task<List<NavigationNodeMetadata>> GetNavigationNodesAsync(ClientContext context, NavigationNodeCollection nodes)
+        {
+            if (nodes.Count == 0)
+            {
+                return new List<NavigationNodeMetadata>();
+            }
+
+            foreach (var node in nodes)
+            {
+                context.Load(node.Children);
+            }
+
+            await context.ExecuteQueryRetryAsync(RetryCount);
+
+            var result = new List<NavigationNodeMetadata>();
+            foreach (var node in nodes)
+            {
+                result.Add(new NavigationNodeMetadata
+                {
+                    Id = node.Id,
+                    Title = node.Title,
+                    Url = node.Url,
+                    IsExternal = node.IsExternal,
+                    IsVisible = node.IsVisible,
+                    Children = await GetNavigationNodesAsync(context, node.Children)
+                });
+            }
+
+            return result;
+        }
 
         /// <summary>Null when the list has no item with that id.</summary>
         private static async Task<SPListItem> GetListItemIfExistAsync(ClientContext context, SPList list, int itemId)
