@@ -150,6 +150,7 @@ public sealed partial class Api
         }
 
         FillService(task.Str("guid"), settings);
+        settings["featureContainerGuid"] ??= FeatureContainerGuid(settings);
 
         if (settings["optionalProperties"] is not JsonArray { Count: > 0 }
             && _s.OptionalProperties.TryGetValue(EntityKey(task), out var stored))
@@ -159,6 +160,30 @@ public sealed partial class Api
 
         settings["optionalProperties"] ??= new JsonArray();
         return task;
+    }
+
+    /// <summary>
+    /// The feature container the server gives a task: the "office365" container of the task's
+    /// protected entity (user, site, teams or group), under which the features keep theirs; made
+    /// with the first task that needs it. None for a task without an entity.
+    /// </summary>
+    private string FeatureContainerGuid(JsonObject settings)
+    {
+        var entity = settings.Get("user").Str("guid") ?? settings.Get("site").Str("guid")
+                     ?? settings.Get("teams").Str("guid") ?? settings.Get("group").Str("guid");
+        if (entity == null)
+        {
+            return null;
+        }
+
+        var container = FindLive(entity, null, "office365", "DIRECTORY", container: true);
+        if (container == null)
+        {
+            container = NewObject(entity, null, "office365", null, null, "DIRECTORY", container: true, null, null);
+            NewVersion(container, null).Stored = true;
+        }
+
+        return container.Guid;
     }
 
     private static bool IsPlaceholder(string v) =>

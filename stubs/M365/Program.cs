@@ -66,6 +66,7 @@ app.MapTokens(store, tokens);
 app.MapGraph(store, tokens);
 app.MapEws(store, tokens);
 app.MapDriveDownloads(store);
+app.MapUploadSessions(store);
 // SharePoint CSOM (SharePointClientEndpoints.cs), answering from the tenant through SharePointClientStore.cs.
 app.MapSharePointClient(new SharePointClientStore(store));
 

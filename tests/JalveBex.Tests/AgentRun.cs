@@ -22,6 +22,8 @@ public sealed class AgentRun : IDisposable
     public const string ClientId = "8d3c2f4e-6b1a-4f5d-9c7e-2a1b3c4d5e6f";
     public const string ClientSecret = "sample-secret-Jx8~Qw2";
 
+    private readonly int _port;
+
     private Process? _agent;
 
     /// <summary>
@@ -38,12 +40,12 @@ public sealed class AgentRun : IDisposable
             WaitForPort(443);
         }
 
-        var port = FreePort();
+        _port = FreePort();
         File.WriteAllText(Path.Combine(WorkDirectory, "tasks.json"), tasksJson);
         File.WriteAllText(Path.Combine(WorkDirectory, "jalvebex.properties"),
-            $"jalvebex.server.address=localhost:{port}\njalvebex.logs.level=DEBUG\njalvebex.logs.path={WorkDirectory}/logs\n");
-        Start(Built("stubs/CloudServer", "CloudServer.dll"), $"--port {port} --tasks tasks.json --record record.jsonl --quiet");
-        WaitForPort(port);
+            $"jalvebex.server.address=localhost:{_port}\njalvebex.logs.level=DEBUG\njalvebex.logs.path={WorkDirectory}/logs\n");
+        Start(Built("stubs/CloudServer", "CloudServer.dll"), $"--port {_port} --tasks tasks.json --record record.jsonl --quiet");
+        WaitForPort(_port);
     }
 
     public string WorkDirectory { get; }
@@ -82,6 +84,40 @@ public sealed class AgentRun : IDisposable
         }
 
         throw new TimeoutException($"The agent did not get there in {timeout}; record:\n{string.Join('\n', Records())}");
+    }
+
+    /// <summary>
+    /// A USER task of the feature for a user of the sample tenant, staging in the working folder.
+    /// </summary>
+    public static string UserTask(string guid, string feature, string email, string externalSourceId, string taskOptions = """{ "forceFullBackup": false }""") => $$"""
+        { "guid": "{{guid}}", "type": "USER", "state": { "type": "QUEUED" },
+          "settings": {
+            "serviceFeature": { "name": "{{feature}}" },
+            "serviceConfig": { "guid": "sc1", "name": "tenant", "settings": {
+              "credentialsList": [
+                { "settingKey": "CLIENT_ID", "settingValue": "{{ClientId}}" },
+                { "settingKey": "CLIENT_SECRET", "settingValue": "{{ClientSecret}}" },
+                { "settingKey": "TENANT_ID", "settingValue": "{{TenantId}}" } ] } },
+            "user": { "guid": "{{email}}", "email": "{{email}}", "externalSourceId": "{{externalSourceId}}" },
+            "optionalProperties": [] },
+          "taskOptions": {{taskOptions}},
+          "additionalPropertiesMap": { "STAGING_PATH": "staging", "STAGING_MIN_FREE_SPACE": "1" } }
+        """;
+
+    public static bool HasState(List<JsonElement> records, string task) =>
+        records.Any(r => IsCall(r, "PUT", $"/tasks/{task}/state") &&
+                         r.GetProperty("body").GetProperty("type").GetString() is "COMPLETED" or "FAILED");
+
+    public static JsonElement FinalState(List<JsonElement> records, string task) =>
+        records.Last(r => IsCall(r, "PUT", $"/tasks/{task}/state")).GetProperty("body");
+
+    /// <summary>
+    /// What the management-server stand-in stores (its GET /standin/state).
+    /// </summary>
+    public JsonElement ServerState()
+    {
+        using var client = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
+        return JsonDocument.Parse(client.GetStringAsync($"https://localhost:{_port}/standin/state").Result).RootElement;
     }
 
     /// <summary>

@@ -10,27 +10,12 @@ public class OneDriveBackupTests
 
     private static readonly int ErrorCodeOfMissingDrive = (int)JalveBex.Core.Infrastructure.Enums.ErrorCode.ConfigOneDriveNotProvisioned;
 
-    private static string Task(string guid, string email, string externalSourceId, string stagingPath) => $$"""
-        { "guid": "{{guid}}", "type": "USER", "state": { "type": "QUEUED" },
-          "settings": {
-            "serviceFeature": { "name": "ONEDRIVE BACKUP" },
-            "serviceConfig": { "guid": "sc1", "name": "tenant", "settings": {
-              "credentialsList": [
-                { "settingKey": "CLIENT_ID", "settingValue": "{{AgentRun.ClientId}}" },
-                { "settingKey": "CLIENT_SECRET", "settingValue": "{{AgentRun.ClientSecret}}" },
-                { "settingKey": "TENANT_ID", "settingValue": "{{AgentRun.TenantId}}" } ] } },
-            "user": { "guid": "{{email}}", "email": "{{email}}", "externalSourceId": "{{externalSourceId}}" },
-            "optionalProperties": [] },
-          "taskOptions": { "forceFullBackup": false },
-          "additionalPropertiesMap": { "STAGING_PATH": "{{stagingPath}}", "STAGING_MIN_FREE_SPACE": "1" } }
-        """;
+    private static string Task(string guid, string email, string externalSourceId) =>
+        AgentRun.UserTask(guid, "ONEDRIVE BACKUP", email, externalSourceId);
 
-    private static bool HasState(List<JsonElement> records, string task) =>
-        records.Any(r => AgentRun.IsCall(r, "PUT", $"/tasks/{task}/state") &&
-                         r.GetProperty("body").GetProperty("type").GetString() is "COMPLETED" or "FAILED");
+    private static bool HasState(List<JsonElement> records, string task) => AgentRun.HasState(records, task);
 
-    private static JsonElement FinalState(List<JsonElement> records, string task) =>
-        records.Last(r => AgentRun.IsCall(r, "PUT", $"/tasks/{task}/state")).GetProperty("body");
+    private static JsonElement FinalState(List<JsonElement> records, string task) => AgentRun.FinalState(records, task);
 
     private static IEnumerable<string> PostedFileNames(IEnumerable<JsonElement> records) =>
         records.Where(r => AgentRun.IsCall(r, "POST", "/file/metadata"))
@@ -50,7 +35,7 @@ public class OneDriveBackupTests
     [Fact]
     public void A_drive_is_staged_and_recorded_then_a_second_run_takes_only_the_changes()
     {
-        using var run = new AgentRun($"[{Task("od1", "adele.vance@contoso.onmicrosoft.com", Adele, "staging")}]", withMicrosoft365: true);
+        using var run = new AgentRun($"[{Task("od1", "adele.vance@contoso.onmicrosoft.com", Adele)}]", withMicrosoft365: true);
         var staging = Path.Combine(run.WorkDirectory, "staging");
         var files = DriveFiles();
 
@@ -76,9 +61,9 @@ public class OneDriveBackupTests
             new StringContent("notes changed now", Encoding.UTF8, "text/plain")).IsSuccessStatusCode);
         Assert.True(AgentRun.Graph(HttpMethod.Delete, $"users/{Adele}/drive/items/{delta["budget.csv"]}").IsSuccessStatusCode);
         var changedAt = DateTime.UtcNow;
-        run.SetTasks($"[{Task("od1", "adele.vance@contoso.onmicrosoft.com", Adele, "staging")}," +
-                     $"{Task("od2", "adele.vance@contoso.onmicrosoft.com", Adele, "staging")}," +
-                     $"{Task("od3", "bob.lee@contoso.onmicrosoft.com", "7a8b9c0d-2e3f-4a5b-9c6d-7e8f9a0b1c02", "staging")}]");
+        run.SetTasks($"[{Task("od1", "adele.vance@contoso.onmicrosoft.com", Adele)}," +
+                     $"{Task("od2", "adele.vance@contoso.onmicrosoft.com", Adele)}," +
+                     $"{Task("od3", "bob.lee@contoso.onmicrosoft.com", "7a8b9c0d-2e3f-4a5b-9c6d-7e8f9a0b1c02")}]");
 
         var all = run.WaitFor(r => HasState(r, "od2") && HasState(r, "od3"), TimeSpan.FromMinutes(3));
         var second = all.Skip(first.Count).ToList();

@@ -1,7 +1,8 @@
 // Stand-in for Microsoft 365 (Graph, EWS, tokens) for running and testing the agent here; not the real service.
 // Graph: drives (a user's OneDrive, a site's libraries) and their items: get, children, by path, content (download,
-// and small uploads with PUT), new folders, delete, delta. The download URL of an item is a pre-authenticated link on
-// the SharePoint host (/_layouts/15/download.aspx?...&tempauth=...), served here too.
+// and small uploads with PUT), upload sessions for large files, new folders, delete, delta. The download URL of an
+// item is a pre-authenticated link on the SharePoint host (/_layouts/15/download.aspx?...&tempauth=...), and so is
+// the upload URL of a session (/_api/v2.0/drives/{drive}/uploadSession?guid=...&tempauth=...); both are served here.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -19,11 +20,13 @@ public static class GraphDriveEndpoints
             graph.Get(prefix, r => WithDrive(r, d => r.Json(r.Select(Drive(r.Store, d)))));
             graph.Get(prefix + "/root", r => WithDrive(r, d => r.Json(r.Select(Item(r, d, d.Items[d.RootId])))));
             graph.Get(prefix + "/root/children", r => WithDrive(r, d => Children(r, d, d.Items[d.RootId])));
+            graph.Post(prefix + "/root/children", r => NewFolder(r));
             graph.Get(prefix + "/root/delta", r => WithDrive(r, d => Delta(r, d)));
             graph.Get(prefix + "/root/itemByPath/{path}", r => WithDrive(r, d => r.Json(r.Select(Item(r, d, ByPath(d, d.RootId, r["path"]))))));
             graph.Get(prefix + "/root/itemByPath/{path}/children", r => WithDrive(r, d => Children(r, d, ByPath(d, d.RootId, r["path"]))));
             graph.Get(prefix + "/root/itemByPath/{path}/content", r => WithDrive(r, d => Content(r, ByPath(d, d.RootId, r["path"]))));
             graph.Put(prefix + "/root/itemByPath/{path}/content", r => Upload(r, (d, _) => (d.RootId, r["path"])));
+            graph.Post(prefix + "/root/itemByPath/{path}/createUploadSession", r => CreateUploadSession(r, d => (d.RootId, r["path"])));
             graph.Get(prefix + "/items/{item}", r => WithDrive(r, d => r.Json(r.Select(Item(r, d, ItemOf(d, r["item"]))))));
             graph.Get(prefix + "/items/{item}/children", r => WithDrive(r, d => Children(r, d, ItemOf(d, r["item"]))));
             graph.Post(prefix + "/items/{item}/children", r => NewFolder(r));
@@ -31,6 +34,7 @@ public static class GraphDriveEndpoints
             graph.Put(prefix + "/items/{item}/content", r => Upload(r, (d, _) => (ItemOf(d, r["item"]).ParentId, ItemOf(d, r["item"]).Name)));
             graph.Get(prefix + "/items/{item}/itemByPath/{path}", r => WithDrive(r, d => r.Json(r.Select(Item(r, d, ByPath(d, ItemOf(d, r["item"]).Id, r["path"]))))));
             graph.Put(prefix + "/items/{item}/itemByPath/{path}/content", r => Upload(r, (d, _) => (ItemOf(d, r["item"]).Id, r["path"])));
+            graph.Post(prefix + "/items/{item}/itemByPath/{path}/createUploadSession", r => CreateUploadSession(r, d => (ItemOf(d, r["item"]).Id, r["path"])));
             graph.Delete(prefix + "/items/{item}", r => WithDrive(r, d =>
             {
                 var item = ItemOf(d, r["item"]);
@@ -163,7 +167,9 @@ public static class GraphDriveEndpoints
         };
     }
 
-    public static JsonObject Item(GraphRequest r, DriveEntry drive, DriveItemEntry item)
+    public static JsonObject Item(GraphRequest r, DriveEntry drive, DriveItemEntry item) => Item(r.Store, drive, item);
+
+    public static JsonObject Item(TenantStore store, DriveEntry drive, DriveItemEntry item)
     {
         var path = PathOf(drive, item);
         var result = new JsonObject
@@ -177,8 +183,8 @@ public static class GraphDriveEndpoints
             ["lastModifiedDateTime"] = GraphEndpoints.Date(item.Modified),
             ["size"] = item.IsFolder ? drive.Items.Values.Where(i => !i.Deleted && IsBelow(drive, i, item.Id)).Sum(i => (long)(i.Content?.Length ?? 0)) : item.Content?.Length ?? 0,
             ["webUrl"] = item.Id == drive.RootId ? drive.WebUrl : drive.WebUrl + "/" + string.Join("/", path.Split('/', StringSplitOptions.RemoveEmptyEntries).Select(Uri.EscapeDataString)),
-            ["createdBy"] = GraphEndpoints.IdentitySet(r.Store, item.CreatedByUserId),
-            ["lastModifiedBy"] = GraphEndpoints.IdentitySet(r.Store, item.ModifiedByUserId),
+            ["createdBy"] = GraphEndpoints.IdentitySet(store, item.CreatedByUserId),
+            ["lastModifiedBy"] = GraphEndpoints.IdentitySet(store, item.ModifiedByUserId),
             ["fileSystemInfo"] = new JsonObject { ["createdDateTime"] = GraphEndpoints.Date(item.Created), ["lastModifiedDateTime"] = GraphEndpoints.Date(item.Modified) },
         };
         if (item.Id != drive.RootId)
@@ -217,9 +223,9 @@ public static class GraphDriveEndpoints
                     ["quickXorHash"] = QuickXorHash.Compute(content),
                 },
             };
-            var host = drive.DriveType == "business" ? r.Store.SharePointMyHost : r.Store.SharePointHost;
+            var host = drive.DriveType == "business" ? store.SharePointMyHost : store.SharePointHost;
             result["@microsoft.graph.downloadUrl"] =
-                $"https://{host}/_layouts/15/download.aspx?drive={Uri.EscapeDataString(drive.Id)}&item={item.Id}&tempauth={TempAuth(r.Store, drive.Id, item)}";
+                $"https://{host}/_layouts/15/download.aspx?drive={Uri.EscapeDataString(drive.Id)}&item={item.Id}&tempauth={TempAuth(store, drive.Id, item)}";
         }
 
         foreach (var (key, value) in item.Extra)
@@ -258,45 +264,168 @@ public static class GraphDriveEndpoints
         await WithDrive(r, d =>
         {
             var (parentId, path) = target(d, r);
-            var parts = path.Split('/', StringSplitOptions.RemoveEmptyEntries);
-            var parent = parts.Length > 1 ? ByPath(d, parentId, string.Join("/", parts[..^1])) : d.Items[parentId];
-            var name = parts[^1];
-            var existing = d.Children(parent.Id).FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
-            var now = DateTimeOffset.UtcNow;
-            var by = r.Store.FindUser(d.OwnerUserId)?.Id;
-            if (existing != null)
-            {
-                if (existing.IsFolder)
-                {
-                    throw new GraphException(409, "nameAlreadyExists", "A folder with that name already exists.");
-                }
+            var (item, created) = PutFile(r.Store, d, parentId, path, bytes, r.Http.Request.ContentType, "replace");
+            return r.Json(Item(r, d, item), created ? 201 : 200);
+        });
+    }
 
-                existing.Content = bytes;
-                existing.ContentType = r.Http.Request.ContentType ?? existing.ContentType;
-                existing.Modified = now;
-                existing.ModifiedByUserId = by;
-                existing.Version++;
-                existing.ChangeSeq = d.NextSeq();
-                return r.Json(Item(r, d, existing));
+    /// <summary>
+    /// Writes a file at the path below the parent (whose folders must exist): a new file, or the new
+    /// content of the file of that name ("fail" refuses that instead).
+    /// </summary>
+    private static (DriveItemEntry Item, bool Created) PutFile(TenantStore store, DriveEntry d, string parentId, string path, byte[] bytes,
+        string contentType, string conflictBehavior)
+    {
+        var parts = path.Split('/', StringSplitOptions.RemoveEmptyEntries);
+        var parent = parts.Length > 1 ? ByPath(d, parentId, string.Join("/", parts[..^1])) : d.Items[parentId];
+        var name = parts[^1];
+        var existing = d.Children(parent.Id).FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
+        var now = DateTimeOffset.UtcNow;
+        var by = store.FindUser(d.OwnerUserId)?.Id;
+        if (existing != null)
+        {
+            if (existing.IsFolder || conflictBehavior == "fail")
+            {
+                throw new GraphException(409, "nameAlreadyExists", "An item with that name already exists.");
             }
 
-            var item = new DriveItemEntry
+            existing.Content = bytes;
+            existing.ContentType = contentType ?? existing.ContentType;
+            existing.Modified = now;
+            existing.ModifiedByUserId = by;
+            existing.Version++;
+            existing.ChangeSeq = d.NextSeq();
+            return (existing, false);
+        }
+
+        var item = new DriveItemEntry
+        {
+            Id = Ids.DriveItem($"{d.Id}/{store.Epoch}/{Guid.NewGuid()}"),
+            Name = name,
+            ParentId = parent.Id,
+            Content = bytes,
+            ContentType = string.IsNullOrEmpty(contentType) || contentType == "application/octet-stream" ? "application/octet-stream" : contentType,
+            Created = now,
+            Modified = now,
+            CreatedByUserId = by,
+            ModifiedByUserId = by,
+            ChangeSeq = d.NextSeq(),
+        };
+        d.Items[item.Id] = item;
+        Touch(d, parent);
+        return (item, true);
+    }
+
+    /// <summary>An open upload session: where the file goes and the bytes received so far.</summary>
+    private sealed class UploadSessionEntry
+    {
+        public string DriveId { get; init; }
+        public string ParentId { get; init; }
+        public string Path { get; init; }
+        public string ConflictBehavior { get; init; }
+        public DateTimeOffset Expires { get; init; }
+        public MemoryStream Received { get; } = new();
+    }
+
+    /// <summary>The open upload sessions by their id, kept under the store's Gate.</summary>
+    private static readonly Dictionary<string, UploadSessionEntry> UploadSessions = new();
+
+    /// <summary>
+    /// POST .../createUploadSession {"item": {"@microsoft.graph.conflictBehavior"}}: a session whose
+    /// pre-authenticated upload URL takes the file's bytes in ranges (PUT with Content-Range); the file
+    /// is written when the last byte arrives.
+    /// </summary>
+    private static async Task CreateUploadSession(GraphRequest r, Func<DriveEntry, (string ParentId, string Path)> target)
+    {
+        var body = await r.BodyAsync();
+        await WithDrive(r, d =>
+        {
+            var (parentId, path) = target(d);
+            var id = Guid.NewGuid().ToString("N");
+            var session = new UploadSessionEntry
             {
-                Id = Ids.DriveItem($"{d.Id}/{r.Store.Epoch}/{Guid.NewGuid()}"),
-                Name = name,
-                ParentId = parent.Id,
-                Content = bytes,
-                ContentType = string.IsNullOrEmpty(r.Http.Request.ContentType) || r.Http.Request.ContentType == "application/octet-stream" ? "application/octet-stream" : r.Http.Request.ContentType,
-                Created = now,
-                Modified = now,
-                CreatedByUserId = by,
-                ModifiedByUserId = by,
-                ChangeSeq = d.NextSeq(),
+                DriveId = d.Id,
+                ParentId = parentId,
+                Path = path,
+                ConflictBehavior = (string)body["item"]?["@microsoft.graph.conflictBehavior"] ?? "replace",
+                Expires = DateTimeOffset.UtcNow.AddDays(1),
             };
-            d.Items[item.Id] = item;
-            Touch(d, parent);
-            return r.Json(Item(r, d, item), 201);
+            UploadSessions[id] = session;
+            var host = d.DriveType == "business" ? r.Store.SharePointMyHost : r.Store.SharePointHost;
+            var state = SessionState(session);
+            state["uploadUrl"] = $"https://{host}/_api/v2.0/drives/{Uri.EscapeDataString(d.Id)}/uploadSession?guid={id}&tempauth={SessionAuth(r.Store, id)}";
+            return r.Json(state);
         });
+    }
+
+    private static JsonObject SessionState(UploadSessionEntry session) => new()
+    {
+        ["expirationDateTime"] = GraphEndpoints.Date(session.Expires),
+        ["nextExpectedRanges"] = new JsonArray($"{session.Received.Length}-"),
+    };
+
+    private static string SessionAuth(TenantStore store, string id) =>
+        TokenService.Base64Url(HMACSHA256.HashData(store.SigningKey, Encoding.UTF8.GetBytes($"upload:{id}")));
+
+    /// <summary>
+    /// PUT (a range of bytes, "Content-Range: bytes a-b/total", given in order), GET (what is
+    /// expected next) and DELETE (cancel) of an upload session's URL, without a bearer token.
+    /// </summary>
+    public static void MapUploadSessions(this WebApplication app, TenantStore store)
+    {
+        app.MapMethods("/_api/v2.0/drives/{drive}/uploadSession", ["PUT", "GET", "DELETE"], async (HttpContext http) =>
+        {
+            string id = http.Request.Query["guid"], auth = http.Request.Query["tempauth"];
+            var bytes = new MemoryStream();
+            await http.Request.Body.CopyToAsync(bytes);
+            lock (store.Gate)
+            {
+                if (id == null || auth != SessionAuth(store, id) || !UploadSessions.TryGetValue(id, out var session))
+                {
+                    return Results.Json(new JsonObject { ["error"] = new JsonObject { ["code"] = "itemNotFound", ["message"] = "The upload session was not found." } }, statusCode: 404);
+                }
+
+                if (http.Request.Method == "DELETE")
+                {
+                    UploadSessions.Remove(id);
+                    return Results.NoContent();
+                }
+
+                if (http.Request.Method == "GET")
+                {
+                    return Results.Json(SessionState(session));
+                }
+
+                var range = System.Net.Http.Headers.ContentRangeHeaderValue.TryParse(http.Request.Headers.ContentRange, out var r) ? r : null;
+                if (range?.From == null || range.To == null || range.Length == null || range.To - range.From + 1 != bytes.Length)
+                {
+                    return Results.Json(new JsonObject { ["error"] = new JsonObject { ["code"] = "invalidRequest", ["message"] = "A Content-Range matching the body is required." } }, statusCode: 400);
+                }
+
+                if (range.From != session.Received.Length || range.To >= range.Length)
+                {
+                    return Results.Json(new JsonObject { ["error"] = new JsonObject { ["code"] = "invalidRange", ["message"] = $"Expected the range starting at {session.Received.Length}." } }, statusCode: 416);
+                }
+
+                bytes.WriteTo(session.Received);
+                if (session.Received.Length < range.Length)
+                {
+                    return Results.Json(SessionState(session), statusCode: 202);
+                }
+
+                UploadSessions.Remove(id);
+                var drive = store.FindDrive(session.DriveId);
+                try
+                {
+                    var (item, created) = PutFile(store, drive, session.ParentId, session.Path, session.Received.ToArray(), null, session.ConflictBehavior);
+                    return Results.Json(Item(store, drive, item), statusCode: created ? 201 : 200);
+                }
+                catch (GraphException e)
+                {
+                    return Results.Json(new JsonObject { ["error"] = new JsonObject { ["code"] = e.Code, ["message"] = e.Message } }, statusCode: e.Status);
+                }
+            }
+        }).RequireHost($"{store.SharePointHost}", $"{store.SharePointMyHost}");
     }
 
     /// <summary>POST .../children {"name", "folder": {}}: a new folder.</summary>
@@ -311,7 +440,7 @@ public static class GraphDriveEndpoints
 
         await WithDrive(r, d =>
         {
-            var parent = ItemOf(d, r["item"]);
+            var parent = ItemOf(d, r["item"] ?? "root");
             var existing = d.Children(parent.Id).FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
             var conflict = (string)body["@microsoft.graph.conflictBehavior"] ?? "fail";
             if (existing != null && conflict == "fail")

@@ -13,12 +13,12 @@ public abstract class FeatureMetadata : IMetadata
     /// so derived classes must pass fixed values here. The name is what Scanner compares when it
     /// rejects duplicate features under one service provider.
     /// </summary>
-    protected FeatureMetadata(FeatureName name, string container, bool areParametersRequired, ImmutableArray<CustomParameterKeyRequest> requestParameterKeys)
+    protected FeatureMetadata(FeatureName name, string container, bool areParametersRequired, ImmutableArray<CustomParameterKeyRequest> customParameters)
     {
         Name = name;
         Container = container;
         AreParametersRequired = areParametersRequired;
-        RequestParameterKeys = requestParameterKeys;
+        RequestParameterKeys = customParameters;
     }
 
     /// <summary>

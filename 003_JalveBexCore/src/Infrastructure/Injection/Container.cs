@@ -183,6 +183,12 @@ public static class Container
             new DriveItemProvider(logger, graphProvider, errorHandler, graphConfig, ownerId, driveName));
         builder.RegisterInstance<ProviderBase.Factory<DriveItem>>((logger, graphProvider, graphConfig, userId, _, _, _, featureHelper, _, driveName) =>
             new DriveItemProvider(logger, graphProvider, featureHelper.ErrorHandler, graphConfig, userId, driveName));
+        builder.RegisterInstance<OneDriveProvider.Factory>((logger, graphProvider) => new OneDriveProvider(logger, graphProvider));
+        builder.RegisterType<OneDriveUploadSessionHandler>();
+        builder.RegisterInstance<ContactProvider.Factory>((logger, transferTimeHandler, agentConfiguration, graphProvider) =>
+            new ContactProvider(logger, transferTimeHandler, agentConfiguration, graphProvider));
+        builder.RegisterInstance<EventProvider.Factory>((logger, graphProvider, transferTimeHandler, agentConfiguration, additionalProperties) =>
+            new EventProvider(logger, graphProvider, transferTimeHandler, agentConfiguration, additionalProperties));
 
         // Services and features found by the scanner
         foreach (var serviceProvider in startupConfiguration.ServiceProviders)

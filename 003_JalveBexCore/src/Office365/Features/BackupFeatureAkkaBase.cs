@@ -648,38 +648,12 @@ public abstract class BackupFeatureAkkaBase<TContainer, TItem> : IBackupTask
     #endregion
 
     /// <summary>
-    /// The summary is the counts sent through the progress sender. Everything counted as processed
-    /// (backed up or skipped) gives Success; otherwise Failure, partial when something was backed up.
+    /// The summary and state of the feature helper (<see cref="FeatureHelper.SetTaskSummary"/>), with
+    /// the time spent transferring.
     /// </summary>
     private void SetTaskStatusAndSummary(ICloudTask task)
     {
-        var data = _featureHelper.TaskProgressSender.Data;
-        var summary = new TaskSummary(
-            data.TotalCounter.ObjectCount,
-            data.Counter.SkippedObjects,
-            data.Counter.SuccessfulObjects,
-            data.TotalCounter.DirectoryCount,
-            data.Counter.SuccessfulDirectories,
-            data.Counter.SkippedDirectories,
-            data.TotalCounter.Size,
-            TransferTimeHandler.Elapsed,
-            data.DeltaCounter.Size,
-            data.DeltaCounter.SuccessfulObjects);
-        task.State.TaskSummary = summary;
-
-        var processedObjects = data.Counter.SuccessfulObjects + data.Counter.SkippedObjects;
-        var processedDirectories = data.Counter.SuccessfulDirectories + data.Counter.SkippedDirectories;
-        if (processedObjects >= data.TotalCounter.ObjectCount && processedDirectories >= data.TotalCounter.DirectoryCount)
-        {
-            task.State.StateType = TaskStateType.Success;
-        }
-        else
-        {
-            summary.Partial = data.Counter.SuccessfulObjects > 0 || data.Counter.SuccessfulDirectories > 0;
-            task.State.StateType = TaskStateType.Failure;
-        }
-
-        Logger.Information("Processed {SuccessfulObjects} of {TotalObjects} {ItemType} and {SuccessfulDirectories} of {TotalDirectories} {ContainerType}",
-            processedObjects, data.TotalCounter.ObjectCount, ItemType, processedDirectories, data.TotalCounter.DirectoryCount, ContainerType);
+        _featureHelper.SetTaskSummary(task);
+        ((TaskSummary)task.State.TaskSummary).BackupTransferTime = TransferTimeHandler.Elapsed.Milliseconds;
     }
 }

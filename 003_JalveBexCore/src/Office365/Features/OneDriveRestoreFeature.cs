@@ -5,7 +5,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Akka;
@@ -15,29 +14,20 @@ using Akka.Streams.Dsl;
 using JalveBex.Core.DTO;
 using JalveBex.Core.Infrastructure.Diagnostics;
 using JalveBex.Core.Infrastructure.Helpers;
-using JalveBex.Core.SelridorRestCommunication;
-using JalveBex.Core.SelridorRestCommunication.DTO;
-using JalveBex.Core.SelridorRestCommunication.Enum;
-using JalveBex.Core.Office365.DTO;
-using JalveBex.Core.Office365.DTO.Exchange.Enum;
+using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Office365.Enums;
-using JalveBex.Core.Office365.Extensions;
 using JalveBex.Core.Office365.Infrastructure.Exceptions;
 using JalveBex.Core.Office365.Infrastructure.Extension;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
-using JalveBex.Core.Office365.Infrastructure.Polly;
 using JalveBex.Core.Office365.Providers;
-using JalveBex.Core.Office365.Providers.StorageProviders;
-using MediatR;
+using JalveBex.Core.Office365.Providers.SharePointProvider;
+using JalveBex.Core.Office365.Providers.StageProviders;
+using JalveBex.Core.Services.Api;
+using JalveBex.Core.Tasks;
 using Microsoft.Graph;
 using Serilog;
-using Serilog.Events;
 using DriveItem = Microsoft.Graph.DriveItem;
-using DriveItemRequest = JalveBex.Core.Office365.DTO.Graph.Request<string, Microsoft.Graph.DriveItem>;
-using Element = JalveBex.Core.SelridorRestCommunication.DTO.Element;
-using FileType = JalveBex.Core.SelridorRestCommunication.Enum.FileType;
-using Request = JalveBex.Core.Office365.DTO.Graph.Request<string, Microsoft.Graph.DriveItem>;
-using Response = JalveBex.Core.Office365.DTO.Graph.Response<string, Microsoft.Graph.DriveItem>;
+using FileType = JalveBex.Core.Cloud.Models.ProtectedObjectType;
 
 namespace JalveBex.Core.Office365.Features
 {
@@ -58,40 +48,35 @@ namespace JalveBex.Core.Office365.Features
         /// uploaded in one call. All others go through an upload session.
         /// </summary>
         private const long SmallFileSize = 4194304;
-        private readonly IBatchProvider _batchProvider;
         private readonly IOneDriveProvider _oneDriveProvider;
         private readonly OneDriveUploadSessionHandler _uploadSessionHandler;
         private readonly User _destinationAccount;
 
         public OneDriveRestoreFeature(
             ILogger logger,
-            IMediator mediator,
-            IPublicSelridorRestService selridorRestService,
+            IPublicCloudRestService cloudRestService,
             IOneDriveProvider oneDriveProvider,
-            IBatchProvider batchProvider,
-            IContactProvider contactProvider,
             IProviderBase<DriveItem> providerBase,
             OneDriveUploadSessionHandler uploadSessionHandler,
             FeatureHelper featureHelper,
             User destinationAccount,
             ErrorHandler errorHandler,
             Configuration configuration,
-            TransferTimeHandler transferTimeHandler)
+            TransferTimeHandler transferTimeHandler,
+            IStageProvider stageProvider,
+            ISharePointProvider sharePointProvider)
             : base(
                 logger,
-                selridorRestService,
-                mediator,
-                contactProvider,
+                cloudRestService,
                 providerBase,
                 featureHelper,
                 destinationAccount,
                 errorHandler,
                 configuration,
                 transferTimeHandler,
-                WellKnownDriveName.OneDrive)
+                stageProvider)
         {
             _oneDriveProvider = oneDriveProvider;
-            _batchProvider = batchProvider;
             _uploadSessionHandler = uploadSessionHandler;
             _destinationAccount = destinationAccount;
         }
@@ -102,7 +87,7 @@ namespace JalveBex.Core.Office365.Features
         /// as not restored.
         /// </summary>
         internal Flow<(ProtectedObjectVersionListRecord protectedObjectDetails, DriveItem driveItem), (ProtectedObjectVersionListRecord, DriveItem, DriveItem ,bool), NotUsed> Downloader(
-            OfficeTaskDetails task,
+            IUserCloudTask task,
             string driveId)
         {
             return Flow.Create<(ProtectedObjectVersionListRecord protectedObjectDetails, DriveItem driveItem)>()
@@ -134,7 +119,7 @@ namespace JalveBex.Core.Office365.Features
                     {
                         // Errors are recorded per Guid and the item continues with success=false
                         // rather than failing the whole stream.
-                        Logger.ErrorWithSource(e, $"has thrown an exception");
+                        Logger.ErrorWithSource(e, "has thrown an exception", nameof(OneDriveRestoreFeature), nameof(Downloader));
                         ErrorHandler.SetError(current.protectedObjectDetails.Guid, e);
                         return (current.protectedObjectDetails, current.driveItem, null, false);
                     }
@@ -145,7 +130,7 @@ namespace JalveBex.Core.Office365.Features
         /// Supplies the user's primary drive id. RestoreItemsAsync reads it back under the
         /// "driveId" key.
         /// </summary>
-        internal override async Task<Dictionary<string, object>> GetAdditionalDataAsync(OfficeTaskDetails task, User user)
+        internal override async Task<Dictionary<string, object>> GetAdditionalDataAsync(IUserCloudTask task, User user)
         {
             var drive = await _oneDriveProvider.GetUserPrimaryDrive(user.Id);
 
@@ -159,9 +144,9 @@ namespace JalveBex.Core.Office365.Features
         /// Final stage of each retry pass. Restored or skipped items are removed from
         /// filesToReRestore, which is what lets the retry loop stop early.
         /// </summary>
-        internal Sink<(ProtectedObjectVersionListRecord sourceFile, DriveItem driveItem, bool restored, bool skipped ), Task> ReRestoreSink(
+        internal Sink<(ProtectedObjectVersionListRecord sourceFile, DriveItem driveItem, bool restored, bool skipped ), Task<Done>> ReRestoreSink(
             CancellationToken token,
-            OfficeTaskDetails task,
+            IUserCloudTask task,
             string userAccountEmail,
             string destinationAccount,
             ConcurrentDictionary<string, (ProtectedObjectVersionListRecord protectedObjectDetails, DriveItem driveItem)> filesToReRestore,
@@ -206,14 +191,13 @@ namespace JalveBex.Core.Office365.Features
                     }
                     else
                     {
-                        // Last pass: the failure is final. It is written to the operation log and
-                        // counted once in the failed counter.
+                        // Last pass: the failure is final. It is written to the operation log; the
+                        // item counts as failed because it is neither restored nor skipped.
                         Logger.Information("\t{operation}\t{account}\t{type}\t\t{@object}", "Restore Failed", userAccountEmail, "OneDrive", informationForOperationLog);
 
                         Logger.Error(
                             "{@item} '{@versionGuid}', action '{@action}', status 'failed (#{retryCount})'",
                             ItemType.Value, current.sourceFile.Guid, Office365ChangeType.ReRestore, retryCount);
-                        Mediator.Publish(new DiagnosticData(task.Guid, task.FeatureId, new Counter(null, null, 1), null, null, TaskStateType.RUNNING), token);
 
                     }
 
@@ -226,7 +210,7 @@ namespace JalveBex.Core.Office365.Features
         /// Configuration.ConcurrencySize parallel copies. The single-port broadcast and merge only
         /// give the chain a flow shape.
         /// </summary>
-        internal Flow<(ProtectedObjectVersionListRecord sourceFile, DriveItem driveItem), (ProtectedObjectVersionListRecord sourceFile, DriveItem driveItem, bool restored, bool skipped), NotUsed> RestoreFlow(OfficeTaskDetails task, string driveId)
+        internal Flow<(ProtectedObjectVersionListRecord sourceFile, DriveItem driveItem), (ProtectedObjectVersionListRecord sourceFile, DriveItem driveItem, bool restored, bool skipped), NotUsed> RestoreFlow(IUserCloudTask task, string driveId)
         {
             return Flow.FromGraph(GraphDsl.Create(builder =>
             {
@@ -253,7 +237,7 @@ namespace JalveBex.Core.Office365.Features
         /// </summary>
         private Flow<ProtectedObjectVersionListRecord, (ProtectedObjectVersionListRecord, DriveItem), NotUsed> FilterItemsToRestore(
             CancellationToken token,
-            OfficeTaskDetails task,
+            IUserCloudTask task,
             DriveItem entryPoint,
             Dictionary<string, DriveItem> restoredSourceContainers)
         {
@@ -283,52 +267,43 @@ namespace JalveBex.Core.Office365.Features
                             parent = restoredSourceContainers[di.Value.Directory.Guid]?.Id;
                         }
 
-                        var r = new DriveItemRequest()
-                        {
-                            Id = di.Key,
-                            Method = HttpMethodType.GET,
-                            Url =  currentContainerPath.Length <= 324
-                                ? _batchProvider.GetUrlForDriveItemByPath(_destinationAccount.Id, currentContainerPath)
-                                : _batchProvider.GetUrlForDriveItemByParentId(_destinationAccount.Id, parent, di.Value.Name)
-                        };
+                        var r = new BatchRequest(di.Key,
+                            currentContainerPath.Length <= 324
+                                ? _oneDriveProvider.GetUrlForDriveItemByPath(_destinationAccount.Id, currentContainerPath)
+                                : _oneDriveProvider.GetUrlForDriveItemByParentId(_destinationAccount.Id, parent, di.Value.Name));
                         return r;
-                    }).ToArray();
+                    }).ToList();
 
-                    var request = new DTO.Graph.BatchRequest<string, DriveItem>()
-                    {
-                        Requests = driveItemRequest
-                    };
-
-                    var batchResult = await _batchProvider.Send(request);
+                    var batchResult = await _oneDriveProvider.BatchGet<DriveItem>(driveItemRequest, token);
 
                     var todo = new List<(ProtectedObjectVersionListRecord source, DriveItem? target)>();
                     // A failed lookup is not treated as a skip. The item is restored with no known
                     // target.
-                    foreach (var error in batchResult.Errors)
+                    foreach (var error in batchResult.Where(r => r.Status == BatchResponseStatus.Failed))
                     {
                         var p = driveItems[error.Id];
                         todo.Add((p, null));
                         Logger.WarningWithSource("Can't get information for file: {guid}", nameof(OneDriveRestoreFeature), nameof(FilterItemsToRestore), p.Guid);
                     }
-                    foreach (var response in batchResult.Responses)
+                    // Nothing found at the destination comes back without an item.
+                    foreach (var response in batchResult.Where(r => r.Status != BatchResponseStatus.Failed))
                     {
                         var p = driveItems[response.Id];
-                        var driveItem = response.Body.ToSelridorElement(CloudName.Value, FeatureName.Value, false);
                         // No QuickXorHash on a live record means no hash comparison is possible,
                         // so the last-write time decides instead.
                         if (string.IsNullOrEmpty(p.QuickXorHash) && p.ProtectedObjectDeleted is false) //In case directory
                         {
                             // An empty body id means nothing exists at the destination, so the
                             // item must be restored.
-                            if (string.IsNullOrWhiteSpace(response.Body?.Id))
+                            if (string.IsNullOrWhiteSpace(response.Value?.Id))
                             {
-                                todo.Add((driveItems[response.Id], response.Body));
+                                todo.Add((driveItems[response.Id], response.Value));
                             }
                             else
                             {
-                                if (driveItem.LastWriteTime != p.LastWriteDate)
+                                if (response.Value.GetLastWriteTimeAsMiliseconds() != p.LastWriteDate)
                                 {
-                                    todo.Add((driveItems[response.Id], response.Body));
+                                    todo.Add((driveItems[response.Id], response.Value));
                                 }
                                 else
                                 {
@@ -339,9 +314,9 @@ namespace JalveBex.Core.Office365.Features
                         }
                         else
                             //At least hash is not existing in case of deleted
-                            if (p.QuickXorHash != driveItem.QuickXorHash && p.ProtectedObjectDeleted is false)
+                            if (p.QuickXorHash != response.Value?.File?.Hashes?.QuickXorHash && p.ProtectedObjectDeleted is false)
                             {
-                                todo.Add((driveItems[response.Id], response.Body));
+                                todo.Add((driveItems[response.Id], response.Value));
                             }
                             else
                             {
@@ -353,13 +328,13 @@ namespace JalveBex.Core.Office365.Features
                     // Reports this batch's skips as the count difference and the byte difference.
                     // For example, 4 records of 10 bytes each with 1 queued gives 3 items and 30
                     // bytes skipped.
-                    await Mediator.Publish(new DiagnosticData(task.Guid, task.FeatureId, new Counter(null,null,null, driveItems.Count() - todo.Count(), driveItems.Sum(x => x.Value.Size) - todo.Sum(x => x.source.Size) ,null), null, null, TaskStateType.RUNNING), token);
+                    FeatureHelper.SetProgress(task, diagnosticsCounter: new Counter(skippedObjects: driveItems.Count() - todo.Count(), skippedSize: driveItems.Sum(x => x.Value.Size) - todo.Sum(x => x.source.Size)));
                     return todo;
                 })
                 .SelectMany(todo => todo);
         }
 
-        internal override async Task RestoreItemsAsync(OfficeTaskDetails task, IEnumerable<ProtectedObjectVersionListRecord> includeInRestoreItems, DriveItem entryPoint, Dictionary<string, DriveItem> restoredSourceContainers, DriveItem currentContainer, Dictionary<string, object>? additionalData = null)
+        internal override async Task RestoreItemsAsync(IUserCloudTask task, IEnumerable<ProtectedObjectVersionListRecord> includeInRestoreItems, DriveItem entryPoint, Dictionary<string, DriveItem> restoredSourceContainers, DriveItem currentContainer, Dictionary<string, object>? additionalData = null)
         {
             // additionalData must carry "driveId" from GetAdditionalDataAsync.
             var driveId = additionalData["driveId"] as string;
@@ -377,7 +352,7 @@ namespace JalveBex.Core.Office365.Features
             var restoreFlow = RestoreFlow(task, driveId);
             var postRestore = PostRestoreFlow(task);
             var preRestore = PreResotoreFlow();
-            var restoreSink = RestoreSink(task.UserSettings.User.Email, _destinationAccount.Mail, filesToReRestore);
+            var restoreSink = RestoreSink(task.UserEmail, _destinationAccount.Mail, filesToReRestore);
 
             // The first pass goes through preRestore, so each item counts as processed only once.
             // Retry passes below skip that stage.
@@ -399,7 +374,7 @@ namespace JalveBex.Core.Office365.Features
                 await itemsForReTry
                     .Via(restoreFlow)
                     .Via(postRestore)
-                    .RunWith(ReRestoreSink(task.CancellationSource.Token, task, task.UserSettings.User.Email, _destinationAccount.Mail, filesToReRestore, retryCount, showMoveToQueueMessage), materializer);
+                    .RunWith(ReRestoreSink(task.CancellationSource.Token, task, task.UserEmail, _destinationAccount.Mail, filesToReRestore, retryCount, showMoveToQueueMessage), materializer);
             }
 
             //Long upload session adds load to memory even when disposed, filling memory with trash
@@ -423,7 +398,7 @@ namespace JalveBex.Core.Office365.Features
                 });
         }
 
-        private Flow<(ProtectedObjectVersionListRecord sourceFile, DriveItem driveItem, bool restored, bool skipped), (ProtectedObjectVersionListRecord, DriveItem , bool, bool), NotUsed> PostRestoreFlow(OfficeTaskDetails task)
+        private Flow<(ProtectedObjectVersionListRecord sourceFile, DriveItem driveItem, bool restored, bool skipped), (ProtectedObjectVersionListRecord, DriveItem , bool, bool), NotUsed> PostRestoreFlow(IUserCloudTask task)
         {
             return Flow.Create<(ProtectedObjectVersionListRecord sourceFile, DriveItem driveItem, bool restored, bool skipped)>()
                 .Select(current =>
@@ -433,6 +408,7 @@ namespace JalveBex.Core.Office365.Features
                     if (current.skipped)
                     {
                         _totalSkippedItemsCount.IncrementAndGet();
+                        FeatureHelper.SetProgress(task, diagnosticsCounter: new Counter(skippedObjects: 1));
                     }
 
                     if (current.restored)
@@ -441,7 +417,7 @@ namespace JalveBex.Core.Office365.Features
                         // Clears any error set for this Guid by an earlier failed attempt, so a
                         // retry that succeeds is not also reported as failed.
                         ErrorHandler.ClearError(current.sourceFile.Guid);
-                        Mediator.Publish(new DiagnosticData(task.Guid, task.FeatureId, new Counter(1, null, null), null, null, TaskStateType.RUNNING), task.CancellationSource.Token);
+                        FeatureHelper.SetProgress(task, diagnosticsCounter: new Counter(successfulObjects: 1));
                     }
                     
                     return current;
@@ -452,7 +428,7 @@ namespace JalveBex.Core.Office365.Features
         /// First-pass sink. Failures are collected by Guid for the retry loop. TryAdd keeps the
         /// first entry if a Guid appears twice.
         /// </summary>
-        internal Sink<(ProtectedObjectVersionListRecord sourceFile, DriveItem driveItem, bool restored, bool skipped ), Task> RestoreSink(string userAccountEmail, string destinationAccount,
+        internal Sink<(ProtectedObjectVersionListRecord sourceFile, DriveItem driveItem, bool restored, bool skipped ), Task<Done>> RestoreSink(string userAccountEmail, string destinationAccount,
             ConcurrentDictionary<string, (ProtectedObjectVersionListRecord protectedObjectDetails, DriveItem driveItem)> itemsToReRestore)
         {
             return Sink.ForEach<(ProtectedObjectVersionListRecord sourceFile, DriveItem driveItem, bool restored, bool skipped )>(current =>
@@ -491,7 +467,7 @@ namespace JalveBex.Core.Office365.Features
         /// Uploads one item and verifies the result. Returns (record, parent, restored, skipped).
         /// Any exception yields restored=false, so the item is retried.
         /// </summary>
-        private Flow<(ProtectedObjectVersionListRecord, DriveItem , Office365ChangeType, bool), (ProtectedObjectVersionListRecord, DriveItem , bool, bool), NotUsed> Sender(OfficeTaskDetails task, string driveId)
+        private Flow<(ProtectedObjectVersionListRecord, DriveItem , Office365ChangeType, bool), (ProtectedObjectVersionListRecord, DriveItem , bool, bool), NotUsed> Sender(IUserCloudTask task, string driveId)
         {
             return Flow.Create<(ProtectedObjectVersionListRecord, DriveItem , Office365ChangeType, bool)>()
                 .SelectAsync(1, async current =>
@@ -506,21 +482,10 @@ namespace JalveBex.Core.Office365.Features
                         {
                             return (current.Item1, current.Item2, current.Item4, false);
                         }
-                        if (current.Item1.StorageProviderConfig?.Guid == null)
-                        {
-                            throw new ArgumentNullException("StorageProviderConfig");
-                        }
-                        var key = current.Item1.StorageProviderConfig?.Guid!;
-
-                        if (!_allStorageProviders.TryGetValue(key, out var storageProvider))
-                        {
-                            throw new InvalidOperationException($"Can't find storage provider with guid: '{current.Item1.StorageProviderConfig.Guid}'");
-                        }
-
                         var parameters = new GuidStreamParameters(current.Item1.ParentGuid, current.Item1.Guid);
                         // The stream is opened even for skipped items. fileSize taken from it is
                         // what the delta counter reports.
-                        await using var stream = await storageProvider.GetReadStreamAsync(parameters, task.CancellationSource.Token);
+                        await using var stream = await StageProvider.GetReadStreamAsync(parameters, task.CancellationSource.Token);
                         
                         var fileSize = stream.Length;
                         DriveItem uploadedFile = null;
@@ -599,7 +564,8 @@ namespace JalveBex.Core.Office365.Features
                                             destinationFilePath,
                                             driveId,
                                             _destinationAccount.Id, 
-                                            current.Item1.Size);
+                                            current.Item1.Size,
+                                            task.CancellationSource.Token);
                                         break;
                                     default:
                                         throw new NotSupportedException();
@@ -680,17 +646,23 @@ namespace JalveBex.Core.Office365.Features
                         // length as bytes.
                         if (restored)
                         {
-                            await Mediator.Publish(new DiagnosticData(task.Guid, task.FeatureId, null,
-                                         new DeltaCounter(1,fileSize), null, TaskStateType.RUNNING), task.CancellationSource.Token);
+                            FeatureHelper.SetProgress(task, fileSize);
                         }
                     }
                     catch (Exception e)
                     {
-                        Logger.ErrorWithSource(e, $"has thrown an exception");
+                        Logger.ErrorWithSource(e, "has thrown an exception", nameof(OneDriveRestoreFeature), nameof(Sender));
                         ErrorHandler.SetError(current.Item1.Guid, e);
                         restored = false;
                     }
-                    
+                    finally
+                    {
+                        if (current.Item4)
+                        {
+                            StageProvider.FinishWithStream(current.Item1.Guid);
+                        }
+                    }
+
                     return (current.Item1, current.Item2, restored, skipped);
 
                 });
@@ -701,7 +673,7 @@ namespace JalveBex.Core.Office365.Features
         /// it matches, otherwise Update or Add. A failed lookup gives Unknown with the flag false.
         /// </summary>
         private Flow<(ProtectedObjectVersionListRecord, DriveItem, DriveItem, bool), (
-            ProtectedObjectVersionListRecord, DriveItem, Office365ChangeType, bool), NotUsed> ActionDecorator(OfficeTaskDetails task)
+            ProtectedObjectVersionListRecord, DriveItem, Office365ChangeType, bool), NotUsed> ActionDecorator(IUserCloudTask task)
         {
             return Flow.FromFunction<(ProtectedObjectVersionListRecord, DriveItem, DriveItem ,bool), (ProtectedObjectVersionListRecord, DriveItem, Office365ChangeType ,bool)>(current =>
             {
@@ -772,7 +744,7 @@ namespace JalveBex.Core.Office365.Features
                 }
                 catch (Exception e)
                 {
-                    Logger.ErrorWithSource(e, $"has thrown an exception");
+                    Logger.ErrorWithSource(e, "has thrown an exception", nameof(OneDriveRestoreFeature), nameof(ActionDecorator));
                     ErrorHandler.SetError(current.Item1.Guid, e);
                     return (current.Item1, current.Item2, Office365ChangeType.Unknown, false);
                 }
@@ -815,7 +787,7 @@ namespace JalveBex.Core.Office365.Features
             MainSource(
                 CancellationToken token, 
                 IEnumerable<ProtectedObjectVersionListRecord> includeInRestoreItems, 
-                OfficeTaskDetails task, 
+                IUserCloudTask task, 
                 DriveItem entryPoint, 
                 Dictionary<string,DriveItem> restoredSourceContainers)
         {

@@ -87,7 +87,7 @@ public class CloudMapper
                 TotalFailedObjects = taskSummary.TotalObjects - taskSummary.TotalSuccessfulObjects,
                 TotalObjects = taskSummary.TotalObjects,
                 TotalProcessedDirectories = taskSummary.TotalProcessedDirectories,
-                TotalSkippedObjects = taskSummary.TotalSkippedDirectories,
+                TotalSkippedObjects = taskSummary.TotalSkippedObjects,
                 TotalSuccessfulObjects = taskSummary.DeltaSuccessfulObjects
             },
             Type = taskState.StateType

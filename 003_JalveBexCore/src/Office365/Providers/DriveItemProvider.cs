@@ -13,7 +13,7 @@ namespace JalveBex.Core.Office365.Providers;
 /// a site's default document library (the owner id is the site's id). The Graph provider is the
 /// caller's and is not disposed here.
 /// </summary>
-public sealed class DriveItemProvider : IDriveItemProvider
+public class DriveItemProvider : IDriveItemProvider
 {
     public delegate IDriveItemProvider Factory(ILogger logger, IMSGraphProvider graphProvider, ErrorHandler errorHandler,
         MSGraphConfig graphConfiguration, string ownerId, WellKnownDriveName driveName);

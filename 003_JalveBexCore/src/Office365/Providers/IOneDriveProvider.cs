@@ -50,6 +50,33 @@ namespace JalveBex.Core.Office365.Providers
         Task<Drive> GetUserPrimaryDrive(string msUserId);
 
         /// <summary>
+        /// Gets a drive item by its path from the root of the user's drive.
+        /// </summary>
+        /// <param name="msUserId">Ms user identification.</param>
+        /// <param name="path">Path of the item, its folders separated by '/' or '\'.</param>
+        /// <returns>The drive item, or null when there is none at the path.</returns>
+        DriveItem GetDriveItemByPath(string msUserId, string path);
+
+        /// <summary>
+        /// Gets a drive item by its name in a folder.
+        /// </summary>
+        /// <param name="msUserId">Ms user identification.</param>
+        /// <param name="parentId">Id of the folder; the root when null.</param>
+        /// <param name="name">Name of the item.</param>
+        /// <returns>The drive item, or null when the folder holds none of that name.</returns>
+        Task<DriveItem> GetDriveItemByParent(string msUserId, string parentId, string name);
+
+        /// <summary>
+        /// The request URL of a drive item by its path, for a batched request.
+        /// </summary>
+        string GetUrlForDriveItemByPath(string msUserId, string path);
+
+        /// <summary>
+        /// The request URL of a drive item by its name in a folder, for a batched request.
+        /// </summary>
+        string GetUrlForDriveItemByParentId(string msUserId, string parentId, string name);
+
+        /// <summary>
 		/// Send a list of batched request to Microsoft Graph for Get operations.
 		/// </summary>
 		/// <typeparam name="TResponse">Response expected for the graph call in the list of request.</typeparam>

@@ -30,8 +30,6 @@ public sealed class OneDriveRestoreTaskMetadata : FeatureMetadata
         "onedrive",
         true,
         customParameters: System.Collections.Immutable.ImmutableArray.ToImmutableArray(
-            new Selridor.DTO.Request.CustomParameterKeyRequest[]
-            {
                 new JalveBex.Core.Infrastructure.Builders.CustomParameterKeyRequestBuilder()
                     .SetDeleted()
                     .SetDestinationAccountMail()
@@ -40,8 +38,7 @@ public sealed class OneDriveRestoreTaskMetadata : FeatureMetadata
                     .SetOverwrite()
                     .SetPath()
                     .SetPointInTime()
-                    .Build()
-            }))
+                    .Build()))
     {
     }
 }

@@ -1,8 +1,11 @@
 using Akka.Streams;
 using JalveBex.Core.Cloud.Models;
 using JalveBex.Core.Infrastructure.Diagnostics;
+using JalveBex.Core.Infrastructure.Reports;
 using JalveBex.Core.Office365.Providers.StageProviders;
 using JalveBex.Core.Selridor;
+using JalveBex.Core.Selridor.DTO;
+using JalveBex.Core.Selridor.DTO.Request;
 using JalveBex.Core.Tasks;
 using Serilog;
 
@@ -62,5 +65,56 @@ public sealed class FeatureHelper
     {
         TaskProgressSender.SetProgress(new DiagnosticData(task.Guid, task.FeatureId ?? _featureId, task.CancellationSource,
             diagnosticsCounter, new TotalCounter(transferSize, totalObjects, totalDirectories), stateType ?? TaskStateType.RUNNING));
+    }
+
+    /// <summary>
+    /// The task's summary from the counts sent through the progress sender, and its state: done when
+    /// every object and directory found was done or skipped and no error is reported, else failed
+    /// (partial when something was done).
+    /// </summary>
+    public void SetTaskSummary(ICloudTask task, bool warningsOccured = false, bool errorsOccured = false)
+    {
+        var data = TaskProgressSender.Data;
+        var summary = new TaskSummary(data.TotalCounter.ObjectCount, data.Counter.SkippedObjects, data.Counter.SuccessfulObjects,
+            data.TotalCounter.DirectoryCount, data.Counter.SuccessfulDirectories, data.Counter.SkippedDirectories,
+            data.TotalCounter.Size, TimeSpan.Zero, data.DeltaCounter.Size, data.DeltaCounter.SuccessfulObjects);
+        task.State.TaskSummary = summary;
+
+        var processedObjects = data.Counter.SuccessfulObjects + data.Counter.SkippedObjects;
+        var processedDirectories = data.Counter.SuccessfulDirectories + data.Counter.SkippedDirectories;
+        if (!errorsOccured && processedObjects >= data.TotalCounter.ObjectCount && processedDirectories >= data.TotalCounter.DirectoryCount)
+        {
+            task.State.StateType = TaskStateType.Success;
+        }
+        else
+        {
+            summary.Partial = data.Counter.SuccessfulObjects > 0 || data.Counter.SuccessfulDirectories > 0;
+            task.State.StateType = TaskStateType.Failure;
+        }
+
+        if (warningsOccured)
+        {
+            Logger.Warning("Task {TaskGuid} finished with warnings", task.Guid);
+        }
+
+        Logger.Information("Processed {Objects} of {TotalObjects} objects and {Directories} of {TotalDirectories} directories",
+            processedObjects, data.TotalCounter.ObjectCount, processedDirectories, data.TotalCounter.DirectoryCount);
+    }
+
+    /// <summary>
+    /// Changes a container on the server; the answer keeps the given path (the server's has none).
+    /// </summary>
+    public async Task<ProtectedObjectDetails> UpdateContainerAsync(ICloudTask task, string guid, ProtectedObjectsPatchRequest request,
+        string path = null)
+    {
+        task.CancellationSource.Token.ThrowIfCancellationRequested();
+        using var restService = _restServiceFactory(_taskId, _featureId);
+        var container = await restService.UpdateProtectedObjectAsync(guid, request, task.CancellationSource.Token);
+        if (container != null)
+        {
+            container.Path ??= path;
+        }
+
+        return container;
     }
 }
