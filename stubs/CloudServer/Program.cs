@@ -1,7 +1,7 @@
 // Stand-in for the agent's management server, for running and testing the agent here; not the real server.
 // Start: https on localhost:<port> with a self-signed certificate made at start, the calls of
 // shared/cloud-api.md, and a JSON-lines record of the calls that carry task state, progress, metadata,
-// optional properties and ready-to-store.
+// optional properties, ready-to-store and the protected entities of an import.
 
 using System.Net;
 using System.Security.Cryptography;
@@ -180,10 +180,10 @@ Map("GET", "agent/async-job/{id}", api.AsyncJob);
 
 // ---- protected entities (import)
 const string pe = "agent/protected-entity";
-Map("POST", $"{pe}/tallatixuser", r => api.PostEntities(r, "tallatixuser"));
-Map("POST", $"{pe}/group", r => api.PostEntities(r, "group"));
-Map("POST", $"{pe}/teams", r => api.PostEntities(r, "teams"));
-Map("POST", $"{pe}/site", r => api.PostEntities(r, "site"));
+Map("POST", $"{pe}/tallatixuser", r => api.PostEntities(r, "tallatixuser"), record: true);
+Map("POST", $"{pe}/group", r => api.PostEntities(r, "group"), record: true);
+Map("POST", $"{pe}/teams", r => api.PostEntities(r, "teams"), record: true);
+Map("POST", $"{pe}/site", r => api.PostEntities(r, "site"), record: true);
 Map("POST", $"{pe}/site/metadata", r => api.PostEntityMetadata(r, "site"), record: true);
 Map("POST", $"{pe}/teams/metadata", r => api.PostEntityMetadata(r, "teams"), record: true);
 Map("POST", $"{pe}/group/metadata", r => api.PostEntityMetadata(r, "group"), record: true);
@@ -260,7 +260,7 @@ internal sealed class Recorder
             ["time"] = DateTimeOffset.UtcNow.ToString("O"),
             ["event"] = "start",
             ["note"] = "Record of the agent's calls to the management-server stand-in (stubs/CloudServer), not the real server: " +
-                       "task state, progress, optional properties, metadata and ready-to-store calls, one JSON object a line.",
+                       "task state, progress, optional properties, metadata, ready-to-store and protected-entity calls, one JSON object a line.",
             ["tasks"] = o.TasksFile,
             ["state"] = o.StateFile
         });

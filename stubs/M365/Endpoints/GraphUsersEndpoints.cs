@@ -1,5 +1,6 @@
 // Stand-in for Microsoft 365 (Graph, EWS, tokens) for running and testing the agent here; not the real service.
-// Graph: the organization, users (get by id or user principal name, list with paging, delta) and groups.
+// Graph: the organization, users (get by id or user principal name, list with paging, delta, mailbox purpose) and
+// groups (list, delta, members, owners).
 using System.Text;
 using System.Text.Json.Nodes;
 using M365.Store;
@@ -85,6 +86,53 @@ public static class GraphUsersEndpoints
                 var body = r.Select(User(r, user));
                 body["@odata.context"] = $"{r.BaseUrl}/$metadata#users/$entity";
                 return r.Json(body);
+            }
+        });
+
+        // The mailbox's purpose (beta mailboxSettings/userPurpose and userPurposeV2): the tenant file's
+        // mailboxSettings.userPurpose, "user" when it gives none; a user without a mailbox has none.
+        graph.Get("users/{id}/mailboxSettings/{property}", r =>
+        {
+            lock (r.Store.Gate)
+            {
+                var user = r.Store.FindUser(r["id"]) ?? throw NotFound(r["id"]);
+                if (r["property"] is not ("userPurpose" or "userPurposeV2"))
+                {
+                    throw new GraphException(400, "BadRequest", $"Resource not found for the segment '{r["property"]}'.");
+                }
+
+                if (user.Mailbox == null)
+                {
+                    throw new GraphException(404, "MailboxNotEnabledForRESTAPI", "The mailbox is either inactive, soft-deleted, or is hosted on-premise.");
+                }
+
+                return r.Json(new JsonObject
+                {
+                    ["@odata.context"] = $"{r.BaseUrl}/$metadata#users('{user.Id}')/mailboxSettings/{r["property"]}",
+                    ["value"] = (string)user.Extra["mailboxSettings"]?["userPurpose"] ?? "user",
+                });
+            }
+        });
+
+        graph.Get("groups/delta", r =>
+        {
+            lock (r.Store.Gate)
+            {
+                // As users/delta: a first round gives every group, a delta token no changes.
+                var token = r.Query("deltatoken");
+                if (!string.IsNullOrEmpty(token) && token != DeltaToken(r.Store, "groups"))
+                {
+                    throw new GraphException(410, "SyncStateNotFound", "The sync state generation is not valid.");
+                }
+
+                var groups = string.IsNullOrEmpty(token) ? r.Store.Groups.Select(g => Group(r.Store, g)).ToList() : new List<JsonObject>();
+                var page = r.Page(groups, "groups(delta)");
+                if (page["@odata.nextLink"] == null)
+                {
+                    page["@odata.deltaLink"] = $"{r.BaseUrl}/groups/delta?$deltatoken={Uri.EscapeDataString(DeltaToken(r.Store, "groups"))}";
+                }
+
+                return r.Json(page);
             }
         });
 
@@ -243,7 +291,7 @@ public static class GraphUsersEndpoints
         }));
     }
 
-    private static string DeltaToken(TenantStore store) => Convert.ToBase64String(Encoding.UTF8.GetBytes($"users:{store.Epoch}"));
+    private static string DeltaToken(TenantStore store, string kind = "users") => Convert.ToBase64String(Encoding.UTF8.GetBytes($"{kind}:{store.Epoch}"));
 
     public static GraphException NotFound(string id) =>
         new(404, "Request_ResourceNotFound", $"Resource '{id}' does not exist or one of its queried reference-property objects are not present.");

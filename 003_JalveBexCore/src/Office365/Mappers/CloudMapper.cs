@@ -60,13 +60,33 @@ public class CloudMapper
     }
 
     /// <summary>
-    /// TaskSummary must be a TaskSummary instance or the cast throws InvalidCastException.
+    /// A VerificationSummary gives the verification counts and the total; any other summary must be
+    /// a TaskSummary instance or the cast throws InvalidCastException.
     /// </summary>
     public TaskStateDTO Map(TaskState taskState)
     {
+        if (taskState.TaskSummary is VerificationSummary verificationSummary)
+        {
+            return new TaskStateDTO
+            {
+                ErrorCodes = taskState.ErrorCodes.Select(Map).ToList(),
+                Stage = taskState.Stage,
+                Summary = new TaskStateSummaryDTO
+                {
+                    AdditionalData = new Dictionary<string, object?>(),
+                    Correct = verificationSummary.Correct,
+                    Corrupted = verificationSummary.Corrupted,
+                    Failed = verificationSummary.Failed,
+                    Fixed = verificationSummary.Fixed,
+                    TotalObjects = verificationSummary.TotalObjects
+                },
+                Type = taskState.StateType
+            };
+        }
+
         TaskSummary taskSummary = (TaskSummary) taskState.TaskSummary;
         
-        // Correct, Corrupted, Failed and Fixed are always sent as null from this mapping.
+        // Correct, Corrupted, Failed and Fixed are sent as null for a TaskSummary.
         return new TaskStateDTO
         {
             ErrorCodes = taskState.ErrorCodes.Select(Map).ToList(),
