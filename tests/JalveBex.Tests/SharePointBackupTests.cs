@@ -13,7 +13,7 @@ public class SharePointBackupTests
     private static string Task(string guid, string siteExternalSourceId, string stagingPath) => $$"""
         { "guid": "{{guid}}", "type": "SITE", "state": { "type": "QUEUED" },
           "settings": {
-            "serviceFeature": { "name": "SHAREPOINT BACKUP" }, "featureContainerGuid": "container-{{siteExternalSourceId}}",
+            "serviceFeature": { "name": "SHAREPOINT BACKUP" },
             "serviceConfig": { "guid": "sc1", "name": "tenant", "settings": {
               "credentialsList": [
                 { "settingKey": "CLIENT_ID", "settingValue": "{{AgentRun.ClientId}}" },

@@ -9,7 +9,6 @@ using JalveBex.Core.Office365.Providers.StageProviders;
 using JalveBex.Core.Selridor;
 using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Selridor.DTO.Request;
-using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;
 using Serilog;
 using ProtectedObjectRequest = JalveBex.Core.Selridor.DTO.Request.ProtectedObjectRequest;
@@ -29,7 +28,6 @@ public sealed class FeatureHelper
     private readonly string _featureId;
     private readonly CloudRestService.Factory _restServiceFactory;
     private readonly FilesystemStageProvider.Factory _stageProviderFactory;
-    private ICloudRestService _restService;
 
     public FeatureHelper(string taskId, string featureId, ErrorHandler errorHandler,
         ITaskProgressSender taskProgressSender, ActorMaterializer actorMaterializer, ILogger logger,
@@ -74,39 +72,54 @@ public sealed class FeatureHelper
     }
 
     /// <summary>
-    /// The server's client for the containers of this task, made on first use.
-    /// </summary>
-    private ICloudRestService RestService => _restService ??= _restServiceFactory(_taskId, _featureId);
-
-    /// <summary>
-    /// Sets the task's summary from the counts sent through the progress sender, and its state:
-    /// Success when everything counted was processed (backed up or skipped) and no error occurred,
-    /// else Failure (partial when something was processed). Warnings are only logged.
+    /// The task's summary from the counts sent through the progress sender, and its state: done when
+    /// every object and directory found was done or skipped and no error is reported, else failed
+    /// (partial when something was done).
     /// </summary>
     public void SetTaskSummary(ICloudTask task, bool warningsOccured = false, bool errorsOccured = false)
     {
         var data = TaskProgressSender.Data;
-        var summary = new TaskSummary(data.TotalCounter.ObjectCount, data.Counter.SkippedObjects,
-            data.Counter.SuccessfulObjects, data.TotalCounter.DirectoryCount, data.Counter.SuccessfulDirectories,
-            data.Counter.SkippedDirectories, data.TotalCounter.Size, TimeSpan.Zero, data.DeltaCounter.Size,
-            data.DeltaCounter.SuccessfulObjects);
+        var summary = new TaskSummary(data.TotalCounter.ObjectCount, data.Counter.SkippedObjects, data.Counter.SuccessfulObjects,
+            data.TotalCounter.DirectoryCount, data.Counter.SuccessfulDirectories, data.Counter.SkippedDirectories,
+            data.TotalCounter.Size, TimeSpan.Zero, data.DeltaCounter.Size, data.DeltaCounter.SuccessfulObjects);
         task.State.TaskSummary = summary;
 
         var processedObjects = data.Counter.SuccessfulObjects + data.Counter.SkippedObjects;
         var processedDirectories = data.Counter.SuccessfulDirectories + data.Counter.SkippedDirectories;
-        if (!errorsOccured && processedObjects >= data.TotalCounter.ObjectCount &&
-            processedDirectories >= data.TotalCounter.DirectoryCount)
+        if (!errorsOccured && processedObjects >= data.TotalCounter.ObjectCount && processedDirectories >= data.TotalCounter.DirectoryCount)
         {
             task.State.StateType = TaskStateType.Success;
         }
         else
         {
-            summary.Partial = processedObjects > 0 || processedDirectories > 0;
+            summary.Partial = data.Counter.SuccessfulObjects > 0 || data.Counter.SuccessfulDirectories > 0;
             task.State.StateType = TaskStateType.Failure;
         }
 
-        Logger.Information("Processed {ProcessedObjects} of {TotalObjects} objects and {ProcessedDirectories} of {TotalDirectories} directories (warnings: {WarningsOccured})",
-            processedObjects, data.TotalCounter.ObjectCount, processedDirectories, data.TotalCounter.DirectoryCount, warningsOccured);
+        if (warningsOccured)
+        {
+            Logger.Warning("Task {TaskGuid} finished with warnings", task.Guid);
+        }
+
+        Logger.Information("Processed {Objects} of {TotalObjects} objects and {Directories} of {TotalDirectories} directories",
+            processedObjects, data.TotalCounter.ObjectCount, processedDirectories, data.TotalCounter.DirectoryCount);
+    }
+
+    /// <summary>
+    /// Changes a container on the server; the answer keeps the given path (the server's has none).
+    /// </summary>
+    public async Task<ProtectedObjectDetails> UpdateContainerAsync(ICloudTask task, string guid, ProtectedObjectsPatchRequest request,
+        string path = null)
+    {
+        task.CancellationSource.Token.ThrowIfCancellationRequested();
+        using var restService = _restServiceFactory(_taskId, _featureId);
+        var container = await restService.UpdateProtectedObjectAsync(guid, request, task.CancellationSource.Token);
+        if (container != null)
+        {
+            container.Path ??= path;
+        }
+
+        return container;
     }
 
     #region Containers
@@ -130,8 +143,8 @@ public sealed class FeatureHelper
         long lastWriteTime, ProtectedObjectType type, string externalSourceId = null, string metadata = null)
     {
         task.CancellationSource.Token.ThrowIfCancellationRequested();
-
-        var container = await RestService.CreateProtectedObjectAsync(new ProtectedObjectRequest
+        using var restService = _restServiceFactory(_taskId, _featureId);
+        var container = await restService.CreateProtectedObjectAsync(new ProtectedObjectRequest
         {
             ExternalSourceId = externalSourceId,
             Name = name,
@@ -144,23 +157,6 @@ public sealed class FeatureHelper
         {
             container.Path ??= $"{parent.Path?.TrimEnd('/')}/{parent.Name}";
             container.ParentGuid ??= parent.Guid;
-        }
-
-        return container;
-    }
-
-    /// <summary>
-    /// Patches the container; the answer keeps the given path.
-    /// </summary>
-    public async Task<ProtectedObjectDetails> UpdateContainerAsync(ICloudTask task, string guid,
-        ProtectedObjectsPatchRequest request, string path = null)
-    {
-        task.CancellationSource.Token.ThrowIfCancellationRequested();
-
-        var container = await RestService.UpdateProtectedObjectAsync(guid, request, task.CancellationSource.Token);
-        if (container != null)
-        {
-            container.Path ??= path;
         }
 
         return container;
@@ -183,18 +179,20 @@ public sealed class FeatureHelper
     /// Deletes the container and everything below it (an asynchronous job of the server, waited for);
     /// false when the server did not confirm it.
     /// </summary>
-    public Task<bool> RemoveContainerAsync(ICloudTask task, ProtectedObjectDetails container)
+    public async Task<bool> RemoveContainerAsync(ICloudTask task, ProtectedObjectDetails container)
     {
         task.CancellationSource.Token.ThrowIfCancellationRequested();
-        return RestService.DeleteContainerAsTaskAsync(container.Guid, task.CancellationSource.Token);
+        using var restService = _restServiceFactory(_taskId, _featureId);
+        return await restService.DeleteContainerAsTaskAsync(container.Guid, task.CancellationSource.Token);
     }
 
     /// <summary>
     /// Deletes one protected object (a file's record).
     /// </summary>
-    public Task<bool> RemoveObjectAsync(ProtectedObjectDetails protectedObject, CancellationToken token)
+    public async Task<bool> RemoveObjectAsync(ProtectedObjectDetails protectedObject, CancellationToken token)
     {
-        return RestService.DeleteProtectedObjectAsync(protectedObject.Guid, token);
+        using var restService = _restServiceFactory(_taskId, _featureId);
+        return await restService.DeleteProtectedObjectAsync(protectedObject.Guid, token);
     }
 
     /// <summary>
@@ -211,11 +209,12 @@ public sealed class FeatureHelper
             yield return parent;
         }
 
+        using var restService = _restServiceFactory(_taskId, _featureId);
         var parents = new Queue<ProtectedObjectDetails>();
         parents.Enqueue(parent);
         while (parents.TryDequeue(out var current))
         {
-            await foreach (var child in RestService.GetProtectedObjectsChildrenAsync(current.Guid, deleted,
+            await foreach (var child in restService.GetProtectedObjectsChildrenAsync(current.Guid, deleted,
                                filterObjects ?? FilterObjects.None, token))
             {
                 if (child.Type == type)
@@ -226,7 +225,7 @@ public sealed class FeatureHelper
                 }
             }
 
-            await foreach (var container in RestService.GetProtectedObjectsChildrenAsync(current.Guid, deleted,
+            await foreach (var container in restService.GetProtectedObjectsChildrenAsync(current.Guid, deleted,
                                FilterObjects.Containers, token))
             {
                 container.Path ??= $"{current.Path?.TrimEnd('/')}/{current.Name}";
