@@ -87,6 +87,7 @@ public class SharePointBackupTests
         var second = all.Skip(first.Count).ToList();
 
         Assert.Equal("COMPLETED", FinalState(all, "sp2").GetProperty("type").GetString());
+        Assert.Equal(2, FinalState(all, "sp2").GetProperty("summary").GetProperty("totalObjects").GetInt32());
         Assert.Equal(2, Posted(second, "file").Length);
         Assert.Contains("travel.txt", Posted(second, "file"));
         var changed = Staged(staging, changedAt);

@@ -875,12 +875,12 @@ namespace JalveBex.Core.Office365.Features.Sharepoint
         case WellKnownDriveName.SharePoint:
         case WellKnownDriveName.OneDrive:
           {
-            if (token?.SkipToken != null)
+            if (!string.IsNullOrEmpty(token?.SkipToken))
             {
               return new QueryOption("token", token.SkipToken);
             }
             
-            if (token?.DeltaToken != null)
+            if (!string.IsNullOrEmpty(token?.DeltaToken))
             {
               return new QueryOption("token", token.DeltaToken);
             }
