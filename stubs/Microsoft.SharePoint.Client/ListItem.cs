@@ -391,10 +391,13 @@ namespace Microsoft.SharePoint.Client
         public bool AsLastNode { get; set; }
     }
 
-    /// <summary>A server-relative or absolute path that may hold characters a URL string cannot (Attachment DTO).</summary>
+    /// <summary>
+    /// A server-relative or absolute path that may hold characters a URL string cannot (Attachment DTO); made again
+    /// from its DecodedUrl when the agent reads back a staged list item.
+    /// </summary>
     public class ResourcePath
     {
-        private ResourcePath(string decodedUrl)
+        public ResourcePath(string decodedUrl)
         {
             DecodedUrl = decodedUrl;
         }

@@ -1,6 +1,6 @@
 // Stand-in for Microsoft 365 (Graph, EWS, tokens) for running and testing the agent here; not the real service.
-// Graph: SharePoint sites (root, by id, by path, search, a group's site), their lists, list items (read, fields
-// changed) and columns.
+// Graph: SharePoint sites (root, by id, by path, search, a group's site), their lists (new document libraries), list
+// items (read, fields changed, deleted) and columns.
 // (Site libraries as drives are in GraphDriveEndpoints; SharePoint's own CSOM endpoints come in a separate file.)
 using System.Text.Json.Nodes;
 using M365.Store;
@@ -58,6 +58,26 @@ public static class GraphSiteEndpoints
 
         graph.Get("sites/{site}/lists", r => WithSite(r, store => store.FindSite(r["site"]),
             s => r.Json(r.Page(s.Lists.Select(l => List(s, l)).ToList(), $"sites('{s.Id}')/lists"))));
+        // POST .../lists {"displayName", "list": {"template": "documentLibrary"}}: a new document library.
+        graph.Post("sites/{site}/lists", async r =>
+        {
+            var body = await r.BodyAsync();
+            await WithSite(r, store => store.FindSite(r["site"]), s =>
+            {
+                var name = (string)body["displayName"] ?? throw new GraphException(400, "invalidRequest", "displayName is required.");
+                if ((string)body["list"]?["template"] != "documentLibrary")
+                {
+                    throw new GraphException(400, "invalidRequest", "Only document libraries are made here.");
+                }
+
+                if (s.Lists.Any(l => string.Equals(l.DisplayName, name, StringComparison.OrdinalIgnoreCase)))
+                {
+                    throw new GraphException(409, "nameAlreadyExists", "A list with this name already exists.");
+                }
+
+                return r.Json(List(s, r.Store.CreateLibrary(s, name)), 201);
+            });
+        });
         graph.Get("sites/{site}/lists/{list}", r => WithSite(r, store => store.FindSite(r["site"]),
             s => r.Json(r.Select(List(s, ListOf(s, r["list"]))))));
         graph.Get("sites/{site}/lists/{list}/columns", r => WithSite(r, store => store.FindSite(r["site"]), s =>
@@ -98,6 +118,15 @@ public static class GraphSiteEndpoints
                 return r.Json(ListItem(r, s, list, item)["fields"] as JsonObject ?? item.Fields.DeepClone().AsObject());
             });
         });
+        graph.Delete("sites/{site}/lists/{list}/items/{item}", r => WithSite(r, store => store.FindSite(r["site"]), s =>
+        {
+            var list = ListOf(s, r["list"]);
+            var item = list.Items.FirstOrDefault(i => !i.Deleted && i.Id.ToString() == r["item"])
+                       ?? throw new GraphException(404, "itemNotFound", "The specified list item was not found.");
+            item.Deleted = true;
+            item.ChangeSeq = ++list.Seq;
+            return r.NoContent();
+        }));
         graph.Get("sites/{site}/lists/{list}/items/{item}", r => WithSite(r, store => store.FindSite(r["site"]), s =>
         {
             var list = ListOf(s, r["list"]);

@@ -93,6 +93,20 @@ public sealed class SiteEntry
     public DateTimeOffset Created { get; init; }
     public DateTimeOffset Modified { get; set; }
     public string GroupId { get; set; }
+    public string LogoUrl { get; set; }
+    /// <summary>Relative to the site, e.g. SitePages/Home.aspx; null for its first page.</summary>
+    public string WelcomePage { get; set; }
+    public bool ShareByEmailEnabled { get; set; } = true;
+    public string Classification { get; set; }
+    /// <summary>The owner of a site made through the tenant's administration; null for the loaded ones.</summary>
+    public string OwnerUserId { get; set; }
+    /// <summary>The quick launch and top navigation bar; null until first read (then the home page and the lists).</summary>
+    public List<NavigationNodeEntry> QuickLaunch { get; set; }
+    public List<NavigationNodeEntry> TopNavigationBar { get; set; }
+    public bool UseSharedNavigation { get; set; }
+    public int NextNodeId { get; set; } = 1;
+    /// <summary>When the site went to the tenant's recycle bin.</summary>
+    public DateTimeOffset? Deleted { get; set; }
     public List<ListEntry> Lists { get; } = new();
     public List<DriveEntry> Drives { get; } = new();
     public List<PageEntry> Pages { get; } = new();
@@ -144,6 +158,23 @@ public sealed class PageEntry
     public DateTimeOffset Modified { get; set; }
     public string CreatedByUserId { get; init; }
     public long Version { get; set; } = 1;
+    /// <summary>The page's item id in the Site Pages library; 0 until the library is first read.</summary>
+    public int ItemId { get; set; }
+    /// <summary>A page written through the library stays a draft until it is published or checked in.</summary>
+    public bool Published { get; set; } = true;
+    /// <summary>The page's other fields (BannerImageUrl, ...).</summary>
+    public JsonObject Fields { get; init; } = new();
+}
+
+/// <summary>A link of a site's quick launch or top navigation bar.</summary>
+public sealed class NavigationNodeEntry
+{
+    public int Id { get; init; }
+    public string Title { get; set; }
+    public string Url { get; set; }
+    public bool IsExternal { get; init; }
+    public bool IsVisible { get; set; } = true;
+    public List<NavigationNodeEntry> Children { get; } = new();
 }
 
 public sealed class GroupEntry

@@ -31,6 +31,8 @@ public sealed class TenantStore
     public List<UserEntry> Users { get; } = new();
     public List<GroupEntry> Groups { get; } = new();
     public List<SiteEntry> Sites { get; } = new();
+    /// <summary>Site collections deleted through the tenant's administration, until they are restored.</summary>
+    public List<SiteEntry> RecycledSites { get; } = new();
     public List<ChatEntry> Chats { get; } = new();
 
     public string SharePointHost => $"{SharePointName}.sharepoint.com";
@@ -46,10 +48,12 @@ public sealed class TenantStore
 
     public DriveEntry FindDrive(string id) => Drives.FirstOrDefault(d => d.Id == id);
 
+    /// <summary>By its Graph id, its site collection id ("host,id" or the id alone), or, for the root site, the host name.</summary>
     public SiteEntry FindSite(string id) =>
         Sites.FirstOrDefault(s => string.Equals(s.Id, id, StringComparison.OrdinalIgnoreCase)
                                   || string.Equals(s.SiteCollectionId.ToString(), id, StringComparison.OrdinalIgnoreCase)
-                                  || string.Equals($"{s.HostName},{s.SiteCollectionId}", id, StringComparison.OrdinalIgnoreCase));
+                                  || string.Equals($"{s.HostName},{s.SiteCollectionId}", id, StringComparison.OrdinalIgnoreCase)
+                                  || (s.Name.Length == 0 && string.Equals(s.HostName, id, StringComparison.OrdinalIgnoreCase)));
 
     public GroupEntry FindGroup(string id) => Groups.FirstOrDefault(g => string.Equals(g.Id, id, StringComparison.OrdinalIgnoreCase));
 
@@ -72,9 +76,28 @@ public sealed class TenantStore
         return store;
     }
 
+    /// <summary>
+    /// A new site collection on the SharePoint host, as the tenant's administration makes it: one web with an empty
+    /// Documents library and no pages.
+    /// </summary>
+    public SiteEntry CreateSite(string name, string displayName, string template, string ownerUserId)
+    {
+        var site = new Loader(this).LoadSite(new JsonObject
+        {
+            ["name"] = name, ["displayName"] = displayName, ["template"] = template, ["created"] = DateTimeOffset.UtcNow.ToString("o"),
+        }, null);
+        site.OwnerUserId = ownerUserId;
+        return site;
+    }
+
+    /// <summary>A new, empty document library of the site (with its drive).</summary>
+    public ListEntry CreateLibrary(SiteEntry site, string name) =>
+        new Loader(this).LoadLibrary(site, new JsonObject { ["name"] = name }, null);
+
     private sealed class Loader(TenantStore store)
     {
-        private DateTimeOffset _now;
+        // The loading takes the tenant's own time; what is made later, the time it is made.
+        private DateTimeOffset _now = DateTimeOffset.UtcNow;
 
         public void Load(JsonObject root)
         {
@@ -371,7 +394,7 @@ public sealed class TenantStore
             }
         }
 
-        private SiteEntry LoadSite(JsonObject spec, string groupId)
+        public SiteEntry LoadSite(JsonObject spec, string groupId)
         {
             var name = (string)spec["name"] ?? string.Empty;
             var site = new SiteEntry
@@ -399,28 +422,7 @@ public sealed class TenantStore
 
             foreach (var library in libraries)
             {
-                var libraryName = Required(library, "name");
-                var urlName = libraryName == "Documents" ? "Shared Documents" : libraryName;
-                var list = new ListEntry
-                {
-                    Id = Ids.Guid($"list:{name}/{libraryName}"),
-                    DisplayName = libraryName,
-                    Name = urlName,
-                    Template = "documentLibrary",
-                    Created = site.Created,
-                    Modified = site.Created,
-                };
-                var drive = NewDrive($"site:{name}/{libraryName}", libraryName, "documentLibrary", $"{site.WebUrl}/{Uri.EscapeDataString(urlName).Replace("%20", "%20")}",
-                    null, site.Id, list.Id);
-                list.DriveId = drive.Id;
-                LoadDriveItems(drive, drive.RootId, Array(library, "items"), owner);
-                foreach (var item in drive.Items.Values.Where(i => i.Id != drive.RootId).OrderBy(i => i.ChangeSeq))
-                {
-                    item.ListItemId = list.NextItemId++;
-                }
-
-                site.Lists.Add(list);
-                site.Drives.Add(drive);
+                LoadLibrary(site, library, owner);
             }
 
             foreach (var listSpec in Array(spec, "lists"))
@@ -484,6 +486,33 @@ public sealed class TenantStore
             }
 
             return site;
+        }
+
+        public ListEntry LoadLibrary(SiteEntry site, JsonNode library, string owner)
+        {
+            var libraryName = Required(library, "name");
+            var urlName = libraryName == "Documents" ? "Shared Documents" : libraryName;
+            var list = new ListEntry
+            {
+                Id = Ids.Guid($"list:{site.Name}/{libraryName}"),
+                DisplayName = libraryName,
+                Name = urlName,
+                Template = "documentLibrary",
+                Created = site.Created,
+                Modified = site.Created,
+            };
+            var drive = NewDrive($"site:{site.Name}/{libraryName}", libraryName, "documentLibrary", $"{site.WebUrl}/{Uri.EscapeDataString(urlName).Replace("%20", "%20")}",
+                null, site.Id, list.Id);
+            list.DriveId = drive.Id;
+            LoadDriveItems(drive, drive.RootId, Array(library, "items"), owner);
+            foreach (var item in drive.Items.Values.Where(i => i.Id != drive.RootId).OrderBy(i => i.ChangeSeq))
+            {
+                item.ListItemId = list.NextItemId++;
+            }
+
+            site.Lists.Add(list);
+            site.Drives.Add(drive);
+            return list;
         }
 
         // ---- Groups, teams, chats ----

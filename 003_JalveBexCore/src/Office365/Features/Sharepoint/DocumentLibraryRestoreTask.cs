@@ -4,7 +4,6 @@ using JalveBex.Core.Infrastructure.Extensions;
 using JalveBex.Core.Office365.Infrastructure;
 using JalveBex.Core.Office365.Infrastructure.Exceptions;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
-using JalveBex.Core.Office365.Models;
 using JalveBex.Core.Office365.Providers;
 using static JalveBex.Core.Office365.Providers.MSGraphProvider;
 using JalveBex.Core.Office365.Providers.SharePointProvider;
@@ -14,6 +13,7 @@ using JalveBex.Core.Services.Api;
 using JalveBex.Core.DTO;
 using JalveBex.Core.Tasks;
 using Akka.Streams;
+using Serilog;
 
 namespace JalveBex.Core.Office365.Features.Sharepoint;
 

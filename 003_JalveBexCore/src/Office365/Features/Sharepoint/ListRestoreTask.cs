@@ -14,6 +14,7 @@ using JalveBex.Core.Office365.Services;
 using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;
 using Serilog;
+using Configuration = JalveBex.Core.DTO.Configuration;
 
 namespace JalveBex.Core.Office365.Features.Sharepoint;
 
@@ -59,7 +60,7 @@ public sealed class ListRestoreTask : IFeature
     public ILogger Logger { get; set; } = null!;
 
     public async Task ExecuteTaskAsync(ICloudTask task, IPublicCloudRestService cloudRestService,
-        DTO.Configuration configuration, ErrorHandler errorHandler, ITaskProgressSender taskProgressSender, ActorMaterializer actorMaterializer)
+        Configuration configuration, ErrorHandler errorHandler, ITaskProgressSender taskProgressSender, ActorMaterializer actorMaterializer)
     {
         // Any task that is not a SharePoint task is rejected before anything is created, and the
         // exception names the cast variable rather than the parameter.

@@ -119,7 +119,7 @@ namespace JalveBex.Core.Office365.Features.Sharepoint
             var cloudPagesIds = await GetCloudPageIdsAsync();
             var items = protectedObjectsItems.ToList();
 
-            _featureHelper.SetProgress(cloudTask, sourceCount: items.Count());
+            _featureHelper.SetProgress(cloudTask, totalObjects: items.Count());
 
             await Source.From(items)
              .Via(StreamFlow(cloudTask, cloudPagesIds, overwrite))
@@ -205,7 +205,7 @@ namespace JalveBex.Core.Office365.Features.Sharepoint
                                                  await _sharePointProvider.CreateLinkAsync(linkUrl, overwrite);
                                              }, cloudTask.CancellationSource.Token);
                                          }
-                                         _featureHelper.SetProgress(cloudTask, itemsRead: new Counter(Success: 1));
+                                         _featureHelper.SetProgress(cloudTask, diagnosticsCounter: new Counter(successfulObjects: 1));
                                          return current.Item1;
                                      }
 
@@ -280,7 +280,7 @@ namespace JalveBex.Core.Office365.Features.Sharepoint
                                                                                         new ResultRestoreItem<SitePage>(current.Item1.ParentGuid, current.Item1, sitePage, restored: true);
                                              if (resultRestoreItem.Restored)
                                              {
-                                                 _featureHelper.SetProgress(cloudTask, streamLength, itemsRead: new Counter(Success: 1));
+                                                 _featureHelper.SetProgress(cloudTask, streamLength, diagnosticsCounter: new Counter(successfulObjects: 1));
                                                  await ConfirmRestorePageItems(cloudTask, resultRestoreItem);
                                              }
                                          }
@@ -361,17 +361,17 @@ namespace JalveBex.Core.Office365.Features.Sharepoint
                 //Sharepoint flat structure
                 if (protectedObject.Name == "pagelibrary")
                 {
-                    var protectedObjectResult = await _cloudRestService.GetProtectedObjectsChildrenAsync(protectedObject.Guid, deleted, FilterObjects.View, cancellationToken: cancellationToken).ToListAsync();
+                    var protectedObjectResult = await _cloudRestService.GetProtectedObjectsChildrenAsync(protectedObject.Guid, deleted, FilterObjects.View, token: cancellationToken).ToListAsync();
                     protectedObjects.AddRange(protectedObjectResult.Where(item => item.Type == protectedObjectType)
                                                                    .Select(protectedObjectItem => new ProtectedObjectVersionListRecord(protectedObjectItem, null)));
                     continue;
                 }
                 //Teams nested structure
-                var directory = await _cloudRestService.GetProtectedObjectsChildrenAsync(guid, deleted, FilterObjects.Directory, cancellationToken: cancellationToken)
+                var directory = await _cloudRestService.GetProtectedObjectsChildrenAsync(guid, deleted, FilterObjects.Directory, token: cancellationToken)
                                       .SingleOrDefaultAsync(c => c.Type == PageDirectoryType);
                 if (directory != null)
                 {
-                    var protectedObjectResult = await _cloudRestService.GetProtectedObjectsChildrenAsync(directory.Guid, deleted, FilterObjects.View, cancellationToken: cancellationToken).ToListAsync();
+                    var protectedObjectResult = await _cloudRestService.GetProtectedObjectsChildrenAsync(directory.Guid, deleted, FilterObjects.View, token: cancellationToken).ToListAsync();
                     protectedObjects.AddRange(protectedObjectResult.Where(item => item.Type == protectedObjectType)
                                                                    .Select(protectedObjectItem => new ProtectedObjectVersionListRecord(protectedObjectItem, null)));
                 }

@@ -15,6 +15,7 @@ using JalveBex.Core.Office365.Services;
 using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;
 using Serilog;
+using Configuration = JalveBex.Core.DTO.Configuration;
 
 namespace JalveBex.Core.Office365.Features.Sharepoint;
 
@@ -30,7 +31,7 @@ public sealed class PageLibraryRestoreTaskMetadata : FeatureMetadata
     /// </summary>
     public PageLibraryRestoreTaskMetadata() : base(new FeatureName("SHAREPOINT PAGE LIBRARY RESTORE"), "sharepoint",
         true,
-        [
+        (
             new CustomParameterKeyRequestBuilder()
                 .SetDeleted()
                 .SetDestinationResource(RequestParameterNames.DestinationSharePointPage, "Destination page library")
@@ -38,7 +39,7 @@ public sealed class PageLibraryRestoreTaskMetadata : FeatureMetadata
                 .SetOverwrite()
                 .SetPointInTime()
                 .Build()
-        ].ToImmutableArray())
+        ).ToImmutableArray())
     {
     }
 }
@@ -48,7 +49,7 @@ public sealed class PageLibraryRestoreTaskMetadata : FeatureMetadata
 /// site, lists or libraries, or rebuild navigation.
 /// </summary>
 [Feature(FeatureType = typeof(PageLibraryRestoreTaskMetadata), ServiceType = typeof(Office365Service))]
-public sealed class PageLibraryRestoreTask : IFeature<ICloudTask>
+public sealed class PageLibraryRestoreTask : IFeature, IFeature<ICloudTask>
 {
     private readonly SharePointProvider.Factory _sharePointProviderFactory;
     private readonly GraphFactory _graphFactory;

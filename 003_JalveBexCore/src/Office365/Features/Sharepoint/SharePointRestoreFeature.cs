@@ -4,7 +4,7 @@ using JalveBex.Core.Infrastructure.Builders;
 using JalveBex.Core.Infrastructure.Diagnostics;
 using JalveBex.Core.Infrastructure.Enums;
 using JalveBex.Core.Infrastructure.Feature;
-using JalveBex.Core.Office365.Features.Onedrive;
+using Configuration = JalveBex.Core.DTO.Configuration;
 using JalveBex.Core.Office365.Infrastructure;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using static JalveBex.Core.Office365.Providers.MSGraphProvider;
@@ -12,6 +12,8 @@ using JalveBex.Core.Office365.Providers.SharePointProvider;
 using JalveBex.Core.Office365.Services;
 using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;
+using JalveBex.Core.Cloud.Models;
+using JalveBex.Core.Office365.DTO.SharePoint;
 using Serilog;
 using JalveBex.Core.Office365.Providers.StageProviders;
 using JalveBex.Core.Office365.Infrastructure.Exceptions;
@@ -25,14 +27,14 @@ namespace JalveBex.Core.Office365.Features.Sharepoint;
 public sealed class SharePointRestoreFeatureMetadata : FeatureMetadata
 {
     public SharePointRestoreFeatureMetadata() : base(new FeatureName("SHAREPOINT RESTORE"), "sharepoint", true,
-        [
+        (
             new CustomParameterKeyRequestBuilder()
                 .SetDeleted()
                 .SetIncludeInRestore()
                 .SetOverwrite()
                 .SetPointInTime()
                 .Build()
-        ].ToImmutableArray())
+        ).ToImmutableArray())
     {
     }
 }
@@ -44,7 +46,7 @@ public sealed class SharePointRestoreFeatureMetadata : FeatureMetadata
 /// navigation and publishing.
 /// </summary>
 [Feature(FeatureType = typeof(SharePointRestoreFeatureMetadata), ServiceType = typeof(Office365Service))]
-public sealed class SharePointRestoreFeature : IFeature<ICloudTask>
+public sealed class SharePointRestoreFeature : IFeature, IFeature<ICloudTask>
 {
     private readonly SharePointProvider.Factory _sharePointProviderFactory;
     private readonly GraphFactory _graphFactory;

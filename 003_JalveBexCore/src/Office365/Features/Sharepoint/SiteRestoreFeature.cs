@@ -1,83 +1,60 @@
-using System;
-using System.Collections.Immutable;
-using System.Threading;
-using System.Threading.Tasks;
+using JalveBex.Core.Cloud.Models;
 using JalveBex.Core.DTO;
-using JalveBex.Core.Enums;
-using JalveBex.Core.Feature;
-using JalveBex.Core.SelridorRestComunication;
-using JalveBex.Core.SelridorRestComunication.DTO;
-using JalveBex.Core.SelridorRestComunication.DTO.Request;
-using JalveBex.Core.Office365.DTO;
+using JalveBex.Core.Infrastructure.Diagnostics;
 using JalveBex.Core.Office365.DTO.SharePoint;
+using JalveBex.Core.Office365.Infrastructure;
+using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers.SharePointProvider;
-using Serilog;
-using JalveBex.Core.Infrastructure.Builders;
+using JalveBex.Core.Office365.Providers.StageProviders;
+using JalveBex.Core.Selridor.DTO;
+using JalveBex.Core.Services.Api;
+using JalveBex.Core.Tasks;
+using Microsoft.Graph;
 
-namespace JalveBex.Core.Office365.Features.SharePoint
+namespace JalveBex.Core.Office365.Features.Sharepoint
 {
     /// <summary>
-    /// Feature metadata definition for SharePoint site restore.
+    /// Restores a SharePoint site from its backed-up metadata and reports its resulting status.
     /// </summary>
-    public sealed class SiteRestoreFeatureMetadata : FeatureMetadata
+    public sealed class SiteRestoreFeature : IAsyncDisposable
     {
-        public SiteRestoreFeatureMetadata() :
-            base(
-                new FeatureName("SHAREPOINT SITE RESTORE"),
-                "sharepoint",
-                true,
-                new CustomParameterKeyRequestBuilder()
-                .SetDeleted()
-                .SetIncludeInRestore()
-                .SetOverwrite()
-                .SetPointInTime()
-                .Build().ToImmutableArray())
-        { }
-    }
-
-    /// <summary>
-    /// Restores a SharePoint site from stored details and reports its resulting status.
-    /// </summary>
-    [Feature(typeof(SiteRestoreFeatureMetadata), typeof(Office365Service))]
-    public sealed class SiteRestoreFeature : IFeature, IAsyncDisposable
-    {
-        private readonly ISharePointProvider.CreateAsync _asyncFactory;
+        private readonly ISharePointProvider _sharePointProvider;
+        private readonly IPublicCloudRestService _cloudRestService;
         private readonly FeatureHelper _featureHelper;
+        private readonly Configuration _configuration;
 
-        public SiteRestoreFeature(ILogger logger, ISharePointProvider.CreateAsync asyncFactory, FeatureHelper featureHelper)
+        public SiteRestoreFeature(SharePointContext sharePointContext, ISharePointProvider sharePointProvider,
+            GraphServiceClient graphClient, IPublicCloudRestService cloudRestService, FeatureHelper featureHelper,
+            Configuration configuration, IStageProvider stageProvider)
         {
-            Logger = logger;
-            _asyncFactory = asyncFactory;
+            _sharePointProvider = sharePointProvider;
+            _cloudRestService = cloudRestService;
             _featureHelper = featureHelper;
+            _configuration = configuration;
         }
 
         /// <summary>
         /// Any failure is logged, recorded against the site GUID and returned as SiteStatus.Error
         /// instead of being thrown.
         /// </summary>
-        public async Task<SiteStatusResult> ExecuteTaskWithResultAsync(
-            TaskDetailsForAgent task, IPublicSelridorRestService service, Configuration configuration)
+        public async Task<SiteStatusResult> ExecuteTaskWithResultAsync(ISharePointCloudTask task, SiteMetadata siteMetadata,
+            ProtectedObjectType type)
         {
-            var taskDetails = new SharePointTaskDetails(task, configuration);
-
+            _featureHelper.SetProgress(task, totalObjects: 1);
             try
             {
-                // The provider is built per task from that task's service configuration.
-                var provider = await _asyncFactory(Logger,
-                    MSGraphConfig.ToMSGraphConfig(task.Settings.ServiceConfig, configuration, task.Guid, task.FeatureId),
-                    configuration,
-                    task.CancellationSource.Token);
+                var result = await RestoreSiteAsync(siteMetadata, type, task.CancellationSource.Token);
+                if (result.Status is not SiteStatus.Error)
+                {
+                    _featureHelper.SetProgress(task, diagnosticsCounter: new Counter(successfulObjects: 1));
+                }
 
-                // necessary sites information for provider	
-                var sharePointSiteDetails = await service.GetSharePointSiteDetailsAsync(taskDetails.SiteGuid,
-                    taskDetails.CancellationSource.Token);
-
-                return await RestoreSiteAsync(provider, sharePointSiteDetails, task.CancellationSource.Token);
+                return result;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!TaskStateHandler.ShouldInterruptTask(ex))
             {
                 _featureHelper.Logger.Error(ex, "ExecuteTaskWithResultAsync");
-                _featureHelper.ErrorHandler.SetError(taskDetails.SiteGuid, ex);
+                _featureHelper.ErrorHandler.SetError(task.SiteGuid, ex);
 
                 return new SiteStatusResult
                 {
@@ -87,14 +64,75 @@ namespace JalveBex.Core.Office365.Features.SharePoint
         }
 
         /// <summary>
-        /// Discards the result; errors are already recorded by ExecuteTaskWithResultAsync.
+        /// The site and its settings as the backup holds them, then its navigation and owner, and the
+        /// publishing of its pages; the task's summary counts the site.
         /// </summary>
-        public async Task ExecuteTaskAsync(TaskDetailsForAgent task, IPublicSelridorRestService service, Configuration configuration)
+        public async Task RestoreSiteAsync(ISharePointCloudTask task, ProtectedObjectType type)
         {
-            await ExecuteTaskWithResultAsync(task, service, configuration);
+            var siteMetadata = await _cloudRestService.GetSiteMetadataAsync(task.SiteGuid, task.CancellationSource.Token);
+            ArgumentNullException.ThrowIfNull(siteMetadata, nameof(siteMetadata));
+
+            var siteStatus = await ExecuteTaskWithResultAsync(task, siteMetadata, type);
+            if (siteStatus.Status is SiteStatus.Error)
+            {
+                _featureHelper.SetTaskSummary(task, errorsOccured: true);
+                return;
+            }
+
+            task.SiteStatus = siteStatus;
+            await RestoreNavigationAsync(siteStatus.WebUrl, siteMetadata);
+            await RestoreOwnerSiteIsNotSetAsync(siteMetadata);
+            await PublishAllPages(siteStatus.WebUrl, siteMetadata);
+
+            _featureHelper.SetTaskSummary(task);
         }
 
-        public ILogger Logger { get; set; }
+        /// <summary>
+        /// Null navigation occurs for personal sites, which are backed up without it.
+        /// </summary>
+        public async Task RestoreNavigationAsync(string webUrl, SiteMetadata siteMetadata)
+        {
+            if (siteMetadata.Navigation is null)
+            {
+                _featureHelper.Logger.Information("RestoreSiteAsync: Navigation is empty.");
+                return;
+            }
+
+            await _sharePointProvider.RestoreNavigationAsync(webUrl, siteMetadata.Navigation);
+        }
+
+        /// <summary>
+        /// A site without an owner (as a re-created one may be) gets the backed-up owner.
+        /// </summary>
+        public async Task RestoreOwnerSiteIsNotSetAsync(SiteMetadata siteMetadata)
+        {
+            if (await _sharePointProvider.GetSiteOwner() != null)
+            {
+                return;
+            }
+
+            var owner = siteMetadata.Owner?.UserPrincipalName ?? siteMetadata.Owner?.Email ?? siteMetadata.Owner?.LoginName;
+            if (string.IsNullOrEmpty(owner))
+            {
+                _featureHelper.Logger.Information("RestoreOwnerSiteIsNotSetAsync: the backup holds no owner of {WebUrl}.", siteMetadata.WebUrl);
+                return;
+            }
+
+            await _sharePointProvider.SetSiteOwner(owner);
+        }
+
+        /// <summary>
+        /// Publishes the pages, then makes the backed-up home page the site's welcome page again.
+        /// </summary>
+        public async Task PublishAllPages(string webUrl, SiteMetadata siteMetadata)
+        {
+            await _sharePointProvider.PublishPages(webUrl);
+
+            if (!string.IsNullOrEmpty(siteMetadata.WelcomePage))
+            {
+                await _sharePointProvider.SetWelcomePage(webUrl, siteMetadata.WelcomePage);
+            }
+        }
 
         public ValueTask DisposeAsync()
         {
@@ -102,54 +140,70 @@ namespace JalveBex.Core.Office365.Features.SharePoint
         }
 
         /// <summary>
-        /// The site is recreated only when it does not exist. Navigation and metadata are then
-        /// applied in both cases.
+        /// The site is recreated only when it does not exist: from the tenant's recycle bin, else made
+        /// anew. Its settings are then applied in both cases.
         /// </summary>
-        private async Task<SiteStatusResult> RestoreSiteAsync(ISharePointProvider provider, SharePointSiteDetails sharePointSiteDetails, CancellationToken? token = default)
+        private async Task<SiteStatusResult> RestoreSiteAsync(SiteMetadata siteMetadata, ProtectedObjectType type, CancellationToken token)
         {
             try
             {
-                // The status read here is returned unchanged, so a result of NotExist means the
+                // The status read here is returned unchanged, so a result of NotFound means the
                 // site was recreated by this call.
-                var status = await provider.GetSiteStatusAsync(sharePointSiteDetails.WebUrl, token);
+                var status = await _sharePointProvider.GetSiteStatusAsync(siteMetadata.WebUrl);
 
-                if (status == SiteStatus.NotExist)
+                if (status == SiteStatus.NotFound)
                 {
-                    await provider.RestoreSiteFromDetailsAsync(sharePointSiteDetails, token);
-                }
-
-                // Null navigation occurs for personal sites, which are backed up without it.
-                if (sharePointSiteDetails.Navigation is null)
-                {
-                    _featureHelper.Logger.Information("RestoreSiteAsync: Navigation is empty.");
-                }
-                else
-                {
-                    await provider.UpdateNavigationsAsync(sharePointSiteDetails.WebUrl, sharePointSiteDetails.Navigation);
+                    await RecreateSiteAsync(siteMetadata, token);
                 }
 
                 // Metadata is updated last, and the site it returns supplies the IDs for the
                 // result.
-                var site = await provider.UpdateSiteMetadataAsync(sharePointSiteDetails);
+                var site = await _sharePointProvider.RestoreSiteMetadataAsync(siteMetadata);
+                _featureHelper.Logger.Information("{Type} '{WebUrl}', action '{Action}', status 'completed'", type,
+                    siteMetadata.WebUrl, status == SiteStatus.NotFound ? "Add" : "Update");
 
                 // SiteId has the form "domain,siteId,rootWebId".
                 return new SiteStatusResult
                 {
                     Status = status,
-                    SiteId = $"{provider.TenantDetails.Domain},{site.Id},{site.RootWeb.Id}",
-                    WebUrl = sharePointSiteDetails.WebUrl
+                    SiteId = $"{new Uri(site.Url).Host},{site.Id},{site.RootWeb.Id}",
+                    WebUrl = siteMetadata.WebUrl
                 };
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!TaskStateHandler.ShouldInterruptTask(ex))
             {
                 // Errors here are keyed by the web URL, not by the site GUID.
-                _featureHelper.ErrorHandler.SetError(sharePointSiteDetails.WebUrl, ex);
-                _featureHelper.Logger.Error(sharePointSiteDetails.WebUrl, ex);
+                _featureHelper.ErrorHandler.SetError(siteMetadata.WebUrl, ex);
+                _featureHelper.Logger.Error(ex, "{Type} '{WebUrl}', action 'Update', status 'failed'", type, siteMetadata.WebUrl);
 
                 return new SiteStatusResult
                 {
                     Status = SiteStatus.Error
                 };
+            }
+        }
+
+        /// <summary>
+        /// A site still in the recycle bin comes back from there; otherwise it is made anew with the
+        /// backed-up template, under its parent when it was a subsite.
+        /// </summary>
+        private async Task RecreateSiteAsync(SiteMetadata siteMetadata, CancellationToken token)
+        {
+            await _sharePointProvider.RestoreDeletedSiteFromRecycledBinAsync(siteMetadata.WebUrl, siteMetadata.DisplayName,
+                _configuration.RestoreItemInterval, token);
+
+            if (await _sharePointProvider.GetSiteStatusAsync(siteMetadata.WebUrl) != SiteStatus.NotFound)
+            {
+                return;
+            }
+
+            if (string.IsNullOrEmpty(siteMetadata.ParentSiteId))
+            {
+                await _sharePointProvider.CreateOtherSiteAsync(siteMetadata, token);
+            }
+            else
+            {
+                await _sharePointProvider.CreateSubSiteAsync(siteMetadata, token);
             }
         }
     }

@@ -5,7 +5,6 @@ using JalveBex.Core.Infrastructure.Builders;
 using JalveBex.Core.Infrastructure.Diagnostics;
 using JalveBex.Core.Infrastructure.Feature;
 using JalveBex.Core.Selridor.DTO.Request;
-using JalveBex.Core.Office365.Extensions;
 using JalveBex.Core.Office365.Infrastructure;
 using JalveBex.Core.Office365.Infrastructure.Exceptions;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
@@ -42,7 +41,7 @@ public sealed class SiteRestoreTaskMetadata : FeatureMetadata
 }
 
 [Feature(typeof(SiteRestoreTaskMetadata), typeof(Services.Office365Service))]
-public sealed class SiteRestoreTask : IFeature<ICloudTask>
+public sealed class SiteRestoreTask : IFeature, IFeature<ICloudTask>
 {
     private readonly SharePointProvider.Factory _sharePointProviderFactory;
     private readonly GraphFactory _graphFactory;
