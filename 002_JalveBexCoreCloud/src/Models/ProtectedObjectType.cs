@@ -123,5 +123,9 @@ namespace JalveBex.Core.Cloud.Models
         OneDriveV4File = FILE,
         [EnumMember(Value = "DIRECTORY")]
         Folder = DIRECTORY,
+        [EnumMember(Value = "OFFICE365_CALENDAR")]
+        ExcCalendarContainer = OFFICE365_CALENDAR,
+        [EnumMember(Value = "OFFICE365_CALENDAR_EVENT")]
+        ExcEvent = OFFICE365_CALENDAR_EVENT,
     }
 }

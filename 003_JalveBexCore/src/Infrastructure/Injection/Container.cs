@@ -189,6 +189,10 @@ public static class Container
             new ContactProvider(logger, transferTimeHandler, agentConfiguration, graphProvider));
         builder.RegisterInstance<EventProvider.Factory>((logger, graphProvider, transferTimeHandler, agentConfiguration, additionalProperties) =>
             new EventProvider(logger, graphProvider, transferTimeHandler, agentConfiguration, additionalProperties));
+        builder.RegisterInstance<ProviderBase.Factory<Calendar>>((logger, graphProvider, _, _, _, _, _, _, _, _) =>
+            new CalendarProvider(logger, graphProvider));
+        builder.RegisterInstance<AttachmentProvider.Factory>((logger, transferTimeHandler, graphProvider) =>
+            new AttachmentProvider(logger, transferTimeHandler, graphProvider));
 
         // Services and features found by the scanner
         foreach (var serviceProvider in startupConfiguration.ServiceProviders)

@@ -7,6 +7,7 @@ using JalveBex.Core.Infrastructure.Diagnostics;
 using JalveBex.Core.Infrastructure.Feature;
 using JalveBex.Core.Infrastructure.Reports;
 using JalveBex.Core.Office365.DTO;
+using JalveBex.Core.Office365.DTO.Exchange.Enum;
 using JalveBex.Core.Office365.Enums;
 using JalveBex.Core.Office365.Infrastructure.Extension;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
@@ -67,7 +68,24 @@ public abstract class BackupFeatureAkkaBase<TContainer, TItem> : IBackupTask
         _stageProvider = stageProvider;
     }
 
+    /// <summary>
+    /// The form the Exchange features call: the account backed up is kept for their run (mail and
+    /// calendars are on no drive).
+    /// </summary>
+    protected BackupFeatureAkkaBase(ILogger logger, IPublicCloudRestService restService, WellKnownDriveName driveName,
+        IProviderBase<TContainer> providerBase, FeatureHelper featureHelper, User sourceAccount, IStageProvider stageProvider,
+        ErrorHandler errorHandler, Configuration configuration, TransferTimeHandler transferTimeHandler)
+        : this(logger, featureHelper, providerBase, restService, errorHandler, configuration, transferTimeHandler, stageProvider)
+    {
+        SourceAccount = sourceAccount;
+    }
+
     public ILogger Logger { get; set; }
+
+    /// <summary>
+    /// The account backed up, when the feature hands it to the base.
+    /// </summary>
+    protected User SourceAccount { get; }
 
     protected ErrorHandler ErrorHandler { get; }
 
@@ -239,10 +257,11 @@ public abstract class BackupFeatureAkkaBase<TContainer, TItem> : IBackupTask
 
     /// <summary>
     /// Creating a container for an external id drops the local token kept for that id, so its
-    /// items are read again from the start.
+    /// items are read again from the start. The metadata is the container's own (e.g. a calendar's
+    /// color and group).
     /// </summary>
     protected async Task<ProtectedObjectDetails> CreateContainerAsync(ICloudTask task, ProtectedObjectDetails parent, string name,
-        long lastWriteTime, string externalSourceId = null)
+        long lastWriteTime, string externalSourceId = null, string metadata = null, bool isRestored = false)
     {
         task.CancellationSource.Token.ThrowIfCancellationRequested();
 
@@ -251,6 +270,7 @@ public abstract class BackupFeatureAkkaBase<TContainer, TItem> : IBackupTask
             ExternalSourceId = externalSourceId,
             Name = name,
             LastWriteTime = lastWriteTime,
+            Metadata = metadata,
             Parent = new NameAndGuidListRecord { Guid = parent.Guid, Name = parent.Name },
             Type = ContainerType
         };
@@ -265,6 +285,12 @@ public abstract class BackupFeatureAkkaBase<TContainer, TItem> : IBackupTask
         {
             container.Path ??= $"{parent.Path}/{parent.Name}";
             container.ParentGuid ??= parent.Guid;
+        }
+
+        // Restored: a deleted container the server gives back for the external id is live again.
+        if (isRestored && container is { Deleted: true })
+        {
+            container = await UpdateContainerAsync(task, container.Guid, false, externalSourceId);
         }
 
         return container;
@@ -518,6 +544,20 @@ public abstract class BackupFeatureAkkaBase<TContainer, TItem> : IBackupTask
         if (token is { IsSet: true })
         {
             SynchonizationTokens[OptionalPropertiesNames.GlobalSynchronizationToken] = token.DeepCopy();
+            return true;
+        }
+
+        return false;
+    }
+
+    /// <summary>
+    /// The token of one container (by its external id), kept when it is set.
+    /// </summary>
+    protected bool TrySetLocalSynchronizationToken(string externalSourceId, SynchronizationToken token)
+    {
+        if (token is { IsSet: true })
+        {
+            SynchonizationTokens[OptionalPropertiesNames.LocalSynchronizationToken + externalSourceId] = token.DeepCopy();
             return true;
         }
 

@@ -1,6 +1,5 @@
 using System.Net;
 using JalveBex.Core.Infrastructure.Extensions;
-using JalveBex.Core.Infrastructure.Logger;
 using JalveBex.Core.Office365.DTO;
 using Microsoft.Graph;
 using Newtonsoft.Json;
@@ -100,6 +99,14 @@ public class CalendarProvider : ExchangeProvider<Microsoft.Graph.Event>, ICalend
         // Reached when there is no metadata for this display name or it holds no calendarGroup
         // key. The calendar is then added to the user's default calendars collection.
         return await _graphProvider.GraphClient.Users[userId].Calendars.Request().AddAsync(calendar);
+    }
+
+    public async Task DeleteAsync(string userId, string parentFolderId, string entityId, CancellationToken? token = default)
+    {
+        userId.ThrowIfNullOrWhiteSpace(nameof(userId));
+        entityId.ThrowIfNullOrWhiteSpace(nameof(entityId));
+
+        await _graphProvider.GraphClient.Users[userId].Calendars[entityId].Request().DeleteAsync(token ?? CancellationToken.None);
     }
 
     public async IAsyncEnumerable<Microsoft.Graph.Calendar> GetChildrenAsync(

@@ -16,9 +16,10 @@ public interface IEventProvider : IProviderBase<Event>, IDisposable
     /// </summary>
     Task SetAdditionalDataAsync(string msUserId, string objectId, string orginalObjectId);
     /// <summary>
-    /// Each tuple pairs two strings for a requested id.
+    /// Each tuple pairs two strings for a requested id: its calendar (Bkpdir) and the event (Bkpfile).
     /// </summary>
-    Task<List<(string, string)>> GetParentBatchAsync(string userId, List<string> ids);
+    Task<List<(string Bkpdir, string Bkpfile)>> GetParentBatchAsync(string userId, List<string> ids);
+    Task CleanupAsync(string userId, string parentFolderId, Event @event);
     Task<List<Event>> GetEventOccurrencesAsync(string userId, string seriesMasterId);
     /// <summary>
     /// Maps the given events to calendar ids in a single call.

@@ -1,13 +1,8 @@
 using Akka.Streams.Dsl;
-using JalveBex.Core.Cloud.Enums;
-using JalveBex.Core.Data.Requests;
-using JalveBex.Core.Exceptions;
 using JalveBex.Core.Infrastructure.Feature;
 using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Selridor.DTO.Response;
-using JalveBex.Core.Office365.Constants;
 using JalveBex.Core.Office365.Enums;
-using JalveBex.Core.Office365.Helpers;
 using JalveBex.Core.Office365.Infrastructure.Streams;
 using JalveBex.Core.Tasks;
 using Microsoft.Graph;
@@ -15,13 +10,12 @@ using Serilog;
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
-using JalveBex.Core.Office365.RestorableItems.Exchange;
 using Akka;
 using Akka.Streams;
 
 namespace JalveBex.Core.Office365.Features.Exchange
 {
-    public sealed class ExchangeCalendarsBackupFeature : BackupFeatureAkkaBase<Microsoft.Graph.Calendar, Event>, IBackupTask
+    public sealed partial class ExchangeCalendarsBackupFeature : BackupFeatureAkkaBase<Microsoft.Graph.Calendar, Event>, IBackupTask
     {
         /// <summary>
         /// Routes each event to exactly one of three branches and merges their results into one

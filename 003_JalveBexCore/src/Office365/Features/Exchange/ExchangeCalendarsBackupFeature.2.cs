@@ -8,7 +8,6 @@ using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Selridor.DTO.Request;
 using JalveBex.Core.Selridor.DTO.Response;
 using JalveBex.Core.Office365.Enums;
-using JalveBex.Core.Office365.Models;
 using JalveBex.Core.Office365.Providers;
 using JalveBex.Core.Tasks;
 using Microsoft.Graph;
@@ -51,8 +50,8 @@ public sealed partial class ExchangeCalendarsBackupFeature
                 .GetEventOccurrencesAsync(sourceAccount.Id, current.Item2.Id);
 
             _featureHelper.SetProgress(
-                progressContext: task,
-                totalCnt: events.Count()
+                task,
+                totalObjects: events.Count()
             );
 
             _containersInformation.IncrementTotal(current.Item1, events.Count());

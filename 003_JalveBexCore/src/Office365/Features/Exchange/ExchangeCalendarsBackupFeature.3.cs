@@ -13,6 +13,7 @@ using JalveBex.Core.Office365.Features.Base;
 using JalveBex.Core.Office365.Infrastructure.Exceptions;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using Microsoft.Graph;
+using Serilog;
 
 namespace JalveBex.Core.Office365.Features.Exchange;
 
@@ -21,7 +22,7 @@ public sealed partial class ExchangeCalendarsBackupFeature
 {
     private async Task<List<(ProtectedObjectDetails degreeOfParallelismObject, Event backupObject, Office365ChangeType changeType, string lastToken, FileMetadataResponse fileMetadata, bool hasMetadataDuplicates, Exception exception)>> SendMetadataFiles(
         IEnumerable<(ProtectedObjectDetails degreeOfParallelismObject, Event backupObject, Office365ChangeType changeType, string lastToken)> current,
-        CancellationToken cancellationToken)
+        System.Collections.Concurrent.ConcurrentDictionary<string, Event> masterEvents, CancellationToken cancellationToken)
     {
         // Materialized once so the catch block can walk it; reassigned to the kept entries after
         // grouping, so a failure before that marks every input entry, duplicates included.
@@ -42,14 +43,14 @@ public sealed partial class ExchangeCalendarsBackupFeature
 
             var result = groupedItems
                 .SelectMany(d => d.Duplicates)
-                .Select(ToDuplicateResult)
+                .Select(SkipDuplicateMetadata)
                 .ToList();
 
             items = groupedItems.Select(c => c.Item).ToList();
             // Ids are unique after grouping, so ToDictionary cannot hit a duplicate key here.
             var itemsById = items.ToDictionary(k => k.backupObject.Id);
 
-            var requests = items.Select(ToFileMetadataRequest).ToList();
+            var requests = items.Select(item => CreateMetadataRequest(item, masterEvents)).ToList();
             var distinctRequests = requests.Distinct().ToList();
             if (distinctRequests.Count < requests.Count)
             {

@@ -1,24 +1,21 @@
 using Akka.Streams.Dsl;
 using JalveBex.Core.Cloud.Models;
-using JalveBex.Core.Data.ProjectionDB;
-using JalveBex.Core.Data.ProjectionDB.Entities;
 using JalveBex.Core.Infrastructure.Collections;
 using JalveBex.Core.Infrastructure.Diagnostics;
 using JalveBex.Core.Infrastructure.Extensions;
 using JalveBex.Core.Infrastructure.Feature;
-using JalveBex.Core.Infrastructure.Infrastructure;
-using JalveBex.Core.Infrastructure.User.Services;
 using JalveBex.Core.Selridor.DTO;
+using JalveBex.Core.Office365.DTO;
 using JalveBex.Core.Office365.DTO.Graph;
 using JalveBex.Core.Office365.Enums;
-using JalveBex.Core.Office365.Infrastructure.Authentication;
-using JalveBex.Core.Office365.Infrastructure.Facades;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Tasks;
 using Microsoft.Graph;
 using Newtonsoft.Json;
+using Serilog;
 using System.Collections.Immutable;
 using System.Diagnostics;
+using User = Microsoft.Graph.User;
 
 namespace JalveBex.Core.Office365.Features.Exchange
 {
@@ -26,10 +23,11 @@ namespace JalveBex.Core.Office365.Features.Exchange
     {
         /// <summary>
         /// Streams one backed-up container per calendar the service returns, then removes
-        /// containers whose calendars are gone. The root container (FeatureContainerGuid) is never
-        /// removed, and must already be in synchronizedContainers or First throws.
+        /// containers whose calendars are gone. The root container (the one in the task's
+        /// FeatureContainerGuid) is never removed, and must already be in synchronizedContainers or
+        /// First throws.
         /// </summary>
-        private async IAsyncEnumerable<ProtectedObjectDetails> SynchronizeFlatContainersStructureAsync(ICloudTask task, User sourceAccount, List<ProtectedObjectDetails> synchronizedContainers, string? synchronizationToken)
+        private async IAsyncEnumerable<ProtectedObjectDetails> SynchronizeFlatContainersStructureAsync(ICloudTask task, User sourceAccount, List<ProtectedObjectDetails> synchronizedContainers, SynchronizationToken? synchronizationToken)
         {
             ArgumentException.ThrowIfNullOrWhiteSpace(task.FeatureContainerGuid);
 
@@ -37,8 +35,8 @@ namespace JalveBex.Core.Office365.Features.Exchange
 
             // A forced full backup starts from the root alone, so every calendar is created again
             // as a new container instead of being matched to earlier versions.
-            var synchronizedCalendars = new LockingList<ProtectedObjectDetails>(task.Options.ForceFullBackup ? synchronizedContainers.Where(c => string.Equals(c.Guid, task.FeatureContainerGuid)) : synchronizedContainers);
-            var synchronizedRoot = synchronizedCalendars.First(c => string.Equals(c.Guid, task.FeatureContainerGuid));
+            var synchronizedCalendars = new LockingList<ProtectedObjectDetails>(task.Options.ForceFullBackup ? synchronizedContainers.Where(c => string.Equals(c.ParentGuid, task.FeatureContainerGuid)) : synchronizedContainers);
+            var synchronizedRoot = synchronizedCalendars.First(c => string.Equals(c.ParentGuid, task.FeatureContainerGuid));
             // Every live container begins as a removal candidate. Each calendar the service
             // returns takes its id out, and whatever is left after the loop gets deleted.
             var removedCalendars = new HashSet<string?>(synchronizedCalendars.Where(c => c.Deleted is false).Select(c => c.ExternalSourceId));
@@ -47,14 +45,14 @@ namespace JalveBex.Core.Office365.Features.Exchange
             var calendarsChangeType = Office365ChangeType.None;
 
             var allCalendars = await _providerBase.GetIncrementalChangesAsync(sourceAccount.Id, null, properties, synchronizationToken, task.CancellationSource.Token).ToListAsync();
-            _featureHelper.SetProgress(task, totalObjectCount: allCalendars.Count);
+            _featureHelper.SetProgress(task, totalDirectories: allCalendars.Count);
             var groupedCalendars = await GetGroupedCalendars(sourceAccount.Id, task.CancellationSource.Token);
 
             foreach (var calendar in allCalendars)
             {
                 if (calendar == null)
                 {
-                    Logger.ErrorWithSource("Microsoft.Graph has returned a null instead of a Calendar instance");
+                    Logger.ErrorWithSource("Microsoft.Graph has returned a null instead of a Calendar instance", nameof(ExchangeCalendarsBackupFeature), nameof(SynchronizeFlatContainersStructureAsync));
                     continue;
                 }
 
@@ -100,7 +98,7 @@ namespace JalveBex.Core.Office365.Features.Exchange
                                 }
 
                                 synchronizedCalendars.Remove(calendarDTO);
-                                calendarDTO = await UpdateContainerAsync(task, calendarDTO.Guid, isDeleted: false, newExternalSourceId: calendar.Id);
+                                calendarDTO = await UpdateContainerAsync(task, calendarDTO.Guid, deleted: false, externalSourceId: calendar.Id);
                                 synchronizedCalendars.Add(calendarDTO);
 
                                 calendarsChangeType = Office365ChangeType.Update;
@@ -131,7 +129,7 @@ namespace JalveBex.Core.Office365.Features.Exchange
                                 // the end.
                                 removedCalendars.Remove(calendarDTO.ExternalSourceId);
 
-                                calendarDTO = await UpdateContainerAsync(task, calendarDTO.Guid, isDeleted: false, newExternalSourceId: calendar.Id);
+                                calendarDTO = await UpdateContainerAsync(task, calendarDTO.Guid, deleted: false, externalSourceId: calendar.Id);
 
                                 calendarsChangeType = Office365ChangeType.Update;
                             }
@@ -144,7 +142,7 @@ namespace JalveBex.Core.Office365.Features.Exchange
                     // leaves calendarDTO null and moves on to the next calendar.
                     if (TaskStateHandler.ShouldInterruptTask(ex)) throw;
 
-                    Logger.ErrorWithSource(ex, "has thrown an exception");
+                    Logger.ErrorWithSource(ex, "has thrown an exception", nameof(ExchangeCalendarsBackupFeature), nameof(SynchronizeFlatContainersStructureAsync));
                 }
                 finally
                 {

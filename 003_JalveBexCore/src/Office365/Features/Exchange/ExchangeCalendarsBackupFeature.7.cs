@@ -14,6 +14,7 @@ using System.Collections.Concurrent;
 using System.Linq;
 using Calendar = Microsoft.Graph.Calendar;
 using Event = Microsoft.Graph.Event;
+using User = Microsoft.Graph.User;
 
 namespace JalveBex.Core.Office365.Features.Exchange;
 

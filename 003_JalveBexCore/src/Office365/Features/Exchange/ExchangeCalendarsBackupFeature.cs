@@ -1,14 +1,8 @@
-using Autofac.Features.AttributeFilters;
 using JalveBex.Core.Infrastructure.Feature;
 using JalveBex.Core.Selridor.DTO;
-using JalveBex.Core.Office365.Common;
-using JalveBex.Core.Office365.Constants.Feature;
 using JalveBex.Core.Office365.DTO;
 using JalveBex.Core.Office365.DTO.Graph;
 using JalveBex.Core.Office365.DTO.SelridorRest;
-using JalveBex.Core.Office365.DTO.Response;
-using JalveBex.Core.Office365.DTO.Search;
-using JalveBex.Core.Office365.DTO.Search.Response;
 using JalveBex.Core.Office365.Enums;
 using JalveBex.Core.Office365.Providers;
 using JalveBex.Core.Services.Api;
@@ -16,6 +10,8 @@ using JalveBex.Core.Tasks;
 using Microsoft.Graph;
 using Microsoft.Kiota.Abstractions;
 using Newtonsoft.Json;
+using Serilog;
+using Akka.Streams.Dsl;
 using System.Collections.Concurrent;
 using JalveBex.Core.Infrastructure.Extensions;
 
@@ -106,7 +102,7 @@ public sealed partial class ExchangeCalendarsBackupFeature : BackupFeatureAkkaBa
 		return result;
 	}
 
-	protected override Akka.Streams.Dsl.Flow<ProtectedObjectDetails, ProtectedObjectDetails, Akka.NotUsed> HasChangesFlow(ICloudTask task, IPublicCloudRestService service, List<ProtectedObjectDetails> synchronizedContainers, Microsoft.Graph.User sourceAccount)
+	private Akka.Streams.Dsl.Flow<ProtectedObjectDetails, ProtectedObjectDetails, Akka.NotUsed> HasChangesFlow(ICloudTask task, IPublicCloudRestService service, List<ProtectedObjectDetails> synchronizedContainers, Microsoft.Graph.User sourceAccount)
 	{
 		return Akka.Streams.Dsl.Flow.Create<ProtectedObjectDetails>()
 			.SelectAsync(1, async current =>

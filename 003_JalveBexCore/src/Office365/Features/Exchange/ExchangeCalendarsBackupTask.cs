@@ -1,17 +1,12 @@
 using System.Collections.Immutable;
-using System.Globalization;
 using Akka.Streams;
 using JalveBex.Core.Enums;
-using JalveBex.Core.Extensions;
 using JalveBex.Core.Infrastructure.Builders;
 using JalveBex.Core.Infrastructure.Feature;
-using JalveBex.Core.Office365.Extensions.Enum;
-using JalveBex.Core.Office365.Features.Enterprise;
-using JalveBex.Core.Office365.Infrastructure.Feature;
+using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers;
 using JalveBex.Core.Office365.Providers.StageProviders;
 using JalveBex.Core.Office365.Services;
-using JalveBex.Core.Office365.Utilities;
 using JalveBex.Core.Tasks;
 using Microsoft.Graph;
 using Serilog;
@@ -30,10 +25,10 @@ public sealed class ExchangeCalendarsBackupTaskMetadata :
 {
     public ExchangeCalendarsBackupTaskMetadata()
         : base(
-            featureName: new FeatureName("EXCHANGE CALENDARS BACKUP"),
-            taskGroupName: "calendars",
-            advancedSubTask: true,
-            customParameterKeyRequests: new CustomParameterKeyRequestBuilder()
+            new FeatureName("EXCHANGE CALENDARS BACKUP"),
+            "calendars",
+            true,
+            new CustomParameterKeyRequestBuilder()
                 .SetForceFullBackup()
                 .Build().ToImmutableArray())
     {

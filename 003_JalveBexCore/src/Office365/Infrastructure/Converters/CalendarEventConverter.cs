@@ -40,7 +40,7 @@ public static class CalendarEventConverter
     /// Product id that the Ical.Net serializer writes by default; it is swapped for one naming the
     /// organization after serialization, so it has to match the serializer's output exactly.
     /// </summary>
-    private const string SourceProdId = "-//github.com/rianjs/ical.net//NONSGML ical.net 4.0//EN";
+    private const string SourceProdId = "-//github.com/ical-org/ical.net//NONSGML ical.net 5.2.4//EN";
 
     private static string GetProdId(string organization)
     {
@@ -65,11 +65,11 @@ public static class CalendarEventConverter
                 TimeZoneInfo.Utc.Id),
             LastModified = new CalDateTime(Convert.ToDateTime(sourceEvent.LastModifiedDateTime.GetValueOrDefault().UtcDateTime.Date),
                 TimeZoneInfo.Utc.Id),
+            // An all-day event is one whose start and end carry no time of day.
             Start = new CalDateTime(Convert.ToDateTime(sourceEvent.Start.DateTime),
-                TimeZoneInfo.FindSystemTimeZoneById(sourceEvent.Start.TimeZone).Id),
+                TimeZoneInfo.FindSystemTimeZoneById(sourceEvent.Start.TimeZone).Id, sourceEvent.IsAllDay != true),
             End = new CalDateTime(Convert.ToDateTime(sourceEvent.End.DateTime),
-                TimeZoneInfo.FindSystemTimeZoneById(sourceEvent.End.TimeZone).Id),
-            IsAllDay = sourceEvent.IsAllDay ?? false,
+                TimeZoneInfo.FindSystemTimeZoneById(sourceEvent.End.TimeZone).Id, sourceEvent.IsAllDay != true),
             Priority = (Int32)sourceEvent.Importance.GetValueOrDefault(),
             Status = sourceEvent.IsCancelled.GetValueOrDefault() ? "CANCELLED" : "CONFIRMED",
             Attachments = GetAttachments(sourceEvent),
@@ -84,7 +84,7 @@ public static class CalendarEventConverter
                     // The reminder is kept as a DISPLAY alarm; a missing
                     // ReminderMinutesBeforeStart becomes a zero offset, which fires at the start.
                     Action = "DISPLAY",
-                    Trigger = new Trigger(TimeSpan.FromMinutes((Double)sourceEvent.ReminderMinutesBeforeStart.GetValueOrDefault())),
+                    Trigger = new Trigger(Ical.Net.DataTypes.Duration.FromTimeSpanExact(TimeSpan.FromMinutes((Double)sourceEvent.ReminderMinutesBeforeStart.GetValueOrDefault()))),
                     Description = "ACTION"
                 }
             }
@@ -177,8 +177,8 @@ public static class CalendarEventConverter
                 Rsvp = sourceEvent.ResponseRequested.GetValueOrDefault(),
                 Role = sourceAttendee.Type switch
                 {
-                    AttendeeType.Required => Ical.Net.ParticipationRole.ReqParticipant,
-                    AttendeeType.Optional => Ical.Net.ParticipationRole.OptParticipant,
+                    AttendeeType.Required => Ical.Net.ParticipationRole.RequiredParticipant,
+                    AttendeeType.Optional => Ical.Net.ParticipationRole.OptionalParticipant,
                     AttendeeType.Resource => Ical.Net.ParticipationRole.NonParticipant,
                     null => Ical.Net.ParticipationRole.Default,
                     _ => throw new ArgumentOutOfRangeException()
@@ -246,7 +246,7 @@ public static class CalendarEventConverter
                 : FrequencyOccurrenceDefault)).ToList() ?? new List<WeekDay>(),
             ByMonthDay = GetDefaultValues(sourceEvent.Recurrence.Pattern.DayOfMonth).ToList(),
             ByMonth = GetDefaultValues(sourceEvent.Recurrence.Pattern.Month).ToList(),
-            Until = sourceEvent.Recurrence.Range.EndDate == null ? System.DateTime.MinValue : System.DateTime.Parse(sourceEvent.Recurrence.Range.EndDate.ToString()!)
+            Until = sourceEvent.Recurrence.Range.EndDate == null ? null : new CalDateTime(System.DateTime.Parse(sourceEvent.Recurrence.Range.EndDate.ToString()!), false)
         };
 
         return new List<RecurrencePattern> { recurrencePattern };
