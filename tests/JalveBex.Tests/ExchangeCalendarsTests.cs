@@ -66,4 +66,43 @@ public class ExchangeCalendarsTests
         Assert.Equal("FAILED", noMailbox.GetProperty("type").GetString());
         Assert.Equal(ErrorCodeOfMissingMailbox, noMailbox.GetProperty("errorCodes")[0].GetProperty("code").GetInt32());
     }
+
+    [Fact]
+    public void A_restore_puts_back_deleted_events_in_their_calendars_with_times_attendees_and_attachment()
+    {
+        using var run = new AgentRun($"[{Backup("b1")}]", withMicrosoft365: true);
+        var backedUp = Events();
+        Assert.Equal("COMPLETED", AgentRun.FinalState(run.WaitFor(r => AgentRun.HasState(r, "b1"), TimeSpan.FromMinutes(3)), "b1")
+            .GetProperty("type").GetString());
+
+        var deleted = new[] { "Planning meeting", "Spring break" }.Select(s => backedUp[s].Event.GetProperty("id").GetString()!).ToList();
+        deleted.ForEach(id => Assert.True(AgentRun.Graph(HttpMethod.Delete, $"users/{Adele}/events/{id}").IsSuccessStatusCode));
+        var guids = run.ServerState().GetProperty("Objects").EnumerateObject().Select(o => o.Value)
+            .Where(o => deleted.Contains(o.GetProperty("ExternalSourceId").GetString())).Select(o => $"\"{o.GetProperty("Guid").GetString()}\"");
+        run.SetTasks($"[{Backup("b1")},{AgentRun.UserTask("r1", "EXCHANGE CALENDARS RESTORE", AdeleMail, Adele, $$"""{ "includeInRestore": [{{string.Join(",", guids)}}] }""")}]");
+
+        var all = run.WaitFor(r => AgentRun.HasState(r, "r1"), TimeSpan.FromMinutes(3));
+
+        Assert.Equal("COMPLETED", AgentRun.FinalState(all, "r1").GetProperty("type").GetString());
+        var restored = Events();
+        Assert.Equal(backedUp.Keys.Order(), restored.Keys.Order());
+        foreach (var subject in new[] { "Planning meeting", "Spring break" })
+        {
+            var (before, after) = (backedUp[subject], restored[subject]);
+            Assert.Equal(before.Calendar, after.Calendar);
+            Assert.NotEqual(before.Event.GetProperty("id").GetString(), after.Event.GetProperty("id").GetString());
+            foreach (var time in new[] { "start", "end" })
+            {
+                Assert.Equal(before.Event.GetProperty(time).GetRawText(), after.Event.GetProperty(time).GetRawText());
+            }
+
+            Assert.Equal(before.Event.GetProperty("attendees").EnumerateArray().Select(a => a.GetProperty("emailAddress").GetProperty("address").GetString()),
+                after.Event.GetProperty("attendees").EnumerateArray().Select(a => a.GetProperty("emailAddress").GetProperty("address").GetString()));
+        }
+
+        var attachments = Get($"users/{Adele}/events/{restored["Planning meeting"].Event.GetProperty("id").GetString()}/attachments").GetProperty("value");
+        var agenda = Assert.Single(attachments.EnumerateArray());
+        Assert.Equal("agenda.txt", agenda.GetProperty("name").GetString());
+        Assert.Equal("1. Goals\n2. Budget", Encoding.UTF8.GetString(Convert.FromBase64String(agenda.GetProperty("contentBytes").GetString()!)));
+    }
 }

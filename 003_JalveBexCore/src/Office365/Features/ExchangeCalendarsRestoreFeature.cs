@@ -12,22 +12,19 @@ using Akka.Streams.Dsl;
 using Akka.Util.Internal;
 using JalveBex.Core.DTO;
 using JalveBex.Core.Infrastructure.Diagnostics;
-using JalveBex.Core.Infrastructure.Exceptions;
 using JalveBex.Core.Infrastructure.Helpers;
-using JalveBex.Core.SelridorRestCommunication;
-using JalveBex.Core.SelridorRestCommunication.DTO;
-using JalveBex.Core.SelridorRestCommunication.Enum;
-using JalveBex.Core.Office365.DTO;
-using JalveBex.Core.Office365.DTO.Exchange.Enum;
+using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Office365.Enums;
 using JalveBex.Core.Office365.Infrastructure.Converters;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers;
 using JalveBex.Core.Office365.Providers.Metadata;
-using JalveBex.Core.Office365.Providers.StorageProviders;
-using MediatR;
+using JalveBex.Core.Office365.Providers.StageProviders;
+using JalveBex.Core.Services.Api;
+using JalveBex.Core.Tasks;
 using Microsoft.Graph;
 using Serilog;
+using FileType = JalveBex.Core.Cloud.Models.ProtectedObjectType;
 
 namespace JalveBex.Core.Office365.Features
 {
@@ -35,25 +32,23 @@ namespace JalveBex.Core.Office365.Features
     {
         private readonly IEWSProvider _ewsProvider;
         private readonly IEventProvider _eventProvider;
-        private readonly IContactProvider _contactProvider;
         private readonly IProviderBase<Calendar> _providerBase;
         private readonly EventMetadataProvider _eventMetadataProvider;
         private readonly User _destinationAccount;
 
         public ExchangeCalendarsRestoreFeature(
             ILogger logger,
-            IMediator mediator,
-            IPublicSelridorRestService selridorRestService,
+            IPublicCloudRestService cloudRestService,
             IEWSProvider ewsProvider,
             IEventProvider eventProvider,
-            IContactProvider contactProvider,
             IProviderBase<Calendar> providerBase,
             FeatureHelper featureHelper,
             User destinationAccount,
             Configuration configuration,
             ErrorHandler errorHandler,
             TransferTimeHandler transferTimeHandler,
-            EventMetadataProvider eventMetadataProvider) : base(logger, selridorRestService, mediator, contactProvider, providerBase, featureHelper, destinationAccount, errorHandler, configuration, transferTimeHandler, WellKnownDriveName.None)
+            EventMetadataProvider eventMetadataProvider,
+            IStageProvider stageProvider) : base(logger, cloudRestService, providerBase, featureHelper, destinationAccount, errorHandler, configuration, transferTimeHandler, stageProvider)
         {
             _ewsProvider = ewsProvider;
             _eventProvider = eventProvider;
@@ -63,7 +58,7 @@ namespace JalveBex.Core.Office365.Features
         
         ///<inheritdoc />
         internal override Lazy<FileType> ContainerType =>
-            new Lazy<FileType>(() => FileType.DIRECTORY);
+            new Lazy<FileType>(() => FileType.ExcCalendarContainer);
         
         ///<inheritdoc />
         internal override Lazy<string> FeatureName =>
@@ -71,7 +66,7 @@ namespace JalveBex.Core.Office365.Features
         
         ///<inheritdoc />
         internal override Lazy<FileType> ItemType =>
-            new Lazy<FileType>(() => FileType.OFFICE365_CALENDAR_EVENT);
+            new Lazy<FileType>(() => FileType.ExcEvent);
 
         public override ValueTask DisposeAsync()
         {
@@ -83,8 +78,8 @@ namespace JalveBex.Core.Office365.Features
         /// 'moved to queue' unless this is the last pass, and only the last pass reports the item
         /// as finally failed.
         /// </summary>
-        internal Sink<(ProtectedObjectVersionListRecord versionDto, string parentCalendarId, string currentMessageDetails, bool isSuccess), Task> ReRestoreSink(
-            OfficeTaskDetails task,
+        internal Sink<(ProtectedObjectVersionListRecord versionDto, string parentCalendarId, string currentMessageDetails, bool isSuccess), Task<Done>> ReRestoreSink(
+            IUserCloudTask task,
             string userAccountEmail,
             string destinationAccount,
             ConcurrentDictionary<string, (ProtectedObjectVersionListRecord DbEvent, string parentCalendarId)> itemsToReRestore,
@@ -121,15 +116,10 @@ namespace JalveBex.Core.Office365.Features
                             .Information("\t{operation}\t{account}\t{type}\t{@object}", "Restore Failed",
                                 userAccountEmail,
                                 "Event", current.currentMessageDetails + "\t\tRestored to: " + destinationAccount);
+                        // The item counts as failed because it is neither restored nor skipped.
                         Logger.Error("{itemType} '{versionGuid}', action '{action}', status 'failed (#{retryCount})'",
                             ItemType.Value, current.versionDto.Guid, Office365ChangeType.ReRestore,
                             retryCount);
-                        // Publish is not awaited, because Sink.ForEach takes a synchronous
-                        // callback.
-                        Mediator.Publish(
-                            new DiagnosticData(task.Guid, task.FeatureId,
-                                new Counter(failedItemsCount: 1), taskState: TaskStateType.RUNNING),
-                            task.CancellationSource.Token);
                     }
                 }
             });
@@ -137,7 +127,7 @@ namespace JalveBex.Core.Office365.Features
         
         private Flow<ProtectedObjectVersionListRecord, (ProtectedObjectVersionListRecord DbEvent, Event Event), NotUsed>
             FilerItemsToRestore(
-                CancellationToken token, OfficeTaskDetails task, Calendar entryPoint, List<Event> eventsMetadata)
+                CancellationToken token, IUserCloudTask task, Calendar entryPoint, List<Event> eventsMetadata)
         {
 
             // Records are batched in groups of up to 4, or whatever has arrived within one second,
@@ -209,13 +199,8 @@ namespace JalveBex.Core.Office365.Features
                         // Skipped counts are reported as input count minus kept count; for example
                         // 4 records with 3 kept reports 1 skipped, with their size difference as
                         // the skipped size.
-                        await Mediator.Publish(
-                            new DiagnosticData(task.Guid, task.FeatureId,
-                                new Counter(null, null, null,
-                                    list.Count() - result.Count(),
-                                    list.Sum(x => x.Size) - result.Sum(x => x.DbEvent.Size),
-                                    null),
-                                taskState: TaskStateType.RUNNING), token);
+                        FeatureHelper.SetProgress(task, diagnosticsCounter: new Counter(skippedObjects: list.Count() - result.Count(),
+                            skippedSize: list.Sum(x => x.Size) - result.Sum(x => x.DbEvent.Size)));
 
                         return result;
                     })
@@ -223,7 +208,7 @@ namespace JalveBex.Core.Office365.Features
         }
         
         internal Flow<(ProtectedObjectVersionListRecord dbEvent, string parentCalendarId), (ProtectedObjectVersionListRecord dbEvent, string parentCalendarId, string messageDetails, bool isSuccess)
-            , NotUsed> RestoreFlow(OfficeTaskDetails task, string userId, Calendar entryPoint)
+            , NotUsed> RestoreFlow(IUserCloudTask task, string userId, Calendar entryPoint)
         {
                 return Flow.FromGraph(GraphDsl.Create(builder =>
                 {
@@ -247,20 +232,8 @@ namespace JalveBex.Core.Office365.Features
                             // sends the item to the retry queue.
                             try
                             {
-                                // Items without a storage provider guid fail here and end up in
-                                // the retry queue like any other failure.
-                                if (current.dbEvent.StorageProviderConfig?.Guid == null)
-                                    throw new ArgumentNullException("StorageProviderConfig");
-
-                                if (!_allStorageProviders.TryGetValue(current.dbEvent.StorageProviderConfig?.Guid,
-                                    out var storageProvider))
-                                {
-                                    throw new
-                                        InvalidOperationException($"Can't find storage provider with guid: '{current.dbEvent.StorageProviderConfig.Guid}'");
-                                }
-
-                                //Read event from Archive server
-                                await using var stream = await storageProvider
+                                //Read event from the stage
+                                await using var stream = await StageProvider
                                     .GetReadStreamAsync(new GuidStreamParameters(current.dbEvent.ParentGuid,
                                             current.dbEvent.Guid)
                                         , task.CancellationSource.Token);
@@ -361,25 +334,21 @@ namespace JalveBex.Core.Office365.Features
                                 }
                                 
                                 restored = true;
-                                await Mediator.Publish(
-                                    new DiagnosticData(task.Guid, task.FeatureId,
-                                        processedItemsCount: new DeltaCounter(deltaCount: 1,
-                                            deltaSize: fileSize), taskState: TaskStateType.RUNNING),
-                                    task.CancellationSource.Token);
+                                FeatureHelper.SetProgress(task, fileSize);
                             }
                             catch (OperationCanceledException)
                             {
                                 //If this is the catch exception, all further new requests must be canceled and fed to the EmptyQueue
                                 throw;
                             }
-                            catch (SelridorTaskCanceledException)
+                            catch (Exception e) when (TaskStateHandler.ShouldInterruptTask(e))
                             {
                                 //If this is the catch exception, all further new requests must be canceled and fed to the EmptyQueue
                                 throw;
                             }
                             catch (Exception e)
                             {
-                                Logger.ErrorWithSource(e);
+                                Logger.ErrorWithSource(e, "has thrown an exception", nameof(ExchangeCalendarsRestoreFeature), nameof(RestoreFlow));
                                 ErrorHandler.SetError(current.dbEvent.Guid, e);
 
                                 // When the save fails with ConcurrentItemSave before any event
@@ -411,6 +380,8 @@ namespace JalveBex.Core.Office365.Features
                                 {
                                     // ignored
                                 }
+
+                                StageProvider.FinishWithStream(current.dbEvent.Guid);
                             }
 
                             return (current.dbEvent, current.parentCalendarId, eventDetails,
@@ -428,7 +399,7 @@ namespace JalveBex.Core.Office365.Features
                 }));
         }
         
-        internal override async Task RestoreItemsAsync(OfficeTaskDetails task,
+        internal override async Task RestoreItemsAsync(IUserCloudTask task,
             IEnumerable<ProtectedObjectVersionListRecord> includeInRestoreItems, Calendar entryPoint,
             Dictionary<string, Calendar> restoredSourceContainers, Calendar currentCalendar,
             Dictionary<string, object> additionalData = null)
@@ -438,15 +409,15 @@ namespace JalveBex.Core.Office365.Features
             using (var system = ActorSystem.Create("system", ActorConfiguration))
             using (var materializer = system.Materializer())
             {
-                var eventsMetadata = await _eventMetadataProvider.GetMetadataAsync(includeInRestoreItems,
-                    entryPoint, currentCalendar, _destinationAccount);
+                var eventsMetadata = await _eventMetadataProvider.GetMetadataAsync(includeInRestoreItems.ToList(),
+                    entryPoint, currentCalendar, _destinationAccount, task.UserEmail, task.CancellationSource.Token);
                 var itemsToReRestore = new ConcurrentDictionary<string, (ProtectedObjectVersionListRecord DbEvent, string parentCalendarId)>();
                 var source = RestoreSource(task.CancellationSource.Token, includeInRestoreItems, task, entryPoint,
                     restoredSourceContainers, eventsMetadata);
                 var preRestoreFlow = PreRestoreFlow();
                 var restoreFlow = RestoreFlow(task, _destinationAccount.Id, entryPoint);
                 var postRestoreFlow = PostRestoreFlow(task);
-                var sink = RestoreSink(itemsToReRestore, task.UserSettings.User.Email, _destinationAccount.Mail);
+                var sink = RestoreSink(itemsToReRestore, task.UserEmail, _destinationAccount.Mail);
                 
                 // The main pass puts failures into itemsToReRestore through RestoreSink. The retry
                 // passes reuse restoreFlow and postRestoreFlow without the source filtering, so
@@ -464,7 +435,7 @@ namespace JalveBex.Core.Office365.Features
                     var retrySource = Source.From(itemsToReRestore.Values);
                     var showMoveToQueueMessage = retry < Configuration.Retries;
                     var retryResendSink =
-                        ReRestoreSink(task, task.UserSettings.User.Email, _destinationAccount.Mail, itemsToReRestore,
+                        ReRestoreSink(task, task.UserEmail, _destinationAccount.Mail, itemsToReRestore,
                             retry, showMoveToQueueMessage);
 
                     await retrySource.Via(restoreFlow).Via(postRestoreFlow).RunWith(retryResendSink, materializer);
@@ -488,7 +459,7 @@ namespace JalveBex.Core.Office365.Features
         }
         
         private Flow<(ProtectedObjectVersionListRecord versionDto, string parentCalendarId, string currentMessageDetails, bool isSuccess), (ProtectedObjectVersionListRecord versionDto, string parentCalendarId, string currentMessageDetails, bool isSuccess), NotUsed>
-            PostRestoreFlow(OfficeTaskDetails task)
+            PostRestoreFlow(IUserCloudTask task)
         {
             return Flow
                 .Create<(ProtectedObjectVersionListRecord versionDto, string parentCalendarId, string currentMessageDetails, bool isSuccess)>()
@@ -501,11 +472,7 @@ namespace JalveBex.Core.Office365.Features
                         // cleared.
                         ErrorHandler.ClearError(current.versionDto.Guid);
 
-                        Mediator.Publish(
-                            new DiagnosticData(task.Guid, task.FeatureId,
-                                new Counter(successItemsCount: 1),
-                                taskState: TaskStateType.RUNNING),
-                            task.CancellationSource.Token);
+                        FeatureHelper.SetProgress(task, diagnosticsCounter: new Counter(successfulObjects: 1));
                     }
 
                     return current;
@@ -516,7 +483,7 @@ namespace JalveBex.Core.Office365.Features
         /// Sink for the first pass. Failed items are added to the retry queue keyed by the version
         /// guid, and TryAdd ignores a guid that is already queued.
         /// </summary>
-        internal Sink<(ProtectedObjectVersionListRecord versionDto, string parentCalendarId, string currentMessageDetails, bool isSuccess), Task> RestoreSink(
+        internal Sink<(ProtectedObjectVersionListRecord versionDto, string parentCalendarId, string currentMessageDetails, bool isSuccess), Task<Done>> RestoreSink(
             ConcurrentDictionary<string, (ProtectedObjectVersionListRecord DbEvent, string parentCalendarId)> itemsToReRestore, string userAccountEmail,
             string destinationAccount)
         {
@@ -544,7 +511,7 @@ namespace JalveBex.Core.Office365.Features
         }
         
         internal Source<(ProtectedObjectVersionListRecord dbEvent, string parentCalendarId), NotUsed> RestoreSource(
-            CancellationToken token, IEnumerable<ProtectedObjectVersionListRecord> items, OfficeTaskDetails task,
+            CancellationToken token, IEnumerable<ProtectedObjectVersionListRecord> items, IUserCloudTask task,
             Calendar defaultCalendar, Dictionary<string, Calendar> directoryGuidAndCorrespondingCalendarPairs, List<Event> eventsMetadata)
         {
             return Source
@@ -572,8 +539,6 @@ namespace JalveBex.Core.Office365.Features
                     // and dropped; they are not retried.
                     if (string.IsNullOrWhiteSpace(current.parentCalendarId))
                     {
-                        _totalItemsCount.IncrementAndGet();
-
                         Logger.Error(
                             "{@itemType} '{@versionGuid}', action '{@action}', status 'failed'. Parent's calendar does not exists",
                             ItemType.Value, current.dbEvent.Guid, Office365ChangeType.Restore);

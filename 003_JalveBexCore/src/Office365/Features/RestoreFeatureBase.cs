@@ -263,11 +263,12 @@ public abstract class RestoreFeatureBase<TContainer, TItem> : IAsyncDisposable
     }
 
     /// <summary>
-    /// The name of a container at the destination; a drive item has one only when it is a folder.
+    /// The name of a container at the destination (a drive item has one only when it is a folder).
     /// </summary>
     private static string NameOf(TContainer container) => container switch
     {
         DriveItem { Folder: not null } folder => folder.Name,
+        Calendar calendar => calendar.Name,
         _ => null
     };
 

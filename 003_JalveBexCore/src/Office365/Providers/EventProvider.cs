@@ -63,7 +63,6 @@ public class EventProvider : ExchangeProvider<Event>, IEventProvider
         var @event = additionalData != null && additionalData.TryGetValue("event", out var value) && value is Event given
             ? given
             : new Event { Subject = displayName };
-        @event.Id = null;
         return await _graphProvider.GraphClient.Users[userId].Calendars[parentFolderId].Events.Request().AddAsync(@event, token);
     }
 
@@ -165,20 +164,18 @@ public class EventProvider : ExchangeProvider<Event>, IEventProvider
         userId.ThrowIfNullOrWhiteSpace(nameof(userId));
         eventId.ThrowIfNullOrWhiteSpace(nameof(eventId));
 
-        attachment.Id = null;
         return await Timed(() => _graphProvider.GraphClient.Users[userId].Events[eventId].Attachments.Request()
             .AddAsync(attachment, token ?? CancellationToken.None));
     }
 
     /// <summary>
-    /// Writes the event over the one of the id; the ids the source gave it are not sent.
+    /// Writes the event over the one of the id.
     /// </summary>
     public async Task<Event> UpdateEventAsync(string userId, string parentFolderId, string eventId, Event @event, CancellationToken token = default)
     {
         userId.ThrowIfNullOrWhiteSpace(nameof(userId));
         eventId.ThrowIfNullOrWhiteSpace(nameof(eventId));
 
-        @event.Id = null;
         return await _graphProvider.GraphClient.Users[userId].Events[eventId].Request().UpdateAsync(@event, token);
     }
 
