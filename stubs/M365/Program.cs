@@ -65,6 +65,7 @@ var tokens = new TokenService(store);
 app.MapTokens(store, tokens);
 app.MapGraph(store, tokens);
 app.MapEws(store, tokens);
+app.MapMailImport(store);
 app.MapDriveDownloads(store);
 // SharePoint CSOM (SharePointClientEndpoints.cs), answering from the tenant through SharePointClientStore.cs.
 app.MapSharePointClient(new SharePointClientStore(store));

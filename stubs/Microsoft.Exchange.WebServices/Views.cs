@@ -174,6 +174,9 @@ public enum ChangeType
     Update,
     Delete,
     ReadFlagChange,
+
+    /// <summary>The agent's mark for the end of a folder's item changes (it carries the sync state); the service never sends it.</summary>
+    HashChange,
 }
 
 public enum SyncFolderItemsScope

@@ -27,6 +27,16 @@ public sealed class Configuration
     public int ArchiveBatchSize { get; private set; } = 20;
 
     /// <summary>
+    /// Items or folders asked for in one EWS page (FindItems, FindFolders).
+    /// </summary>
+    public int CountPerPage { get; private set; } = 100;
+
+    /// <summary>
+    /// Changes asked for in one EWS synchronization call (the service allows 512 at most).
+    /// </summary>
+    public int SyncAmount { get; private set; } = 512;
+
+    /// <summary>
     /// Defaults to the ticks of DateTime.MinValue until the server sends an update time.
     /// </summary>
     public long UpdateTime { get; private set; } = DateTime.MinValue.Ticks;

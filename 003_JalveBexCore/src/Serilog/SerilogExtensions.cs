@@ -46,6 +46,16 @@ namespace Serilog
             logger.Error("{@className} -> {@methodName} " + template, parameters.ToArray());
         }
 
+        /// <summary>
+        /// The calling method is the source; the logger is returned.
+        /// </summary>
+        public static ILogger ErrorWithSource(this ILogger logger, Exception exception, string template,
+            [System.Runtime.CompilerServices.CallerMemberName] string methodName = "")
+        {
+            logger.Error(exception, "{@methodName} " + template, methodName);
+            return logger;
+        }
+
         public static void FatalWithSource(this ILogger logger, Exception exception, string template,
             [NotNull] string className, [NotNull] string methodName, params object[] propertyValues)
         {

@@ -83,6 +83,7 @@ public class CloudTask : ICloudTask
     public string? FeatureId { get; set; }
     public TaskState State { get; private set; }
     public TaskOptions Options { get; private set; }
+    public System.Collections.Concurrent.ConcurrentDictionary<string, bool> ProtectionProgressData { get; } = new();
     public TaskType Type { get; }
     public string? FeatureName { get; }
 

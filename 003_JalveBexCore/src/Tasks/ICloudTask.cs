@@ -77,5 +77,10 @@ namespace JalveBex.Core.Tasks
         
         /** Additional properties **/
         public Dictionary<AdditionalProperties, dynamic> AdditionalProperties { get; }
+
+        /// <summary>
+        /// Items seen changed in this run, by id: false until they are protected again.
+        /// </summary>
+        public System.Collections.Concurrent.ConcurrentDictionary<string, bool> ProtectionProgressData { get; }
     }
 }

@@ -1,6 +1,8 @@
 // Stand-in for Microsoft 365 (Graph, EWS, tokens) for running and testing the agent here; not the real service.
 // Graph: mail folders and messages of a user's mailbox (the same mailbox EWS serves): list, get, MIME ($value),
-// attachments, delta (from the mailbox's change log), create folder, delete message.
+// attachments, delta (from the mailbox's change log), create folder, delete message, open extensions; the folders'
+// delta; the mailbox id of the exchange settings and, by it, the export of items (their MIME) and the import
+// session whose URL (on outlook.office365.com) makes an item from MIME.
 using System.Text;
 using System.Text.Json.Nodes;
 using M365.Store;
@@ -11,6 +13,51 @@ public static class GraphMailEndpoints
 {
     public static void MapGraphMail(this GraphRouter graph)
     {
+        graph.Get("users/{user}/settings/exchange", r => WithMailbox(r, m => r.Json(new JsonObject { ["primaryMailboxId"] = MailboxId(m) })));
+
+        graph.Get("users/{user}/mailFolders/delta", r => WithMailbox(r, m => FolderDelta(r, m)));
+
+        // Export and import of whole items (their MIME) by the mailbox id the exchange settings give.
+        graph.Post("admin/exchange/mailboxes/{mailbox}/exportItems", async r =>
+        {
+            var body = await r.BodyAsync();
+            var ids = (body.FirstOrDefault(p => string.Equals(p.Key, "itemIds", StringComparison.OrdinalIgnoreCase)).Value as JsonArray)
+                ?? throw new GraphException(400, "ErrorInvalidRequest", "itemIds is required.");
+            await WithAdminMailbox(r, m => r.Json(new JsonObject
+            {
+                ["value"] = new JsonArray(ids.Select(id => (JsonNode)(m.Item((string)id) is { } item
+                    ? new JsonObject { ["itemId"] = (string)id, ["changeKey"] = ChangeKey(item), ["data"] = Convert.ToBase64String(item.Mime ?? MimeParts.ForEvent(item, m.Owner.Mail)) }
+                    : new JsonObject { ["itemId"] = (string)id, ["error"] = new JsonObject { ["code"] = "ErrorItemNotFound", ["message"] = "The specified object was not found in the store." } })).ToArray()),
+            }));
+        });
+
+        graph.Post("admin/exchange/mailboxes/{mailbox}/createImportSession", r => WithAdminMailbox(r, m =>
+        {
+            var session = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
+            var expires = DateTimeOffset.UtcNow.AddHours(1);
+            lock (ImportSessions)
+            {
+                ImportSessions[session] = (m, expires);
+            }
+
+            return r.Json(new JsonObject
+            {
+                ["importUrl"] = $"https://outlook.office365.com/api/beta/importItem?authtoken={session}",
+                ["expirationDateTime"] = GraphEndpoints.Date(expires),
+            });
+        }));
+
+        graph.Post("users/{user}/messages/{message}/extensions", async r =>
+        {
+            var body = await r.BodyAsync();
+            await WithMailbox(r, m =>
+            {
+                var item = MessageOf(m, r["message"]);
+                item.Extensions[(string)body["extensionName"] ?? string.Empty] = body;
+                return r.Json(body, 201);
+            });
+        });
+
         graph.Get("users/{user}/mailFolders", r => WithMailbox(r, m =>
         {
             var root = m.Folders[m.WellKnown["MsgFolderRoot"]];
@@ -84,6 +131,70 @@ public static class GraphMailEndpoints
 
             return r.NoContent();
         }));
+    }
+
+    private static readonly Dictionary<string, (Mailbox Mailbox, DateTimeOffset Expires)> ImportSessions = new();
+
+    /// <summary>The id by which the export and import calls name a mailbox.</summary>
+    public static string MailboxId(Mailbox mailbox) => "MBX:" + mailbox.Owner.Id;
+
+    private static Task WithAdminMailbox(GraphRequest r, Func<Mailbox, Task> action)
+    {
+        lock (r.Store.Gate)
+        {
+            var mailbox = r.Store.Users.Select(u => u.Mailbox).FirstOrDefault(m => m != null && MailboxId(m) == r["mailbox"])
+                ?? throw new GraphException(404, "ErrorMailboxNotFound", "The mailbox was not found.");
+            return action(mailbox);
+        }
+    }
+
+    /// <summary>
+    /// The import URL of a session (no bearer token: the session is in the URL): {folderId, data (base64 MIME),
+    /// mode "create"} makes a new item in the folder -> {itemId, changeKey}.
+    /// </summary>
+    public static void MapMailImport(this WebApplication app, TenantStore store)
+    {
+        app.MapPost("/api/beta/importItem", async (HttpContext http) =>
+        {
+            var body = await JsonNode.ParseAsync(http.Request.Body) as JsonObject ?? new JsonObject();
+            string Field(string name) => (string)body.FirstOrDefault(p => string.Equals(p.Key, name, StringComparison.OrdinalIgnoreCase)).Value;
+            lock (store.Gate)
+            {
+                (Mailbox Mailbox, DateTimeOffset Expires) session;
+                lock (ImportSessions)
+                {
+                    if (!ImportSessions.TryGetValue(http.Request.Query["authtoken"].ToString(), out session) || session.Expires < DateTimeOffset.UtcNow)
+                    {
+                        return Results.Json(new { error = new { code = "InvalidAuthenticationToken", message = "The import session is not valid." } }, statusCode: 401);
+                    }
+                }
+
+                var folder = session.Mailbox.Folder(Field("folderId"));
+                byte[] mime;
+                try
+                {
+                    mime = Convert.FromBase64String(Field("data") ?? string.Empty);
+                    MimeParts.Parse(mime);
+                }
+                catch (Exception e) when (e is FormatException or StoreException)
+                {
+                    return Results.Json(new { error = new { code = "ErrorInvalidRequest", message = "The item data is not valid." } }, statusCode: 400);
+                }
+
+                if (folder == null || Field("mode") != "create")
+                {
+                    return Results.Json(new { error = new { code = "ErrorInvalidRequest", message = "A known folderId and mode 'create' are required." } }, statusCode: 400);
+                }
+
+                var item = session.Mailbox.AddItem(folder.Id, ItemKind.Message, i =>
+                {
+                    MimeParts.Apply(i, mime);
+                    i.Created = DateTimeOffset.UtcNow;
+                    i.Modified = i.Created;
+                });
+                return Results.Json(new { itemId = item.Id, changeKey = ChangeKey(item) });
+            }
+        }).RequireHost("outlook.office365.com");
     }
 
     /// <summary>Runs the action on the user's mailbox under the store lock; a user without one gives Graph's error.</summary>
@@ -162,6 +273,7 @@ public static class GraphMailEndpoints
             ["bccRecipients"] = new JsonArray(item.Bcc.Select(t => (JsonNode)t.ToGraph()).ToArray()),
             ["replyTo"] = new JsonArray(),
             ["flag"] = new JsonObject { ["flagStatus"] = "notFlagged" },
+            ["extensions"] = new JsonArray(item.Extensions.Values.Select(e => (JsonNode)e.DeepClone()).ToArray()),
         };
     }
 
@@ -192,6 +304,38 @@ public static class GraphMailEndpoints
     }
 
     public static string ChangeKey(MailItem item) => Convert.ToBase64String(Encoding.UTF8.GetBytes($"CQAAAB{item.ChangedSeq:D8}")).TrimEnd('=');
+
+    /// <summary>The mail folders below the root, then only those changed after the delta token (deleted ones as @removed).</summary>
+    private static Task FolderDelta(GraphRequest r, Mailbox mailbox)
+    {
+        var rootId = mailbox.WellKnown["MsgFolderRoot"];
+        var token = r.Query("deltatoken");
+        long since;
+        try
+        {
+            since = string.IsNullOrEmpty(token) ? 0 : mailbox.ReadSyncState(Encoding.UTF8.GetString(Convert.FromBase64String(token)), "graph-folders", rootId);
+        }
+        catch (Exception e) when (e is StoreException or FormatException)
+        {
+            throw new GraphException(410, "SyncStateNotFound", "The sync state generation is not valid.");
+        }
+
+        var changes = mailbox.FolderChanges(rootId, since)
+            .Where(c => c.Folder == null || IsMailFolder(c.Folder))
+            .Select(c => c.Folder != null
+                ? Folder(mailbox, c.Folder)
+                : new JsonObject { ["id"] = Ids.ToGraph(c.Id), ["@removed"] = new JsonObject { ["reason"] = "deleted" } })
+            .ToList();
+        var page = r.Page(changes, "Collection(mailFolder)", defaultPageSize: 10);
+        if (page["@odata.nextLink"] == null)
+        {
+            var state = mailbox.SyncState("graph-folders", rootId, mailbox.Seq);
+            page["@odata.deltaLink"] =
+                $"{r.BaseUrl}/users/{Uri.EscapeDataString(r["user"])}/mailFolders/delta?$deltatoken={Uri.EscapeDataString(Convert.ToBase64String(Encoding.UTF8.GetBytes(state)))}";
+        }
+
+        return r.Json(page);
+    }
 
     /// <summary>Messages of a folder, then only what changed after the delta token (deleted ones as @removed).</summary>
     private static Task Delta(GraphRequest r, Mailbox mailbox, MailFolder folder)

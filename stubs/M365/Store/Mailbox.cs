@@ -83,6 +83,8 @@ public sealed class MailItem
     public bool IsRead { get; set; }
     public List<AttachmentEntry> Attachments { get; set; } = new();
     public Dictionary<(int Tag, string Type), JsonNode> Extended { get; } = new();
+    /// <summary>Open extensions of a message, by extension name.</summary>
+    public Dictionary<string, JsonObject> Extensions { get; } = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>An event or a contact in Graph's shape (subject, start, end, attendees... / names, addresses, phones).</summary>
     public JsonObject Graph { get; set; }
     /// <summary>The members of a contact group.</summary>

@@ -183,6 +183,15 @@ public static class Container
             new DriveItemProvider(logger, graphProvider, errorHandler, graphConfig, ownerId, driveName));
         builder.RegisterInstance<ProviderBase.Factory<DriveItem>>((logger, graphProvider, graphConfig, userId, _, _, _, featureHelper, _, driveName) =>
             new DriveItemProvider(logger, graphProvider, featureHelper.ErrorHandler, graphConfig, userId, driveName));
+        builder.RegisterInstance<ProviderBase.Factory<MailFolder>>((logger, graphProvider, _, _, _, _, _, _, _, _) =>
+            new MailFolderProvider(logger, graphProvider));
+        builder.RegisterInstance<MessageProvider.Factory>((logger, transferTimeHandler, agentConfiguration, graphProvider) =>
+            new MessageProvider(logger, transferTimeHandler, agentConfiguration, graphProvider));
+        // One EWS provider serves both interfaces (IEWSProvider.2 and IEWSProviderLegacy hold the same members).
+        builder.RegisterInstance<EWSProviderLegacy.Factory>((logger, agentConfiguration, graphConfig, email, featureHelper) =>
+            new EWSProviderLegacy(logger, agentConfiguration, graphConfig, email, featureHelper));
+        builder.RegisterInstance<EWSProvider.Factory>((logger, agentConfiguration, graphConfig, email, featureHelper) =>
+            new EWSProviderLegacy(logger, agentConfiguration, graphConfig, email, featureHelper));
 
         // Services and features found by the scanner
         foreach (var serviceProvider in startupConfiguration.ServiceProviders)

@@ -17,6 +17,22 @@ public sealed class SynchronizationToken : IEquatable<SynchronizationToken>
     public string SkipToken { get; set; }
 
     /// <summary>
+    /// The EWS synchronization state: the delta token under the name the EWS provider uses.
+    /// </summary>
+    [JsonIgnore]
+    public string Token
+    {
+        get => DeltaToken;
+        set => DeltaToken = value;
+    }
+
+    /// <summary>
+    /// Folders (by id) whose changes carry more data than EWS gives, added to each change of them.
+    /// </summary>
+    [JsonIgnore]
+    public Dictionary<string, IDictionary<string, object>> FoldersForPartialySync { get; set; }
+
+    /// <summary>
     /// Keeps only the text before the first '&amp;'. A token that starts with '&amp;' or has none
     /// is returned whole; null stays null.
     /// </summary>

@@ -7,5 +7,6 @@ public enum BatchResponseStatus
 {
     Failed,
     NotFound,
-    Success
+    Success,
+    Other = Failed
 }

@@ -1,7 +1,7 @@
 using JalveBex.Core.Infrastructure.Extensions;
-using JalveBex.Core.Office365.Cloud;
 using JalveBex.Core.Office365.DTO;
 using JalveBex.Core.Office365.Features;
+using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Graph;
 using JalveBex.Core.Office365.Infrastructure;
 using JalveBex.Core.Office365.Infrastructure.Models;
@@ -29,16 +29,16 @@ namespace JalveBex.Core.Office365.Providers {
             [EnumeratorCancellation] CancellationToken cancellationToken) {
             var folderIdObject = new FolderId(folderId);
             var returnedIds = new HashSet<string>();
+            ChangeCollection<ItemChange> result;
             do {
                 RefreshTokenIfExpired();
 
-                ChangeCollection<ItemChange> result;
                 // Retries the same page after a rejected sync state; with the token cleared, the
                 // next request starts a full folder sync from the beginning.
                 while (true) {
                     try {
                         result = await CatchEwsThrottlingAsync(() =>
-                        ((ExchangeService)GraphProvider.Service).SyncFolderItems(
+                        _exchangeService.SyncFolderItems(
                                 folderIdObject,
                                 PropertySet.IdOnly,
                                 null,

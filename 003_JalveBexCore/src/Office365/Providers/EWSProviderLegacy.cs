@@ -7,6 +7,7 @@ using JalveBex.Core.Office365.DTO.EWS;
 using JalveBex.Core.Office365.DTO.Exchange;
 using JalveBex.Core.Office365.DTO.Teams;
 using JalveBex.Core.Office365.Features;
+using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Infrastructure.AzureAuth;
 using JalveBex.Core.Office365.Infrastructure.Converters;
 using JalveBex.Core.Office365.Infrastructure.Exceptions;

@@ -228,17 +228,17 @@ namespace JalveBex.Core.Office365.Providers
                 try
                 {
                     var messageMimeBytes = await GetValueAsync(userId, convertedId);
-                    results.Add(new MessagesBytesResponse(ewsItemId, success: true, notFound: false, attachmentNotSupported:false, messageMimeBytes));
+                    results.Add(new MessagesBytesResponse(ewsItemId, IsSuccess: true, NotFound: false, MimeConversionFailed: false, messageMimeBytes));
                 }
                 catch (ServiceException e) when (e.IsMatch("ErrorItemNotFound"))
                 {
                     Logger.WarningWithSource("Object '{Id}' not found", nameof(MessageProvider), nameof(BatchGetMessagesMimeAsync), ewsItemId);
-                    results.Add(new MessagesBytesResponse(ewsItemId, success: false, notFound: true, attachmentNotSupported:false, null));
+                    results.Add(new MessagesBytesResponse(ewsItemId, IsSuccess: false, NotFound: true, MimeConversionFailed: false, null));
                 }
                 catch (Exception e)
                 {
                     Logger.ErrorWithSource("Can't get message with id '{Id}'. ErrorMessage: '{ErrorMessage}'", nameof(MessageProvider), nameof(BatchGetMessagesMimeAsync), ewsItemId, e.Message);
-                    results.Add(new MessagesBytesResponse(ewsItemId, success: false, notFound: false, attachmentNotSupported:false,null));
+                    results.Add(new MessagesBytesResponse(ewsItemId, IsSuccess: false, NotFound: false, MimeConversionFailed: false,null));
                 }
             }
             

@@ -66,6 +66,11 @@ namespace JalveBex.Core.Selridor.DTO
         [JsonProperty("type", Required = Required.Always)]
         public ProtectedObjectType Type { get; set; }
 
+        /// <summary>
+        /// The change a backup could not make to this container in the run (local only).
+        /// </summary>
+        public JalveBex.Core.Office365.Enums.Office365ChangeType? PendingOperation { get; set; }
+
 
     }
 

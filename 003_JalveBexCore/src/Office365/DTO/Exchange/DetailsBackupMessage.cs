@@ -34,6 +34,8 @@ namespace JalveBex.Core.Office365.DTO.Exchange
         public TeamsEmail TeamsEmail { get; }
         
         public EmailMessage EmailMessage { get; }
+
+        public Microsoft.Exchange.WebServices.Data.ItemId Id => EmailMessage?.Id;
         
         public Office365ChangeType Action { get; }
         

@@ -3,7 +3,6 @@ using Akka.Streams;
 using Akka.Streams.Dsl;
 using JalveBex.Core.Cloud.Models;
 using JalveBex.Core.Enums;
-using JalveBex.Core.Infrastructure.Configuration;
 using JalveBex.Core.Infrastructure.Extensions;
 using JalveBex.Core.Infrastructure.FeatureToggles;
 using JalveBex.Core.Selridor.DTO;
@@ -13,11 +12,11 @@ using JalveBex.Core.Office365.DTO.SelridorRest;
 using JalveBex.Core.Office365.Enums;
 using JalveBex.Core.Office365.Infrastructure.Converters;
 using JalveBex.Core.Office365.Infrastructure.Models;
-using JalveBex.Core.Office365.Infrastructure.Models.Change;
 using JalveBex.Core.Office365.Providers;
 using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;
 using Microsoft.Graph;
+using User = Microsoft.Graph.User;
 using Newtonsoft.Json;
 using Serilog;
 using System;
@@ -26,8 +25,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using JalveBex.Core.Infrastructure.Feature;
-using JalveBex.Core.Selridor.DTO.JobInformation;
-using JalveBex.Core.Office365.Exceptions;
 
 namespace JalveBex.Core.Office365.Features.Exchange
 {
@@ -75,7 +72,7 @@ namespace JalveBex.Core.Office365.Features.Exchange
             return true;
         }
 
-        protected override Flow<ProtectedObjectDetails, (ProtectedObjectDetails Container, MessageItem Item), NotUsed> GetItemsFlow(ICloudTask task, User sourceAccount)
+        protected override Flow<ProtectedObjectDetails, (ProtectedObjectDetails container, MessageItem driveItem), NotUsed> GetItemsFlow(ICloudTask task, User sourceAccount)
         {
             IEnumerable<(ProtectedObjectDetails Container, MessageItem Item)> GetItems(ProtectedObjectDetails container)
             {
@@ -125,7 +122,7 @@ namespace JalveBex.Core.Office365.Features.Exchange
                 });
         }
 
-        protected override Flow<MessageItem, (ProtectedObjectDetails Container, MessageItem Item), NotUsed> ConnectCloudItemToContainerFlow(string userId, List<ProtectedObjectDetails> synchronizedContainers)
+        protected override Flow<MessageItem, (ProtectedObjectDetails container, MessageItem driveItem), NotUsed> ConnectCloudItemToContainerFlow(string userId, List<ProtectedObjectDetails> synchronizedContainers)
         {
             return Flow.Create<MessageItem>()
                 .Select(current =>
@@ -170,7 +167,7 @@ namespace JalveBex.Core.Office365.Features.Exchange
             return true;
         }
 
-        protected override Flow<(ProtectedObjectDetails Container, MessageItem Item, Office365ChangeType ChangeType, bool IsDeleted, bool MarkAsReadOnly), (ProtectedObjectDetails Container,
+        protected Flow<(ProtectedObjectDetails Container, MessageItem Item, Office365ChangeType ChangeType, bool IsDeleted, bool MarkAsReadOnly), (ProtectedObjectDetails Container,
             MessageItem Item, Office365ChangeType ChangeType, bool IsDeleted, bool MarkAsReadOnly), NotUsed> UnprotectedItemsFlow(
             ConcurrentDictionary<string, MessageItem> protectedItems)
         {

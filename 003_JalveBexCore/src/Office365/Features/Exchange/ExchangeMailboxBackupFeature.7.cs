@@ -1,24 +1,13 @@
 using System.Collections.Concurrent;
-using JalveBex.Core.Selnonix.Providers;
 using Autofac;
 
-using JalveBex.Core.Cloud.Providers;
 
-using JalveBex.Core.Infrastructure.Json;
 using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Selridor.DTO.Response;
-using JalveBex.Core.Office365.Authentication;
 using JalveBex.Core.Office365.DTO;
 using JalveBex.Core.Office365.Enums;
-using JalveBex.Core.Office365.Exceptions;
-using JalveBex.Core.Office365.Features.Exchange.Comparer;
 using JalveBex.Core.Office365.Providers;
-using JalveBex.Core.Office365.Providers.Ews;
-using JalveBex.Core.Office365.Providers.Ews.Legacy;
-using JalveBex.Core.Office365.Providers.Graph;
-using ExchangeGraphModels = Microsoft.Graph.Models;
 using JalveBex.Core.Office365.Providers.StageProviders;
-using JalveBex.Core.Office365.SyncAgent.Common.Exceptions.Ews;
 using Microsoft.Exchange.WebServices.Data;
 using System.IO.Abstractions;
 using System.Linq.Expressions;
@@ -26,46 +15,26 @@ using JalveBex.Core.Cloud;
 using JalveBex.Core.Cloud.Models;
 using JalveBex.Core.Infrastructure.Extensions;
 using JalveBex.Core.Infrastructure.Feature;
-using JalveBex.Core.Infrastructure.Feature.Context;
 using JalveBex.Core.Selridor;
-using JalveBex.Core.Selridor.Comparer;
-using JalveBex.Core.Office365.Common.Extensions;
-using JalveBex.Core.Office365.Infrastructure.Extensions;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Infrastructure.Models;
-using JalveBex.Core.Office365.Infrastructure.Models.Hierarchies;
-using JalveBex.Core.Office365.Infrastructure.Validators;
-using JalveBex.Core.Office365.Interfaces;
-using JalveBex.Core.Office365.Managers.AddressBook;
-using JalveBex.Core.Office365.Providers.StageProviders.Legacy;
-using JalveBex.Core.Office365.SyncAgent.Common.Exceptions;
-using JalveBex.Core.Office365.SyncAgent.Exceptions;
-using JalveBex.Core.Office365.SyncAgent.Stage.Common;
 using Polly;
 using Polly.Retry;
 using Serilog;
 using JalveBex.Core.Infrastructure.Exceptions;
-using JalveBex.Core.Infrastructure.Json.Serilog;
-using JalveBex.Core.Infrastructure.Models;
-using JalveBex.Core.Office365.Cloud;
-using JalveBex.Core.Office365.DTO.Exceptions;
-using JalveBex.Core.Office365.Providers.Graph.Helpers;
-using JalveBex.Core.Office365.SyncAgent.Stage.Common.Backup;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using JalveBex.Core.Selnonix.DTOs.Account;
-using JalveBex.Core.Selnonix.DTOs.Essentials;
 using JalveBex.Core.Selridor.DTO.Request;
 
 namespace JalveBex.Core.Office365.Features.Exchange
 {
     internal partial class ExchangeMailboxBackupFeature : BackupFeatureAkkaBase<Microsoft.Graph.MailFolder, MessageItem>, IBackupTask
     {
-        protected override async Task<IReadOnlyCollection<StageObject<MessageItem>>> SaveFilesToFileSystem(
+        protected async Task<IReadOnlyCollection<StageObject<MessageItem>>> SaveFilesToFileSystem(Tasks.ICloudTask task,
             List<(ProtectedObjectDetails ProtectedObjectFile, MessageItem Data, Office365ChangeType Office365ChangeType, string SharedMailbox, FileMetadataResponse? MetadataResponse, bool ExceedsSizeLimit, Exception? Exception, bool IsRest)> data)
         {
             var result = data.ToList();
@@ -136,7 +105,7 @@ namespace JalveBex.Core.Office365.Features.Exchange
                         office365ChangeType, null, data1.Id, false,
                         metadataResponse?.ProtectedObjectGuid ?? string.Empty,
                         metadataResponse?.ProtectedObjectVersionGuid ?? string.Empty, exceedsSizeLimit, exception,
-                        string.Empty, rest);
+                        string.Empty);
                     files.Add(stageObject2);
                 }
 

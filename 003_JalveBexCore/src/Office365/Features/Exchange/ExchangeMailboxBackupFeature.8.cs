@@ -1,27 +1,23 @@
+using Serilog;
 using Akka.Streams.Dsl;
-using JalveBex.Core.Cloud.DTO.Microsoft365;
 using JalveBex.Core.Cloud.Models;
 using JalveBex.Core.Infrastructure.Builders;
 using JalveBex.Core.Infrastructure.Extensions;
 using JalveBex.Core.Infrastructure.Feature;
 using JalveBex.Core.Infrastructure.Helpers;
 using JalveBex.Core.Selridor.DTO;
-using JalveBex.Core.Office365.Configuration;
 using JalveBex.Core.Office365.DTO;
 using JalveBex.Core.Office365.Enums;
-using JalveBex.Core.Office365.Features.Base;
-using JalveBex.Core.Office365.Helpers;
 using JalveBex.Core.Office365.Infrastructure.Converters;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Infrastructure.Helpers;
 using JalveBex.Core.Office365.Infrastructure.Models;
-using JalveBex.Core.Services.ApiChannels;
 using JalveBex.Core.Tasks;
 using Microsoft.Exchange.WebServices.Data;
 using Microsoft.Graph;
+using User = Microsoft.Graph.User;
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
-using JalveBex.Core.Office365.Features.Helpers;
 
 namespace JalveBex.Core.Office365.Features.Exchange;
 
@@ -61,7 +57,7 @@ internal partial class ExchangeMailboxBackupFeature
             else
             {
                 var deletedItemsFolder = await _mailFolderProvider.GetEntityAsync(sourceAccount.Id!, "DeletedItems",
-                    cancellationToken: task.CancellationSource.Token);
+                    token: task.CancellationSource.Token);
                 // Graph ids are converted to the EWS format so the prefix filter and the pipeline
                 // compare ids in one format whichever source is used.
                 deletedItemFolderId = EwsConverter.ConvertToEwsIdFormat(deletedItemsFolder.Id!);
@@ -78,8 +74,8 @@ internal partial class ExchangeMailboxBackupFeature
                         .ToEnumerable()
                 .SortByPriority()
                 : _mailFolderProvider.GetIncrementalChangesAsync(
-                        sourceAccount.Id!,
-                        cancellationToken: task.CancellationSource.Token,
+                        sourceAccount.Id!, null,
+                        token: task.CancellationSource.Token,
                         synchronizationToken: synchronizationToken)
                     .Select(s => new FolderChangeAdditionalData()
                     {
@@ -96,7 +92,7 @@ internal partial class ExchangeMailboxBackupFeature
 
             // Progress total is the filtered, sorted change count, so it excludes skipped Deleted
             // Items children.
-            _featureHelper.SetProgress(task, totalItems: folderGraphChanges.Count);
+            _featureHelper.SetProgress(task, totalDirectories: folderGraphChanges.Count);
 
             // Clearing the id after the change list is built lets Deleted Items itself through the
             // pipeline, but its subfolders stay filtered out because the filter above already ran.

@@ -1,11 +1,11 @@
+using Serilog;
 using Akka;
 using Akka.Actor;
+using Akka.Streams;
 using Akka.Streams.Dsl;
-using JalveBex.Core.Cloud.Infrastructure.Protos.Core;
 using JalveBex.Core.Infrastructure.Extensions;
 using JalveBex.Core.Infrastructure.Feature;
 using JalveBex.Core.Selridor.DTO;
-using JalveBex.Core.Selridor.Infrastructure.Extensions;
 using JalveBex.Core.Office365.Enums;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Infrastructure.Models;

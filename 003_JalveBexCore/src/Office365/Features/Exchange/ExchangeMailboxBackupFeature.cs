@@ -8,14 +8,11 @@ using JalveBex.Core.Cloud;
 using JalveBex.Core.Data;
 using JalveBex.Core.Infrastructure.Extensions;
 using JalveBex.Core.Infrastructure.Feature;
-using JalveBex.Core.Infrastructure.Models;
 using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Selridor.DTO.Request;
 using JalveBex.Core.Selridor.DTO.Response;
-using JalveBex.Core.Selridor.Extensions;
 using JalveBex.Core.Office365.DTO;
 using JalveBex.Core.Office365.Enums;
-using JalveBex.Core.Office365.Features.Base;
 using JalveBex.Core.Office365.Infrastructure;
 using JalveBex.Core.Office365.Infrastructure.Models;
 using JalveBex.Core.Tasks;
@@ -126,7 +123,7 @@ internal partial class ExchangeMailboxBackupFeature : BackupFeatureAkkaBase<Mail
                                 {
                                     Logger.WarningWithSource(
                                         "Found duplicate entry for object with ExternalSourceId: {id}",
-                                        nameof(ExchangeCalendarsBackupFeature),
+                                        nameof(ExchangeMailboxBackupFeature),
                                         nameof(AddActionToMailFolder),
                                         mailFolderChange.Id);
                                     result = new()

@@ -1,18 +1,11 @@
-using JalveBex.Core.Data.Pdf;
 using JalveBex.Core.DTO;
-using JalveBex.Core.Infrastructure.Constants;
 using JalveBex.Core.Infrastructure.Diagnostics;
-using JalveBex.Core.Infrastructure.Diagnostics.LogItem;
 using JalveBex.Core.Infrastructure.Exceptions;
 using JalveBex.Core.Infrastructure.Feature;
 using JalveBex.Core.Infrastructure.FeatureToggles;
-using JalveBex.Core.Infrastructure.Helper;
 using JalveBex.Core.Office365.DTO;
 using JalveBex.Core.Office365.DTO.Exchange;
 using JalveBex.Core.Office365.DTO.Exchange.Enum;
-using JalveBex.Core.Office365.DTO.Graph.Enum;
-using JalveBex.Core.Office365.Features.Exchange.Helpers;
-using JalveBex.Core.Office365.Features.Exchange.Strategies;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers;
 using static JalveBex.Core.Office365.Providers.ProviderBase;
@@ -109,7 +102,7 @@ public sealed class ExchangeMailboxBackupTask : IFeature, IBackupTask
         // from the lookup surfaces here as an exception. WellKnownDriveName.None keeps this
         // provider off any drive.
         using var providerBase = _providerBaseFactory(Logger, graphProvider, cloudTask.GraphConfig, sourceAccount!.Id!, sourceAccount.Mail!, TransferTimeHandler, Configuration, featureHelper,
-                                                                                                                  cloudTask.AdditionalProperties, wellKnownDriveName: WellKnownDriveName.None); 
+                                                                                                                  cloudTask.AdditionalProperties, driveName: WellKnownDriveName.None); 
         using var messageProvider = _messageProviderFactory(Logger, TransferTimeHandler, Configuration, graphProvider);
 
         IEWSProviderLegacy ewsProviderLegacy = _ewsProviderFactoryLegacy(Logger, Configuration, cloudTask.GraphConfig, sourceAccount.Mail, featureHelper);

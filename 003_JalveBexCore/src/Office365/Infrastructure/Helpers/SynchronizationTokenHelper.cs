@@ -12,7 +12,7 @@ public static class SynchronizationTokenHelper
     private const string DeltaLinkKey = "@odata.deltaLink";
     private const string NextLinkKey = "@odata.nextLink";
 
-    public static bool TrySetToken<T>(ICollectionPage<T> page, out SynchronizationToken token)
+    public static bool TrySetToken<T>(this ICollectionPage<T> page, out SynchronizationToken token)
     {
         token = null;
         if (page?.AdditionalData == null)

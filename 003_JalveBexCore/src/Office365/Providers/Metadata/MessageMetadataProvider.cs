@@ -1,10 +1,9 @@
 namespace JalveBex.Core.Office365.Providers.Metadata;
 
 using Microsoft.Graph;
-using Extensions;
 using DTO;
-using Infrastructure.Extensions;
 using Serilog;
+using Configuration = JalveBex.Core.DTO.Configuration;
 
 /// <summary>
 /// Supplies the mail message queries that MetadataProvider runs.

@@ -2,12 +2,11 @@ namespace JalveBex.Core.Office365.Providers.Metadata;
 
 using System.Collections.Generic;
 using JalveBex.Core.Office365.DTO.Graph;
-using JalveBex.Core.Office365.Extensions;
 using DTO;
-using Infrastructure.Extensions;
 using Selridor.DTO;
 using Microsoft.Graph;
 using Serilog;
+using Configuration = JalveBex.Core.DTO.Configuration;
 
 /// <summary>
 /// Collects change metadata of one item type from a user's mailbox, either a whole folder or a list

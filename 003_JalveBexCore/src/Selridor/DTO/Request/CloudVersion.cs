@@ -7,5 +7,7 @@ public enum CloudVersion
 {
 	Default = 1,
 	NodeStorage = 2,
-	ExchangeOnlineImportExport = 3
+	ExchangeOnlineImportExport = 3,
+	V2 = NodeStorage,
+	V3 = ExchangeOnlineImportExport
 }

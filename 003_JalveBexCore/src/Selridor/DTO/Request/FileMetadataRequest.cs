@@ -19,7 +19,7 @@ namespace JalveBex.Core.Selridor.DTO.Request
         /// </summary>
         public FileMetadataRequest(string? externalSourceId, string? name, string? parentGuid,
             ProtectedObjectType type, string? subType, long? lastWriteDate, string? quickXorHash = null,
-            IMetadata? metadata = null, long? size = null)
+            IMetadata? metadata = null, long? size = null, CloudVersion? cloudVersion = null)
         {
             // Rejects both null and empty, so a file is never created without a parent.
             if (string.IsNullOrEmpty(parentGuid)) throw new ArgumentException("cannot be null or empty", "ParentGuid");
@@ -32,6 +32,7 @@ namespace JalveBex.Core.Selridor.DTO.Request
             QuickXorHash = quickXorHash;
             Metadata = metadata;
             Size = size;
+            CloudVersion = cloudVersion;
         }
 
         /// <summary>
@@ -74,5 +75,10 @@ namespace JalveBex.Core.Selridor.DTO.Request
         
         [JsonProperty(PropertyName = "size")]
         public long? Size { get; }
+
+        /// <summary>
+        /// Which metadata form the version is kept in; not sent (local only).
+        /// </summary>
+        public CloudVersion? CloudVersion { get; }
     }
 }
