@@ -1,10 +1,12 @@
 using System.Runtime.CompilerServices;
 using Akka.Streams.Dsl;
 using Microsoft.Graph;
+using JalveBex.Core.Infrastructure.Configuration;
 using JalveBex.Core.Infrastructure.Feature;
 using JalveBex.Core.Selridor.Constants;
 using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Selridor.DTO.Request;
+using JalveBex.Core.Office365.Core;
 using JalveBex.Core.Office365.DTO;
 using JalveBex.Core.Office365.Enums;
 using JalveBex.Core.Office365.Infrastructure.Helpers;
