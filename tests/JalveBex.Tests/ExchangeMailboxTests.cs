@@ -1,0 +1,121 @@
+using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json;
+using Xunit;
+
+namespace JalveBex.Tests;
+
+public class ExchangeMailboxTests
+{
+    private const string Adele = "6e7f8a9b-1c2d-4e3f-8a4b-5c6d7e8f9a01";
+    private const string AdeleMail = "adele.vance@contoso.onmicrosoft.com";
+
+    private static readonly int ErrorCodeOfMissingMailbox = (int)JalveBex.Core.Infrastructure.Enums.ErrorCode.ConfigAccountHasNoLicenseAssigned;
+
+    // Folders come by EWS, messages by their Graph delta, their MIME by the export API.
+    private const string Toggles = """
+        [ { "featureToggleId": "GRAPH_MAIL_CHANGES", "enabled": false },
+          { "featureToggleId": "OFF_TEAMS_SERVER_SIDE_SYNCHRONIZATION", "enabled": true },
+          { "featureToggleId": "LEGACY_EXCHANGE_PROVIDER", "enabled": true },
+          { "featureToggleId": "GET_MEMORY_TWEAKS", "enabled": true },
+          { "featureToggleId": "METADATA_V3", "enabled": true } ]
+        """;
+
+    private static string Tasks(params string[] tasks) => $$"""{ "featureToggles": {{Toggles}}, "tasks": [{{string.Join(",", tasks)}}] }""";
+
+    private static string Task(string guid, string feature, string email, string userId, string options = "") => $$"""
+        { "guid": "{{guid}}", "type": "USER", "state": { "type": "QUEUED" },
+          "settings": {
+            "serviceFeature": { "name": "{{feature}}" },
+            "serviceConfig": { "guid": "sc1", "name": "tenant", "settings": {
+              "credentialsList": [
+                { "settingKey": "CLIENT_ID", "settingValue": "{{AgentRun.ClientId}}" },
+                { "settingKey": "CLIENT_SECRET", "settingValue": "{{AgentRun.ClientSecret}}" },
+                { "settingKey": "TENANT_ID", "settingValue": "{{AgentRun.TenantId}}" } ] } },
+            "user": { "guid": "{{email}}", "email": "{{email}}", "externalSourceId": "{{userId}}" },
+            "optionalProperties": [], "featureContainerGuid": "fc-{{email}}" },
+          "taskOptions": { "forceFullBackup": false {{options}} },
+          "additionalPropertiesMap": { "STAGING_PATH": "staging", "STAGING_MIN_FREE_SPACE": "1" } }
+        """;
+
+    private static bool HasState(List<JsonElement> records, string task) =>
+        records.Any(r => AgentRun.IsCall(r, "PUT", $"/tasks/{task}/state") &&
+                         r.GetProperty("body").GetProperty("type").GetString() is "COMPLETED" or "FAILED");
+
+    private static JsonElement FinalState(List<JsonElement> records, string task) =>
+        records.Last(r => AgentRun.IsCall(r, "PUT", $"/tasks/{task}/state")).GetProperty("body");
+
+    /// <summary>
+    /// The subjects of the messages whose metadata was sent.
+    /// </summary>
+    private static IEnumerable<string> PostedSubjects(IEnumerable<JsonElement> records) =>
+        records.Where(r => AgentRun.IsCall(r, "POST", "/file/metadata"))
+            .SelectMany(r => r.GetProperty("body").EnumerateArray())
+            .Select(f => JsonDocument.Parse(f.GetProperty("metadata").GetString()!).RootElement.GetProperty("subject").GetString()!);
+
+    private static JsonElement Json(HttpResponseMessage response) =>
+        JsonDocument.Parse(response.EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result).RootElement;
+
+    private static JsonElement[] Messages(string folder) =>
+        Json(AgentRun.Graph(HttpMethod.Get, $"users/{Adele}/mailFolders/{folder}/messages?$top=50")).GetProperty("value").EnumerateArray().ToArray();
+
+    private static string MessageId(string folder, string subject) =>
+        Messages(folder).Single(m => m.GetProperty("subject").GetString() == subject).GetProperty("id").GetString()!;
+
+    /// <summary>
+    /// A new message in the folder, made from MIME through the mailbox's import session.
+    /// </summary>
+    private static void Import(string folder, string subject)
+    {
+        var mailbox = Json(AgentRun.Graph(HttpMethod.Get, $"users/{Adele}/settings/exchange")).GetProperty("primaryMailboxId").GetString();
+        var session = Json(AgentRun.Graph(HttpMethod.Post, $"admin/exchange/mailboxes/{mailbox}/createImportSession"));
+        var mime = $"From: bob.lee@contoso.onmicrosoft.com\r\nTo: {AdeleMail}\r\nSubject: {subject}\r\nMIME-Version: 1.0\r\n" +
+                   "Content-Type: text/plain; charset=utf-8\r\n\r\nNew mail.\r\n";
+        using var client = new HttpClient();
+        client.PostAsJsonAsync(session.GetProperty("importUrl").GetString(), new
+        {
+            folderId = MessageFolderId(folder), data = Convert.ToBase64String(Encoding.UTF8.GetBytes(mime)), mode = "create",
+        }).Result.EnsureSuccessStatusCode();
+    }
+
+    private static string MessageFolderId(string folder) => Json(AgentRun.Graph(HttpMethod.Get, $"users/{Adele}/mailFolders/{folder}")).GetProperty("id").GetString()!;
+
+    [Fact]
+    public void A_mailbox_is_staged_and_recorded_then_a_second_run_takes_only_the_changes()
+    {
+        using var run = new AgentRun(Tasks(Task("mb1", "EXCHANGE MAILBOX BACKUP", AdeleMail, Adele)), withMicrosoft365: true);
+        var staging = Path.Combine(run.WorkDirectory, "staging");
+
+        var first = run.WaitFor(r => HasState(r, "mb1"), TimeSpan.FromMinutes(3));
+
+        var state = FinalState(first, "mb1");
+        Assert.Equal("COMPLETED", state.GetProperty("type").GetString());
+        // Deleted Items is left out; the nested folder is under its parent.
+        Assert.Equal(["Launch plan", "Lunch on Friday?", "Quarterly report", "RE: Quarterly report"], PostedSubjects(first).Order());
+        Assert.Contains(first, r => AgentRun.IsCall(r, "POST", "/dir/metadata") && r.GetProperty("body").GetProperty("name").GetString() == "Projects" &&
+                                    r.GetProperty("body").GetProperty("parent").GetProperty("name").GetString() == "Inbox");
+        Assert.DoesNotContain(first, r => AgentRun.IsCall(r, "POST", "/dir/metadata") && r.GetProperty("body").GetProperty("name").GetString() == "Deleted Items");
+        var staged = Directory.GetFiles(staging, "*", SearchOption.AllDirectories).Select(File.ReadAllText).ToArray();
+        Assert.Equal(4, staged.Length);
+        Assert.Contains(staged, mime => mime.Contains("Subject: Quarterly report") && mime.Contains("filename=\"q1.csv\""));
+        Assert.Equal(4, first.Where(r => AgentRun.IsCall(r, "POST", "/ready-to-store"))
+            .Sum(r => r.GetProperty("body").EnumerateObject().Count(p => p.Value.GetBoolean())));
+
+        // One message added and one deleted in the mailbox; a user whose mailbox is gone.
+        Import("inbox", "Budget approved");
+        Assert.True(AgentRun.Graph(HttpMethod.Delete, $"users/{Adele}/messages/{MessageId("inbox", "Lunch on Friday?")}").IsSuccessStatusCode);
+        run.SetTasks(Tasks(Task("mb1", "EXCHANGE MAILBOX BACKUP", AdeleMail, Adele), Task("mb2", "EXCHANGE MAILBOX BACKUP", AdeleMail, Adele),
+            Task("mb3", "EXCHANGE MAILBOX BACKUP", "diego.siciliani@contoso.onmicrosoft.com", "ce3a4b5c-7d8e-4f9a-8b1c-2d3e4f5a6b07")));
+
+        var all = run.WaitFor(r => HasState(r, "mb2") && HasState(r, "mb3"), TimeSpan.FromMinutes(3));
+        var second = all.Skip(first.Count).ToList();
+
+        Assert.Equal("COMPLETED", FinalState(all, "mb2").GetProperty("type").GetString());
+        Assert.Equal(["Budget approved"], PostedSubjects(second));
+        Assert.Single(second, r => r.GetProperty("method").GetString() == "DELETE" &&
+                                   r.GetProperty("path").GetString()!.StartsWith("/api/agent/protected-objects/"));
+        var noMailbox = FinalState(all, "mb3");
+        Assert.Equal("FAILED", noMailbox.GetProperty("type").GetString());
+        Assert.Equal(ErrorCodeOfMissingMailbox, noMailbox.GetProperty("errorCodes")[0].GetProperty("code").GetInt32());
+    }
+}
