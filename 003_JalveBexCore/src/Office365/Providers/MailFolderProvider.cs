@@ -9,9 +9,12 @@ namespace JalveBex.Core.Office365.Providers;
 /// <summary>
 /// The mail folders of a user's mailbox over Graph: create, delete, list, get (by id or well-known
 /// name), the changes since a delta token. The token of the last full read of the changes is kept.
+/// Without a parent folder the top of the mailbox is meant.
 /// </summary>
 internal sealed class MailFolderProvider : ExchangeProvider<MailFolder>, IMailFolderProvider
 {
+    private const string RootFolder = "msgfolderroot";
+
     private readonly IMSGraphProvider _graphProvider;
 
     public MailFolderProvider(ILogger logger, IMSGraphProvider graphProvider) : base(logger)
@@ -27,10 +30,9 @@ internal sealed class MailFolderProvider : ExchangeProvider<MailFolder>, IMailFo
         IDictionary<string, object> additionalData = null, CancellationToken token = default)
     {
         userId.ThrowIfNullOrWhiteSpace(nameof(userId));
-        parentFolderId.ThrowIfNullOrWhiteSpace(nameof(parentFolderId));
         displayName.ThrowIfNullOrWhiteSpace(nameof(displayName));
 
-        return await _graphProvider.GraphClient.Users[userId].MailFolders[parentFolderId].ChildFolders.Request()
+        return await _graphProvider.GraphClient.Users[userId].MailFolders[parentFolderId ?? RootFolder].ChildFolders.Request()
             .AddAsync(new MailFolder { DisplayName = displayName }, token);
     }
 
@@ -42,7 +44,7 @@ internal sealed class MailFolderProvider : ExchangeProvider<MailFolder>, IMailFo
     public async IAsyncEnumerable<MailFolder> GetChildrenAsync(string userId, string parentFolderId,
         IDictionary<string, object> additionalData = null, CancellationToken? token = default)
     {
-        var page = await _graphProvider.GraphClient.Users[userId].MailFolders[parentFolderId].ChildFolders.Request()
+        var page = await _graphProvider.GraphClient.Users[userId].MailFolders[parentFolderId ?? RootFolder].ChildFolders.Request()
             .GetAsync(token ?? CancellationToken.None);
         while (true)
         {
@@ -109,7 +111,7 @@ internal sealed class MailFolderProvider : ExchangeProvider<MailFolder>, IMailFo
 
     public async Task<string> GetRootIdAsync(string userId, IDictionary<string, object> additionalData = null, CancellationToken? token = default)
     {
-        return (await GetEntityAsync(userId, "msgfolderroot", additionalData, token)).Id;
+        return (await GetEntityAsync(userId, RootFolder, additionalData, token)).Id;
     }
 
     public async Task<bool> HasChangesAsync(string userId, string parentFolderId, SynchronizationToken synchronizationToken = null)
