@@ -1,24 +1,19 @@
 using Akka.Actor;
 using Akka.Streams;
 using Akka.Streams.Dsl;
-using JalveBex.Core.Infrastructure;
 using JalveBex.Core.Infrastructure.Diagnostics;
-using JalveBex.Core.Infrastructure.Exceptions;
+using JalveBex.Core.Infrastructure.FeatureToggles;
 using JalveBex.Core.Infrastructure.Helpers;
-using JalveBex.Core.SelridorRestCommunication;
-using JalveBex.Core.SelridorRestCommunication.DTO;
-using JalveBex.Core.SelridorRestCommunication.Enum;
-using JalveBex.Core.Office365.DTO;
+using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Office365.DTO.Exchange;
 using JalveBex.Core.Office365.Enums;
-using JalveBex.Core.Office365.Infrastructure;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Infrastructure.Converters;
 using JalveBex.Core.Office365.Providers;
 using JalveBex.Core.Office365.Providers.Metadata;
 using JalveBex.Core.Office365.Providers.StageProviders;
-using JalveBex.Core.Office365.Providers.StorageProviders;
-using JalveBex.Core.Office365.Providers.Throttlers;
+using JalveBex.Core.Services.Api;
+using JalveBex.Core.Tasks;
 using Serilog;
 using System;
 using System.Collections.Concurrent;
@@ -29,18 +24,21 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Exchange.WebServices.Data;
 using Microsoft.Graph;
-using MediatR;
 using MimeKit;
 using Newtonsoft.Json;
-using JalveBex.Core.Office365.DTO.Exchange.Enum;
+using JalveBex.Core.Cloud.Models;
 using Task = System.Threading.Tasks.Task;
+using User = Microsoft.Graph.User;
+using FileType = JalveBex.Core.Cloud.Models.ProtectedObjectType;
 
 namespace JalveBex.Core.Office365.Features
 {
     public class ExchangeMailboxRestoreFeature : RestoreFeatureBase<MailFolder, Microsoft.Graph.Message>
     {
         private readonly IMessageProvider _messageProvider;
-        private readonly IEWSProvider _ewsProvider;
+        private readonly IExchangeOnlineImportExportProvider _exchangeGraphProvider;
+        private readonly IEWSProviderLegacy _ewsProvider;
+        private readonly IFeatureToggleManager _featureToggleManager;
         private readonly IEventProvider _eventProvider;
         private readonly IProviderBase<Calendar> _providerBase;
         private readonly MessageMetadataProvider _messageMetadataProvider;
@@ -48,34 +46,33 @@ namespace JalveBex.Core.Office365.Features
         private readonly FeatureHelper _featureHelper;
         public ExchangeMailboxRestoreFeature(
             ILogger logger,
-            IMediator mediator,
-            IPublicSelridorRestService selridorRestService,
+            IPublicCloudRestService cloudRestService,
             IMessageProvider messageProvider,
-            IContactProvider contactProvider,
-            IEWSProvider ewsProvider,
+            IExchangeOnlineImportExportProvider exchangeGraphProvider,
+            IEWSProviderLegacy ewsProvider,
             IProviderBase<MailFolder> providerBase,
-            FilesystemStageProvider.Factory stageProviderFactory,
-            StorageProvider.Resolve storageProviderResolver,
             User destinationAccount,
             ErrorHandler errorHandler,
             JalveBex.Core.DTO.Configuration configuration,
             TransferTimeHandler transferTimeHandler,
             MessageMetadataProvider messageMetadataProvider,
-            FeatureHelper featureHelper)
+            FeatureHelper featureHelper,
+            IStageProvider stageProvider,
+            IFeatureToggleManager featureToggleManager)
             : base(logger,
-                   selridorRestService,
-                   mediator,
-                   contactProvider,
+                   cloudRestService,
                    providerBase,
                    featureHelper,
                    destinationAccount,
                    errorHandler,
                    configuration,
                    transferTimeHandler,
-                   WellKnownDriveName.None)
+                   stageProvider)
         {
             _messageProvider = messageProvider;
+            _exchangeGraphProvider = exchangeGraphProvider;
             _ewsProvider = ewsProvider;
+            _featureToggleManager = featureToggleManager;
             _messageMetadataProvider = messageMetadataProvider;
             _destinationAccount = destinationAccount;
             // Sender and RestoreItemsAsync use this account's Id and Mail for every item, so it
@@ -89,15 +86,10 @@ namespace JalveBex.Core.Office365.Features
 
         internal override Lazy<FileType> ItemType => new Lazy<FileType>(FileType.EMAIL);
 
-        public override ValueTask DisposeAsync()
-        {
-            return new ValueTask();
-        }
-
         #region Restore
 
         internal Sink<(ProtectedObjectVersionListRecord, string, string, bool, string, string), Task> ReRestoreSink(
-            OfficeTaskDetails task,
+            IUserCloudTask task,
             string userAccountEmail,
             ConcurrentDictionary<string, (ProtectedObjectVersionListRecord, string, string, string)> emailsToReRestore,
             int retryCount,
@@ -123,14 +115,6 @@ namespace JalveBex.Core.Office365.Features
                     {
                         Logger.Information("\t{operation}\t{account}\t{type}\t{@object}", "Restore Failed", userAccountEmail, "Message", current.Item6);
                         Logger.Error("Item '{@versionGuid}', action '{@action}', status 'failed (#{retryCount})'", current.Item1.Guid, Office365ChangeType.ReRestore, retryCount);
-                        Mediator.Publish(new DiagnosticData(
-                            task.Guid,
-                            task.FeatureId,
-                            new Counter(failed: 1),
-                            null,
-                            null,
-                            TaskStateType.RUNNING),
-                            task.CancellationSource.Token);
                     }
                 }
             });
@@ -139,7 +123,7 @@ namespace JalveBex.Core.Office365.Features
         internal Flow<
             (ProtectedObjectVersionListRecord, string, string, string),
             (ProtectedObjectVersionListRecord, string, string, bool, string, string),
-            Akka.NotUsed> RestoreFlow(OfficeTaskDetails task, MailFolder entryPoint)
+            Akka.NotUsed> RestoreFlow(IUserCloudTask task, MailFolder entryPoint)
         {
             return Flow.FromGraph(GraphDsl
                .Create<
@@ -159,26 +143,20 @@ namespace JalveBex.Core.Office365.Features
         }
 
         internal override async Task RestoreItemsAsync(
-            OfficeTaskDetails task,
+            IUserCloudTask task,
             IEnumerable<ProtectedObjectVersionListRecord> includeInRestoreItems,
             MailFolder entryPoint,
             Dictionary<string, MailFolder> restoredSourceContainers,
             MailFolder currentFolder,
             Dictionary<string, object> additionalData = null)
         {
-            var ewsProvider = new EWSProvider(
-                    Logger,
-                    Configuration,
-                    task.Config,
-                    _destinationAccount.Mail,
-                    _featureHelper);
-
             using (var system = ActorSystem.Create("system", ActorConfiguration))
             using (var materializer = system.Materializer())
             {
                 // When a current folder is given, metadata is read from that folder instead of
                 // from the entry point.
-                var messagesMetadata = await _messageMetadataProvider.GetMetadataAsync(includeInRestoreItems, currentFolder == null ? entryPoint : null, currentFolder, _destinationAccount);
+                var messagesMetadata = await _messageMetadataProvider.GetMetadataAsync(includeInRestoreItems.ToList(), currentFolder == null ? entryPoint : null, currentFolder, _destinationAccount,
+                    task.UserEmail, task.CancellationSource.Token);
                 var emailsToReRestore = new ConcurrentDictionary<string, (ProtectedObjectVersionListRecord, string, string, string)>();
 
                 var queueSource = MainSource(
@@ -194,7 +172,7 @@ namespace JalveBex.Core.Office365.Features
                 var restoreFlow = RestoreFlow(task, entryPoint);
                 var postRestoreFlow = PostRestoreFlow(task);
 
-                var restoreSink = RestoreSink(task.UserSettings.User.Email, emailsToReRestore);
+                var restoreSink = RestoreSink(task.UserEmail, emailsToReRestore);
                 await queueSource.Via(preRestoreFlow).Via(restoreFlow).Via(postRestoreFlow).RunWith(restoreSink, materializer);
 
                 //Re upload failed restore
@@ -219,7 +197,7 @@ namespace JalveBex.Core.Office365.Features
                     var sasQueueSource = Source.From(emailsToReRestore)
                                                .Select(current => (current.Value.Item1, current.Value.Item2, current.Value.Item3, current.Value.Item4));
 
-                    var reRestoreSink = ReRestoreSink(task, task.UserSettings.User.Email, emailsToReRestore, retry, showMoveToQueueMessage);
+                    var reRestoreSink = ReRestoreSink(task, task.UserEmail, emailsToReRestore, retry, showMoveToQueueMessage);
 
                     // The retry pass skips PreRestoreFlow, so the processed-item count is raised
                     // only once per item.
@@ -249,7 +227,7 @@ namespace JalveBex.Core.Office365.Features
             (ProtectedObjectVersionListRecord, string, string, bool, string, string),
             Akka.NotUsed>
             PostRestoreFlow(
-            OfficeTaskDetails task)
+            IUserCloudTask task)
         {
             return Flow.Create<(ProtectedObjectVersionListRecord, string, string, bool, string, string)>()
                        .Select(current =>
@@ -260,14 +238,7 @@ namespace JalveBex.Core.Office365.Features
                                // A success clears any error recorded earlier for this item, for
                                // example in an earlier pass.
                                ErrorHandler.ClearError(current.Item1.Guid);
-                               Mediator.Publish(new DiagnosticData(
-                                   task.Guid,
-                                   task.FeatureId,
-                                   new Counter(finished: 1),
-                                   null,
-                                   null,
-                                   TaskStateType.RUNNING),
-                                   task.CancellationSource.Token);
+                               FeatureHelper.SetProgress(task, diagnosticsCounter: new Counter(successfulObjects: 1));
                            }
                            return current;
                        });
@@ -313,7 +284,7 @@ namespace JalveBex.Core.Office365.Features
         internal Flow<
         (ProtectedObjectVersionListRecord, string, string, string),
         (ProtectedObjectVersionListRecord, string, string, bool, string, string),
-        Akka.NotUsed> Sender(OfficeTaskDetails task, MailFolder entryPoint)
+        Akka.NotUsed> Sender(IUserCloudTask task, MailFolder entryPoint)
         {
             return Flow.Create<(ProtectedObjectVersionListRecord, string, string, string)>()
                        .SelectAsync(1, async current =>
@@ -330,14 +301,7 @@ namespace JalveBex.Core.Office365.Features
                                    var messageId = EwsConverter.ConvertToEwsIdFormat(current.Item2);
                                    var folderId = new FolderId(messageId);
 
-                                   // A record with no storage provider config fails here, in the
-                                   // catch below, and is not retried in this pass. Its guid must
-                                   // match a provider loaded into _allStorageProviders.
-                                   if (!_allStorageProviders.TryGetValue(current.Item1.StorageProviderConfig?.Guid ?? throw new ArgumentNullException(nameof(current.Item1.StorageProviderConfig)),
-                                                                                   out var storageProvider))
-                                       throw new InvalidOperationException($"Can't find storage provider with guid: '{current.Item1.StorageProviderConfig.Guid}'");
-
-                                   var stream = await storageProvider.GetReadStreamAsync(new GuidStreamParameters(current.Item1.ParentGuid, current.Item1.Guid), task.CancellationSource.Token);
+                                   var stream = await StageProvider.GetReadStreamAsync(new GuidStreamParameters(current.Item1.ParentGuid, current.Item1.Guid), task.CancellationSource.Token);
                                    await using (stream)
                                    await using (var ms = new MemoryStream())
                                    {
@@ -355,7 +319,11 @@ namespace JalveBex.Core.Office365.Features
                                            // on.
                                            case string a when (a.Equals("") || a.Equals("#microsoft.graph.message")) && !_overwrite.Value:
                                                {
-                                                   newMessageId = await _ewsProvider.RestoreEmailAsync(folderId, current.Item1.Guid, data);
+                                                   // Through the import of the export API when the tenant
+                                                   // uses it in place of EWS, as the backup does.
+                                                   newMessageId = _featureToggleManager.IsDisable(FeatureToggleId.LegacyExchangeProvider)
+                                                       ? _ewsProvider.RestoreEmail(folderId, current.Item1.Guid, data)
+                                                       : await _exchangeGraphProvider.ImportItemAsync(messageId, new MemoryStream(data), task.CancellationSource.Token);
                                                    break;
                                                }
                                            case "":
@@ -364,22 +332,22 @@ namespace JalveBex.Core.Office365.Features
                                                    // When overwriting, the target is the id saved for
                                                    // the new copy if there is one, otherwise the source
                                                    // id carried in Item4.
-                                                   newMessageId = await _ewsProvider.UpdateEmailAsync(folderId, current.Item1.NewExternalSourceId ?? current.Item4, data);
+                                                   newMessageId = await _ewsProvider.UpdateEmailAsync(current.Item1.NewExternalSourceId ?? current.Item4, data);
                                                    break;
                                                }
                                            case "#microsoft.graph.eventMessageRequest":
                                                {
-                                                   newMessageId = await _ewsProvider.RestoreMeetingRequestAsync(folderId, current.Item1.Guid, data);
+                                                   newMessageId = _ewsProvider.RestoreMeetingRequest(folderId, current.Item1.Guid, data);
                                                    break;
                                                }
                                            case "#microsoft.graph.eventMessage":
                                                {
-                                                   newMessageId = await _ewsProvider.RestoreMeetingCancellationAsync(folderId, current.Item1.Guid, data);
+                                                   newMessageId = _ewsProvider.RestoreMeetingCancellation(folderId, current.Item1.Guid, data);
                                                    break;
                                                }
                                            case "#microsoft.graph.eventMessageResponse":
                                                {
-                                                   newMessageId = await _ewsProvider.RestoreMeetingResponseAsync(folderId, current.Item1.Guid, data);
+                                                   newMessageId = _ewsProvider.RestoreMeetingResponse(folderId, current.Item1.Guid, data);
                                                    break;
                                                }
                                            default:
@@ -407,18 +375,11 @@ namespace JalveBex.Core.Office365.Features
                                        restored = newMessageId != null;
                                        if (restored)
                                        {
-                                           await Mediator.Publish(new DiagnosticData(
-                                               task.Guid,
-                                               task.FeatureId,
-                                               null,
-                                               new DeltaCounter(items: 1, size: messageSize),
-                                               null,
-                                               TaskStateType.RUNNING),
-                                               task.CancellationSource.Token);
+                                           FeatureHelper.SetProgress(task, messageSize);
                                        }
                                    }
                                }
-                               catch (SelridorTaskCanceledException)
+                               catch (Exception e) when (TaskStateHandler.ShouldInterruptTask(e))
                                {
                                    throw;
                                }
@@ -477,6 +438,11 @@ namespace JalveBex.Core.Office365.Features
                                        ErrorHandler.SetError(current.Item1.Guid, e);
                                    }
                                }
+                               finally
+                               {
+                                   // Each pass lets go of the staged copy it read; a retry reads it again.
+                                   StageProvider.FinishWithStream(current.Item1.Guid);
+                               }
 
                                // restored is set from newMessageId, so this cleanup runs only if
                                // an exception was thrown after newMessageId was assigned. Without
@@ -509,7 +475,7 @@ namespace JalveBex.Core.Office365.Features
                 Akka.NotUsed>
                 FilterItemsToRestore(
             CancellationToken token,
-            OfficeTaskDetails task,
+            IUserCloudTask task,
             List<Microsoft.Graph.Message> messagesMetadata)
         {
             return Flow.Create<ProtectedObjectVersionListRecord>()
@@ -570,14 +536,8 @@ namespace JalveBex.Core.Office365.Features
                         results = messageResults.Where(c => c.Item1 != null || c.Item2 != null || c.Item3 != null)
                             .ToList();
                     }
-                    await Mediator.Publish(new DiagnosticData(
-                            task.Guid,
-                            task.FeatureId,
-                            new Counter(total: dbMessagesList.Count - results.Count, size: dbMessagesList.Sum(x => x.Size) - results.Sum(x => x.Item1.Size)),
-                            null,
-                            null,
-                            TaskStateType.RUNNING),
-                        token);
+                    FeatureHelper.SetProgress(task, diagnosticsCounter: new Counter(skippedObjects: dbMessagesList.Count - results.Count,
+                        skippedSize: dbMessagesList.Sum(x => x.Size) - results.Sum(x => x.Item1.Size)));
                     return results;
                 })
                 .SelectMany(x => x);
@@ -585,7 +545,7 @@ namespace JalveBex.Core.Office365.Features
         private Source<(ProtectedObjectVersionListRecord, string, string, string), Akka.NotUsed> MainSource(
             CancellationToken token,
             IEnumerable<ProtectedObjectVersionListRecord> includeInRestoreItems,
-            OfficeTaskDetails task,
+            IUserCloudTask task,
             MailFolder entryPoint,
             Dictionary<string, MailFolder> restoredSourceContainers,
             List<Microsoft.Graph.Message> messagesMetadata)
