@@ -67,6 +67,7 @@ app.MapGraph(store, tokens);
 app.MapEws(store, tokens);
 app.MapMailImport(store);
 app.MapDriveDownloads(store);
+app.MapUploadSessions(store);
 // SharePoint CSOM (SharePointClientEndpoints.cs), answering from the tenant through SharePointClientStore.cs.
 app.MapSharePointClient(new SharePointClientStore(store));
 

@@ -192,6 +192,12 @@ public static class Container
             new EWSProviderLegacy(logger, agentConfiguration, graphConfig, email, featureHelper));
         builder.RegisterInstance<EWSProvider.Factory>((logger, agentConfiguration, graphConfig, email, featureHelper) =>
             new EWSProviderLegacy(logger, agentConfiguration, graphConfig, email, featureHelper));
+        builder.RegisterInstance<OneDriveProvider.Factory>((logger, graphProvider) => new OneDriveProvider(logger, graphProvider));
+        builder.RegisterType<OneDriveUploadSessionHandler>();
+        builder.RegisterInstance<ContactProvider.Factory>((logger, transferTimeHandler, agentConfiguration, graphProvider) =>
+            new ContactProvider(logger, transferTimeHandler, agentConfiguration, graphProvider));
+        builder.RegisterInstance<EventProvider.Factory>((logger, graphProvider, transferTimeHandler, agentConfiguration, additionalProperties) =>
+            new EventProvider(logger, graphProvider, transferTimeHandler, agentConfiguration, additionalProperties));
 
         // Services and features found by the scanner
         foreach (var serviceProvider in startupConfiguration.ServiceProviders)
