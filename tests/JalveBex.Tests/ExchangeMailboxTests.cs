@@ -23,27 +23,8 @@ public class ExchangeMailboxTests
 
     private static string Tasks(params string[] tasks) => $$"""{ "featureToggles": {{Toggles}}, "tasks": [{{string.Join(",", tasks)}}] }""";
 
-    private static string Task(string guid, string feature, string email, string userId, string options = "") => $$"""
-        { "guid": "{{guid}}", "type": "USER", "state": { "type": "QUEUED" },
-          "settings": {
-            "serviceFeature": { "name": "{{feature}}" },
-            "serviceConfig": { "guid": "sc1", "name": "tenant", "settings": {
-              "credentialsList": [
-                { "settingKey": "CLIENT_ID", "settingValue": "{{AgentRun.ClientId}}" },
-                { "settingKey": "CLIENT_SECRET", "settingValue": "{{AgentRun.ClientSecret}}" },
-                { "settingKey": "TENANT_ID", "settingValue": "{{AgentRun.TenantId}}" } ] } },
-            "user": { "guid": "{{email}}", "email": "{{email}}", "externalSourceId": "{{userId}}" },
-            "optionalProperties": [], "featureContainerGuid": "fc-{{email}}" },
-          "taskOptions": { "forceFullBackup": false {{options}} },
-          "additionalPropertiesMap": { "STAGING_PATH": "staging", "STAGING_MIN_FREE_SPACE": "1" } }
-        """;
-
-    private static bool HasState(List<JsonElement> records, string task) =>
-        records.Any(r => AgentRun.IsCall(r, "PUT", $"/tasks/{task}/state") &&
-                         r.GetProperty("body").GetProperty("type").GetString() is "COMPLETED" or "FAILED");
-
-    private static JsonElement FinalState(List<JsonElement> records, string task) =>
-        records.Last(r => AgentRun.IsCall(r, "PUT", $"/tasks/{task}/state")).GetProperty("body");
+    private static string Task(string guid, string feature, string email = AdeleMail, string userId = Adele, string options = """{ "forceFullBackup": false }""") =>
+        AgentRun.UserTask(guid, feature, email, userId, options);
 
     /// <summary>
     /// The subjects of the messages whose metadata was sent.
@@ -83,12 +64,12 @@ public class ExchangeMailboxTests
     [Fact]
     public void A_mailbox_is_staged_and_recorded_then_a_second_run_takes_only_the_changes()
     {
-        using var run = new AgentRun(Tasks(Task("mb1", "EXCHANGE MAILBOX BACKUP", AdeleMail, Adele)), withMicrosoft365: true);
+        using var run = new AgentRun(Tasks(Task("mb1", "EXCHANGE MAILBOX BACKUP")), withMicrosoft365: true);
         var staging = Path.Combine(run.WorkDirectory, "staging");
 
-        var first = run.WaitFor(r => HasState(r, "mb1"), TimeSpan.FromMinutes(3));
+        var first = run.WaitFor(r => AgentRun.HasState(r, "mb1"), TimeSpan.FromMinutes(3));
 
-        var state = FinalState(first, "mb1");
+        var state = AgentRun.FinalState(first, "mb1");
         Assert.Equal("COMPLETED", state.GetProperty("type").GetString());
         // Deleted Items is left out; the nested folder is under its parent.
         Assert.Equal(["Launch plan", "Lunch on Friday?", "Quarterly report", "RE: Quarterly report"], PostedSubjects(first).Order());
@@ -104,18 +85,45 @@ public class ExchangeMailboxTests
         // One message added and one deleted in the mailbox; a user whose mailbox is gone.
         Import("inbox", "Budget approved");
         Assert.True(AgentRun.Graph(HttpMethod.Delete, $"users/{Adele}/messages/{MessageId("inbox", "Lunch on Friday?")}").IsSuccessStatusCode);
-        run.SetTasks(Tasks(Task("mb1", "EXCHANGE MAILBOX BACKUP", AdeleMail, Adele), Task("mb2", "EXCHANGE MAILBOX BACKUP", AdeleMail, Adele),
+        run.SetTasks(Tasks(Task("mb1", "EXCHANGE MAILBOX BACKUP"), Task("mb2", "EXCHANGE MAILBOX BACKUP"),
             Task("mb3", "EXCHANGE MAILBOX BACKUP", "diego.siciliani@contoso.onmicrosoft.com", "ce3a4b5c-7d8e-4f9a-8b1c-2d3e4f5a6b07")));
 
-        var all = run.WaitFor(r => HasState(r, "mb2") && HasState(r, "mb3"), TimeSpan.FromMinutes(3));
+        var all = run.WaitFor(r => AgentRun.HasState(r, "mb2") && AgentRun.HasState(r, "mb3"), TimeSpan.FromMinutes(3));
         var second = all.Skip(first.Count).ToList();
 
-        Assert.Equal("COMPLETED", FinalState(all, "mb2").GetProperty("type").GetString());
+        Assert.Equal("COMPLETED", AgentRun.FinalState(all, "mb2").GetProperty("type").GetString());
         Assert.Equal(["Budget approved"], PostedSubjects(second));
         Assert.Single(second, r => r.GetProperty("method").GetString() == "DELETE" &&
                                    r.GetProperty("path").GetString()!.StartsWith("/api/agent/protected-objects/"));
-        var noMailbox = FinalState(all, "mb3");
+        var noMailbox = AgentRun.FinalState(all, "mb3");
         Assert.Equal("FAILED", noMailbox.GetProperty("type").GetString());
         Assert.Equal(ErrorCodeOfMissingMailbox, noMailbox.GetProperty("errorCodes")[0].GetProperty("code").GetInt32());
+    }
+
+    [Fact]
+    public void A_restore_puts_back_the_deleted_messages_in_their_folders_once()
+    {
+        using var run = new AgentRun(Tasks(Task("mb1", "EXCHANGE MAILBOX BACKUP")), withMicrosoft365: true);
+        var first = run.WaitFor(r => AgentRun.HasState(r, "mb1"), TimeSpan.FromMinutes(3));
+        Assert.Equal("COMPLETED", AgentRun.FinalState(first, "mb1").GetProperty("type").GetString());
+
+        var projectsId = Json(AgentRun.Graph(HttpMethod.Get, $"users/{Adele}/mailFolders/inbox/childFolders")).GetProperty("value")[0].GetProperty("id").GetString()!;
+        Assert.True(AgentRun.Graph(HttpMethod.Delete, $"users/{Adele}/messages/{MessageId("inbox", "Quarterly report")}").IsSuccessStatusCode);
+        Assert.True(AgentRun.Graph(HttpMethod.Delete, $"users/{Adele}/messages/{MessageId(projectsId, "Launch plan")}").IsSuccessStatusCode);
+        var inbox = run.ServerState().GetProperty("Objects").EnumerateObject().Select(o => o.Value)
+            .Single(o => o.GetProperty("Name").GetString() == "Inbox").GetProperty("Guid").GetString();
+        run.SetTasks(Tasks(Task("mb1", "EXCHANGE MAILBOX BACKUP"), Task("rs1", "EXCHANGE MAILBOX RESTORE", options: $$"""{ "includeInRestore": ["{{inbox}}"] }""")));
+
+        var all = run.WaitFor(r => AgentRun.HasState(r, "rs1"), TimeSpan.FromMinutes(3));
+
+        Assert.Equal("COMPLETED", AgentRun.FinalState(all, "rs1").GetProperty("type").GetString());
+        Assert.Contains(all, r => AgentRun.IsCall(r, "POST", "/protected-objects/restore"));
+        // The deleted ones are back, the others are not doubled.
+        Assert.Equal(["Lunch on Friday?", "Quarterly report"], Messages("inbox").Select(m => m.GetProperty("subject").GetString()).Order());
+        var report = Messages("inbox").Single(m => m.GetProperty("subject").GetString() == "Quarterly report");
+        Assert.Contains("the quarterly report is attached", report.GetProperty("body").GetProperty("content").GetString());
+        var attachment = Json(AgentRun.Graph(HttpMethod.Get, $"users/{Adele}/messages/{report.GetProperty("id").GetString()}/attachments")).GetProperty("value")[0];
+        Assert.Equal("q1.csv", attachment.GetProperty("name").GetString());
+        Assert.Equal(["Launch plan"], Messages(projectsId).Select(m => m.GetProperty("subject").GetString()));
     }
 }

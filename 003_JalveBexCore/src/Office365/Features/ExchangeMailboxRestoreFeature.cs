@@ -39,8 +39,6 @@ namespace JalveBex.Core.Office365.Features
         private readonly IExchangeOnlineImportExportProvider _exchangeGraphProvider;
         private readonly IEWSProviderLegacy _ewsProvider;
         private readonly IFeatureToggleManager _featureToggleManager;
-        private readonly IEventProvider _eventProvider;
-        private readonly IProviderBase<Calendar> _providerBase;
         private readonly MessageMetadataProvider _messageMetadataProvider;
         private readonly User _destinationAccount;
         private readonly FeatureHelper _featureHelper;
@@ -88,7 +86,7 @@ namespace JalveBex.Core.Office365.Features
 
         #region Restore
 
-        internal Sink<(ProtectedObjectVersionListRecord, string, string, bool, string, string), Task> ReRestoreSink(
+        internal Sink<(ProtectedObjectVersionListRecord, string, string, bool, string, string), Task<Done>> ReRestoreSink(
             IUserCloudTask task,
             string userAccountEmail,
             ConcurrentDictionary<string, (ProtectedObjectVersionListRecord, string, string, string)> emailsToReRestore,
@@ -243,7 +241,7 @@ namespace JalveBex.Core.Office365.Features
                            return current;
                        });
         }
-        internal Sink<(ProtectedObjectVersionListRecord, string, string, bool, string, string), Task> RestoreSink(
+        internal Sink<(ProtectedObjectVersionListRecord, string, string, bool, string, string), Task<Done>> RestoreSink(
             string userAccountEmail,
             ConcurrentDictionary<string, (ProtectedObjectVersionListRecord, string, string, string)> emailsToReRestore)
         {

@@ -3,6 +3,7 @@ using Akka.Configuration;
 using Akka.Streams;
 using Akka.Util.Internal;
 using JalveBex.Core.Infrastructure.Diagnostics;
+using JalveBex.Core.Office365.Infrastructure.Converters;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers;
 using JalveBex.Core.Office365.Providers.StageProviders;
@@ -268,6 +269,7 @@ public abstract class RestoreFeatureBase<TContainer, TItem> : IAsyncDisposable
     private static string NameOf(TContainer container) => container switch
     {
         DriveItem { Folder: not null } folder => folder.Name,
+        MailFolder folder => folder.DisplayName,
         _ => null
     };
 
@@ -294,6 +296,52 @@ public abstract class RestoreFeatureBase<TContainer, TItem> : IAsyncDisposable
     /// <summary>
     /// The feature's top container ("/office365" + "onedrive"), which stands for the destination itself.
     /// </summary>
+    /// <summary>
+    /// The destination's items by the id of the item each was restored from (the "OriginalId" of
+    /// its JalveBex extension) and by their own id, both in the EWS form the backup keeps; an item
+    /// of the backup found in either is in the destination already.
+    /// </summary>
+    protected static (Dictionary<string, T> ByOriginalId, Dictionary<string, T> ById) PrepareIdMappings<T>(IEnumerable<T> metadata,
+        Func<T, IEnumerable<Extension>> extensions) where T : Entity
+    {
+        var byOriginalId = new Dictionary<string, T>();
+        var byId = new Dictionary<string, T>();
+        foreach (var item in metadata)
+        {
+            byId[EwsConverter.ConvertToEwsIdFormat(item.Id)] = item;
+            var originalId = extensions(item)?.Select(e => e.AdditionalData != null && e.AdditionalData.TryGetValue("OriginalId", out var id) ? id?.ToString() : null)
+                .FirstOrDefault(id => !string.IsNullOrEmpty(id));
+            if (originalId != null)
+            {
+                byOriginalId[originalId] = item;
+            }
+        }
+
+        return (byOriginalId, byId);
+    }
+
+    /// <summary>
+    /// An item put back in its own place (no path, the same account) is known by its new id from
+    /// then on.
+    /// </summary>
+    protected async Task UpdateObjectNewExternalSourceId(TContainer entryPoint, string newExternalSourceId, string protectedObjectGuid, ICloudTask task)
+    {
+        if (entryPoint == null && string.IsNullOrEmpty(task.Options.DestinationExternalSourceId))
+        {
+            await CloudRestService.UpdateProtectedObjectAsync(protectedObjectGuid,
+                new ProtectedObjectsPatchRequest { NewExternalSourceId = newExternalSourceId }, task.CancellationSource.Token);
+        }
+    }
+
+    /// <summary>
+    /// The message of the staged MIME.
+    /// </summary>
+    protected static MimeKit.MimeMessage UnboxMimeMessage(byte[] data)
+    {
+        using var stream = new MemoryStream(data);
+        return MimeKit.MimeMessage.Load(stream);
+    }
+
     private bool IsFeatureContainer(ProtectedObjectDetails container) =>
         container.Name == FeatureName.Value && container.Path?.TrimEnd('/') == $"/{CloudName.Value}";
 

@@ -38,7 +38,7 @@ public sealed class ExchangeMailboxRestoreTaskMetadata : FeatureMetadata
 /// Registers the restore task under the metadata above so the Office 365 service can resolve it.
 /// </summary>
 [Feature(typeof(ExchangeMailboxRestoreTaskMetadata), typeof(Services.Office365Service))]
-public sealed class ExchangeMailboxRestoreTask : IFeature<ICloudTask>, IAsyncDisposable
+public sealed class ExchangeMailboxRestoreTask : IFeature, IFeature<ICloudTask>, IAsyncDisposable
 {
     private readonly MessageProvider.Factory _messageProviderFactory;
     private readonly ContactProvider.Factory _contactProviderFactory;
@@ -115,9 +115,9 @@ public sealed class ExchangeMailboxRestoreTask : IFeature<ICloudTask>, IAsyncDis
             // The EWS provider targets the resolved account's mailbox address rather than the
             // email taken from the task.
             IEWSProviderLegacy ewsProviderLegacy = _ewsProviderFactoryLegacy(Logger, Configuration, cloudTask.GraphConfig, destinationAccount.Mail, featureHelper);
-            using IEventProvider eventProvider = _eventProviderFactory(Logger, graphProvider, TransferTimeHandler,
+            using var eventProvider = _eventProviderFactory(Logger, graphProvider, TransferTimeHandler,
                 Configuration, cloudTask.AdditionalProperties);
-            using IContactProvider contactProvider = _contactProviderFactory(Logger, TransferTimeHandler, Configuration, graphProvider);
+            using var contactProvider = _contactProviderFactory(Logger, TransferTimeHandler, Configuration, graphProvider);
             using IProviderBase<MailFolder> providerBase = _providerBaseFactory(Logger, graphProvider,
                 cloudTask.GraphConfig, destinationAccount.Id, destinationAccount.Mail, TransferTimeHandler,
                 Configuration, featureHelper, cloudTask.AdditionalProperties,
