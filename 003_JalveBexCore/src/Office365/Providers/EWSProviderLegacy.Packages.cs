@@ -44,11 +44,11 @@ public partial class EWSProviderLegacy : IEWSProvider
 public static class UnprotectedMessagesExtensions
 {
     /// <summary>
-    /// The message waits among the items earlier runs could not back up, which the caller backs up
-    /// itself.
+    /// The message waits, with all the properties a backup needs (<see cref="EmailMessage.IsValid"/>),
+    /// among the items earlier runs could not back up, which the caller backs up itself.
     /// </summary>
     public static bool IsProtected(this IReadOnlyDictionary<string, EmailMessage> unprotectedItems, string id)
     {
-        return unprotectedItems.ContainsKey(id);
+        return unprotectedItems.TryGetValue(id, out var message) && message.IsValid;
     }
 }
