@@ -1,13 +1,17 @@
+using System.Runtime.CompilerServices;
 using Akka.Streams;
 using JalveBex.Core.Cloud.Models;
+using JalveBex.Core.DTO;
 using JalveBex.Core.Infrastructure.Diagnostics;
 using JalveBex.Core.Infrastructure.Reports;
+using JalveBex.Core.Office365.Features.Sharepoint;
 using JalveBex.Core.Office365.Providers.StageProviders;
 using JalveBex.Core.Selridor;
 using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Selridor.DTO.Request;
 using JalveBex.Core.Tasks;
 using Serilog;
+using ProtectedObjectRequest = JalveBex.Core.Selridor.DTO.Request.ProtectedObjectRequest;
 
 namespace JalveBex.Core.Office365.Infrastructure.Handlers;
 
@@ -117,4 +121,118 @@ public sealed class FeatureHelper
 
         return container;
     }
+
+    #region Containers
+
+    /// <summary>
+    /// The container of this name and external id under the parent: the server returns the live one
+    /// when there is one, else makes it. A deleted one is returned as it is, for the caller to restore.
+    /// </summary>
+    public async Task<ProtectedObjectDetails> RestoreContainerAsync(ICloudTask task, ProtectedObjectDetails parent,
+        string name, ProtectedObjectType type, string externalSourceId = null)
+    {
+        return await CreateContainer(task, parent, name, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), type, externalSourceId)
+               ?? throw new InvalidOperationException($"Could not create '{name}' {type}");
+    }
+
+    /// <summary>
+    /// Makes a container under the parent (or gets the live one of the same external id); its Path
+    /// is the parent's path and name, e.g. "/office365/sharepoint".
+    /// </summary>
+    public async Task<ProtectedObjectDetails> CreateContainer(ICloudTask task, ProtectedObjectDetails parent, string name,
+        long lastWriteTime, ProtectedObjectType type, string externalSourceId = null, string metadata = null)
+    {
+        task.CancellationSource.Token.ThrowIfCancellationRequested();
+        using var restService = _restServiceFactory(_taskId, _featureId);
+        var container = await restService.CreateProtectedObjectAsync(new ProtectedObjectRequest
+        {
+            ExternalSourceId = externalSourceId,
+            Name = name,
+            LastWriteTime = lastWriteTime,
+            Metadata = metadata,
+            Parent = new NameAndGuidListRecord { Guid = parent.Guid, Name = parent.Name },
+            Type = type
+        }, task.CancellationSource.Token);
+        if (container != null)
+        {
+            container.Path ??= $"{parent.Path?.TrimEnd('/')}/{parent.Name}";
+            container.ParentGuid ??= parent.Guid;
+        }
+
+        return container;
+    }
+
+    /// <summary>
+    /// Marks the container deleted, or live again (any other state), with the external id it has now.
+    /// </summary>
+    internal Task<ProtectedObjectDetails> UpdateContainerAsync(ICloudTask task, string guid, ContainerState state,
+        string externalSourceId)
+    {
+        return UpdateContainerAsync(task, guid, new ProtectedObjectsPatchRequest
+        {
+            Deleted = state == ContainerState.Deleted,
+            ExternalSourceId = externalSourceId
+        });
+    }
+
+    /// <summary>
+    /// Deletes the container and everything below it (an asynchronous job of the server, waited for);
+    /// false when the server did not confirm it.
+    /// </summary>
+    public async Task<bool> RemoveContainerAsync(ICloudTask task, ProtectedObjectDetails container)
+    {
+        task.CancellationSource.Token.ThrowIfCancellationRequested();
+        using var restService = _restServiceFactory(_taskId, _featureId);
+        return await restService.DeleteContainerAsTaskAsync(container.Guid, task.CancellationSource.Token);
+    }
+
+    /// <summary>
+    /// Deletes one protected object (a file's record).
+    /// </summary>
+    public async Task<bool> RemoveObjectAsync(ProtectedObjectDetails protectedObject, CancellationToken token)
+    {
+        using var restService = _restServiceFactory(_taskId, _featureId);
+        return await restService.DeleteProtectedObjectAsync(protectedObject.Guid, token);
+    }
+
+    /// <summary>
+    /// The parent and every object below it in any container, at any depth, that are of the type,
+    /// parents before their children, each with its Path (the names of its ancestors, as
+    /// <see cref="CreateContainer"/> gives).
+    /// </summary>
+    public async IAsyncEnumerable<ProtectedObjectDetails> GetSynchronizedContainersAsync(ProtectedObjectDetails parent,
+        ProtectedObjectType type, bool? deleted = null, FilterObjects? filterObjects = null,
+        [EnumeratorCancellation] CancellationToken token = default)
+    {
+        if (parent.Type == type)
+        {
+            yield return parent;
+        }
+
+        using var restService = _restServiceFactory(_taskId, _featureId);
+        var parents = new Queue<ProtectedObjectDetails>();
+        parents.Enqueue(parent);
+        while (parents.TryDequeue(out var current))
+        {
+            await foreach (var child in restService.GetProtectedObjectsChildrenAsync(current.Guid, deleted,
+                               filterObjects ?? FilterObjects.None, token))
+            {
+                if (child.Type == type)
+                {
+                    child.Path ??= $"{current.Path?.TrimEnd('/')}/{current.Name}";
+                    child.ParentGuid ??= current.Guid;
+                    yield return child;
+                }
+            }
+
+            await foreach (var container in restService.GetProtectedObjectsChildrenAsync(current.Guid, deleted,
+                               FilterObjects.Containers, token))
+            {
+                container.Path ??= $"{current.Path?.TrimEnd('/')}/{current.Name}";
+                parents.Enqueue(container);
+            }
+        }
+    }
+
+    #endregion
 }
