@@ -3,6 +3,7 @@ namespace JalveBex.Core.Office365.Providers.Metadata;
 using System.Collections.Generic;
 using JalveBex.Core.Office365.DTO.Graph;
 using DTO;
+using JalveBex.Core.Infrastructure.Extensions;
 using Selridor.DTO;
 using Microsoft.Graph;
 using Serilog;
