@@ -159,7 +159,8 @@ namespace JalveBex.Core.Office365.Features
                                     continue;
                                 }
 
-                                if (idPairs.TryGetValue(dbEvent.ExternalSourceId, out metadataEvent))
+                                // The map holds the ids in the EWS form; the backup kept Graph's.
+                                if (idPairs.TryGetValue(EwsConverter.ConvertToEwsIdFormat(dbEvent.ExternalSourceId), out metadataEvent))
                                 {
                                     _totalSkippedItemsCount.IncrementAndGet();
                                     continue;
@@ -548,9 +549,9 @@ namespace JalveBex.Core.Office365.Features
 
                     return true;
                 })
-                .RecoverWithRetries(1,
+                .RecoverWithRetries(
                     exception => Source
-                        .Empty<(ProtectedObjectVersionListRecord dbEvent, string parentCalendarId)>());
+                        .Empty<(ProtectedObjectVersionListRecord dbEvent, string parentCalendarId)>(), 1);
         }
 
     }
