@@ -190,12 +190,25 @@ public static class Container
         });
         builder.RegisterInstance<ProviderBase.Factory<DriveItem>>((logger, graphProvider, graphConfig, userId, _, _, _, featureHelper, _, driveName) =>
             new DriveItemProvider(logger, graphProvider, featureHelper.ErrorHandler, graphConfig, userId, driveName));
+        builder.RegisterInstance<ProviderBase.Factory<MailFolder>>((logger, graphProvider, _, _, _, _, _, _, _, _) =>
+            new MailFolderProvider(logger, graphProvider));
+        builder.RegisterInstance<MessageProvider.Factory>((logger, transferTimeHandler, agentConfiguration, graphProvider) =>
+            new MessageProvider(logger, transferTimeHandler, agentConfiguration, graphProvider));
+        // One EWS provider serves both interfaces (IEWSProvider.2 and IEWSProviderLegacy hold the same members).
+        builder.RegisterInstance<EWSProviderLegacy.Factory>((logger, agentConfiguration, graphConfig, email, featureHelper) =>
+            new EWSProviderLegacy(logger, agentConfiguration, graphConfig, email, featureHelper));
+        builder.RegisterInstance<EWSProvider.Factory>((logger, agentConfiguration, graphConfig, email, featureHelper) =>
+            new EWSProviderLegacy(logger, agentConfiguration, graphConfig, email, featureHelper));
         builder.RegisterInstance<OneDriveProvider.Factory>((logger, graphProvider) => new OneDriveProvider(logger, graphProvider));
         builder.RegisterType<OneDriveUploadSessionHandler>();
         builder.RegisterInstance<ContactProvider.Factory>((logger, transferTimeHandler, agentConfiguration, graphProvider) =>
             new ContactProvider(logger, transferTimeHandler, agentConfiguration, graphProvider));
         builder.RegisterInstance<EventProvider.Factory>((logger, graphProvider, transferTimeHandler, agentConfiguration, additionalProperties) =>
             new EventProvider(logger, graphProvider, transferTimeHandler, agentConfiguration, additionalProperties));
+        builder.RegisterInstance<ProviderBase.Factory<Calendar>>((logger, graphProvider, _, _, _, _, _, _, _, _) =>
+            new CalendarProvider(logger, graphProvider));
+        builder.RegisterInstance<AttachmentProvider.Factory>((logger, transferTimeHandler, graphProvider) =>
+            new AttachmentProvider(logger, transferTimeHandler, graphProvider));
 
         // Services and features found by the scanner
         foreach (var serviceProvider in startupConfiguration.ServiceProviders)
