@@ -24,7 +24,7 @@ public static class GraphSiteEndpoints
             }
         });
 
-        graph.Get("sites/root", r => WithSite(r, _ => r.Store.Sites.First(s => s.Name.Length == 0), s => r.Json(r.Select(Site(r.Store, s)))));
+        graph.Get("sites/root", r => WithSite(r, _ => r.Store.Sites.FirstOrDefault(s => s.Name.Length == 0), s => r.Json(r.Select(Site(r.Store, s)))));
         graph.Get("sites/byPath/{host}/{path}", r => WithSite(r, store => ByPath(store, r["host"], r["path"]), s => r.Json(r.Select(Site(r.Store, s)))));
         graph.Get("groups/{group}/sites/root", r => WithSite(r, store =>
         {

@@ -75,9 +75,10 @@ namespace JalveBex.Core.Office365.Features.Sharepoint
                 if (included.Type == ListItemType)
                 {
                     items.TryAdd(included.Guid, included);
-                    if (!lists.ContainsKey(included.ParentGuid))
+                    if (!lists.ContainsKey(included.ParentGuid) &&
+                        await _cloudRestService.GetProtectedObjectAsync(included.ParentGuid, null, token) is { } list)
                     {
-                        lists[included.ParentGuid] = await _cloudRestService.GetProtectedObjectAsync(included.ParentGuid, null, token);
+                        lists[included.ParentGuid] = list;
                     }
 
                     continue;
