@@ -475,6 +475,7 @@ public static class GraphEndpoints
         graph.Post("$batch", graph.BatchAsync);
         graph.MapGraphUsers();
         graph.MapGraphMail();
+        graph.MapGraphContacts();
         graph.MapGraphDrives();
         graph.MapGraphSites();
 

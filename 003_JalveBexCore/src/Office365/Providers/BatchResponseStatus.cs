@@ -7,5 +7,7 @@ public enum BatchResponseStatus
 {
     Failed,
     NotFound,
-    Success
+    Success,
+    // The name MetadataProvider reads.
+    Other = Failed
 }

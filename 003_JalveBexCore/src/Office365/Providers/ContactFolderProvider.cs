@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using JalveBex.Core.Infrastructure.Extensions;
-using JalveBex.Core.Office365.CloudProviders.Interfaces;
 using JalveBex.Core.Office365.DTO;
 using JalveBex.Core.Office365.DTO.Exchange.Enum;
 using JalveBex.Core.Office365.Infrastructure.Helpers;
@@ -63,6 +62,17 @@ public class ContactFolderProvider(ILogger logger, IMSGraphProvider graphProvide
 		// decides the parent. Setting ParentFolderId on the body is kept for consistency with that
 		// path.
 		return await _graphProvider.GraphClient.Users[userId].ContactFolders[parentFolderId].ChildFolders.Request().AddAsync(folder);
+	}
+
+	/// <summary>
+	/// This method deletes a contact folder of the user's contacts in Outlook
+	/// </summary>
+	public async Task DeleteAsync(string userId, string parentFolderId, string entityId, CancellationToken? token = default)
+	{
+		userId.ThrowIfNullOrWhiteSpace(nameof(userId));
+		entityId.ThrowIfNullOrWhiteSpace(nameof(entityId));
+
+		await _graphProvider.GraphClient.Users[userId].ContactFolders[entityId].Request().DeleteAsync(token ?? CancellationToken.None);
 	}
 
 	/// <summary>

@@ -1,10 +1,16 @@
 using Akka.Streams;
 using JalveBex.Core.Cloud.Models;
 using JalveBex.Core.Infrastructure.Diagnostics;
+using JalveBex.Core.Infrastructure.Reports;
 using JalveBex.Core.Office365.Providers.StageProviders;
 using JalveBex.Core.Selridor;
+using JalveBex.Core.Selridor.DTO;
+using JalveBex.Core.Selridor.DTO.Request;
+using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;
 using Serilog;
+using NameAndGuidListRecord = JalveBex.Core.DTO.NameAndGuidListRecord;
+using ProtectedObjectRequest = JalveBex.Core.Selridor.DTO.Request.ProtectedObjectRequest;
 
 namespace JalveBex.Core.Office365.Infrastructure.Handlers;
 
@@ -21,6 +27,7 @@ public sealed class FeatureHelper
     private readonly string _featureId;
     private readonly CloudRestService.Factory _restServiceFactory;
     private readonly FilesystemStageProvider.Factory _stageProviderFactory;
+    private ICloudRestService _restService;
 
     public FeatureHelper(string taskId, string featureId, ErrorHandler errorHandler,
         ITaskProgressSender taskProgressSender, ActorMaterializer actorMaterializer, ILogger logger,
@@ -62,5 +69,109 @@ public sealed class FeatureHelper
     {
         TaskProgressSender.SetProgress(new DiagnosticData(task.Guid, task.FeatureId ?? _featureId, task.CancellationSource,
             diagnosticsCounter, new TotalCounter(transferSize, totalObjects, totalDirectories), stateType ?? TaskStateType.RUNNING));
+    }
+
+    private ICloudRestService RestService => _restService ??= _restServiceFactory(_taskId, _featureId);
+
+    /// <summary>
+    /// The container of that name and type below the parent: the one there is (a deleted one is
+    /// restored), else a new one with the external id. A restore of other data finds the container
+    /// its backup made by its name.
+    /// </summary>
+    public async Task<ProtectedObjectDetails> RestoreContainerAsync(ICloudTask task, ProtectedObjectDetails parent, string name,
+        ProtectedObjectType type, string externalSourceId)
+    {
+        var token = task.CancellationSource.Token;
+        var path = $"{parent.Path}/{parent.Name}";
+        var container = await RestService.GetProtectedObjectsChildrenAsync(parent.Guid, true, FilterObjects.Containers, token)
+                            .OrderBy(c => c.Deleted)
+                            .FirstOrDefaultAsync(c => c.Name == name && c.Type == type, token)
+                        ?? await RestService.CreateProtectedObjectAsync(new ProtectedObjectRequest
+                        {
+                            ExternalSourceId = externalSourceId,
+                            Name = name,
+                            LastWriteTime = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                            Parent = new NameAndGuidListRecord { Guid = parent.Guid, Name = parent.Name },
+                            Type = type
+                        }, token)
+                        ?? throw new InvalidOperationException($"Could not create '{name}' {type}");
+
+        if (container.Deleted)
+        {
+            container = await UpdateContainerAsync(task, container.Guid,
+                new ProtectedObjectsPatchRequest { Deleted = false, ExternalSourceId = container.ExternalSourceId }, path);
+        }
+
+        container.Path ??= path;
+        return container;
+    }
+
+    /// <summary>
+    /// Patches the container; the answer keeps the path it had.
+    /// </summary>
+    public async Task<ProtectedObjectDetails> UpdateContainerAsync(ICloudTask task, string guid, ProtectedObjectsPatchRequest request,
+        string path = null)
+    {
+        var container = await RestService.UpdateProtectedObjectAsync(guid, request, task.CancellationSource.Token)
+                        ?? throw new InvalidOperationException($"Could not update container '{guid}'");
+        container.Path ??= path;
+        return container;
+    }
+
+    public bool ShouldRestoreDeletedObjects(ICloudTask task) => task.Options.Deleted;
+
+    /// <summary>
+    /// The objects the restore names (as they were at its point in time), split into containers
+    /// and items, by guid. A guid the server does not know is logged and left out.
+    /// </summary>
+    public async Task<(Dictionary<string, ProtectedObjectDetails> Containers, Dictionary<string, ProtectedObjectDetails> Items)>
+        PartitionIncludeObjectsInRestoreByTypeAsync(ICloudTask task)
+    {
+        var containers = new Dictionary<string, ProtectedObjectDetails>();
+        var items = new Dictionary<string, ProtectedObjectDetails>();
+        foreach (var guid in task.Options.IncludeInRestore.Distinct())
+        {
+            var protectedObject = await RestService.GetProtectedObjectWithPathAsync(guid, task.Options.PointInTime, task.CancellationSource.Token);
+            if (protectedObject == null)
+            {
+                Logger.Error("Agent could not find item '{Guid}' to restore", guid);
+                continue;
+            }
+
+            (IsContainer(protectedObject.Type) ? containers : items)[guid] = protectedObject;
+        }
+
+        return (containers, items);
+    }
+
+    private static bool IsContainer(ProtectedObjectType type) => type is ProtectedObjectType.ROOT or ProtectedObjectType.DIRECTORY
+        or ProtectedObjectType.CONTACT_LISTS_DIRECTORY or ProtectedObjectType.OFFICE365_CALENDAR or ProtectedObjectType.ARCHIVE_DIRECTORY
+        || type.ToString().EndsWith("_DIRECTORY", StringComparison.Ordinal);
+
+    /// <summary>
+    /// The task's summary from the counts sent through the progress sender: Success when every
+    /// object and directory counted was processed (done or skipped), else
+    /// Failure, partial when something was done.
+    /// </summary>
+    public void SetTaskSummary(ICloudTask task)
+    {
+        var data = TaskProgressSender.Data;
+        var summary = new TaskSummary(data.TotalCounter.ObjectCount, data.Counter.SkippedObjects, data.Counter.SuccessfulObjects,
+            data.TotalCounter.DirectoryCount, data.Counter.SuccessfulDirectories, data.Counter.SkippedDirectories,
+            data.TotalCounter.Size, TimeSpan.Zero, data.DeltaCounter.Size, data.DeltaCounter.SuccessfulObjects);
+        task.State.TaskSummary = summary;
+
+        var processedObjects = data.Counter.SuccessfulObjects + data.Counter.SkippedObjects;
+        var processedDirectories = data.Counter.SuccessfulDirectories + data.Counter.SkippedDirectories;
+        if (processedObjects >= data.TotalCounter.ObjectCount && processedDirectories >= data.TotalCounter.DirectoryCount)
+        {
+            task.State.StateType = TaskStateType.Success;
+            return;
+        }
+
+        summary.Partial = data.Counter.SuccessfulObjects > 0 || data.Counter.SuccessfulDirectories > 0;
+        task.State.StateType = TaskStateType.Failure;
+        Logger.Warning("Processed {Objects} of {TotalObjects} objects and {Directories} of {TotalDirectories} directories",
+            processedObjects, data.TotalCounter.ObjectCount, processedDirectories, data.TotalCounter.DirectoryCount);
     }
 }

@@ -1,9 +1,7 @@
 namespace JalveBex.Core.Office365.Providers.Metadata;
 
 using Microsoft.Graph;
-using Extensions;
-using DTO;
-using Infrastructure.Extensions;
+using JalveBex.Core.DTO;
 using Serilog;
 using System.Text.Json;
 

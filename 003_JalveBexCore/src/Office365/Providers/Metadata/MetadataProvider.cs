@@ -2,9 +2,8 @@ namespace JalveBex.Core.Office365.Providers.Metadata;
 
 using System.Collections.Generic;
 using JalveBex.Core.Office365.DTO.Graph;
-using JalveBex.Core.Office365.Extensions;
-using DTO;
-using Infrastructure.Extensions;
+using JalveBex.Core.DTO;
+using JalveBex.Core.Infrastructure.Extensions;
 using Selridor.DTO;
 using Microsoft.Graph;
 using Serilog;
