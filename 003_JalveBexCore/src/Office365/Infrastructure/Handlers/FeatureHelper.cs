@@ -6,7 +6,6 @@ using JalveBex.Core.Office365.Providers.StageProviders;
 using JalveBex.Core.Selridor;
 using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Selridor.DTO.Request;
-using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;
 using Serilog;
 using NameAndGuidListRecord = JalveBex.Core.DTO.NameAndGuidListRecord;
@@ -27,7 +26,6 @@ public sealed class FeatureHelper
     private readonly string _featureId;
     private readonly CloudRestService.Factory _restServiceFactory;
     private readonly FilesystemStageProvider.Factory _stageProviderFactory;
-    private ICloudRestService _restService;
 
     public FeatureHelper(string taskId, string featureId, ErrorHandler errorHandler,
         ITaskProgressSender taskProgressSender, ActorMaterializer actorMaterializer, ILogger logger,
@@ -71,7 +69,56 @@ public sealed class FeatureHelper
             diagnosticsCounter, new TotalCounter(transferSize, totalObjects, totalDirectories), stateType ?? TaskStateType.RUNNING));
     }
 
-    private ICloudRestService RestService => _restService ??= _restServiceFactory(_taskId, _featureId);
+    /// <summary>
+    /// The task's summary from the counts sent through the progress sender, and its state: done when
+    /// every object and directory found was done or skipped and no error is reported, else failed
+    /// (partial when something was done).
+    /// </summary>
+    public void SetTaskSummary(ICloudTask task, bool warningsOccured = false, bool errorsOccured = false)
+    {
+        var data = TaskProgressSender.Data;
+        var summary = new TaskSummary(data.TotalCounter.ObjectCount, data.Counter.SkippedObjects, data.Counter.SuccessfulObjects,
+            data.TotalCounter.DirectoryCount, data.Counter.SuccessfulDirectories, data.Counter.SkippedDirectories,
+            data.TotalCounter.Size, TimeSpan.Zero, data.DeltaCounter.Size, data.DeltaCounter.SuccessfulObjects);
+        task.State.TaskSummary = summary;
+
+        var processedObjects = data.Counter.SuccessfulObjects + data.Counter.SkippedObjects;
+        var processedDirectories = data.Counter.SuccessfulDirectories + data.Counter.SkippedDirectories;
+        if (!errorsOccured && processedObjects >= data.TotalCounter.ObjectCount && processedDirectories >= data.TotalCounter.DirectoryCount)
+        {
+            task.State.StateType = TaskStateType.Success;
+        }
+        else
+        {
+            summary.Partial = data.Counter.SuccessfulObjects > 0 || data.Counter.SuccessfulDirectories > 0;
+            task.State.StateType = TaskStateType.Failure;
+        }
+
+        if (warningsOccured)
+        {
+            Logger.Warning("Task {TaskGuid} finished with warnings", task.Guid);
+        }
+
+        Logger.Information("Processed {Objects} of {TotalObjects} objects and {Directories} of {TotalDirectories} directories",
+            processedObjects, data.TotalCounter.ObjectCount, processedDirectories, data.TotalCounter.DirectoryCount);
+    }
+
+    /// <summary>
+    /// Changes a container on the server; the answer keeps the given path (the server's has none).
+    /// </summary>
+    public async Task<ProtectedObjectDetails> UpdateContainerAsync(ICloudTask task, string guid, ProtectedObjectsPatchRequest request,
+        string path = null)
+    {
+        task.CancellationSource.Token.ThrowIfCancellationRequested();
+        using var restService = _restServiceFactory(_taskId, _featureId);
+        var container = await restService.UpdateProtectedObjectAsync(guid, request, task.CancellationSource.Token);
+        if (container != null)
+        {
+            container.Path ??= path;
+        }
+
+        return container;
+    }
 
     /// <summary>
     /// The container of that name and type below the parent: the one there is (a deleted one is
@@ -83,10 +130,11 @@ public sealed class FeatureHelper
     {
         var token = task.CancellationSource.Token;
         var path = $"{parent.Path}/{parent.Name}";
-        var container = await RestService.GetProtectedObjectsChildrenAsync(parent.Guid, true, FilterObjects.Containers, token)
+        using var restService = _restServiceFactory(_taskId, _featureId);
+        var container = await restService.GetProtectedObjectsChildrenAsync(parent.Guid, true, FilterObjects.Containers, token)
                             .OrderBy(c => c.Deleted)
                             .FirstOrDefaultAsync(c => c.Name == name && c.Type == type, token)
-                        ?? await RestService.CreateProtectedObjectAsync(new ProtectedObjectRequest
+                        ?? await restService.CreateProtectedObjectAsync(new ProtectedObjectRequest
                         {
                             ExternalSourceId = externalSourceId,
                             Name = name,
@@ -106,18 +154,6 @@ public sealed class FeatureHelper
         return container;
     }
 
-    /// <summary>
-    /// Patches the container; the answer keeps the path it had.
-    /// </summary>
-    public async Task<ProtectedObjectDetails> UpdateContainerAsync(ICloudTask task, string guid, ProtectedObjectsPatchRequest request,
-        string path = null)
-    {
-        var container = await RestService.UpdateProtectedObjectAsync(guid, request, task.CancellationSource.Token)
-                        ?? throw new InvalidOperationException($"Could not update container '{guid}'");
-        container.Path ??= path;
-        return container;
-    }
-
     public bool ShouldRestoreDeletedObjects(ICloudTask task) => task.Options.Deleted;
 
     /// <summary>
@@ -129,9 +165,10 @@ public sealed class FeatureHelper
     {
         var containers = new Dictionary<string, ProtectedObjectDetails>();
         var items = new Dictionary<string, ProtectedObjectDetails>();
+        using var restService = _restServiceFactory(_taskId, _featureId);
         foreach (var guid in task.Options.IncludeInRestore.Distinct())
         {
-            var protectedObject = await RestService.GetProtectedObjectWithPathAsync(guid, task.Options.PointInTime, task.CancellationSource.Token);
+            var protectedObject = await restService.GetProtectedObjectWithPathAsync(guid, task.Options.PointInTime, task.CancellationSource.Token);
             if (protectedObject == null)
             {
                 Logger.Error("Agent could not find item '{Guid}' to restore", guid);
@@ -144,34 +181,7 @@ public sealed class FeatureHelper
         return (containers, items);
     }
 
-    private static bool IsContainer(ProtectedObjectType type) => type is ProtectedObjectType.ROOT or ProtectedObjectType.DIRECTORY
-        or ProtectedObjectType.CONTACT_LISTS_DIRECTORY or ProtectedObjectType.OFFICE365_CALENDAR or ProtectedObjectType.ARCHIVE_DIRECTORY
+    private static bool IsContainer(ProtectedObjectType type) =>
+        type is ProtectedObjectType.ROOT or ProtectedObjectType.DIRECTORY or ProtectedObjectType.OFFICE365_CALENDAR
         || type.ToString().EndsWith("_DIRECTORY", StringComparison.Ordinal);
-
-    /// <summary>
-    /// The task's summary from the counts sent through the progress sender: Success when every
-    /// object and directory counted was processed (done or skipped), else
-    /// Failure, partial when something was done.
-    /// </summary>
-    public void SetTaskSummary(ICloudTask task)
-    {
-        var data = TaskProgressSender.Data;
-        var summary = new TaskSummary(data.TotalCounter.ObjectCount, data.Counter.SkippedObjects, data.Counter.SuccessfulObjects,
-            data.TotalCounter.DirectoryCount, data.Counter.SuccessfulDirectories, data.Counter.SkippedDirectories,
-            data.TotalCounter.Size, TimeSpan.Zero, data.DeltaCounter.Size, data.DeltaCounter.SuccessfulObjects);
-        task.State.TaskSummary = summary;
-
-        var processedObjects = data.Counter.SuccessfulObjects + data.Counter.SkippedObjects;
-        var processedDirectories = data.Counter.SuccessfulDirectories + data.Counter.SkippedDirectories;
-        if (processedObjects >= data.TotalCounter.ObjectCount && processedDirectories >= data.TotalCounter.DirectoryCount)
-        {
-            task.State.StateType = TaskStateType.Success;
-            return;
-        }
-
-        summary.Partial = data.Counter.SuccessfulObjects > 0 || data.Counter.SuccessfulDirectories > 0;
-        task.State.StateType = TaskStateType.Failure;
-        Logger.Warning("Processed {Objects} of {TotalObjects} objects and {Directories} of {TotalDirectories} directories",
-            processedObjects, data.TotalCounter.ObjectCount, processedDirectories, data.TotalCounter.DirectoryCount);
-    }
 }
