@@ -123,5 +123,11 @@ namespace JalveBex.Core.Cloud.Models
         OneDriveV4File = FILE,
         [EnumMember(Value = "DIRECTORY")]
         Folder = DIRECTORY,
+        [EnumMember(Value = "CONTACT_LISTS_DIRECTORY")]
+        eExchangeContactLists = CONTACT_LISTS_DIRECTORY,
+        [EnumMember(Value = "CONTACT_LISTS_DIRECTORY")]
+        ContactList = CONTACT_LISTS_DIRECTORY,
+        [EnumMember(Value = "CONTACT_LISTS")]
+        eExchangeContactList = CONTACT_LISTS,
     }
 }

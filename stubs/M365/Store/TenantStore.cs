@@ -197,7 +197,7 @@ public sealed class TenantStore
                 var name = (string)contactFolder["name"];
                 var folder = name == null || name == "Contacts"
                     ? mailbox.Folders[mailbox.WellKnown["Contacts"]]
-                    : mailbox.CreateFolder(mailbox.WellKnown["Contacts"], name, "IPF.Contact");
+                    : mailbox.CreateFolder(mailbox.WellKnown["Contacts"], name, (string)contactFolder["folderClass"] ?? "IPF.Contact");
                 var n = 0;
                 foreach (var contact in Array(contactFolder, "contacts"))
                 {

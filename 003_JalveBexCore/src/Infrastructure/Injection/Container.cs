@@ -187,6 +187,9 @@ public static class Container
         builder.RegisterType<OneDriveUploadSessionHandler>();
         builder.RegisterInstance<ContactProvider.Factory>((logger, transferTimeHandler, agentConfiguration, graphProvider) =>
             new ContactProvider(logger, transferTimeHandler, agentConfiguration, graphProvider));
+        builder.RegisterInstance<ContactFolderProvider.Factory>((logger, graphProvider, _) => new ContactFolderProvider(logger, graphProvider));
+        builder.RegisterInstance<ProviderBase.Factory<ContactFolder>>((logger, graphProvider, _, _, _, _, _, _, _, _) =>
+            new ContactFolderProvider(logger, graphProvider));
         builder.RegisterInstance<EventProvider.Factory>((logger, graphProvider, transferTimeHandler, agentConfiguration, additionalProperties) =>
             new EventProvider(logger, graphProvider, transferTimeHandler, agentConfiguration, additionalProperties));
 

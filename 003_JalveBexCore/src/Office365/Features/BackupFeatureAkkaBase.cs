@@ -525,6 +525,20 @@ public abstract class BackupFeatureAkkaBase<TContainer, TItem> : IBackupTask
     }
 
     /// <summary>
+    /// The token of one container (by its external id), kept when it is set.
+    /// </summary>
+    protected bool TrySetLocalSynchronizationToken(string externalSourceId, SynchronizationToken token)
+    {
+        if (token is { IsSet: true })
+        {
+            SynchonizationTokens[OptionalPropertiesNames.LocalSynchronizationToken + externalSourceId] = token.DeepCopy();
+            return true;
+        }
+
+        return false;
+    }
+
+    /// <summary>
     /// The global token and the local ones (prefix plus the container's external id) that the task
     /// carries; a value that is not a token is logged and left out.
     /// </summary>

@@ -3,30 +3,29 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using JalveBex.Core.End;
 using JalveBex.Core.Infrastructure.Diagnostics;
-using JalveBex.Core.SelridorRestCommunication.Enum;
 using JalveBex.Core.Office365.DTO;
 using JalveBex.Core.Office365.Enums;
+using JalveBex.Core.Selridor.DTO;
+using JalveBex.Core.Tasks;
 using Microsoft.Graph;
 using Serilog;
 
 namespace JalveBex.Core.Office365.Features
 {
-    public partial class ExchangeContactsBackupFeature : BackupFeatureBase<ContactFolder, Contact>
+    public partial class ExchangeContactsBackupFeature : BackupFeatureAkkaBase<ContactFolder, Contact>
     {
         /// <summary>
         /// Streams one protected container per contact folder, root first when it is created, then
         /// containers left untouched by the source. Folders that fail are logged and skipped, but
         /// cancellation still ends the whole stream.
         /// </summary>
-        public async IAsyncEnumerable<SelridorRestCommunication.DTO.ProtectedObjectDetails> SynchronizeFlatContainersStructure(OfficeTaskDetails task,
-            IReadOnlyCollection<SelridorRestCommunication.DTO.ProtectedObjectDetails> synchronizedContainers,
+        public async IAsyncEnumerable<ProtectedObjectDetails> SynchronizeFlatContainersStructure(ICloudTask task,
+            IReadOnlyCollection<ProtectedObjectDetails> synchronizedContainers,
             User sourceAccount, SynchronizationToken synchronizationToken)
         {
-            // First throws when no parentless container exists, so at least one synchronized root
-            // is required even though the check below allows for a missing one.
-            var rootContainer = synchronizedContainers.First(container => container.Parent == null);
+            // The feature's top container comes first; the first of the list is required.
+            var rootContainer = synchronizedContainers.First();
 
             // Ids still in this set after the loop had no matching source change and are yielded
             // unchanged at the end.
@@ -35,16 +34,19 @@ namespace JalveBex.Core.Office365.Features
             List<ContactFolder> containers = await _providerBase
                 .GetIncrementalChangesAsync(sourceAccount.Id, null, null, synchronizationToken, task.CancellationSource.Token).ToListAsync();
 
+            // The user's default contact folder, whose container holds the containers of the other
+            // folders.
             var cloudRootContactFolder =
-                await _contactProvider.GetRootContactFolder(sourceAccount.Id, task.CancellationSource.Token);
+                await _providerBase.GetEntityAsync(sourceAccount.Id, null, null, task.CancellationSource.Token);
 
-            var protectedRootContactFolder = synchronizedContainers.FirstOrDefault(container => container.Parent == null);
+            var protectedRootContactFolder = synchronizedContainers.FirstOrDefault(container =>
+                container.ParentGuid == rootContainer.Guid && container.ExternalSourceId == cloudRootContactFolder.Id);
                 
             // A forced full backup always creates a fresh root, so every folder below is
             // re-created under it.
             if (task.Options.ForceFullBackup || protectedRootContactFolder == null)
             {
-                var createdContainer = CreateContainer(task, rootContainer, cloudRootContactFolder.DisplayName,
+                var createdContainer = await CreateContainerAsync(task, rootContainer, cloudRootContactFolder.DisplayName,
                     DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), cloudRootContactFolder.Id);
 
                 if (createdContainer == null)
@@ -54,6 +56,8 @@ namespace JalveBex.Core.Office365.Features
                 }
 
                 protectedRootContactFolder = createdContainer;
+                // The folder's change below then finds its container.
+                synchronizedContainers = synchronizedContainers.Append(createdContainer).ToList();
 
                 // The root is yielded before the child folders so that consumers see the parent
                 // first.
@@ -61,19 +65,16 @@ namespace JalveBex.Core.Office365.Features
 
                 Logger.Information(
                     "{@containerType} '{@cloudContainerId}', action '{@action}', status completed",
-                    ContainerType.Value, protectedRootContactFolder.ExternalSourceId, Office365ChangeType.Add);
+                    ContainerType, protectedRootContactFolder.ExternalSourceId, Office365ChangeType.Add);
             }
 
             // The total is the number of changed folders only; the untouched containers yielded at
-            // the end are not counted in it.
-            await Mediator.Publish(new DiagnosticData(task.Guid, task.FeatureId,
-                totalCounter: new TotalCounter(null, null, containers.Count())), task.CancellationSource.Token);
+            // the end are not counted.
+            _featureHelper.SetProgress(task, totalDirectories: containers.Count);
 
             foreach (var contactFolder in containers)
             {
-                _totalContainersCount.Next();
-
-                SelridorRestCommunication.DTO.ProtectedObjectDetails createdContainer = null;
+                ProtectedObjectDetails createdContainer = null;
 
                 try
                 {
@@ -85,7 +86,7 @@ namespace JalveBex.Core.Office365.Features
                     // A container matching the folder's parent id whose ParentId differs from the
                     // root's ParentId, meaning it sits below some root rather than beside it.
                     var anotherParentContainer = synchronizedContainers.Where(c => c.ExternalSourceId == contactFolder.ParentFolderId)
-                        .FirstOrDefault(c => c.ParentId != protectedRootContactFolder.ParentId);
+                        .FirstOrDefault(c => c.ParentGuid != protectedRootContactFolder.ParentGuid);
                     
 
                     if (task.Options.ForceFullBackup)
@@ -96,10 +97,11 @@ namespace JalveBex.Core.Office365.Features
 
                         // Only containers that are not already under the new root are moved, so a
                         // repeated run does not move them again.
-                        if (containerToMove != null && containerToMove.Parent.Guid != protectedRootContactFolder.Guid)
+                        if (containerToMove != null && containerToMove.ParentGuid != protectedRootContactFolder.Guid)
                         {
-                            if (await _selridorRestService.MoveProtectedObjectToParentObject(containerToMove.Guid,
-                                    protectedRootContactFolder.Guid))
+                            if (await _cloudRestService.UpdateProtectedObjectAsync(containerToMove.Guid,
+                                    new Selridor.DTO.Request.ProtectedObjectsPatchRequest { Parent = protectedRootContactFolder.Guid },
+                                    task.CancellationSource.Token) != null)
                                 Logger.Information(
                                     "Container '{@ContainerId}' moved to parent container '{@parentContainerId}', status completed",
                                     containerToMove.Guid, protectedRootContactFolder.Guid);
@@ -108,13 +110,13 @@ namespace JalveBex.Core.Office365.Features
                                     $"Can't move container {containerToMove.Guid} to parent container {protectedRootContactFolder.Guid}");
                         }
 
-                        createdContainer = CreateContainer(task, protectedRootContactFolder, contactFolder.DisplayName,
+                        createdContainer = await CreateContainerAsync(task, protectedRootContactFolder, contactFolder.DisplayName,
                             DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), contactFolder.Id);
 
                         if (createdContainer != null)
                             Logger.Information(
                                 "{@containerType} '{@cloudContainerId}', action '{@action}', status completed",
-                                ContainerType.Value, createdContainer.ExternalSourceId, Office365ChangeType.Add);
+                                ContainerType, createdContainer.ExternalSourceId, Office365ChangeType.Add);
                     }
                     else if (synchronizedContainerById == null)
                     {
@@ -126,13 +128,13 @@ namespace JalveBex.Core.Office365.Features
                         // nor yielded here.
                         if (anotherParentContainer == null)
                         {
-                            createdContainer = CreateContainer(task, protectedRootContactFolder, contactFolder.DisplayName,
+                            createdContainer = await CreateContainerAsync(task, protectedRootContactFolder, contactFolder.DisplayName,
                                 DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), contactFolder.Id);
 
                             if (createdContainer != null)
                                 Logger.Information(
                                     "{@containerType} '{@cloudContainerId}', action '{@action}', status completed",
-                                    ContainerType.Value, createdContainer.ExternalSourceId, Office365ChangeType.Add);
+                                    ContainerType, createdContainer.ExternalSourceId, Office365ChangeType.Add);
                         }
                     }
                     else if (string.IsNullOrWhiteSpace(contactFolder.ParentFolderId))
@@ -141,7 +143,7 @@ namespace JalveBex.Core.Office365.Features
                         {
                             Logger.Information(
                                 "{@containerType} '{@cloudContainerId}', action '{@action}', status 'completed'",
-                                ContainerType.Value, synchronizedContainerById.ExternalSourceId,
+                                ContainerType, synchronizedContainerById.ExternalSourceId,
                                 Office365ChangeType.Delete);
                             // The removed container is still yielded, flagged as deleted, so
                             // consumers can record the deletion.
@@ -158,15 +160,15 @@ namespace JalveBex.Core.Office365.Features
                         {
                             Logger.Information(
                                 "{@containerType} '{@cloudContainerId}', action '{@action}', status 'completed'",
-                                ContainerType.Value, synchronizedContainerById.ExternalSourceId, Office365ChangeType.Delete);
+                                ContainerType, synchronizedContainerById.ExternalSourceId, Office365ChangeType.Delete);
 
-                            createdContainer = CreateContainer(task, protectedRootContactFolder, contactFolder.DisplayName,
+                            createdContainer = await CreateContainerAsync(task, protectedRootContactFolder, contactFolder.DisplayName,
                                 DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), contactFolder.Id);
 
                             if (createdContainer != null)
                                 Logger.Information(
                                     "{@containerType} '{@cloudContainerId}', action '{@action}', status 'completed'",
-                                    ContainerType.Value, createdContainer.ExternalSourceId, Office365ChangeType.Add);
+                                    ContainerType, createdContainer.ExternalSourceId, Office365ChangeType.Add);
                         }
                     }
                     else
@@ -174,7 +176,7 @@ namespace JalveBex.Core.Office365.Features
                         // A matching container that was marked deleted is restored; otherwise it
                         // is kept as it is.
                         createdContainer = synchronizedContainerById.Deleted
-                            ? UpdateContainer(task, synchronizedContainerById.Guid, false, contactFolder.Id)
+                            ? await UpdateContainerAsync(task, synchronizedContainerById.Guid, false, contactFolder.Id)
                             : synchronizedContainerById;
                     }
                 }
@@ -186,7 +188,8 @@ namespace JalveBex.Core.Office365.Features
                 }
                 catch (Exception exception)
                 {
-                    Logger.ErrorWithSource(exception, "has thrown an exception");
+                    Logger.ErrorWithSource(exception, "has thrown an exception", nameof(ExchangeContactsBackupFeature),
+                        nameof(SynchronizeFlatContainersStructure));
                 }
                 finally
                 {
@@ -200,15 +203,11 @@ namespace JalveBex.Core.Office365.Features
                 {
                     Logger.Error(
                         "{@containerType} '{@cloudContainerId}', action '{@action}', status 'failed'",
-                        ContainerType.Value, contactFolder.Id, Office365ChangeType.Add);
+                        ContainerType, contactFolder.Id, Office365ChangeType.Add);
                     continue;
                 }
 
-                _successContainersCount.Next();
-
-                await Mediator.Publish(new DiagnosticData(task.Guid, task.FeatureId,
-                    counter: new Counter(added: 1),
-                    state: TaskStateType.RUNNING), task.CancellationSource.Token);
+                _featureHelper.SetProgress(task, diagnosticsCounter: new Counter(successfulDirectories: 1));
 
                 // Drops the folder from the set of untouched containers so it is not yielded
                 // twice.
@@ -219,10 +218,6 @@ namespace JalveBex.Core.Office365.Features
 
             foreach (var externalSourceId in existedContainerList)
             {
-                await Mediator.Publish(new DiagnosticData(task.Guid, task.FeatureId,
-                    counter: new Counter(added: 1),
-                    state: TaskStateType.RUNNING), task.CancellationSource.Token);
-
                 yield return synchronizedContainers.First(c => c.ExternalSourceId == externalSourceId);
             }
 

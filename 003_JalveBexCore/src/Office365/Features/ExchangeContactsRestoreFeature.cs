@@ -7,23 +7,20 @@ namespace JalveBex.Core.Office365.Features
     using Akka.Streams.Dsl;
     using JalveBex.Core.DTO;
     using JalveBex.Core.Infrastructure.Diagnostics;
-    using JalveBex.Core.Infrastructure.Exceptions;
-    using JalveBex.Core.Infrastructure.Handlers;
     using JalveBex.Core.Infrastructure.Helpers;
-    using JalveBex.Core.SelridorRestCommunication;
-    using JalveBex.Core.SelridorRestCommunication.DTO;
-    using JalveBex.Core.SelridorRestCommunication.Enum;
-    using JalveBex.Core.Office365.DTO;
-    using JalveBex.Core.Office365.DTO.Common;
-    using JalveBex.Core.Office365.DTO.Exchange.Enum;
+    using JalveBex.Core.Selridor.DTO;
+    using JalveBex.Core.Selridor.DTO.Request;
+    using JalveBex.Core.Office365.DTO.SelridorRest.Contact;
     using JalveBex.Core.Office365.Enums;
-    using JalveBex.Core.Office365.Extensions;
     using JalveBex.Core.Office365.Infrastructure.Handlers;
+    using JalveBex.Core.Office365.Mappers;
     using JalveBex.Core.Office365.Providers;
     using JalveBex.Core.Office365.Providers.Metadata;
-    using JalveBex.Core.Office365.Providers.StorageProviders;
-    using MediatR;
+    using JalveBex.Core.Office365.Providers.StageProviders;
+    using JalveBex.Core.Services.Api;
+    using JalveBex.Core.Tasks;
     using Microsoft.Graph;
+    using Newtonsoft.Json;
     using Serilog;
     using System;
     using System.Collections.Concurrent;
@@ -32,6 +29,7 @@ namespace JalveBex.Core.Office365.Features
     using System.Linq;
     using System.Threading;
     using System.Threading.Tasks;
+    using FileType = JalveBex.Core.Cloud.Models.ProtectedObjectType;
 
     #endregion Using
 
@@ -40,7 +38,6 @@ namespace JalveBex.Core.Office365.Features
         #region Private Members
 
         private readonly IContactProvider _contactProvider;
-        private readonly IContactFolderProvider _contactFolderProvider;
         private readonly IProviderBase<ContactFolder> _providerBase;
         private readonly ContactMetadataProvider _contactMetadataProvider;
         private readonly User _destinationAccount;
@@ -50,22 +47,21 @@ namespace JalveBex.Core.Office365.Features
         #region Ctor
 
         public ExchangeContactsRestoreFeature(ILogger logger,
-                                              IMediator mediator,
-                                              IPublicSelridorRestService selridorRestService,
+                                              IPublicCloudRestService cloudRestService,
                                               IContactProvider contactProvider,
-                                              IContactFolderProvider contactFolderProvider,
                                               IProviderBase<ContactFolder> providerBase,
                                               FeatureHelper featureHelper,
                                               User destinationAccount,
                                               ErrorHandler errorHandler,
                                               Configuration configuration,
                                               TransferTimeHandler transferTimeHandler,
-                                              ContactMetadataProvider contactMetadataProvider)
-            : base(logger, selridorRestService, mediator, contactProvider, providerBase, featureHelper, destinationAccount, errorHandler, configuration, transferTimeHandler, WellKnownDriveName.None)
+                                              ContactMetadataProvider contactMetadataProvider,
+                                              IStageProvider stageProvider)
+            : base(logger, cloudRestService, providerBase, featureHelper, destinationAccount, errorHandler, configuration, transferTimeHandler, stageProvider)
         {
             _contactProvider = contactProvider;
             _contactMetadataProvider = contactMetadataProvider;
-            _contactFolderProvider = contactFolderProvider;
+            _providerBase = providerBase;
             _destinationAccount = destinationAccount;
         }
 
@@ -105,7 +101,7 @@ namespace JalveBex.Core.Office365.Features
                                                       }
                                                       catch (Exception ex)
                                                       {
-                                                          Logger.ErrorWithSource(ex, "has thrown an exception");
+                                                          Logger.ErrorWithSource(ex, "has thrown an exception", nameof(ExchangeContactsRestoreFeature), nameof(ActionDecorator));
                                                           ErrorHandler.SetError(current.Data.Guid, ex);
                                                           return (Data: current.Data, Contact: current.Contact, Action: Office365ChangeType.Unknown, SourceContactLength: current.SourceContactLength, IsSuccess: false);
                                                       }
@@ -114,7 +110,7 @@ namespace JalveBex.Core.Office365.Features
 
         internal Flow<(ProtectedObjectVersionListRecord Data, string Destination),
                               (ProtectedObjectVersionListRecord Data, Contact Contact, long? SourceContactLength, bool IsSuccess), NotUsed>
-            Converter(OfficeTaskDetails task) => Flow.Create<(ProtectedObjectVersionListRecord Data, string Destination)>()
+            Converter(IUserCloudTask task) => Flow.Create<(ProtectedObjectVersionListRecord Data, string Destination)>()
                                                      .SelectAsync(1, async current =>
                                                      {
                                                          // Created before the try so that a failure can still
@@ -128,26 +124,15 @@ namespace JalveBex.Core.Office365.Features
 
                                                          try
                                                          {
-                                                             var storageProviderGuid = current.Data.StorageProviderConfig?.Guid ?? throw new ArgumentNullException(nameof(current.Data.StorageProviderConfig));
+                                                             // The contact's fields are the metadata of its version
+                                                             // (the staged vCard is for reading); their length
+                                                             // becomes the processed size reported by Sender.
+                                                             var metadata = current.Data.Metadata?.Value ?? throw new InvalidOperationException($"Missing metadata of contact '{current.Data.Guid}'");
 
-                                                             if (!_allStorageProviders.TryGetValue(storageProviderGuid, out var storageProvider))
-                                                             {
-                                                                 throw new InvalidOperationException($"Can't find storage provider with guid: '{current.Data.StorageProviderConfig.Guid}'");
-                                                             }
+                                                             var sourceContactLength = (long)metadata.Length;
 
-                                                             // The stream is disposed after deserializing. Its
-                                                             // Length is read first because it becomes the
-                                                             // processed size reported by Sender.
-                                                             await using var stream = await storageProvider.GetReadStreamAsync(new GuidStreamParameters(current.Data.ParentGuid, current.Data.Guid), task.CancellationSource.Token);
+                                                             ContactMapper.Map(JsonConvert.DeserializeObject<ContactMetadata>(metadata), restoredContact);
 
-                                                             var sourceContactLength = stream.Length;
-
-                                                             var selridorContact = SerializationHelper.JsonStreamToObject<SelridorContact>(stream);
-
-                                                             restoredContact = selridorContact.ToContact();
-
-                                                             // ToContact builds a new object, so the destination
-                                                             // folder has to be set again.
                                                              restoredContact.ParentFolderId = current.Destination;
 
                                                              return (current.Data, restoredContact, sourceContactLength, IsSuccess: true);
@@ -158,7 +143,7 @@ namespace JalveBex.Core.Office365.Features
                                                          }
                                                          catch (Exception ex)
                                                          {
-                                                             Logger.ErrorWithSource(ex, "has thrown an exception");
+                                                             Logger.ErrorWithSource(ex, "has thrown an exception", nameof(ExchangeContactsRestoreFeature), nameof(Converter));
                                                              ErrorHandler.SetError(current.Data.Guid, ex);
                                                              // A null length means nothing is added to the
                                                              // processed size for this item.
@@ -167,7 +152,7 @@ namespace JalveBex.Core.Office365.Features
                                                      })
                                                      .Named("converter");
 
-        internal Sink<(ProtectedObjectVersionListRecord Data, string Destination, string NameOrSubject, bool IsSuccess), Task> ReRestoreSink(OfficeTaskDetails task,
+        internal Sink<(ProtectedObjectVersionListRecord Data, string Destination, string NameOrSubject, bool IsSuccess), Task<Done>> ReRestoreSink(IUserCloudTask task,
                                                                                                                                             ConcurrentDictionary<string, (ProtectedObjectVersionListRecord Data, string Destination)> itemsToRestore,
                                                                                                                                             int retryCount,
                                                                                                                                             bool showMoveToQueueMessage,
@@ -193,16 +178,14 @@ namespace JalveBex.Core.Office365.Features
                                                                                                                                                     Logger.Information("\t{operation}\t{account}\t{type}\t\t{@object}", "Restore Failed", userAccountEmail, "Contact", $"{current.NameOrSubject}\t\tRestored to: {destinationAccount}");
 
                                                                                                                                                     Logger.Error("Contact '{versionGuid}', action '{action}', status 'failed (#{retryCount})'", current.Data.Guid, Office365ChangeType.ReRestore, retryCount);
-                                                                                                                                                    // This is the final failure. It counts as processed,
-                                                                                                                                                    // so progress still reaches the total even though
-                                                                                                                                                    // the item never succeeded.
-                                                                                                                                                    Mediator.Publish(new DiagnosticData(task.Guid, task.FeatureId, new Counter(itemsProcessed: 1), TaskState: TaskStateType.RUNNING), task.CancellationSource.Token);
+                                                                                                                                                    // This is the final failure; the item counts as
+                                                                                                                                                    // failed because it is neither restored nor skipped.
                                                                                                                                                 }
                                                                                                                                             });
 
         internal Flow<(ProtectedObjectVersionListRecord Data, string Destination),
                               (ProtectedObjectVersionListRecord Data, string Destination, string NameOrSubject, bool IsSuccess), NotUsed>
-            RestoreFlow(OfficeTaskDetails task, string userId, ContactFolder entryPoint) => Flow.FromGraph(
+            RestoreFlow(IUserCloudTask task, string userId, ContactFolder entryPoint) => Flow.FromGraph(
                                                                     GraphDsl.Create(builder =>
                                                                     {
                                                                         // A single-output Broadcast and a single-input Merge
@@ -232,7 +215,7 @@ namespace JalveBex.Core.Office365.Features
                                                                         return new FlowShape<(ProtectedObjectVersionListRecord Data, string Destination), (ProtectedObjectVersionListRecord Data, string Destination, string NameOrSubject, bool IsSuccess)>(broadcast.In, merge.Out);
                                                                     }));
 
-        internal override async Task RestoreItemsAsync(OfficeTaskDetails task,
+        internal override async Task RestoreItemsAsync(IUserCloudTask task,
                                                        IEnumerable<ProtectedObjectVersionListRecord> includeInRestoreItems,
                                                        ContactFolder entryPoint,
                                                        Dictionary<string, ContactFolder> restoredSourceContainers,
@@ -244,7 +227,16 @@ namespace JalveBex.Core.Office365.Features
             using var system = ActorSystem.Create("system", ActorConfiguration);
             using var materializer = system.Materializer();
 
-            var metadata = await _contactMetadataProvider.GetMetadataAsync(includeInRestoreItems, entryPoint, currentFolder, _destinationAccount);
+            // Only contacts are restored here; what else the selected containers hold (the contact
+            // lists) counts as skipped.
+            var notContacts = includeInRestoreItems.Where(i => i.Directory?.Type != ContainerType.Value).ToList();
+            if (notContacts.Count > 0)
+            {
+                FeatureHelper.SetProgress(task, diagnosticsCounter: new Counter(skippedObjects: notContacts.Count));
+                includeInRestoreItems = includeInRestoreItems.Except(notContacts).ToList();
+            }
+
+            var metadata = await _contactMetadataProvider.GetMetadataAsync(includeInRestoreItems.ToList(), entryPoint, currentFolder, _destinationAccount, task.UserEmail, task.CancellationSource.Token);
 
             var itemsToReRestore = new ConcurrentDictionary<string, (ProtectedObjectVersionListRecord Data, string Destination)>();
 
@@ -256,7 +248,7 @@ namespace JalveBex.Core.Office365.Features
 
             var postrestore = PostRestoreFlow(task);
 
-            var runn = RestoreSink(itemsToReRestore, userAccountEmail: task.UserSettings.User.Email, destinationAccount: _destinationAccount.Mail);
+            var runn = RestoreSink(itemsToReRestore, userAccountEmail: task.UserEmail, destinationAccount: _destinationAccount.Mail);
 
             // The first pass fills itemsToReRestore through RestoreSink, so it has to finish
             // before the retry loop reads that queue.
@@ -278,7 +270,7 @@ namespace JalveBex.Core.Office365.Features
                 // pass logs the final failure and counts the item as processed.
                 var show_message_move = retry < Configuration.Retries;
 
-                var sink = ReRestoreSink(task, itemsToReRestore, retry, show_message_move, userAccountEmail: task.UserSettings.User.Email, destinationAccount: _destinationAccount.Mail);
+                var sink = ReRestoreSink(task, itemsToReRestore, retry, show_message_move, userAccountEmail: task.UserEmail, destinationAccount: _destinationAccount.Mail);
 
                 await retrySource
                     .Via(restore)
@@ -302,7 +294,7 @@ namespace JalveBex.Core.Office365.Features
 
         private Flow<(ProtectedObjectVersionListRecord Data, string Destination, string ContactDetails, bool IsSuccess),
                              (ProtectedObjectVersionListRecord Data, string Destination, string ContactDetails, bool IsSuccess), NotUsed>
-            PostRestoreFlow(OfficeTaskDetails task) => Flow.Create<(ProtectedObjectVersionListRecord Data, string Destination, string ContactDetails, bool IsSuccess)>()
+            PostRestoreFlow(IUserCloudTask task) => Flow.Create<(ProtectedObjectVersionListRecord Data, string Destination, string ContactDetails, bool IsSuccess)>()
                                                          .Select(current =>
                                                          {
                                                              if (current.IsSuccess)
@@ -312,14 +304,14 @@ namespace JalveBex.Core.Office365.Features
                                                                  // an item that succeeds on retry is not reported as
                                                                  // failed.
                                                                  ErrorHandler.ClearError(current.Data.Guid);
-                                                                 Mediator.Publish(new DiagnosticData(task.Guid, task.FeatureId, new Counter(itemsSucceeded: 1), TaskState: TaskStateType.RUNNING), task.CancellationSource.Token);
+                                                                 FeatureHelper.SetProgress(task, diagnosticsCounter: new Counter(successfulObjects: 1));
                                                              }
 
                                                              return current;
                                                          });
 
         internal Sink<(ProtectedObjectVersionListRecord Data, string Destination, string NameOrSubject, bool IsSuccess),
-                            Task> RestoreSink(ConcurrentDictionary<string, (ProtectedObjectVersionListRecord Data, string Destination)> itemsToReRestore,
+                            Task<Done>> RestoreSink(ConcurrentDictionary<string, (ProtectedObjectVersionListRecord Data, string Destination)> itemsToReRestore,
                                               string userAccountEmail,
                                               string destinationAccount) => Sink.ForEach<(ProtectedObjectVersionListRecord Data, string Destination, string ContactDetails, bool IsSuccess)>(current =>
                                               {
@@ -339,7 +331,7 @@ namespace JalveBex.Core.Office365.Features
 
         internal Source<(ProtectedObjectVersionListRecord Data, string Destination), NotUsed> RestoreSource(CancellationToken token,
                                                                                                              IEnumerable<ProtectedObjectVersionListRecord> items,
-                                                                                                             OfficeTaskDetails task,
+                                                                                                             IUserCloudTask task,
                                                                                                              ContactFolder defaultContactFolder,
                                                                                                              Dictionary<string, ContactFolder> directoryGuidAndCorrespondingContactFolderPairs,
                                                                                                              List<Contact> contactsMetadata)
@@ -380,12 +372,12 @@ namespace JalveBex.Core.Office365.Features
             return filterNoDestinationsItems;
         }
 
-        internal override async IAsyncEnumerable<KeyValuePair<string, ContactFolder>> RestoreSourceContainersAsync(OfficeTaskDetails task,
+        internal override async IAsyncEnumerable<KeyValuePair<string, ContactFolder>> RestoreSourceContainersAsync(IUserCloudTask task,
                                                                                                                    ContactFolder entryPoint,
                                                                                                                    List<ProtectedObjectDetails> sourceContainers,
                                                                                                                    Dictionary<string, object> additionalData = null)
         {
-            var defaultContactFolder = await _contactProvider.GetRootContactFolder(_destinationAccount.Id, task.CancellationSource.Token);
+            var defaultContactFolder = await _providerBase.GetEntityAsync(_destinationAccount.Id, null, null, task.CancellationSource.Token);
             var directoryGuidAndCorrespondingContactFolderPairs = new Dictionary<string, ContactFolder>();
 
             // With no entry point, backed-up folders are matched by name to the mailbox's existing
@@ -399,13 +391,14 @@ namespace JalveBex.Core.Office365.Features
                     // The root container maps to the mailbox's default contact folder, since
                     // entryPoint is null here.
                     yield return new KeyValuePair<string, ContactFolder>(root.Guid, entryPoint ?? defaultContactFolder);
+                    FeatureHelper.SetProgress(task, diagnosticsCounter: new Counter(successfulDirectories: 1));
                 }
                 else
                 {
                     Logger.Error("Could not find root contacts container.");
                 }
 
-                var availableContactFolders = await _contactFolderProvider.GetExistingFoldersAsync(_destinationAccount.Id, task.CancellationSource.Token)
+                var availableContactFolders = await _providerBase.GetIncrementalChangesAsync(_destinationAccount.Id, null, token: task.CancellationSource.Token)
                                                                           .ToListAsync();
 
                 // Keys are lowercase display names, so matching ignores case. Two mailbox folders
@@ -413,10 +406,16 @@ namespace JalveBex.Core.Office365.Features
                 directoryGuidAndCorrespondingContactFolderPairs = availableContactFolders.ToDictionary(kvp => kvp.DisplayName.ToLower(), kvp => kvp);
             }
 
-            // Skips the feature's top container and the root container, both handled above.
-            foreach (var sourceContainer in sourceContainers.Where(sourceContainer => !(sourceContainer.Path == "/office365" && sourceContainer.Name == "contacts") && sourceContainer.Path != _rootPath.Value))
+            // What the selected containers hold besides the contact folders (the contact lists, the
+            // containers of the user's other data) is not restored here: it counts as skipped.
+            foreach (var _ in sourceContainers.Where(c => !(c.Path == "/office365" && c.Name == "contacts") && c.Path != _rootPath.Value && c.Path?.StartsWith(_rootPath.Value + "/") != true))
             {
-                _totalContainersCount.IncrementAndGet();
+                FeatureHelper.SetProgress(task, diagnosticsCounter: new Counter(skippedDirectories: 1));
+            }
+
+            // Skips the feature's top container and the root container, both handled above.
+            foreach (var sourceContainer in sourceContainers.Where(sourceContainer => !(sourceContainer.Path == "/office365" && sourceContainer.Name == "contacts") && sourceContainer.Path != _rootPath.Value && sourceContainer.Path?.StartsWith(_rootPath.Value + "/") == true))
+            {
 
                 KeyValuePair<string, ContactFolder> outlookKvp;
                 ContactFolder outlookContacts;
@@ -429,11 +428,11 @@ namespace JalveBex.Core.Office365.Features
                             // If creation fails, the error is logged and the container is yielded
                             // with a null folder. Contacts in it are later dropped for having no
                             // destination.
-                            outlookContacts = await _contactFolderProvider.CreateAsync(_destinationAccount.Id, defaultContactFolder.Id, sourceContainer.Name, cancellationToken: task.CancellationSource.Token);
+                            outlookContacts = await _providerBase.CreateAsync(_destinationAccount.Id, defaultContactFolder.Id, sourceContainer.Name, token: task.CancellationSource.Token);
                         }
                         catch (Exception ex)
                         {
-                            Logger.ErrorWithSource(ex, "has thrown an exception");
+                            Logger.ErrorWithSource(ex, "has thrown an exception", nameof(ExchangeContactsRestoreFeature), nameof(RestoreSourceContainersAsync));
                         }
                     }
 
@@ -451,8 +450,7 @@ namespace JalveBex.Core.Office365.Features
                 // Only containers that got a folder count as successful.
                 if (outlookKvp.Value != default)
                 {
-                    _successContainersCount.IncrementAndGet();
-                    await Mediator.Publish(new DiagnosticData(task.Guid, task.FeatureId, new Counter(null, 1), TaskState: TaskStateType.RUNNING), task.CancellationSource.Token);
+                    FeatureHelper.SetProgress(task, diagnosticsCounter: new Counter(successfulDirectories: 1));
                 }
 
                 yield return outlookKvp;
@@ -470,7 +468,7 @@ namespace JalveBex.Core.Office365.Features
 
         internal Flow<(ProtectedObjectVersionListRecord Data, Contact Contact, Office365ChangeType Action, long? SourceContactLength, bool Continue),
                               (ProtectedObjectVersionListRecord Data, string Destination, string ContactDetails, bool IsSuccess), NotUsed>
-            Sender(OfficeTaskDetails task, string userId, ContactFolder entryPoint) => Flow.Create<(ProtectedObjectVersionListRecord Data, Contact Contact, Office365ChangeType Action, long? SourceContactLength, bool Continue)>()
+            Sender(IUserCloudTask task, string userId, ContactFolder entryPoint) => Flow.Create<(ProtectedObjectVersionListRecord Data, Contact Contact, Office365ChangeType Action, long? SourceContactLength, bool Continue)>()
                                                                                            .SelectAsync(1, async current =>
                                                                                            {
                                                                                                var restored = false;
@@ -505,7 +503,10 @@ namespace JalveBex.Core.Office365.Features
                                                                                                            // records the new mailbox id so that later runs can
                                                                                                            // match it through the new-id map.
                                                                                                            await _contactProvider.SetAdditionalDataAsync(userId, importedContact.Id, current.Contact.Id);
-                                                                                                           await UpdateObjectNewExternalSourceId(entryPoint, importedContact?.Id, current.Data.ParentGuid, task);
+                                                                                                           if (entryPoint == null)
+                                                                                                           {
+                                                                                                               await CloudRestService.UpdateProtectedObjectAsync(current.Data.ParentGuid, new ProtectedObjectsPatchRequest { NewExternalSourceId = importedContact.Id }, task.CancellationSource.Token);
+                                                                                                           }
 
                                                                                                            restored = true;
                                                                                                            break;
@@ -523,16 +524,12 @@ namespace JalveBex.Core.Office365.Features
 
                                                                                                    if (restored)
                                                                                                    {
-                                                                                                       await Mediator.Publish(new DiagnosticData(task.Guid, task.FeatureId, null, new DeltaCounter(itemsProcessed: 1, sizeProcessed: current.SourceContactLength), TaskState: TaskStateType.RUNNING), task.CancellationSource.Token);
+                                                                                                       FeatureHelper.SetProgress(task, transferSize: current.SourceContactLength);
                                                                                                    }
                                                                                                }
-                                                                                               catch (SelridorTaskCanceledException)
+                                                                                               catch (Exception ex) when (!TaskStateHandler.ShouldInterruptTask(ex))
                                                                                                {
-                                                                                                   throw;
-                                                                                               }
-                                                                                               catch (Exception ex)
-                                                                                               {
-                                                                                                   Logger.ErrorWithSource(ex, "has thrown an exception");
+                                                                                                   Logger.ErrorWithSource(ex, "has thrown an exception", nameof(ExchangeContactsRestoreFeature), nameof(Sender));
                                                                                                    ErrorHandler.SetError(current.Data.Guid, ex);
                                                                                                }
 
@@ -545,7 +542,7 @@ namespace JalveBex.Core.Office365.Features
         #region Private Methods
 
         private Flow<ProtectedObjectVersionListRecord, (ProtectedObjectVersionListRecord Data, Contact Contact), NotUsed> FilterItemsToRestore(CancellationToken token,
-                                                                                                                                               OfficeTaskDetails task,
+                                                                                                                                               IUserCloudTask task,
                                                                                                                                                ContactFolder entryPoint,
                                                                                                                                                Dictionary<string, ContactFolder> restoredSourceContainers,
                                                                                                                                                List<Contact> contactsMetadata)
@@ -629,7 +626,7 @@ namespace JalveBex.Core.Office365.Features
                 // Reports skipped items as the batch count minus the kept count. For example, 4
                 // records with 1 kept reports 3 skipped. The size argument adds the whole batch
                 // size to the kept size, so kept items count twice in it.
-                await Mediator.Publish(new DiagnosticData(task.Guid, task.FeatureId, new Counter(null, null, null, localDbContacts.Count - restoreItems.Count, localDbContacts.Sum(x => x.Size) + restoreItems.Sum(x => x.Item1.Size)), TaskState: TaskStateType.RUNNING), token);
+                FeatureHelper.SetProgress(task, diagnosticsCounter: new Counter(skippedObjects: localDbContacts.Count - restoreItems.Count, skippedSize: localDbContacts.Sum(x => x.Size) + restoreItems.Sum(x => x.Item1.Size)));
 
                 return restoreItems;
             }
