@@ -8,6 +8,7 @@ using JalveBex.Core.Office365.Providers;
 using JalveBex.Core.Office365.Providers.StageProviders;
 using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;
+using FileMetadataRequest = JalveBex.Core.Selridor.DTO.Request.FileMetadataRequest;
 
 namespace JalveBex.Core.Office365.Features.Exchange
 {
@@ -44,7 +45,7 @@ namespace JalveBex.Core.Office365.Features.Exchange
         private async Task<ProtectedObjectDetails> RestoreContainerAsync(ICloudTask cloudTask, IProtectedObjects selridorRestService, FeatureHelper featureHelper)
         {
             ArgumentException.ThrowIfNullOrWhiteSpace(cloudTask.FeatureContainerGuid, nameof(cloudTask.FeatureContainerGuid));
-            var container = await selridorRestService.GetProtectedObjectWithPathAsync(cloudTask.FeatureContainerGuid, cancellationToken: cloudTask.CancellationSource.Token)
+            var container = await selridorRestService.GetProtectedObjectWithPathAsync(cloudTask.FeatureContainerGuid, null, cancellationToken: cloudTask.CancellationSource.Token)
                             ?? throw new InvalidOperationException("Can't get container with guid '" + cloudTask.FeatureContainerGuid + "'");
 
             if (container is not null && !container.Deleted)

@@ -87,7 +87,7 @@ public class ExchangeContactListsRestoreFeature
         }
 
         // The final progress call reports the total number of objects attempted.
-        _featureHelper.SetProgress(cloudTask, count: contactLists.Count);
+        _featureHelper.SetProgress(cloudTask, totalObjects: contactLists.Count);
     }
 
     private async Task<ProtectedObjectDetails> RestoreContactListAsync(ICloudTask cloudTask,
@@ -120,7 +120,7 @@ public class ExchangeContactListsRestoreFeature
                     };
                     await _cloudRestService.UpdateProtectedObjectAsync(protectedObject.Guid,
                         protectedObjectUpdateRequest, cloudTask.CancellationSource.Token);
-                    _featureHelper.SetProgress(cloudTask, count: 1, resultCounter: new Counter(Success: 1));
+                    _featureHelper.SetProgress(cloudTask, diagnosticsCounter: new Counter(successfulObjects: 1));
                     _featureHelper.Logger.Debug("Item '{ProtectedObjectGuid}', action '{Restore}', status completed",
                         protectedObject.Guid, Office365ChangeType.Restore);
                 }
@@ -133,7 +133,7 @@ public class ExchangeContactListsRestoreFeature
             }
             else
             {
-                _featureHelper.SetProgress(cloudTask, count: 1, resultCounter: new Counter(Skipped: 1));
+                _featureHelper.SetProgress(cloudTask, diagnosticsCounter: new Counter(skippedObjects: 1));
                 _featureHelper.Logger.Debug(
                     "Item '{ProtectedObjectGuid}', action '{Office365ChangeTypeRestore}', status skipped",
                     protectedObject.Guid, Office365ChangeType.Restore);
