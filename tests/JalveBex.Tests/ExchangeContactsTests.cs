@@ -55,8 +55,9 @@ public class ExchangeContactsTests
                     i.GetProperty("props").GetProperty("Members").EnumerateArray().Select(m => m.GetProperty("address").GetString()!).Order().ToArray()));
 
     private static IEnumerable<string> Posted(IEnumerable<JsonElement> records, string path) =>
-        records.Where(r => AgentRun.IsCall(r, "POST", path)).SelectMany(r =>
-            r.GetProperty("body") is { ValueKind: JsonValueKind.Array } list ? list.EnumerateArray() : [r.GetProperty("body")])
+        records.Where(r => AgentRun.IsCall(r, "POST", path)).SelectMany(r => r.GetProperty("body") is { ValueKind: JsonValueKind.Array } list
+                ? list.EnumerateArray().ToArray()
+                : [r.GetProperty("body")])
             .Select(o => o.GetProperty("name").GetString()!);
 
     private static string[] Staged(string stagingPath, DateTime since) =>
