@@ -12,6 +12,9 @@ public class ExchangeContactsTests
     private const string Scanner = "9c0d1e2f-4a5b-4c6d-9e8f-9a0b1c2d3e04";
     private const string ScannerMail = "svc.scanner@contoso.onmicrosoft.com";
 
+    // A user without a mailbox: EWS refuses the impersonation, an error the agent does not map.
+    private static readonly int ErrorCodeOfMissingMailbox = (int)JalveBex.Core.Infrastructure.Enums.ErrorCode.OtherError;
+
     private static JsonElement Json(HttpResponseMessage response) =>
         JsonDocument.Parse(response.Content.ReadAsStringAsync().Result).RootElement;
 
@@ -95,7 +98,7 @@ public class ExchangeContactsTests
         Assert.Contains("+1 555 0143", Assert.Single(Staged(staging, changedAt)));
         var noMailbox = AgentRun.FinalState(all, "cb3");
         Assert.Equal("FAILED", noMailbox.GetProperty("type").GetString());
-        Assert.Equal(0, noMailbox.GetProperty("errorCodes")[0].GetProperty("code").GetInt32());
+        Assert.Equal(ErrorCodeOfMissingMailbox, noMailbox.GetProperty("errorCodes")[0].GetProperty("code").GetInt32());
     }
 
     [Fact]
@@ -136,5 +139,6 @@ public class ExchangeContactsTests
         Assert.Equal(["alex@fabrikam.com", "bob.lee@contoso.onmicrosoft.com"], ContactGroups("""{ "wellKnown": "Contacts" }""")["Project team"].Members);
         var noMailbox = AgentRun.FinalState(all, "cr2");
         Assert.Equal("FAILED", noMailbox.GetProperty("type").GetString());
+        Assert.Equal(ErrorCodeOfMissingMailbox, noMailbox.GetProperty("errorCodes")[0].GetProperty("code").GetInt32());
     }
 }

@@ -4,6 +4,7 @@ using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Selridor.DTO.Request;
 using JalveBex.Core.Office365.DTO.Exchange;
 using JalveBex.Core.Office365.Mappers;
+using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers;
 using JalveBex.Core.Office365.Providers.StageProviders;
 using JalveBex.Core.Services.Api;
@@ -35,7 +36,7 @@ namespace JalveBex.Core.Office365.Features.Exchange
             var caseContainer = await RestoreContainerAsync(cloudTask, _restService, _featureHelper);
             var directory = await _featureHelper.RestoreContainerAsync(cloudTask, caseContainer, "Contact list",
                 ProtectedObjectType.eExchangeContactLists, caseContainer.Guid + ',' + cloudTask.FeatureName);
-            var contactLists = await ContactListMapper.ToDto(await _ewsProvider.GetSynchronizeContactsListsAsync().ToListAsync())
+            var contactLists = ContactListMapper.ToDto(await _ewsProvider.GetSynchronizeContactsListsAsync().ToListAsync())
                 .Select(x => new BackupItem<ContactList>(x, a => a.Id, a => new DateTimeOffset(a.LastModifiedTime).ToUnixTimeMilliseconds())).ToList().AsReadOnly();
 
             // Items marked ExcludeFromRestore are filtered out through FilterObjects.

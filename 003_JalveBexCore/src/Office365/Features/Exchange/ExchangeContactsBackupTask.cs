@@ -6,7 +6,6 @@ using JalveBex.Core.Selridor.DTO.Response;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers;
 using JalveBex.Core.Office365.Providers.StageProviders;
-using JalveBex.Core.Office365.Providers.StageProviders.FeaturesProviders.Backup;
 using JalveBex.Core.Office365.Services;
 using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;

@@ -34,7 +34,7 @@ public sealed class ExchangeContactsRestoreTaskMetadata : FeatureMetadata
 }
 
 [Feature(typeof(ExchangeContactsRestoreTaskMetadata), typeof(Office365Service))]
-public sealed class ExchangeContactsRestoreTask : IFeature<ICloudTask>
+public sealed class ExchangeContactsRestoreTask : IFeature, IFeature<ICloudTask>
 {
 	private readonly ContactProvider.Factory _contactProviderFactory;
 	private readonly ContactFolderProvider.Factory _contactFolderProviderFactory;
