@@ -40,19 +40,9 @@ public abstract class BackupFeatureBase : IBackupTask
         _stageProvider = stageProvider;
         _featureHelper = featureHelper;
         _restService = restService;
-        Logger = featureHelper.Logger;
     }
 
-    public ILogger Logger { get; set; }
-
-    public virtual ValueTask DisposeAsync() => default;
-
-    public virtual Task ExecuteTaskAsync(ICloudTask cloudTask, IPublicCloudRestService restService,
-        JalveBex.Core.DTO.Configuration configuration, ErrorHandler errorHandler, ITaskProgressSender taskProgressSender,
-        Akka.Streams.ActorMaterializer actorMaterializer)
-    {
-        throw new NotSupportedException($"{GetType().Name} is run by its task");
-    }
+    protected ILogger Logger => _featureHelper.Logger;
 
     /// <summary>
     /// Backs up the items into the container as objects of the type: an item without a live object
