@@ -24,7 +24,7 @@ public sealed class ExchangeContactsBackupTask(
     TransferTimeHandler transferTimeHandler,
     FeatureHelper.Factory featureHelperFactory,
     EWSProvider.Factory ewsProviderFactory)
-    : IBackupTask
+    : IFeature, IBackupTask
 {
     /// <summary>
     /// Caps concurrent requests made through the Graph provider created for this run.
