@@ -105,18 +105,10 @@ public static class GraphContactEndpoints
             {
                 var item = ContactOf(m, r["contact"]);
                 var name = (string)body["extensionName"] ?? throw new GraphException(400, "ErrorInvalidRequest", "extensionName is required.");
-                var extension = body.DeepClone().AsObject();
-                extension["id"] = "Microsoft.OutlookServices.OpenTypeExtension." + name;
-                var extensions = item.Graph["extensions"] as JsonArray ?? new JsonArray();
-                if (extensions.Any(e => (string)e!["extensionName"] == name))
-                {
-                    throw new GraphException(409, "ErrorItemExists", "An extension with that name already exists.");
-                }
-
-                extensions.Add(extension);
-                item.Graph["extensions"] = extensions;
+                body["id"] = "Microsoft.OutlookServices.OpenTypeExtension." + name;
+                item.Extensions[name] = body;
                 m.Touch(item);
-                return r.Json(extension.DeepClone(), 201);
+                return r.Json(body.DeepClone(), 201);
             });
         });
     }
@@ -168,9 +160,9 @@ public static class GraphContactEndpoints
         {
             // "Extensions($filter=Id eq 'Name')" gives the extension of that name only.
             var filter = System.Text.RegularExpressions.Regex.Match(r.Query("expand"), "eq '([^']*)'");
-            contact["extensions"] = new JsonArray((item.Graph?["extensions"] as JsonArray ?? new JsonArray())
-                .Where(e => !filter.Success || (string)e!["extensionName"] == filter.Groups[1].Value)
-                .Select(e => e!.DeepClone()).ToArray());
+            contact["extensions"] = new JsonArray(item.Extensions.Values
+                .Where(e => !filter.Success || (string)e["extensionName"] == filter.Groups[1].Value)
+                .Select(e => (JsonNode)e.DeepClone()).ToArray());
         }
 
         return contact;

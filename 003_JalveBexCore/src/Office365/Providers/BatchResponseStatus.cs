@@ -8,6 +8,5 @@ public enum BatchResponseStatus
     Failed,
     NotFound,
     Success,
-    // The name MetadataProvider reads.
     Other = Failed
 }
