@@ -104,7 +104,7 @@ public class CloudMapper
                 Partial = taskSummary.Partial,
                 Size = taskSummary.Size,
                 TotalDirectories = taskSummary.TotalDirectories,
-                TotalFailedObjects = taskSummary.TotalObjects - taskSummary.TotalSuccessfulObjects,
+                TotalFailedObjects = taskSummary.TotalFailedObjects,
                 TotalObjects = taskSummary.TotalObjects,
                 TotalProcessedDirectories = taskSummary.TotalProcessedDirectories,
                 TotalSkippedObjects = taskSummary.TotalSkippedObjects,
