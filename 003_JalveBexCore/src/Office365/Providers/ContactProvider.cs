@@ -142,8 +142,7 @@ public class ContactProvider(ILogger logger, TransferTimeHandler transferTimeHan
     }
 
     /// <summary>
-    /// Creates the contact in the folder its ParentFolderId names; the ids the source gave it are
-    /// not sent.
+    /// Creates the contact in the folder its ParentFolderId names.
     /// </summary>
     public async Task<Contact> AddContactAsync(string msUserId, Contact contact)
     {
@@ -151,9 +150,8 @@ public class ContactProvider(ILogger logger, TransferTimeHandler transferTimeHan
         contact.ParentFolderId.ThrowIfNullOrWhiteSpace(nameof(contact.ParentFolderId));
 
         var folderId = contact.ParentFolderId;
-        contact.Id = null;
-        contact.ParentFolderId = null;
-        return await _graphProvider.GraphClient.Users[msUserId].ContactFolders[folderId].Contacts.Request().AddAsync(contact);
+        return await WithoutIdsAsync(contact, body =>
+            _graphProvider.GraphClient.Users[msUserId].ContactFolders[folderId].Contacts.Request().AddAsync(body));
     }
 
     public async Task<Contact> UpdateContactAsync(string msUserId, Contact contact, string contactId)
@@ -161,9 +159,25 @@ public class ContactProvider(ILogger logger, TransferTimeHandler transferTimeHan
         msUserId.ThrowIfNullOrWhiteSpace(nameof(msUserId));
         contactId.ThrowIfNullOrWhiteSpace(nameof(contactId));
 
+        return await WithoutIdsAsync(contact, body => _graphProvider.GraphClient.Users[msUserId].Contacts[contactId].Request().UpdateAsync(body));
+    }
+
+    /// <summary>
+    /// The ids the source gave the contact are not sent; the caller's contact keeps them.
+    /// </summary>
+    private static async Task<Contact> WithoutIdsAsync(Contact contact, Func<Contact, Task<Contact>> send)
+    {
+        var (id, folderId) = (contact.Id, contact.ParentFolderId);
         contact.Id = null;
         contact.ParentFolderId = null;
-        return await _graphProvider.GraphClient.Users[msUserId].Contacts[contactId].Request().UpdateAsync(contact);
+        try
+        {
+            return await send(contact);
+        }
+        finally
+        {
+            (contact.Id, contact.ParentFolderId) = (id, folderId);
+        }
     }
 
     /// <summary>
