@@ -12,6 +12,7 @@ namespace JalveBex.Core.Office365.Features
     using JalveBex.Core.Selridor.DTO.Request;
     using JalveBex.Core.Office365.DTO.SelridorRest.Contact;
     using JalveBex.Core.Office365.Enums;
+    using JalveBex.Core.Office365.Infrastructure.Converters;
     using JalveBex.Core.Office365.Infrastructure.Handlers;
     using JalveBex.Core.Office365.Mappers;
     using JalveBex.Core.Office365.Providers;
@@ -503,10 +504,7 @@ namespace JalveBex.Core.Office365.Features
                                                                                                            // records the new mailbox id so that later runs can
                                                                                                            // match it through the new-id map.
                                                                                                            await _contactProvider.SetAdditionalDataAsync(userId, importedContact.Id, current.Contact.Id);
-                                                                                                           if (entryPoint == null)
-                                                                                                           {
-                                                                                                               await CloudRestService.UpdateProtectedObjectAsync(current.Data.ParentGuid, new ProtectedObjectsPatchRequest { NewExternalSourceId = importedContact.Id }, task.CancellationSource.Token);
-                                                                                                           }
+                                                                                                           await UpdateObjectNewExternalSourceId(entryPoint, importedContact?.Id, current.Data.ParentGuid, task);
 
                                                                                                            restored = true;
                                                                                                            break;
@@ -555,7 +553,8 @@ namespace JalveBex.Core.Office365.Features
                 var (externalIdToContactMap, newExternalIdToContactMap) = PrepareIdMappings(contactsMetadata, ex => ex.Extensions);
 
                 // Without overwrite, a record is skipped when its ExternalSourceId matches either
-                // id map, meaning the contact already exists in the mailbox. A record whose
+                // id map (the second keeps the destination's ids in the EWS form), meaning the
+                // contact already exists in the mailbox. A record whose
                 // ExternalSourceId is null would make TryGetValue throw.
                 if (!_overwrite.Value)
                 {
@@ -567,14 +566,14 @@ namespace JalveBex.Core.Office365.Features
                             continue;
                         }
 
-                        if (newExternalIdToContactMap.TryGetValue(dbContact.ExternalSourceId, out _))
+                        if (newExternalIdToContactMap.TryGetValue(EwsConverter.ConvertToEwsIdFormat(dbContact.ExternalSourceId), out _))
                         {
                             _totalSkippedItemsCount.IncrementAndGet();
                             continue;
                         }
 
                         // The empty Contact is only a placeholder. The real contact is read from
-                        // storage later, in Converter.
+                        // its version's metadata later, in Converter.
                         restoreItems.Add((dbContact, new Contact()));
                     }
                 }

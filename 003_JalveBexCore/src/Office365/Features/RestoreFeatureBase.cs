@@ -113,30 +113,6 @@ public abstract class RestoreFeatureBase<TContainer, TItem> : IAsyncDisposable
         return default;
     }
 
-    /// <summary>
-    /// The destination's items by their id, and by the id of the item each was restored from (the
-    /// "OriginalId" of the agent's open extension), so a restore knows the items it need not make again.
-    /// </summary>
-    protected (Dictionary<string, TItem> ById, Dictionary<string, TItem> ByOriginalId) PrepareIdMappings(IEnumerable<TItem> items,
-        Func<TItem, IEnumerable<Extension>> extensions)
-    {
-        var byId = new Dictionary<string, TItem>();
-        var byOriginalId = new Dictionary<string, TItem>();
-        foreach (var item in items)
-        {
-            byId[item.Id] = item;
-            var originalId = extensions(item)?
-                .Select(e => e.AdditionalData != null && e.AdditionalData.TryGetValue("OriginalId", out var id) ? id?.ToString() : null)
-                .FirstOrDefault(id => !string.IsNullOrEmpty(id));
-            if (originalId != null)
-            {
-                byOriginalId[originalId] = item;
-            }
-        }
-
-        return (byId, byOriginalId);
-    }
-
     public async Task ExecuteTaskAsync(ICloudTask cloudTask, IPublicCloudRestService cloudRestService, Configuration configuration,
         ErrorHandler errorHandler, ITaskProgressSender taskProgressSender, ActorMaterializer actorMaterializer)
     {
