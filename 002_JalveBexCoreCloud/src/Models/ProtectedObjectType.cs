@@ -143,5 +143,9 @@ namespace JalveBex.Core.Cloud.Models
         sharepoint_drive = TEAMS_PAGE_DIRECTORY,
         [EnumMember(Value = "TEAMS_PAGE_FILE")]
         sharepoint_site_page = TEAMS_PAGE_FILE,
+        [EnumMember(Value = "OFFICE365_CALENDAR")]
+        ExcCalendarContainer = OFFICE365_CALENDAR,
+        [EnumMember(Value = "OFFICE365_CALENDAR_EVENT")]
+        ExcEvent = OFFICE365_CALENDAR_EVENT,
     }
 }

@@ -476,6 +476,7 @@ public static class GraphEndpoints
         graph.MapGraphUsers();
         graph.MapGraphMail();
         graph.MapGraphContacts();
+        graph.MapGraphCalendars();
         graph.MapGraphDrives();
         graph.MapGraphSites();
 
