@@ -76,6 +76,11 @@ public abstract class RestoreFeatureBase<TContainer, TItem> : IAsyncDisposable
 
     internal Lazy<string> CloudName => new(() => "office365");
 
+    /// <summary>
+    /// The path of the containers right below the feature's top container ("/office365/contacts").
+    /// </summary>
+    internal Lazy<string> _rootPath => new(() => $"/{CloudName.Value}/{FeatureName.Value}");
+
     internal Config ActorConfiguration { get; set; } = ConfigurationFactory.Default();
 
     /// <summary>
