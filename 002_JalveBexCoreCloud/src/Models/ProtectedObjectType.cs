@@ -123,6 +123,10 @@ namespace JalveBex.Core.Cloud.Models
         OneDriveV4File = FILE,
         [EnumMember(Value = "DIRECTORY")]
         Folder = DIRECTORY,
+        [EnumMember(Value = "ARCHIVE_DIRECTORY")]
+        Archive = ARCHIVE_DIRECTORY,
+        [EnumMember(Value = "ARCHIVE_EMAIL")]
+        Message = ARCHIVE_EMAIL,
         [EnumMember(Value = "SHAREPOINT_SITE")]
         SharepointSite = SHAREPOINT_SITE,
         [EnumMember(Value = "SHAREPOINT_SITE")]

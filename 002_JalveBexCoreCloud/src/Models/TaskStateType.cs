@@ -27,6 +27,8 @@ namespace JalveBex.Core.Cloud.Models
         Error = FAILED,
         [EnumMember(Value = "FAILED")]
         Failure = FAILED,
+        [EnumMember(Value = "FAILED")]
+        error = FAILED,
         [EnumMember(Value = "RUNNING")]
         Continue = RUNNING,
         [EnumMember(Value = "FAILED")]

@@ -7,25 +7,26 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 
+using JalveBex.Core.Cloud.Models;
 using JalveBex.Core.DTO;
 using JalveBex.Core.Infrastructure.Diagnostics;
 using JalveBex.Core.Infrastructure.Exceptions;
-using JalveBex.Core.Infrastructure.Extensions;
 using JalveBex.Core.Infrastructure.Helpers;
-using JalveBex.Core.SelridorRestCommunication;
-using JalveBex.Core.SelridorRestCommunication.DTO;
-using JalveBex.Core.SelridorRestCommunication.DTO.Request;
-using JalveBex.Core.SelridorRestCommunication.DTO.Response;
-using JalveBex.Core.SelridorRestCommunication.Enum;
+using JalveBex.Core.Selridor.DTO;
+using JalveBex.Core.Selridor.DTO.Request;
+using JalveBex.Core.Selridor.DTO.Response;
 using JalveBex.Core.Office365.DTO;
 using JalveBex.Core.Office365.DTO.EWS;
 using JalveBex.Core.Office365.DTO.Exchange;
 using JalveBex.Core.Office365.DTO.SelridorRest;
 using JalveBex.Core.Office365.Enums;
 using JalveBex.Core.Office365.Infrastructure.Exceptions;
+using JalveBex.Core.Office365.Infrastructure.Extension;
+using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers;
 using JalveBex.Core.Office365.Providers.StageProviders;
-using JalveBex.Core.Office365.Providers.StorageProviders;
+using JalveBex.Core.Services.Api;
+using JalveBex.Core.Tasks;
 
 using Microsoft.Exchange.WebServices.Data;
 
@@ -34,22 +35,25 @@ using Newtonsoft.Json;
 using Serilog;
 
 using EmailMessage = JalveBex.Core.Office365.DTO.EWS.EmailMessage;
+using EmailMetadata = JalveBex.Core.Office365.DTO.SelridorRest.EmailMetadata;
+using FileMetadataRequest = JalveBex.Core.Selridor.DTO.Request.FileMetadataRequest;
 using Folder = Microsoft.Exchange.WebServices.Data.Folder;
 using Task = System.Threading.Tasks.Task;
+using UnprotectedObject = JalveBex.Core.Office365.DTO.EWS.UnprotectedObject;
 
 namespace JalveBex.Core.Office365.Features
 {
+    using JalveBex.Core.Infrastructure.Extensions;
+
     public class ArchiveMailboxBackup : IDisposable
     {
         private readonly Configuration _configuration;
 
-        private readonly IEWSProvider _ewsProvider;
+        private readonly IEWSProviderLegacy _ewsProvider;
 
-        private readonly IPublicSelridorRestService _selridorRestService;
+        private readonly IPublicCloudRestService _selridorRestService;
 
         private readonly IStageProvider _stageProvider;
-
-        private readonly IStorageProvider _storageProvider;
 
         private readonly FeatureHelper _featureHelper;
 
@@ -58,17 +62,15 @@ namespace JalveBex.Core.Office365.Features
 
         public ArchiveMailboxBackup(
             Configuration configuration,
-            IEWSProvider ewsProvider,
-            IPublicSelridorRestService selridorRestService,
+            IEWSProviderLegacy ewsProvider,
+            IPublicCloudRestService selridorRestService,
             IStageProvider stageProvider,
-            IStorageProvider storageProvider,
             FeatureHelper featureHelper)
         {
             _configuration = configuration;
             _ewsProvider = ewsProvider;
             _selridorRestService = selridorRestService;
             _stageProvider = stageProvider;
-            _storageProvider = storageProvider;
             _featureHelper = featureHelper;
             // Staging runs at most 25 messages at once. The runner is disposed together with this
             // feature.
@@ -83,18 +85,18 @@ namespace JalveBex.Core.Office365.Features
             _savefilesToFilesystemParallelRunner.Dispose();
         }
 
-        public async Task ExecuteTaskAsync(OfficeTaskDetails taskDetails, bool forceFullBackup)
+        public async Task ExecuteTaskAsync(IUserCloudTask taskDetails, bool forceFullBackup)
         {
             // Keys are a token prefix plus a container external id. This dictionary is filled only
             // with states the provider reports as set.
-            Dictionary<string, SynchronizationState> processedSynchronizationStates
-                = new Dictionary<string, SynchronizationState>();
+            Dictionary<string, SynchronizationToken> processedSynchronizationStates
+                = new Dictionary<string, SynchronizationToken>();
             try
             {
                 // The server's unprotected list is loaded once and shared by all containers in
                 // this run.
                 var serverUnprotectedObjects = await LoadUnprotectedObjectsAsync();
-                _featureHelper.PushDiagnosticData(
+                _featureHelper.SetProgress(
                     taskDetails,
                     null,
                     serverUnprotectedObjects.Count);
@@ -113,26 +115,27 @@ namespace JalveBex.Core.Office365.Features
                         restoreContainer.ExternalSourceId
                     };
                     restoreContainer =
-                        await _selridorRestService
-                            .UpdateProtectedObjectAsync(
+                        await _featureHelper
+                            .UpdateContainerAsync(
+                                taskDetails,
                                 restoreContainer.Guid,
                                 pR,
-                                taskDetails.CancellationSource.Token);
+                                restoreContainer.Path);
                 }
 
                 // Need to ensure we don't have remained containers marked as deleted
                 var containers = await GetSynchronizedContainersAsync(
                                     taskDetails,
                                     restoreContainer,
-                                    FileType.DIRECTORY)
+                                    ProtectedObjectType.Archive)
                                 .Where(c => !c.Deleted)
                                 .ToListAsync();
 
                 // A forced full backup starts from an empty state map, so every folder and message
                 // is synchronized from the beginning.
-                IReadOnlyDictionary<string, SynchronizationState> sourceSynchronizationStates =
+                IReadOnlyDictionary<string, SynchronizationToken> sourceSynchronizationStates =
                                                 forceFullBackup
-                                                    ? new Dictionary<string, SynchronizationState>()
+                                                    ? new Dictionary<string, SynchronizationToken>()
                                                     : LoadSynchronizationStates(taskDetails, containers);
 
                 var containerSynchronizationState =
@@ -146,14 +149,14 @@ namespace JalveBex.Core.Office365.Features
                                 taskDetails,
                                 containerSynchronizationState);
 
-                // The provider's SynchronizationState is read right after the folder sync, before
+                // The provider's SynchronizationToken is read right after the folder sync, before
                 // the message sync overwrites it.
-                if (_ewsProvider.SynchronizationState != null &&
-                     _ewsProvider.SynchronizationState.IsSet)
+                if (_ewsProvider.SynchronizationToken != null &&
+                     _ewsProvider.SynchronizationToken.IsSet)
                 {
                     processedSynchronizationStates[OptionalPropertiesNames.GlobalSynchronizationToken +
                                                    restoreContainer.ExternalSourceId] =
-                                                        _ewsProvider.SynchronizationState;
+                                                        _ewsProvider.SynchronizationToken;
                 }
 
                 foreach (var container in synchronizedMailContainers.Containers)
@@ -173,7 +176,7 @@ namespace JalveBex.Core.Office365.Features
                     // When a moved or renamed last version is found, GetSynchronizationState
                     // ignores any saved token and returns an empty state. The folder's messages
                     // are then synchronized in full under the recreated container.
-                    SynchronizationState localSynchronizationState =
+                    SynchronizationToken localSynchronizationState =
                                             GetSynchronizationState(sourceSynchronizationStates,
                                                                     LocalSynchronizationStateKey(
                                                                         container.ExternalSourceId),
@@ -222,13 +225,13 @@ namespace JalveBex.Core.Office365.Features
                         // The new token is stored and also becomes the starting state for the next
                         // retry pass. A retry therefore fetches only changes after the last pass
                         // plus the items handed back in localUnprotectedItems.
-                        if (_ewsProvider.SynchronizationState != null &&
-                            _ewsProvider.SynchronizationState.IsSet)
+                        if (_ewsProvider.SynchronizationToken != null &&
+                            _ewsProvider.SynchronizationToken.IsSet)
                         {
                             processedSynchronizationStates[OptionalPropertiesNames.LocalSynchronizationToken +
                                                             container.ExternalSourceId] =
                                                                 (localSynchronizationState =
-                                                                _ewsProvider.SynchronizationState);
+                                                                _ewsProvider.SynchronizationToken);
                         }
 
                         // The partition is computed against the server list loaded at start, not
@@ -268,8 +271,8 @@ namespace JalveBex.Core.Office365.Features
                             IReadOnlyCollection<ResultBackupMailFolder> MailFolders)>
                                 SynchronizeMailFoldersStructureAsync(
                                     IReadOnlyCollection<ProtectedObjectDetails> protectedContainers,
-                                    OfficeTaskDetails taskDetails,
-                                    SynchronizationState synchronizationState)
+                                    IUserCloudTask taskDetails,
+                                    SynchronizationToken synchronizationState)
         {
             // In a forced full backup only the /office365/archive container is kept. Every other
             // folder is then unknown to the decorator and gets re-added under it.
@@ -286,10 +289,10 @@ namespace JalveBex.Core.Office365.Features
                                                             kvp => kvp)));
 
             // Getting all sync folders
-            var syncMailFolders = await _ewsProvider.GetSynchronizeMailFoldersAsync(synchronizationState)
+            var syncMailFolders = await _ewsProvider.GetSynchronizeArchiveFoldersAsync(synchronizationState)
                                                     .ToListAsync();
 
-            _featureHelper.PushDiagnosticData(
+            _featureHelper.SetProgress(
                 taskDetails,
                 null,
                 null,
@@ -312,6 +315,7 @@ namespace JalveBex.Core.Office365.Features
                                                             case Office365ChangeType.Unknown:
                                                             {
                                                                 return new ResultBackupMailFolder(
+                                                                                    decoratedMailFolder.ExternalId,
                                                                                     decoratedMailFolder
                                                                                         .MailFolder,
                                                                                     decoratedMailFolder
@@ -321,14 +325,15 @@ namespace JalveBex.Core.Office365.Features
 
                                                             case Office365ChangeType.None:
                                                             {
-                                                                _featureHelper.PushDiagnosticData(
+                                                                _featureHelper.SetProgress(
                                                                     taskDetails,
                                                                     null,
                                                                     null,
                                                                     null,
-                                                                    new Counter(skippedFolderCount: 1));
+                                                                    new Counter(skippedDirectories: 1));
 
                                                                 return new ResultBackupMailFolder(
+                                                                                    decoratedMailFolder.ExternalId,
                                                                                     decoratedMailFolder
                                                                                         .MailFolder,
                                                                                     decoratedMailFolder
@@ -339,7 +344,7 @@ namespace JalveBex.Core.Office365.Features
                                                             case Office365ChangeType.Add:
                                                             {
                                                                 var processedContainer =
-                                                                    CreateContainer(
+                                                                    await CreateContainer(
                                                                         taskDetails,
                                                                         decoratedMailFolder.Parent,
                                                                         decoratedMailFolder
@@ -363,6 +368,7 @@ namespace JalveBex.Core.Office365.Features
                                                                                 processedContainer);
 
                                                                 return new ResultBackupMailFolder(
+                                                                                        decoratedMailFolder.ExternalId,
                                                                                         decoratedMailFolder
                                                                                             .MailFolder,
                                                                                         decoratedMailFolder
@@ -424,6 +430,7 @@ namespace JalveBex.Core.Office365.Features
                                                                 }
 
                                                                 return new ResultBackupMailFolder(
+                                                                                            decoratedMailFolder.ExternalId,
                                                                                             decoratedMailFolder
                                                                                                 .MailFolder,
                                                                                             decoratedMailFolder
@@ -442,12 +449,13 @@ namespace JalveBex.Core.Office365.Features
                                                                 // id revives a deleted container, or points an
                                                                 // existing one at a new external id.
                                                                 var(updated, updateContainer) =
-                                                                    UpdateContainer(
+                                                                    await UpdateContainer(
                                                                         taskDetails,
                                                                         decoratedMailFolder
                                                                             .LastVersion?.Guid,
                                                                         false,
-                                                                        decoratedMailFolder.MailFolder.Id.UniqueId
+                                                                        decoratedMailFolder.MailFolder.Id.UniqueId,
+                                                                        decoratedMailFolder.LastVersion?.Path
                                                                         );
 
                                                                 // This overwrites the tracked entry with the
@@ -457,6 +465,7 @@ namespace JalveBex.Core.Office365.Features
                                                                     updateContainer;
 
                                                                 return new ResultBackupMailFolder(
+                                                                                decoratedMailFolder.ExternalId,
                                                                                 decoratedMailFolder
                                                                                     .MailFolder,
                                                                                 decoratedMailFolder
@@ -502,6 +511,7 @@ namespace JalveBex.Core.Office365.Features
                                                                 }
 
                                                                 return new ResultBackupMailFolder(
+                                                                                    decoratedMailFolder.ExternalId,
                                                                                     decoratedMailFolder
                                                                                         .MailFolder,
                                                                                     decoratedMailFolder
@@ -519,7 +529,7 @@ namespace JalveBex.Core.Office365.Features
                                                     {
                                                         throw;
                                                     }
-                                                    catch (SelridorTaskCanceledException)
+                                                    catch (Exception e) when (TaskStateHandler.ShouldInterruptTask(e))
                                                     {
                                                         throw;
                                                     }
@@ -533,6 +543,7 @@ namespace JalveBex.Core.Office365.Features
                                                             nameof(SynchronizeMailFoldersStructureAsync));
 
                                                         return new ResultBackupMailFolder(
+                                                                            decoratedMailFolder.ExternalId,
                                                                             decoratedMailFolder
                                                                                 .MailFolder,
                                                                             decoratedMailFolder
@@ -547,25 +558,25 @@ namespace JalveBex.Core.Office365.Features
             {
                 if (resultBackupMailFolder.BackedUp)
                 {
-                    _featureHelper.PushDiagnosticData(
+                    _featureHelper.SetProgress(
                         taskDetails,
                         null,
                         null,
                         null,
-                        new Counter(directoryCount: 1));
+                        new Counter(successfulDirectories: 1));
 
                     _featureHelper.Logger.Information(
                             "{@containerType} '{@cloudContainerId}', action '{@action}', status 'succeeded'",
-                            FileType.DIRECTORY,
-                            resultBackupMailFolder.MailFolder.Id.UniqueId,
+                            ProtectedObjectType.Archive,
+                            resultBackupMailFolder.ExternalId,
                             resultBackupMailFolder.Action);
                 }
                 else
                 {
                     _featureHelper.Logger.
                             Error("{@containerType} '{@cloudContainerId}', action '{@action}', status 'failed'",
-                                  FileType.DIRECTORY,
-                                  resultBackupMailFolder.MailFolder.Id.UniqueId,
+                                  ProtectedObjectType.Archive,
+                                  resultBackupMailFolder.ExternalId,
                                   resultBackupMailFolder.Action);
                 }
             }
@@ -584,7 +595,7 @@ namespace JalveBex.Core.Office365.Features
                                 IReadOnlyDictionary<string,
                                 ProtectedObjectDetails> protectedContainers,
                                 FolderChange container,
-                                OfficeTaskDetails taskDetails)
+                                IUserCloudTask taskDetails)
         {
             try
             {
@@ -592,6 +603,7 @@ namespace JalveBex.Core.Office365.Features
                 if (taskDetails.Options.ForceFullBackup)
                 {
                     return new DetailsBackupMailFolder(
+                                container.FolderId.UniqueId,
                                 container.Folder,
                                 Office365ChangeType.Add,
                                 GetParentFolder(protectedContainers, container));
@@ -609,6 +621,7 @@ namespace JalveBex.Core.Office365.Features
                     {
                         // Already deleted or never backup
                         return new DetailsBackupMailFolder(
+                                container.FolderId.UniqueId,
                                 container.Folder,
                                 Office365ChangeType.None);
                     }
@@ -621,6 +634,7 @@ namespace JalveBex.Core.Office365.Features
                     if (containerByExternalSourceId.Count == listOfDeletedFolders.Count)
                     {
                         return new DetailsBackupMailFolder(
+                            container.FolderId.UniqueId,
                             container.Folder,
                             Office365ChangeType.None);
                     }
@@ -635,6 +649,7 @@ namespace JalveBex.Core.Office365.Features
                     ProtectedObjectDetails protectedObject = containerByExternalSourceId.First(v => !v.Deleted);
 
                     return new DetailsBackupMailFolder(
+                        container.FolderId.UniqueId,
                         container.Folder,
                         Office365ChangeType.Delete,
                         lastVersion: protectedObject);
@@ -650,7 +665,7 @@ namespace JalveBex.Core.Office365.Features
                     protectedContainers.Values.Where(c => c.ExternalSourceId !=
                                                           container.FolderId.ToString() &&
                                                           c.Name == container.Folder.DisplayName &&
-                                                          c.Parent.Guid == parent.Guid));
+                                                          c.ParentGuid == parent.Guid));
 
                 // One candidate is taken as is. When all candidates are deleted, the one at the
                 // same parent and name is preferred. Otherwise the first live one is used.
@@ -659,7 +674,7 @@ namespace JalveBex.Core.Office365.Features
                         containerByExternalSourceId.FirstOrDefault()
                         : containerByExternalSourceId.All(v => v.Deleted) ?
                             containerByExternalSourceId
-                                .FirstOrDefault(v => v.Parent.Guid == parent.Guid
+                                .FirstOrDefault(v => v.ParentGuid == parent.Guid
                                                      && v.Name == container.Folder.DisplayName)
                             : containerByExternalSourceId
                                 .FirstOrDefault(v => !v.Deleted);
@@ -667,6 +682,7 @@ namespace JalveBex.Core.Office365.Features
                 if (lastVersion == null)
                 {
                     return new DetailsBackupMailFolder(
+                                container.FolderId.UniqueId,
                                 container.Folder,
                                 Office365ChangeType.Add,
                                 parent);
@@ -674,11 +690,12 @@ namespace JalveBex.Core.Office365.Features
 
                 // Same name, parent and id on a live container means nothing changed.
                 if (!lastVersion.Deleted && lastVersion.Name == container.Folder.DisplayName &&
-                    lastVersion.Parent.Guid == parent.Guid &&
+                    lastVersion.ParentGuid == parent.Guid &&
                     lastVersion.ExternalSourceId == container.FolderId.ToString())
                 {
                     // Folder already backup
                     return new DetailsBackupMailFolder(
+                                container.FolderId.UniqueId,
                                 container.Folder,
                                 Office365ChangeType.None,
                                 parent,
@@ -692,6 +709,7 @@ namespace JalveBex.Core.Office365.Features
                 {
                     // Undelete folder and send new externalSourceId
                     return new DetailsBackupMailFolder(
+                        container.FolderId.UniqueId,
                         container.Folder,
                         Office365ChangeType.Update | Office365ChangeType.Undelete,
                         parent,
@@ -699,7 +717,7 @@ namespace JalveBex.Core.Office365.Features
                 }
 
                 if (lastVersion.Name == container.Folder.DisplayName &&
-                    lastVersion.Parent.Guid != parent.Guid)
+                    lastVersion.ParentGuid != parent.Guid)
                 {
                     // The new parent is looked up by the folder's parent id among live containers.
                     // Without it the move cannot be expressed and the folder fails.
@@ -712,6 +730,7 @@ namespace JalveBex.Core.Office365.Features
 
                     return newParent != null
                             ? new DetailsBackupMailFolder(
+                                container.FolderId.UniqueId,
                                 container.Folder,
                                 Office365ChangeType.Move,
                                 newParent,
@@ -721,9 +740,10 @@ namespace JalveBex.Core.Office365.Features
                 }
 
                 if (lastVersion.Name != container.Folder.DisplayName &&
-                    lastVersion.Parent.Guid == parent.Guid)
+                    lastVersion.ParentGuid == parent.Guid)
                 {
                     return new DetailsBackupMailFolder(
+                        container.FolderId.UniqueId,
                         container.Folder,
                         Office365ChangeType.Rename,
                         parent,
@@ -732,6 +752,7 @@ namespace JalveBex.Core.Office365.Features
 
                 // The remaining case is a different name and a different parent.
                 return new DetailsBackupMailFolder(
+                    container.FolderId.UniqueId,
                     container.Folder,
                     Office365ChangeType.Move | Office365ChangeType.Rename,
                     parent,
@@ -753,6 +774,7 @@ namespace JalveBex.Core.Office365.Features
                 _featureHelper.ErrorHandler.SetError(container.Folder.Id.UniqueId, ex);
 
                 return new DetailsBackupMailFolder(
+                                container.FolderId.UniqueId,
                                 container.Folder,
                                 Office365ChangeType.Unknown);
             }
@@ -775,7 +797,7 @@ namespace JalveBex.Core.Office365.Features
 
         private async Task<IReadOnlyCollection<DetailsBackupMessage>>
                 DecorateMessageWithActionAsync(
-                            OfficeTaskDetails taskDetails,
+                            IUserCloudTask taskDetails,
                             IReadOnlyCollection<DetailsBackupMessage> messagesList)
         {
             return await
@@ -805,16 +827,10 @@ namespace JalveBex.Core.Office365.Features
                             // It is null when the message was never protected.
                             var protectedObject = (await
                                 _selridorRestService
-                                .GetAllProtectedObjectsAsync(
-                                    new ProtectedObjectUserSearchRequest
-                                    {
-                                        ExternalSourceIds = new[] { externalSourceId },
-                                        Types = new List<FileType> { FileType.EMAIL }
-                                    },
-                                   25,
-                                   taskDetails.CancellationSource.Token)
-                                .ToListAsync())
-                                .LastOrDefault();
+                                .GetProtectedObjectsByExternalIdAsync(
+                                   externalSourceId,
+                                   taskDetails.CancellationSource.Token))
+                                .LastOrDefault(o => o.Type == ProtectedObjectType.Message);
 
                             var protectedObjectGuid = protectedObject?.Guid;
                             _featureHelper.Logger
@@ -830,7 +846,7 @@ namespace JalveBex.Core.Office365.Features
                                         message.MessageCalendarMethod,
                                         null);
                         }
-                        catch (SelridorTaskCanceledException)
+                        catch (Exception e) when (TaskStateHandler.ShouldInterruptTask(e))
                         {
                             throw;
                         }
@@ -862,7 +878,7 @@ namespace JalveBex.Core.Office365.Features
         IAsyncEnumerable<ResultBackupMessage>
                 ExecuteMessageFileOnFileSystem(
                             IReadOnlyCollection<DetailsBackupMessage> executeMessages,
-                            OfficeTaskDetails taskDetails,
+                            IUserCloudTask taskDetails,
                             ProtectedObjectDetails container)
         {
             var previousIterationMessages = executeMessages.ToList();
@@ -876,8 +892,8 @@ namespace JalveBex.Core.Office365.Features
                                 message.EmailMessage,
                                 message.Action,
                                 false,
-                                null,
-                                message.Exception);
+                                0,
+                                exception: message.Exception);
             }
 
             // Filter messages only where files has not exception. E.g: DataOwner has not permissions for share
@@ -898,13 +914,12 @@ namespace JalveBex.Core.Office365.Features
             {
                 if (messageRemove.BackedUp)
                 {
-                    _featureHelper.PushDiagnosticData(
+                    _featureHelper.SetProgress(
                                             taskDetails,
                                             null,
                                             null,
                                             null,
-                                            new Counter(1),
-                                            new DeltaCounter(messageCount: 1));
+                                            new Counter(1));
                 }
 
                 yield return messageRemove;
@@ -928,7 +943,8 @@ namespace JalveBex.Core.Office365.Features
 
                                             var attachmentsInformation =
                                                 await _ewsProvider.GetAttachmentsInformationAsync(
-                                                    detailsMessage.EmailMessage.Id.UniqueId);
+                                                    detailsMessage.EmailMessage.Id.UniqueId,
+                                                    _savefilesToFilesystemParallelRunner.OnThrottling);
 
                                             return new DetailsBackupMessage(
                                                             detailsMessage.EmailMessage,
@@ -959,16 +975,8 @@ namespace JalveBex.Core.Office365.Features
                                                             _savefilesToFilesystemParallelRunner.OnThrottling,
                                                             taskDetails.CancellationSource.Token));
 
-            // Storing runs without the task token, so messages already staged are still handed to
-            // storage after cancellation.
-            var storeBackupResponse = await
-                                _storageProvider.StoreObjectsAsync<StoreBackupMessage>(
-                                                         stageBackupResponse,
-                                                         CancellationToken.None)
-                                                .ToListAsync();
-
             var confirmationSaveFiles = await SendConfirmationSavedFilesAsync(
-                                                    storeBackupResponse,
+                                                    stageBackupResponse,
                                                     taskDetails.CancellationSource.Token);
 
             foreach (var confirmationSaveFileResult in confirmationSaveFiles)
@@ -977,17 +985,16 @@ namespace JalveBex.Core.Office365.Features
                 {
                     _featureHelper.Logger
                                   .Information("{FileType} '{EmailId}', action '{Action}', status 'completed'",
-                                                    FileType.EMAIL,
+                                                    ProtectedObjectType.Message,
                                                     confirmationSaveFileResult.EmailMessage.Id.UniqueId,
                                                     confirmationSaveFileResult.Action);
 
-                    _featureHelper.PushDiagnosticData(
+                    _featureHelper.SetProgress(
                                         taskDetails,
                                         null,
                                         null,
                                         null,
-                                        new Counter(1),
-                                        new DeltaCounter(messageCount: 1));
+                                        new Counter(1));
 
                     // A confirmed backup clears any error recorded earlier for this message id.
                     _featureHelper.ErrorHandler.ClearError(confirmationSaveFileResult.EmailMessage.Id.UniqueId);
@@ -996,7 +1003,7 @@ namespace JalveBex.Core.Office365.Features
                 {
                     _featureHelper.Logger
                                   .Information("{FileType} '{EmailId}', action '{Action}', status 'failed'",
-                                                    FileType.EMAIL,
+                                                    ProtectedObjectType.Message,
                                                     confirmationSaveFileResult.EmailMessage.Id.UniqueId,
                                                     confirmationSaveFileResult.Action);
                 }
@@ -1019,33 +1026,25 @@ namespace JalveBex.Core.Office365.Features
                         detailsBackupMessage.EmailMessage.Id.UniqueId,
                         detailsBackupMessage)).ToDictionary(kvp => kvp.Item1, kvp => kvp.Item2);
 
-                var searchRequest = new ProtectedObjectUserSearchRequest
+                var answer = new List<ProtectedObjectDetails>();
+                foreach (var externalSourceId in kvpRequest.Keys)
                 {
-                    Deleted = false,
-                    ExternalSourceIds = kvpRequest.Values.Select(
-                                                    message => message.EmailMessage.Id.UniqueId),
-                    Parent = new NameAndGuidListRecord
-                    {
-                        Guid = container.Guid,
-                        Name = container.Name
-                    },
-                    Recursive = false,
-                    Types = new List<FileType> { FileType.EMAIL }
-                };
-
-                var answer = await _selridorRestService.SearchProtectedObjectAsync(searchRequest, 30, 1);
+                    answer.AddRange((await _selridorRestService.GetProtectedObjectsByExternalIdAsync(externalSourceId, CancellationToken.None))
+                        .Where(po => !po.Deleted && po.ParentGuid == container.Guid && po.Type == ProtectedObjectType.Message));
+                }
 
                 var kvpResponse = answer.ToDictionary(kvp => kvp.ExternalSourceId, kvp => kvp);
 
                 // Each requested id is paired with the live protected object found for it in this
                 // container, or with null.
-                return kvpRequest.Select(request => kvpResponse.TryGetValue(
+                return await kvpRequest.Select(request => kvpResponse.TryGetValue(
                                                                     request.Key,
                                                                     out _) ?
                                                               (kvpRequest[request.Key],
                                                                kvpResponse[request.Key])
                                                               : (kvpRequest[request.Key], (ProtectedObjectDetails)null))
-                                  .Select(item =>
+                                  .ToAsyncEnumerable()
+                                  .SelectAwait(async item =>
                                   {
                                       try
                                       {
@@ -1060,19 +1059,21 @@ namespace JalveBex.Core.Office365.Features
                                                                     item.Item1.EmailMessage,
                                                                     Office365ChangeType.Delete,
                                                                     true,
-                                                                    item.Item1.EmailMessage.Id
+                                                                    0,
+                                                                    tempGuid: item.Item1.EmailMessage.Id
                                                                                            .UniqueId);
                                           }
 
-                                          var result = _selridorRestService.DeleteProtectedObject(item.Item2.Guid);
+                                          var result = await _selridorRestService.DeleteProtectedObjectAsync(item.Item2.Guid, CancellationToken.None);
                                           return new ResultBackupMessage(
                                                                     item.Item1.EmailMessage,
                                                                     Office365ChangeType.Delete,
                                                                     result,
-                                                                    item.Item1.EmailMessage.Id
+                                                                    0,
+                                                                    tempGuid: item.Item1.EmailMessage.Id
                                                                                            .UniqueId);
                                       }
-                                      catch (SelridorTaskCanceledException)
+                                      catch (Exception e) when (TaskStateHandler.ShouldInterruptTask(e))
                                       {
                                           throw;
                                       }
@@ -1091,13 +1092,14 @@ namespace JalveBex.Core.Office365.Features
                                                                     item.Item1.EmailMessage,
                                                                     Office365ChangeType.Delete,
                                                                     false,
-                                                                    item.Item1.EmailMessage.Id
+                                                                    0,
+                                                                    tempGuid: item.Item1.EmailMessage.Id
                                                                                            .UniqueId);
                                       }
                                   })
-                  .ToList();
+                  .ToListAsync();
             }
-            catch (SelridorTaskCanceledException)
+            catch (Exception e) when (TaskStateHandler.ShouldInterruptTask(e))
             {
                 throw;
             }
@@ -1121,7 +1123,8 @@ namespace JalveBex.Core.Office365.Features
                                                                 s.EmailMessage,
                                                                 Office365ChangeType.Delete,
                                                                 false,
-                                                                s.EmailMessage.Id.UniqueId)
+                                                                0,
+                                                                tempGuid: s.EmailMessage.Id.UniqueId)
                                     )
                                     .ToList();
             }
@@ -1170,7 +1173,13 @@ namespace JalveBex.Core.Office365.Features
                             s.Action,
                             null,
                             s.Guid,
-                            new FileMetadataResponse { IsValid = false },
+                            new FileMetadataResponse
+                            {
+                                IsValid = false,
+                                ExternalSourceId = s.EmailMessage.Id.UniqueId,
+                                ProtectedObjectGuid = string.Empty,
+                                ProtectedObjectVersionGuid = string.Empty
+                            },
                             s.MessageCalendarMethod,
                             null);
                     }).ToList();
@@ -1190,12 +1199,11 @@ namespace JalveBex.Core.Office365.Features
                                                         externalSourceId: file.EmailMessage.Id.UniqueId,
                                                         name: file.EmailMessage.Id.UniqueId + ".eml",
                                                         parentGuid: container.Guid,
-                                                        type: FileType.EMAIL,
-                                                        eTag: string.Empty,
-                                                        lastWrittenTime:
+                                                        type: ProtectedObjectType.Message,
+                                                        subType: null,
+                                                        lastWriteDate:
                                                         new DateTimeOffset(file.EmailMessage.LastModifiedTime.ToUniversalTime())
                                                                     .ToUnixTimeMilliseconds(),
-                                                        attachments: null,
                                                         metadata: CreateMetadata(
                                                             file.EmailMessage,
                                                             file.AttachmentsInformation,
@@ -1228,7 +1236,7 @@ namespace JalveBex.Core.Office365.Features
             {
                 throw;
             }
-            catch (SelridorTaskCanceledException)
+            catch (Exception e) when (TaskStateHandler.ShouldInterruptTask(e))
             {
                 throw;
             }
@@ -1270,7 +1278,13 @@ namespace JalveBex.Core.Office365.Features
                                     s.Action,
                                     null,
                                     s.Guid,
-                                    new FileMetadataResponse { IsValid = false },
+                                    new FileMetadataResponse
+                                    {
+                                        IsValid = false,
+                                        ExternalSourceId = s.EmailMessage.Id.UniqueId,
+                                        ProtectedObjectGuid = string.Empty,
+                                        ProtectedObjectVersionGuid = string.Empty
+                                    },
                                     s.MessageCalendarMethod,
                                     null);
                             })
@@ -1282,7 +1296,7 @@ namespace JalveBex.Core.Office365.Features
         Task<StageBackupMessage>
                 SaveFilesToFileSystemAsync(
                         DetailsBackupMessage detailsBackupMessage,
-                        OfficeTaskDetails taskDetails,
+                        IUserCloudTask taskDetails,
                         Action<TimeSpan> onThrottling,
                         CancellationToken cancellationToken)
         {
@@ -1299,9 +1313,10 @@ namespace JalveBex.Core.Office365.Features
                                     detailsBackupMessage.EmailMessage,
                                     detailsBackupMessage.Action,
                                     false,
-                                    detailsBackupMessage.MetadataResponse?.TempGuid,
                                     detailsBackupMessage.MetadataResponse?.ProtectedObjectGuid,
-                                    0);
+                                    detailsBackupMessage.MetadataResponse?.ProtectedObjectVersionGuid,
+                                    null,
+                                    size: 0);
                 }
 
                 _featureHelper.Logger.Verbose(
@@ -1324,16 +1339,11 @@ namespace JalveBex.Core.Office365.Features
                 await _stageProvider.SaveAsync(
                                         stream,
                                         detailsBackupMessage.MetadataResponse,
-                                        cancellationToken:
                                         taskDetails.CancellationSource.Token);
 
-                _featureHelper.PushDiagnosticData(
+                _featureHelper.SetProgress(
                                     taskDetails,
-                                    null,
-                                    null,
-                                    null,
-                                    null,
-                                    new DeltaCounter(fileSize: stream.Length));
+                                    stream.Length);
 
                 _featureHelper.Logger.Verbose(
                                     "Finish save to filesystem for "
@@ -1343,25 +1353,28 @@ namespace JalveBex.Core.Office365.Features
                                 detailsBackupMessage.EmailMessage,
                                 detailsBackupMessage.Action,
                                 true,
-                                detailsBackupMessage.MetadataResponse?.TempGuid,
                                 detailsBackupMessage.MetadataResponse?.ProtectedObjectGuid,
-                                emailBytes.Length);
+                                detailsBackupMessage.MetadataResponse?.ProtectedObjectVersionGuid,
+                                _stageProvider.GetStageFilename(detailsBackupMessage.MetadataResponse.ProtectedObjectGuid,
+                                    detailsBackupMessage.MetadataResponse.ProtectedObjectVersionGuid),
+                                size: emailBytes.Length);
             }
             catch (InvalidFileSizeException)
             {
                 _featureHelper.Logger.
                     Error("Files size don't match. File details: "
-                          + "Name={dataMessageId}.eml, TempGuid={TempGuid}, Id={dataMessageId}",
+                          + "Name={dataMessageId}.eml, Guid={Guid}, Id={dataMessageId}",
                           detailsBackupMessage.EmailMessage.Id.UniqueId,
-                          detailsBackupMessage.MetadataResponse?.TempGuid,
+                          detailsBackupMessage.MetadataResponse?.ProtectedObjectGuid,
                           detailsBackupMessage.EmailMessage.Id.UniqueId);
                 return new StageBackupMessage(
                                 detailsBackupMessage.EmailMessage,
                                 detailsBackupMessage.Action,
                                 false,
-                                detailsBackupMessage.MetadataResponse?.TempGuid,
                                 detailsBackupMessage.MetadataResponse?.ProtectedObjectGuid,
-                                0);
+                                detailsBackupMessage.MetadataResponse?.ProtectedObjectVersionGuid,
+                                null,
+                                size: 0);
             }
             catch (DeviceOutOfSpaceException)
             {
@@ -1379,26 +1392,27 @@ namespace JalveBex.Core.Office365.Features
                                 detailsBackupMessage.EmailMessage,
                                 detailsBackupMessage.Action,
                                 false,
-                                detailsBackupMessage.MetadataResponse?.TempGuid,
                                 detailsBackupMessage.MetadataResponse?.ProtectedObjectGuid,
-                                0);
+                                detailsBackupMessage.MetadataResponse?.ProtectedObjectVersionGuid,
+                                null,
+                                size: 0);
             }
         }
 
         private async Task<List<ResultBackupMessage>> SendConfirmationSavedFilesAsync(
-                IReadOnlyCollection<StoreBackupMessage> resultSavedMessagesList,
+                IReadOnlyCollection<StageBackupMessage> resultSavedMessagesList,
                 CancellationToken cancellationToken)
         {
             try
             {
-                // Only items with a non-null TempGuid get the key true and go to server
-                // confirmation. A backed-up item whose TempGuid is null still gets Key = null, so
+                // Only items with a non-null VersionGuid get the key true and go to server
+                // confirmation. A backed-up item whose VersionGuid is null still gets Key = null, so
                 // it falls into the unconfirmed group.
                 var groupByTempGuid = resultSavedMessagesList
                                             .Select(savedMessage =>
-                                                        !(String.IsNullOrEmpty(savedMessage.TempGuid)) ||
+                                                        !(String.IsNullOrEmpty(savedMessage.VersionGuid)) ||
                                                           savedMessage.BackedUp
-                                                            ? new { Key = savedMessage.TempGuid, Value = savedMessage } :
+                                                            ? new { Key = savedMessage.VersionGuid, Value = savedMessage } :
                                                               new { Key = (string)null, Value = savedMessage })
                                             .ToLookup(k => k?.Key != null);
 
@@ -1407,7 +1421,8 @@ namespace JalveBex.Core.Office365.Features
                     groupByTempGuid[false].Select(item => new ResultBackupMessage(item.Value.EmailMessage,
                                                                                  item.Value.Action,
                                                                                  item.Value.BackedUp,
-                                                                                 item.Value.TempGuid))
+                                                                                 item.Value.Size,
+                                                                                 tempGuid: item.Value.Guid))
                                         .ToList();
 
                 // Prepare all sended items to send confirmation action
@@ -1418,18 +1433,10 @@ namespace JalveBex.Core.Office365.Features
 
                 var confirmationSaveFilesRequest = resultBackupDriveItemsToConfirmation
                                                         .Select(
-                                        c => new ConfirmationSaveFileRequest
-                                        {
-                                            IsSuccess = c.BackedUp,
-                                            ProtectedObjectGuid = c.Guid,
-                                            ProtectedObjectVersionGuid = c.VersionGuid,
-                                            ProtectedObjectTempGuid = c.TempGuid,
-                                            IsNewFile = c.IsNewFile,
-                                            FileSize = c.Size
-                                        }).ToList();
+                                        c => c.ToConfirmationSaveFileRequest()).ToList();
                 // The confirmation carries both successes and failures, so the server can settle
-                // every temporary object it issued.
-                await _selridorRestService
+                // every version it issued; the ones it does not know come back.
+                var notFound = await _selridorRestService
                     .SendConfirmationSavedFilesToFileSystemAsync(
                                     confirmationSaveFilesRequest,
                                     cancellationToken);
@@ -1446,8 +1453,9 @@ namespace JalveBex.Core.Office365.Features
                                 return new ResultBackupMessage(
                                                         s.EmailMessage,
                                                         s.Action,
-                                                        s.BackedUp,
-                                                        s.TempGuid);
+                                                        s.BackedUp && !notFound.Contains(s.VersionGuid),
+                                                        s.Size,
+                                                        tempGuid: s.Guid);
                             }).ToList();
 
                 // Return a list with all items we can manage
@@ -1455,7 +1463,7 @@ namespace JalveBex.Core.Office365.Features
                         .Concat(resultBackupMessagesToConfirm)
                         .ToList();
             }
-            catch (SelridorTaskCanceledException)
+            catch (Exception e) when (TaskStateHandler.ShouldInterruptTask(e))
             {
                 throw;
             }
@@ -1476,7 +1484,8 @@ namespace JalveBex.Core.Office365.Features
                                         s.EmailMessage,
                                         s.Action,
                                         false,
-                                        s.TempGuid);
+                                        s.Size,
+                                        tempGuid: s.Guid);
                     })
                     .ToList();
             }
@@ -1485,7 +1494,7 @@ namespace JalveBex.Core.Office365.Features
         private EmailMetadata
             CreateMetadata(
                 EmailMessage message,
-                List<DetailsBackupMessage.AttachmentInformation> attachments,
+                List<AttachmentInformation> attachments,
                 string messageCalendarMethod)
         {
             return new EmailMetadata
@@ -1516,66 +1525,46 @@ namespace JalveBex.Core.Office365.Features
         private async
         Task<ProtectedObjectDetails>
                 RestoreContainerAsync(
-                    OfficeTaskDetails task,
+                    IUserCloudTask task,
                     string featureName)
         {
             ProtectedObjectDetails response = null;
 
-            string userGuid = task.UserSettings.User.Guid;
-            // The office365 container under the user root is created on demand. Without it no
-            // archive container can exist.
-            ProtectedObjectDetails cloud = _selridorRestService.GetRootDirectoryChildren(userGuid, TaskType.USER)
-                                                           .FirstOrDefault(po => po.Name == "office365");
-
-            if (cloud == null)
+            // The office365 container under the user root is the task's feature container, which
+            // the server gives. Without it no archive container can exist.
+            ProtectedObjectDetails cloud = new ProtectedObjectDetails
             {
-                ProtectedObjectDetails root =
-                    _selridorRestService.GetRootDirectory(userGuid, TaskType.USER);
-
-                cloud = CreateContainer(
-                            task,
-                            root,
-                            "office365",
-                            DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-
-                if (cloud == null)
-                {
-                    _featureHelper.Logger.Fatal(
-                                "{FileType} '{CloudName}', path '{Path}', action '{Office365ChangeType}' "
-                                + "status failed", FileType.DIRECTORY, "office365", root.Path,
-                                Office365ChangeType.Add);
-                    throw new ServerException($"Could not create '{"office365"}' {FileType.DIRECTORY}");
-                }
-
-                _featureHelper.Logger.Information(
-                                    "{FileTypeDIRECTORY} '{cloudName}', path '{rootPath}', action "
-                                    + "'{Office365ChangeTypeAdd}' status succeeded",
-                                    FileType.DIRECTORY, cloud.Name,
-                                    root.Path, Office365ChangeType.Add);
-            }
+                Guid = task.FeatureContainerGuid ?? throw new InvalidOperationException("Missing feature container of the task"),
+                Name = "office365",
+                ExternalSourceId = null,
+                LastVersion = null,
+                ParentGuid = null,
+                Path = string.Empty
+            };
 
             // The feature container is matched by name among office365's children. When it has to
             // be created, it takes the mailbox root folder id as its external id.
-            response = await _selridorRestService.GetProtectedObjectChildrenAsync(cloud.Guid, null, 100)
+            response = await _selridorRestService.GetProtectedObjectsChildrenAsync(cloud.Guid, null, FilterObjects.Containers, task.CancellationSource.Token)
                                              .FirstOrDefaultAsync(po => po.Name == featureName);
 
             if (response != null)
             {
+                response.Path ??= $"{cloud.Path}/{cloud.Name}";
                 return response;
             }
 
-            var root1 = await _ewsProvider.GetParentFolderRootIdAsync();
+            var root1 = await _ewsProvider.GetArchiveRootIdAsync();
 
-            response = CreateContainer(task, cloud, featureName, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), root1);
+            response = await CreateContainer(task, cloud, featureName, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), root1);
 
             if (response == null)
             {
                 _featureHelper.Logger.Fatal(
                     "{FileType} '{featureName}', path '{Path}', action '{Office365ChangeType}' "
-                    + "status failed", FileType.DIRECTORY, featureName, cloud.Path,
+                    + "status failed", ProtectedObjectType.Archive, featureName, cloud.Path,
                     Office365ChangeType.Add);
-                throw new ServerException($"Could not create '{featureName}' " +
-                                          $"{FileType.DIRECTORY}");
+                throw new InvalidOperationException($"Could not create '{featureName}' " +
+                                          $"{ProtectedObjectType.Archive}");
             }
 
             return response;
@@ -1584,32 +1573,18 @@ namespace JalveBex.Core.Office365.Features
         private async
         IAsyncEnumerable<ProtectedObjectDetails>
                 GetSynchronizedContainersAsync(
-                    OfficeTaskDetails task,
+                    IUserCloudTask task,
                     ProtectedObjectDetails parent,
-                    FileType fileType)
+                    ProtectedObjectType fileType)
         {
-            var request = new ProtectedObjectUserSearchRequest
-            {
-                Parent = new NameAndGuidListRecord
-                {
-                    Guid = parent.Guid,
-                    Name = parent.Name
-                },
-                Recursive = true,
-                Types = new List<FileType>
-                {
-                    fileType
-                }
-            };
-
             // The archive root is yielded first, so it is among the containers even when the
             // search returns only descendants.
             yield return parent; // return ancestor as can be deleted as has changes in sub children
 
             // Select only those containers created by service which is mark to be able to backup with service
             // Avoiding unexpected containers
-            var containers = _selridorRestService.GetAllProtectedObjectsAsync(request, 25)
-                                             .WithCancellation(task.CancellationSource.Token);
+            var containers = _featureHelper.GetSynchronizedContainersAsync(parent, fileType, token: task.CancellationSource.Token)
+                                             .Where(container => container.Guid != parent.Guid);
 
             await foreach (var container in containers)
             {
@@ -1617,10 +1592,10 @@ namespace JalveBex.Core.Office365.Features
             }
         }
 
-        private
-        ProtectedObjectDetails
+        private async
+        Task<ProtectedObjectDetails>
             CreateContainer(
-                OfficeTaskDetails task,
+                IUserCloudTask task,
                 ProtectedObjectDetails parent,
                 string name,
                 long lastWriteTime,
@@ -1632,29 +1607,16 @@ namespace JalveBex.Core.Office365.Features
                 throw new ArgumentNullException(nameof(parent));
             }
 
-            var protectedObjectRequest = new ProtectedObjectRequest
-            {
-                AdditionalData = additionalData,
-                ExternalSourceId = externalSourceId,
-                Name = name,
-                LastWriteTime = lastWriteTime,
-                Parent = new NameAndGuidListRecord
-                {
-                    Guid = parent.Guid,
-                    Name = parent.Name
-                },
-                Type = FileType.DIRECTORY
-            };
             // Cancellation is checked right before the create call, so a cancelled task does not
             // create containers.
-            task.CancellationSource.Token.ThrowIfCancellationRequested();
-            return _selridorRestService.CreateProtectedObject(protectedObjectRequest);
+            return await _featureHelper.CreateContainer(task, parent, name, lastWriteTime, ProtectedObjectType.Archive,
+                externalSourceId, additionalData == null ? null : JsonConvert.SerializeObject(additionalData));
         }
 
         // Check preconditions cases before execute this. E.g parent or new structure can be deleted
         // We use recursive iteration. If crash, we cancel the folder creation changes.
         // We check when user has deleted a drive
-        private async Task<bool> RemoveContainerAsync(OfficeTaskDetails task, ProtectedObjectDetails container, CancellationToken cancellationToken = default)
+        private async Task<bool> RemoveContainerAsync(IUserCloudTask task, ProtectedObjectDetails container, CancellationToken cancellationToken = default)
         {
             // Control when process has been removed during process
             // and only can been removed again when we check it was removed.
@@ -1668,13 +1630,14 @@ namespace JalveBex.Core.Office365.Features
             return await _selridorRestService.DeleteContainerAsTaskAsync(container.Guid, cancellationToken);
         }
 
-        private
-        (bool Result,
-         ProtectedObjectDetails Container) UpdateContainer(
-             OfficeTaskDetails task,
+        private async
+        Task<(bool Result,
+         ProtectedObjectDetails Container)> UpdateContainer(
+             IUserCloudTask task,
              string containerGuid,
              bool? isRemoved,
-             string externalSourceId)
+             string externalSourceId,
+             string path = null)
         {
             // Control when process has been removed during process
             // and only can been removed again when we check it was removed.
@@ -1697,10 +1660,8 @@ namespace JalveBex.Core.Office365.Features
                 protectedObjectRequest.ExternalSourceId = externalSourceId;
             }
 
-            task.CancellationSource.Token.ThrowIfCancellationRequested();
-
-            var response = _selridorRestService
-                .UpdateProtectedObject(containerGuid, protectedObjectRequest);
+            var response = await _featureHelper
+                .UpdateContainerAsync(task, containerGuid, protectedObjectRequest, path);
 
             // A null server response reports failure with no container.
             return response != null ? (true, response) : (false, null);
@@ -1716,15 +1677,15 @@ namespace JalveBex.Core.Office365.Features
         private string LocalSynchronizationStateKey(string externalSourceId)
             => OptionalPropertiesNames.LocalSynchronizationToken + externalSourceId;
 
-        private SynchronizationState GetSynchronizationState(
-            IReadOnlyDictionary<string, SynchronizationState> dictSynchronizationStates,
+        private SynchronizationToken GetSynchronizationState(
+            IReadOnlyDictionary<string, SynchronizationToken> dictSynchronizationStates,
             string externalSourceId,
             ProtectedObjectDetails resultBackupMailFolder = null)
         {
             // resultBackupMailFolder is optional property and contains last version if exists
             // Last version has an extra param that says whether is fully backup or not.
             // Value is same as GlobalSynchronizationStateKey(containerGuid)
-            SynchronizationState synchronizationState = new SynchronizationState((string)null);
+            SynchronizationToken synchronizationState = new SynchronizationToken();
 
             if (resultBackupMailFolder != null)
             {
@@ -1740,25 +1701,24 @@ namespace JalveBex.Core.Office365.Features
             return synchronizationState;
         }
 
-        private IReadOnlyDictionary<string, SynchronizationState>
+        private IReadOnlyDictionary<string, SynchronizationToken>
                 LoadSynchronizationStates(
-                    OfficeTaskDetails task,
+                    IUserCloudTask task,
                     IReadOnlyCollection<ProtectedObjectDetails> containers)
         {
             _featureHelper.Logger.Verbose(
                 "Optional properties from task: {OptionalProperties}",
-                task.Settings.OptionalProperties);
+                task.OptionalProperties);
 
             // Filter optional properties to get the synchronization states
             var dictSynchronizationStates =
-                    task.Settings.OptionalProperties
+                    task.OptionalProperties
                         .Select(optionalProperty =>
                         {
                             // Each optional property is parsed as a sync state whatever its key.
                             var (currentSynchronizationState, value) = optionalProperty;
 
-                            var ews = new SynchronizationState(_featureHelper.Logger,
-                                                               task.Settings.OptionalProperties[
+                            var ews = new SynchronizationToken(task.OptionalProperties[
                                                                currentSynchronizationState]);
 
                             var isLocalSync = currentSynchronizationState.StartsWith(
@@ -1817,8 +1777,8 @@ namespace JalveBex.Core.Office365.Features
 
         // We should add this code to write always the synchronization states
         private async Task SendSynchronizationTokensAsync(
-                    IReadOnlyDictionary<string, SynchronizationState> synchronizationStates,
-                    OfficeTaskDetails task)
+                    IReadOnlyDictionary<string, SynchronizationToken> synchronizationStates,
+                    IUserCloudTask task)
         {
             _featureHelper.Logger.Verbose(
                                 "Sending synchronization states {DictSynchronizationStates}",
@@ -1832,7 +1792,8 @@ namespace JalveBex.Core.Office365.Features
                                             synchronizationStates
                                                 .ToDictionary(kvp => kvp.Key,
                                                               kvp => kvp.Value.ToString()),
-                                            HttpMethod.Patch))
+                                            HttpMethod.Patch,
+                                            task.CancellationSource.Token))
             {
                 _featureHelper.Logger
                               .Verbose("Agent has sent {Count} synchronization states",
@@ -1863,7 +1824,7 @@ namespace JalveBex.Core.Office365.Features
         private
         async Task<(bool Result, IReadOnlyCollection<ProtectedObjectDetails> Response)>
                 MoveOrRenameContainerAsync(
-                    OfficeTaskDetails taskDetails,
+                    IUserCloudTask taskDetails,
                     IReadOnlyDictionary<string, ProtectedObjectDetails> targetContainers,
                     string containerGuid,
                     Office365ChangeType action,
@@ -1903,11 +1864,11 @@ namespace JalveBex.Core.Office365.Features
                     }
 
                     // A plain rename keeps the old parent, and a plain move keeps the old name.
-                    newParent ??= targetContainers[root.Parent.Guid];
+                    newParent ??= targetContainers[root.ParentGuid];
                     newName ??= root.Name;
 
                     // Fix to work over parents from graph and root only working with subordinates
-                    var resultCreatedFolder = CreateContainer(
+                    var resultCreatedFolder = await CreateContainer(
                         taskDetails,
                         newParent,
                         newName,
@@ -1926,9 +1887,9 @@ namespace JalveBex.Core.Office365.Features
 
                         foreach (var (_, value) in children)
                         {
-                            var result = CreateContainer(
+                            var result = await CreateContainer(
                                             taskDetails,
-                                            newTargetContainers[value.Parent.Guid],
+                                            newTargetContainers[value.ParentGuid],
                                             value.Name,
                                             DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
                                             externalSourceId: value.ExternalSourceId);
@@ -1954,7 +1915,7 @@ namespace JalveBex.Core.Office365.Features
                     res = false;
                 }
             }
-            catch (SelridorTaskCanceledException)
+            catch (Exception e) when (TaskStateHandler.ShouldInterruptTask(e))
             {
                 throw;
             }
@@ -2030,7 +1991,7 @@ namespace JalveBex.Core.Office365.Features
         }
 
         private async Task SendUnprotectedMessagesAsync(
-                                        OfficeTaskDetails taskDetails,
+                                        IUserCloudTask taskDetails,
                                         IReadOnlyDictionary<string, EmailMessage> unprotectedItems,
                                         IReadOnlyDictionary<string, EmailMessage> protectedItems)
         {
@@ -2048,7 +2009,7 @@ namespace JalveBex.Core.Office365.Features
         }
 
         private Task<bool> SendUnprotectedObjects(
-                                OfficeTaskDetails task,
+                                IUserCloudTask task,
                                 IReadOnlyDictionary<string, EmailMessage> unprotectedItems)
         {
             var request = unprotectedItems.Select(ui => new UnprotectedObjectRequest
@@ -2062,11 +2023,11 @@ namespace JalveBex.Core.Office365.Features
                 Type = nameof(EmailMessage)
             });
 
-            return _selridorRestService.SendUnprotectedObjectsAsync(request, task.CancellationSource.Token);
+            return _selridorRestService.SendUnprotectedObjectsAsync(request.ToList(), task.CancellationSource.Token);
         }
 
         private Task<bool> DeleteUnprotectedObjectsAsync(
-                                OfficeTaskDetails task,
+                                IUserCloudTask task,
                                 IReadOnlyDictionary<string, EmailMessage> protectedItems)
         {
             var request = protectedItems.Select(ui => new UnprotectedObjectRequest
@@ -2074,7 +2035,7 @@ namespace JalveBex.Core.Office365.Features
                 ExternalSourceId = ui.Key
             });
 
-            return _selridorRestService.DeleteUnprotectedObjectAsync(request, task.CancellationSource.Token);
+            return _selridorRestService.DeleteUnprotectedObjectAsync(request.ToList(), task.CancellationSource.Token);
         }
     }
 }

@@ -15,27 +15,6 @@ using JalveBex.Core.DTO;
 
 namespace JalveBex.Core.Office365.Features {
 
-    public sealed class ArchiveMailboxRestoreFeatureMetadata : FeatureMetadata {
-        /// <summary>
-        /// Every input key is declared with a null value, so this lists which options the feature
-        /// accepts without setting any defaults.
-        /// </summary>
-        public ArchiveMailboxRestoreFeatureMetadata() : base(
-                name: new FeatureName("EXCHANGE ARCHIVE MAILBOX RESTORE"),
-                type: "archive",
-                isCommercial: true,
-                inputDataDefinition: new CustomParameterKeyRequestBuilder()
-                    .SetPath(null)
-                    .SetDeleted(null)
-                    .SetDestinationAccountMail(null)
-                    .SetExcludeFromRestore(null)
-                    .SetIncludeInRestore(null)
-                    .SetOverwrite(null)
-                    .SetPointInTime(null)
-                    .Build().ToImmutableArray())
-        { }
-    }
-
     [Feature(typeof(ArchiveMailboxRestoreFeatureMetadata), typeof(Office365Service))]
     internal class ArchiveMailboxRestoreTask : IFeature, IAsyncDisposable {
         private readonly EWSProvider.Factory _ewsProviderFactory;

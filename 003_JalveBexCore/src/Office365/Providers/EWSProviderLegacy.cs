@@ -387,11 +387,12 @@ namespace JalveBex.Core.Office365.Providers
                             PropertySet.FirstClassProperties,
                             synchronizationToken.Token));
 
-                // Unlike the archive sync, this does not publish the token through the
-                // SynchronizationToken property. Only the caller's object is updated.
+                // As in the archive sync, the caller's token is updated in place and published
+                // through the SynchronizationToken property.
                 if (synchronizationToken != null)
                 {
                     synchronizationToken.Token = folderChanges.SyncState;
+                    SynchronizationToken = synchronizationToken;
                 }
 
                 foreach (var change in folderChanges)
@@ -494,6 +495,7 @@ namespace JalveBex.Core.Office365.Providers
                 if (synchronizationToken != null)
                 {
                     synchronizationToken.Token = itemChanges.SyncState;
+                    SynchronizationToken = synchronizationToken;
                 }
 
                 foreach (var change in itemChanges)
@@ -686,7 +688,9 @@ namespace JalveBex.Core.Office365.Providers
                     case ServiceResult.Success:
                         if (response.Item is Item item)
                         {
-                            yield return new EWSDetailsBackupMessage(item);
+                            // The item's type (EmailMessage, MeetingRequest...) is the calendar
+                            // method a restore chooses its way by.
+                            yield return new EWSDetailsBackupMessage(item, item.GetType().Name);
                         }
                         else if (response.ErrorCode == ServiceError.ErrorItemNotFound)
                         {

@@ -10,7 +10,8 @@ namespace JalveBex.Core.Office365.DTO.Exchange;
 /// </summary>
 public class EWSDetailsBackupMessage : DetailsBackupMessage
 {
-    public EWSDetailsBackupMessage(Item item) : base(ToEmailMessage(item), Office365ChangeType.Add)
+    public EWSDetailsBackupMessage(Item item, string messageCalendarMethod = null)
+        : base(ToEmailMessage(item), Office365ChangeType.Add, messageCalendarMethod: messageCalendarMethod)
     {
     }
 

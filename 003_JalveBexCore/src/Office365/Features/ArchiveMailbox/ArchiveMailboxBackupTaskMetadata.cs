@@ -13,10 +13,10 @@ public sealed class ArchiveMailboxBackupTaskMetadata : FeatureMetadata
     /// </summary>
     public ArchiveMailboxBackupTaskMetadata()
         : base(
-            featureName: new FeatureName("EXCHANGE ARCHIVE MAILBOX BACKUP"),
-            featureNameShort: "archive",
-            multithreading: true,
-            customRootParameters: new CustomParameterKeyRequestBuilder()
+            new FeatureName("EXCHANGE ARCHIVE MAILBOX BACKUP"),
+            "archive",
+            true,
+            new CustomParameterKeyRequestBuilder()
                 .SetForceFullBackup()
                 .Build()
                 .ToImmutableArray())

@@ -1,12 +1,11 @@
 using JalveBex.Core.Cloud.Models;
 using JalveBex.Core.Infrastructure.Diagnostics;
-using JalveBex.Core.Infrastructure.Extensions;
 using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Selridor.DTO.Request;
 using JalveBex.Core.Office365.DTO.Exchange;
 using JalveBex.Core.Office365.Enums;
 using JalveBex.Core.Office365.Features.Sharepoint;
-using JalveBex.Core.Office365.Infrastructure.Extensions;
+using JalveBex.Core.Office365.Infrastructure.Extension;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Infrastructure.Helpers;
 using JalveBex.Core.Office365.Providers;
@@ -15,9 +14,11 @@ using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;
 using Microsoft.Exchange.WebServices.Data;
 using Newtonsoft.Json;
+using Serilog;
 using System.Collections.ObjectModel;
 
 namespace JalveBex.Core.Office365.Features.ArchiveMailbox;
+using JalveBex.Core.Infrastructure.Extensions;
 
 public class ArchiveMailboxRestore
 {
@@ -63,7 +64,7 @@ public class ArchiveMailboxRestore
             _featureHelper.Logger.Information("Destination account: {UserDestination}", cloudTask.DestinationExternalEmail);
         }
 
-        var restoredSourceContainers = await RestoreSourceContainersAsync(distinctSourceContainers, cloudTask, folderPathToRestore).ToDictionaryAsync(kvp => kvp.Key, kvp => kvp.Value, cloudTask.CancellationSource.Token);
+        var restoredSourceContainers = await RestoreSourceContainersAsync(distinctSourceContainers, cloudTask, folderPathToRestore).ToDictionaryAsync(kvp => kvp.Key, kvp => kvp.Value, cancellationToken: cloudTask.CancellationSource.Token);
 
         if (emailsToRestore.Values.Any())
         {

@@ -1,5 +1,5 @@
 using JalveBex.Core.DTO;
-using JalveBex.Core.DTO.Graph;
+using JalveBex.Core.Office365.DTO.Graph;
 using JalveBex.Core.Infrastructure.Diagnostics;
 using JalveBex.Core.Infrastructure.Feature;
 using JalveBex.Core.Office365.Infrastructure.Handlers;

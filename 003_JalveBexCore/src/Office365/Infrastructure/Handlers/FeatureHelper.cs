@@ -4,6 +4,7 @@ using JalveBex.Core.Cloud.Models;
 using JalveBex.Core.DTO;
 using JalveBex.Core.Infrastructure.Diagnostics;
 using JalveBex.Core.Infrastructure.Reports;
+using JalveBex.Core.Office365.DTO.Exchange;
 using JalveBex.Core.Office365.Features.Sharepoint;
 using JalveBex.Core.Office365.Providers.StageProviders;
 using JalveBex.Core.Selridor;
@@ -233,6 +234,94 @@ public sealed class FeatureHelper
             }
         }
     }
+
+    #endregion
+
+    #region Restore
+
+    public bool ShouldRestoreDeletedObjects(ICloudTask task) => task.Options.Deleted;
+
+    /// <summary>
+    /// The objects the restore names (as they were at the point in time), split into containers and
+    /// items, by guid; an item comes with its container (<see cref="ProtectedObjectVersionListRecord.Directory"/>).
+    /// A guid the server does not know is logged and left out.
+    /// </summary>
+    public async Task<(Dictionary<string, ProtectedObjectDetails> Containers, Dictionary<string, ProtectedObjectVersionListRecord> Items)>
+        PartitionIncludeObjectsInRestoreByTypeAsync(IReadOnlyCollection<string> includeObjectsInRestore, ICloudTask task, long? pointInTime)
+    {
+        var containers = new Dictionary<string, ProtectedObjectDetails>();
+        var items = new Dictionary<string, ProtectedObjectVersionListRecord>();
+        using var restService = _restServiceFactory(_taskId, _featureId);
+        foreach (var guid in includeObjectsInRestore.Distinct())
+        {
+            var protectedObject = await restService.GetProtectedObjectWithPathAsync(guid, pointInTime, task.CancellationSource.Token);
+            if (protectedObject == null)
+            {
+                Logger.Error("Agent could not find item '{Guid}' to restore", guid);
+                continue;
+            }
+
+            if (IsContainer(protectedObject.Type))
+            {
+                containers[guid] = protectedObject;
+            }
+            else
+            {
+                var directory = await restService.GetProtectedObjectWithPathAsync(protectedObject.ParentGuid, null, task.CancellationSource.Token);
+                items[guid] = new ProtectedObjectVersionListRecord(protectedObject, directory);
+            }
+        }
+
+        return (containers, items);
+    }
+
+    /// <summary>
+    /// The containers of the type a restore makes at the destination: each container it names and
+    /// every one below it (their items are restored too), and, when the restore has no path of its
+    /// own, the containers above them and above the items it names, so that all go back where they
+    /// were. The feature's top container ("/office365" + featureName) stands for the destination
+    /// itself and is left out. Each comes with its Path.
+    /// </summary>
+    public async IAsyncEnumerable<DetailsRestoreObject> GetSourceContainersAsync(
+        IReadOnlyDictionary<string, ProtectedObjectDetails> containers, IReadOnlyDictionary<string, ProtectedObjectVersionListRecord> items,
+        ICloudTask task, bool deleted, string featureName, bool hasPath, ProtectedObjectType type)
+    {
+        var token = task.CancellationSource.Token;
+        bool IsFeatureContainer(ProtectedObjectDetails container) =>
+            container.Name == featureName && container.Path?.TrimEnd('/') == "/office365";
+
+        foreach (var container in containers.Values)
+        {
+            await foreach (var below in GetSynchronizedContainersAsync(container, type, deleted, token: token))
+            {
+                if (!IsFeatureContainer(below))
+                {
+                    yield return new DetailsRestoreObject(below);
+                }
+            }
+        }
+
+        if (hasPath)
+        {
+            yield break;
+        }
+
+        using var restService = _restServiceFactory(_taskId, _featureId);
+        foreach (var start in containers.Values.Select(c => c.ParentGuid).Concat(items.Values.Select(i => i.Directory?.Guid)))
+        {
+            var parent = string.IsNullOrEmpty(start) ? null : await restService.GetProtectedObjectWithPathAsync(start, null, token);
+            while (parent != null && parent.Type == type && !IsFeatureContainer(parent))
+            {
+                yield return new DetailsRestoreObject(parent, false);
+                parent = await restService.GetProtectedObjectWithPathAsync(parent.ParentGuid, null, token);
+            }
+        }
+    }
+
+    private static bool IsContainer(ProtectedObjectType type) =>
+        type is ProtectedObjectType.ROOT or ProtectedObjectType.DIRECTORY or ProtectedObjectType.ARCHIVE_DIRECTORY
+            or ProtectedObjectType.OFFICE365_CALENDAR
+        || type.ToString().EndsWith("_DIRECTORY", StringComparison.Ordinal);
 
     #endregion
 }
