@@ -189,9 +189,12 @@ public sealed class ExchangeService
             ["itemIds"] = new JsonArray(ids.Select(i => (JsonNode)JsonValue.Create(i.UniqueId)).ToArray()),
             ["propertySet"] = (propertySet ?? PropertySet.FirstClassProperties).ToWire(),
         };
-        foreach (var r in await Wire.CallAsync("GetItem", request, cancellationToken).ConfigureAwait(false))
+        // One response per id, in order; a failed one still carries an item with the id asked for (the
+        // agent reads the id before the result).
+        foreach (var (r, n) in (await Wire.CallAsync("GetItem", request, cancellationToken).ConfigureAwait(false)).Select((r, n) => (r, n)))
         {
-            var item = r.Response["item"] is JsonObject i ? Item.FromWire(this, i) : null;
+            var item = Item.FromWire(this, r.Response["item"] as JsonObject ??
+                                           new JsonObject { ["type"] = "Item", ["props"] = new JsonObject { ["Id"] = ids[n].UniqueId } });
             responses.Add(new GetItemResponse(item, r.Result, r.ErrorCode, r.ErrorMessage));
         }
 

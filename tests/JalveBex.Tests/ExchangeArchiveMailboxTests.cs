@@ -75,20 +75,24 @@ public class ExchangeArchiveMailboxTests
     }
 
     [Fact]
-    public void A_restore_puts_back_the_deleted_archived_messages_in_their_folders()
+    public void A_restore_of_a_folder_and_a_message_puts_back_the_deleted_archived_messages_in_their_folders()
     {
         using var run = new AgentRun(Tasks(Task("ar1", "EXCHANGE ARCHIVE MAILBOX BACKUP")), withMicrosoft365: true);
         var first = run.WaitFor(r => AgentRun.HasState(r, "ar1"), TimeSpan.FromMinutes(3));
         Assert.Equal("COMPLETED", AgentRun.FinalState(first, "ar1").GetProperty("type").GetString());
 
+        // Q4 numbers goes to Deleted Items; Year-end review is gone for good.
         var year = Folder("2020");
         var quarter = Folder("Q4", year);
-        Delete(year, "Year-end review");
         Delete(quarter, "Q4 numbers");
-        var archive = run.ServerState().GetProperty("Objects").EnumerateObject().Select(o => o.Value)
-            .Single(o => o.GetProperty("Name").GetString() == "archive").GetProperty("Guid").GetString();
+        Delete(year, "Year-end review");
+        Delete("deleteditems", "Year-end review");
+        var objects = run.ServerState().GetProperty("Objects").EnumerateObject().Select(o => o.Value).ToList();
+        var quarterGuid = objects.Single(o => o.GetProperty("Name").GetString() == "Q4").GetProperty("Guid").GetString();
+        var reviewGuid = objects.Single(o => o.GetProperty("Type").GetString() == "ARCHIVE_EMAIL" && o.ToString().Contains("Year-end review"))
+            .GetProperty("Guid").GetString();
         run.SetTasks(Tasks(Task("ar1", "EXCHANGE ARCHIVE MAILBOX BACKUP"),
-            Task("rs1", "EXCHANGE ARCHIVE MAILBOX RESTORE", options: $$"""{ "includeInRestore": ["{{archive}}"] }""")));
+            Task("rs1", "EXCHANGE ARCHIVE MAILBOX RESTORE", options: $$"""{ "includeInRestore": ["{{quarterGuid}}", "{{reviewGuid}}"] }""")));
 
         var all = run.WaitFor(r => AgentRun.HasState(r, "rs1"), TimeSpan.FromMinutes(3));
 
