@@ -127,6 +127,12 @@ namespace JalveBex.Core.Cloud.Models
         Archive = ARCHIVE_DIRECTORY,
         [EnumMember(Value = "ARCHIVE_EMAIL")]
         Message = ARCHIVE_EMAIL,
+        [EnumMember(Value = "CONTACT_LISTS_DIRECTORY")]
+        eExchangeContactLists = CONTACT_LISTS_DIRECTORY,
+        [EnumMember(Value = "CONTACT_LISTS_DIRECTORY")]
+        ContactList = CONTACT_LISTS_DIRECTORY,
+        [EnumMember(Value = "CONTACT_LISTS")]
+        eExchangeContactList = CONTACT_LISTS,
         [EnumMember(Value = "SHAREPOINT_SITE")]
         SharepointSite = SHAREPOINT_SITE,
         [EnumMember(Value = "SHAREPOINT_SITE")]
@@ -141,5 +147,9 @@ namespace JalveBex.Core.Cloud.Models
         sharepoint_drive = TEAMS_PAGE_DIRECTORY,
         [EnumMember(Value = "TEAMS_PAGE_FILE")]
         sharepoint_site_page = TEAMS_PAGE_FILE,
+        [EnumMember(Value = "OFFICE365_CALENDAR")]
+        ExcCalendarContainer = OFFICE365_CALENDAR,
+        [EnumMember(Value = "OFFICE365_CALENDAR_EVENT")]
+        ExcEvent = OFFICE365_CALENDAR_EVENT,
     }
 }

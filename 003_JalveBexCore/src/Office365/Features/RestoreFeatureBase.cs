@@ -76,6 +76,11 @@ public abstract class RestoreFeatureBase<TContainer, TItem> : IAsyncDisposable
 
     internal Lazy<string> CloudName => new(() => "office365");
 
+    /// <summary>
+    /// The path of the containers right below the feature's top container ("/office365/contacts").
+    /// </summary>
+    internal Lazy<string> _rootPath => new(() => $"/{CloudName.Value}/{FeatureName.Value}");
+
     internal Config ActorConfiguration { get; set; } = ConfigurationFactory.Default();
 
     /// <summary>
@@ -264,12 +269,13 @@ public abstract class RestoreFeatureBase<TContainer, TItem> : IAsyncDisposable
     }
 
     /// <summary>
-    /// The name of a container at the destination; a drive item has one only when it is a folder.
+    /// The name of a container at the destination (a drive item has one only when it is a folder).
     /// </summary>
     private static string NameOf(TContainer container) => container switch
     {
         DriveItem { Folder: not null } folder => folder.Name,
         MailFolder folder => folder.DisplayName,
+        Calendar calendar => calendar.Name,
         _ => null
     };
 

@@ -126,12 +126,28 @@ public sealed class FeatureHelper
     #region Containers
 
     /// <summary>
-    /// The container of this name and external id under the parent: the server returns the live one
-    /// when there is one, else makes it. A deleted one is returned as it is, for the caller to restore.
+    /// The container of this name and type under the parent: the one there is (a live one before a
+    /// deleted one), so that a restore, whose external id is not its backup's, finds it too; else the
+    /// server's live one of the external id, or a new one. A deleted one is returned as it is, for the
+    /// caller to restore.
     /// </summary>
     public async Task<ProtectedObjectDetails> RestoreContainerAsync(ICloudTask task, ProtectedObjectDetails parent,
         string name, ProtectedObjectType type, string externalSourceId = null)
     {
+        using (var restService = _restServiceFactory(_taskId, _featureId))
+        {
+            var existing = await restService.GetProtectedObjectsChildrenAsync(parent.Guid, true, FilterObjects.Containers, task.CancellationSource.Token)
+                .Where(c => c.Name == name && c.Type == type)
+                .OrderBy(c => c.Deleted)
+                .FirstOrDefaultAsync(task.CancellationSource.Token);
+            if (existing != null)
+            {
+                existing.Path ??= $"{parent.Path?.TrimEnd('/')}/{parent.Name}";
+                existing.ParentGuid ??= parent.Guid;
+                return existing;
+            }
+        }
+
         return await CreateContainer(task, parent, name, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), type, externalSourceId)
                ?? throw new InvalidOperationException($"Could not create '{name}' {type}");
     }
@@ -242,15 +258,37 @@ public sealed class FeatureHelper
     public bool ShouldRestoreDeletedObjects(ICloudTask task) => task.Options.Deleted;
 
     /// <summary>
-    /// The objects the restore names (as they were at the point in time), split into containers and
-    /// items, by guid; an item comes with its container (<see cref="ProtectedObjectVersionListRecord.Directory"/>).
-    /// A guid the server does not know is logged and left out.
+    /// The objects the restore names (as they were at its point in time), split into containers
+    /// and items, by guid. A guid the server does not know is logged and left out.
+    /// </summary>
+    public Task<(Dictionary<string, ProtectedObjectDetails> Containers, Dictionary<string, ProtectedObjectDetails> Items)>
+        PartitionIncludeObjectsInRestoreByTypeAsync(ICloudTask task) =>
+        PartitionAsync(task.Options.IncludeInRestore, task, task.Options.PointInTime);
+
+    /// <summary>
+    /// The objects named (as they were at the point in time), split into containers and items, by
+    /// guid; an item comes with its container (<see cref="ProtectedObjectVersionListRecord.Directory"/>).
     /// </summary>
     public async Task<(Dictionary<string, ProtectedObjectDetails> Containers, Dictionary<string, ProtectedObjectVersionListRecord> Items)>
         PartitionIncludeObjectsInRestoreByTypeAsync(IReadOnlyCollection<string> includeObjectsInRestore, ICloudTask task, long? pointInTime)
     {
+        var (containers, items) = await PartitionAsync(includeObjectsInRestore, task, pointInTime);
+        var records = new Dictionary<string, ProtectedObjectVersionListRecord>();
+        using var restService = _restServiceFactory(_taskId, _featureId);
+        foreach (var (guid, item) in items)
+        {
+            var directory = await restService.GetProtectedObjectWithPathAsync(item.ParentGuid, null, task.CancellationSource.Token);
+            records[guid] = new ProtectedObjectVersionListRecord(item, directory);
+        }
+
+        return (containers, records);
+    }
+
+    private async Task<(Dictionary<string, ProtectedObjectDetails> Containers, Dictionary<string, ProtectedObjectDetails> Items)>
+        PartitionAsync(IEnumerable<string> includeObjectsInRestore, ICloudTask task, long? pointInTime)
+    {
         var containers = new Dictionary<string, ProtectedObjectDetails>();
-        var items = new Dictionary<string, ProtectedObjectVersionListRecord>();
+        var items = new Dictionary<string, ProtectedObjectDetails>();
         using var restService = _restServiceFactory(_taskId, _featureId);
         foreach (var guid in includeObjectsInRestore.Distinct())
         {
@@ -261,15 +299,7 @@ public sealed class FeatureHelper
                 continue;
             }
 
-            if (IsContainer(protectedObject.Type))
-            {
-                containers[guid] = protectedObject;
-            }
-            else
-            {
-                var directory = await restService.GetProtectedObjectWithPathAsync(protectedObject.ParentGuid, null, task.CancellationSource.Token);
-                items[guid] = new ProtectedObjectVersionListRecord(protectedObject, directory);
-            }
+            (IsContainer(protectedObject.Type) ? containers : items)[guid] = protectedObject;
         }
 
         return (containers, items);
