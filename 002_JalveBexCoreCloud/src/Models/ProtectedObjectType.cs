@@ -137,5 +137,24 @@ namespace JalveBex.Core.Cloud.Models
         sharepoint_drive = TEAMS_PAGE_DIRECTORY,
         [EnumMember(Value = "TEAMS_PAGE_FILE")]
         sharepoint_site_page = TEAMS_PAGE_FILE,
+        [EnumMember(Value = "USER_CHAT_DIRECTORY")]
+        TeamsUserChat = USER_CHAT_DIRECTORY,
+        [EnumMember(Value = "TEAMS_CHAT_DIRECTORY")]
+        TeamUserChat = TEAMS_CHAT_DIRECTORY,
+        // The messages of a chat are the files the chat backup sends.
+        [EnumMember(Value = "FILE")]
+        TeamsUserChatMessages = FILE,
+        [EnumMember(Value = "TEAMS_MESSAGE_DIRECTORY")]
+        TeamsMessage = TEAMS_MESSAGE_DIRECTORY,
+        [EnumMember(Value = "TEAMS_MESSAGE_DIRECTORY")]
+        TeamsChannelMessages = TEAMS_MESSAGE_DIRECTORY,
+        [EnumMember(Value = "TEAMS_MESSAGE_ITEM")]
+        TeamsMessages = TEAMS_MESSAGE_ITEM,
+        [EnumMember(Value = "TEAMS_MEMBER_ITEM")]
+        TeamsMember = TEAMS_MEMBER_ITEM,
+        [EnumMember(Value = "TEAMS_CHANNEL_DIRECTORY")]
+        TeamsChannel = TEAMS_CHANNEL_DIRECTORY,
+        [EnumMember(Value = "DIRECTORY")]
+        OneDrive = DIRECTORY,
     }
 }

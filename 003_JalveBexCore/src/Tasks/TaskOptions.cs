@@ -14,6 +14,10 @@ public class TaskOptions
     public bool ForceFullBackup { get; set; }
     public long? PointInTime { get; set; }
     /// <summary>
+    /// Items asked for per page of a backup's listing; the feature keeps it within what the source allows.
+    /// </summary>
+    public int BackupPageSize { get; set; }
+    /// <summary>
     /// Never null after construction; an absent list becomes empty.
     /// </summary>
     public List<string> IncludeInRestore { get; set; } = new List<string>();

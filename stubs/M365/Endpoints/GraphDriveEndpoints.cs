@@ -1,6 +1,6 @@
 // Stand-in for Microsoft 365 (Graph, EWS, tokens) for running and testing the agent here; not the real service.
 // Graph: drives (a user's OneDrive, a site's libraries) and their items: get, children, by path, content (download,
-// and small uploads with PUT), upload sessions for large files, new folders, delete, delta. The download URL of an
+// and small uploads with PUT), upload sessions for large files, new folders, delete, delta, sharing links. The download URL of an
 // item is a pre-authenticated link on the SharePoint host (/_layouts/15/download.aspx?...&tempauth=...), and so is
 // the upload URL of a session (/_api/v2.0/drives/{drive}/uploadSession?guid=...&tempauth=...); both are served here.
 using System.Security.Cryptography;
@@ -36,6 +36,7 @@ public static class GraphDriveEndpoints
             graph.Get(prefix + "/items/{item}/itemByPath/{path}", r => WithDrive(r, d => r.Json(r.Select(Item(r, d, ByPath(d, ItemOf(d, r["item"]).Id, r["path"]))))));
             graph.Put(prefix + "/items/{item}/itemByPath/{path}/content", r => Upload(r, (d, _) => (ItemOf(d, r["item"]).Id, r["path"])));
             graph.Post(prefix + "/items/{item}/itemByPath/{path}/createUploadSession", r => CreateUploadSession(r, d => (ItemOf(d, r["item"]).Id, r["path"])));
+            graph.Post(prefix + "/items/{item}/createLink", r => CreateLink(r));
             graph.Delete(prefix + "/items/{item}", r => WithDrive(r, d =>
             {
                 var item = ItemOf(d, r["item"]);
@@ -356,6 +357,29 @@ public static class GraphDriveEndpoints
             var state = SessionState(session);
             state["uploadUrl"] = $"https://{host}/_api/v2.0/drives/{Uri.EscapeDataString(d.Id)}/uploadSession?guid={id}&tempauth={SessionAuth(r.Store, id)}";
             return r.Json(state);
+        });
+    }
+
+    /// <summary>A sharing link of the item ({"type": "view" or "edit", "scope"}): the item's web URL with a share key.</summary>
+    private static async Task CreateLink(GraphRequest r)
+    {
+        var body = await r.BodyAsync();
+        await WithDrive(r, d =>
+        {
+            var item = ItemOf(d, r["item"]);
+            var type = (string)body["type"] ?? "view";
+            var webUrl = (string)Item(r, d, item)["webUrl"];
+            return r.Json(new JsonObject
+            {
+                ["id"] = Ids.Guid($"link:{item.Id}/{type}").ToString(),
+                ["roles"] = new JsonArray(type == "edit" ? "write" : "read"),
+                ["link"] = new JsonObject
+                {
+                    ["type"] = type,
+                    ["scope"] = (string)body["scope"] ?? "anonymous",
+                    ["webUrl"] = $"{webUrl}?share={Ids.Guid($"share:{item.Id}/{type}"):N}",
+                },
+            }, 201);
         });
     }
 

@@ -8,7 +8,11 @@ using JalveBex.Core.Infrastructure.FeatureToggles;
 using JalveBex.Core.Infrastructure.Services;
 using JalveBex.Core.Infrastructure.Staging;
 using JalveBex.Core.Office365.DTO.SharePoint;
+using JalveBex.Core.Office365.Features;
 using JalveBex.Core.Office365.Features.Sharepoint;
+using JalveBex.Core.Office365.Features.Teams;
+using JalveBex.Core.Office365.Features.Teams.Backup;
+using JalveBex.Core.Office365.Features.Teams.Restore;
 using JalveBex.Core.Office365.Infrastructure;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Mappers;
@@ -205,6 +209,10 @@ public static class Container
             new ContactProvider(logger, transferTimeHandler, agentConfiguration, graphProvider));
         builder.RegisterInstance<EventProvider.Factory>((logger, graphProvider, transferTimeHandler, agentConfiguration, additionalProperties) =>
             new EventProvider(logger, graphProvider, transferTimeHandler, agentConfiguration, additionalProperties));
+        builder.RegisterInstance<BackupFeatureBase.BackupFactory<TeamsUserChatsBackupFeature>>((_, graphProvider, restService, featureHelper, stageProvider) =>
+            new TeamsUserChatsBackupFeature(graphProvider, restService, featureHelper, stageProvider));
+        builder.RegisterInstance<TeamsFeature.RestoreFactory<TeamsUserChatsRestoreFeature>>((_, graphProvider, restService, featureHelper) =>
+            new TeamsUserChatsRestoreFeature(graphProvider, restService, featureHelper));
 
         // Services and features found by the scanner
         foreach (var serviceProvider in startupConfiguration.ServiceProviders)

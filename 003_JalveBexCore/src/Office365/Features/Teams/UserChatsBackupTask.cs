@@ -4,7 +4,6 @@ using JalveBex.Core.Infrastructure.Builders;
 using JalveBex.Core.Infrastructure.Diagnostics;
 using JalveBex.Core.Infrastructure.Feature;
 using JalveBex.Core.Selridor.DTO;
-using JalveBex.Core.Office365.Extensions;
 using JalveBex.Core.Office365.Features.Teams.Backup;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers;
@@ -25,16 +24,16 @@ namespace JalveBex.Core.Office365.Features.Teams;
 /// metadata uses.
 /// </summary>
 public sealed class UsersChatsBackupFeatureMetadata() : FeatureMetadata(
-    featureName: new FeatureName("USER CHATS BACKUP"),
-    featureShortcut: "userChats",
-    backupJobAllowed: true,
-    customParameterKeys: new CustomParameterKeyRequestBuilder()
+    new FeatureName("USER CHATS BACKUP"),
+    "userChats",
+    true,
+    new CustomParameterKeyRequestBuilder()
         .SetForceFullBackup()
         .Build()
         .ToImmutableArray());
 
 [Feature(typeof(UsersChatsBackupFeatureMetadata), typeof(Office365Service))]
-public class UserChatsBackupTask : IFeature<ICloudTask>, IBackupTask
+public class UserChatsBackupTask : IFeature, IBackupTask
 {
     private readonly BackupFeatureBase.BackupFactory<TeamsUserChatsBackupFeature> _teamsChatsBackupFeatureFactory;
     private readonly FeatureHelper.Factory _featureHelperFactory;

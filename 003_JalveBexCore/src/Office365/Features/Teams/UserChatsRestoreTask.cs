@@ -3,7 +3,6 @@ using JalveBex.Core.DTO;
 using JalveBex.Core.Infrastructure.Builders;
 using JalveBex.Core.Infrastructure.Diagnostics;
 using JalveBex.Core.Infrastructure.Feature;
-using JalveBex.Core.Office365.Extensions;
 using JalveBex.Core.Office365.Features.Teams.Restore;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers;
@@ -18,10 +17,10 @@ using System.Threading.Tasks;
 namespace JalveBex.Core.Office365.Features.Teams;
 
 public sealed class UserRestoreTaskMetadata() : FeatureMetadata(
-    featureName: new FeatureName("USER CHATS RESTORE"),
-    featureShortcut: "userChats",
-    backupJobAllowed: true,
-    customParameterKeys: new CustomParameterKeyRequestBuilder()
+    new FeatureName("USER CHATS RESTORE"),
+    "userChats",
+    true,
+    new CustomParameterKeyRequestBuilder()
         .SetDeleted()
         .SetIncludeInRestore()
         .SetOverwrite()
@@ -33,7 +32,7 @@ public sealed class UserRestoreTaskMetadata() : FeatureMetadata(
 /// Restores a user's chat messages using a stage provider created for this task.
 /// </summary>
 [Feature(typeof(UserRestoreTaskMetadata), typeof(Office365Service))]
-public sealed class UserChatsRestoreTask : IFeature<ICloudTask>, IAsyncDisposable
+public sealed class UserChatsRestoreTask : IFeature, IFeature<ICloudTask>, IAsyncDisposable
 {
     private readonly MSGraphProvider.GraphFactory _graphFactory;
     private readonly FeatureHelper.Factory _featureHelperFactory;

@@ -21,4 +21,15 @@ internal static class TeamworkUserIdentityExtensions
         TeamworkUserIdentityType.EmailUser => UserType.EmailUser,
         _ => null
     } : null;
+
+    /// <summary>
+    /// A guest's principal name ("ann_fabrikam.com#EXT#@contoso.onmicrosoft.com") as the address it
+    /// stands for ("ann@fabrikam.com"); null for any other text.
+    /// </summary>
+    public static string? MicrosoftUserIdentityDecode(this string identity)
+    {
+        var end = identity.IndexOf("#EXT#", StringComparison.OrdinalIgnoreCase);
+        var separator = end > 0 ? identity.LastIndexOf('_', end - 1) : -1;
+        return separator > 0 ? $"{identity[..separator]}@{identity[(separator + 1)..end]}" : null;
+    }
 }

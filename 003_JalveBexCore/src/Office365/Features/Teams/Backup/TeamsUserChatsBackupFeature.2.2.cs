@@ -10,13 +10,15 @@ using JalveBex.Core.Office365.DTO.Exchange;
 using JalveBex.Core.Office365.DTO.Teams;
 using JalveBex.Core.Office365.Enums;
 using JalveBex.Core.Office365.Infrastructure.Exceptions;
-using JalveBex.Core.Office365.Infrastructure.Extensions;
+using JalveBex.Core.Office365.Infrastructure.Extension;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers;
 using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;
 using Microsoft.Graph;
 using MimeKit;
+using Serilog;
+using User = Microsoft.Graph.User;
 using System.Collections.Concurrent;
 using System.Net.Http;
 
@@ -38,14 +40,14 @@ namespace JalveBex.Core.Office365.Features.Teams.Backup
 
                 // Senders are looked up once per id across all chats. GetOrAdd stores the task, so
                 // parallel messages from the same sender share one Graph request.
-                ConcurrentDictionary<string, User> userChatCache = new();
+                ConcurrentDictionary<string, Task<User?>> userChatCache = new();
 
                 List<Task<TeamsMessage>> chatEmailsTasks;
 
                 await foreach (
                     ProtectedObjectDetailsWithVersions chatContainer in _restService
-                        .GetProtectedObjectsChildrenWithVersionAsync(chatRootContainer.Guid,
-                            cancellationToken: taskDetails.CancellationSource.Token))
+                        .GetProtectedObjectsChildrenWithVersionAsync(chatRootContainer.Guid, null,
+                            taskDetails.CancellationSource.Token))
                 {
                     // Only messages whose ChannelId matches this container's external id go into
                     // its preview.
@@ -135,7 +137,7 @@ namespace JalveBex.Core.Office365.Features.Teams.Backup
                     throw;
                 }
 
-                _featureHelper.Logger.ErrorWithSource(e, "has thrown an exception", nameof(TeamsChannelMessageBackupFeature),
+                _featureHelper.Logger.ErrorWithSource(e, "has thrown an exception", nameof(TeamsUserChatsBackupFeature),
                     nameof(SendChatsMessagesPreviewAsync));
                 _featureHelper.ErrorHandler.SetError(mailbox, e);
             }
@@ -259,7 +261,7 @@ namespace JalveBex.Core.Office365.Features.Teams.Backup
 
                     var chatMessage =
                         (await _graphProvider.GraphClient.Me.Chats[chatMessageAndAction.TeamsEmail.UniqueId].Request().GetAsync(
-                            cloudTask.CancellationSource.Token)) ?? throw new TeamsFolderNotFoundException();
+                            cloudTask.CancellationSource.Token)) ?? throw new TeamsFolderNotFoundException(chatMessageAndAction.TeamsEmail.UniqueId);
 
                     // A chat counts as one with a second participant only if it is one-on-one or a
                     // meeting, has exactly two members, and its first member's email equals the
@@ -272,10 +274,8 @@ namespace JalveBex.Core.Office365.Features.Teams.Backup
 
                     if (!isSecondParticipant)
                     {
-                        // The stream element is replaced by a copy instead of being mutated. The
-                        // copied TeamsMessage carries the flag, so the original instance is left
-                        // unchanged.
-                        chatMessageAndAction = chatMessageAndAction with { TeamsEmail = new TeamsMessage(chatMessageAndAction.TeamsEmail) { UpdatePreview = true } };
+                        // The message's Teams part carries the flag.
+                        chatMessageAndAction.TeamsEmail.UpdatePreview = true;
                     }
 
                     return chatMessageAndAction;

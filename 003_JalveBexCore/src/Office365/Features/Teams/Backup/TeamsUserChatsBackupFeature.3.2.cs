@@ -1,14 +1,12 @@
 using System.Collections.Concurrent;
 using Akka.Streams;
 using Akka.Streams.Dsl;
-using JalveBex.Core.Context;
 using JalveBex.Core.Infrastructure.Feature;
 using JalveBex.Core.Office365.DTO.Exchange;
 using JalveBex.Core.Office365.Enums;
-using JalveBex.Core.Office365.Feature;
+using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers;
 using JalveBex.Core.Tasks;
-using JalveBex.Core.Utilities;
 using Microsoft.Graph;
 
 // ReSharper disable once CheckNamespace

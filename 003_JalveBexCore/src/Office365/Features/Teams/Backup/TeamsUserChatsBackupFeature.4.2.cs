@@ -12,20 +12,16 @@ using JalveBex.Core.Tasks;
 using Microsoft.Exchange.WebServices.Data;
 using Microsoft.Graph;
 using Serilog;
-using JalveBex.Core.Office365.Clients.Graph;
 using JalveBex.Core.Office365.DTO.Exchange;
-using JalveBex.Core.Office365.DTO.EWS.Extensions;
-using JalveBex.Core.Office365.DTO.Graph.Extensions;
 using JalveBex.Core.Office365.DTO.SelridorRest.Teams;
 using JalveBex.Core.Office365.Enums;
-using JalveBex.Core.Office365.Enums.Extensions;
 using JalveBex.Core.Office365.Infrastructure.Exceptions;
 using JalveBex.Core.Office365.Infrastructure.Extension;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers;
-using JalveBex.Core.Office365.Providers.Extensions;
 using JalveBex.Core.Office365.Providers.StageProviders;
 using MimeKit;
+using User = Microsoft.Graph.User;
 
 namespace JalveBex.Core.Office365.Features.Teams.Backup;
 
@@ -60,7 +56,7 @@ public partial class TeamsUserChatsBackupFeature : BackupFeatureBase, IBackupTas
             {
                 if (current.BackedUp)
                 {
-                    _featureHelper.SetProgress(cloudTask, numberOfProcessedObjects: new Counter(1));
+                    _featureHelper.SetProgress(cloudTask, diagnosticsCounter: new Counter(1));
                     featureHelper.Logger.Debug("{FileType} '{EmailId}', action '{Action}', status 'completed'",
                         ProtectedObjectType.File, current.EmailMessage.Id?.UniqueId, current.Action);
                     // A message that was backed up must have an id, because the error handler is
@@ -108,7 +104,7 @@ public partial class TeamsUserChatsBackupFeature : BackupFeatureBase, IBackupTas
             var m = member.ToTeamsChatMember();
             // Members that are not ComputeUser are shown as "Remote user", so a chat with Ann and
             // one external member reads "Ann, Remote user".
-            sb.Append(m.MemberType == TeamsChatMemberType.ComputeUser ? member.DisplayName : "Remote user");
+            sb.Append(m.MemberType == TeamsChatMetadata.MemberTypes.Aad ? member.DisplayName : "Remote user");
             // The separator goes after every member except the last, so there is no trailing
             // comma.
             if (i < chat.Members.Count - 1)
@@ -219,7 +215,7 @@ public partial class TeamsUserChatsBackupFeature : BackupFeatureBase, IBackupTas
         }
         catch (Exception ex) when (!ex.ShouldInterruptTask())
         {
-            featureHelper.Logger.Error(ex, "{FeatureName} --- {MethodName} has thrown an exception", nameof(ArchiveMailboxBackup),
+            featureHelper.Logger.Error(ex, "{FeatureName} --- {MethodName} has thrown an exception", nameof(TeamsUserChatsBackupFeature),
                 nameof(SaveFilesToFileSystemAsync));
             featureHelper.ErrorHandler.SetError(detailsBackupMessage.EmailMessage.Id?.UniqueId ?? string.Empty, ex);
 
@@ -310,11 +306,11 @@ public partial class TeamsUserChatsBackupFeature : BackupFeatureBase, IBackupTas
             switch (ex)
             {
                 case NullReferenceException:
-                    featureHelper.Logger.ErrorWithSource(ex, "has thrown an exception for object: {@fileMetadata}", nameof(TeamsChannelMessageBackupFeature),
+                    featureHelper.Logger.ErrorWithSource(ex, "has thrown an exception for object: {@fileMetadata}", nameof(TeamsUserChatsBackupFeature),
                         nameof(SendMetadataFiles), detailsBackupMessageList);
                     break;
                 default:
-                    featureHelper.Logger.ErrorWithSource(ex, "has thrown an exception", nameof(TeamsChannelMessageBackupFeature),
+                    featureHelper.Logger.ErrorWithSource(ex, "has thrown an exception", nameof(TeamsUserChatsBackupFeature),
                         nameof(SendMetadataFiles));
                     break;
             }

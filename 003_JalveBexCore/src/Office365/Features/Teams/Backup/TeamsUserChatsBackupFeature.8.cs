@@ -3,25 +3,23 @@ using System.Runtime.CompilerServices;
 using Akka.Streams;
 using Akka.Streams.Dsl;
 using JalveBex.Core.Cloud.Models;
-using JalveBex.Core.DTO.Exchange;
 using JalveBex.Core.DTO.Feature;
-using JalveBex.Core.DTO.MSGraph.Store.EWS;
-using JalveBex.Core.DTO.SimpleMail.Events;
-using JalveBex.Core.Exceptions.Backup;
 using JalveBex.Core.Infrastructure.Feature;
 using JalveBex.Core.Infrastructure.Helpers;
 using JalveBex.Core.Selridor.DTO;
-using JalveBex.Core.Logic;
 using JalveBex.Core.Office365.DTO;
+using JalveBex.Core.Office365.DTO.Constants;
 using JalveBex.Core.Office365.DTO.Exchange;
 using JalveBex.Core.Office365.DTO.Teams;
+using JalveBex.Core.Office365.Enums;
 using JalveBex.Core.Office365.Infrastructure.Exceptions;
+using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers;
 using JalveBex.Core.Office365.Providers.StageProviders;
 using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;
-using JalveBex.Core.Teams.Features.Backup;
 using Microsoft.Graph;
+using EmailMessage = JalveBex.Core.Office365.DTO.EWS.EmailMessage;
 
 namespace JalveBex.Core.Office365.Features.Teams.Backup;
 
@@ -59,7 +57,8 @@ public partial class TeamsUserChatsBackupFeature : BackupFeatureBase, IBackupTas
             return;
         }
 
-        // Nothing adds to this dictionary on the Graph path, so the finally block sends it empty.
+        // The chats' delta links that the messages' pages end with are added to this dictionary;
+        // the finally block sends them.
         var processedSynchronizationTokens = new Dictionary<string, SynchronizationToken>();
         // Up to 25 parallel workers. The runner is also the throttling callback that EWS calls on
         // the Exchange path, so it is created before any provider call.
@@ -79,8 +78,7 @@ public partial class TeamsUserChatsBackupFeature : BackupFeatureBase, IBackupTas
                 ? new Dictionary<string, SynchronizationToken>()
                 : LoadSynchronizationStates(cloudTask, _featureHelper, container);
 
-            // The returned token is discarded. Message paging below always starts a fresh delta
-            // request.
+            // The returned token is discarded. Message paging below reads each chat's own token.
             GetSynchronizationToken(loadedSynchronizationTokens, LocalSynchronizationStateKey(chatsGuid));
 
             // On a full backup only the root container is known. Otherwise the previously
@@ -106,16 +104,17 @@ public partial class TeamsUserChatsBackupFeature : BackupFeatureBase, IBackupTas
             // processed and finished. processOnlyLinkInMessage is true only on this Graph path.
             var results = (await Source
                 .From(GetSynchronizeMessagesAsync(cloudTask.UserExternalSourceId,
-                    cloudTask, false, cloudTask.CancellationSource.Token).ToEnumerable())
+                    cloudTask, loadedSynchronizationTokens, processedSynchronizationTokens, false,
+                    cloudTask.CancellationSource.Token).ToEnumerable())
                 .Via(Flow.Create<DetailsBackupMessage>()
                     .Select(x =>
                     {
-                        _featureHelper.SetProgress(cloudTask, progressValue: 1);
+                        _featureHelper.SetProgress(cloudTask, totalObjects: 1);
                         return x;
                     }))
                 .Via(DecorateChatWithActionFlow(cloudTask, _featureHelper))
                 .Via(SynchronizeContainersFlow(cloudTask, containers, synchronizedContainers))
-                .Via(ProcessMessageFlow(cloudTask, _featureHelper, ewsProvider, synchronizedContainers, processOnlyLinkInMessage: true))
+                .Via(ProcessMessageFlow(cloudTask, _featureHelper, ewsProvider, synchronizedContainers, teamsApiSupported: true))
                 .Via(FinishFlow(cloudTask, _featureHelper))
                 .RunWith(Sink.Seq<ResultBackupMessage>(), _featureHelper.ActorMaterializer)).ToList();
 
@@ -147,9 +146,13 @@ public partial class TeamsUserChatsBackupFeature : BackupFeatureBase, IBackupTas
     /// <summary>
     /// Walks every chat of the user page by page, and for each chat walks its message delta pages.
     /// It yields one backup message per chat message and skips the self-notes chat. The last delta
-    /// or next-link seen is kept in _synchronizationToken.
+    /// or next-link seen is kept in _synchronizationToken; a chat whose delta link an earlier run
+    /// stored goes on from it, and the delta link it ends with is kept for the next run.
     /// </summary>
-    private async IAsyncEnumerable<DetailsBackupMessage> GetSynchronizeMessagesAsync(string uid, IUserCloudTask cloudTask, bool privateChannel = false, [EnumeratorCancellation] CancellationToken token = new CancellationToken())
+    private async IAsyncEnumerable<DetailsBackupMessage> GetSynchronizeMessagesAsync(string uid, IUserCloudTask cloudTask,
+        IReadOnlyDictionary<string, SynchronizationToken> loadedSynchronizationTokens,
+        IDictionary<string, SynchronizationToken> processedSynchronizationTokens,
+        bool privateChannel = false, [EnumeratorCancellation] CancellationToken token = new CancellationToken())
     {
         // The check runs only when enumeration starts, because the method is an async iterator.
         if (cloudTask == null)
@@ -181,10 +184,14 @@ public partial class TeamsUserChatsBackupFeature : BackupFeatureBase, IBackupTas
                 }
                 _featureHelper.UpdateLastProcessedObject(cloudTask, chat.Id);
 
-                var nextPageRequest = _graphProvider.GraphClient.Users[uid]
-                        .Chats[chat.Id].Messages.Delta()
-                        .Request()
-                        .Top(pageSize);
+                var localSynchronizationKey = $"{LOCAL_SYNCHRONIZATION_STATE_KEY}{uid}/teamsChatMessages/{chat.Id}";
+                IChatMessageDeltaRequest nextPageRequest =
+                    GetSynchronizationToken(loadedSynchronizationTokens, localSynchronizationKey) is { IsSet: true } stored
+                        ? new ChatMessageDeltaRequest(stored.DeltaToken, _graphProvider.GraphClient, null)
+                        : _graphProvider.GraphClient.Users[uid]
+                            .Chats[chat.Id].Messages.Delta()
+                            .Request()
+                            .Top(pageSize);
 
                 do
                 {
@@ -196,7 +203,6 @@ public partial class TeamsUserChatsBackupFeature : BackupFeatureBase, IBackupTas
                     // page overwrites the previous one, so only the last page's token survives.
                     if (chatsMessagesPage.AdditionalData != null)
                     {
-                        var localSynchronizationKey = $"{LOCAL_SYNCHRONIZATION_STATE_KEY}{uid}/teamsChatMessages/{chat.Id}";
                         if (chatsMessagesPage.AdditionalData.ContainsKey(EXCHANGE_SYNCHRONIZATION_DELTA_TOKEN))
                         {
                             var value = chatsMessagesPage.AdditionalData[EXCHANGE_SYNCHRONIZATION_DELTA_TOKEN]
@@ -227,6 +233,11 @@ public partial class TeamsUserChatsBackupFeature : BackupFeatureBase, IBackupTas
 
                     nextPageRequest = chatsMessagesPage.NextPageRequest;
                 } while (nextPageRequest != null);
+
+                if (_synchronizationToken is { IsSet: true } && _synchronizationToken.ObjectId == localSynchronizationKey)
+                {
+                    processedSynchronizationTokens[localSynchronizationKey] = _synchronizationToken;
+                }
             }
 
             // The outer loop ends when there is no next page or the next page is empty. The null
@@ -242,120 +253,54 @@ public partial class TeamsUserChatsBackupFeature : BackupFeatureBase, IBackupTas
     }
     
     /// <summary>
-    /// Maps a Graph chat message to the backup DTO. The delivery time falls back to "now" when
-    /// Graph gives no creation time. VersionTime is always "now".
+    /// Maps a Graph chat message to the backup DTO, as a message of its chat (the chat id stands as
+    /// its channel): its body with the chat's hosted images and attachments, the sender's details.
+    /// Times fall back to "now" when Graph gives none; a message deleted at the source is a delete.
     /// </summary>
     private async Task<DetailsBackupMessage> ToDetailsBackupMessageAsync(ICloudTask cloudTask,
             ChatMessage message, bool privateChannel)
     {
         var deliveryTime = DateTime.UtcNow;
-        var details = new DetailsBackupMessage
-        {
-            MessageId = message.Id,
-            Version = "1",
-            CreateTime = cloudTask.StartTime,
-            DeliveryTime = TimestampHelper.ToUnixTimestampMs(message.CreatedDateTime?.UtcDateTime ?? deliveryTime),
-            VersionTime = TimestampHelper.ToUnixTimestampMs(deliveryTime),
-            ShortName = new string(message.Body.Content.Take(255).Where(ch => !char.IsControl(ch)).ToArray()),
-            ChatContent = message.Body.Content,
-            TeamsEmail = new Email
+        var (body, exception) = await TeamsFeatureHelper.PrepareMessageBodyAsync(_graphProvider, cloudTask, message,
+            _featureHelper, privateChannel, cloudTask.CancellationSource.Token);
+        var types = (from m in message.Attachments
+            where string.IsNullOrEmpty(m.ContentType) == false
+            select m.ContentType.ToLower()).ToList();
+        // Code-snippet and announcement cards mark the message as a channel-type chat. Every
+        // other message is tagged "chat".
+        var chatType = types.Contains("application/vnd.microsoft.card.codesnippet") ||
+                       types.Contains("application/vnd.microsoft.card.announcement")
+            ? "channel"
+            : "chat";
+        var details = new DetailsBackupMessage(
+            new EmailMessage
             {
-                Source = privateChannel ? TeamSource.PrivateChannel : TeamSource.Chat,
-                TeamTitleCorrect = true,
-                Content = message.Body.Content,
-                ContentType = message.Body.ContentType.ToString(),
-                ReplyToId = message.Id,
-                Subject = message.Subject,
-                SenderSmtpAddress = ((IdentitySet)message.From).User.Id,
-                SenderSmtpName = ((IdentitySet)message.From).User.DisplayName,
-                ChannelDate = message.CreatedDateTime ?? deliveryTime,
-                ConversationTopic = message.Subject,
                 Id = message.Id,
-                SenderUserType = UserType.AadUser
-            }
-        };
+                DateTimeSent = message.CreatedDateTime?.UtcDateTime ?? deliveryTime,
+                DateTimeReceived = message.CreatedDateTime?.UtcDateTime ?? deliveryTime,
+                LastModifiedTime = message.LastModifiedDateTime?.UtcDateTime ?? deliveryTime,
+                HasAttachments = message.Attachments?.Any() == true,
+                Subject = message.Subject,
+                Body = body
+            },
+            message.DeletedDateTime.HasValue ? Office365ChangeType.Delete : Office365ChangeType.None,
+            GetAttachmentInformationItems(message),
+            exception: exception,
+            teamsEmail: new TeamsEmail
+            {
+                ChannelId = message.ChatId,
+                ChannelType = chatType,
+                MessageId = message.Id,
+                ParentMessageId = message.ReplyToId,
+                Subject = message.Subject,
+                Body = body,
+                SenderId = ((IdentitySet)message.From)?.User?.Id,
+                SenderUserType = UserType.AadUser,
+                ExternalApi = ExternalApiType.Graph
+            },
+            teamsChatMessage: message);
 
-        // User details are filled before the payload is built, because DisplayName and Initials
-        // are read from TeamsEmail.
         await FillUserDetails(details, message);
-
-        // Any failure while building the payload is rethrown with the message id attached, so the
-        // stream reports which item failed.
-        try
-        {
-            var email = details.TeamsEmail;
-            var emailFrom = new[] { new { ItemType = "emailFrom", ItemId = $"{email.SenderId}" } };
-            // Recipient lists are stored joined by ";;". Blank entries are skipped, so "a;;;;b"
-            // yields two addresses.
-            var emailsTo =
-                from n in email.To.Split(";;")
-                where string.IsNullOrWhiteSpace(n) == false
-                select new
-                {
-                    ItemType = "emailAddress",
-                    ItemId = $"{n}"
-                };
-            var emailsCc = from n in email.Cc.Split(";;")
-                where string.IsNullOrWhiteSpace(n) == false
-                select new
-                {
-                    ItemType = "emailAddress",
-                    ItemId = $"{n}"
-                };
-            var items =
-                new[] { new { ItemType = "emailTo", ItemId = email.To } }.ToList();
-
-            details.Payload = new Dictionary<string, object>
-            {
-                { "emailFrom", new { value = emailFrom } },
-                { "emailTo", new { value = emailsTo } },
-                { "emailCc", new { value = emailsCc } },
-                { "items", new { value = items } }
-            };
-
-            var types = (from m in message.Attachments
-                where string.IsNullOrEmpty(m.ContentType) == false
-                select m.ContentType.ToLower()).ToList();
-
-            // Code-snippet and announcement cards mark the message as a channel-type chat. Every
-            // other message is tagged "chat".
-            if (types.Contains("application/vnd.microsoft.card.codesnippet") ||
-                types.Contains("application/vnd.microsoft.card.announcement"))
-            {
-                details.Payload.Add("chatType", new { value = "channel" });
-            }
-            else
-            {
-                // An image dragged in from Teams drive arrives without an attachment tag. Adding a
-                // placeholder tag before each paragraph lets it be treated as having an
-                // attachment.
-                if (!details.TeamsEmail.Content.Contains("<attachment id=\"") &&
-                    details.TeamsEmail.Content.Contains("<p><img src=\"https://res-1.cdn.office.net/files"))
-                {
-                    //fix for attach via teams drive D&D
-                    details.TeamsEmail.Content = details.TeamsEmail.Content.Replace("<p>", "<attachment id=\"0\">])</attachment><p>");
-                }
-                details.Payload.Add("chatType", new { value = "chat" });
-            }
-
-            details.Attachments = GetAttachmentInformationItems(message);
-
-
-            // The payload flag is the string "0" or "1", not a boolean.
-            if (details.Attachments == null || details.Attachments.Count == 0)
-            {
-                details.Payload.Add("hasAttachments", new { value = "0" });
-            }
-            else
-            {
-                details.Payload.Add("hasAttachments", new { value = "1" });
-            }
-        }
-        catch (Exception ex)
-        {
-            throw new Exception($"Can't parse message message with id: '{message.Id}'", ex);
-        }
-
         return details;
     }
 
@@ -464,11 +409,10 @@ public partial class TeamsUserChatsBackupFeature : BackupFeatureBase, IBackupTas
         ConcurrentDictionary<string, ProtectedObjectDetails> synchronizedContainers)
     {
         var chatIds = teamChats.Select(j => j.Id).ToList();
-        // One-on-one chats get no container. The label uses only the member count from the first
-        // page of members.
+        // One-on-one chats get no container here.
         var cloudChats = (await GetCloudChatsAsync(taskDetails, chatIds))
-            .Where(c => c.ChatType is not ChatType.Oneonone)
-            .Select((teamChat => new BackupItem<Chat>($"{teamChat.Members.CurrentPage.Count} members", teamChat)))
+            .Where(c => c.ChatType is not ChatType.OneOnOne)
+            .Select(teamChat => new BackupItem<Chat>(teamChat, chat => chat.Id))
             .ToList()
             .AsReadOnly();
 
@@ -563,7 +507,7 @@ public partial class TeamsUserChatsBackupFeature : BackupFeatureBase, IBackupTas
                             .ToEnumerable())
                         .Via(DecorateChatWithActionFlow(cloudTask, _featureHelper))
                         .Via(SynchronizeContainersFlow(cloudTask, containers, synchronizedContainers))
-                        .Via(ProcessMessageFlow(cloudTask, _featureHelper, ewsProvider, synchronizedContainers, processOnlyLinkInMessage: false))
+                        .Via(ProcessMessageFlow(cloudTask, _featureHelper, ewsProvider, synchronizedContainers, teamsApiSupported: false))
                         .Via(FinishFlow(cloudTask, _featureHelper))
                         .RunWith(Sink.Seq<ResultBackupMessage>(), _featureHelper.ActorMaterializer)).ToList();
 

@@ -6,15 +6,17 @@ using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Selridor.DTO.Request;
 using JalveBex.Core.Office365.DTO.SelridorRest.Teams;
 using JalveBex.Core.Office365.Enums;
-using JalveBex.Core.Office365.Exceptions;
 using JalveBex.Core.Office365.Infrastructure.Extension;
 using JalveBex.Core.Office365.Infrastructure.Helpers;
+using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers;
 using JalveBex.Core.Office365.Providers.StageProviders;
 using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;
 using Microsoft.Graph;
 using Newtonsoft.Json;
+using Serilog;
+using File = System.IO.File;
 
 public class TeamsUserChatsRestoreFeature : TeamsRestoreFeature
 {
@@ -47,7 +49,7 @@ public class TeamsUserChatsRestoreFeature : TeamsRestoreFeature
             var chatGuids = await ChatGuids(cloudTask);
             foreach (var chatGuid in chatGuids)
             {
-                var userChatProtectedObject = await CloudService.GetProtectedObjectWithPathAsync(chatGuid, token: token);
+                var userChatProtectedObject = await CloudService.GetProtectedObjectWithPathAsync(chatGuid, null, token);
 
                 if (userChatProtectedObject == null)
                 {
@@ -104,6 +106,7 @@ public class TeamsUserChatsRestoreFeature : TeamsRestoreFeature
                     {
                         NewExternalSourceId = chat.Id,
                     }, cloudTask.CancellationSource.Token);
+                    userChatProtectedObject.NewExternalSourceId = chat.Id;
                 }
                 else
                 {
@@ -173,18 +176,18 @@ public class TeamsUserChatsRestoreFeature : TeamsRestoreFeature
     /// </summary>
     private async Task<List<string>> ChatGuids(ICloudTask cloudTask)
     {
-        var includedObject = await CloudService.GetProtectedObjectWithPathAsync(cloudTask.Options.IncludeInRestore.FirstOrDefault() ?? throw new InvalidOperationException("Missing IncludeInRestore"), token: cloudTask.CancellationSource.Token);
+        var includedObject = await CloudService.GetProtectedObjectWithPathAsync(cloudTask.Options.IncludeInRestore.FirstOrDefault() ?? throw new InvalidOperationException("Missing IncludeInRestore"), null, cloudTask.CancellationSource.Token);
         if (includedObject?.Name?.Equals("userChats", StringComparison.InvariantCultureIgnoreCase) != true)
         {
             return cloudTask.Options.IncludeInRestore;
         }
 
         var chatsContainerGuid = (await CloudService
-            .GetProtectedObjectsChildrenWithVersionAsync(includedObject.Guid, token: cloudTask.CancellationSource.Token)
+            .GetProtectedObjectsChildrenWithVersionAsync(includedObject.Guid, null, cloudTask.CancellationSource.Token)
             .FirstOrDefaultAsync(p => !p.Deleted))?.Guid ?? string.Empty;
 
         return await CloudService
-            .GetProtectedObjectsChildrenWithVersionAsync(chatsContainerGuid, token: cloudTask.CancellationSource.Token)
+            .GetProtectedObjectsChildrenWithVersionAsync(chatsContainerGuid, null, cloudTask.CancellationSource.Token)
             .Where(p => !p.Deleted)
             .Select(p => p.Guid)
             .ToListAsync();
@@ -205,13 +208,15 @@ public class TeamsUserChatsRestoreFeature : TeamsRestoreFeature
             this.FeatureHelper.Logger.Error("{FileType} Messages '{Guid}', action '{Action}', status '{Status}'", ProtectedObjectType.TeamsMessages, messagesResult.ItemResponse.Id, Office365ChangeType.Restore, status);
         }
 
-        await this.CreateChannelTabAsync(fileName, messagesResult, container.ExternalSourceId, token);
+        // The tab goes to the chat as it is now (a recreated one under its new id).
+        await this.CreateChannelTabAsync(fileName, messagesResult, container.NewExternalSourceId ?? container.ExternalSourceId, token);
     }
 
     private async Task<UploadResult<DriveItem>> CreateMessagesAsync(ICloudTask cloudTask, IStageProvider stageProvider, ProtectedObjectDetails container, string userEmail, string fileName, CancellationToken token)
     {
         var fileType = ProtectedObjectType.TeamsUserChatMessages;
-        var teamMessagesContainer = await TeamsMessagesFeatureHelper.GetMessagesContainerAsync(FeatureHelper, container, fileType, token);
+        // The backup keeps a chat's messages in the chat's own container, so there is no messages container to find.
+        ProtectedObjectDetails? teamMessagesContainer = null;
         var checkIfTeamsUserProtectedApiSupported = await TeamsFeatureHelper.CheckIfTeamsUserProtectedApiSupportedAsync(userEmail, GraphProvider, FeatureHelper, token);
         var content = await TeamsMessagesFeatureHelper.GetMessagesContentAsync(cloudTask, FeatureHelper, container, teamMessagesContainer, stageProvider, fileType, token, checkIfTeamsUserProtectedApiSupported);
 
