@@ -123,6 +123,12 @@ namespace JalveBex.Core.Cloud.Models
         OneDriveV4File = FILE,
         [EnumMember(Value = "DIRECTORY")]
         Folder = DIRECTORY,
+        [EnumMember(Value = "CONTACT_LISTS_DIRECTORY")]
+        eExchangeContactLists = CONTACT_LISTS_DIRECTORY,
+        [EnumMember(Value = "CONTACT_LISTS_DIRECTORY")]
+        ContactList = CONTACT_LISTS_DIRECTORY,
+        [EnumMember(Value = "CONTACT_LISTS")]
+        eExchangeContactList = CONTACT_LISTS,
         [EnumMember(Value = "SHAREPOINT_SITE")]
         SharepointSite = SHAREPOINT_SITE,
         [EnumMember(Value = "SHAREPOINT_SITE")]
@@ -156,5 +162,9 @@ namespace JalveBex.Core.Cloud.Models
         TeamsChannel = TEAMS_CHANNEL_DIRECTORY,
         [EnumMember(Value = "DIRECTORY")]
         OneDrive = DIRECTORY,
+        [EnumMember(Value = "OFFICE365_CALENDAR")]
+        ExcCalendarContainer = OFFICE365_CALENDAR,
+        [EnumMember(Value = "OFFICE365_CALENDAR_EVENT")]
+        ExcEvent = OFFICE365_CALENDAR_EVENT,
     }
 }

@@ -6,7 +6,6 @@ using JalveBex.Core.Selridor.DTO.Response;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers;
 using JalveBex.Core.Office365.Providers.StageProviders;
-using JalveBex.Core.Office365.Providers.StageProviders.FeaturesProviders.Backup;
 using JalveBex.Core.Office365.Services;
 using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;
@@ -25,7 +24,7 @@ public sealed class ExchangeContactsBackupTask(
     TransferTimeHandler transferTimeHandler,
     FeatureHelper.Factory featureHelperFactory,
     EWSProvider.Factory ewsProviderFactory)
-    : IBackupTask
+    : IFeature, IBackupTask
 {
     /// <summary>
     /// Caps concurrent requests made through the Graph provider created for this run.

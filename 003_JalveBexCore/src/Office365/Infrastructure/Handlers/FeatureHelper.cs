@@ -125,12 +125,28 @@ public sealed class FeatureHelper
     #region Containers
 
     /// <summary>
-    /// The container of this name and external id under the parent: the server returns the live one
-    /// when there is one, else makes it. A deleted one is returned as it is, for the caller to restore.
+    /// The container of this name and type under the parent: the one there is (a live one before a
+    /// deleted one), so that a restore, whose external id is not its backup's, finds it too; else the
+    /// server's live one of the external id, or a new one. A deleted one is returned as it is, for the
+    /// caller to restore.
     /// </summary>
     public async Task<ProtectedObjectDetails> RestoreContainerAsync(ICloudTask task, ProtectedObjectDetails parent,
         string name, ProtectedObjectType type, string externalSourceId = null)
     {
+        using (var restService = _restServiceFactory(_taskId, _featureId))
+        {
+            var existing = await restService.GetProtectedObjectsChildrenAsync(parent.Guid, true, FilterObjects.Containers, task.CancellationSource.Token)
+                .Where(c => c.Name == name && c.Type == type)
+                .OrderBy(c => c.Deleted)
+                .FirstOrDefaultAsync(task.CancellationSource.Token);
+            if (existing != null)
+            {
+                existing.Path ??= $"{parent.Path?.TrimEnd('/')}/{parent.Name}";
+                existing.ParentGuid ??= parent.Guid;
+                return existing;
+            }
+        }
+
         return await CreateContainer(task, parent, name, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), type, externalSourceId)
                ?? throw new InvalidOperationException($"Could not create '{name}' {type}");
     }
@@ -290,4 +306,34 @@ public sealed class FeatureHelper
     {
         Logger.Debug("Task {TaskGuid} processes '{ObjectId}'", task.Guid, objectId);
     }
+    public bool ShouldRestoreDeletedObjects(ICloudTask task) => task.Options.Deleted;
+
+    /// <summary>
+    /// The objects the restore names (as they were at its point in time), split into containers
+    /// and items, by guid. A guid the server does not know is logged and left out.
+    /// </summary>
+    public async Task<(Dictionary<string, ProtectedObjectDetails> Containers, Dictionary<string, ProtectedObjectDetails> Items)>
+        PartitionIncludeObjectsInRestoreByTypeAsync(ICloudTask task)
+    {
+        var containers = new Dictionary<string, ProtectedObjectDetails>();
+        var items = new Dictionary<string, ProtectedObjectDetails>();
+        using var restService = _restServiceFactory(_taskId, _featureId);
+        foreach (var guid in task.Options.IncludeInRestore.Distinct())
+        {
+            var protectedObject = await restService.GetProtectedObjectWithPathAsync(guid, task.Options.PointInTime, task.CancellationSource.Token);
+            if (protectedObject == null)
+            {
+                Logger.Error("Agent could not find item '{Guid}' to restore", guid);
+                continue;
+            }
+
+            (IsContainer(protectedObject.Type) ? containers : items)[guid] = protectedObject;
+        }
+
+        return (containers, items);
+    }
+
+    private static bool IsContainer(ProtectedObjectType type) =>
+        type is ProtectedObjectType.ROOT or ProtectedObjectType.DIRECTORY or ProtectedObjectType.OFFICE365_CALENDAR
+        || type.ToString().EndsWith("_DIRECTORY", StringComparison.Ordinal);
 }
