@@ -147,5 +147,7 @@ namespace JalveBex.Core.Cloud.Models
         ExcCalendarContainer = OFFICE365_CALENDAR,
         [EnumMember(Value = "OFFICE365_CALENDAR_EVENT")]
         ExcEvent = OFFICE365_CALENDAR_EVENT,
+        [EnumMember(Value = "GROUP")]
+        Group = GROUP,
     }
 }

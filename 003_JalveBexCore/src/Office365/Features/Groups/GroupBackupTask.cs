@@ -25,12 +25,9 @@ public sealed class GroupBackupTaskMetadata : FeatureMetadata
         "group",
         true,
         customParameters: System.Collections.Immutable.ImmutableArray.ToImmutableArray(
-            new Selridor.DTO.Request.CustomParameterKeyRequest[]
-            {
                 new JalveBex.Core.Infrastructure.Builders.CustomParameterKeyRequestBuilder()
                     .SetForceFullBackup()
-                    .Build()
-            }))
+                    .Build()))
     {
     }
 }
