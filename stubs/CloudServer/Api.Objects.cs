@@ -608,15 +608,11 @@ public sealed partial class Api
         return new JsonObject();
     }
 
+    /// <summary>The preview bytes; empty for an object that has none yet (the agent then makes the first one).</summary>
     public object GetPreview(Req r)
     {
         var po = PoOf(r.Route("poGuid"));
-        if (po.Preview == null)
-        {
-            throw ApiError.Missing($"preview of {po.Guid}");
-        }
-
-        return new RawAnswer(Convert.FromBase64String(po.Preview), "application/octet-stream");
+        return new RawAnswer(po.Preview == null ? Array.Empty<byte>() : Convert.FromBase64String(po.Preview), "application/octet-stream");
     }
 
     public JsonNode PutPreviewByExternalId(Req r)

@@ -143,11 +143,53 @@ namespace JalveBex.Core.Cloud.Models
         sharepoint_drive = TEAMS_PAGE_DIRECTORY,
         [EnumMember(Value = "TEAMS_PAGE_FILE")]
         sharepoint_site_page = TEAMS_PAGE_FILE,
+        [EnumMember(Value = "USER_CHAT_DIRECTORY")]
+        TeamsUserChat = USER_CHAT_DIRECTORY,
+        [EnumMember(Value = "TEAMS_CHAT_DIRECTORY")]
+        TeamUserChat = TEAMS_CHAT_DIRECTORY,
+        // The messages of a chat are the files the chat backup sends.
+        [EnumMember(Value = "FILE")]
+        TeamsUserChatMessages = FILE,
+        [EnumMember(Value = "TEAMS_MESSAGE_DIRECTORY")]
+        TeamsMessage = TEAMS_MESSAGE_DIRECTORY,
+        [EnumMember(Value = "TEAMS_MESSAGE_DIRECTORY")]
+        TeamsChannelMessages = TEAMS_MESSAGE_DIRECTORY,
+        [EnumMember(Value = "TEAMS_MESSAGE_ITEM")]
+        TeamsMessages = TEAMS_MESSAGE_ITEM,
+        [EnumMember(Value = "TEAMS_MEMBER_ITEM")]
+        TeamsMember = TEAMS_MEMBER_ITEM,
+        [EnumMember(Value = "TEAMS_CHANNEL_DIRECTORY")]
+        TeamsChannel = TEAMS_CHANNEL_DIRECTORY,
+        [EnumMember(Value = "DIRECTORY")]
+        OneDrive = DIRECTORY,
         [EnumMember(Value = "OFFICE365_CALENDAR")]
         ExcCalendarContainer = OFFICE365_CALENDAR,
         [EnumMember(Value = "OFFICE365_CALENDAR_EVENT")]
         ExcEvent = OFFICE365_CALENDAR_EVENT,
         [EnumMember(Value = "GROUP")]
         Group = GROUP,
+        [EnumMember(Value = "TEAMS_GROUP")]
+        Team = TEAMS_GROUP,
+        [EnumMember(Value = "TEAMS_GROUP")]
+        MSTeams = TEAMS_GROUP,
+        [EnumMember(Value = "TEAMS_CHANNEL_DIRECTORY")]
+        Channel = TEAMS_CHANNEL_DIRECTORY,
+        [EnumMember(Value = "TEAMS_LIB_DIRECTORY")]
+        TeamsFile = TEAMS_LIB_DIRECTORY,
+        [EnumMember(Value = "TEAMS_MEMBER_DIRECTORY")]
+        TEAMS_MEMBERS = TEAMS_MEMBER_DIRECTORY,
+        [EnumMember(Value = "DIRECTORY")]
+        FOLDER = DIRECTORY,
+        // A channel's tabs are kept in a plain directory, each tab a container of its own.
+        [EnumMember(Value = "DIRECTORY")]
+        TeamsChannelTabs = DIRECTORY,
+        [EnumMember(Value = "TEAMS_CHANNEL_TAB_ITEM")]
+        TeamsChannelTab = TEAMS_CHANNEL_TAB_ITEM,
+        [EnumMember(Value = "TEAMS_CHANNEL_MEMBER_ITEM")]
+        TeamsChannelMember = TEAMS_CHANNEL_MEMBER_ITEM,
+        [EnumMember(Value = "TEAMS_MESSAGE_DIRECTORY")]
+        Conversation = TEAMS_MESSAGE_DIRECTORY,
+        [EnumMember(Value = "TEAMS_MESSAGE_ITEM")]
+        TeamsChannelMessage = TEAMS_MESSAGE_ITEM,
     }
 }

@@ -43,5 +43,7 @@ namespace JalveBex.Core.Cloud.Models
         TeamsTask = TEAMS,
         [EnumMember(Value = "DATA_VERIFICATION")]
         VerificationTask = DATA_VERIFICATION,
+        [EnumMember(Value = "TEAMS")]
+        TeamsChannelMessageBackupTask = TEAMS,
     }
 }

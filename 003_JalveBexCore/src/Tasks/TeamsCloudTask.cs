@@ -5,7 +5,7 @@ namespace JalveBex.Core.Tasks;
 /// <summary>
 /// Both the team id and the site guid are required; guid and name may be null.
 /// </summary>
-public class TeamsCloudTask : CloudTask, ITeamsCloudTask
+public class TeamsCloudTask : CloudTask, ITeamsCloudTask, ISourceSynchronizationCloudTask
 {
     public TeamsCloudTask(TaskDTO taskDto, Configuration configuration) :
         base(taskDto, configuration) {
@@ -36,4 +36,5 @@ public class TeamsCloudTask : CloudTask, ITeamsCloudTask
     public string? TeamGuid { get; }
     public string SiteGuid { get; }
     public string? TeamName { get; }
+    public string SourceDeltaState { get; set; }
 }

@@ -479,6 +479,7 @@ public static class GraphEndpoints
         graph.MapGraphCalendars();
         graph.MapGraphDrives();
         graph.MapGraphSites();
+        graph.MapGraphTeams();
 
         // The path is taken from the request (decoded, '%2F' kept) rather than from the route value.
         app.MapMethods("/{version:regex(^(v1\\.0|beta)$)}/{**path}", ["GET", "POST", "PATCH", "PUT", "DELETE"],

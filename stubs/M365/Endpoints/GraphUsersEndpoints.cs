@@ -1,6 +1,6 @@
 // Stand-in for Microsoft 365 (Graph, EWS, tokens) for running and testing the agent here; not the real service.
 // Graph: the organization, users (get by id or user principal name, list with paging, delta, mailbox purpose) and
-// groups (list, delta, members, owners).
+// groups (list, delta, members, owners, removing an owner).
 using System.Text;
 using System.Text.Json.Nodes;
 using M365.Store;
@@ -156,6 +156,19 @@ public static class GraphUsersEndpoints
 
         graph.Get("groups/{id}/members", r => GroupUsers(r, g => g.MemberIds));
         graph.Get("groups/{id}/owners", r => GroupUsers(r, g => g.OwnerIds));
+        graph.Delete("groups/{id}/owners/{user}/$ref", r =>
+        {
+            lock (r.Store.Gate)
+            {
+                var group = r.Store.FindGroup(r["id"]) ?? throw NotFound(r["id"]);
+                if (!group.OwnerIds.Remove(r.Store.FindUser(r["user"])?.Id ?? string.Empty))
+                {
+                    throw NotFound(r["user"]);
+                }
+
+                return r.NoContent();
+            }
+        });
     }
 
     /// <summary>A user as Graph shows it (the version's default properties, or all of them with $select or on beta).</summary>

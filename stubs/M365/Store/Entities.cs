@@ -184,6 +184,8 @@ public sealed class ChannelEntry
     public DateTimeOffset Created { get; init; }
     public List<string> MemberIds { get; } = new();
     public List<ChatMessageEntry> Messages { get; } = new();
+    /// <summary>The channel's tabs, as Graph gives them (with their teamsApp).</summary>
+    public List<JsonObject> Tabs { get; } = new();
 }
 
 public sealed class ChatEntry

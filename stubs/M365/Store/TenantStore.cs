@@ -530,6 +530,15 @@ public sealed class TenantStore
                         Created = group.Created,
                     };
                     channel.MemberIds.AddRange(Array(channelSpec, "members").Select(m => UserId((string)m)));
+                    // A tab: {"displayName", "teamsApp": {"id", "displayName"}, "configuration": {...}}.
+                    foreach (var tab in Array(channelSpec, "tabs"))
+                    {
+                        var graphTab = tab.DeepClone().AsObject();
+                        graphTab["id"] = Ids.Guid($"tab:{channel.Id}/{Required(tab, "displayName")}").ToString();
+                        graphTab["webUrl"] ??= (string)tab["configuration"]?["websiteUrl"];
+                        channel.Tabs.Add(graphTab);
+                    }
+
                     LoadChatMessages(channel.Messages, Array(channelSpec, "messages"), channel.Id, null);
                     team.Channels.Add(channel);
                 }

@@ -93,6 +93,11 @@ namespace Microsoft.Graph
                 Message = $"Unexpected exception returned from the service. Status code: {(int)response.StatusCode} {response.ReasonPhrase}",
             };
 
+            if (response.Headers.TryGetValues("client-request-id", out var clientRequestIds))
+            {
+                error.ClientRequestId = clientRequestIds.FirstOrDefault();
+            }
+
             var exception = new ServiceException(error, response.Headers, response.StatusCode, body);
             response.Dispose();
             return exception;

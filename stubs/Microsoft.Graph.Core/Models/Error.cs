@@ -16,6 +16,10 @@ namespace Microsoft.Graph
         [JsonPropertyName("innerError")]
         public Error InnerError { get; set; }
 
+        /// <summary>The <c>client-request-id</c> of the request that failed (the response's header).</summary>
+        [JsonIgnore]
+        public string ClientRequestId { get; set; }
+
         /// <summary>Other members, e.g. <c>request-id</c> and <c>date</c> of an inner error.</summary>
         [JsonExtensionData]
         public IDictionary<string, object> AdditionalData { get; set; }

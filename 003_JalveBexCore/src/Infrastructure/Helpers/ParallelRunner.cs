@@ -28,11 +28,15 @@ public class ParallelRunner<T, TResult> : IDisposable
     
     private readonly Timer _scalingTimer;
     
-    public ParallelRunner(ILogger logger, int maxRunningCount)
+    private readonly List<(T Item, Task<TResult> Task)> _queued = new();
+    private readonly List<(T FailedItem, Exception Exception)> _errors = new();
+    private int _reportedErrors;
+
+    public ParallelRunner(ILogger logger, int chunkSize)
     {
         _logger = logger;
-        _maxRunningCount = maxRunningCount;
-        _runningCountLimit = maxRunningCount;
+        _maxRunningCount = chunkSize;
+        _runningCountLimit = chunkSize;
         
         _statisticTimer = new Timer(_ =>
         {
@@ -133,6 +137,64 @@ public class ParallelRunner<T, TResult> : IDisposable
         
         return (await Task.WhenAll(workerTasks)).ToList();
     }
+
+    /// <summary>
+    /// Queues the item's work, run as the runner's limit allows; its result comes from
+    /// <see cref="TasksFinishedEnumeration"/>.
+    /// </summary>
+    public void TaskInQueue(T item, Func<T, Task<TResult>> func)
+    {
+        var completion = new TaskCompletionSource<TResult>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _toProcessQueue.Enqueue((Guid.NewGuid(), async () =>
+        {
+            try
+            {
+                var result = await func(item);
+                completion.SetResult(result);
+                return result;
+            }
+            catch (Exception exception)
+            {
+                completion.SetException(exception);
+                return default!;
+            }
+        }));
+        _queued.Add((item, completion.Task));
+    }
+
+    /// <summary>
+    /// The work queued since the last call, once all of it has finished: the finished tasks of the
+    /// items that succeeded, in the order queued; the failures are kept as <see cref="Errors"/>.
+    /// </summary>
+    public IEnumerable<Task<TResult>> TasksFinishedEnumeration()
+    {
+        var queued = _queued.ToList();
+        _queued.Clear();
+        Task.WhenAll(queued.Select(q => q.Task)).ContinueWith(_ => { }).Wait();
+        foreach (var (item, task) in queued)
+        {
+            if (task.IsCompletedSuccessfully)
+            {
+                yield return task;
+            }
+            else
+            {
+                _errors.Add((item, task.Exception?.InnerException ?? task.Exception!));
+            }
+        }
+    }
+
+    /// <summary>
+    /// The failures not given out by an earlier call.
+    /// </summary>
+    public IEnumerable<(T FailedItem, Exception Exception)> ErrorsEnumeration()
+    {
+        var errors = _errors.Skip(_reportedErrors).ToList();
+        _reportedErrors = _errors.Count;
+        return errors;
+    }
+
+    public IReadOnlyList<(T FailedItem, Exception Exception)> Errors => _errors;
 
     private async Task<TResult> GetCompletedTaskAsync(Guid taskId)
     {

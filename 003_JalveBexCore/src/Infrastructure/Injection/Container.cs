@@ -8,7 +8,9 @@ using JalveBex.Core.Infrastructure.FeatureToggles;
 using JalveBex.Core.Infrastructure.Services;
 using JalveBex.Core.Infrastructure.Staging;
 using JalveBex.Core.Office365.DTO.SharePoint;
+using JalveBex.Core.Office365.Features;
 using JalveBex.Core.Office365.Features.Sharepoint;
+using JalveBex.Core.Office365.Features.Teams.Backup;
 using JalveBex.Core.Office365.Infrastructure;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Mappers;
@@ -212,6 +214,18 @@ public static class Container
             new CalendarProvider(logger, graphProvider));
         builder.RegisterInstance<AttachmentProvider.Factory>((logger, transferTimeHandler, graphProvider) =>
             new AttachmentProvider(logger, transferTimeHandler, graphProvider));
+        builder.RegisterInstance<BackupFeatureBase.BackupFactory<TeamsCoreBackupFeature>>((_, graphProvider, restService, featureHelper, stageProvider) =>
+            new TeamsCoreBackupFeature(graphProvider, restService, featureHelper, stageProvider));
+        builder.RegisterInstance<BackupFeatureBase.BackupFactory<TeamsChannelBackupFeature>>((_, graphProvider, restService, featureHelper, stageProvider) =>
+            new TeamsChannelBackupFeature(graphProvider, restService, featureHelper, stageProvider));
+        builder.Register<BackupFeatureBase.BackupFactory<TeamsSharePointBackupFeature>>(c =>
+        {
+            var context = c.Resolve<IComponentContext>();
+            return (_, graphProvider, restService, featureHelper, stageProvider) => new TeamsSharePointBackupFeature(graphProvider, restService,
+                featureHelper, stageProvider, context.Resolve<SharePointContext.CreateSharePointContextFactoryAsync>(),
+                context.Resolve<Office365.Providers.SharePointProvider.SharePointProvider.Factory>(), context.Resolve<DriveItemProvider.Factory>(),
+                context.Resolve<DocumentLibraryFeatureHelper.Factory>());
+        });
 
         // Services and features found by the scanner
         foreach (var serviceProvider in startupConfiguration.ServiceProviders)

@@ -83,6 +83,27 @@ public sealed class SynchronizationToken : IEquatable<SynchronizationToken>
     }
 
     /// <summary>
+    /// The position reached in one object's changes (objectId names it): a finished delta link, or,
+    /// when not set, the next page still to be read.
+    /// </summary>
+    public SynchronizationToken(string objectId, string token, bool isSet) : this()
+    {
+        ObjectId = objectId;
+        if (isSet)
+        {
+            DeltaToken = token;
+        }
+        else
+        {
+            NextPageUrl = token;
+        }
+    }
+
+    [JsonIgnore] public string ObjectId { get; }
+
+    [JsonIgnore] public string NextPageUrl { get; }
+
+    /// <summary>
     /// Accepts either a JSON token object or a raw delta token string.
     /// </summary>
     public SynchronizationToken(string optionalParameterValue)

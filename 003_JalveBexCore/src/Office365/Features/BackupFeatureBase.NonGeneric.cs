@@ -25,7 +25,7 @@ namespace JalveBex.Core.Office365.Features;
 /// deleted. A task makes such a feature through <see cref="BackupFactory{T}"/> and calls its own
 /// methods; it is not run as a feature of its own.
 /// </summary>
-public abstract class BackupFeatureBase : IBackupTask
+public abstract partial class BackupFeatureBase : IBackupTask
 {
     public delegate T BackupFactory<out T>(string taskGuid, IMSGraphProvider graphProvider,
         IPublicCloudRestService restService, FeatureHelper featureHelper, IStageProvider stageProvider)

@@ -50,5 +50,23 @@ namespace JalveBex.Core.Office365.Providers
         /// <param name="batchRequests"> Collection of request to batch.</param>
         /// <returns>List of responses for each batched requests.</returns>
         Task<List<BatchResponse<TResponse>>> BatchGet<TResponse>(List<BatchRequest> batchRequests, CancellationToken cancellationToken);
+
+        /// <summary>
+        /// The client of the stable endpoint, for requests made from a URL that Graph gave.
+        /// </summary>
+        public IBaseClient Client { get; }
+
+        /// <summary>
+        /// The first page of a channel's messages by their changes (messages/delta), top messages a page;
+        /// the last page carries the delta link.
+        /// </summary>
+        Task<IChannelMessagesCollectionPage> GetChannelMessagesPageFirstAsync(string teamId, string channelId, int top,
+            CancellationToken cancellationToken);
+
+        /// <summary>
+        /// The first page of the replies to a channel message (top a page, when given).
+        /// </summary>
+        Task<IChatMessageRepliesCollectionPage> GetChatMessageRepliesCollectionPageAsync(string teamId, string channelId,
+            string messageId, int? top, CancellationToken cancellationToken);
     }
 }

@@ -26,6 +26,7 @@ namespace JalveBex.Core.Office365.Providers
 
         public GraphServiceClient GraphClient { get; }
         public GraphServiceClient BetaGraphClient { get; }
+        public IBaseClient Client => GraphClient;
 
         public MSGraphProvider(ThrottlingHttpProvider throttlingHttpProvider)
         {
@@ -39,6 +40,22 @@ namespace JalveBex.Core.Office365.Providers
         public virtual void Dispose()
         {
             _throttlingHttpProvider.Dispose();
+        }
+
+        public Task<IChannelMessagesCollectionPage> GetChannelMessagesPageFirstAsync(string teamId, string channelId, int top,
+            CancellationToken cancellationToken)
+        {
+            var messages = GraphClient.Teams[teamId].Channels[channelId].Messages;
+            return new MessagesCollectionRequestBuilder(messages.AppendSegmentToRequestUrl("delta"), GraphClient).Request()
+                .Top(top)
+                .GetAsync(cancellationToken);
+        }
+
+        public Task<IChatMessageRepliesCollectionPage> GetChatMessageRepliesCollectionPageAsync(string teamId, string channelId,
+            string messageId, int? top, CancellationToken cancellationToken)
+        {
+            var request = GraphClient.Teams[teamId].Channels[channelId].Messages[messageId].Replies.Request();
+            return (top == null ? request : request.Top(top.Value)).GetAsync(cancellationToken);
         }
 
         public async Task<User> GetUserByIdAsync(string id, string email)

@@ -71,6 +71,14 @@ namespace JalveBex.Core.Selridor.DTO
         /// </summary>
         public JalveBex.Core.Office365.Enums.Office365ChangeType? PendingOperation { get; set; }
 
+        /// <summary>
+        /// The metadata of its last version read as a message's (local only); null without metadata.
+        /// </summary>
+        public JalveBex.Core.Office365.DTO.SelridorRest.EmailMetadata EmailMetadata =>
+            LastVersion?.Metadata?.Value is { } metadata
+                ? JsonConvert.DeserializeObject<JalveBex.Core.Office365.DTO.SelridorRest.EmailMetadata>(metadata)
+                : null;
+
 
     }
 

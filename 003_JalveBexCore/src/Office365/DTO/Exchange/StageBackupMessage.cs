@@ -17,7 +17,7 @@ namespace JalveBex.Core.Office365.DTO.Exchange
         public StageBackupMessage(EmailMessage emailMessage, 
             Office365ChangeType action, bool backup, string guid, string versionGuid, string stageFilename,
             List<AttachmentInformation> attachmentsInformation = null, long size = 0, TeamsEmail teamsEmail = null,
-            ChatMessage teamsChatMessage = null, List<string> attachmentsNames = null)
+            ChatMessage teamsChatMessage = null, List<string> attachmentNames = null)
         {
             EmailMessage = emailMessage;
             Action = action;
@@ -30,7 +30,7 @@ namespace JalveBex.Core.Office365.DTO.Exchange
             // Attachment info defaults to an empty list, while attachment names may stay null.
             AttachmentsInformation = attachmentsInformation ?? new List<AttachmentInformation>();
             TeamsChatMessage = teamsChatMessage;
-            AttachmentsNames = attachmentsNames;
+            AttachmentsNames = attachmentNames;
         }
         
         public EmailMessage EmailMessage { get; }

@@ -34,6 +34,26 @@ public class EmailMetadata : IMetadata
 
     [JsonProperty("attachments")] public List<EmailAttachment> Attachments { get; set; } = new();
 
+    /// <summary>
+    /// The message as MIME: its sender, subject, date and HTML body.
+    /// </summary>
+    public Task<MimeKit.MimeMessage> MessageToMimeMessageAsync(CancellationToken token)
+    {
+        token.ThrowIfCancellationRequested();
+        var message = new MimeKit.MimeMessage
+        {
+            Subject = Subject ?? string.Empty,
+            Date = DateTimeOffset.FromUnixTimeMilliseconds(Date),
+            Body = new MimeKit.BodyBuilder { HtmlBody = Body ?? string.Empty }.ToMessageBody()
+        };
+        if (MimeKit.MailboxAddress.TryParse(From ?? string.Empty, out var from))
+        {
+            message.From.Add(from);
+        }
+
+        return Task.FromResult(message);
+    }
+
     public class EmailCalendar
     {
         [JsonProperty("method")] public string Method { get; set; }

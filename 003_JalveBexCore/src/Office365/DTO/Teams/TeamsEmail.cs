@@ -40,4 +40,16 @@ public sealed class TeamsEmail
     [JsonProperty] public string ChatId { get; set; }
 
     [JsonIgnore] public ExternalApiType? ExternalApi { get; set; }
+
+    /// <summary>
+    /// The chat of a message that the mailbox gives (the Graph messages carry it in ChannelId).
+    /// </summary>
+    [JsonIgnore] public string UniqueId { get; set; }
+
+    [JsonIgnore] public MimeKit.MailboxAddress FromChatMember { get; set; }
+
+    /// <summary>
+    /// The chat's preview is to be written again for this message.
+    /// </summary>
+    [JsonIgnore] public bool UpdatePreview { get; set; }
 }

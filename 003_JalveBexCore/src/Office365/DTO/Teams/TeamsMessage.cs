@@ -22,4 +22,27 @@ public class TeamsMessage
     public required string IdChannel { get; set; }
     public string ChannelType { get; set; }
     [JsonProperty] public string ChatId { get; set; }
+
+    /// <summary>
+    /// The sender's mailbox, when it is known.
+    /// </summary>
+    public MimeKit.MailboxAddress FromChatMember { get; set; }
+
+    /// <summary>
+    /// The preview form of a backed-up message; a Teams message id is the time it was sent, in Unix
+    /// milliseconds.
+    /// </summary>
+    public static implicit operator TeamsMessage(TeamsEmail email) => new()
+    {
+        IdMessage = email.MessageId,
+        IdParentMessage = email.ParentMessageId,
+        IdChannel = email.ChannelId,
+        ChannelType = email.ChannelType,
+        ChatId = email.ChatId,
+        DateTimeSent = Convert.ToInt64(email.MessageId),
+        Initials = email.Initials,
+        From = email.DisplayName,
+        Body = email.Body,
+        FromChatMember = email.FromChatMember,
+    };
 }

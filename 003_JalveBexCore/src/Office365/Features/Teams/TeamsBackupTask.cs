@@ -6,7 +6,6 @@ using JalveBex.Core.Infrastructure.Diagnostics;
 using JalveBex.Core.Infrastructure.Feature;
 using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Selridor.DTO.Request;
-using JalveBex.Core.Selridor.DTO.Response.taskmanager.cloudtask;
 using JalveBex.Core.Office365.Features.Teams.Backup;
 using JalveBex.Core.Office365.Infrastructure.Exceptions;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
@@ -21,6 +20,8 @@ using static JalveBex.Core.Office365.Providers.EWSProvider;
 using static JalveBex.Core.Office365.Providers.MSGraphProvider;
 using static JalveBex.Core.Office365.Features.BackupFeatureBase;
 using ILogger = Serilog.ILogger;
+using Group = Microsoft.Graph.Group;
+using User = Microsoft.Graph.User;
 
 #endregion
 
@@ -37,13 +38,13 @@ public class TeamsBackupTask(FeatureHelper.Factory featureHelperFactory,
     BackupFactory<TeamsCoreBackupFeature> teamsCoreBackupFactory,
     BackupFactory<TeamsChannelBackupFeature> teamsChannelBackupFactory,
     BackupFactory<TeamsSharePointBackupFeature> teamsSharePointBackupFactory)
-    : IBackupTask
+    : IFeature, IBackupTask
 {
     public ILogger Logger { get; set; }
 
     public async Task ExecuteTaskAsync(ICloudTask task
         , IPublicCloudRestService restService
-        , DTO.Configuration configuration
+        , JalveBex.Core.DTO.Configuration configuration
         , ErrorHandler errorHandler
         , ITaskProgressSender taskProgressSender
         , ActorMaterializer actorMaterializer)
@@ -58,8 +59,7 @@ public class TeamsBackupTask(FeatureHelper.Factory featureHelperFactory,
         using var graphProvider = graphFactory.Invoke(
             Logger,
             cloudTask.GraphConfig,
-            configuration,
-            logTag: null
+            configuration
         );
         // The owner's mail address is required because the EWS provider below is built for that
         // mailbox.

@@ -3,6 +3,7 @@
 using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Selridor.DTO.Request;
 using JalveBex.Core.Office365.Providers;
+using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Services;
 using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;

@@ -4,15 +4,13 @@ using AngleSharp.Html.Dom;
 using AngleSharp.Io;
 using JalveBex.Core.Cloud.Models;
 using JalveBex.Core.Infrastructure.Extensions;
-using JalveBex.Core.ItemMetadata;
-using JalveBex.Core.ItemMetadata.Office.Teams;
 using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Office365.DTO.SelridorRest.Teams;
 using JalveBex.Core.Office365.DTO.SharePoint;
 using JalveBex.Core.Office365.Features.Sharepoint;
 using JalveBex.Core.Office365.Features.Teams.Restore;
 using JalveBex.Core.Office365.Infrastructure.Exceptions;
-using JalveBex.Core.Office365.Infrastructure.ItemMetadata.Models;
+using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers;
 using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;
@@ -23,7 +21,9 @@ using SkiaSharp;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
+using Serilog;
 using ILogger = Serilog.ILogger;
+using Site = Microsoft.Graph.Site;
 
 namespace JalveBex.Core.Office365.Features.Teams;
 
@@ -99,7 +99,7 @@ public static class TeamsFeatureHelper
             TeamsChatBuilder.ConvertEmojiXhtmlToHtmlUnicode(RemoveInvisibleHtmlSpanTagForPreview(source)), ex);
     }
 
-    public static async Task<(string, AggregateException?)> PrepareMessageBodyAsync(
+    public static async Task<(string modifiedMessageBody, AggregateException? aggregateException)> PrepareMessageBodyAsync(
         IMSGraphProvider graphProvider,
         ICloudTask cloudTask,
         ChatMessage message,
@@ -235,7 +235,7 @@ public static class TeamsFeatureHelper
 
             // A reply has to be addressed under its parent message's Replies. A top-level message
             // has no ReplyToId.
-            return (MemoryStream)(message.ReplyToId.IsNullOrEmpty()
+            return (MemoryStream)(string.IsNullOrEmpty(message.ReplyToId)
                 ? await graphProvider.GraphClient.Teams[message.ChannelIdentity.TeamId]
                     .Channels[message.ChannelIdentity.ChannelId].Messages[message.Id]
                     .HostedContents[hostedContentId]
@@ -856,7 +856,7 @@ public static class TeamsFeatureHelper
     ICloudTask task,
     IPublicCloudRestService restService)
     {
-        if (task.Options.IncludeInRestore.IsNullOrEmpty())
+        if (task.Options.IncludeInRestore.Count == 0)
         {
             return string.Empty;
         }

@@ -13,6 +13,7 @@ using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers.StageProviders;
 using JalveBex.Core.Tasks;
 using MimeKit;
+using Serilog;
 using System;
 using System.Collections.Immutable;
 using System.IO;
@@ -192,7 +193,7 @@ public static class TeamsMessagesFeatureHelper
                 .Select(current =>
                 {
                     featureHelper.SetProgress(cloudTask, null, null, null,
-                        new Counter(processed: 1));
+                        new Counter(successfulObjects: 1));
                     return current;
                 }).RunWith(Sink.Seq<TeamsMessage>(), featureHelper.ActorMaterializer);
             // The channel container name is passed as the transcript title even when messages were

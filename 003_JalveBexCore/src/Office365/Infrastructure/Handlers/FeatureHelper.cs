@@ -250,8 +250,62 @@ public sealed class FeatureHelper
         }
     }
 
+    /// <summary>
+    /// The containers of the type below the parent, at any depth, each with its Path; path is the
+    /// Path of the parent's children.
+    /// </summary>
+    public async IAsyncEnumerable<ProtectedObjectDetails> GetChildrenContainersAsync(string parentGuid, ProtectedObjectType type,
+        bool? deleted = null, string path = null, FilterObjects? filterObjects = null,
+        [EnumeratorCancellation] CancellationToken cancellationToken = default)
+    {
+        using var restService = _restServiceFactory(_taskId, _featureId);
+        var parents = new Queue<(string Guid, string Path)>();
+        parents.Enqueue((parentGuid, path));
+        while (parents.TryDequeue(out var current))
+        {
+            await foreach (var container in restService.GetProtectedObjectsChildrenAsync(current.Guid, deleted,
+                               filterObjects ?? FilterObjects.Containers, cancellationToken))
+            {
+                container.Path ??= current.Path;
+                container.ParentGuid ??= current.Guid;
+                if (container.Type == type)
+                {
+                    yield return container;
+                }
+
+                parents.Enqueue((container.Guid, $"{container.Path?.TrimEnd('/')}/{container.Name}"));
+            }
+        }
+    }
+
+    /// <summary>
+    /// The items (not containers) of the type right below the parent, each with the Path given.
+    /// </summary>
+    public async IAsyncEnumerable<ProtectedObjectDetails> GetChildrenItemsAsync(string parentGuid, ProtectedObjectType type,
+        bool? deleted = null, string path = null, [EnumeratorCancellation] CancellationToken cancellationToken = default)
+    {
+        using var restService = _restServiceFactory(_taskId, _featureId);
+        await foreach (var item in restService.GetProtectedObjectsChildrenAsync(parentGuid, deleted, FilterObjects.ExcludeFolders,
+                           cancellationToken))
+        {
+            if (item.Type == type)
+            {
+                item.Path ??= path;
+                item.ParentGuid ??= parentGuid;
+                yield return item;
+            }
+        }
+    }
+
     #endregion
 
+    /// <summary>
+    /// Notes the object the task works on now.
+    /// </summary>
+    public void UpdateLastProcessedObject(ICloudTask task, string objectId)
+    {
+        Logger.Debug("Task {TaskGuid} processes '{ObjectId}'", task.Guid, objectId);
+    }
     public bool ShouldRestoreDeletedObjects(ICloudTask task) => task.Options.Deleted;
 
     /// <summary>

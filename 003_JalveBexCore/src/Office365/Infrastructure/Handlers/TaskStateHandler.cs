@@ -18,7 +18,7 @@ namespace JalveBex.Core.Office365.Infrastructure.Handlers
     /// Maps exceptions from the backup agent into ErrorCode values and task states, and decides
     /// which exceptions end a task.
     /// </summary>
-    public class TaskStateHandler
+    public static class TaskStateHandler
     {
         /// <summary>
         /// Converts an error to internal task state
@@ -49,7 +49,7 @@ namespace JalveBex.Core.Office365.Infrastructure.Handlers
         /// Should Interrupt Office365 task or not.
         /// If task should be interrupted should be return true other false
         /// </summary>        
-        public static bool ShouldInterruptTask(Exception exception)
+        public static bool ShouldInterruptTask(this Exception exception)
         {
             // AggregateException is unwrapped only through its first InnerException, recursively;
             // other inner exceptions are not inspected. Any ServerException interrupts, whatever

@@ -5,27 +5,23 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using JalveBex.Core.DTO;
-using JalveBex.Core.Infrastructure.Extensions;
 using JalveBex.Core.Infrastructure.Helpers;
 using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Office365.DTO;
 using JalveBex.Core.Tasks;
 using JalveBex.Core.Cloud.Models;
-using JalveBex.Core.Cloud.Stages;
-using JalveBex.Core.Data.Models;
 using JalveBex.Core.Infrastructure.Exceptions;
 using JalveBex.Core.Infrastructure.Feature;
-using JalveBex.Core.Office365.Contracts;
 using JalveBex.Core.Office365.DTO.Exchange;
 using JalveBex.Core.Office365.DTO.Teams;
 using JalveBex.Core.Office365.Enums;
-using JalveBex.Core.Office365.Handlers;
 using JalveBex.Core.Office365.Infrastructure.Exceptions;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers;
 using Microsoft.Graph;
 using Microsoft.Online.SharePoint.TenantAdministration;
 using Serilog;
+using User = Microsoft.Graph.User;
 
 namespace JalveBex.Core.Office365.Features.Teams.Backup
 {
@@ -41,7 +37,7 @@ namespace JalveBex.Core.Office365.Features.Teams.Backup
 
             // The runner is rebuilt for each call and its throttling callback is passed to every
             // EWS request below.
-            _saveFilesToFileSystemParallelRunner = new ParallelRunner<DetailsBackupMessage, StageBackupMessage>(
+            using var saveFilesToFileSystemParallelRunner = _saveFilesToFileSystemParallelRunner = new ParallelRunner<DetailsBackupMessage, StageBackupMessage>(
                 _featureHelper.Logger, MessagePreviewCount);
             try
             {
@@ -74,13 +70,13 @@ namespace JalveBex.Core.Office365.Features.Teams.Backup
                         LocalSynchronizationStateKey(teamsDataFolder.Id.UniqueId));
 
                 var teamsMessages = await _featureHelper.GetSynchronizedContainersAsync(teamsMessagesContainer,
-                        ProtectedObjectType.TeamsMessages, cancellationToken: cloudTask.CancellationSource.Token)
+                        ProtectedObjectType.TeamsMessages, token: cloudTask.CancellationSource.Token)
                     .ToListAsync();
                 
                 // Single throws unless exactly one synchronized container comes back for the
                 // messages container.
                 var messageContainer = teamsMessages.Single();
-                _featureHelper.SetProgress(cloudTask, retryNr: 1);
+                _featureHelper.SetProgress(cloudTask);
 
                 int retryNr = 0;
                 IEnumerable<ResultBackupMessage> messagesToPreparePreview = new List<ResultBackupMessage>();
@@ -105,7 +101,7 @@ namespace JalveBex.Core.Office365.Features.Teams.Backup
                                 teamsDataFolder.Id.UniqueId,
                                 localSynchronizationToken,
                                 _saveFilesToFileSystemParallelRunner.OnThrottling,
-                                cloudTask.CancellationSource.Token, teamsSource: TeamSource.Channel)
+                                cloudTask.CancellationSource.Token, teamSource: TeamSource.Channel)
                             .Buffer(MessagePreviewCount)
                             .SelectAwait(async chunk => await DecorateMessageWithActionAsync(cloudTask, _featureHelper, chunk.ToList()))
                             .SelectMany(chunk => ExecuteMessageFileOnFileSystem(chunk.ToList(), cloudTask, messageContainer,
@@ -122,7 +118,7 @@ namespace JalveBex.Core.Office365.Features.Teams.Backup
                                 localSynchronizationToken,
                                 _saveFilesToFileSystemParallelRunner.OnThrottling,
                                 cloudTask.CancellationSource.Token,
-                                teamsSource: TeamSource.Channel)
+                                teamSource: TeamSource.Channel)
                             .ToListAsync(cloudTask.CancellationSource.Token);
                     
                         // When the sync returns nothing, messagesToPreparePreview keeps the
@@ -225,7 +221,7 @@ namespace JalveBex.Core.Office365.Features.Teams.Backup
                 }
 
                 // A message with a deletion time gets generated deleted-message content instead of
-                // its body, so PrepareMessageBody is never called for it.
+                // its body, so PrepareMessagePreview is never called for it.
                 if (resultBackupMessage.TeamsChatMessage?.DeletedDateTime is not null)
                 {
                     messageToAdd.Body = TeamsMessagesFeatureHelper.GenerateDeletedMessagePreviewContent(resultBackupMessage
@@ -233,7 +229,7 @@ namespace JalveBex.Core.Office365.Features.Teams.Backup
                 }
                 else
                 {
-                    var (preview, updatedChatId) = await PrepareMessageBody(taskDetails, ewsProvider, teamsEmail, teamsProtectedApiSupported, resultBackupMessage.TeamsChatMessage, privateChannel);
+                    var (preview, updatedChatId) = await PrepareMessagePreview(teamsProtectedApiSupported, teamsEmail, resultBackupMessage.TeamsChatMessage, ewsProvider, privateChannel, taskDetails);
                     
                     messageToAdd.Body = preview;
                     // The chat id is replaced only when body preparation returns a non-empty one.

@@ -1,9 +1,7 @@
 using JalveBex.Core.Cloud.Models;
-using JalveBex.Core.Extensions;
 using JalveBex.Core.Infrastructure.Extensions;
 using JalveBex.Core.Infrastructure.Feature;
 using JalveBex.Core.Infrastructure.Helpers;
-using JalveBex.Core.Infrastructure.Logger;
 using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Selridor.DTO.Request;
 using JalveBex.Core.Selridor.DTO.Response;
@@ -19,6 +17,9 @@ using JalveBex.Core.Office365.Providers.StageProviders;
 using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;
 using Microsoft.Graph;
+using Serilog;
+using EmailMetadata = JalveBex.Core.Office365.DTO.SelridorRest.EmailMetadata;
+using FileMetadataRequest = JalveBex.Core.Selridor.DTO.Request.FileMetadataRequest;
 using System.Runtime.CompilerServices;
 using System.Text;
 
@@ -103,7 +104,7 @@ public partial class TeamsChannelMessageBackupFeature : BackupFeatureBase, IBack
                     featureHelper.Logger.ErrorWithSource(ex, "has thrown an exception", nameof(TeamsChannelMessageBackupFeature), nameof(DecorateMessageWithActionAsync));
 
                     featureHelper.ErrorHandler.SetError(externalSourceId, ex);
-                    return new DetailsBackupMessage(message.EmailMessage, action: Office365ChangeType.Unknown, calendarMethod: message.MessageCalendarMethod, exception: ex);
+                    return new DetailsBackupMessage(message.EmailMessage, action: Office365ChangeType.Unknown, messageCalendarMethod: message.MessageCalendarMethod, exception: ex);
                 }
             })
             .ToListAsync();
@@ -126,7 +127,7 @@ public partial class TeamsChannelMessageBackupFeature : BackupFeatureBase, IBack
         return (messageException as AggregateException)?.InnerException is PreviewAttachmentNotFoundException;
     }
 
-    private async IAsyncEnumerable<ResultBackupMessage> ExecuteMessageFileOnFileSystem(IEnumerable<DetailsBackupMessage> teamsMessages, ICloudTask cloudTask, ProtectedObjectDetails container, FeatureHelper featureHelper, IEWSProviderLegacy ewsProviderLegacy, string channelGuid,
+    private async IAsyncEnumerable<ResultBackupMessage> ExecuteMessageFileOnFileSystem(IEnumerable<DetailsBackupMessage> teamsMessages, ICloudTask cloudTask, ProtectedObjectDetails container, FeatureHelper featureHelper, IEWSProvider ewsProviderLegacy, string channelGuid,
         [EnumeratorCancellation] CancellationToken cancellationToken, bool teamsProtectedApiSupported)
     {
         // Only messages whose action is Add go on from here. Delete, Ignore and Unknown messages
@@ -136,13 +137,7 @@ public partial class TeamsChannelMessageBackupFeature : BackupFeatureBase, IBack
                 ewsProviderLegacy: ewsProviderLegacy, teamsProtectedApiSupported: teamsProtectedApiSupported, cancellationToken: cancellationToken))
             .ToList();
 
-        var stageProviderWrapper = new StageProviderWrapper(cloudTask, container, channelGuid);
-
-        var stageProvider = await stageProviderWrapper.GetInstance(cancellationToken);
-
-        // The provider is disposed when the iterator finishes, and only if it implements
-        // IAsyncDisposable.
-        await using var stageMessage = stageProvider as IAsyncDisposable;
+        var stageProvider = _stageProvider;
 
         // This is the only place MetadataResponse gets set. Without the protected API, every
         // message reaches SaveFilesToFileSystemAsync with no metadata and is returned as not
@@ -154,18 +149,12 @@ public partial class TeamsChannelMessageBackupFeature : BackupFeatureBase, IBack
 
         featureHelper.Logger.Verbose("Saving {Count} functions to file system", teamsMessages.Count());
 
-        // The lambda reads OnThrottling from the field when it runs. The field must therefore be
-        // assigned before anything is enqueued.
-        _saveFilesToFileSystemParallelRunner = new ParallelRunner<DetailsBackupMessage, StageBackupMessage>(messages => SaveFilesToFileSystemAsync(
-                messages, cloudTask, _saveFilesToFileSystemParallelRunner.OnThrottling, featureHelper, ewsProviderLegacy, stageProvider, cancellationToken, teamsProtectedApiSupported),
-            cloudTask.CancellationSource.Token, _featureHelper.Configuration.MaxParallel);
+        // The messages are staged on the runner of the channel's backup, and the staged versions
+        // confirmed.
+        var stages = await _saveFilesToFileSystemParallelRunner.RunParallelAsync(teamsMessages.ToList(), message => () => SaveFilesToFileSystemAsync(
+            message, cloudTask, _saveFilesToFileSystemParallelRunner.OnThrottling, featureHelper, ewsProviderLegacy, stageProvider, cancellationToken, teamsProtectedApiSupported));
 
-        foreach (var parallelMessages in teamsMessages)
-        {
-            _saveFilesToFileSystemParallelRunner.Enqueue(parallelMessages);
-        }
-
-        await foreach (var result in _saveFilesToFileSystemParallelRunner.ParallelRunAsync())
+        foreach (var result in await SendConfirmationSavedFilesAsync(stages, cancellationToken, featureHelper))
         {
             yield return result;
         }
@@ -176,7 +165,7 @@ public partial class TeamsChannelMessageBackupFeature : BackupFeatureBase, IBack
             _featureHelper.Configuration.RetryTime, cloudTask.CancellationSource.Token);
     }
 
-    private async Task<List<DetailsBackupMessage>> DetailsBackupMessageList(FeatureHelper featureHelper, IEWSProviderLegacy ewsProviderLegacy, bool teamsProtectedApiSupported,
+    private async Task<List<DetailsBackupMessage>> DetailsBackupMessageList(FeatureHelper featureHelper, IEWSProvider ewsProviderLegacy, bool teamsProtectedApiSupported,
         ILookup<Office365ChangeType, DetailsBackupMessage> byType, CancellationToken cancellationToken)
     {
         var detailsMessageListWithAttachmentsInformation = (await GetAttachmentsListAsync(featureHelper, ewsProviderLegacy, teamsProtectedApiSupported, byType, cancellationToken));
@@ -189,7 +178,7 @@ public partial class TeamsChannelMessageBackupFeature : BackupFeatureBase, IBack
             .ToList();
     }
 
-    private async Task<List<DetailsBackupMessage>> GetAttachmentsListAsync(FeatureHelper featureHelper, IEWSProviderLegacy ewsProviderLegacy, bool teamsProtectedApiSupported, ILookup<Office365ChangeType, DetailsBackupMessage> byType, CancellationToken cancellationToken)
+    private async Task<List<DetailsBackupMessage>> GetAttachmentsListAsync(FeatureHelper featureHelper, IEWSProvider ewsProviderLegacy, bool teamsProtectedApiSupported, ILookup<Office365ChangeType, DetailsBackupMessage> byType, CancellationToken cancellationToken)
         => await byType[Office365ChangeType.Add].ToAsyncEnumerable().SelectAwait(async detailsMessage =>
         {
             featureHelper.Logger.Verbose("Get attachments information {UniqueId}", detailsMessage.EmailMessage.Id?.UniqueId);
@@ -211,7 +200,7 @@ public partial class TeamsChannelMessageBackupFeature : BackupFeatureBase, IBack
         }).ToListAsync(cancellationToken);
 
     private async Task<StageBackupMessage> SaveFilesToFileSystemAsync(
-        DetailsBackupMessage detailsBackupMessage, ICloudTask cloudTask, Action<TimeSpan> onThrottling, FeatureHelper featureHelper, IEWSProviderLegacy ewsProviderLegacy,
+        DetailsBackupMessage detailsBackupMessage, ICloudTask cloudTask, Action<TimeSpan> onThrottling, FeatureHelper featureHelper, IEWSProvider ewsProviderLegacy,
         IStageProvider stageProvider, CancellationToken cancellationToken, bool teamsApiSupported = true)
     {
         var uniqueId = detailsBackupMessage.EmailMessage.Id?.UniqueId ?? throw new InvalidOperationException("Missing id");
@@ -258,7 +247,7 @@ public partial class TeamsChannelMessageBackupFeature : BackupFeatureBase, IBack
 
             featureHelper.Logger.Verbose("Finish save to filesystem for {UniqueId}", uniqueId);
             // Progress advances by the number of bytes staged.
-            featureHelper.SetProgress(cloudTask, processedSize: stream.Length);
+            featureHelper.SetProgress(cloudTask, transferSize: stream.Length);
             return new StageBackupMessage(detailsBackupMessage.EmailMessage, detailsBackupMessage.Action, true, detailsBackupMessage.MetadataResponse.ProtectedObjectGuid,
                 detailsBackupMessage.MetadataResponse.ProtectedObjectVersionGuid, stageProvider.GetStageFilename(detailsBackupMessage.MetadataResponse.ProtectedObjectGuid,
                     detailsBackupMessage.MetadataResponse.ProtectedObjectVersionGuid), detailsBackupMessage.AttachmentsInformation, emailBytes.Length, detailsBackupMessage.TeamsEmail,
@@ -278,7 +267,7 @@ public partial class TeamsChannelMessageBackupFeature : BackupFeatureBase, IBack
             {
                 throw;
             }
-            featureHelper.Logger.Error(ex, "{FeatureName} --- {MethodName} has thrown an exception", nameof(ArchiveMailboxBackup), nameof(SaveFilesToFileSystemAsync));
+            featureHelper.Logger.Error(ex, "{FeatureName} --- {MethodName} has thrown an exception", nameof(TeamsChannelMessageBackupFeature), nameof(SaveFilesToFileSystemAsync));
 
             featureHelper.ErrorHandler.SetError(uniqueId, ex);
             return new StageBackupMessage(detailsBackupMessage.EmailMessage, detailsBackupMessage.Action, false, detailsBackupMessage.MetadataResponse?.ProtectedObjectGuid,
@@ -294,15 +283,15 @@ public partial class TeamsChannelMessageBackupFeature : BackupFeatureBase, IBack
             // Entries are grouped by item id. The last entry of each group stands for that id, so
             // several versions of one message lead to a single metadata request.
             var detailsBackupMessageWithChannelId = detailsBackupMessageList
-                .GroupBy(x => x.EmailMessage.ItemId.UniqueId)
+                .GroupBy(x => x.EmailMessage.Id.UniqueId)
                 .Select(g => (EmailMessage: g.Last(), DetailsMessages: g.ToArray()))
                 .ToList();
 
-            // The returned list starts with every input message unchanged and without metadata.
-            // One extra copy carrying its response is then appended for each metadata response
+            // The returned list starts with the other versions of each message, unchanged and without
+            // metadata. The one sent is then appended with its response, for each metadata response
             // received.
             var result = detailsBackupMessageWithChannelId
-                .SelectMany(b => b.DetailsMessages)
+                .SelectMany(b => b.DetailsMessages[..^1])
                 .ToList();
             
             var onlyLastVersionDetailsBackupMessages = detailsBackupMessageWithChannelId
@@ -310,10 +299,32 @@ public partial class TeamsChannelMessageBackupFeature : BackupFeatureBase, IBack
             
             // The ids are unique because they are the grouping keys.
             var onlyLastVersionDetailsBackupMessagesById = onlyLastVersionDetailsBackupMessages
-                .ToDictionary(x => x.EmailMessage.ItemId.UniqueId);
+                .ToDictionary(x => x.EmailMessage.Id.UniqueId);
             
             var fileMetadataRequests = onlyLastVersionDetailsBackupMessagesById.Values
-                .Select(email => new FileMetadataRequest(container.ContainerGuid, email.EmailMessage.ItemId.UniqueId, _configuration.CloudUserId))
+                .Select(email => new FileMetadataRequest(email.EmailMessage.Id.UniqueId, $"{email.EmailMessage.Id.UniqueId}.eml", container.Guid,
+                    ProtectedObjectType.TeamsChannelMessage, string.Empty, new DateTimeOffset(email.EmailMessage.LastModifiedTime).ToUnixTimeMilliseconds(),
+                    metadata: new EmailMetadata
+                    {
+                        Date = new DateTimeOffset(email.EmailMessage.DateTimeSent).ToUnixTimeMilliseconds(),
+                        From = email.TeamsEmail.DisplayName,
+                        Subject = email.EmailMessage.Subject,
+                        Body = email.TeamsEmail.Body,
+                        HasAttachment = email.EmailMessage.HasAttachments,
+                        Attachments = email.AttachmentsInformation.Select(a => new EmailMetadata.EmailAttachment { Name = a.Name, Size = a.Size }).ToList(),
+                        Calendar = new EmailMetadata.EmailCalendar { Method = email.MessageCalendarMethod ?? string.Empty },
+                        Teams = new EmailMetadata.EmailTeam
+                        {
+                            IdTeam = email.TeamsEmail.TeamId,
+                            IdChannel = email.TeamsEmail.ChannelId,
+                            IdMessage = email.TeamsEmail.MessageId,
+                            IdParentMessage = email.TeamsEmail.ParentMessageId,
+                            ChannelType = email.TeamsEmail.ChannelType,
+                            DisplayName = email.TeamsEmail.DisplayName,
+                            Initials = email.TeamsEmail.Initials,
+                            ExternalApi = email.TeamsEmail.ExternalApi
+                        }
+                    }))
                 .ToList();
 
             await foreach (var fileMetadataResponse in _restService.SendMetadataFilesAsync(fileMetadataRequests, token))
@@ -349,7 +360,7 @@ public partial class TeamsChannelMessageBackupFeature : BackupFeatureBase, IBack
             // will be staged.
             return detailsBackupMessageList.Select(detailsBackupMessage => new DetailsBackupMessage
                 (detailsBackupMessage.EmailMessage, action: detailsBackupMessage.Action, exception: ex,
-                    calendarMethod: detailsBackupMessage.MessageCalendarMethod)).ToList();
+                    messageCalendarMethod: detailsBackupMessage.MessageCalendarMethod)).ToList();
         }
     }
 }

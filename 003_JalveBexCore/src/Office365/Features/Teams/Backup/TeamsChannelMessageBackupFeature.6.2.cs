@@ -1,17 +1,9 @@
 using Akka.Actor;
 using JalveBex.Core.Cloud;
 using JalveBex.Core.Cloud.Models;
-using JalveBex.Core.Data.Models;
 using JalveBex.Core.Infrastructure.Feature;
-using JalveBex.Core.Office365.Actors;
-using JalveBex.Core.Office365.Backup.DTO;
 using JalveBex.Core.Office365.DTO.Teams;
-using JalveBex.Core.Office365.Entities.Teams;
 using JalveBex.Core.Office365.Enums;
-using JalveBex.Core.Office365.Helpers;
-using JalveBex.Core.Office365.Models.Backup;
-using JalveBex.Core.Office365.Models.Backup.ExportFileInfo;
-using JalveBex.Core.Office365.Models.Import;
 using JalveBex.Core.Office365.Providers;
 using JalveBex.Core.Tasks;
 using Microsoft.Graph;
@@ -22,7 +14,6 @@ using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using static JalveBex.Core.Office365.Backup.Teams.TeamStructureBackupTaskStep;
 
 namespace JalveBex.Core.Office365.Features.Teams.Backup
 {

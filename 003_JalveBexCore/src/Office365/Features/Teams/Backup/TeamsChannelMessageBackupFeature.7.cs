@@ -5,9 +5,7 @@ using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using JalveBex.Core.Cloud.Models;
-using JalveBex.Core.Exceptions;
 using JalveBex.Core.Infrastructure.Diagnostics;
-using JalveBex.Core.Infrastructure.Extensions;
 using JalveBex.Core.Infrastructure.Feature;
 using JalveBex.Core.Infrastructure.Helpers;
 using JalveBex.Core.Selridor.DTO;
@@ -15,20 +13,19 @@ using JalveBex.Core.Office365.DTO;
 using JalveBex.Core.Office365.DTO.Constants;
 using JalveBex.Core.Office365.DTO.EWS;
 using JalveBex.Core.Office365.DTO.Exchange;
-using JalveBex.Core.Office365.DTO.Restore;
 using JalveBex.Core.Office365.DTO.Teams;
 using JalveBex.Core.Office365.Enums;
-using JalveBex.Core.Office365.Features.Exchange.Backup;
 using JalveBex.Core.Office365.Infrastructure.Exceptions;
+using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers;
 using JalveBex.Core.Office365.Providers.StageProviders;
 using JalveBex.Core.Office365.Services.Api;
 using JalveBex.Core.Services.Api;
-using JalveBex.Core.StorageProviders.Models;
 using JalveBex.Core.Tasks;
 using Microsoft.Graph;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using ItemId = Microsoft.Exchange.WebServices.Data.ItemId;
 
 namespace JalveBex.Core.Office365.Features.Teams.Backup
 {
@@ -106,14 +103,14 @@ namespace JalveBex.Core.Office365.Features.Teams.Backup
 
             // With a saved token the run resumes from its stored page URL instead of starting from
             // the first page, which makes the run incremental.
-            if (synchronizationToken != null)
-                contentPage = await Task.FromResult(new MessagesCollectionRequestBuilder(synchronizationToken.NextPageUrl, _graphProvider.Client).GetAsync());
+            if (synchronizationToken?.NextPageUrl != null)
+                contentPage = await new MessagesCollectionRequestBuilder(synchronizationToken.NextPageUrl, _graphProvider.Client).GetAsync(token);
             else
                 contentPage = await _graphProvider.GetChannelMessagesPageFirstAsync(teamGuid, channelGuid, _graphApiTop, token);
 
             var msgCount = 0;
 
-            ParallelRunner<ChatMessage, DetailsBackupMessage> runner =
+            using ParallelRunner<ChatMessage, DetailsBackupMessage> runner =
                 new(_featureHelper.Logger, chunkSize: _graphApiTop);
 
             do
@@ -135,6 +132,15 @@ namespace JalveBex.Core.Office365.Features.Teams.Backup
                 foreach (var detailsBackupMessage in runner.TasksFinishedEnumeration())
                 {
                     yield return await detailsBackupMessage;
+                }
+
+                // The replies of the page's messages come after them.
+                foreach (var message in contentPage?.CurrentPage ?? ImmutableIChatMessageCollectionPage.Empty.CurrentPage)
+                {
+                    await foreach (var reply in GetChatMessageReplyItemsAsync(teamGuid, channelGuid, message.Id, cloudTask, privateChannel, token))
+                    {
+                        yield return reply;
+                    }
                 }
 
                 // Failed messages are recorded and logged per item; the page still completes with
@@ -183,6 +189,10 @@ namespace JalveBex.Core.Office365.Features.Teams.Backup
                         case nameof(JValue):
                             tempValue = deltaUrl;
                             sourceDeltaState = ((JValue)tempValue).Value.ToString();
+                            break;
+
+                        case nameof(System.Text.Json.JsonElement):
+                            sourceDeltaState = ((System.Text.Json.JsonElement)deltaUrl).GetString();
                             break;
 
                         default:
@@ -256,7 +266,7 @@ namespace JalveBex.Core.Office365.Features.Teams.Backup
                     ? GetAttachmentInformationItems(message)
                     : null,
                 exception: aggregateException,
-                message: new TeamsEmail()
+                teamsEmail: new TeamsEmail()
                 {
                     Body = modifiedMessageBody,
                     ChannelId = channelId,
@@ -268,7 +278,7 @@ namespace JalveBex.Core.Office365.Features.Teams.Backup
                     DisplayName = message.From?.User?.DisplayName ?? string.Empty,
                     ExternalApi = ExternalApiType.Graph
                 },
-                dto: message);
+                teamsChatMessage: message);
         }
 
         /// <summary>
@@ -287,7 +297,7 @@ namespace JalveBex.Core.Office365.Features.Teams.Backup
                 await BackupMessagesViaExchangeAsync(cloudTask, ewsProvider, mailbox, channel, teamsProtectedApiSupported, privateChannel);
                 return;
             }
-            _saveFilesToFileSystemParallelRunner = new(_featureHelper.Logger, chunkSize: MessagePreviewCount);
+            using var saveFilesToFileSystemParallelRunner = _saveFilesToFileSystemParallelRunner = new(_featureHelper.Logger, chunkSize: MessagePreviewCount);
 
             var restoredContainer = await _featureHelper.RestoreContainerAsync(cloudTask, channel, "teamsMessages", ProtectedObjectType.TeamsMessage, $"{cloudTask.TeamId},{channel.ExternalSourceId},teamsMessages");
             // Exactly one synchronized container is expected; Single() throws if none or several
@@ -296,7 +306,7 @@ namespace JalveBex.Core.Office365.Features.Teams.Backup
                     .ToListAsync())
                 .Single();
 
-            _featureHelper.SetProgress(cloudTask, step: 1);
+            _featureHelper.SetProgress(cloudTask, totalDirectories: 1);
             var messagesToPreparePreview = new List<ResultBackupMessage>();
             try
             {
@@ -336,7 +346,7 @@ namespace JalveBex.Core.Office365.Features.Teams.Backup
                 await SendChannelMessagesPreviewAsync(cloudTask, ewsProvider, mailbox, channel, messagesToPreparePreview,
                     messageContainer, teamsProtectedApiSupported, privateChannel);
 
-                _featureHelper.SetProgress(cloudTask, step: 1, counters: new Counter(newCount: 1));
+                _featureHelper.SetProgress(cloudTask, diagnosticsCounter: new Counter(successfulDirectories: 1));
             }
             catch (ServiceException ex) when (ex.StatusCode == HttpStatusCode.BadRequest)
             {

@@ -21,7 +21,7 @@ internal static class TeamsChatBuilder
     private static Regex EmojiTagRegex { get; } = new Regex(@"<emoji.*?<\/emoji>", RegexOptions.Compiled | RegexOptions.IgnoreCase);
     private static Regex EmojiAltRegex { get; } = new Regex(@"alt=""(.*?)""", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
-    public static async Task<string> ToHtmlStringAsync(IReadOnlyCollection<TeamsMessage> messages, string? channel = null, DateTimeOffset? startDate = default, DateTimeOffset? endDate = default)
+    public static async Task<string> ToHtmlStringAsync(this IReadOnlyCollection<TeamsMessage> messages, string? channel = null, DateTimeOffset? startDate = default, DateTimeOffset? endDate = default)
     {
         var parentMessages = messages
             .Where(msg => (msg.IdParentMessage == msg.IdMessage || msg.IdParentMessage == null))

@@ -2,6 +2,7 @@ using JalveBex.Core.Cloud.Models;
 using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Office365.DTO.SelridorRest.Teams;
 using JalveBex.Core.Office365.Enums;
+using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers;
 using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;

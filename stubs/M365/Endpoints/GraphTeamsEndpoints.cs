@@ -1,0 +1,265 @@
+// Stand-in for Microsoft 365 (Graph, EWS, tokens) for running and testing the agent here; not the real service.
+// Graph: the teams of the tenant file. A team (get), its members (owners carry the role "owner"), its channels
+// (allChannels, channels, get), a channel's files folder (the folder of the channel's name in the team site's default
+// library), members and tabs ($expand=teamsApp); a channel's messages (list, get, post) with their replies (list, get,
+// post) and their changes (messages/delta: the top-level messages whose thread changed after the $deltatoken, the time
+// of the last change seen in Unix milliseconds). Reading messages needs the app role ChannelMessage.Read.All (the
+// protected API), else 403.
+using System.Globalization;
+using System.Text.Json.Nodes;
+using M365.Store;
+
+namespace M365.Endpoints;
+
+public static class GraphTeamsEndpoints
+{
+    public static void MapGraphTeams(this GraphRouter graph)
+    {
+        graph.Get("teams/{team}", r => WithTeam(r, t => r.Json(r.Select(Team(r.Store, t)))));
+
+        graph.Get("teams/{team}/members", r => WithTeam(r, t =>
+            r.Json(r.Page(t.Group.MemberIds.Union(t.Group.OwnerIds).Select(u => Member(r.Store, t.Group, $"team:{t.Id}", u)).ToList(), $"teams('{t.Id}')/members"))));
+
+        graph.Get("teams/{team}/allChannels", r => WithTeam(r, t => r.Json(r.Page(t.Channels.Select(c => Channel(r.Store, t, c)).ToList(), $"teams('{t.Id}')/allChannels"))));
+        graph.Get("teams/{team}/channels", r => WithTeam(r, t => r.Json(r.Page(t.Channels.Select(c => Channel(r.Store, t, c)).ToList(), $"teams('{t.Id}')/channels"))));
+        graph.Get("teams/{team}/channels/{channel}", r => WithChannel(r, (t, c) => r.Json(r.Select(Channel(r.Store, t, c)))));
+
+        graph.Get("teams/{team}/channels/{channel}/filesFolder", r => WithChannel(r, (t, c) =>
+        {
+            var drive = r.Store.FindSite(t.Group.SiteId)?.Drives.FirstOrDefault();
+            var folder = drive?.Children(drive.RootId).FirstOrDefault(i => i.IsFolder && string.Equals(i.Name, c.DisplayName, StringComparison.OrdinalIgnoreCase))
+                         ?? throw new GraphException(404, "itemNotFound", "The files folder of the channel is not provisioned.");
+            return r.Json(GraphDriveEndpoints.Item(r, drive, folder));
+        }));
+
+        graph.Get("teams/{team}/channels/{channel}/members", r => WithChannel(r, (t, c) =>
+        {
+            // A standard channel has the team's members; a private one its own (its first one the owner).
+            var members = c.MembershipType == "standard"
+                ? t.Group.MemberIds.Union(t.Group.OwnerIds).Select(u => Member(r.Store, t.Group, $"channel:{c.Id}", u))
+                : c.MemberIds.Select((u, n) => Member(r.Store, null, $"channel:{c.Id}", u, n == 0));
+            return r.Json(r.Page(members.ToList(), $"teams('{t.Id}')/channels('{c.Id}')/members"));
+        }));
+
+        graph.Get("teams/{team}/channels/{channel}/tabs", r => WithChannel(r, (t, c) =>
+        {
+            var expand = (r.Query("expand") ?? string.Empty).Contains("teamsApp", StringComparison.OrdinalIgnoreCase);
+            var tabs = c.Tabs.Select(tab =>
+            {
+                var result = (JsonObject)tab.DeepClone();
+                if (!expand)
+                {
+                    result.Remove("teamsApp");
+                }
+
+                return result;
+            }).ToList();
+            return r.Json(r.Page(tabs, $"teams('{t.Id}')/channels('{c.Id}')/tabs"));
+        }));
+
+        graph.Get("teams/{team}/channels/{channel}/messages", r => WithMessages(r, (t, c) =>
+            r.Json(r.Page(c.Messages.Select(m => Message(r.Store, t, c, m)).ToList(), $"teams('{t.Id}')/channels('{c.Id}')/messages"))));
+
+        graph.Get("teams/{team}/channels/{channel}/messages/delta", r => WithMessages(r, (t, c) => Delta(r, t, c)));
+
+        graph.Get("teams/{team}/channels/{channel}/messages/{message}", r => WithMessages(r, (t, c) =>
+            r.Json(r.Select(Message(r.Store, t, c, MessageOf(c.Messages, r["message"]))))));
+
+        graph.Get("teams/{team}/channels/{channel}/messages/{message}/replies", r => WithMessages(r, (t, c) =>
+        {
+            var message = MessageOf(c.Messages, r["message"]);
+            return r.Json(r.Page(message.Replies.Select(m => Message(r.Store, t, c, m)).ToList(),
+                $"teams('{t.Id}')/channels('{c.Id}')/messages('{message.Id}')/replies"));
+        }));
+
+        graph.Get("teams/{team}/channels/{channel}/messages/{message}/replies/{reply}", r => WithMessages(r, (t, c) =>
+            r.Json(r.Select(Message(r.Store, t, c, MessageOf(MessageOf(c.Messages, r["message"]).Replies, r["reply"]))))));
+
+        graph.Post("teams/{team}/channels/{channel}/messages", r => PostMessage(r, (c, _) => (c.Messages, null)));
+        graph.Post("teams/{team}/channels/{channel}/messages/{message}/replies", r => PostMessage(r, (c, id) =>
+        {
+            var message = MessageOf(c.Messages, id);
+            return (message.Replies, message);
+        }));
+    }
+
+    private static Task WithTeam(GraphRequest r, Func<TeamEntry, Task> action)
+    {
+        lock (r.Store.Gate)
+        {
+            return action(TeamOf(r));
+        }
+    }
+
+    private static Task WithChannel(GraphRequest r, Func<TeamEntry, ChannelEntry, Task> action)
+    {
+        lock (r.Store.Gate)
+        {
+            var team = TeamOf(r);
+            return action(team, ChannelOf(team, r["channel"]));
+        }
+    }
+
+    /// <summary>As <see cref="WithChannel"/>, for the protected API of channel messages.</summary>
+    private static Task WithMessages(GraphRequest r, Func<TeamEntry, ChannelEntry, Task> action)
+    {
+        if (!r.Claims.Roles.Contains("ChannelMessage.Read.All"))
+        {
+            throw new GraphException(403, "Forbidden", "Missing role permissions on the request. API requires one of 'ChannelMessage.Read.All, ChannelMessage.ReadWrite'.");
+        }
+
+        return WithChannel(r, action);
+    }
+
+    private static TeamEntry TeamOf(GraphRequest r) =>
+        r.Store.Teams.FirstOrDefault(t => string.Equals(t.Id, r["team"], StringComparison.OrdinalIgnoreCase))
+        ?? throw new GraphException(404, "NotFound", $"No team found with Group Id {r["team"]}");
+
+    private static ChannelEntry ChannelOf(TeamEntry team, string id) =>
+        team.Channels.FirstOrDefault(c => c.Id == id) ?? throw new GraphException(404, "NotFound", $"Channel '{id}' not found in team '{team.Id}'.");
+
+    private static ChatMessageEntry MessageOf(List<ChatMessageEntry> messages, string id) =>
+        messages.FirstOrDefault(m => m.Id == id) ?? throw new GraphException(404, "NotFound", $"Message '{id}' not found.");
+
+    /// <summary>A new message (or reply) from the body's "from" user, else the signed-in app's first team owner.</summary>
+    private static async Task PostMessage(GraphRequest r, Func<ChannelEntry, string, (List<ChatMessageEntry> Into, ChatMessageEntry Parent)> thread)
+    {
+        var body = await r.BodyAsync();
+        await WithMessages(r, (t, c) =>
+        {
+            var (into, parent) = thread(c, r["message"]);
+            var now = DateTimeOffset.UtcNow;
+            var all = c.Messages.Concat(c.Messages.SelectMany(m => m.Replies));
+            var message = new ChatMessageEntry
+            {
+                // A Teams message id is the time it was sent, in Unix milliseconds.
+                Id = Math.Max(now.ToUnixTimeMilliseconds(), all.Select(m => long.Parse(m.Id, CultureInfo.InvariantCulture) + 1).DefaultIfEmpty().Max())
+                    .ToString(CultureInfo.InvariantCulture),
+                ReplyToId = parent?.Id,
+                FromUserId = r.Store.FindUser((string)body["from"]?["user"]?["id"])?.Id ?? t.Group.OwnerIds.FirstOrDefault(),
+                ContentType = (string)body["body"]?["contentType"] ?? "html",
+                Content = (string)body["body"]?["content"] ?? string.Empty,
+                Subject = (string)body["subject"],
+                Created = now,
+                Modified = now,
+            };
+            into.Add(message);
+            return r.Json(Message(r.Store, t, c, message), 201);
+        });
+    }
+
+    /// <summary>
+    /// The top-level messages whose thread (the message or a reply) changed after the $deltatoken, all of them without
+    /// one, in pages; the last page carries the @odata.deltaLink for the next round.
+    /// </summary>
+    private static Task Delta(GraphRequest r, TeamEntry team, ChannelEntry channel)
+    {
+        var token = r.Query("deltatoken");
+        long since = -1;
+        if (!string.IsNullOrEmpty(token) && !long.TryParse(token, NumberStyles.Integer, CultureInfo.InvariantCulture, out since))
+        {
+            throw new GraphException(400, "BadRequest", "The $deltatoken is invalid.");
+        }
+
+        static long Changed(ChatMessageEntry m) => m.Replies.Select(x => x.Modified).Append(m.Modified).Max().ToUnixTimeMilliseconds();
+        var changed = channel.Messages.Where(m => Changed(m) > since).OrderBy(Changed).Select(m => Message(r.Store, team, channel, m)).ToList();
+        var page = r.Page(changed, "Collection(chatMessage)");
+        if (page["@odata.nextLink"] == null)
+        {
+            var last = channel.Messages.Select(Changed).DefaultIfEmpty(since).Max();
+            page["@odata.deltaLink"] = $"{r.BaseUrl}/teams/{team.Id}/channels/{Uri.EscapeDataString(channel.Id)}/messages/delta?$deltatoken={last.ToString(CultureInfo.InvariantCulture)}";
+        }
+
+        return r.Json(page);
+    }
+
+    public static JsonObject Team(TenantStore store, TeamEntry team) => new()
+    {
+        ["id"] = team.Id,
+        ["createdDateTime"] = GraphEndpoints.Date(team.Group.Created),
+        ["displayName"] = team.Group.DisplayName,
+        ["description"] = team.Group.Description,
+        ["internalId"] = team.InternalId,
+        ["classification"] = null,
+        ["specialization"] = "none",
+        ["visibility"] = team.Group.Visibility.ToLowerInvariant(),
+        ["webUrl"] = $"https://teams.microsoft.com/l/team/{Uri.EscapeDataString(team.InternalId)}/conversations?groupId={team.Id}&tenantId={store.TenantId}",
+        ["isArchived"] = team.IsArchived,
+        ["memberSettings"] = new JsonObject
+        {
+            ["allowCreateUpdateChannels"] = true, ["allowCreatePrivateChannels"] = true, ["allowDeleteChannels"] = true,
+            ["allowAddRemoveApps"] = true, ["allowCreateUpdateRemoveTabs"] = true, ["allowCreateUpdateRemoveConnectors"] = true,
+        },
+        ["guestSettings"] = new JsonObject { ["allowCreateUpdateChannels"] = false, ["allowDeleteChannels"] = false },
+        ["messagingSettings"] = new JsonObject
+        {
+            ["allowUserEditMessages"] = true, ["allowUserDeleteMessages"] = true, ["allowOwnerDeleteMessages"] = true,
+            ["allowTeamMentions"] = true, ["allowChannelMentions"] = true,
+        },
+        ["funSettings"] = new JsonObject
+        {
+            ["allowGiphy"] = true, ["giphyContentRating"] = "moderate", ["allowStickersAndMemes"] = true, ["allowCustomMemes"] = true,
+        },
+    };
+
+    /// <summary>A member of a team (group given: its owners are owners) or of a private channel.</summary>
+    private static JsonObject Member(TenantStore store, GroupEntry group, string of, string userId, bool owner = false)
+    {
+        var user = store.FindUser(userId);
+        return new JsonObject
+        {
+            ["@odata.type"] = "#microsoft.graph.aadUserConversationMember",
+            ["id"] = Ids.Guid($"member:{of}/{userId}").ToString(),
+            ["roles"] = owner || group?.OwnerIds.Contains(userId) == true ? new JsonArray("owner") : new JsonArray(),
+            ["displayName"] = user?.DisplayName,
+            ["visibleHistoryStartDateTime"] = "0001-01-01T00:00:00Z",
+            ["userId"] = userId,
+            ["email"] = user?.Mail,
+            ["tenantId"] = store.TenantId,
+        };
+    }
+
+    private static JsonObject Channel(TenantStore store, TeamEntry team, ChannelEntry channel) => new()
+    {
+        ["id"] = channel.Id,
+        ["createdDateTime"] = GraphEndpoints.Date(channel.Created),
+        ["displayName"] = channel.DisplayName,
+        ["description"] = channel.Description,
+        ["isFavoriteByDefault"] = null,
+        ["email"] = string.Empty,
+        ["tenantId"] = store.TenantId,
+        ["webUrl"] = $"https://teams.microsoft.com/l/channel/{Uri.EscapeDataString(channel.Id)}/{Uri.EscapeDataString(channel.DisplayName)}?groupId={team.Id}&tenantId={store.TenantId}",
+        ["membershipType"] = channel.MembershipType,
+    };
+
+    private static JsonObject Message(TenantStore store, TeamEntry team, ChannelEntry channel, ChatMessageEntry message)
+    {
+        var from = GraphEndpoints.IdentitySet(store, message.FromUserId);
+        if (from["user"] is JsonObject user)
+        {
+            user["userIdentityType"] = "aadUser";
+            user.Remove("email");
+        }
+
+        return new JsonObject
+        {
+            ["id"] = message.Id,
+            ["replyToId"] = message.ReplyToId,
+            ["etag"] = message.Modified.ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture),
+            ["messageType"] = "message",
+            ["createdDateTime"] = GraphEndpoints.Date(message.Created),
+            ["lastModifiedDateTime"] = GraphEndpoints.Date(message.Modified),
+            ["deletedDateTime"] = message.Deleted ? GraphEndpoints.Date(message.Modified) : null,
+            ["subject"] = message.Subject,
+            ["importance"] = "normal",
+            ["locale"] = "en-us",
+            ["webUrl"] = $"https://teams.microsoft.com/l/message/{Uri.EscapeDataString(channel.Id)}/{message.Id}?groupId={team.Id}&tenantId={store.TenantId}",
+            ["from"] = from,
+            ["body"] = new JsonObject { ["contentType"] = message.ContentType, ["content"] = message.Content },
+            ["channelIdentity"] = new JsonObject { ["teamId"] = team.Id, ["channelId"] = channel.Id },
+            ["attachments"] = message.Attachments.DeepClone(),
+            ["mentions"] = new JsonArray(),
+            ["reactions"] = new JsonArray(),
+        };
+    }
+}
