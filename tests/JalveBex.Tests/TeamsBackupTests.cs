@@ -65,8 +65,11 @@ public class TeamsBackupTests
         Assert.Equal(["Campaigns", "General", "Leads"], Below("teamsChannel"));
         var general = Get($"teams/{team}/channels").GetProperty("value").EnumerateArray().Single(c => c.GetProperty("displayName").GetString() == "General");
         var welcome = Get($"teams/{team}/channels/{general.GetProperty("id").GetString()}/messages").GetProperty("value")[0].GetProperty("id").GetString();
+        var messages = Messages(first).Select(m => m.Replace("<html><head></head><body>", "").Replace("</body></html>", "")).ToArray();
         Assert.Equal([": <p><strong>Spring</strong></p><p>Spring campaign starts next week.</p>", ": <p>Welcome to Marketing!</p>", $"{welcome}: <p>Thanks!</p>"],
-            Messages(first).Select(m => m.Replace("<html><head></head><body>", "").Replace("</body></html>", "")).ToArray());
+            messages.Where(m => !m.Contains("poster")));
+        // The image a message shows is kept in its body.
+        Assert.Contains("<img src=\"data:image/Jpeg;base64,", Assert.Single(messages, m => m.Contains("poster")));
         var files = Names(Posted(first, "file"));
         Assert.Contains("brand.txt", files);
         Assert.Contains("plan.txt", files);

@@ -2,7 +2,7 @@
 // Graph: the teams of the tenant file. A team (get), its members (owners carry the role "owner"), its channels
 // (allChannels, channels, get), a channel's files folder (the folder of the channel's name in the team site's default
 // library), members and tabs ($expand=teamsApp); a channel's messages (list, get, post) with their replies (list, get,
-// post) and their changes (messages/delta: the top-level messages whose thread changed after the $deltatoken, the time
+// post), the images they show (hostedContents/{id}/$value) and their changes (messages/delta: the top-level messages whose thread changed after the $deltatoken, the time
 // of the last change seen in Unix milliseconds). Reading messages needs the app role ChannelMessage.Read.All (the
 // protected API), else 403.
 using System.Globalization;
@@ -75,6 +75,11 @@ public static class GraphTeamsEndpoints
         graph.Get("teams/{team}/channels/{channel}/messages/{message}/replies/{reply}", r => WithMessages(r, (t, c) =>
             r.Json(r.Select(Message(r.Store, t, c, MessageOf(MessageOf(c.Messages, r["message"]).Replies, r["reply"]))))));
 
+        graph.Get("teams/{team}/channels/{channel}/messages/{message}/hostedContents/{hosted}/$value", r => WithMessages(r, (_, c) =>
+            HostedContent(r, MessageOf(c.Messages, r["message"]))));
+        graph.Get("teams/{team}/channels/{channel}/messages/{message}/replies/{reply}/hostedContents/{hosted}/$value", r => WithMessages(r, (_, c) =>
+            HostedContent(r, MessageOf(MessageOf(c.Messages, r["message"]).Replies, r["reply"]))));
+
         graph.Post("teams/{team}/channels/{channel}/messages", r => PostMessage(r, (c, _) => (c.Messages, null)));
         graph.Post("teams/{team}/channels/{channel}/messages/{message}/replies", r => PostMessage(r, (c, id) =>
         {
@@ -120,6 +125,14 @@ public static class GraphTeamsEndpoints
 
     private static ChatMessageEntry MessageOf(List<ChatMessageEntry> messages, string id) =>
         messages.FirstOrDefault(m => m.Id == id) ?? throw new GraphException(404, "NotFound", $"Message '{id}' not found.");
+
+    private static Task HostedContent(GraphRequest r, ChatMessageEntry message)
+    {
+        var (contentType, content) = message.HostedContents.TryGetValue(r["hosted"], out var hosted)
+            ? hosted
+            : throw new GraphException(404, "NotFound", $"No hostedContent with id '{r["hosted"]}' was found.");
+        return r.Bytes(content, contentType);
+    }
 
     /// <summary>A new message (or reply) from the body's "from" user, else the signed-in app's first team owner.</summary>
     private static async Task PostMessage(GraphRequest r, Func<ChannelEntry, string, (List<ChatMessageEntry> Into, ChatMessageEntry Parent)> thread)

@@ -198,6 +198,8 @@ public sealed class ChatEntry
     public DateTimeOffset LastUpdated { get; set; }
     public List<string> MemberIds { get; } = new();
     public List<ChatMessageEntry> Messages { get; } = new();
+    /// <summary>The tabs added to the chat (as Graph gives them).</summary>
+    public List<JsonObject> Tabs { get; } = new();
 }
 
 /// <summary>A message of a channel or a chat; replies of a channel message hang below it.</summary>
@@ -215,4 +217,6 @@ public sealed class ChatMessageEntry
     public bool Deleted { get; set; }
     public JsonArray Attachments { get; init; } = new();
     public List<ChatMessageEntry> Replies { get; } = new();
+    /// <summary>The images its body shows, by id: their content type and bytes.</summary>
+    public Dictionary<string, (string ContentType, byte[] Content)> HostedContents { get; } = new();
 }

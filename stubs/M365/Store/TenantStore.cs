@@ -530,6 +530,7 @@ public sealed class TenantStore
                         Created = group.Created,
                     };
                     channel.MemberIds.AddRange(Array(channelSpec, "members").Select(m => UserId((string)m)));
+                    LoadChatMessages(channel.Messages, Array(channelSpec, "messages"), channel.Id, null, $"teams/{group.Id}/channels/{channel.Id}");
                     // A tab: {"displayName", "teamsApp": {"id", "displayName"}, "configuration": {...}}.
                     foreach (var tab in Array(channelSpec, "tabs"))
                     {
@@ -539,7 +540,6 @@ public sealed class TenantStore
                         channel.Tabs.Add(graphTab);
                     }
 
-                    LoadChatMessages(channel.Messages, Array(channelSpec, "messages"), channel.Id, null);
                     team.Channels.Add(channel);
                 }
 
@@ -563,7 +563,7 @@ public sealed class TenantStore
                 LastUpdated = Date(spec["created"]) ?? _now,
             };
             chat.MemberIds.AddRange(members);
-            LoadChatMessages(chat.Messages, Array(spec, "messages"), chat.Id, null);
+            LoadChatMessages(chat.Messages, Array(spec, "messages"), chat.Id, null, $"chats/{chat.Id}");
             if (chat.Messages.Count > 0)
             {
                 chat.LastUpdated = chat.Messages.Max(m => m.Created);
@@ -572,7 +572,11 @@ public sealed class TenantStore
             store.Chats.Add(chat);
         }
 
-        private void LoadChatMessages(List<ChatMessageEntry> into, IEnumerable<JsonNode> specs, string threadId, string replyToId)
+        /// <summary>
+        /// A message's hostedContents ({"id", "contentType", "base64"}) are the images its body names as
+        /// "hostedContents/{id}/$value", which become their Graph URLs under the thread (threadPath).
+        /// </summary>
+        private void LoadChatMessages(List<ChatMessageEntry> into, IEnumerable<JsonNode> specs, string threadId, string replyToId, string threadPath)
         {
             var n = 0;
             foreach (var spec in specs)
@@ -590,7 +594,14 @@ public sealed class TenantStore
                     Modified = created,
                     Attachments = spec["attachments"]?.DeepClone() as JsonArray ?? new JsonArray(),
                 };
-                LoadChatMessages(message.Replies, Array(spec, "replies"), threadId, message.Id);
+                LoadChatMessages(message.Replies, Array(spec, "replies"), threadId, message.Id, threadPath);
+                var messagePath = replyToId == null ? $"{threadPath}/messages/{message.Id}" : $"{threadPath}/messages/{replyToId}/replies/{message.Id}";
+                message.Content = message.Content.Replace("src=\"hostedContents/", $"src=\"https://graph.microsoft.com/v1.0/{messagePath}/hostedContents/");
+                foreach (var hosted in Array(spec, "hostedContents"))
+                {
+                    message.HostedContents[Required(hosted, "id")] = ((string)hosted["contentType"] ?? "image/png", Convert.FromBase64String(Required(hosted, "base64")));
+                }
+
                 into.Add(message);
             }
         }
