@@ -158,8 +158,9 @@ namespace JalveBex.Core.Cloud.Models
         TeamsMessage = TEAMS_MESSAGE_DIRECTORY,
         [EnumMember(Value = "TEAMS_MESSAGE_DIRECTORY")]
         TeamsChannelMessages = TEAMS_MESSAGE_DIRECTORY,
-        [EnumMember(Value = "TEAMS_MESSAGE_ITEM")]
-        TeamsMessages = TEAMS_MESSAGE_ITEM,
+        // The "teamsMessages" container of a channel's messages read from the mailbox, as the one read from Graph.
+        [EnumMember(Value = "TEAMS_MESSAGE_DIRECTORY")]
+        TeamsMessages = TEAMS_MESSAGE_DIRECTORY,
         [EnumMember(Value = "TEAMS_MEMBER_ITEM")]
         TeamsMember = TEAMS_MEMBER_ITEM,
         [EnumMember(Value = "TEAMS_CHANNEL_DIRECTORY")]
