@@ -480,6 +480,7 @@ public static class GraphEndpoints
         graph.MapGraphDrives();
         graph.MapGraphSites();
         graph.MapGraphChats();
+        graph.MapGraphTeams();
 
         // The path is taken from the request (decoded, '%2F' kept) rather than from the route value.
         app.MapMethods("/{version:regex(^(v1\\.0|beta)$)}/{**path}", ["GET", "POST", "PATCH", "PUT", "DELETE"],

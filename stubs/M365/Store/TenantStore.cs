@@ -560,6 +560,15 @@ public sealed class TenantStore
                     };
                     channel.MemberIds.AddRange(Array(channelSpec, "members").Select(m => UserId((string)m)));
                     LoadChatMessages(channel.Messages, Array(channelSpec, "messages"), channel.Id, null, $"teams/{group.Id}/channels/{channel.Id}");
+                    // A tab: {"displayName", "teamsApp": {"id", "displayName"}, "configuration": {...}}.
+                    foreach (var tab in Array(channelSpec, "tabs"))
+                    {
+                        var graphTab = tab.DeepClone().AsObject();
+                        graphTab["id"] = Ids.Guid($"tab:{channel.Id}/{Required(tab, "displayName")}").ToString();
+                        graphTab["webUrl"] ??= (string)tab["configuration"]?["websiteUrl"];
+                        channel.Tabs.Add(graphTab);
+                    }
+
                     team.Channels.Add(channel);
                 }
 

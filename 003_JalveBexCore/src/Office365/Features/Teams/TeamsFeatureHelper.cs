@@ -99,7 +99,7 @@ public static class TeamsFeatureHelper
             TeamsChatBuilder.ConvertEmojiXhtmlToHtmlUnicode(RemoveInvisibleHtmlSpanTagForPreview(source)), ex);
     }
 
-    public static async Task<(string, AggregateException?)> PrepareMessageBodyAsync(
+    public static async Task<(string modifiedMessageBody, AggregateException? aggregateException)> PrepareMessageBodyAsync(
         IMSGraphProvider graphProvider,
         ICloudTask cloudTask,
         ChatMessage message,
