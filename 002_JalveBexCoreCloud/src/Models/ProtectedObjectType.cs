@@ -143,10 +143,11 @@ namespace JalveBex.Core.Cloud.Models
         sharepoint_doc_library = SHAREPOINT_PAGE_DIRECTORY,
         [EnumMember(Value = "SHAREPOINT_PAGE_FILE")]
         sharepoint_page = SHAREPOINT_PAGE_FILE,
-        [EnumMember(Value = "TEAMS_PAGE_DIRECTORY")]
-        sharepoint_drive = TEAMS_PAGE_DIRECTORY,
-        [EnumMember(Value = "TEAMS_PAGE_FILE")]
-        sharepoint_site_page = TEAMS_PAGE_FILE,
+        // A team site's pages, as the page library backup keeps them for a team too.
+        [EnumMember(Value = "SHAREPOINT_PAGE_DIRECTORY")]
+        sharepoint_drive = SHAREPOINT_PAGE_DIRECTORY,
+        [EnumMember(Value = "SHAREPOINT_PAGE_FILE")]
+        sharepoint_site_page = SHAREPOINT_PAGE_FILE,
         [EnumMember(Value = "USER_CHAT_DIRECTORY")]
         TeamsUserChat = USER_CHAT_DIRECTORY,
         [EnumMember(Value = "TEAMS_CHAT_DIRECTORY")]

@@ -52,8 +52,8 @@ public class CloudTask : ICloudTask
     }
 
     /// <summary>
-    /// Copy constructor: shares state, cancellation source, additional and optional properties with
-    /// the source task; only Options is copied.
+    /// Copy constructor: shares state, cancellation source, staging path, additional and optional
+    /// properties with the source task; only Options is copied.
     /// </summary>
     protected CloudTask(ICloudTask cloudTask) {
         Type = cloudTask.Type;
@@ -71,6 +71,7 @@ public class CloudTask : ICloudTask
         // source task.
         Options = cloudTask.Options.NewInstance();
         AdditionalProperties = cloudTask.AdditionalProperties;
+        StagePath = cloudTask.StagePath;
         GraphConfig = cloudTask.GraphConfig;
     }
 

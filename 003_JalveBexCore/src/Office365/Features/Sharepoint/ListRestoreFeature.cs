@@ -32,11 +32,11 @@ namespace JalveBex.Core.Office365.Features.Sharepoint
         private readonly IPublicCloudRestService _cloudRestService;
         private readonly IStageProvider _stageProvider;
         private readonly FeatureHelper _featureHelper;
-        private readonly bool _teamsRestoreFeature;
 
-        private ProtectedObjectType ListType => _teamsRestoreFeature ? ProtectedObjectType.TEAMS_LIST_DIRECTORY : ProtectedObjectType.SHAREPOINT_LIST;
+        // The list backup keeps a team site's lists as a site's, so a team's restore reads the same types.
+        private ProtectedObjectType ListType => ProtectedObjectType.SHAREPOINT_LIST;
 
-        private ProtectedObjectType ListItemType => _teamsRestoreFeature ? ProtectedObjectType.TEAMS_LIST_ITEM : ProtectedObjectType.SHAREPOINT_LIST_ITEM;
+        private ProtectedObjectType ListItemType => ProtectedObjectType.SHAREPOINT_LIST_ITEM;
 
         public ListRestoreFeature(ISharePointProvider sharePointProvider, GraphServiceClient graphClient,
             IPublicCloudRestService cloudRestService, IStageProvider stageProvider, FeatureHelper featureHelper,
@@ -46,7 +46,6 @@ namespace JalveBex.Core.Office365.Features.Sharepoint
             _cloudRestService = cloudRestService;
             _stageProvider = stageProvider;
             _featureHelper = featureHelper;
-            _teamsRestoreFeature = teamsRestoreFeature;
         }
 
         public ValueTask DisposeAsync()

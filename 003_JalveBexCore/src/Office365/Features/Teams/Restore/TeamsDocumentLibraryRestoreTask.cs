@@ -21,7 +21,6 @@ using JalveBex.Core.Office365.Providers.SharePointProvider;
 using JalveBex.Core.Office365.Services;
 using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;
-using JalveBex.Core.Tasks.Request;
 using Serilog;
 
 namespace JalveBex.Core.Office365.Features.Teams.Restore;
@@ -30,7 +29,7 @@ public sealed class TeamsDocumentLibraryRestoreTaskMetadata() : FeatureMetadata(
     new FeatureName("TEAMS DOCUMENT LIBRARY RESTORE"),
     "teams",
     true,
-    requestParameters:[
+    customParameters:[
         .. new CustomParameterKeyRequestBuilder()
             .SetDeleted(null)
             .SetDestinationResource(RequestParameterNames.DestinationTeamsTabs, "Destination document library")
@@ -41,7 +40,7 @@ public sealed class TeamsDocumentLibraryRestoreTaskMetadata() : FeatureMetadata(
     ]);
 
 [Feature(typeof(TeamsDocumentLibraryRestoreTaskMetadata), typeof(Office365Service))]
-public sealed class TeamsDocumentLibraryRestoreTask : IFeature<ICloudTask>, IAsyncDisposable
+public sealed class TeamsDocumentLibraryRestoreTask : IFeature, IFeature<ICloudTask>, IAsyncDisposable
 {
     private readonly SharePointProvider.Factory _sharePointProviderFactory;
     private readonly GraphFactory _graphFactory;

@@ -9,7 +9,6 @@ using JalveBex.Core.Infrastructure.Enums;
 using JalveBex.Core.Infrastructure.Exceptions;
 using JalveBex.Core.Infrastructure.Extensions;
 using JalveBex.Core.Infrastructure.Feature;
-using JalveBex.Core.Infrastructure.Hosting.Actors.Coordinators;
 using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Selridor.DTO.Request;
 using JalveBex.Core.Office365.Features.Sharepoint;
@@ -20,7 +19,6 @@ using JalveBex.Core.Office365.Providers;
 using static JalveBex.Core.Office365.Providers.MSGraphProvider;
 using JalveBex.Core.Office365.Providers.SharePointProvider;
 using JalveBex.Core.Office365.Services;
-using JalveBex.Core.Office365.Services.Internal;
 using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;
 using Serilog;
@@ -31,7 +29,7 @@ public sealed class TeamsListRestoreTaskMetadata() : FeatureMetadata(
     new FeatureName("TEAMS LIST RESTORE"),
     "teams",
     true,
-    requestParameters:[
+    customParameters:[
         .. new CustomParameterKeyRequestBuilder()
             .SetDeleted(null)
             .SetDestinationResource(RequestParameterNames.DestinationTeamsList, "Destination teams lists")
@@ -42,7 +40,7 @@ public sealed class TeamsListRestoreTaskMetadata() : FeatureMetadata(
     ]);
 
 [Feature(typeof(TeamsListRestoreTaskMetadata), typeof(Office365Service))]
-public sealed class TeamsListRestoreTask : IFeature<ICloudTask>, IAsyncDisposable
+public sealed class TeamsListRestoreTask : IFeature, IFeature<ICloudTask>, IAsyncDisposable
 {
     private readonly SharePointProvider.Factory _sharePointProviderFactory;
     private readonly GraphFactory _graphFactory;
@@ -110,6 +108,8 @@ public sealed class TeamsListRestoreTask : IFeature<ICloudTask>, IAsyncDisposabl
                 true);
 
             await listRestoreTask.RestoreListsAsync(sharePointTask);
+
+            featureHelper.SetTaskSummary(teamsCloudTask, false, false);
         }
         catch (Exception e)
         {

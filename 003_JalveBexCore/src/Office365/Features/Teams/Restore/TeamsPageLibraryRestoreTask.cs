@@ -7,7 +7,6 @@ using JalveBex.Core.Infrastructure.Feature;
 using JalveBex.Core.Selridor.DTO.Request;
 using JalveBex.Core.Office365.Enums;
 using JalveBex.Core.Office365.Features.Sharepoint;
-using JalveBex.Core.Office365.Infrastructure.Attributes;
 using JalveBex.Core.Office365.Infrastructure.Exceptions;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using static JalveBex.Core.Office365.Infrastructure.SharePointContext;
@@ -38,7 +37,7 @@ namespace JalveBex.Core.Office365.Features.Teams.Restore
     /// task.
     /// </summary>
     [Feature(typeof(TeamsPageLibraryRestoreTaskMetadata), typeof(Office365Service))]
-    public sealed class TeamsPageLibraryRestoreTask : IFeature<ICloudTask>
+    public sealed class TeamsPageLibraryRestoreTask : IFeature, IFeature<ICloudTask>
     {
         private readonly SharePointProvider.Factory _sharePointProviderFactory;
         private readonly MSGraphProvider.GraphFactory _graphFactory;
@@ -102,6 +101,8 @@ namespace JalveBex.Core.Office365.Features.Teams.Restore
                     var pageLibraryRestoreFeature = new PageLibraryRestoreFeature(sharePointContext, sharePointProvider, restService!, stageProvider, featureHelper, configuration!, true);
 
                     await pageLibraryRestoreFeature.RestorePagesAsync(sharepointTask!);
+
+                    featureHelper.SetTaskSummary(teamsCloudTask, false, false);
                 }
                 finally
                 {

@@ -1,8 +1,10 @@
 using JalveBex.Core.DTO;
 using JalveBex.Core.Infrastructure.Diagnostics;
 using JalveBex.Core.Infrastructure.Extensions;
+using Serilog;
 using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Office365.Features.Sharepoint;
+using JalveBex.Core.Office365.Infrastructure.Handlers;
 using static JalveBex.Core.Office365.Infrastructure.SharePointContext;
 using JalveBex.Core.Office365.Providers;
 using JalveBex.Core.Office365.Providers.SharePointProvider;
