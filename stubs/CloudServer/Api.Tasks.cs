@@ -164,8 +164,10 @@ public sealed partial class Api
 
     /// <summary>
     /// The feature container the server gives a task: the "office365" container of the task's
-    /// protected entity (user, site, teams or group), under which the features keep theirs; made
-    /// with the first task that needs it. None for a task without an entity.
+    /// protected entity (user, site, teams or group), under which the features keep theirs; for a
+    /// teams task the "teams" container below it, in which the team's parts stand
+    /// ("/office365/teams/teamsMembers"). Made with the first task that needs it. None for a task
+    /// without an entity.
     /// </summary>
     private string FeatureContainerGuid(JsonObject settings)
     {
@@ -176,14 +178,20 @@ public sealed partial class Api
             return null;
         }
 
-        var container = FindLive(entity, null, "office365", "DIRECTORY", container: true);
+        var container = Container(entity, "office365");
+        return (settings.Get("teams") != null ? Container(container.Guid, "teams") : container).Guid;
+    }
+
+    private PoRec Container(string parentGuid, string name)
+    {
+        var container = FindLive(parentGuid, null, name, "DIRECTORY", container: true);
         if (container == null)
         {
-            container = NewObject(entity, null, "office365", null, null, "DIRECTORY", container: true, null, null);
+            container = NewObject(parentGuid, null, name, null, null, "DIRECTORY", container: true, null, null);
             NewVersion(container, null).Stored = true;
         }
 
-        return container.Guid;
+        return container;
     }
 
     private static bool IsPlaceholder(string v) =>

@@ -165,7 +165,7 @@ public static class GraphChatEndpoints
 
     private static GraphException NotFound(string what, string id) => new(404, "NotFound", $"No {what} with id '{id}' was found.");
 
-    private static string BoundUser(TenantStore store, JsonObject member)
+    internal static string BoundUser(TenantStore store, JsonObject member)
     {
         var bind = (string)member["user@odata.bind"] ?? string.Empty;
         var id = Regex.Match(bind, @"users(?:\('|/)([^'/)]+)").Groups[1].Value;

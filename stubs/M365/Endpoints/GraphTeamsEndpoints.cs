@@ -4,9 +4,12 @@
 // library), members and tabs ($expand=teamsApp); a channel's messages (list, get, post) with their replies (list, get,
 // post), the images they show (hostedContents/{id}/$value) and their changes (messages/delta: the top-level messages whose thread changed after the $deltatoken, the time
 // of the last change seen in Unix milliseconds). Reading messages needs the app role ChannelMessage.Read.All (the
-// protected API), else 403.
+// protected API), else 403. What a restore makes: a team (its group, site and General channel; an asynchronous operation
+// that the Location header names, done at once), channels (a private one with its members), members and tabs; and what
+// a person deletes before it: a channel, a member.
 using System.Globalization;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using M365.Store;
 
 namespace M365.Endpoints;
@@ -15,6 +18,7 @@ public static class GraphTeamsEndpoints
 {
     public static void MapGraphTeams(this GraphRouter graph)
     {
+        MapRestore(graph);
         graph.Get("teams/{team}", r => WithTeam(r, t => r.Json(r.Select(Team(r.Store, t)))));
 
         graph.Get("teams/{team}/members", r => WithTeam(r, t =>
@@ -86,6 +90,149 @@ public static class GraphTeamsEndpoints
             var message = MessageOf(c.Messages, id);
             return (message.Replies, message);
         }));
+    }
+
+    private static void MapRestore(GraphRouter graph)
+    {
+        graph.Post("teams", CreateTeam);
+        graph.Get("teams/{team}/operations/{operation}", r => WithTeam(r, t => t.Operations.Contains(r["operation"])
+            ? r.Json(new JsonObject
+            {
+                ["id"] = r["operation"], ["operationType"] = "createTeam", ["status"] = "succeeded", ["attemptsCount"] = 1,
+                ["targetResourceId"] = t.Id, ["targetResourceLocation"] = $"/teams('{t.Id}')",
+            })
+            : throw new GraphException(404, "NotFound", $"Operation '{r["operation"]}' not found.")));
+
+        graph.Post("teams/{team}/channels", async r =>
+        {
+            var body = await r.BodyAsync();
+            await WithTeam(r, t =>
+            {
+                var displayName = (string)body["displayName"] ?? throw new GraphException(400, "BadRequest", "A channel needs its displayName.");
+                if (t.Channels.Any(c => string.Equals(c.DisplayName, displayName, StringComparison.OrdinalIgnoreCase)))
+                {
+                    throw new GraphException(400, "NameAlreadyExists", "Channel name already existed, please use other name.");
+                }
+
+                var channel = new ChannelEntry
+                {
+                    Id = Ids.Thread($"channel:{t.Id}/{Guid.NewGuid()}", "thread.tacv2"),
+                    DisplayName = displayName,
+                    Description = (string)body["description"] ?? string.Empty,
+                    MembershipType = (string)body["membershipType"] ?? "standard",
+                    Created = DateTimeOffset.UtcNow,
+                };
+                channel.MemberIds.AddRange((body["members"] as JsonArray ?? new JsonArray()).OfType<JsonObject>()
+                    .Select(m => GraphChatEndpoints.BoundUser(r.Store, m)));
+                t.Channels.Add(channel);
+                return r.Json(Channel(r.Store, t, channel), 201);
+            });
+        });
+        graph.Delete("teams/{team}/channels/{channel}", r => WithChannel(r, (t, c) =>
+        {
+            t.Channels.Remove(c);
+            return r.NoContent();
+        }));
+
+        // A member of the user bound; the role "owner" makes an owner.
+        graph.Post("teams/{team}/members", async r =>
+        {
+            var body = await r.BodyAsync();
+            await WithTeam(r, t =>
+            {
+                var userId = GraphChatEndpoints.BoundUser(r.Store, body);
+                var into = (body["roles"] as JsonArray)?.Any(role => (string)role == "owner") == true ? t.Group.OwnerIds : t.Group.MemberIds;
+                if (!into.Contains(userId))
+                {
+                    into.Add(userId);
+                }
+
+                return r.Json(Member(r.Store, t.Group, $"team:{t.Id}", userId), 201);
+            });
+        });
+        graph.Delete("teams/{team}/members/{member}", r => WithTeam(r, t =>
+        {
+            var userId = t.Group.MemberIds.Union(t.Group.OwnerIds).FirstOrDefault(u => (string)Member(r.Store, t.Group, $"team:{t.Id}", u)["id"] == r["member"])
+                         ?? throw new GraphException(404, "NotFound", $"Member '{r["member"]}' not found.");
+            t.Group.MemberIds.Remove(userId);
+            t.Group.OwnerIds.Remove(userId);
+            return r.NoContent();
+        }));
+
+        // A tab of the app bound (its name as the tenant's tabs of that app give it).
+        graph.Post("teams/{team}/channels/{channel}/tabs", async r =>
+        {
+            var body = await r.BodyAsync();
+            await WithChannel(r, (t, c) =>
+            {
+                var appId = Regex.Match((string)body["teamsApp@odata.bind"] ?? string.Empty, @"teamsApps/([^/]+)$").Groups[1].Value;
+                var app = r.Store.Teams.SelectMany(team => team.Channels).SelectMany(channel => channel.Tabs)
+                    .Select(tab => tab["teamsApp"]).FirstOrDefault(a => (string)a?["id"] == appId)?.DeepClone() ?? new JsonObject { ["id"] = appId };
+                var tab = new JsonObject
+                {
+                    ["id"] = Guid.NewGuid().ToString(),
+                    ["displayName"] = (string)body["displayName"],
+                    ["webUrl"] = (string)body["configuration"]?["websiteUrl"],
+                    ["configuration"] = body["configuration"]?.DeepClone(),
+                    ["teamsApp"] = app,
+                };
+                c.Tabs.Add(tab);
+                return r.Json(tab, 201);
+            });
+        });
+    }
+
+    /// <summary>
+    /// A new team of the standard template: its group (of the members bound, the owners with the role "owner"), the
+    /// group's site and the General channel; answered 202 with the operation in the Location header.
+    /// </summary>
+    private static async Task CreateTeam(GraphRequest r)
+    {
+        var body = await r.BodyAsync();
+        lock (r.Store.Gate)
+        {
+            var store = r.Store;
+            var displayName = (string)body["displayName"] ?? throw new GraphException(400, "BadRequest", "A team needs its displayName.");
+            // The group's name from the team's, numbered when taken (also by a deleted group or its site).
+            var name = new string(displayName.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
+            var nickname = name;
+            for (var n = 2; store.Groups.Concat(store.DeletedGroups).Any(g => g.MailNickname == nickname) || store.Sites.Any(s => s.Name == nickname); n++)
+            {
+                nickname = $"{name}{n}";
+            }
+
+            var group = new GroupEntry
+            {
+                Id = Guid.NewGuid().ToString(),
+                DisplayName = displayName,
+                Description = (string)body["description"] ?? string.Empty,
+                MailNickname = nickname,
+                Mail = $"{nickname}@{store.InitialDomain}",
+                Visibility = (string)body["visibility"] ?? "Private",
+                Created = DateTimeOffset.UtcNow,
+            };
+            foreach (var member in (body["members"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+            {
+                var userId = GraphChatEndpoints.BoundUser(store, member);
+                group.MemberIds.Add(userId);
+                if ((member["roles"] as JsonArray)?.Any(role => (string)role == "owner") == true)
+                {
+                    group.OwnerIds.Add(userId);
+                }
+            }
+
+            group.SiteId = store.CreateSite(nickname, displayName, "GROUP#0", group.OwnerIds.FirstOrDefault(), group.Id).Id;
+            var team = new TeamEntry { Id = group.Id, Group = group, InternalId = Ids.Thread("team:" + group.Id, "thread.tacv2") };
+            team.Channels.Add(new ChannelEntry { Id = team.InternalId, DisplayName = "General", Description = string.Empty, Created = group.Created });
+            var operation = Guid.NewGuid().ToString();
+            team.Operations.Add(operation);
+            group.Team = team;
+            store.Groups.Add(group);
+
+            r.Http.Response.Headers.Location = $"/teams('{team.Id}')/operations('{operation}')";
+            r.Http.Response.Headers.ContentLocation = $"/teams('{team.Id}')";
+            r.Http.Response.StatusCode = 202;
+        }
     }
 
     private static Task WithTeam(GraphRequest r, Func<TeamEntry, Task> action)

@@ -1,6 +1,7 @@
 // Stand-in for Microsoft 365 (Graph, EWS, tokens) for running and testing the agent here; not the real service.
 // Graph: the organization, users (get by id or user principal name, list with paging, delta, mailbox purpose) and
-// groups (list, delta, members, owners, removing an owner).
+// groups (list, delta, members, owners, removing an owner, deleting a group to the directory's deleted items, and getting
+// and restoring it from there).
 using System.Text;
 using System.Text.Json.Nodes;
 using M365.Store;
@@ -156,6 +157,34 @@ public static class GraphUsersEndpoints
 
         graph.Get("groups/{id}/members", r => GroupUsers(r, g => g.MemberIds));
         graph.Get("groups/{id}/owners", r => GroupUsers(r, g => g.OwnerIds));
+        graph.Delete("groups/{id}", r =>
+        {
+            lock (r.Store.Gate)
+            {
+                var group = r.Store.FindGroup(r["id"]) ?? throw NotFound(r["id"]);
+                r.Store.Groups.Remove(group);
+                r.Store.DeletedGroups.Add(group);
+                return r.NoContent();
+            }
+        });
+        graph.Get("directory/deletedItems/{id}", r =>
+        {
+            lock (r.Store.Gate)
+            {
+                return r.Json(r.Select(DeletedGroup(r.Store, r["id"])));
+            }
+        });
+        graph.Post("directory/deletedItems/{id}/restore", r =>
+        {
+            lock (r.Store.Gate)
+            {
+                var result = DeletedGroup(r.Store, r["id"]);
+                var group = r.Store.DeletedGroups.First(g => g.Id == (string)result["id"]);
+                r.Store.DeletedGroups.Remove(group);
+                r.Store.Groups.Add(group);
+                return r.Json(result);
+            }
+        });
         graph.Delete("groups/{id}/owners/{user}/$ref", r =>
         {
             lock (r.Store.Gate)
@@ -233,6 +262,16 @@ public static class GraphUsersEndpoints
             result[key] = value?.DeepClone();
         }
 
+        return result;
+    }
+
+    /// <summary>A group of the directory's deleted items, as a directoryObject of its type.</summary>
+    private static JsonObject DeletedGroup(TenantStore store, string id)
+    {
+        var group = store.DeletedGroups.FirstOrDefault(g => string.Equals(g.Id, id, StringComparison.OrdinalIgnoreCase)) ?? throw NotFound(id);
+        var result = Group(store, group);
+        result["@odata.type"] = "#microsoft.graph.group";
+        result["deletedDateTime"] = GraphEndpoints.Date(DateTimeOffset.UtcNow);
         return result;
     }
 

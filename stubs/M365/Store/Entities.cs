@@ -203,6 +203,8 @@ public sealed class TeamEntry
     public string InternalId { get; init; }
     public List<ChannelEntry> Channels { get; } = new();
     public bool IsArchived { get; set; }
+    /// <summary>The asynchronous operations that made the team (a restore's team creation).</summary>
+    public List<string> Operations { get; } = new();
 }
 
 public sealed class ChannelEntry

@@ -30,6 +30,8 @@ public sealed class TenantStore
     public List<AppRegistration> Apps { get; } = new();
     public List<UserEntry> Users { get; } = new();
     public List<GroupEntry> Groups { get; } = new();
+    /// <summary>The directory's deleted items: deleted groups, which can be restored.</summary>
+    public List<GroupEntry> DeletedGroups { get; } = new();
     public List<SiteEntry> Sites { get; } = new();
     /// <summary>Site collections deleted through the tenant's administration, until they are restored.</summary>
     public List<SiteEntry> RecycledSites { get; } = new();
@@ -80,12 +82,12 @@ public sealed class TenantStore
     /// A new site collection on the SharePoint host, as the tenant's administration makes it: one web with an empty
     /// Documents library and no pages.
     /// </summary>
-    public SiteEntry CreateSite(string name, string displayName, string template, string ownerUserId)
+    public SiteEntry CreateSite(string name, string displayName, string template, string ownerUserId, string groupId = null)
     {
         var site = new Loader(this).LoadSite(new JsonObject
         {
             ["name"] = name, ["displayName"] = displayName, ["template"] = template, ["created"] = DateTimeOffset.UtcNow.ToString("o"),
-        }, null);
+        }, groupId);
         site.OwnerUserId = ownerUserId;
         return site;
     }

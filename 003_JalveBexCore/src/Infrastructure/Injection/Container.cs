@@ -233,6 +233,29 @@ public static class Container
                 context.Resolve<DocumentLibraryFeatureHelper.Factory>());
         });
 
+        builder.RegisterInstance<TeamsFeature.RestoreFactory<TeamsMemberRestoreFeature>>((_, graphProvider, restService, featureHelper) =>
+            new TeamsMemberRestoreFeature(graphProvider, restService, featureHelper));
+        builder.RegisterInstance<TeamsFeature.RestoreFactory<TeamsChannelTabsRestoreFeature>>((_, graphProvider, restService, featureHelper) =>
+            new TeamsChannelTabsRestoreFeature(graphProvider, restService, featureHelper));
+        builder.RegisterInstance<TeamsFeature.RestoreFactory<TeamsChannelMessageRestoreFeature>>((_, graphProvider, restService, featureHelper) =>
+            new TeamsChannelMessageRestoreFeature(graphProvider, restService, featureHelper));
+        builder.Register<TeamsFeature.RestoreFactory<TeamsChannelRestoreFeature>>(c =>
+        {
+            var context = c.Resolve<IComponentContext>();
+            return (_, graphProvider, restService, featureHelper) => new TeamsChannelRestoreFeature(
+                context.Resolve<TeamsFeature.RestoreFactory<TeamsChannelMessageRestoreFeature>>(),
+                context.Resolve<TeamsFeature.RestoreFactory<TeamsChannelTabsRestoreFeature>>(), context.Resolve<DocumentLibraryFeatureHelper.Factory>(),
+                context.Resolve<SharePointContext.CreateSharePointContextFactoryAsync>(),
+                context.Resolve<Office365.Providers.SharePointProvider.SharePointProvider.Factory>(), graphProvider,
+                context.Resolve<OneDriveUploadSessionHandler>(), restService, featureHelper, configuration);
+        });
+        builder.Register<TeamsFeature.RestoreFactory<TeamsSharePointRestoreFeature>>(c =>
+        {
+            var context = c.Resolve<IComponentContext>();
+            return (_, graphProvider, restService, featureHelper) => new TeamsSharePointRestoreFeature(
+                context.Resolve<SharePointContext.CreateSharePointContextFactoryAsync>(), graphProvider, restService, featureHelper,
+                context.Resolve<Office365.Providers.SharePointProvider.SharePointProvider.Factory>());
+        });
         // Services and features found by the scanner
         foreach (var serviceProvider in startupConfiguration.ServiceProviders)
         {

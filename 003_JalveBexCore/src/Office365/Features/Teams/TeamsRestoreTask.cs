@@ -1,14 +1,12 @@
 using Akka.Streams;
 using JalveBex.Core.Cloud.Models;
 using JalveBex.Core.DTO;
-using JalveBex.Core.Extensions;
 using JalveBex.Core.Infrastructure.Builders;
 using JalveBex.Core.Infrastructure.Diagnostics;
 using JalveBex.Core.Infrastructure.Feature;
 using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Office365.DTO.SelridorRest.Teams;
 using JalveBex.Core.Office365.Enums;
-using JalveBex.Core.Office365.Extensions;
 using JalveBex.Core.Office365.Features.Teams.Restore;
 using JalveBex.Core.Office365.Infrastructure.Exceptions;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
@@ -17,6 +15,7 @@ using JalveBex.Core.Office365.Services;
 using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;
 using Microsoft.Graph;
+using Group = Microsoft.Graph.Group;
 using Serilog;
 using System;
 using System.Collections.Generic;
@@ -34,10 +33,10 @@ namespace JalveBex.Core.Office365.Features.Teams;
 /// include-in-restore, overwrite and point-in-time parameters.
 /// </summary>
 public sealed class TeamsRestoreTaskMetadata() : FeatureMetadata(
-    featureName: new FeatureName("TEAMS RESTORE"),
-    featureShortcut: "teams",
-    backupJobAllowed: true,
-    customParameterKeys: new CustomParameterKeyRequestBuilder()
+    new FeatureName("TEAMS RESTORE"),
+    "teams",
+    true,
+    new CustomParameterKeyRequestBuilder()
         .SetDeleted()
         .SetIncludeInRestore()
         .SetOverwrite()
@@ -50,7 +49,7 @@ public sealed class TeamsRestoreTaskMetadata() : FeatureMetadata(
 /// members, then channels.
 /// </summary>
 [Feature(typeof(TeamsRestoreTaskMetadata), typeof(Office365Service))]
-public sealed class TeamsRestoreTask : IFeature<ICloudTask>, IAsyncDisposable
+public sealed class TeamsRestoreTask : IFeature, IAsyncDisposable
 {
     private readonly MSGraphProvider.GraphFactory _graphFactory;
     private readonly FeatureHelper.Factory _featureHelperFactory;

@@ -270,6 +270,9 @@ namespace JalveBex.Core.Office365.Features.Teams.Backup
                 {
                     Body = modifiedMessageBody,
                     ChannelId = channelId,
+                    // The thread type of a channel's conversation, as the mailbox's copies carry it
+                    // (the restore reads it).
+                    ChannelType = "space",
                     Subject = message.Subject,
                     MessageId = message.Id,
                     TeamId = message.ChannelIdentity.TeamId,

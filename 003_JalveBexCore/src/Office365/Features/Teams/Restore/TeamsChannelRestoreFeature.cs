@@ -5,7 +5,6 @@ using JalveBex.Core.Infrastructure.Diagnostics;
 using JalveBex.Core.Infrastructure.Extensions;
 using JalveBex.Core.Infrastructure.Helpers;
 using JalveBex.Core.Selridor.DTO;
-using JalveBex.Core.Selridor.DTO.Query;
 using JalveBex.Core.Selridor.DTO.Request;
 using JalveBex.Core.Office365.Enums;
 using JalveBex.Core.Office365.Features.Sharepoint;
@@ -14,7 +13,6 @@ using JalveBex.Core.Office365.Infrastructure.Converters;
 using JalveBex.Core.Office365.Infrastructure.Exceptions;
 using JalveBex.Core.Office365.Infrastructure.Extension;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
-using JalveBex.Core.Office365.Infrastructure.Serializers;
 using JalveBex.Core.Office365.Providers.SharePointProvider;
 using JalveBex.Core.Office365.Providers.StageProviders;
 using JalveBex.Core.Services;
@@ -22,6 +20,7 @@ using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;
 using Microsoft.Graph;
 using Newtonsoft.Json;
+using Serilog;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -32,7 +31,6 @@ using System.Threading.Tasks;
 using JalveBex.Core.Office365.DTO.Teams;
 using JalveBex.Core.Office365.DTO.Graph;
 using JalveBex.Core.Office365.DTO.SelridorRest.Teams;
-using JalveBex.Core.Office365.Features.Sharepoint.Restore;
 using JalveBex.Core.Office365.Providers;
 using Chat = Microsoft.Graph.Chat;
 using Channel = Microsoft.Graph.Channel;
@@ -98,8 +96,9 @@ namespace JalveBex.Core.Office365.Features.Teams.Restore
                         cloudTask.CancellationSource.Token)
                     : await CloudService.GetProtectedObjectsChildrenAsync(
                             restoreContainerGuid,
-                            objectType: FilterObjects.Containers,
-                            cancellationToken: cloudTask.CancellationSource.Token)
+                            null,
+                            FilterObjects.Containers,
+                            cloudTask.CancellationSource.Token)
                         .SingleOrDefaultAsync(x => x.Type == ProtectedObjectType.Channel);
 
                 List<ProtectedObjectDetails> teamChannelContainers = null;
@@ -107,9 +106,9 @@ namespace JalveBex.Core.Office365.Features.Teams.Restore
                 {
                     teamChannelContainers = (await CloudService.GetProtectedObjectsChildrenAsync(
                             teamChannelContainer.Guid,
-                            deleted: false,
-                            objectType: FilterObjects.Containers,
-                            cancellationToken: cloudTask.CancellationSource.Token)
+                            false,
+                            FilterObjects.Containers,
+                            cloudTask.CancellationSource.Token)
                         .ToListAsync(cloudTask.CancellationSource.Token)).ToList();
                 }
                 else if (teamChannelContainer != null)
@@ -256,7 +255,7 @@ namespace JalveBex.Core.Office365.Features.Teams.Restore
                             throw;
                         }
 
-                        exception.FatalWithSource(FeatureHelper.Logger, "has thrown an exception", nameof(TeamsChannelRestoreFeature), nameof(RestoreTeamsChannelsAsync));
+                        FeatureHelper.Logger.FatalWithSource(exception, "has thrown an exception", nameof(TeamsChannelRestoreFeature), nameof(RestoreTeamsChannelsAsync));
                         return null;
                     }
                 }).ToListAsync(cloudTask.CancellationSource.Token);
@@ -268,7 +267,7 @@ namespace JalveBex.Core.Office365.Features.Teams.Restore
                     throw;
                 }
 
-                exception.FatalWithSource(FeatureHelper.Logger, "has thrown an exception", nameof(TeamsChannelRestoreFeature), nameof(RestoreTeamsChannelsAsync));
+                FeatureHelper.Logger.FatalWithSource(exception, "has thrown an exception", nameof(TeamsChannelRestoreFeature), nameof(RestoreTeamsChannelsAsync));
             }
         }
 
@@ -332,7 +331,7 @@ namespace JalveBex.Core.Office365.Features.Teams.Restore
                 {
                     // Deleted children are restored only when the task asks for deleted items.
                     var protectedObjects = await CloudService.GetProtectedObjectsChildrenAsync(lastPointInTimeFilesFolder.Guid,
-                        cancellationToken: cloudTask.CancellationSource.Token).Where(x => !x.Deleted || cloudTask.Options.Deleted).ToListAsync();
+                        null, null, cloudTask.CancellationSource.Token).Where(x => !x.Deleted || cloudTask.Options.Deleted).ToListAsync();
                     sharePointCloudTask.Options.IncludeInRestore = protectedObjects.Select(x => x.Guid).ToList();
                 }
                 else
@@ -395,14 +394,14 @@ namespace JalveBex.Core.Office365.Features.Teams.Restore
             // Only the first 100 child containers are fetched. The last one named
             // teamsChannelMembers is used, and a private channel without one fails.
             var membersObject = (await CloudService
-                    .GetProtectedObjectsChildrenAsync(rootContainerGuid, objectType: FilterObjects.Containers, cancellationToken: token, take: 100)
+                    .GetProtectedObjectsChildrenAsync(rootContainerGuid, null, FilterObjects.Containers, token, 100)
                     .ToListAsync(token)).LastOrDefault(x => x.Name == "teamsChannelMembers");
             ArgumentNullException.ThrowIfNull(membersObject, nameof(membersObject));
 
             // Member children are also read with take: 100. Any member whose metadata is missing
             // or unreadable aborts the whole private channel.
             foreach (var protectedObject in
-                     await CloudService.GetProtectedObjectsChildrenAsync(membersObject.Guid, cancellationToken: token, take: 100)
+                     await CloudService.GetProtectedObjectsChildrenAsync(membersObject.Guid, null, null, token, 100)
                          .ToListAsync(token))
             {
                 var metadataString = protectedObject.LastVersion.Metadata?.Value ??

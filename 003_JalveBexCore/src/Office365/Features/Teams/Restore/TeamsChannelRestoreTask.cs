@@ -9,7 +9,6 @@ using JalveBex.Core.Office365.Providers;
 using static JalveBex.Core.Office365.Providers.MSGraphProvider;
 using JalveBex.Core.Office365.Providers.StageProviders;
 using JalveBex.Core.Office365.Services;
-using JalveBex.Core.Office365.Validators;
 using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;
 using Serilog;
@@ -23,8 +22,8 @@ public sealed class TeamsChannelRestoreTaskMetadata : FeatureMetadata
     /// The feature option is mandatory; the optional parameters are the deleted flag, destination
     /// channel, include-in-restore, overwrite and point in time.
     /// </summary>
-    public TeamsChannelRestoreTaskMetadata() : base(new FeatureName("TEAMS CHANNEL RESTORE"), file: "teams", optionMandatory: true,
-        optionalParameters: new CustomParameterKeyRequestBuilder()
+    public TeamsChannelRestoreTaskMetadata() : base(new FeatureName("TEAMS CHANNEL RESTORE"), "teams", true,
+        new CustomParameterKeyRequestBuilder()
             .SetDeleted()
             .SetDestinationResource(RequestParameterNames.DestinationTeamsChannel, "Destination teams channel")
             .SetIncludeInRestore().SetOverwrite().SetPointInTime().Build()
@@ -35,7 +34,7 @@ public sealed class TeamsChannelRestoreTaskMetadata : FeatureMetadata
 }
 
 [Feature(typeof(TeamsChannelRestoreTaskMetadata), typeof(Office365Service))]
-public sealed class TeamsChannelRestoreTask : IFeature<ICloudTask>
+public sealed class TeamsChannelRestoreTask : IFeature
 {
     private FeatureHelper.Factory _featureHelperFactory;
 

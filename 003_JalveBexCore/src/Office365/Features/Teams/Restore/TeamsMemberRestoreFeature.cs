@@ -1,6 +1,7 @@
 using JalveBex.Core.Cloud.Models;
 using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Office365.Enums;
+using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers;
 using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;
@@ -30,7 +31,7 @@ namespace JalveBex.Core.Office365.Features.Teams.Restore
         public async Task RestoreMembersAsync(ITeamsCloudTask cloudTask, CancellationToken token)
         {
             ArgumentException.ThrowIfNullOrWhiteSpace(cloudTask.FeatureContainerGuid);
-            ProtectedObjectDetails teamsContainer = await CloudService.GetProtectedObjectWithPathAsync(cloudTask.FeatureContainerGuid, ct: token);
+            ProtectedObjectDetails teamsContainer = await CloudService.GetProtectedObjectWithPathAsync(cloudTask.FeatureContainerGuid, null, token);
             ArgumentNullException.ThrowIfNull(teamsContainer);
             ArgumentNullException.ThrowIfNull(teamsContainer.Path);
 
@@ -38,7 +39,7 @@ namespace JalveBex.Core.Office365.Features.Teams.Restore
             // the stored container paths on any platform.
             string parentTeamsContainerPath = Path.Combine(teamsContainer.Path, teamsContainer.Name).Replace('\\', '/');
 
-            List<ProtectedObjectDetails> containers = await FeatureHelper.GetChildrenContainersAsync(teamsContainer.Guid, ProtectedObjectType.FOLDER, false, parentTeamsContainerPath, ct: cloudTask.CancellationSource.Token)
+            List<ProtectedObjectDetails> containers = await FeatureHelper.GetChildrenContainersAsync(teamsContainer.Guid, ProtectedObjectType.FOLDER, false, parentTeamsContainerPath, cancellationToken: cloudTask.CancellationSource.Token)
                 .Where(details => details?.Path == TeamsMemberPath)
                 .ToListAsync();
 

@@ -8,7 +8,6 @@ using JalveBex.Core.Infrastructure.Feature;
 using JalveBex.Core.Selridor.DTO.Request;
 using JalveBex.Core.Office365.Enums;
 using JalveBex.Core.Office365.Features.Sharepoint;
-using JalveBex.Core.Office365.Infrastructure.Attributes;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers;
 using JalveBex.Core.Office365.Services;
@@ -36,7 +35,7 @@ namespace JalveBex.Core.Office365.Features.Teams.Restore
     }
 
     [Feature(typeof(TeamsMemberRestoreTaskMetadata), typeof(Office365Service))]
-    public sealed class TeamsMemberRestoreTask : IFeature<ICloudTask>
+    public sealed class TeamsMemberRestoreTask : IFeature
     {
         private readonly FeatureHelper.Factory _featureHelperFactory;
         private readonly MSGraphProvider.GraphFactory _graphFactory;

@@ -3,12 +3,14 @@ using JalveBex.Core.Infrastructure.Diagnostics;
 using JalveBex.Core.Infrastructure.Extensions;
 using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Office365.Features.Sharepoint;
+using JalveBex.Core.Office365.Infrastructure.Handlers;
 using static JalveBex.Core.Office365.Infrastructure.SharePointContext;
 using JalveBex.Core.Office365.Providers;
 using JalveBex.Core.Office365.Providers.SharePointProvider;
 using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;
 using Microsoft.Graph;
+using Serilog;
 using System;
 using System.Threading.Tasks;
 
