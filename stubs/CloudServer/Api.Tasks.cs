@@ -164,9 +164,10 @@ public sealed partial class Api
 
     /// <summary>
     /// The feature container the server gives a task: the "office365" container of the task's
-    /// protected entity (user, site, teams or group), under which the features keep theirs (a team
-    /// task's: the "teams" container below it); made with the first task that needs it. None for a
-    /// task without an entity.
+    /// protected entity (user, site, teams or group), under which the features keep theirs; for a
+    /// teams task the "teams" container below it, in which the team's parts stand
+    /// ("/office365/teams/teamsMembers"). Made with the first task that needs it. None for a task
+    /// without an entity.
     /// </summary>
     private string FeatureContainerGuid(JsonObject settings)
     {
@@ -178,8 +179,7 @@ public sealed partial class Api
         }
 
         var container = Container(entity, "office365");
-        // A team's features keep theirs under its "teams" container (/office365/teams/...).
-        return (settings.Get("teams").Str("guid") != null ? Container(container.Guid, "teams") : container).Guid;
+        return (settings.Get("teams") != null ? Container(container.Guid, "teams") : container).Guid;
     }
 
     private PoRec Container(string parentGuid, string name)
