@@ -29,7 +29,8 @@ public sealed class TeamsRestoreFixture : IDisposable
     /// <summary>What the server holds after the backup.</summary>
     public List<JsonElement> Objects { get; }
 
-    public string Guid(string name) => Objects.First(o => o.GetProperty("Name").GetString() == name).GetProperty("Guid").GetString()!;
+    public string Guid(string name, string type = "DIRECTORY") =>
+        Objects.First(o => o.GetProperty("Name").GetString() == name && o.GetProperty("Type").GetString() == type).GetProperty("Guid").GetString()!;
 
     /// <summary>
     /// Hands out a TEAMS task of the feature and waits for its final state; the record up to then.
@@ -66,6 +67,8 @@ public sealed class TeamsRestoreFixture : IDisposable
 
 public class TeamsRestoreTests(TeamsRestoreFixture backup) : IClassFixture<TeamsRestoreFixture>
 {
+    private static readonly int ErrorCodeOfOtherError = (int)JalveBex.Core.Infrastructure.Enums.ErrorCode.OtherError;
+
     private string Team => backup.Team;
 
     private string Restore(string guid, string feature, string includeInRestore) =>
@@ -101,13 +104,30 @@ public class TeamsRestoreTests(TeamsRestoreFixture backup) : IClassFixture<Teams
 
     private void Delete(string path) => Assert.True(AgentRun.Graph(HttpMethod.Delete, path).IsSuccessStatusCode);
 
+    private string DeleteChannel(string name)
+    {
+        var id = Channel(name).GetProperty("id").GetString()!;
+        Delete($"teams/{Team}/channels/{id}");
+        return id;
+    }
+
+    /// <summary>The page that the only tab of the channel made again (not the deleted one) shows.</summary>
+    private string Conversation(string name, string deletedId)
+    {
+        var channel = Channel(name).GetProperty("id").GetString();
+        Assert.NotEqual(deletedId, channel);
+        var tab = Values($"teams/{Team}/channels/{channel}/tabs").Single();
+        return Files(name)[tab.GetProperty("displayName").GetString()!];
+    }
+
+    private void DeleteMember(string name) =>
+        Delete($"teams/{Team}/members/{Values($"teams/{Team}/members").Single(m => m.GetProperty("displayName").GetString() == name).GetProperty("id").GetString()}");
+
     [Fact]
     public void A_deleted_channel_member_and_channel_file_come_back_with_the_channel_s_conversation()
     {
-        var campaigns = Channel("Campaigns").GetProperty("id").GetString();
-        Delete($"teams/{Team}/channels/{campaigns}");
-        var bob = Values($"teams/{Team}/members").Single(m => m.GetProperty("displayName").GetString() == "Bob Lee").GetProperty("id").GetString();
-        Delete($"teams/{Team}/members/{bob}");
+        var campaigns = DeleteChannel("Campaigns");
+        DeleteMember("Bob Lee");
         var brand = Values($"drives/{Drive}/root:/General:/children").Single(i => i.GetProperty("name").GetString() == "brand.txt");
         Delete($"drives/{Drive}/items/{brand.GetProperty("id").GetString()}");
 
@@ -117,11 +137,48 @@ public class TeamsRestoreTests(TeamsRestoreFixture backup) : IClassFixture<Teams
         Assert.Equal(["Adele Vance", "Bob Lee"], Members());
         Assert.Equal("Use the blue logo.", Files("General")["brand.txt"]);
         // The channel is made again (a new one), and a tab of it shows its conversation in its files.
-        var restored = Channel("Campaigns");
-        Assert.NotEqual(campaigns, restored.GetProperty("id").GetString());
-        var tab = Values($"teams/{Team}/channels/{restored.GetProperty("id").GetString()}/tabs").Single();
-        var conversation = Files("Campaigns")[tab.GetProperty("displayName").GetString()!];
+        var conversation = Conversation("Campaigns", campaigns);
         Assert.Contains("Spring campaign starts next week.", conversation);
         Assert.Contains("The poster:", conversation);
+    }
+
+    [Fact]
+    public void A_deleted_team_is_restored_from_the_deleted_items_and_a_team_the_backup_never_held_fails()
+    {
+        Delete($"groups/{Team}");
+        Assert.False(AgentRun.Graph(HttpMethod.Get, $"teams/{Team}").IsSuccessStatusCode);
+
+        backup.Records(Restore("team", "TEAMS RESTORE", backup.Guid("teams")));
+        var records = backup.Records(TeamsRestoreFixture.Task("unknown", "TEAMS RESTORE", System.Guid.NewGuid().ToString(),
+            $$"""{ "includeInRestore": ["{{backup.Guid("teams")}}"] }""", "team-unknown"));
+
+        AssertCompleted(records, "team");
+        Assert.Equal("Marketing", TeamsRestoreFixture.Get($"teams/{Team}").GetProperty("displayName").GetString());
+        Assert.False(AgentRun.Graph(HttpMethod.Get, $"directory/deletedItems/{Team}").IsSuccessStatusCode);
+        var unknown = AgentRun.FinalState(records, "unknown");
+        Assert.Equal("FAILED", unknown.GetProperty("type").GetString());
+        Assert.Equal(ErrorCodeOfOtherError, unknown.GetProperty("errorCodes")[0].GetProperty("code").GetInt32());
+    }
+
+    [Fact]
+    public void The_channel_restore_makes_a_deleted_channel_again()
+    {
+        var campaigns = DeleteChannel("Campaigns");
+
+        var records = backup.Records(Restore("channel", "TEAMS CHANNEL RESTORE", backup.Guid("Campaigns", "TEAMS_CHANNEL_DIRECTORY")));
+
+        AssertCompleted(records, "channel");
+        Assert.Contains("Spring campaign starts next week.", Conversation("Campaigns", campaigns));
+    }
+
+    [Fact]
+    public void The_members_restore_adds_a_removed_member_again()
+    {
+        DeleteMember("Bob Lee");
+
+        var records = backup.Records(Restore("members", "TEAMS MEMBERS RESTORE", backup.Guid("teams")));
+
+        AssertCompleted(records, "members");
+        Assert.Equal(["Adele Vance", "Bob Lee"], Members());
     }
 }
