@@ -1,6 +1,7 @@
 using JalveBex.Core.DTO;
 using JalveBex.Core.Infrastructure.Diagnostics;
 using JalveBex.Core.Infrastructure.Extensions;
+using Serilog;
 using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Office365.Features.Sharepoint;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
@@ -10,7 +11,6 @@ using JalveBex.Core.Office365.Providers.SharePointProvider;
 using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;
 using Microsoft.Graph;
-using Serilog;
 using System;
 using System.Threading.Tasks;
 
