@@ -1,7 +1,7 @@
 // Stand-in for Microsoft 365 (Graph, EWS, tokens) for running and testing the agent here; not the real service.
 // Graph: the organization, users (get by id or user principal name, list with paging, delta, mailbox purpose) and
-// groups (list, delta, members, owners, removing an owner, deleting a group to the directory's deleted items, and getting
-// and restoring it from there).
+// groups (list, delta, members, owners, removing an owner, deleting a group to the directory's deleted items, and getting,
+// restoring or deleting it for good from there).
 using System.Text;
 using System.Text.Json.Nodes;
 using M365.Store;
@@ -172,6 +172,14 @@ public static class GraphUsersEndpoints
             lock (r.Store.Gate)
             {
                 return r.Json(r.Select(DeletedGroup(r.Store, r["id"])));
+            }
+        });
+        graph.Delete("directory/deletedItems/{id}", r =>
+        {
+            lock (r.Store.Gate)
+            {
+                r.Store.DeletedGroups.RemoveAll(g => g.Id == (string)DeletedGroup(r.Store, r["id"])["id"]);
+                return r.NoContent();
             }
         });
         graph.Post("directory/deletedItems/{id}/restore", r =>
