@@ -5,11 +5,14 @@ using Xunit;
 namespace JalveBex.Tests;
 
 /// <summary>
-/// The program backs up the sample team Marketing once; each test then changes the team and hands out
-/// one restore task of that backup.
+/// The program backs up the sample team Marketing once for the teams restore tests (of the team and of its
+/// site); each test then changes the team and hands out one restore task of that backup.
 /// </summary>
-public sealed class TeamsRestoreFixture : IDisposable
+[CollectionDefinition(Name)]
+public sealed class TeamsRestoreFixture : IDisposable, ICollectionFixture<TeamsRestoreFixture>
 {
+    public const string Name = "Teams restore";
+
     private readonly List<string> _tasks = [];
 
     public TeamsRestoreFixture()
@@ -17,7 +20,8 @@ public sealed class TeamsRestoreFixture : IDisposable
         Run = new AgentRun("[]", withMicrosoft365: true);
         Team = Get("groups").GetProperty("value").EnumerateArray().Single(g => g.GetProperty("displayName").GetString() == "Marketing")
             .GetProperty("id").GetString()!;
-        var backup = Records(Task("backup", "TEAMS BACKUP", Team, """{ "forceFullBackup": false }"""));
+        Site = Get($"groups/{Team}/sites/root").GetProperty("id").GetString()!;
+        var backup = Records(Task("backup", "TEAMS BACKUP", """{ "forceFullBackup": false }"""));
         Assert.Equal("COMPLETED", AgentRun.FinalState(backup, "backup").GetProperty("type").GetString());
         Objects = Run.ServerState().GetProperty("Objects").EnumerateObject().Select(o => o.Value).ToList();
     }
@@ -26,11 +30,14 @@ public sealed class TeamsRestoreFixture : IDisposable
 
     public string Team { get; }
 
+    public string Site { get; }
+
     /// <summary>What the server holds after the backup.</summary>
     public List<JsonElement> Objects { get; }
 
-    public string Guid(string name, string type = "DIRECTORY") =>
-        Objects.First(o => o.GetProperty("Name").GetString() == name && o.GetProperty("Type").GetString() == type).GetProperty("Guid").GetString()!;
+    public string Guid(string name, string? type = null) =>
+        Objects.First(o => o.GetProperty("Name").GetString() == name && (type == null || o.GetProperty("Type").GetString() == type))
+            .GetProperty("Guid").GetString()!;
 
     /// <summary>
     /// Hands out a TEAMS task of the feature and waits for its final state; the record up to then.
@@ -42,6 +49,9 @@ public sealed class TeamsRestoreFixture : IDisposable
         var guid = JsonDocument.Parse(task).RootElement.GetProperty("guid").GetString()!;
         return Run.WaitFor(r => AgentRun.HasState(r, guid), TimeSpan.FromMinutes(3));
     }
+
+    /// <summary>A TEAMS task of the feature for Marketing.</summary>
+    public string Task(string guid, string feature, string taskOptions) => Task(guid, feature, Team, taskOptions);
 
     public static string Task(string guid, string feature, string teamId, string taskOptions, string teamGuid = "team-marketing") => $$"""
         { "guid": "{{guid}}", "type": "TEAMS", "state": { "type": "QUEUED" },
@@ -65,14 +75,15 @@ public sealed class TeamsRestoreFixture : IDisposable
     public void Dispose() => Run.Dispose();
 }
 
-public class TeamsRestoreTests(TeamsRestoreFixture backup) : IClassFixture<TeamsRestoreFixture>
+[Collection(TeamsRestoreFixture.Name)]
+public class TeamsRestoreTests(TeamsRestoreFixture backup)
 {
     private static readonly int ErrorCodeOfOtherError = (int)JalveBex.Core.Infrastructure.Enums.ErrorCode.OtherError;
 
     private string Team => backup.Team;
 
     private string Restore(string guid, string feature, string includeInRestore) =>
-        TeamsRestoreFixture.Task(guid, feature, Team, $$"""{ "includeInRestore": ["{{includeInRestore}}"] }""");
+        backup.Task(guid, feature, $$"""{ "includeInRestore": ["{{includeInRestore}}"] }""");
 
     private static void AssertCompleted(List<JsonElement> records, string task) =>
         Assert.Equal("COMPLETED", AgentRun.FinalState(records, task).GetProperty("type").GetString());

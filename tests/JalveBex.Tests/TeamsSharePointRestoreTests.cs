@@ -4,70 +4,8 @@ using Xunit;
 
 namespace JalveBex.Tests;
 
-/// <summary>
-/// The program backs up the sample team Marketing once; each test then changes the team's site and
-/// hands out one of the team site's restores of that backup.
-/// </summary>
-public sealed class TeamsSharePointRestoreFixture : IDisposable
-{
-    private readonly List<string> _tasks = [];
-
-    public TeamsSharePointRestoreFixture()
-    {
-        Run = new AgentRun("[]", withMicrosoft365: true);
-        Team = Get("groups").GetProperty("value").EnumerateArray().Single(g => g.GetProperty("displayName").GetString() == "Marketing")
-            .GetProperty("id").GetString()!;
-        Site = Get($"groups/{Team}/sites/root").GetProperty("id").GetString()!;
-        var backup = Records(Task("backup", "TEAMS BACKUP", """{ "forceFullBackup": false }"""));
-        Assert.Equal("COMPLETED", AgentRun.FinalState(backup, "backup").GetProperty("type").GetString());
-        Objects = Run.ServerState().GetProperty("Objects").EnumerateObject().Select(o => o.Value).ToList();
-    }
-
-    public AgentRun Run { get; }
-
-    public string Team { get; }
-
-    public string Site { get; }
-
-    /// <summary>What the server holds after the backup.</summary>
-    public List<JsonElement> Objects { get; }
-
-    public string Guid(string name) => Objects.First(o => o.GetProperty("Name").GetString() == name).GetProperty("Guid").GetString()!;
-
-    /// <summary>
-    /// Hands out a TEAMS task of the feature and waits for its final state; the record up to then.
-    /// </summary>
-    public List<JsonElement> Records(string task)
-    {
-        _tasks.Add(task);
-        Run.SetTasks($"[{string.Join(',', _tasks)}]");
-        var guid = JsonDocument.Parse(task).RootElement.GetProperty("guid").GetString()!;
-        return Run.WaitFor(r => AgentRun.HasState(r, guid), TimeSpan.FromMinutes(3));
-    }
-
-    public string Task(string guid, string feature, string taskOptions) => $$"""
-        { "guid": "{{guid}}", "type": "TEAMS", "state": { "type": "QUEUED" },
-          "settings": {
-            "serviceFeature": { "name": "{{feature}}" },
-            "serviceConfig": { "guid": "sc1", "name": "tenant", "settings": {
-              "credentialsList": [
-                { "settingKey": "CLIENT_ID", "settingValue": "{{AgentRun.ClientId}}" },
-                { "settingKey": "CLIENT_SECRET", "settingValue": "{{AgentRun.ClientSecret}}" },
-                { "settingKey": "TENANT_ID", "settingValue": "{{AgentRun.TenantId}}" } ] } },
-            "teams": { "guid": "team-marketing", "externalSourceId": "{{Team}}", "name": "Marketing" },
-            "site": { "guid": "site-marketing" },
-            "optionalProperties": [] },
-          "taskOptions": {{taskOptions}},
-          "additionalPropertiesMap": { "STAGING_PATH": "staging", "STAGING_MIN_FREE_SPACE": "1" } }
-        """;
-
-    public static JsonElement Get(string path) =>
-        JsonDocument.Parse(AgentRun.Graph(HttpMethod.Get, path).Content.ReadAsStringAsync().Result).RootElement;
-
-    public void Dispose() => Run.Dispose();
-}
-
-public class TeamsSharePointRestoreTests(TeamsSharePointRestoreFixture backup) : IClassFixture<TeamsSharePointRestoreFixture>
+[Collection(TeamsRestoreFixture.Name)]
+public class TeamsSharePointRestoreTests(TeamsRestoreFixture backup)
 {
     private const string SiteUrl = "https://contoso.sharepoint.com/sites/marketing";
 
@@ -88,10 +26,10 @@ public class TeamsSharePointRestoreTests(TeamsSharePointRestoreFixture backup) :
     }
 
     private JsonElement[] Campaigns() =>
-        TeamsSharePointRestoreFixture.Get($"sites/{Site}/lists/Campaigns/items?expand=fields").GetProperty("value").EnumerateArray().ToArray();
+        TeamsRestoreFixture.Get($"sites/{Site}/lists/Campaigns/items?expand=fields").GetProperty("value").EnumerateArray().ToArray();
 
     private JsonElement[] DriveItems() =>
-        TeamsSharePointRestoreFixture.Get($"sites/{Site}/drive/root/delta").GetProperty("value").EnumerateArray().ToArray();
+        TeamsRestoreFixture.Get($"sites/{Site}/drive/root/delta").GetProperty("value").EnumerateArray().ToArray();
 
     [Fact]
     public void A_deleted_list_item_of_the_team_site_comes_back()
