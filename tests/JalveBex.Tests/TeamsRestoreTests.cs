@@ -5,11 +5,14 @@ using Xunit;
 namespace JalveBex.Tests;
 
 /// <summary>
-/// The program backs up the sample team Marketing once; each test then changes the team and hands out
-/// one restore task of that backup.
+/// The program backs up the sample team Marketing once for the teams restore tests (of the team and of its
+/// site); each test then changes the team and hands out one restore task of that backup.
 /// </summary>
-public sealed class TeamsRestoreFixture : IDisposable
+[CollectionDefinition(Name)]
+public sealed class TeamsRestoreFixture : IDisposable, ICollectionFixture<TeamsRestoreFixture>
 {
+    public const string Name = "Teams restore";
+
     private readonly List<string> _tasks = [];
 
     public TeamsRestoreFixture()
@@ -17,7 +20,8 @@ public sealed class TeamsRestoreFixture : IDisposable
         Run = new AgentRun("[]", withMicrosoft365: true);
         Team = Get("groups").GetProperty("value").EnumerateArray().Single(g => g.GetProperty("displayName").GetString() == "Marketing")
             .GetProperty("id").GetString()!;
-        var backup = Records(Task("backup", "TEAMS BACKUP", Team, """{ "forceFullBackup": false }"""));
+        Site = Get($"groups/{Team}/sites/root").GetProperty("id").GetString()!;
+        var backup = Records(Task("backup", "TEAMS BACKUP", """{ "forceFullBackup": false }"""));
         Assert.Equal("COMPLETED", AgentRun.FinalState(backup, "backup").GetProperty("type").GetString());
         Objects = Run.ServerState().GetProperty("Objects").EnumerateObject().Select(o => o.Value).ToList();
     }
@@ -26,10 +30,14 @@ public sealed class TeamsRestoreFixture : IDisposable
 
     public string Team { get; }
 
+    public string Site { get; }
+
     /// <summary>What the server holds after the backup.</summary>
     public List<JsonElement> Objects { get; }
 
-    public string Guid(string name) => Objects.First(o => o.GetProperty("Name").GetString() == name).GetProperty("Guid").GetString()!;
+    public string Guid(string name, string? type = null) =>
+        Objects.First(o => o.GetProperty("Name").GetString() == name && (type == null || o.GetProperty("Type").GetString() == type))
+            .GetProperty("Guid").GetString()!;
 
     /// <summary>
     /// Hands out a TEAMS task of the feature and waits for its final state; the record up to then.
@@ -41,6 +49,9 @@ public sealed class TeamsRestoreFixture : IDisposable
         var guid = JsonDocument.Parse(task).RootElement.GetProperty("guid").GetString()!;
         return Run.WaitFor(r => AgentRun.HasState(r, guid), TimeSpan.FromMinutes(3));
     }
+
+    /// <summary>A TEAMS task of the feature for Marketing.</summary>
+    public string Task(string guid, string feature, string taskOptions) => Task(guid, feature, Team, taskOptions);
 
     public static string Task(string guid, string feature, string teamId, string taskOptions, string teamGuid = "team-marketing") => $$"""
         { "guid": "{{guid}}", "type": "TEAMS", "state": { "type": "QUEUED" },
@@ -64,12 +75,15 @@ public sealed class TeamsRestoreFixture : IDisposable
     public void Dispose() => Run.Dispose();
 }
 
-public class TeamsRestoreTests(TeamsRestoreFixture backup) : IClassFixture<TeamsRestoreFixture>
+[Collection(TeamsRestoreFixture.Name)]
+public class TeamsRestoreTests(TeamsRestoreFixture backup)
 {
+    private static readonly int ErrorCodeOfOtherError = (int)JalveBex.Core.Infrastructure.Enums.ErrorCode.OtherError;
+
     private string Team => backup.Team;
 
     private string Restore(string guid, string feature, string includeInRestore) =>
-        TeamsRestoreFixture.Task(guid, feature, Team, $$"""{ "includeInRestore": ["{{includeInRestore}}"] }""");
+        backup.Task(guid, feature, $$"""{ "includeInRestore": ["{{includeInRestore}}"] }""");
 
     private static void AssertCompleted(List<JsonElement> records, string task) =>
         Assert.Equal("COMPLETED", AgentRun.FinalState(records, task).GetProperty("type").GetString());
@@ -101,13 +115,30 @@ public class TeamsRestoreTests(TeamsRestoreFixture backup) : IClassFixture<Teams
 
     private void Delete(string path) => Assert.True(AgentRun.Graph(HttpMethod.Delete, path).IsSuccessStatusCode);
 
+    private string DeleteChannel(string name)
+    {
+        var id = Channel(name).GetProperty("id").GetString()!;
+        Delete($"teams/{Team}/channels/{id}");
+        return id;
+    }
+
+    /// <summary>The page that the only tab of the channel made again (not the deleted one) shows.</summary>
+    private string Conversation(string name, string deletedId)
+    {
+        var channel = Channel(name).GetProperty("id").GetString();
+        Assert.NotEqual(deletedId, channel);
+        var tab = Values($"teams/{Team}/channels/{channel}/tabs").Single();
+        return Files(name)[tab.GetProperty("displayName").GetString()!];
+    }
+
+    private void DeleteMember(string name) =>
+        Delete($"teams/{Team}/members/{Values($"teams/{Team}/members").Single(m => m.GetProperty("displayName").GetString() == name).GetProperty("id").GetString()}");
+
     [Fact]
     public void A_deleted_channel_member_and_channel_file_come_back_with_the_channel_s_conversation()
     {
-        var campaigns = Channel("Campaigns").GetProperty("id").GetString();
-        Delete($"teams/{Team}/channels/{campaigns}");
-        var bob = Values($"teams/{Team}/members").Single(m => m.GetProperty("displayName").GetString() == "Bob Lee").GetProperty("id").GetString();
-        Delete($"teams/{Team}/members/{bob}");
+        var campaigns = DeleteChannel("Campaigns");
+        DeleteMember("Bob Lee");
         var brand = Values($"drives/{Drive}/root:/General:/children").Single(i => i.GetProperty("name").GetString() == "brand.txt");
         Delete($"drives/{Drive}/items/{brand.GetProperty("id").GetString()}");
 
@@ -117,11 +148,48 @@ public class TeamsRestoreTests(TeamsRestoreFixture backup) : IClassFixture<Teams
         Assert.Equal(["Adele Vance", "Bob Lee"], Members());
         Assert.Equal("Use the blue logo.", Files("General")["brand.txt"]);
         // The channel is made again (a new one), and a tab of it shows its conversation in its files.
-        var restored = Channel("Campaigns");
-        Assert.NotEqual(campaigns, restored.GetProperty("id").GetString());
-        var tab = Values($"teams/{Team}/channels/{restored.GetProperty("id").GetString()}/tabs").Single();
-        var conversation = Files("Campaigns")[tab.GetProperty("displayName").GetString()!];
+        var conversation = Conversation("Campaigns", campaigns);
         Assert.Contains("Spring campaign starts next week.", conversation);
         Assert.Contains("The poster:", conversation);
+    }
+
+    [Fact]
+    public void A_deleted_team_is_restored_from_the_deleted_items_and_a_team_the_backup_never_held_fails()
+    {
+        Delete($"groups/{Team}");
+        Assert.False(AgentRun.Graph(HttpMethod.Get, $"teams/{Team}").IsSuccessStatusCode);
+
+        backup.Records(Restore("team", "TEAMS RESTORE", backup.Guid("teams")));
+        var records = backup.Records(TeamsRestoreFixture.Task("unknown", "TEAMS RESTORE", System.Guid.NewGuid().ToString(),
+            $$"""{ "includeInRestore": ["{{backup.Guid("teams")}}"] }""", "team-unknown"));
+
+        AssertCompleted(records, "team");
+        Assert.Equal("Marketing", TeamsRestoreFixture.Get($"teams/{Team}").GetProperty("displayName").GetString());
+        Assert.False(AgentRun.Graph(HttpMethod.Get, $"directory/deletedItems/{Team}").IsSuccessStatusCode);
+        var unknown = AgentRun.FinalState(records, "unknown");
+        Assert.Equal("FAILED", unknown.GetProperty("type").GetString());
+        Assert.Equal(ErrorCodeOfOtherError, unknown.GetProperty("errorCodes")[0].GetProperty("code").GetInt32());
+    }
+
+    [Fact]
+    public void The_channel_restore_makes_a_deleted_channel_again()
+    {
+        var campaigns = DeleteChannel("Campaigns");
+
+        var records = backup.Records(Restore("channel", "TEAMS CHANNEL RESTORE", backup.Guid("Campaigns", "TEAMS_CHANNEL_DIRECTORY")));
+
+        AssertCompleted(records, "channel");
+        Assert.Contains("Spring campaign starts next week.", Conversation("Campaigns", campaigns));
+    }
+
+    [Fact]
+    public void The_members_restore_adds_a_removed_member_again()
+    {
+        DeleteMember("Bob Lee");
+
+        var records = backup.Records(Restore("members", "TEAMS MEMBERS RESTORE", backup.Guid("teams")));
+
+        AssertCompleted(records, "members");
+        Assert.Equal(["Adele Vance", "Bob Lee"], Members());
     }
 }
