@@ -1,6 +1,7 @@
 using JalveBex.Core.DTO;
 using JalveBex.Core.Infrastructure.Diagnostics;
 using JalveBex.Core.Infrastructure.Extensions;
+using Serilog;
 using JalveBex.Core.Selridor.DTO;
 using JalveBex.Core.Office365.Features.Sharepoint;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
