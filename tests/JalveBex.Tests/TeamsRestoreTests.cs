@@ -20,7 +20,6 @@ public sealed class TeamsRestoreFixture : IDisposable, ICollectionFixture<TeamsR
         Run = new AgentRun("[]", withMicrosoft365: true);
         Team = Get("groups").GetProperty("value").EnumerateArray().Single(g => g.GetProperty("displayName").GetString() == "Marketing")
             .GetProperty("id").GetString()!;
-        Site = Get($"groups/{Team}/sites/root").GetProperty("id").GetString()!;
         var backup = Records(Task("backup", "TEAMS BACKUP", """{ "forceFullBackup": false }"""));
         Assert.Equal("COMPLETED", AgentRun.FinalState(backup, "backup").GetProperty("type").GetString());
         Objects = Run.ServerState().GetProperty("Objects").EnumerateObject().Select(o => o.Value).ToList();
@@ -29,8 +28,6 @@ public sealed class TeamsRestoreFixture : IDisposable, ICollectionFixture<TeamsR
     public AgentRun Run { get; }
 
     public string Team { get; }
-
-    public string Site { get; }
 
     /// <summary>What the server holds after the backup.</summary>
     public List<JsonElement> Objects { get; }

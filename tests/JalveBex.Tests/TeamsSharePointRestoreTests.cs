@@ -4,15 +4,19 @@ using Xunit;
 
 namespace JalveBex.Tests;
 
+/// <summary>
+/// The team site's restores of the backup of the sample team Marketing: each test changes the team's site and hands
+/// out one of them.
+/// </summary>
 [Collection(TeamsRestoreFixture.Name)]
 public class TeamsSharePointRestoreTests(TeamsRestoreFixture backup)
 {
     private const string SiteUrl = "https://contoso.sharepoint.com/sites/marketing";
 
-    private string Site => backup.Site;
+    private string Site { get; } = TeamsRestoreFixture.Get($"groups/{backup.Team}/sites/root").GetProperty("id").GetString()!;
 
     private string Restore(string guid, string feature, string includeInRestore) =>
-        backup.Task(guid, feature, $$"""{ "includeInRestore": ["{{includeInRestore}}"] }""");
+        TeamsRestoreFixture.Task(guid, feature, backup.Team, $$"""{ "includeInRestore": ["{{includeInRestore}}"] }""");
 
     private static void AssertCompleted(List<JsonElement> records, string task) =>
         Assert.Equal("COMPLETED", AgentRun.FinalState(records, task).GetProperty("type").GetString());
