@@ -10,6 +10,7 @@ using JalveBex.Core.Office365.Providers.SharePointProvider;
 using JalveBex.Core.Services.Api;
 using JalveBex.Core.Tasks;
 using Microsoft.Graph;
+using Serilog;
 using System;
 using System.Threading.Tasks;
 
