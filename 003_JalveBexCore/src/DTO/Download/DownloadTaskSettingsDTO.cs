@@ -4,6 +4,7 @@ using JalveBex.Core.DTO.Users;
 using JalveBex.Core.Selridor.Enum;
 using JalveBex.Core.Office365.DTO;
 using Newtonsoft.Json;
+using GroupDTO = JalveBex.Core.DTO.Groups.GroupDTO;
 
 namespace JalveBex.Core.DTO.Download
 {

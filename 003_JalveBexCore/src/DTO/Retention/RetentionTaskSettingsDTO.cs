@@ -3,6 +3,7 @@ using JalveBex.Core.DTO.SharePoint;
 using JalveBex.Core.DTO.Users;
 using JalveBex.Core.Office365.DTO;
 using Newtonsoft.Json;
+using GroupDTO = JalveBex.Core.DTO.Groups.GroupDTO;
 
 namespace JalveBex.Core.DTO.Retention;
 

@@ -2,6 +2,7 @@ using JalveBex.Core.DTO.Groups;
 using JalveBex.Core.DTO.SharePoint;
 using JalveBex.Core.Office365.DTO;
 using Newtonsoft.Json;
+using GroupDTO = JalveBex.Core.DTO.Groups.GroupDTO;
 
 namespace JalveBex.Core.DTO.Teams;
 

@@ -16,10 +16,11 @@ public static class SelridorExtensions
         }
     }
 
-    public static void ThrowIfNullOrWhiteSpace([NotNull] this string value, string name)
+    public static string ThrowIfNullOrWhiteSpace([NotNull] this string value, string name)
     {
         // Empty and whitespace-only strings are rejected along with null.
         if (string.IsNullOrWhiteSpace(value))
             throw new ArgumentException("Required field cannot be null or whitespace", name);
+        return value;
     }
 }

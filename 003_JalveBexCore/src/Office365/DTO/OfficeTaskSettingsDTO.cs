@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using JalveBex.Core.DTO;
 using JalveBex.Core.Selridor.Enum;
 using Newtonsoft.Json;
-using TaskSettingsDTO = JalveBex.Core.Selridor.DTO.TaskSettingsDTO;
+using TaskSettingsDTO = JalveBex.Core.DTO.TaskSettingsDTO;
 
 namespace JalveBex.Core.Office365.DTO
 {

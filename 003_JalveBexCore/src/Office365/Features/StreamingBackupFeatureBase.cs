@@ -1,4 +1,6 @@
+using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Office365.Providers.StageProviders;
+using JalveBex.Core.Services.Api;
 
 namespace JalveBex.Core.Office365.Features;
 
@@ -6,6 +8,6 @@ namespace JalveBex.Core.Office365.Features;
 /// Adds no members of its own; every behaviour comes from BackupFeatureBase with the same three
 /// dependencies.
 /// </summary>
-public class StreamingBackupFeatureBase(IStageProvider stageProvider, FeatureHelper featureHelper, Services.Api.IPublicCloudRestService restService) : BackupFeatureBase(stageProvider, featureHelper, restService)
+public class StreamingBackupFeatureBase(IStageProvider stageProvider, FeatureHelper featureHelper, IPublicCloudRestService restService) : BackupFeatureBase(stageProvider, featureHelper, restService)
 {
 }

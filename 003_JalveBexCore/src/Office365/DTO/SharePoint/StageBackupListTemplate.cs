@@ -5,7 +5,7 @@ namespace JalveBex.Core.Office365.DTO.SharePoint;
 /// <summary>
 /// Staged list template, keyed by the given source id.
 /// </summary>
-public class StageBackupListTemplate : IStageObject
+public class StageBackupListTemplate : Providers.StageProviders.IStageObject
 {
     public StageBackupListTemplate(string externalSourceId, bool backedUp, string guid, string versionGuid,
         string stageFilename, long size)

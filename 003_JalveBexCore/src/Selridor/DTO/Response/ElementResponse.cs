@@ -1,3 +1,4 @@
+using JalveBex.Core.SelridorRestCommunication.DTO;
 using Newtonsoft.Json;
 
 #nullable enable

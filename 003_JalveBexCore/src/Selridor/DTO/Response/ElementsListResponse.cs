@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using JalveBex.Core.SelridorRestCommunication.DTO;
 using Newtonsoft.Json;
 
 #nullable enable
