@@ -1,5 +1,6 @@
 using JalveBex.Core.DTO;
 using JalveBex.Core.DTO.Config;
+using JalveBex.Core.Data;
 
 namespace JalveBex.Core.Services
 {
