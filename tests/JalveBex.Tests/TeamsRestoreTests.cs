@@ -132,10 +132,12 @@ public class TeamsRestoreTests(TeamsRestoreFixture backup)
         Delete($"teams/{Team}/members/{Values($"teams/{Team}/members").Single(m => m.GetProperty("displayName").GetString() == name).GetProperty("id").GetString()}");
 
     [Fact]
-    public void A_deleted_channel_member_and_channel_file_come_back_with_the_channel_s_conversation()
+    public void A_deleted_channel_member_tab_and_channel_file_come_back_with_the_channel_s_conversation()
     {
         var campaigns = DeleteChannel("Campaigns");
         DeleteMember("Bob Lee");
+        var general = Channel("General").GetProperty("id").GetString();
+        Delete($"teams/{Team}/channels/{general}/tabs/{Values($"teams/{Team}/channels/{general}/tabs").Single(t => t.GetProperty("displayName").GetString() == "Brand site").GetProperty("id").GetString()}");
         var brand = Values($"drives/{Drive}/root:/General:/children").Single(i => i.GetProperty("name").GetString() == "brand.txt");
         Delete($"drives/{Drive}/items/{brand.GetProperty("id").GetString()}");
 
@@ -144,6 +146,9 @@ public class TeamsRestoreTests(TeamsRestoreFixture backup)
         AssertCompleted(records, "whole");
         Assert.Equal(["Adele Vance", "Bob Lee"], Members());
         Assert.Equal("Use the blue logo.", Files("General")["brand.txt"]);
+        var brandSite = Values($"teams/{Team}/channels/{general}/tabs?$expand=teamsApp").Single(t => t.GetProperty("displayName").GetString() == "Brand site");
+        Assert.Equal(("com.microsoft.teamspace.tab.web", "https://contoso.example/brand"),
+            (brandSite.GetProperty("teamsApp").GetProperty("id").GetString(), brandSite.GetProperty("configuration").GetProperty("websiteUrl").GetString()));
         // The channel is made again (a new one), and a tab of it shows its conversation in its files.
         var conversation = Conversation("Campaigns", campaigns);
         Assert.Contains("Spring campaign starts next week.", conversation);

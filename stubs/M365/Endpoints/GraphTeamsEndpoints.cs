@@ -6,7 +6,7 @@
 // of the last change seen in Unix milliseconds). Reading messages needs the app role ChannelMessage.Read.All (the
 // protected API), else 403. What a restore makes: a team (its group, site and General channel; an asynchronous operation
 // that the Location header names, done at once), channels (a private one with its members), members and tabs; and what
-// a person changes before it: a channel or a member deleted, a tab renamed.
+// a person changes before it: a channel, a member or a tab deleted, a tab renamed.
 using System.Globalization;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -180,6 +180,11 @@ public static class GraphTeamsEndpoints
                 return r.Json(tab, 201);
             });
         });
+        graph.Delete("teams/{team}/channels/{channel}/tabs/{tab}", r => WithChannel(r, (_, c) =>
+        {
+            c.Tabs.Remove(c.Tabs.FirstOrDefault(t => (string)t["id"] == r["tab"]) ?? throw new GraphException(404, "NotFound", $"Tab '{r["tab"]}' not found."));
+            return r.NoContent();
+        }));
         graph.Patch("teams/{team}/channels/{channel}/tabs/{tab}", async r =>
         {
             var body = await r.BodyAsync();
