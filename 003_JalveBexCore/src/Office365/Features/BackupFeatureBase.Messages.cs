@@ -15,9 +15,9 @@ using EmailMessage = JalveBex.Core.Office365.DTO.EWS.EmailMessage;
 namespace JalveBex.Core.Office365.Features;
 
 /// <summary>
-/// What the backups of messages by their changes share (the user's chats): the synchronization
-/// tokens that the task carries, one container per conversation, the removal of deleted messages and
-/// the confirmation of staged ones.
+/// What the backups of messages by their changes share (the user's chats, a channel's messages): the
+/// synchronization tokens that the task carries, one container per conversation, the removal of
+/// deleted messages and the confirmation of staged ones.
 /// </summary>
 public abstract partial class BackupFeatureBase
 {

@@ -300,9 +300,6 @@ public abstract class RestoreFeatureBase<TContainer, TItem> : IAsyncDisposable
     }
 
     /// <summary>
-    /// The feature's top container ("/office365" + "onedrive"), which stands for the destination itself.
-    /// </summary>
-    /// <summary>
     /// The destination's items by the id of the item each was restored from (the "OriginalId" of
     /// its JalveBex extension) and by their own id, both in the EWS form the backup keeps; an item
     /// of the backup found in either is in the destination already.
@@ -348,6 +345,9 @@ public abstract class RestoreFeatureBase<TContainer, TItem> : IAsyncDisposable
         return MimeKit.MimeMessage.Load(stream);
     }
 
+    /// <summary>
+    /// The feature's top container ("/office365" + the feature's name), which stands for the destination itself.
+    /// </summary>
     private bool IsFeatureContainer(ProtectedObjectDetails container) =>
         container.Name == FeatureName.Value && container.Path?.TrimEnd('/') == $"/{CloudName.Value}";
 
