@@ -1,6 +1,7 @@
 using JalveBex.Core.Cloud.Models;
 using JalveBex.Core.Infrastructure.Diagnostics;
 using JalveBex.Core.Office365.DTO;
+using JalveBex.Core.Office365.DTO.SelridorRest.Teams;
 using JalveBex.Core.Office365.Enums;
 using JalveBex.Core.Office365.Infrastructure.Handlers;
 using JalveBex.Core.Selridor.DTO;
@@ -60,6 +61,18 @@ public abstract partial class BackupFeatureBase
 
         return containers;
     }
+
+    /// <summary>
+    /// The metadata of a member's container, a team's or a private channel's.
+    /// </summary>
+    protected static TeamConversationMemberMetadata CreateMemberMetadata(Microsoft.Graph.AadUserConversationMember member) => new()
+    {
+        Id = member.Id,
+        DisplayName = member.DisplayName,
+        Roles = member.Roles?.ToList() ?? [],
+        UserId = member.UserId,
+        Email = member.Email
+    };
 
     /// <summary>
     /// The local synchronization tokens of the containers that the task carries, by optional-property key

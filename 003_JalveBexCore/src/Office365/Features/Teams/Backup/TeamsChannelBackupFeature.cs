@@ -59,14 +59,7 @@ public sealed class TeamsChannelBackupFeature(IMSGraphProvider graphProvider, IP
                         ProtectedObjectType.TEAMS_MEMBERS, $"{cloudTask.TeamId},{channel.Id},teamsChannelMembers");
                     var members = await TeamsFeatureHelper.GetChannelMembersAsync(graphProvider, cloudTask.TeamId, channel.Id, token).ToListAsync(token);
                     await BackupContainersAsync(cloudTask, membersContainer, members, ProtectedObjectType.TeamsChannelMember, m => m.Id,
-                        m => m.DisplayName, m => new TeamConversationMemberMetadata
-                        {
-                            Id = m.Id,
-                            DisplayName = m.DisplayName,
-                            Roles = m.Roles?.ToList() ?? [],
-                            UserId = m.UserId,
-                            Email = m.Email
-                        });
+                        m => m.DisplayName, CreateMemberMetadata);
                 }
 
                 if (cloudTask is ISourceSynchronizationCloudTask synchronizationTask)

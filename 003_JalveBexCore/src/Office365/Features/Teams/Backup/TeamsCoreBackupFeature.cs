@@ -81,13 +81,6 @@ public sealed class TeamsCoreBackupFeature(IMSGraphProvider graphProvider, IPubl
         var membersContainer = await _featureHelper.RestoreContainerAsync(cloudTask, teamsRootContainer, "teamsMembers",
             ProtectedObjectType.TEAMS_MEMBERS, $"{cloudTask.TeamId},teamsMembers");
         await BackupContainersAsync(cloudTask, membersContainer, members, ProtectedObjectType.FOLDER, m => m.Id, m => m.DisplayName,
-            m => new TeamConversationMemberMetadata
-            {
-                Id = m.Id,
-                DisplayName = m.DisplayName,
-                Roles = m.Roles?.ToList() ?? [],
-                UserId = m.UserId,
-                Email = m.Email
-            });
+            CreateMemberMetadata);
     }
 }
