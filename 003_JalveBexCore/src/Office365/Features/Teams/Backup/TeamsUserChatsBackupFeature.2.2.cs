@@ -265,8 +265,8 @@ namespace JalveBex.Core.Office365.Features.Teams.Backup
 
                     // A chat counts as one with a second participant only if it is one-on-one or a
                     // meeting, has exactly two members, and its first member's email equals the
-                    // message sender's address. Any other chat gets a copy of the message with
-                    // UpdatePreview set.
+                    // message sender's address. Any other chat has UpdatePreview set on the
+                    // message.
                     bool isSecondParticipant = chatMessage is { ChatType: ChatType.OneOnOne or ChatType.Meeting } &&
                                                chatMessage.Members?.Count == 2 &&
                                                (chatMessage.Members?.ToList().FirstOrDefault() as AadUserConversationMember)?.Email ==
