@@ -87,10 +87,10 @@ public sealed class AgentRun : IDisposable
     }
 
     /// <summary>
-    /// A USER task of the feature for a user of the sample tenant, staging in the working folder.
+    /// A task of the feature for the protected entity (its JSON members, as "user": {...}), staging in the working folder.
     /// </summary>
-    public static string UserTask(string guid, string feature, string email, string externalSourceId, string taskOptions = """{ "forceFullBackup": false }""") => $$"""
-        { "guid": "{{guid}}", "type": "USER", "state": { "type": "QUEUED" },
+    public static string Task(string guid, string type, string feature, string entity, string taskOptions = """{ "forceFullBackup": false }""") => $$"""
+        { "guid": "{{guid}}", "type": "{{type}}", "state": { "type": "QUEUED" },
           "settings": {
             "serviceFeature": { "name": "{{feature}}" },
             "serviceConfig": { "guid": "sc1", "name": "tenant", "settings": {
@@ -98,11 +98,20 @@ public sealed class AgentRun : IDisposable
                 { "settingKey": "CLIENT_ID", "settingValue": "{{ClientId}}" },
                 { "settingKey": "CLIENT_SECRET", "settingValue": "{{ClientSecret}}" },
                 { "settingKey": "TENANT_ID", "settingValue": "{{TenantId}}" } ] } },
-            "user": { "guid": "{{email}}", "email": "{{email}}", "externalSourceId": "{{externalSourceId}}" },
+            {{entity}},
             "optionalProperties": [] },
           "taskOptions": {{taskOptions}},
           "additionalPropertiesMap": { "STAGING_PATH": "staging", "STAGING_MIN_FREE_SPACE": "1" } }
         """;
+
+    /// <summary>
+    /// A USER task of the feature for a user of the sample tenant (Adele when none is given), staging in the working folder.
+    /// </summary>
+    public static string UserTask(string guid, string feature, string email = "adele.vance@contoso.onmicrosoft.com", string externalSourceId = "6e7f8a9b-1c2d-4e3f-8a4b-5c6d7e8f9a01",
+        string taskOptions = """{ "forceFullBackup": false }""") =>
+        Task(guid, "USER", feature, $$"""
+            "user": { "guid": "{{email}}", "email": "{{email}}", "externalSourceId": "{{externalSourceId}}" }
+            """, taskOptions);
 
     public static bool HasState(List<JsonElement> records, string task) =>
         records.Any(r => IsCall(r, "PUT", $"/tasks/{task}/state") &&
@@ -142,6 +151,17 @@ public sealed class AgentRun : IDisposable
             JsonDocument.Parse(token).RootElement.GetProperty("access_token").GetString());
         return client.Send(request);
     }
+
+    /// <summary>
+    /// What a GET of the Microsoft 365 stand-in's Graph answers, as the tenant's app.
+    /// </summary>
+    public static JsonElement Get(string path) => Json(Graph(HttpMethod.Get, path));
+
+    /// <summary>
+    /// The JSON of a successful answer.
+    /// </summary>
+    public static JsonElement Json(HttpResponseMessage response) =>
+        JsonDocument.Parse(response.EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result).RootElement;
 
     public List<JsonElement> Records() =>
         File.Exists(RecordFile)

@@ -7,29 +7,16 @@ public class DataVerificationTests
 {
     private const string Adele = "6e7f8a9b-1c2d-4e3f-8a4b-5c6d7e8f9a01";
 
-    private static string Task(string guid, string type, string feature, string more) => $$"""
-        { "guid": "{{guid}}", "type": "{{type}}",
-          "settings": {
-            "serviceFeature": { "name": "{{feature}}" },
-            "serviceConfig": { "guid": "sc1", "name": "tenant", "settings": {
-              "credentialsList": [
-                { "settingKey": "CLIENT_ID", "settingValue": "{{AgentRun.ClientId}}" },
-                { "settingKey": "CLIENT_SECRET", "settingValue": "{{AgentRun.ClientSecret}}" },
-                { "settingKey": "TENANT_ID", "settingValue": "{{AgentRun.TenantId}}" } ] } },
-            "user": { "guid": "u-adele", "email": "adele.vance@contoso.onmicrosoft.com", "externalSourceId": "{{Adele}}" }{{more}} },
-          "additionalPropertiesMap": { "STAGING_PATH": "staging", "STAGING_MIN_FREE_SPACE": "1" } }
-        """;
-
-    private static bool Finished(List<JsonElement> records, string task) =>
-        records.Any(r => AgentRun.IsCall(r, "PUT", $"/tasks/{task}/state") &&
-                         r.GetProperty("body").GetProperty("type").GetString() is "COMPLETED" or "FAILED");
+    private static string Task(string guid, string type, string feature, string more) => AgentRun.Task(guid, type, feature, $$"""
+        "user": { "guid": "u-adele", "email": "adele.vance@contoso.onmicrosoft.com", "externalSourceId": "{{Adele}}" }{{more}}
+        """);
 
     [Fact]
     public void An_altered_staged_file_is_downloaded_again_and_counted_fixed_the_others_ok()
     {
         var backup = Task("od1", "USER", "ONEDRIVE BACKUP", "");
         using var run = new AgentRun($"[{backup}]", withMicrosoft365: true);
-        var first = run.WaitFor(r => Finished(r, "od1"), TimeSpan.FromMinutes(3));
+        var first = run.WaitFor(r => AgentRun.HasState(r, "od1"), TimeSpan.FromMinutes(3));
 
         var container = first.Single(r => AgentRun.IsCall(r, "POST", "/dir/metadata") &&
                                            r.GetProperty("body").GetProperty("name").GetString() == "Documents")
@@ -40,7 +27,7 @@ public class DataVerificationTests
         run.SetTasks($"[{backup},{Task("dv1", "DATA_VERIFICATION", "DATA VERIFICATION",
             $", \"protectedEntityType\": \"USER\", \"featureContainerGuid\": \"{container}\"")}]");
 
-        var all = run.WaitFor(r => Finished(r, "dv1"), TimeSpan.FromMinutes(3));
+        var all = run.WaitFor(r => AgentRun.HasState(r, "dv1"), TimeSpan.FromMinutes(3));
         var dv = all.Skip(first.Count).ToList();
 
         var statuses = dv.Where(r => AgentRun.IsCall(r, "PUT", "/data-verification-status"))

@@ -14,15 +14,12 @@ public class ExchangeCalendarsTests
     private static string Backup(string guid, string email = AdeleMail, string externalSourceId = Adele) =>
         AgentRun.UserTask(guid, "EXCHANGE CALENDARS BACKUP", email, externalSourceId);
 
-    private static JsonElement Get(string path) =>
-        JsonDocument.Parse(AgentRun.Graph(HttpMethod.Get, path).Content.ReadAsStringAsync().Result).RootElement;
-
     /// <summary>
     /// Adele's events (single events and series masters) by subject, each with its calendar's name.
     /// </summary>
     private static Dictionary<string, (string Calendar, JsonElement Event)> Events() =>
-        Get($"users/{Adele}/calendars").GetProperty("value").EnumerateArray()
-            .SelectMany(c => Get($"users/{Adele}/calendars/{c.GetProperty("id").GetString()}/events").GetProperty("value").EnumerateArray()
+        AgentRun.Get($"users/{Adele}/calendars").GetProperty("value").EnumerateArray()
+            .SelectMany(c => AgentRun.Get($"users/{Adele}/calendars/{c.GetProperty("id").GetString()}/events").GetProperty("value").EnumerateArray()
                 .Select(e => (Calendar: c.GetProperty("name").GetString()!, Event: e)))
             .ToDictionary(e => e.Event.GetProperty("subject").GetString()!);
 
@@ -100,7 +97,7 @@ public class ExchangeCalendarsTests
                 after.Event.GetProperty("attendees").EnumerateArray().Select(a => a.GetProperty("emailAddress").GetProperty("address").GetString()));
         }
 
-        var attachments = Get($"users/{Adele}/events/{restored["Planning meeting"].Event.GetProperty("id").GetString()}/attachments").GetProperty("value");
+        var attachments = AgentRun.Get($"users/{Adele}/events/{restored["Planning meeting"].Event.GetProperty("id").GetString()}/attachments").GetProperty("value");
         var agenda = Assert.Single(attachments.EnumerateArray());
         Assert.Equal("agenda.txt", agenda.GetProperty("name").GetString());
         Assert.Equal("1. Goals\n2. Budget", Encoding.UTF8.GetString(Convert.FromBase64String(agenda.GetProperty("contentBytes").GetString()!)));

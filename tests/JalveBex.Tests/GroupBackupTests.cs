@@ -5,20 +5,9 @@ namespace JalveBex.Tests;
 
 public class GroupBackupTests
 {
-    private static string Task(string guid, string groupId) => $$"""
-        { "guid": "{{guid}}", "type": "GROUP", "state": { "type": "QUEUED" },
-          "settings": {
-            "serviceFeature": { "name": "GROUP BACKUP" },
-            "serviceConfig": { "guid": "sc1", "name": "tenant", "settings": {
-              "credentialsList": [
-                { "settingKey": "CLIENT_ID", "settingValue": "{{AgentRun.ClientId}}" },
-                { "settingKey": "CLIENT_SECRET", "settingValue": "{{AgentRun.ClientSecret}}" },
-                { "settingKey": "TENANT_ID", "settingValue": "{{AgentRun.TenantId}}" } ] } },
-            "group": { "guid": "group-{{guid}}", "externalSourceId": "{{groupId}}", "name": "Finance" },
-            "optionalProperties": [] },
-          "taskOptions": { "forceFullBackup": false },
-          "additionalPropertiesMap": { "STAGING_PATH": "staging", "STAGING_MIN_FREE_SPACE": "1" } }
-        """;
+    private static string Task(string guid, string groupId) => AgentRun.Task(guid, "GROUP", "GROUP BACKUP", $$"""
+        "group": { "guid": "group-{{guid}}", "externalSourceId": "{{groupId}}", "name": "Finance" }
+        """);
 
     [Fact]
     public void The_group_metadata_is_posted_and_an_unknown_group_fails()

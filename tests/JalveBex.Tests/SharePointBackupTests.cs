@@ -10,30 +10,12 @@ public class SharePointBackupTests
 
     private static readonly int ErrorCodeOfPersonalSite = (int)JalveBex.Core.Infrastructure.Enums.ErrorCode.PersonalSiteNotSupported;
 
-    private static string Task(string guid, string siteExternalSourceId, string stagingPath) => $$"""
-        { "guid": "{{guid}}", "type": "SITE", "state": { "type": "QUEUED" },
-          "settings": {
-            "serviceFeature": { "name": "SHAREPOINT BACKUP" },
-            "serviceConfig": { "guid": "sc1", "name": "tenant", "settings": {
-              "credentialsList": [
-                { "settingKey": "CLIENT_ID", "settingValue": "{{AgentRun.ClientId}}" },
-                { "settingKey": "CLIENT_SECRET", "settingValue": "{{AgentRun.ClientSecret}}" },
-                { "settingKey": "TENANT_ID", "settingValue": "{{AgentRun.TenantId}}" } ] } },
-            "site": { "guid": "site-{{siteExternalSourceId}}", "externalSourceId": "{{siteExternalSourceId}}" },
-            "optionalProperties": [] },
-          "taskOptions": { "forceFullBackup": false },
-          "additionalPropertiesMap": { "STAGING_PATH": "{{stagingPath}}", "STAGING_MIN_FREE_SPACE": "1" } }
-        """;
+    private static string Task(string guid, string siteExternalSourceId) =>
+        SharePointRestoreFixture.Task(guid, "SHAREPOINT BACKUP", siteExternalSourceId, """{ "forceFullBackup": false }""");
 
-    private static JsonElement Get(string path) =>
-        JsonDocument.Parse(AgentRun.Graph(HttpMethod.Get, path).Content.ReadAsStringAsync().Result).RootElement;
+    private static bool HasState(List<JsonElement> records, string task) => AgentRun.HasState(records, task);
 
-    private static bool HasState(List<JsonElement> records, string task) =>
-        records.Any(r => AgentRun.IsCall(r, "PUT", $"/tasks/{task}/state") &&
-                         r.GetProperty("body").GetProperty("type").GetString() is "COMPLETED" or "FAILED");
-
-    private static JsonElement FinalState(List<JsonElement> records, string task) =>
-        records.Last(r => AgentRun.IsCall(r, "PUT", $"/tasks/{task}/state")).GetProperty("body");
+    private static JsonElement FinalState(List<JsonElement> records, string task) => AgentRun.FinalState(records, task);
 
     private static string[] Posted(IEnumerable<JsonElement> records, string what) =>
         records.Where(r => AgentRun.IsCall(r, "POST", $"/{what}/metadata"))
@@ -48,8 +30,8 @@ public class SharePointBackupTests
     public void A_site_is_staged_and_recorded_then_a_second_run_takes_only_the_changes_and_a_personal_site_is_refused()
     {
         using var run = new AgentRun("[]", withMicrosoft365: true);
-        var site = Get("sites/root").GetProperty("id").GetString()!;
-        run.SetTasks($"[{Task("sp1", site, "staging")}]");
+        var site = AgentRun.Get("sites/root").GetProperty("id").GetString()!;
+        run.SetTasks($"[{Task("sp1", site)}]");
         var staging = Path.Combine(run.WorkDirectory, "staging");
 
         var first = run.WaitFor(r => HasState(r, "sp1"), TimeSpan.FromMinutes(3));
@@ -57,7 +39,7 @@ public class SharePointBackupTests
         var summary = FinalState(first, "sp1").GetProperty("summary");
         Assert.Equal("COMPLETED", FinalState(first, "sp1").GetProperty("type").GetString());
         Assert.Equal((7, 5), (summary.GetProperty("totalObjects").GetInt32(), summary.GetProperty("totalDirectories").GetInt32()));
-        var items = Get($"sites/{site}/lists/Equipment/items?expand=fields").GetProperty("value").EnumerateArray()
+        var items = AgentRun.Get($"sites/{site}/lists/Equipment/items?expand=fields").GetProperty("value").EnumerateArray()
             .ToDictionary(i => i.GetProperty("fields").GetProperty("Title").GetString()!, i => i.GetProperty("id").GetString());
         Assert.Equal(["Home.aspx", "handbook.txt", "limits.txt", "travel.txt"], Posted(first, "file").Where(n => !n.EndsWith(".json")));
         Assert.Equal(3, Posted(first, "file").Count(n => n.EndsWith(".json")));
@@ -72,16 +54,16 @@ public class SharePointBackupTests
             .Sum(r => r.GetProperty("body").EnumerateObject().Count(p => p.Value.GetBoolean())));
 
         // One file and one list item changed in the tenant; a personal site.
-        var travel = Get($"sites/{site}/drive/root/delta").GetProperty("value").EnumerateArray()
+        var travel = AgentRun.Get($"sites/{site}/drive/root/delta").GetProperty("value").EnumerateArray()
             .Single(i => i.GetProperty("name").GetString() == "travel.txt").GetProperty("id").GetString();
         Assert.True(AgentRun.Graph(HttpMethod.Put, $"sites/{site}/drive/items/{travel}/content",
             new StringContent("Book trains and planes.", Encoding.UTF8, "text/plain")).IsSuccessStatusCode);
         Assert.True(AgentRun.Graph(HttpMethod.Patch, $"sites/{site}/lists/Equipment/items/{items["Projector"]}/fields",
             new StringContent("""{"Room":"Room 9"}""", Encoding.UTF8, "application/json")).IsSuccessStatusCode);
-        var personal = Get($"users/{Adele}/drive/root/children").GetProperty("value")[0]
+        var personal = AgentRun.Get($"users/{Adele}/drive/root/children").GetProperty("value")[0]
             .GetProperty("parentReference").GetProperty("siteId").GetString()!;
         var changedAt = DateTime.UtcNow;
-        run.SetTasks($"[{Task("sp1", site, "staging")},{Task("sp2", site, "staging")},{Task("sp3", personal, "staging")}]");
+        run.SetTasks($"[{Task("sp1", site)},{Task("sp2", site)},{Task("sp3", personal)}]");
 
         var all = run.WaitFor(r => HasState(r, "sp2") && HasState(r, "sp3"), TimeSpan.FromMinutes(3));
         var second = all.Skip(first.Count).ToList();

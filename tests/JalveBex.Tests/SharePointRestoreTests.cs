@@ -15,7 +15,7 @@ public sealed class SharePointRestoreFixture : IDisposable
     public SharePointRestoreFixture()
     {
         Run = new AgentRun("[]", withMicrosoft365: true);
-        Site = Get("sites/root").GetProperty("id").GetString()!;
+        Site = AgentRun.Get("sites/root").GetProperty("id").GetString()!;
         var backup = Records(Task("backup", "SHAREPOINT BACKUP", Site, """{ "forceFullBackup": false }"""));
         Assert.Equal("COMPLETED", AgentRun.FinalState(backup, "backup").GetProperty("type").GetString());
         Objects = Run.ServerState().GetProperty("Objects").EnumerateObject().Select(o => o.Value).ToList();
@@ -41,23 +41,10 @@ public sealed class SharePointRestoreFixture : IDisposable
         return Run.WaitFor(r => AgentRun.HasState(r, guid), TimeSpan.FromMinutes(3));
     }
 
-    public static string Task(string guid, string feature, string siteExternalSourceId, string taskOptions) => $$"""
-        { "guid": "{{guid}}", "type": "SITE", "state": { "type": "QUEUED" },
-          "settings": {
-            "serviceFeature": { "name": "{{feature}}" },
-            "serviceConfig": { "guid": "sc1", "name": "tenant", "settings": {
-              "credentialsList": [
-                { "settingKey": "CLIENT_ID", "settingValue": "{{AgentRun.ClientId}}" },
-                { "settingKey": "CLIENT_SECRET", "settingValue": "{{AgentRun.ClientSecret}}" },
-                { "settingKey": "TENANT_ID", "settingValue": "{{AgentRun.TenantId}}" } ] } },
-            "site": { "guid": "site-{{siteExternalSourceId}}", "externalSourceId": "{{siteExternalSourceId}}" },
-            "optionalProperties": [] },
-          "taskOptions": {{taskOptions}},
-          "additionalPropertiesMap": { "STAGING_PATH": "staging", "STAGING_MIN_FREE_SPACE": "1" } }
-        """;
-
-    public static JsonElement Get(string path) =>
-        JsonDocument.Parse(AgentRun.Graph(HttpMethod.Get, path).Content.ReadAsStringAsync().Result).RootElement;
+    public static string Task(string guid, string feature, string siteExternalSourceId, string taskOptions) =>
+        AgentRun.Task(guid, "SITE", feature, $$"""
+            "site": { "guid": "site-{{siteExternalSourceId}}", "externalSourceId": "{{siteExternalSourceId}}" }
+            """, taskOptions);
 
     public void Dispose() => Run.Dispose();
 }
@@ -90,20 +77,20 @@ public class SharePointRestoreTests(SharePointRestoreFixture backup) : IClassFix
         records.Any(r => AgentRun.IsCall(r, "POST", "/protected-objects/restore") && r.TryGetProperty("taskGuid", out var t) && t.GetString() == task);
 
     private Dictionary<string, string> Files() =>
-        SharePointRestoreFixture.Get($"sites/{Site}/drive/root/delta").GetProperty("value").EnumerateArray()
+        AgentRun.Get($"sites/{Site}/drive/root/delta").GetProperty("value").EnumerateArray()
             .Where(i => i.TryGetProperty("file", out _))
             .ToDictionary(i => i.GetProperty("name").GetString()!,
                 i => AgentRun.Graph(HttpMethod.Get, $"sites/{Site}/drive/items/{i.GetProperty("id").GetString()}/content").Content.ReadAsStringAsync().Result);
 
     private void DeleteFile(string name)
     {
-        var file = SharePointRestoreFixture.Get($"sites/{Site}/drive/root/delta").GetProperty("value").EnumerateArray()
+        var file = AgentRun.Get($"sites/{Site}/drive/root/delta").GetProperty("value").EnumerateArray()
             .Single(i => i.GetProperty("name").GetString() == name);
         Assert.True(AgentRun.Graph(HttpMethod.Delete, $"sites/{Site}/drive/items/{file.GetProperty("id").GetString()}").IsSuccessStatusCode);
     }
 
     private JsonElement[] Equipment() =>
-        SharePointRestoreFixture.Get($"sites/{Site}/lists/Equipment/items?expand=fields").GetProperty("value").EnumerateArray().ToArray();
+        AgentRun.Get($"sites/{Site}/lists/Equipment/items?expand=fields").GetProperty("value").EnumerateArray().ToArray();
 
     private void DeleteProjector()
     {
@@ -223,7 +210,7 @@ public class SharePointRestoreTests(SharePointRestoreFixture backup) : IClassFix
         DeleteProjector();
         await DeleteHomePageAsync();
         await RenameSiteAsync();
-        var marketing = SharePointRestoreFixture.Get("sites/contoso.sharepoint.com:/sites/marketing").GetProperty("id").GetString()!;
+        var marketing = AgentRun.Get("sites/contoso.sharepoint.com:/sites/marketing").GetProperty("id").GetString()!;
 
         backup.Records(Restore("whole", "SHAREPOINT RESTORE", backup.Guid("office365")));
         var records = backup.Records(SharePointRestoreFixture.Task("unknown", "SHAREPOINT RESTORE", marketing, "{}"));

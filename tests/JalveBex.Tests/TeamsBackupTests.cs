@@ -10,24 +10,7 @@ public class TeamsBackupTests
 
     private static readonly int ErrorCodeOfNoOwner = (int)JalveBex.Core.Infrastructure.Enums.ErrorCode.GraphNoOwner;
 
-    private static string Task(string guid, string teamId) => $$"""
-        { "guid": "{{guid}}", "type": "TEAMS", "state": { "type": "QUEUED" },
-          "settings": {
-            "serviceFeature": { "name": "TEAMS BACKUP" },
-            "serviceConfig": { "guid": "sc1", "name": "tenant", "settings": {
-              "credentialsList": [
-                { "settingKey": "CLIENT_ID", "settingValue": "{{AgentRun.ClientId}}" },
-                { "settingKey": "CLIENT_SECRET", "settingValue": "{{AgentRun.ClientSecret}}" },
-                { "settingKey": "TENANT_ID", "settingValue": "{{AgentRun.TenantId}}" } ] } },
-            "teams": { "guid": "team-marketing", "externalSourceId": "{{teamId}}", "name": "Marketing" },
-            "site": { "guid": "site-marketing" },
-            "optionalProperties": [] },
-          "taskOptions": { "forceFullBackup": false },
-          "additionalPropertiesMap": { "STAGING_PATH": "staging", "STAGING_MIN_FREE_SPACE": "1" } }
-        """;
-
-    private static JsonElement Get(string path) =>
-        JsonDocument.Parse(AgentRun.Graph(HttpMethod.Get, path).Content.ReadAsStringAsync().Result).RootElement;
+    private static string Task(string guid, string teamId) => TeamsRestoreFixture.Task(guid, "TEAMS BACKUP", teamId, """{ "forceFullBackup": false }""");
 
     private static JsonElement[] Posted(IEnumerable<JsonElement> records, string what) =>
         records.Where(r => AgentRun.IsCall(r, "POST", $"/{what}/metadata"))
@@ -48,7 +31,7 @@ public class TeamsBackupTests
     public void A_team_is_recorded_and_staged_then_a_second_run_takes_only_a_new_message_and_a_team_without_owner_fails()
     {
         using var run = new AgentRun("[]", withMicrosoft365: true);
-        var team = Get("groups").GetProperty("value").EnumerateArray().Single(g => g.GetProperty("displayName").GetString() == "Marketing")
+        var team = AgentRun.Get("groups").GetProperty("value").EnumerateArray().Single(g => g.GetProperty("displayName").GetString() == "Marketing")
             .GetProperty("id").GetString()!;
         run.SetTasks($"[{Task("tb1", team)}]");
         var staging = Path.Combine(run.WorkDirectory, "staging");
@@ -63,8 +46,8 @@ public class TeamsBackupTests
         Assert.Equal(["Brand site"], Below("teamsChannelTabs"));
         Assert.Equal(["Adele Vance"], Below("teamsChannelMembers"));
         Assert.Equal(["Campaigns", "General", "Leads"], Below("teamsChannel"));
-        var general = Get($"teams/{team}/channels").GetProperty("value").EnumerateArray().Single(c => c.GetProperty("displayName").GetString() == "General");
-        var welcome = Get($"teams/{team}/channels/{general.GetProperty("id").GetString()}/messages").GetProperty("value")[0].GetProperty("id").GetString();
+        var general = AgentRun.Get($"teams/{team}/channels").GetProperty("value").EnumerateArray().Single(c => c.GetProperty("displayName").GetString() == "General");
+        var welcome = AgentRun.Get($"teams/{team}/channels/{general.GetProperty("id").GetString()}/messages").GetProperty("value")[0].GetProperty("id").GetString();
         var messages = Messages(first).Select(m => m.Replace("<html><head></head><body>", "").Replace("</body></html>", "")).ToArray();
         Assert.Equal([": <p><strong>Spring</strong></p><p>Spring campaign starts next week.</p>", ": <p>Welcome to Marketing!</p>", $"{welcome}: <p>Thanks!</p>"],
             messages.Where(m => !m.Contains("poster")));

@@ -18,7 +18,7 @@ public sealed class TeamsRestoreFixture : IDisposable, ICollectionFixture<TeamsR
     public TeamsRestoreFixture()
     {
         Run = new AgentRun("[]", withMicrosoft365: true);
-        Team = Get("groups").GetProperty("value").EnumerateArray().Single(g => g.GetProperty("displayName").GetString() == "Marketing")
+        Team = AgentRun.Get("groups").GetProperty("value").EnumerateArray().Single(g => g.GetProperty("displayName").GetString() == "Marketing")
             .GetProperty("id").GetString()!;
         var backup = Records(Task("backup", "TEAMS BACKUP", """{ "forceFullBackup": false }"""));
         Assert.Equal("COMPLETED", AgentRun.FinalState(backup, "backup").GetProperty("type").GetString());
@@ -50,24 +50,11 @@ public sealed class TeamsRestoreFixture : IDisposable, ICollectionFixture<TeamsR
     /// <summary>A TEAMS task of the feature for Marketing.</summary>
     public string Task(string guid, string feature, string taskOptions) => Task(guid, feature, Team, taskOptions);
 
-    public static string Task(string guid, string feature, string teamId, string taskOptions, string teamGuid = "team-marketing") => $$"""
-        { "guid": "{{guid}}", "type": "TEAMS", "state": { "type": "QUEUED" },
-          "settings": {
-            "serviceFeature": { "name": "{{feature}}" },
-            "serviceConfig": { "guid": "sc1", "name": "tenant", "settings": {
-              "credentialsList": [
-                { "settingKey": "CLIENT_ID", "settingValue": "{{AgentRun.ClientId}}" },
-                { "settingKey": "CLIENT_SECRET", "settingValue": "{{AgentRun.ClientSecret}}" },
-                { "settingKey": "TENANT_ID", "settingValue": "{{AgentRun.TenantId}}" } ] } },
+    public static string Task(string guid, string feature, string teamId, string taskOptions, string teamGuid = "team-marketing") =>
+        AgentRun.Task(guid, "TEAMS", feature, $$"""
             "teams": { "guid": "{{teamGuid}}", "externalSourceId": "{{teamId}}", "name": "Marketing" },
-            "site": { "guid": "site-marketing" },
-            "optionalProperties": [] },
-          "taskOptions": {{taskOptions}},
-          "additionalPropertiesMap": { "STAGING_PATH": "staging", "STAGING_MIN_FREE_SPACE": "1" } }
-        """;
-
-    public static JsonElement Get(string path) =>
-        JsonDocument.Parse(AgentRun.Graph(HttpMethod.Get, path).EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result).RootElement;
+            "site": { "guid": "site-marketing" }
+            """, taskOptions);
 
     public void Dispose() => Run.Dispose();
 }
@@ -91,7 +78,7 @@ public class TeamsRestoreTests(TeamsRestoreFixture backup)
         var values = new List<JsonElement>();
         for (string? next = path; next != null;)
         {
-            var page = TeamsRestoreFixture.Get(next);
+            var page = AgentRun.Get(next);
             values.AddRange(page.GetProperty("value").EnumerateArray());
             next = page.TryGetProperty("@odata.nextLink", out var link) ? link.GetString()!.Split("/v1.0/")[1] : null;
         }
@@ -103,7 +90,7 @@ public class TeamsRestoreTests(TeamsRestoreFixture backup)
 
     private string[] Members() => Values($"teams/{Team}/members").Select(m => m.GetProperty("displayName").GetString()!).Order().ToArray();
 
-    private string Drive => TeamsRestoreFixture.Get($"groups/{Team}/drive").GetProperty("id").GetString()!;
+    private string Drive => AgentRun.Get($"groups/{Team}/drive").GetProperty("id").GetString()!;
 
     /// <summary>The files in the folder of the channel's name in the team site's library, by name, with their text.</summary>
     private Dictionary<string, string> Files(string channel) =>
@@ -166,7 +153,7 @@ public class TeamsRestoreTests(TeamsRestoreFixture backup)
             $$"""{ "includeInRestore": ["{{backup.Guid("teams")}}"] }""", "team-unknown"));
 
         AssertCompleted(records, "team");
-        Assert.Equal("Marketing", TeamsRestoreFixture.Get($"teams/{Team}").GetProperty("displayName").GetString());
+        Assert.Equal("Marketing", AgentRun.Get($"teams/{Team}").GetProperty("displayName").GetString());
         Assert.False(AgentRun.Graph(HttpMethod.Get, $"directory/deletedItems/{Team}").IsSuccessStatusCode);
         var unknown = AgentRun.FinalState(records, "unknown");
         Assert.Equal("FAILED", unknown.GetProperty("type").GetString());

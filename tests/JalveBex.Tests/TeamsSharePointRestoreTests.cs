@@ -13,7 +13,7 @@ public class TeamsSharePointRestoreTests(TeamsRestoreFixture backup)
 {
     private const string SiteUrl = "https://contoso.sharepoint.com/sites/marketing";
 
-    private string Site { get; } = TeamsRestoreFixture.Get($"groups/{backup.Team}/sites/root").GetProperty("id").GetString()!;
+    private string Site { get; } = AgentRun.Get($"groups/{backup.Team}/sites/root").GetProperty("id").GetString()!;
 
     private string Restore(string guid, string feature, string includeInRestore) =>
         TeamsRestoreFixture.Task(guid, feature, backup.Team, $$"""{ "includeInRestore": ["{{includeInRestore}}"] }""");
@@ -30,10 +30,10 @@ public class TeamsSharePointRestoreTests(TeamsRestoreFixture backup)
     }
 
     private JsonElement[] Campaigns() =>
-        TeamsRestoreFixture.Get($"sites/{Site}/lists/Campaigns/items?expand=fields").GetProperty("value").EnumerateArray().ToArray();
+        AgentRun.Get($"sites/{Site}/lists/Campaigns/items?expand=fields").GetProperty("value").EnumerateArray().ToArray();
 
     private JsonElement[] DriveItems() =>
-        TeamsRestoreFixture.Get($"sites/{Site}/drive/root/delta").GetProperty("value").EnumerateArray().ToArray();
+        AgentRun.Get($"sites/{Site}/drive/root/delta").GetProperty("value").EnumerateArray().ToArray();
 
     [Fact]
     public void A_deleted_list_item_of_the_team_site_comes_back()
