@@ -210,6 +210,16 @@ public static class GraphChatEndpoints
 
     private static JsonObject Message(TenantStore store, ChatEntry chat, ChatMessageEntry message)
     {
+        var json = Message(store, message);
+        json["chatId"] = chat.Id;
+        return json;
+    }
+
+    /// <summary>
+    /// A chat or channel message as Graph shows it, without where it stands.
+    /// </summary>
+    internal static JsonObject Message(TenantStore store, ChatMessageEntry message)
+    {
         var from = GraphEndpoints.IdentitySet(store, message.FromUserId);
         if (from["user"] is JsonObject user)
         {
@@ -227,7 +237,6 @@ public static class GraphChatEndpoints
             ["lastModifiedDateTime"] = GraphEndpoints.Date(message.Modified),
             ["deletedDateTime"] = message.Deleted ? GraphEndpoints.Date(message.Modified) : null,
             ["subject"] = message.Subject,
-            ["chatId"] = chat.Id,
             ["importance"] = "normal",
             ["locale"] = "en-us",
             ["from"] = from,

@@ -409,32 +409,9 @@ public static class GraphTeamsEndpoints
 
     private static JsonObject Message(TenantStore store, TeamEntry team, ChannelEntry channel, ChatMessageEntry message)
     {
-        var from = GraphEndpoints.IdentitySet(store, message.FromUserId);
-        if (from["user"] is JsonObject user)
-        {
-            user["userIdentityType"] = "aadUser";
-            user.Remove("email");
-        }
-
-        return new JsonObject
-        {
-            ["id"] = message.Id,
-            ["replyToId"] = message.ReplyToId,
-            ["etag"] = message.Modified.ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture),
-            ["messageType"] = "message",
-            ["createdDateTime"] = GraphEndpoints.Date(message.Created),
-            ["lastModifiedDateTime"] = GraphEndpoints.Date(message.Modified),
-            ["deletedDateTime"] = message.Deleted ? GraphEndpoints.Date(message.Modified) : null,
-            ["subject"] = message.Subject,
-            ["importance"] = "normal",
-            ["locale"] = "en-us",
-            ["webUrl"] = $"https://teams.microsoft.com/l/message/{Uri.EscapeDataString(channel.Id)}/{message.Id}?groupId={team.Id}&tenantId={store.TenantId}",
-            ["from"] = from,
-            ["body"] = new JsonObject { ["contentType"] = message.ContentType, ["content"] = message.Content },
-            ["channelIdentity"] = new JsonObject { ["teamId"] = team.Id, ["channelId"] = channel.Id },
-            ["attachments"] = message.Attachments.DeepClone(),
-            ["mentions"] = new JsonArray(),
-            ["reactions"] = new JsonArray(),
-        };
+        var json = GraphChatEndpoints.Message(store, message);
+        json["webUrl"] = $"https://teams.microsoft.com/l/message/{Uri.EscapeDataString(channel.Id)}/{message.Id}?groupId={team.Id}&tenantId={store.TenantId}";
+        json["channelIdentity"] = new JsonObject { ["teamId"] = team.Id, ["channelId"] = channel.Id };
+        return json;
     }
 }
