@@ -23,22 +23,16 @@ public class ExchangeMailboxTests
 
     private static string Tasks(params string[] tasks) => $$"""{ "featureToggles": {{Toggles}}, "tasks": [{{string.Join(",", tasks)}}] }""";
 
-    private static string Task(string guid, string feature, string email = AdeleMail, string userId = Adele, string options = """{ "forceFullBackup": false }""") =>
-        AgentRun.UserTask(guid, feature, email, userId, options);
-
     /// <summary>
     /// The subjects of the messages whose metadata was sent.
     /// </summary>
-    private static IEnumerable<string> PostedSubjects(IEnumerable<JsonElement> records) =>
+    internal static IEnumerable<string> PostedSubjects(IEnumerable<JsonElement> records) =>
         records.Where(r => AgentRun.IsCall(r, "POST", "/file/metadata"))
             .SelectMany(r => r.GetProperty("body").EnumerateArray())
             .Select(f => JsonDocument.Parse(f.GetProperty("metadata").GetString()!).RootElement.GetProperty("subject").GetString()!);
 
-    private static JsonElement Json(HttpResponseMessage response) =>
-        JsonDocument.Parse(response.EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result).RootElement;
-
     private static JsonElement[] Messages(string folder) =>
-        Json(AgentRun.Graph(HttpMethod.Get, $"users/{Adele}/mailFolders/{folder}/messages?$top=50")).GetProperty("value").EnumerateArray().ToArray();
+        AgentRun.Get($"users/{Adele}/mailFolders/{folder}/messages?$top=50").GetProperty("value").EnumerateArray().ToArray();
 
     private static string MessageId(string folder, string subject) =>
         Messages(folder).Single(m => m.GetProperty("subject").GetString() == subject).GetProperty("id").GetString()!;
@@ -48,8 +42,8 @@ public class ExchangeMailboxTests
     /// </summary>
     private static void Import(string folder, string subject)
     {
-        var mailbox = Json(AgentRun.Graph(HttpMethod.Get, $"users/{Adele}/settings/exchange")).GetProperty("primaryMailboxId").GetString();
-        var session = Json(AgentRun.Graph(HttpMethod.Post, $"admin/exchange/mailboxes/{mailbox}/createImportSession"));
+        var mailbox = AgentRun.Get($"users/{Adele}/settings/exchange").GetProperty("primaryMailboxId").GetString();
+        var session = AgentRun.Json(AgentRun.Graph(HttpMethod.Post, $"admin/exchange/mailboxes/{mailbox}/createImportSession"));
         var mime = $"From: bob.lee@contoso.onmicrosoft.com\r\nTo: {AdeleMail}\r\nSubject: {subject}\r\nMIME-Version: 1.0\r\n" +
                    "Content-Type: text/plain; charset=utf-8\r\n\r\nNew mail.\r\n";
         using var client = new HttpClient();
@@ -59,12 +53,12 @@ public class ExchangeMailboxTests
         }).Result.EnsureSuccessStatusCode();
     }
 
-    private static string MessageFolderId(string folder) => Json(AgentRun.Graph(HttpMethod.Get, $"users/{Adele}/mailFolders/{folder}")).GetProperty("id").GetString()!;
+    private static string MessageFolderId(string folder) => AgentRun.Get($"users/{Adele}/mailFolders/{folder}").GetProperty("id").GetString()!;
 
     [Fact]
     public void A_mailbox_is_staged_and_recorded_then_a_second_run_takes_only_the_changes()
     {
-        using var run = new AgentRun(Tasks(Task("mb1", "EXCHANGE MAILBOX BACKUP")), withMicrosoft365: true);
+        using var run = new AgentRun(Tasks(AgentRun.UserTask("mb1", "EXCHANGE MAILBOX BACKUP")), withMicrosoft365: true);
         var staging = Path.Combine(run.WorkDirectory, "staging");
 
         var first = run.WaitFor(r => AgentRun.HasState(r, "mb1"), TimeSpan.FromMinutes(3));
@@ -85,8 +79,8 @@ public class ExchangeMailboxTests
         // One message added and one deleted in the mailbox; a user whose mailbox is gone.
         Import("inbox", "Budget approved");
         Assert.True(AgentRun.Graph(HttpMethod.Delete, $"users/{Adele}/messages/{MessageId("inbox", "Lunch on Friday?")}").IsSuccessStatusCode);
-        run.SetTasks(Tasks(Task("mb1", "EXCHANGE MAILBOX BACKUP"), Task("mb2", "EXCHANGE MAILBOX BACKUP"),
-            Task("mb3", "EXCHANGE MAILBOX BACKUP", "diego.siciliani@contoso.onmicrosoft.com", "ce3a4b5c-7d8e-4f9a-8b1c-2d3e4f5a6b07")));
+        run.SetTasks(Tasks(AgentRun.UserTask("mb1", "EXCHANGE MAILBOX BACKUP"), AgentRun.UserTask("mb2", "EXCHANGE MAILBOX BACKUP"),
+            AgentRun.UserTask("mb3", "EXCHANGE MAILBOX BACKUP", "diego.siciliani@contoso.onmicrosoft.com", "ce3a4b5c-7d8e-4f9a-8b1c-2d3e4f5a6b07")));
 
         var all = run.WaitFor(r => AgentRun.HasState(r, "mb2") && AgentRun.HasState(r, "mb3"), TimeSpan.FromMinutes(3));
         var second = all.Skip(first.Count).ToList();
@@ -103,16 +97,16 @@ public class ExchangeMailboxTests
     [Fact]
     public void A_restore_puts_back_the_deleted_messages_in_their_folders_once()
     {
-        using var run = new AgentRun(Tasks(Task("mb1", "EXCHANGE MAILBOX BACKUP")), withMicrosoft365: true);
+        using var run = new AgentRun(Tasks(AgentRun.UserTask("mb1", "EXCHANGE MAILBOX BACKUP")), withMicrosoft365: true);
         var first = run.WaitFor(r => AgentRun.HasState(r, "mb1"), TimeSpan.FromMinutes(3));
         Assert.Equal("COMPLETED", AgentRun.FinalState(first, "mb1").GetProperty("type").GetString());
 
-        var projectsId = Json(AgentRun.Graph(HttpMethod.Get, $"users/{Adele}/mailFolders/inbox/childFolders")).GetProperty("value")[0].GetProperty("id").GetString()!;
+        var projectsId = AgentRun.Get($"users/{Adele}/mailFolders/inbox/childFolders").GetProperty("value")[0].GetProperty("id").GetString()!;
         Assert.True(AgentRun.Graph(HttpMethod.Delete, $"users/{Adele}/messages/{MessageId("inbox", "Quarterly report")}").IsSuccessStatusCode);
         Assert.True(AgentRun.Graph(HttpMethod.Delete, $"users/{Adele}/messages/{MessageId(projectsId, "Launch plan")}").IsSuccessStatusCode);
         var inbox = run.ServerState().GetProperty("Objects").EnumerateObject().Select(o => o.Value)
             .Single(o => o.GetProperty("Name").GetString() == "Inbox").GetProperty("Guid").GetString();
-        run.SetTasks(Tasks(Task("mb1", "EXCHANGE MAILBOX BACKUP"), Task("rs1", "EXCHANGE MAILBOX RESTORE", options: $$"""{ "includeInRestore": ["{{inbox}}"] }""")));
+        run.SetTasks(Tasks(AgentRun.UserTask("mb1", "EXCHANGE MAILBOX BACKUP"), AgentRun.UserTask("rs1", "EXCHANGE MAILBOX RESTORE", taskOptions: $$"""{ "includeInRestore": ["{{inbox}}"] }""")));
 
         var all = run.WaitFor(r => AgentRun.HasState(r, "rs1"), TimeSpan.FromMinutes(3));
 
@@ -122,7 +116,7 @@ public class ExchangeMailboxTests
         Assert.Equal(["Lunch on Friday?", "Quarterly report"], Messages("inbox").Select(m => m.GetProperty("subject").GetString()).Order());
         var report = Messages("inbox").Single(m => m.GetProperty("subject").GetString() == "Quarterly report");
         Assert.Contains("the quarterly report is attached", report.GetProperty("body").GetProperty("content").GetString());
-        var attachment = Json(AgentRun.Graph(HttpMethod.Get, $"users/{Adele}/messages/{report.GetProperty("id").GetString()}/attachments")).GetProperty("value")[0];
+        var attachment = AgentRun.Get($"users/{Adele}/messages/{report.GetProperty("id").GetString()}/attachments").GetProperty("value")[0];
         Assert.Equal("q1.csv", attachment.GetProperty("name").GetString());
         Assert.Equal(["Launch plan"], Messages(projectsId).Select(m => m.GetProperty("subject").GetString()));
     }

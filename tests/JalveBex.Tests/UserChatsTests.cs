@@ -8,18 +8,11 @@ namespace JalveBex.Tests;
 public class UserChatsTests
 {
     private const string Adele = "6e7f8a9b-1c2d-4e3f-8a4b-5c6d7e8f9a01";
-    private const string AdeleMail = "adele.vance@contoso.onmicrosoft.com";
 
     private static string Tasks(params string[] tasks) => $"[{string.Join(",", tasks)}]";
 
-    private static string Task(string guid, string feature, string email = AdeleMail, string userId = Adele, string options = """{ "forceFullBackup": false }""") =>
-        AgentRun.UserTask(guid, feature, email, userId, options);
-
-    private static JsonElement Json(HttpResponseMessage response) =>
-        JsonDocument.Parse(response.EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result).RootElement;
-
     private static JsonElement[] GroupChats() =>
-        Json(AgentRun.Graph(HttpMethod.Get, $"users/{Adele}/chats?$filter=chatType eq 'group'&$expand=members")).GetProperty("value").EnumerateArray().ToArray();
+        AgentRun.Get($"users/{Adele}/chats?$filter=chatType eq 'group'&$expand=members").GetProperty("value").EnumerateArray().ToArray();
 
     /// <summary>
     /// The bodies of the messages whose metadata the task sent.
@@ -32,8 +25,8 @@ public class UserChatsTests
     [Fact]
     public void A_user_s_chats_are_staged_with_their_members_and_messages_then_a_second_run_takes_only_a_new_message()
     {
-        using var run = new AgentRun(Tasks(Task("c1", "USER CHATS BACKUP"),
-            Task("c2", "USER CHATS BACKUP", "lee.gu@contoso.onmicrosoft.com", "be2f3a4b-6c7d-4e8f-9a0b-1c2d3e4f5a06")), withMicrosoft365: true);
+        using var run = new AgentRun(Tasks(AgentRun.UserTask("c1", "USER CHATS BACKUP"),
+            AgentRun.UserTask("c2", "USER CHATS BACKUP", "lee.gu@contoso.onmicrosoft.com", "be2f3a4b-6c7d-4e8f-9a0b-1c2d3e4f5a06")), withMicrosoft365: true);
 
         var first = run.WaitFor(r => AgentRun.HasState(r, "c1") && AgentRun.HasState(r, "c2"), TimeSpan.FromMinutes(3));
 
@@ -60,7 +53,7 @@ public class UserChatsTests
         {
             body = new { contentType = "text", content = "Posters are printed." }, from = new { user = new { id = Adele } },
         })).EnsureSuccessStatusCode();
-        run.SetTasks(Tasks(Task("c1", "USER CHATS BACKUP"), Task("c3", "USER CHATS BACKUP")));
+        run.SetTasks(Tasks(AgentRun.UserTask("c1", "USER CHATS BACKUP"), AgentRun.UserTask("c3", "USER CHATS BACKUP")));
 
         var all = run.WaitFor(r => AgentRun.HasState(r, "c3"), TimeSpan.FromMinutes(3));
 
@@ -71,7 +64,7 @@ public class UserChatsTests
     [Fact]
     public void A_restore_makes_a_deleted_chat_again_with_its_conversation_in_a_tab()
     {
-        using var run = new AgentRun(Tasks(Task("c1", "USER CHATS BACKUP")), withMicrosoft365: true);
+        using var run = new AgentRun(Tasks(AgentRun.UserTask("c1", "USER CHATS BACKUP")), withMicrosoft365: true);
         var first = run.WaitFor(r => AgentRun.HasState(r, "c1"), TimeSpan.FromMinutes(3));
         Assert.Equal("COMPLETED", AgentRun.FinalState(first, "c1").GetProperty("type").GetString());
 
@@ -79,7 +72,7 @@ public class UserChatsTests
         AgentRun.Graph(HttpMethod.Delete, $"chats/{launchId}").EnsureSuccessStatusCode();
         var launch = run.ServerState().GetProperty("Objects").EnumerateObject().Select(o => o.Value)
             .Single(o => o.GetProperty("Name").GetString() == "Launch").GetProperty("Guid").GetString();
-        run.SetTasks(Tasks(Task("c1", "USER CHATS BACKUP"), Task("r1", "USER CHATS RESTORE", options: $$"""{ "includeInRestore": ["{{launch}}"] }""")));
+        run.SetTasks(Tasks(AgentRun.UserTask("c1", "USER CHATS BACKUP"), AgentRun.UserTask("r1", "USER CHATS RESTORE", taskOptions: $$"""{ "includeInRestore": ["{{launch}}"] }""")));
 
         var all = run.WaitFor(r => AgentRun.HasState(r, "r1"), TimeSpan.FromMinutes(3));
 
@@ -88,8 +81,8 @@ public class UserChatsTests
         var chat = GroupChats().Single();
         Assert.NotEqual(launchId, chat.GetProperty("id").GetString());
         Assert.Equal(3, chat.GetProperty("members").GetArrayLength());
-        var tab = Json(AgentRun.Graph(HttpMethod.Get, $"chats/{chat.GetProperty("id").GetString()}/tabs")).GetProperty("value").EnumerateArray().Single();
-        var file = Json(AgentRun.Graph(HttpMethod.Get, $"users/{Adele}/drive/root/children")).GetProperty("value").EnumerateArray()
+        var tab = AgentRun.Get($"chats/{chat.GetProperty("id").GetString()}/tabs").GetProperty("value").EnumerateArray().Single();
+        var file = AgentRun.Get($"users/{Adele}/drive/root/children").GetProperty("value").EnumerateArray()
             .Single(i => i.GetProperty("name").GetString() == tab.GetProperty("displayName").GetString());
         Assert.StartsWith(file.GetProperty("webUrl").GetString()!, tab.GetProperty("configuration").GetProperty("contentUrl").GetString());
         var conversation = AgentRun.Graph(HttpMethod.Get, $"users/{Adele}/drive/items/{file.GetProperty("id").GetString()}/content").Content.ReadAsStringAsync().Result;
