@@ -166,7 +166,9 @@ public sealed partial class Api
     /// The feature container the server gives a task: the "office365" container of the task's
     /// protected entity (user, site, teams or group), under which the features keep theirs; for a
     /// teams task the "teams" container below it, in which the team's parts stand
-    /// ("/office365/teams/teamsMembers"). Made with the first task that needs it. None for a task
+    /// ("/office365/teams/teamsMembers"); for a user's chats task the chats' "userChats" container
+    /// below it, which holds the backup's own "userChats" container of the chats
+    /// ("/office365/userChats/userChats"). Made with the first task that needs it. None for a task
     /// without an entity.
     /// </summary>
     private string FeatureContainerGuid(JsonObject settings)
@@ -179,15 +181,20 @@ public sealed partial class Api
         }
 
         var container = Container(entity, "office365");
+        if (settings.Get("serviceFeature").Str("name")?.StartsWith("USER CHATS ") == true)
+        {
+            return Container(container.Guid, "userChats", "TEAMS_CHAT_DIRECTORY").Guid;
+        }
+
         return (settings.Get("teams") != null ? Container(container.Guid, "teams") : container).Guid;
     }
 
-    private PoRec Container(string parentGuid, string name)
+    private PoRec Container(string parentGuid, string name, string type = "DIRECTORY")
     {
-        var container = FindLive(parentGuid, null, name, "DIRECTORY", container: true);
+        var container = FindLive(parentGuid, null, name, type, container: true);
         if (container == null)
         {
-            container = NewObject(parentGuid, null, name, null, null, "DIRECTORY", container: true, null, null);
+            container = NewObject(parentGuid, null, name, null, null, type, container: true, null, null);
             NewVersion(container, null).Stored = true;
         }
 

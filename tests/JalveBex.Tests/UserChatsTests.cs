@@ -11,8 +11,22 @@ public class UserChatsTests
 
     private static string Tasks(params string[] tasks) => $"[{string.Join(",", tasks)}]";
 
-    private static JsonElement[] GroupChats() =>
-        AgentRun.Get($"users/{Adele}/chats?$filter=chatType eq 'group'&$expand=members").GetProperty("value").EnumerateArray().ToArray();
+    private static JsonElement[] GroupChats() => Chats("group");
+
+    private static JsonElement[] Chats(string chatType) =>
+        AgentRun.Get($"users/{Adele}/chats?$filter=chatType eq '{chatType}'&$expand=members").GetProperty("value").EnumerateArray().ToArray();
+
+    /// <summary>
+    /// The conversation that the chat's one tab shows: the file uploaded to the user's drive.
+    /// </summary>
+    private static string TabConversation(string chatId)
+    {
+        var tab = AgentRun.Get($"chats/{chatId}/tabs").GetProperty("value").EnumerateArray().Single();
+        var file = AgentRun.Get($"users/{Adele}/drive/root/children").GetProperty("value").EnumerateArray()
+            .Single(i => i.GetProperty("name").GetString() == tab.GetProperty("displayName").GetString());
+        Assert.StartsWith(file.GetProperty("webUrl").GetString()!, tab.GetProperty("configuration").GetProperty("contentUrl").GetString());
+        return AgentRun.Graph(HttpMethod.Get, $"users/{Adele}/drive/items/{file.GetProperty("id").GetString()}/content").Content.ReadAsStringAsync().Result;
+    }
 
     /// <summary>
     /// The bodies of the messages whose metadata the task sent.
@@ -62,7 +76,7 @@ public class UserChatsTests
     }
 
     [Fact]
-    public void A_restore_makes_a_deleted_chat_again_with_its_conversation_in_a_tab()
+    public void A_restore_makes_a_deleted_chat_again_with_its_conversation_in_a_tab_and_one_of_the_user_s_chats_brings_back_each()
     {
         using var run = new AgentRun(Tasks(AgentRun.UserTask("c1", "USER CHATS BACKUP")), withMicrosoft365: true);
         var first = run.WaitFor(r => AgentRun.HasState(r, "c1"), TimeSpan.FromMinutes(3));
@@ -70,8 +84,8 @@ public class UserChatsTests
 
         var launchId = GroupChats().Single().GetProperty("id").GetString();
         AgentRun.Graph(HttpMethod.Delete, $"chats/{launchId}").EnsureSuccessStatusCode();
-        var launch = run.ServerState().GetProperty("Objects").EnumerateObject().Select(o => o.Value)
-            .Single(o => o.GetProperty("Name").GetString() == "Launch").GetProperty("Guid").GetString();
+        var objects = run.ServerState().GetProperty("Objects").EnumerateObject().Select(o => o.Value).ToList();
+        var launch = objects.Single(o => o.GetProperty("Name").GetString() == "Launch").GetProperty("Guid").GetString();
         run.SetTasks(Tasks(AgentRun.UserTask("c1", "USER CHATS BACKUP"), AgentRun.UserTask("r1", "USER CHATS RESTORE", taskOptions: $$"""{ "includeInRestore": ["{{launch}}"] }""")));
 
         var all = run.WaitFor(r => AgentRun.HasState(r, "r1"), TimeSpan.FromMinutes(3));
@@ -81,12 +95,20 @@ public class UserChatsTests
         var chat = GroupChats().Single();
         Assert.NotEqual(launchId, chat.GetProperty("id").GetString());
         Assert.Equal(3, chat.GetProperty("members").GetArrayLength());
-        var tab = AgentRun.Get($"chats/{chat.GetProperty("id").GetString()}/tabs").GetProperty("value").EnumerateArray().Single();
-        var file = AgentRun.Get($"users/{Adele}/drive/root/children").GetProperty("value").EnumerateArray()
-            .Single(i => i.GetProperty("name").GetString() == tab.GetProperty("displayName").GetString());
-        Assert.StartsWith(file.GetProperty("webUrl").GetString()!, tab.GetProperty("configuration").GetProperty("contentUrl").GetString());
-        var conversation = AgentRun.Graph(HttpMethod.Get, $"users/{Adele}/drive/items/{file.GetProperty("id").GetString()}/content").Content.ReadAsStringAsync().Result;
+        var conversation = TabConversation(chat.GetProperty("id").GetString()!);
         Assert.Contains("Launch is on the 1st.", conversation);
         Assert.Contains("The banner:", conversation);
+
+        // The user's whole chats (the task's "userChats" container): each deleted chat, the one-on-one too, is made again with its conversation.
+        AgentRun.Graph(HttpMethod.Delete, $"chats/{chat.GetProperty("id").GetString()}").EnsureSuccessStatusCode();
+        AgentRun.Graph(HttpMethod.Delete, $"chats/{Chats("oneOnOne").Single().GetProperty("id").GetString()}").EnsureSuccessStatusCode();
+        var userChats = objects.Single(o => o.GetProperty("Type").GetString() == "TEAMS_CHAT_DIRECTORY").GetProperty("Guid").GetString();
+        run.SetTasks(Tasks(AgentRun.UserTask("c1", "USER CHATS BACKUP"), AgentRun.UserTask("r2", "USER CHATS RESTORE", taskOptions: $$"""{ "includeInRestore": ["{{userChats}}"] }""")));
+
+        all = run.WaitFor(r => AgentRun.HasState(r, "r2"), TimeSpan.FromMinutes(3));
+
+        Assert.Equal("COMPLETED", AgentRun.FinalState(all, "r2").GetProperty("type").GetString());
+        Assert.Contains("Launch is on the 1st.", TabConversation(GroupChats().Single().GetProperty("id").GetString()!));
+        Assert.Contains("Did you get the report?", TabConversation(Chats("oneOnOne").Single().GetProperty("id").GetString()!));
     }
 }

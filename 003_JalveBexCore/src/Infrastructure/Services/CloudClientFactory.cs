@@ -16,9 +16,11 @@ public sealed class CloudClientFactory(AuthenticationOptions options, HttpMessag
 {
     public delegate CloudClient Factory(string baseUrl, string? taskGuid, ILogger logger);
 
+    private CloudAccessTokenProvider? _tokenProvider;
+
     public CloudClient Create(string baseUrl, string? taskGuid, ILogger logger)
     {
-        var tokenProvider = new CloudAccessTokenProvider(logger, handlerFactory(taskGuid), options);
+        var tokenProvider = _tokenProvider ??= new CloudAccessTokenProvider(logger, handlerFactory(taskGuid), options);
         var httpClient = new HttpClient(new ServerExceptionsDelegatingHandler { InnerHandler = handlerFactory(taskGuid) });
         if (!string.IsNullOrEmpty(taskGuid))
         {

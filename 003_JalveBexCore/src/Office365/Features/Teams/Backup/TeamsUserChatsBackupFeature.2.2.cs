@@ -367,7 +367,7 @@ namespace JalveBex.Core.Office365.Features.Teams.Backup
 
                     foreach (var container in await SynchronizeContainersAsync(existingContainers, backupItems,
                                  cloudTask, "userChats",
-                                 ProtectedObjectType.TeamsMessage, CreateMetadata))
+                                 ProtectedObjectType.TeamsUserChat, CreateMetadata))
                     {
                         // TryAdd keeps the first container recorded for an external id; later
                         // groups touching the same chat do not replace it.

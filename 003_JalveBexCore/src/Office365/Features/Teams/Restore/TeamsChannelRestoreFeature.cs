@@ -429,7 +429,7 @@ namespace JalveBex.Core.Office365.Features.Teams.Restore
                     var channel = await GraphProvider.GraphClient.Teams[teamId].Channels.Request().AddAsync(new Microsoft.Graph.Channel
                     {
                         DisplayName = metadata.DisplayName,
-                        Description = metadata.CreatedDateTime,
+                        Description = metadata.Description,
                         MembershipType = (ChannelMembershipType)metadata.MembershipType
                     }, token);
 
