@@ -137,16 +137,21 @@ public sealed class AgentRun : IDisposable
     /// <summary>
     /// A call to the Microsoft 365 stand-in's Graph, as the tenant's app.
     /// </summary>
-    public static HttpResponseMessage Graph(HttpMethod method, string path, HttpContent? content = null)
+    public static HttpResponseMessage Graph(HttpMethod method, string path, HttpContent? content = null) =>
+        Send(new HttpRequestMessage(method, $"https://graph.microsoft.com/v1.0/{path}") { Content = content }, "https://graph.microsoft.com");
+
+    /// <summary>
+    /// A request to the Microsoft 365 stand-in with a token of the tenant's app for the resource.
+    /// </summary>
+    public static HttpResponseMessage Send(HttpRequestMessage request, string resource)
     {
         using var client = new HttpClient();
         var token = client.PostAsync($"https://login.microsoftonline.com/{TenantId}/oauth2/v2.0/token",
             new FormUrlEncodedContent(new Dictionary<string, string>
             {
                 ["grant_type"] = "client_credentials", ["client_id"] = ClientId, ["client_secret"] = ClientSecret,
-                ["scope"] = "https://graph.microsoft.com/.default",
+                ["scope"] = $"{resource}/.default",
             })).Result.Content.ReadAsStringAsync().Result;
-        var request = new HttpRequestMessage(method, $"https://graph.microsoft.com/v1.0/{path}") { Content = content };
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer",
             JsonDocument.Parse(token).RootElement.GetProperty("access_token").GetString());
         return client.Send(request);

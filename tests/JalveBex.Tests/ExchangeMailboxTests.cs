@@ -21,7 +21,19 @@ public class ExchangeMailboxTests
           { "featureToggleId": "METADATA_V3", "enabled": true } ]
         """;
 
-    private static string Tasks(params string[] tasks) => $$"""{ "featureToggles": {{Toggles}}, "tasks": [{{string.Join(",", tasks)}}] }""";
+    // Messages by EWS's folder synchronization instead (the switch not thrown).
+    private static readonly string EwsToggles = Toggles.Replace("""SYNCHRONIZATION", "enabled": true""", """SYNCHRONIZATION", "enabled": false""");
+
+    private static string Tasks(params string[] tasks) => TasksWith(Toggles, tasks);
+
+    private static string TasksWith(string toggles, params string[] tasks) => $$"""{ "featureToggles": {{toggles}}, "tasks": [{{string.Join(",", tasks)}}] }""";
+
+    /// <summary>
+    /// The external ids of the messages whose metadata was sent.
+    /// </summary>
+    private static IEnumerable<string> PostedIds(IEnumerable<JsonElement> records) =>
+        records.Where(r => AgentRun.IsCall(r, "POST", "/file/metadata"))
+            .SelectMany(r => r.GetProperty("body").EnumerateArray()).Select(f => f.GetProperty("externalSourceId").GetString()!);
 
     /// <summary>
     /// The subjects of the messages whose metadata was sent.
@@ -40,17 +52,35 @@ public class ExchangeMailboxTests
     /// <summary>
     /// A new message in the folder, made from MIME through the mailbox's import session.
     /// </summary>
-    private static void Import(string folder, string subject)
+    private static string Import(string folder, string subject)
     {
         var mailbox = AgentRun.Get($"users/{Adele}/settings/exchange").GetProperty("primaryMailboxId").GetString();
         var session = AgentRun.Json(AgentRun.Graph(HttpMethod.Post, $"admin/exchange/mailboxes/{mailbox}/createImportSession"));
         var mime = $"From: bob.lee@contoso.onmicrosoft.com\r\nTo: {AdeleMail}\r\nSubject: {subject}\r\nMIME-Version: 1.0\r\n" +
                    "Content-Type: text/plain; charset=utf-8\r\n\r\nNew mail.\r\n";
         using var client = new HttpClient();
-        client.PostAsJsonAsync(session.GetProperty("importUrl").GetString(), new
+        return AgentRun.Json(client.PostAsJsonAsync(session.GetProperty("importUrl").GetString(), new
         {
             folderId = MessageFolderId(folder), data = Convert.ToBase64String(Encoding.UTF8.GetBytes(mime)), mode = "create",
-        }).Result.EnsureSuccessStatusCode();
+        }).Result).GetProperty("itemId").GetString()!;
+    }
+
+    /// <summary>
+    /// The message's body changed through EWS, as an edit in the mailbox does; its EWS id comes back.
+    /// </summary>
+    private static string ChangeBody(string folder, string subject, string text)
+    {
+        var id = MessageId(folder, subject).Replace('_', '+').Replace('-', '/');
+        var answer = AgentRun.Json(AgentRun.Send(new HttpRequestMessage(HttpMethod.Post, "https://outlook.office365.com/EWS/Exchange.asmx")
+        {
+            Content = JsonContent.Create(new
+            {
+                operation = "UpdateItem", impersonatedSmtp = AdeleMail, itemId = id, conflictResolution = "AlwaysOverwrite",
+                item = new { type = "EmailMessage", props = new Dictionary<string, object> { ["Body"] = new { bodyType = "Text", text } } },
+            }),
+        }, "https://outlook.office365.com"));
+        Assert.Equal("Success", answer.GetProperty("responses")[0].GetProperty("result").GetString());
+        return id;
     }
 
     private static string MessageFolderId(string folder) => AgentRun.Get($"users/{Adele}/mailFolders/{folder}").GetProperty("id").GetString()!;
@@ -92,6 +122,32 @@ public class ExchangeMailboxTests
         var noMailbox = AgentRun.FinalState(all, "mb3");
         Assert.Equal("FAILED", noMailbox.GetProperty("type").GetString());
         Assert.Equal(ErrorCodeOfMissingMailbox, noMailbox.GetProperty("errorCodes")[0].GetProperty("code").GetInt32());
+    }
+
+    [Fact]
+    public void On_the_EWS_path_a_mailbox_is_staged_then_a_second_run_takes_only_the_added_changed_and_deleted_messages()
+    {
+        using var run = new AgentRun(TasksWith(EwsToggles, AgentRun.UserTask("mb1", "EXCHANGE MAILBOX BACKUP")), withMicrosoft365: true);
+
+        var first = run.WaitFor(r => AgentRun.HasState(r, "mb1"), TimeSpan.FromMinutes(3));
+
+        Assert.Equal("COMPLETED", AgentRun.FinalState(first, "mb1").GetProperty("type").GetString());
+        var staged = Directory.GetFiles(Path.Combine(run.WorkDirectory, "staging"), "*", SearchOption.AllDirectories).Select(File.ReadAllText).ToArray();
+        Assert.All(["Launch plan", "Lunch on Friday?", "Quarterly report", "RE: Quarterly report"],
+            subject => Assert.Contains(staged, mime => mime.Split('\n').Any(line => line.TrimEnd('\r') == $"Subject: {subject}")));
+
+        var added = Import("inbox", "Budget approved");
+        var changed = ChangeBody("inbox", "Quarterly report", "The final figures.");
+        Assert.True(AgentRun.Graph(HttpMethod.Delete, $"users/{Adele}/messages/{MessageId("inbox", "Lunch on Friday?")}").IsSuccessStatusCode);
+        run.SetTasks(TasksWith(EwsToggles, AgentRun.UserTask("mb1", "EXCHANGE MAILBOX BACKUP"), AgentRun.UserTask("mb2", "EXCHANGE MAILBOX BACKUP")));
+
+        var all = run.WaitFor(r => AgentRun.HasState(r, "mb2"), TimeSpan.FromMinutes(3));
+        var second = all.Skip(first.Count).ToList();
+
+        Assert.Equal("COMPLETED", AgentRun.FinalState(all, "mb2").GetProperty("type").GetString());
+        Assert.Equal(new[] { added, changed }.Order(), PostedIds(second).Order());
+        Assert.Single(second, r => r.GetProperty("method").GetString() == "DELETE" &&
+                                   r.GetProperty("path").GetString()!.StartsWith("/api/agent/protected-objects/"));
     }
 
     [Fact]

@@ -584,7 +584,8 @@ namespace JalveBex.Core.Office365.Providers
                     PropertySet.IdOnly, null, AppConfig.SyncAmount, SyncFolderItemsScope.NormalItems, synchronizationToken));
 
                 // The local token is advanced on every page. After the last page it holds the
-                // final sync state, and that state is handed back in the trailing HashChange item.
+                // final sync state, which becomes SynchronizationToken and is handed back in the
+                // trailing HashChange item.
                 synchronizationToken = itemChanges.SyncState;
 
                 foreach (var change in itemChanges)
@@ -614,6 +615,7 @@ namespace JalveBex.Core.Office365.Providers
             } while (itemChanges.MoreChangesAvailable);
 
             // Get hash changes for pdf and mbox that are changed after received token
+            SynchronizationToken = new SynchronizationToken { DeltaToken = synchronizationToken };
             yield return new MessageItem(change: ChangeType.HashChange, hashSyncState: synchronizationToken);
         }
 

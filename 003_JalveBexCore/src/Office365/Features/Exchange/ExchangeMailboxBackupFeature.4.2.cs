@@ -81,8 +81,9 @@ namespace JalveBex.Core.Office365.Features.Exchange
                 var synchronizationToken = GetLocalSynchronizationTokenOrEmpty(container.ExternalSourceId);
                 var changes = FilterUnprotectedItemsToBackup(sourceAccount, container).Values.ToAsyncEnumerable();
                 //then get changes
-                var itemsToSend =_featureToggleManager.IsDisable(FeatureToggleId.OffTeamsServerSideSynchronization) ? _ewsProviderLegacy.GetSynchronizedItemsAsync(container.ExternalSourceId, $"{container.Path}/{container.Name}", synchronizationToken?.DeltaToken!, task.CancellationSource.Token) :
-                                                                  _messageProvider.GetIncrementalChangesInTheMessagesInMailFolderAsync(sourceAccount.Id, EwsConverter.ConvertToGraphIdFormat(container.ExternalSourceId),synchronizationToken, task.CancellationSource.Token)
+                // The EWS changes end with the folder's sync state (HashSyncState), which is no message.
+                var itemsToSend =(_featureToggleManager.IsDisable(FeatureToggleId.OffTeamsServerSideSynchronization) ? _ewsProviderLegacy.GetSynchronizedItemsAsync(container.ExternalSourceId, $"{container.Path}/{container.Name}", synchronizationToken?.DeltaToken!, task.CancellationSource.Token).Where(item => item.HashSyncState is null) :
+                                                                  _messageProvider.GetIncrementalChangesInTheMessagesInMailFolderAsync(sourceAccount.Id, EwsConverter.ConvertToGraphIdFormat(container.ExternalSourceId),synchronizationToken, task.CancellationSource.Token))
                                                                               .ForeachExtension(() =>
                                                                               {
                                                                                   // Runs once the change enumeration has finished
