@@ -73,7 +73,7 @@ public class TeamsRestoreTests(TeamsRestoreFixture backup)
         Assert.Equal("COMPLETED", AgentRun.FinalState(records, task).GetProperty("type").GetString());
 
     /// <summary>All pages of a listing.</summary>
-    private static List<JsonElement> Values(string path)
+    internal static List<JsonElement> Values(string path)
     {
         var values = new List<JsonElement>();
         for (string? next = path; next != null;)
@@ -180,5 +180,35 @@ public class TeamsRestoreTests(TeamsRestoreFixture backup)
 
         AssertCompleted(records, "members");
         Assert.Equal(["Adele Vance", "Bob Lee"], Members());
+    }
+}
+
+/// <summary>
+/// A team deleted for good is made again by TEAMS RESTORE. On a backup of its own: the restore points the backed-up
+/// channels at the new team's.
+/// </summary>
+public class TeamDeletedForGoodTests(TeamsRestoreFixture backup) : IClassFixture<TeamsRestoreFixture>
+{
+    [Fact]
+    public void A_team_deleted_for_good_is_made_again_with_its_members_channels_tabs_and_files()
+    {
+        Assert.True(AgentRun.Graph(HttpMethod.Delete, $"groups/{backup.Team}").IsSuccessStatusCode);
+        Assert.True(AgentRun.Graph(HttpMethod.Delete, $"directory/deletedItems/{backup.Team}").IsSuccessStatusCode);
+
+        var records = backup.Records(backup.Task("purged", "TEAMS RESTORE", $$"""{ "includeInRestore": ["{{backup.Guid("teams")}}"] }"""));
+
+        Assert.Equal("COMPLETED", AgentRun.FinalState(records, "purged").GetProperty("type").GetString());
+        var team = TeamsRestoreTests.Values("groups").Single(g => g.GetProperty("displayName").GetString() == "Marketing").GetProperty("id").GetString();
+        Assert.NotEqual(backup.Team, team);
+        Assert.Equal(["Adele Vance", "Bob Lee"], TeamsRestoreTests.Values($"teams/{team}/members").Select(m => m.GetProperty("displayName").GetString()).Order());
+        var drive = AgentRun.Get($"groups/{team}/drive").GetProperty("id").GetString();
+        var channels = TeamsRestoreTests.Values($"teams/{team}/channels").ToDictionary(c => c.GetProperty("displayName").GetString()!, c => (
+            Tabs: TeamsRestoreTests.Values($"teams/{team}/channels/{c.GetProperty("id").GetString()}/tabs").Select(t => t.GetProperty("displayName").GetString()!).ToList(),
+            Files: TeamsRestoreTests.Values($"drives/{drive}/root:/{c.GetProperty("displayName").GetString()}:/children").ToDictionary(i => i.GetProperty("name").GetString()!,
+                i => AgentRun.Graph(HttpMethod.Get, $"drives/{drive}/items/{i.GetProperty("id").GetString()}/content").Content.ReadAsStringAsync().Result)));
+        Assert.Contains("Spring campaign starts next week.", channels["Campaigns"].Files[Assert.Single(channels["Campaigns"].Tabs)]);
+        Assert.Contains("Leads", channels.Keys);
+        // The General channel's tab and file: in the channel made beside the new team's own General.
+        Assert.Contains(channels.Values, c => c.Tabs.Contains("Brand site") && c.Files.GetValueOrDefault("brand.txt") == "Use the blue logo.");
     }
 }

@@ -10,7 +10,7 @@ namespace JalveBex.Core.Tasks
     {
         /** The unique identification of Team within AAD. This is used when generating temporary source system ID
          * - please, check Migration.GenerateTemporarySourceSystemId for more details. */
-        public string TeamId { get; }
+        public string TeamId { get; set; }
 
         /** The Team GUID as assigned by Talrono PUBLIC JalveBex */
         public string TeamGuid { get; }

@@ -32,7 +32,7 @@ public class TeamsCloudTask : CloudTask, ITeamsCloudTask, ISourceSynchronization
         SiteGuid = teamsCloudTask.SiteGuid;
         TeamName = teamsCloudTask.TeamName;
     }
-    public string TeamId { get; }
+    public string TeamId { get; set; }
     public string? TeamGuid { get; }
     public string SiteGuid { get; }
     public string? TeamName { get; }

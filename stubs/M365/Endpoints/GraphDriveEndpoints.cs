@@ -482,23 +482,29 @@ public static class GraphDriveEndpoints
                 name = $"{name} 1";
             }
 
-            var now = DateTimeOffset.UtcNow;
-            var folder = new DriveItemEntry
-            {
-                Id = Ids.DriveItem($"{d.Id}/{r.Store.Epoch}/{Guid.NewGuid()}"),
-                Name = name,
-                ParentId = parent.Id,
-                IsFolder = true,
-                Created = now,
-                Modified = now,
-                CreatedByUserId = d.OwnerUserId,
-                ModifiedByUserId = d.OwnerUserId,
-                ChangeSeq = d.NextSeq(),
-            };
-            d.Items[folder.Id] = folder;
-            Touch(d, parent);
-            return r.Json(Item(r, d, folder), 201);
+            return r.Json(Item(r, d, AddFolder(r.Store, d, parent, name)), 201);
         });
+    }
+
+    /// <summary>A new folder of the name in the parent folder.</summary>
+    public static DriveItemEntry AddFolder(TenantStore store, DriveEntry d, DriveItemEntry parent, string name)
+    {
+        var now = DateTimeOffset.UtcNow;
+        var folder = new DriveItemEntry
+        {
+            Id = Ids.DriveItem($"{d.Id}/{store.Epoch}/{Guid.NewGuid()}"),
+            Name = name,
+            ParentId = parent.Id,
+            IsFolder = true,
+            Created = now,
+            Modified = now,
+            CreatedByUserId = d.OwnerUserId,
+            ModifiedByUserId = d.OwnerUserId,
+            ChangeSeq = d.NextSeq(),
+        };
+        d.Items[folder.Id] = folder;
+        Touch(d, parent);
+        return folder;
     }
 
     private static void Remove(DriveEntry drive, DriveItemEntry item)

@@ -1,7 +1,7 @@
 // Stand-in for Microsoft 365 (Graph, EWS, tokens) for running and testing the agent here; not the real service.
 // Graph: the teams of the tenant file. A team (get), its members (owners carry the role "owner"), its channels
 // (allChannels, channels, get), a channel's files folder (the folder of the channel's name in the team site's default
-// library), members and tabs ($expand=teamsApp); a channel's messages (list, get, post) with their replies (list, get,
+// library, made when first asked for), members and tabs ($expand=teamsApp); a channel's messages (list, get, post) with their replies (list, get,
 // post), the images they show (hostedContents/{id}/$value) and their changes (messages/delta: the top-level messages whose thread changed after the $deltatoken, the time
 // of the last change seen in Unix milliseconds). Reading messages needs the app role ChannelMessage.Read.All (the
 // protected API), else 403. What a restore makes: a team (its group, site and General channel; an asynchronous operation
@@ -28,11 +28,13 @@ public static class GraphTeamsEndpoints
         graph.Get("teams/{team}/channels", r => WithTeam(r, t => r.Json(r.Page(t.Channels.Select(c => Channel(r.Store, t, c)).ToList(), $"teams('{t.Id}')/channels"))));
         graph.Get("teams/{team}/channels/{channel}", r => WithChannel(r, (t, c) => r.Json(r.Select(Channel(r.Store, t, c)))));
 
+        // The folder of the channel's name in the team site's library, made when first asked for (as SharePoint provisions it).
         graph.Get("teams/{team}/channels/{channel}/filesFolder", r => WithChannel(r, (t, c) =>
         {
-            var drive = r.Store.FindSite(t.Group.SiteId)?.Drives.FirstOrDefault();
-            var folder = drive?.Children(drive.RootId).FirstOrDefault(i => i.IsFolder && string.Equals(i.Name, c.DisplayName, StringComparison.OrdinalIgnoreCase))
-                         ?? throw new GraphException(404, "itemNotFound", "The files folder of the channel is not provisioned.");
+            var drive = r.Store.FindSite(t.Group.SiteId)?.Drives.FirstOrDefault()
+                        ?? throw new GraphException(404, "itemNotFound", "The files folder of the channel is not provisioned.");
+            var folder = drive.Children(drive.RootId).FirstOrDefault(i => i.IsFolder && string.Equals(i.Name, c.DisplayName, StringComparison.OrdinalIgnoreCase))
+                         ?? GraphDriveEndpoints.AddFolder(r.Store, drive, drive.Items[drive.RootId], c.DisplayName);
             return r.Json(GraphDriveEndpoints.Item(r, drive, folder));
         }));
 

@@ -245,6 +245,8 @@ public sealed class TeamsRestoreTask : IFeature, IAsyncDisposable
                 return false;
             }
 
+            // The rest of the restore (site, members, channels) goes on in the new team.
+            cloudTask.TeamId = teamId;
             return await CheckAsyncTeamsOperationCreatedAsync(teamId, operationId);
         }
 
