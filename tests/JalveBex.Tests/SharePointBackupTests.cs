@@ -53,11 +53,14 @@ public class SharePointBackupTests
         Assert.Equal(7, first.Where(r => AgentRun.IsCall(r, "POST", "/ready-to-store"))
             .Sum(r => r.GetProperty("body").EnumerateObject().Count(p => p.Value.GetBoolean())));
 
-        // One file and one list item changed in the tenant; a personal site.
-        var travel = AgentRun.Get($"sites/{site}/drive/root/delta").GetProperty("value").EnumerateArray()
-            .Single(i => i.GetProperty("name").GetString() == "travel.txt").GetProperty("id").GetString();
-        Assert.True(AgentRun.Graph(HttpMethod.Put, $"sites/{site}/drive/items/{travel}/content",
+        // One file changed and one deleted, one list item changed in the tenant; a personal site.
+        var files = AgentRun.Get($"sites/{site}/drive/root/delta").GetProperty("value").EnumerateArray()
+            .ToDictionary(i => i.GetProperty("name").GetString()!, i => i.GetProperty("id").GetString());
+        Assert.True(AgentRun.Graph(HttpMethod.Put, $"sites/{site}/drive/items/{files["travel.txt"]}/content",
             new StringContent("Book trains and planes.", Encoding.UTF8, "text/plain")).IsSuccessStatusCode);
+        Assert.True(AgentRun.Graph(HttpMethod.Delete, $"sites/{site}/drive/items/{files["handbook.txt"]}").IsSuccessStatusCode);
+        var handbook = run.ServerState().GetProperty("Objects").EnumerateObject().Select(o => o.Value)
+            .Single(o => o.GetProperty("Name").GetString() == "handbook.txt").GetProperty("Guid").GetString();
         Assert.True(AgentRun.Graph(HttpMethod.Patch, $"sites/{site}/lists/Equipment/items/{items["Projector"]}/fields",
             new StringContent("""{"Room":"Room 9"}""", Encoding.UTF8, "application/json")).IsSuccessStatusCode);
         var personal = AgentRun.Get($"users/{Adele}/drive/root/children").GetProperty("value")[0]
@@ -69,13 +72,14 @@ public class SharePointBackupTests
         var second = all.Skip(first.Count).ToList();
 
         Assert.Equal("COMPLETED", FinalState(all, "sp2").GetProperty("type").GetString());
-        Assert.Equal(2, FinalState(all, "sp2").GetProperty("summary").GetProperty("totalObjects").GetInt32());
+        Assert.Equal(3, FinalState(all, "sp2").GetProperty("summary").GetProperty("totalObjects").GetInt32());
         Assert.Equal(2, Posted(second, "file").Length);
         Assert.Contains("travel.txt", Posted(second, "file"));
         var changed = Staged(staging, changedAt);
         Assert.Equal(2, changed.Length);
         Assert.Contains("Book trains and planes.", changed);
         Assert.Contains(changed, s => s.Contains("\"Room 9\""));
+        Assert.Contains(second, r => AgentRun.IsCall(r, "DELETE", $"/protected-objects/{handbook}/async"));
         var refused = FinalState(all, "sp3");
         Assert.Equal("FAILED", refused.GetProperty("type").GetString());
         Assert.Equal(ErrorCodeOfPersonalSite, refused.GetProperty("errorCodes")[0].GetProperty("code").GetInt32());

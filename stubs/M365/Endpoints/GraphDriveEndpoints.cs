@@ -548,6 +548,8 @@ public static class GraphDriveEndpoints
                     ["id"] = i.Id,
                     ["name"] = i.Name,
                     ["deleted"] = new JsonObject { ["state"] = "deleted" },
+                    // A deleted file keeps its file facet, a deleted folder its folder facet.
+                    [i.IsFolder ? "folder" : "file"] = new JsonObject(),
                     ["parentReference"] = new JsonObject { ["driveId"] = drive.Id, ["driveType"] = drive.DriveType, ["id"] = i.ParentId },
                 }
                 : Item(r, drive, i))
