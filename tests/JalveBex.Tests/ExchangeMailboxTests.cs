@@ -28,20 +28,18 @@ public class ExchangeMailboxTests
 
     private static string TasksWith(string toggles, params string[] tasks) => $$"""{ "featureToggles": {{toggles}}, "tasks": [{{string.Join(",", tasks)}}] }""";
 
-    /// <summary>
-    /// The external ids of the messages whose metadata was sent.
-    /// </summary>
-    private static IEnumerable<string> PostedIds(IEnumerable<JsonElement> records) =>
-        records.Where(r => AgentRun.IsCall(r, "POST", "/file/metadata"))
-            .SelectMany(r => r.GetProperty("body").EnumerateArray()).Select(f => f.GetProperty("externalSourceId").GetString()!);
 
     /// <summary>
     /// The subjects of the messages whose metadata was sent.
     /// </summary>
     internal static IEnumerable<string> PostedSubjects(IEnumerable<JsonElement> records) =>
-        records.Where(r => AgentRun.IsCall(r, "POST", "/file/metadata"))
-            .SelectMany(r => r.GetProperty("body").EnumerateArray())
-            .Select(f => JsonDocument.Parse(f.GetProperty("metadata").GetString()!).RootElement.GetProperty("subject").GetString()!);
+        PostedFiles(records).Select(f => JsonDocument.Parse(f.GetProperty("metadata").GetString()!).RootElement.GetProperty("subject").GetString()!);
+
+    /// <summary>
+    /// The files whose metadata was sent.
+    /// </summary>
+    private static IEnumerable<JsonElement> PostedFiles(IEnumerable<JsonElement> records) =>
+        records.Where(r => AgentRun.IsCall(r, "POST", "/file/metadata")).SelectMany(r => r.GetProperty("body").EnumerateArray());
 
     private static JsonElement[] Messages(string folder) =>
         AgentRun.Get($"users/{Adele}/mailFolders/{folder}/messages?$top=50").GetProperty("value").EnumerateArray().ToArray();
@@ -145,7 +143,7 @@ public class ExchangeMailboxTests
         var second = all.Skip(first.Count).ToList();
 
         Assert.Equal("COMPLETED", AgentRun.FinalState(all, "mb2").GetProperty("type").GetString());
-        Assert.Equal(new[] { added, changed }.Order(), PostedIds(second).Order());
+        Assert.Equal(new[] { added, changed }.Order(), PostedFiles(second).Select(f => f.GetProperty("externalSourceId").GetString()).Order());
         Assert.Single(second, r => r.GetProperty("method").GetString() == "DELETE" &&
                                    r.GetProperty("path").GetString()!.StartsWith("/api/agent/protected-objects/"));
     }

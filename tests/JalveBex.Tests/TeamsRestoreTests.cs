@@ -92,10 +92,15 @@ public class TeamsRestoreTests(TeamsRestoreFixture backup)
 
     private string Drive => AgentRun.Get($"groups/{Team}/drive").GetProperty("id").GetString()!;
 
+    private Dictionary<string, string> Files(string channel) => Files(Team, channel);
+
     /// <summary>The files in the folder of the channel's name in the team site's library, by name, with their text.</summary>
-    private Dictionary<string, string> Files(string channel) =>
-        Values($"drives/{Drive}/root:/{channel}:/children").ToDictionary(i => i.GetProperty("name").GetString()!,
-            i => AgentRun.Graph(HttpMethod.Get, $"drives/{Drive}/items/{i.GetProperty("id").GetString()}/content").Content.ReadAsStringAsync().Result);
+    internal static Dictionary<string, string> Files(string team, string channel)
+    {
+        var drive = AgentRun.Get($"groups/{team}/drive").GetProperty("id").GetString();
+        return Values($"drives/{drive}/root:/{channel}:/children").ToDictionary(i => i.GetProperty("name").GetString()!,
+            i => AgentRun.Graph(HttpMethod.Get, $"drives/{drive}/items/{i.GetProperty("id").GetString()}/content").Content.ReadAsStringAsync().Result);
+    }
 
     private void Delete(string path) => Assert.True(AgentRun.Graph(HttpMethod.Delete, path).IsSuccessStatusCode);
 
@@ -201,14 +206,11 @@ public class TeamDeletedForGoodTests(TeamsRestoreFixture backup) : IClassFixture
         var team = TeamsRestoreTests.Values("groups").Single(g => g.GetProperty("displayName").GetString() == "Marketing").GetProperty("id").GetString();
         Assert.NotEqual(backup.Team, team);
         Assert.Equal(["Adele Vance", "Bob Lee"], TeamsRestoreTests.Values($"teams/{team}/members").Select(m => m.GetProperty("displayName").GetString()).Order());
-        var drive = AgentRun.Get($"groups/{team}/drive").GetProperty("id").GetString();
-        var channels = TeamsRestoreTests.Values($"teams/{team}/channels").ToDictionary(c => c.GetProperty("displayName").GetString()!, c => (
-            Tabs: TeamsRestoreTests.Values($"teams/{team}/channels/{c.GetProperty("id").GetString()}/tabs").Select(t => t.GetProperty("displayName").GetString()!).ToList(),
-            Files: TeamsRestoreTests.Values($"drives/{drive}/root:/{c.GetProperty("displayName").GetString()}:/children").ToDictionary(i => i.GetProperty("name").GetString()!,
-                i => AgentRun.Graph(HttpMethod.Get, $"drives/{drive}/items/{i.GetProperty("id").GetString()}/content").Content.ReadAsStringAsync().Result)));
-        Assert.Contains("Spring campaign starts next week.", channels["Campaigns"].Files[Assert.Single(channels["Campaigns"].Tabs)]);
-        Assert.Contains("Leads", channels.Keys);
+        var tabs = TeamsRestoreTests.Values($"teams/{team}/channels").ToDictionary(c => c.GetProperty("displayName").GetString()!,
+            c => TeamsRestoreTests.Values($"teams/{team}/channels/{c.GetProperty("id").GetString()}/tabs").Select(t => t.GetProperty("displayName").GetString()!).ToList());
+        Assert.Contains("Spring campaign starts next week.", TeamsRestoreTests.Files(team!, "Campaigns")[Assert.Single(tabs["Campaigns"])]);
+        Assert.Contains("Leads", tabs.Keys);
         // The General channel's tab and file: in the channel made beside the new team's own General.
-        Assert.Contains(channels.Values, c => c.Tabs.Contains("Brand site") && c.Files.GetValueOrDefault("brand.txt") == "Use the blue logo.");
+        Assert.Equal("Use the blue logo.", TeamsRestoreTests.Files(team!, tabs.Single(c => c.Value.Contains("Brand site")).Key)["brand.txt"]);
     }
 }

@@ -41,7 +41,6 @@ public sealed partial class OneDriveBackupFeature
         var root = await RestoreContainerAsync(task, FeatureName, rootId);
         WorkingContainers = new LockingList<ProtectedObjectDetails>(
             await GetSynchronizedContainersAsync(root, cancellationToken).ToListAsync(cancellationToken));
-        var knownContainers = WorkingContainers.Select(c => c.NewExternalSourceId ?? c.ExternalSourceId).ToHashSet();
 
         // The drive's root is the top container itself and is not backed up as a folder.
         var source = (await GetSourceAsync(task, UnprotectedItems.Values, user.Id, null, GetGlobalSynchronizationTokenOrEmpty(), cancellationToken))
@@ -60,13 +59,8 @@ public sealed partial class OneDriveBackupFeature
 
         var postBackup = PostBackupFlow(task);
 
-        // A deleted item often comes without its file or folder facet: it is a folder when a
-        // container of its id is known, else a file, and it is marked as one.
-        bool IsFolderChange(DriveItem item) =>
-            item.Folder != null || (item.File == null && (!IsDeleted(item) || knownContainers.Contains(item.Id)));
-
         await source
-            .Where(IsFolderChange)
+            .Where(item => item.IsDriveFolder())
             .Select(folder =>
             {
                 _featureHelper.SetProgress(task, totalDirectories: 1);
@@ -77,10 +71,9 @@ public sealed partial class OneDriveBackupFeature
             .RunWith(Sink.Ignore<(DriveItem, Office365ChangeType, bool, bool)>(), ActorMaterializer);
 
         await source
-            .Where(item => !IsFolderChange(item))
+            .Where(item => item.IsDriveFile())
             .Select(file =>
             {
-                file.File ??= new Microsoft.Graph.File();
                 _featureHelper.SetProgress(task, totalObjects: 1);
                 return file;
             })
