@@ -25,7 +25,7 @@ public class UrlBuilder
 
     public string Build()
     {
-        var allParams = ParseQueryString(_url).Union(_params).ToDictionary(k => k.Key, v => v.Value);
+        var allParams = ParseQueryString(_url).Concat(_params).GroupBy(k => k.Key).ToDictionary(g => g.Key, g => g.Last().Value);
         foreach (var paramToRemove in _paramsToRemove)
         {
             allParams.Remove(paramToRemove);
@@ -51,7 +51,7 @@ public class UrlBuilder
     
     private void AddPairFrom(Dictionary<string, string> toReturn, string vp)
     {
-        var pair = Regex.Split(vp, "=");
+        var pair = vp.Split('=', 2);
         if (pair.Length == 2)
         {
             toReturn[pair[0]] = pair[1];
