@@ -118,10 +118,11 @@ public class TaskDetailsConverter : JsonConverter
         {
             // Hide any sensitive data
             const string pattern = @"(?<=[Ss]ecret['""]},['""]value['""]:['""])([a-zA-Z0-9]|\-|\.|_|\~)+(?=['""])";
-            // Only the first match is masked, and every occurrence of that text is replaced,
-            // including any equal text elsewhere in the payload.
-            var secret = new Regex(pattern).Match(contents).ToString();
-            var cleanedContents = string.IsNullOrEmpty(secret) ? contents : contents.Replace(secret, "*****SECRET*****");
+            // Every matched secret is masked, along with every copy of its text elsewhere in the
+            // payload; longer secrets first, so a secret inside another is not masked in part.
+            var cleanedContents = new Regex(pattern).Matches(contents).Select(m => m.Value).Distinct()
+                .OrderByDescending(secret => secret.Length)
+                .Aggregate(contents, (text, secret) => text.Replace(secret, "*****SECRET*****"));
 
             // Only serialization errors are wrapped; other exceptions leave with the raw payload
             // out of reach.
