@@ -34,20 +34,29 @@ namespace JalveBex.Core.Infrastructure.Logging
 		{
 			var directoryInfo = new DirectoryInfo(_logsDirectory);
 
-			// The file just opened is excluded so the active log is never zipped; with no other
-			// .log there is nothing to do.
-			var fileInfo = directoryInfo.GetFiles("*.log").Where(w => w.FullName != actualFile).MaxBy(x => x.CreationTimeUtc);
+			// The file just opened is excluded so the active log is never zipped, and only logs of
+			// the same rolling series are considered; with no other such .log there is nothing to do.
+			var fileInfo = directoryInfo.GetFiles("*.log").Where(w => w.FullName != actualFile && IsSameLogSeries(w.Name, actualFile)).MaxBy(x => x.CreationTimeUtc);
 
 			if (fileInfo == null)
 			{
 				return;
 			}
 
-			using var archive = ZipFile.Open(Path.ChangeExtension(fileInfo.FullName, "zip"), ZipArchiveMode.Create);
+			using var archive = ZipFile.Open(Path.ChangeExtension(fileInfo.FullName, "zip"), ZipArchiveMode.Update);
 			archive.CreateEntryFromFile(fileInfo.FullName, fileInfo.Name);
 			// The source is deleted only after the archive entry is written, so a failed zip
 			// leaves the log in place.
 			File.Delete(fileInfo.FullName);
+		}
+
+		private static bool IsSameLogSeries(string candidateName, string actualFile)
+		{
+			var stem = Path.GetFileNameWithoutExtension(actualFile).TrimEnd("0123456789_".ToCharArray());
+			var name = Path.GetFileNameWithoutExtension(candidateName);
+
+			return name.StartsWith(stem, StringComparison.Ordinal)
+				&& name[stem.Length..].All(c => char.IsDigit(c) || c == '_');
 		}
 
 		private void KeepMaxFiles()
