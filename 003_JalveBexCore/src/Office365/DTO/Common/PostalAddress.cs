@@ -51,6 +51,11 @@ public class PostalAddress
                };
     }
 
+    [JsonConstructor]
+    private PostalAddress()
+    {
+    }
+
     /// <summary>
     /// The Graph address must not be null; its fields are copied without change, including nulls.
     /// </summary>
