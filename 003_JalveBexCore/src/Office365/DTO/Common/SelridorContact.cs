@@ -169,6 +169,11 @@ public class SelridorContact
 
     #region Private Methods
 
+    private static List<string>? ToStringList(object? value)
+    {
+        return value as List<string> ?? (value is Newtonsoft.Json.Linq.JArray array ? array.ToObject<List<string>>() : null);
+    }
+
     private void ConvertBackAdditionalData(Microsoft.Graph.Contact contact)
     {
         if (this.AdditionalData.ContainsKey(CategoriesField))
@@ -182,8 +187,8 @@ public class SelridorContact
         if (this.AdditionalData.ContainsKey(ChildrenField))
         {
             // After a JSON round trip these values are usually JSON tokens rather than List or
-            // string, so the cast gives null and the field is cleared.
-            contact.Children = this.AdditionalData[ChildrenField] as List<string>;
+            // string; array tokens are converted to lists, while other casts give null and clear the field.
+            contact.Children = ToStringList(this.AdditionalData[ChildrenField]);
         }
 
         if (this.AdditionalData.ContainsKey(GenerationField))
@@ -193,7 +198,7 @@ public class SelridorContact
 
         if (this.AdditionalData.ContainsKey(ImAddressesField))
         {
-            contact.ImAddresses = this.AdditionalData[ImAddressesField] as List<string>;
+            contact.ImAddresses = ToStringList(this.AdditionalData[ImAddressesField]);
         }
 
         if (this.AdditionalData.ContainsKey(SpouseNameField))
