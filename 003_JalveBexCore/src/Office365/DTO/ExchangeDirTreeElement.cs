@@ -86,7 +86,7 @@ namespace JalveBex.Core.Office365.DTO
 
             // The next call gets the rest of the path, or an empty path that returns the new
             // folder.
-            path = path.Remove(0, components[0].Length + 1);
+            path = components.Count == 1 ? string.Empty : path.Remove(0, components[0].Length + 1);
             return CreateChildFolder(exchangeProvider, components[0]).CreateFolderInPath(exchangeProvider, path);
         }
 
