@@ -179,9 +179,8 @@ public class ArchiveMailboxRestore
 
             foreach (var currentFolder in folderGroup)
             {
-                // This comparison is case-sensitive, while the lookup dictionary above ignores
-                // case.
-                var existsFolder = childrenOfMessageParent.Select(c => c.Value).FirstOrDefault(item => currentFolder.Container.Name.Equals(item.DisplayName));
+                // This comparison ignores case, like the lookup dictionary above.
+                var existsFolder = childrenOfMessageParent.Select(c => c.Value).FirstOrDefault(item => currentFolder.Container.Name.Equals(item.DisplayName, StringComparison.InvariantCultureIgnoreCase));
 
                 if (existsFolder != null)
                     _featureHelper.SetProgress(cloudTask, null, null, null, new Counter(null, null, null, null, 1));
@@ -257,10 +256,9 @@ public class ArchiveMailboxRestore
                         var metadata = item.Metadata?.Value ?? throw new InvalidOperationException("Missing metadata");
                         var emailMetadata = JsonConvert.DeserializeObject<EmailMetadata>(metadata);
 
-                        // A blank method becomes `string.Empty`, not null. That value falls to the
-                        // discard arm below. Only items with no metadata at all (null method) go
-                        // to `RestoreEmail` by default.
-                        calendarMethod = string.IsNullOrWhiteSpace(emailMetadata?.Calendar.Method) ? string.Empty : emailMetadata.Calendar.Method;
+                        // A blank method becomes null. Like items with no metadata at all, it
+                        // goes to `RestoreEmail` by default.
+                        calendarMethod = string.IsNullOrWhiteSpace(emailMetadata?.Calendar.Method) ? null : emailMetadata.Calendar.Method;
                     }
 
                     var exchangePath = entryPoint?.Id.UniqueId;
