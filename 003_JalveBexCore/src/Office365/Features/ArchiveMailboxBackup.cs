@@ -164,13 +164,13 @@ namespace JalveBex.Core.Office365.Features
                     var lastVersion = synchronizedMailContainers.MailFolders
                                                                 .Select(result => result.ProtectedObjects
                                                                 .FirstOrDefault(protectedObject =>
-                                                                              (protectedObject.ExternalSourceId ==
+                                                                              protectedObject.ExternalSourceId ==
                                                                                container.ExternalSourceId &&
                                                                                result.BackedUp &&
-                                                                               result.Action == Office365ChangeType.Move) ||
+                                                                              (result.Action == Office365ChangeType.Move ||
                                                                               result.Action == Office365ChangeType.Rename ||
                                                                               result.Action == (Office365ChangeType.Move |
-                                                                                                Office365ChangeType.Rename)))
+                                                                                                Office365ChangeType.Rename))))
                                                                               .FirstOrDefault();
 
                     // When a moved or renamed last version is found, GetSynchronizationState
@@ -460,9 +460,10 @@ namespace JalveBex.Core.Office365.Features
 
                                                                 // This overwrites the tracked entry with the
                                                                 // server's updated copy.
-                                                                workingContainers[
-                                                                    decoratedMailFolder.LastVersion?.Guid] =
-                                                                    updateContainer;
+                                                                if (updated)
+                                                                    workingContainers[
+                                                                        decoratedMailFolder.LastVersion?.Guid] =
+                                                                        updateContainer;
 
                                                                 return new ResultBackupMailFolder(
                                                                                 decoratedMailFolder.ExternalId,
@@ -1815,7 +1816,8 @@ namespace JalveBex.Core.Office365.Features
         {
             // Order by depth
             return targetContainers
-                        .Where(item => item.Value.Path.StartsWith(root.Path + "/" + root.Name))
+                        .Where(item => item.Value.Path == root.Path + "/" + root.Name ||
+                                       item.Value.Path.StartsWith(root.Path + "/" + root.Name + "/"))
                         .OrderBy(item => item.Value.Path.Count(c => c == "/"[0]))
                         .ThenBy(item => item.Value.Name)
                         .ToList();
