@@ -334,6 +334,7 @@ public class DataVerificationFeature(Configuration configuration, ILogger logger
 
     private async ValueTask<(PipelineRecord, bool)> CompareHashesAsync(PipelineRecord pipelineItem, CancellationToken cancellationToken)
     {
+        pipelineItem.Exception = null;
         try
         {
             // The stored copy is streamed through a checksum writer, so the QuickXorHash is
