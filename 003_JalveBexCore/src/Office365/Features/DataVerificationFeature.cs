@@ -77,8 +77,9 @@ namespace JalveBex.Core.Office365.Features
                     _logger.Information($"Processing failed objects #{i}");
 
                     // Failed records are sent through the whole pipeline again, starting with the
-                    // hash check, while keeping their Exception property. Downstream stages skip
-                    // any record whose Exception is still set.
+                    // hash check, with their Exception property cleared first. Downstream stages
+                    // skip any record whose Exception is set again during this pass.
+                    failedObjects.ForEach(f => f.Exception = null);
                     failedObjects = await failedObjects.ToAsyncEnumerable()
                         .SelectAwaitWithCancellation(CompareHashesAsync)
                         .SelectAwait(ProcessObjectsAsync)
