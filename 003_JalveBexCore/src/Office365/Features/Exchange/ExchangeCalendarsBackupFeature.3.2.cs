@@ -57,7 +57,7 @@ namespace JalveBex.Core.Office365.Features.Exchange
             // An occurrence counts as present if either its re-annotated id or its original id is
             // still in the mailbox set; only non-deleted server occurrences are candidates for
             // removal.
-            var serverOccurrencesToDelete = serverOccurrences.Where(w => !w.Deleted && !graphExternalIds.Contains(w.NewExternalSourceId ?? w.ExternalSourceId)).ToList(); // this handle deleted & re-annotated on Exchange server situations, and cleans non-exsistent back ups
+            var serverOccurrencesToDelete = serverOccurrences.Where(w => !w.Deleted && !graphExternalIds.Contains(w.NewExternalSourceId ?? w.ExternalSourceId) && !graphExternalIds.Contains(w.ExternalSourceId)).ToList(); // this handle deleted & re-annotated on Exchange server situations, and cleans non-exsistent back ups
 
             var result = new List<(string guid, string externalId, bool Result)>();
 
