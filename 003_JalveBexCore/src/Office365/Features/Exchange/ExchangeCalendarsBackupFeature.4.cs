@@ -120,7 +120,8 @@ public sealed partial class ExchangeCalendarsBackupFeature : BackupFeatureAkkaBa
                 else if (containerVersions.Any())
                 {
                     // Find an item unchanged since the previous cycle.
-                    pot = containerVersions.FirstOrDefault(version => version.SyncCycleInfo != SynchronizationCycleInfo && !version.Deleted);
+                    pot = containerVersions.FirstOrDefault(version => version.SyncCycleInfo != SynchronizationCycleInfo && !version.Deleted)
+                          ?? containerVersions.FirstOrDefault(version => version.SyncCycleInfo != SynchronizationCycleInfo);
 
                     if (pot == null)
                     {
