@@ -167,11 +167,11 @@ namespace JalveBex.Core.Office365.Features.Exchange
                 }
             }
 
-            foreach (var externalSourceId in removedCalendars)
+            foreach (var removedCalendar in synchronizedCalendars.Where(c => c.Deleted is false && removedCalendars.Contains(c.ExternalSourceId)).ToList())
             {
-                // First throws if no container has this id. Every candidate came from a live
-                // container, so a match is expected.
-                var removedCalendar = synchronizedCalendars.First(c => string.Equals(externalSourceId, c.ExternalSourceId));
+                // Every live container whose id is still a candidate is removed, so all live
+                // versions sharing one id go together.
+                var externalSourceId = removedCalendar.ExternalSourceId;
 
                 // CancellationToken.None lets a removal that has started run to completion, even
                 // if the task is being cancelled.
