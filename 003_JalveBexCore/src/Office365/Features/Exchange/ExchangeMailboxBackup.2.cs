@@ -174,7 +174,7 @@ namespace JalveBex.Core.Office365.Features.Exchange
                         };
                     }
                     // case 2: Container is moved or renamed
-                    else if (container.ExternalSourceId == mailFolder.Id)
+                    else if (container.ExternalSourceId == mailFolder.Id && (container.Name != mailFolder.DisplayName || container.Parent.Guid != parentContainer.Guid))
                     {
                         // case 2a: Container is moved
                         if (container.Name == mailFolder.DisplayName && container.Parent.Guid != parentContainer.Guid)
@@ -215,8 +215,9 @@ namespace JalveBex.Core.Office365.Features.Exchange
                     else
                     {
                         // Reached when the chosen container came from the name-and-parent match
-                        // (its ExternalSourceId differs) or is deleted with the same id, so the
-                        // stored copy is updated and brought back rather than duplicated.
+                        // (its ExternalSourceId differs) or is deleted with the same id, name and
+                        // parent, so the stored copy is updated and brought back rather than
+                        // duplicated.
                         result = new Office365ItemChange<ProtectedObjectDetails, ProtectedObjectDetails>
                         {
                             ChangeType = Office365ChangeType.Update | Office365ChangeType.Undelete,
