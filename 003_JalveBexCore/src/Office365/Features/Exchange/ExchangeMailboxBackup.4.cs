@@ -275,7 +275,8 @@ namespace JalveBex.Core.Office365.Features.Exchange
                 // Path + "/" + Name. Sorting by the number of '/' puts parents before their
                 // children, so each child's parent has already been recreated when the loop below
                 // reaches it. For example, "a/b" comes before "a/b/c".
-                var items = targetContainers.Where(item => item.Value.Path.StartsWith(container.Path + "/" + container.Name))
+                var items = targetContainers.Where(item => item.Value.Path == container.Path + "/" + container.Name ||
+                                                           item.Value.Path.StartsWith(container.Path + "/" + container.Name + "/"))
                     .Where(w => !withoutDeleted || !w.Value.Deleted)
                     .OrderBy(item => item.Value.Path.Count(c => c == '/'))
                     .ThenBy(item => item.Value.Name)
@@ -300,6 +301,7 @@ namespace JalveBex.Core.Office365.Features.Exchange
                     {
                         [container.Guid] = createContainer
                     };
+                var allCreated = true;
                 foreach (var item in items)
                 {
                     _totalContainersCount.Next();
@@ -309,7 +311,10 @@ namespace JalveBex.Core.Office365.Features.Exchange
                         item.Value.Name,
                         DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), item.Value.ExternalSourceId);
                     if (targetContainer == null)
+                    {
+                        allCreated = false;
                         break;
+                    }
                     newTargetContainers.TryAdd(item.Value.Guid, targetContainer);
                     Mediator.Publish(
                         new DiagnosticData(task.Guid, task.FeatureId,
@@ -321,7 +326,7 @@ namespace JalveBex.Core.Office365.Features.Exchange
                 // targetContainers, marked deleted.
                 newTargetContainers.ToList().ForEach(ntc => targetContainers.TryAdd(ntc.Value.Guid, ntc.Value));
                 newTargetContainers.Clear();
-                return true;
+                return allCreated;
             }
             catch (SelridorTaskCanceledException)
             {
