@@ -369,7 +369,7 @@ namespace JalveBex.Core.Office365.Features.Exchange
 
             // The token is keyed by the task's object id, not by a folder id, which keeps the
             // folder-tree token apart from the per-folder message tokens.
-            TrySetLocalSynchronizationToken(task.ObjectId.ToString(), _messageProvider.SynchronizationToken);
+            TrySetLocalSynchronizationToken(task.ObjectId.ToString(), _providerBase.SynchronizationToken);
         }
     }
 }
