@@ -144,7 +144,7 @@ internal partial class ExchangeMailboxBackupFeature : BackupFeatureAkkaBase<Mail
               current.removeProtectedObjectGuid.LastVersion!.Metadata!.Value);
           }
 
-          return (current.protectedObjectDetails, current.item, Office365ChangeType.Delete, result, false,
+          return (current.protectedObjectDetails, current.item, Office365ChangeType.Delete, result, true,
             (Exception?)null);
         }
         catch (Exception ex)
