@@ -109,6 +109,7 @@ internal partial class ExchangeMailboxBackupFeature(IAkkaBackupFeatureTask task)
         // This is the size in bytes of the downloaded content.
         item.Item.Data.AdditionalData["size"] = (long)item.Response.Content.Length;
         string? path = null;
+        var saveFailed = false;
         var itemContentLength = item.Response.Content.Length;
         // Empty content is passed to the stage provider as Stream.Null rather than an empty
         // buffer.
@@ -134,6 +135,7 @@ internal partial class ExchangeMailboxBackupFeature(IAkkaBackupFeatureTask task)
                 "Files size don't match. File details: Name={DataMessageId}.eml, TempGuid={DataMetadataResponseTempFileName}, Id={DataMessageId}",
                 item.Item.Data.Id, item.Item.MetadataResponse?.ProtectedObjectVersionGuid, item.Item.Data.Id);
             ErrorHandler.SetError(item.Item.Data.Id, invalidFileSize);
+            saveFailed = true;
             var failedStageObject =
                         new StageObject<MessageItem>(
                             item.Item.ProtectedObjectDetails, item.Item.Data, item.Item.Office365ChangeType, null,
@@ -156,8 +158,11 @@ internal partial class ExchangeMailboxBackupFeature(IAkkaBackupFeatureTask task)
                           item.Item.MetadataResponse?.ProtectedObjectGuid ?? string.Empty,
                           item.Item.MetadataResponse?.ProtectedObjectVersionGuid ?? string.Empty,
                           item.Item.EventExist, item.Item.Ex, path ?? string.Empty, false);
-          // path stays empty if the save threw.
-          result.Add(stageObject);
+          // A save whose size check failed was already added above as failed.
+          if (!saveFailed)
+          {
+            result.Add(stageObject);
+          }
         }
       }
 
