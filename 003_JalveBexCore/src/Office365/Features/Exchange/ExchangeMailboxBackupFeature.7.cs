@@ -156,6 +156,8 @@ namespace JalveBex.Core.Office365.Features.Exchange
                             downloadResult.Item.Item7, string.Empty);
 
                         files.Add(stageObject2);
+                        _featureHelper.SetProgress(task, downloadResult.Response.Content.Length);
+                        continue;
                     }
 
                     // Progress advances by the downloaded byte count, whether or not staging
