@@ -37,8 +37,8 @@ internal partial class ExchangeMailboxBackupFeature : BackupFeatureAkkaBase<Mail
         ConcurrentDictionary<string, ProtectedObjectDetails> targetContainers)
     {
         // Null when no stored container is named Deleted Items, compared case-insensitively
-        // through ToLower. SingleOrDefault throws if more than one matches.
-        var deletedItemFolderId = targetContainers.SingleOrDefault(t => t.Value.Name.ToLower() == "deleted items").Value?.ExternalSourceId;
+        // through ToLower. If more than one matches, a live one is preferred.
+        var deletedItemFolderId = targetContainers.Values.OrderBy(t => t.Deleted).FirstOrDefault(t => t.Name.ToLower() == "deleted items")?.ExternalSourceId;
 
         return folders.Select(
                 mailFolderChange =>
@@ -48,7 +48,7 @@ internal partial class ExchangeMailboxBackupFeature : BackupFeatureAkkaBase<Mail
                     // live parent, and a missing parent is fatal.
                     if (task.Options.ForceFullBackup)
                     {
-                        var parent = targetContainers.Values.SingleOrDefault(c => c.ExternalSourceId == mailFolderChange.ParentFolderId && !c.Deleted);
+                        var parent = targetContainers.Values.OrderByDescending(o => o.LastVersion.CreationDate).FirstOrDefault(c => c.ExternalSourceId == mailFolderChange.ParentFolderId && !c.Deleted);
                         if (parent is null)
                         {
                             Logger.Error("Containers: {@Containers}\nFolder: {@Folder}", targetContainers, mailFolderChange);
