@@ -157,9 +157,9 @@ namespace JalveBex.Core.Office365.Features
 					   {
 						   try
 						   {
-							   await this.RemoveItem(current.Item, container, cancellationToken);
+							   var success = await this.RemoveItem(current.Item, container, cancellationToken);
 
-							   return (current.Item, current.ChangeType, true, false, (Exception)null!);
+							   return (current.Item, current.ChangeType, success, false, (Exception)null!);
 						   }
 						   catch (SelridorTaskCanceledException)
 						   {
@@ -296,7 +296,7 @@ namespace JalveBex.Core.Office365.Features
 
 							   // Attachments are loaded into the event before it is serialized, so
 							   // the stored JSON carries them inline.
-							   data.Item.Attachments ??= new EventAttachmentsCollectionPage();
+							   data.Item.Attachments = new EventAttachmentsCollectionPage();
 
 							   await foreach (var attachment in this._attachmentProvider.GetChildrenAsync(sourceAccount.Id!, data.Item.Id!))
 								   data.Item.Attachments.Add(attachment);
@@ -384,7 +384,7 @@ namespace JalveBex.Core.Office365.Features
 													 // HasAttachments null.
 													 if (current.Item.HasAttachments.Value)
 													 {
-														 current.Item.Attachments ??= new EventAttachmentsCollectionPage();
+														 current.Item.Attachments = new EventAttachmentsCollectionPage();
 
 														 await foreach (var attachment in this._attachmentProvider.GetChildrenAsync(sourceAccount.Id!, current.Item.Id))
 															 current.Item.Attachments.Add(attachment);
@@ -539,7 +539,7 @@ namespace JalveBex.Core.Office365.Features
 			// Configuration.Retries passes or as soon as nothing is left unprotected. A byte
 			// counter limits this to 255 passes.
 			byte retryNr = 0;
-			while (++retryNr <= this.Configuration.Retries && unprotectedItems.Any())
+			while (retryNr < byte.MaxValue && ++retryNr <= this.Configuration.Retries && unprotectedItems.Any())
 			{
 				await Source.From(unprotectedItems.Values).Via(decoratorFlow)
 							.Via(backupFlow)
@@ -664,8 +664,8 @@ namespace JalveBex.Core.Office365.Features
 						   current.item.AdditionalData[UnprotectedAtKey] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 						   current.item.AdditionalData["Action"] = current.changeType;
 
-						   if (unprotectedItems.TryAdd(current.item.Id!, current.item))
-							   protectedItems.TryRemove(current.item.Id!, out _);
+						   unprotectedItems[current.item.Id!] = current.item;
+						   protectedItems.TryRemove(current.item.Id!, out _);
 
 						   return current;
 					   });
@@ -866,6 +866,7 @@ namespace JalveBex.Core.Office365.Features
 				catch (Exception ex) //something went wrong
 				{
 					this.Logger.ErrorWithSource(ex, "has thrown an exception");
+					result = null;
 				}
 				finally
 				{
