@@ -361,9 +361,16 @@ namespace JalveBex.Core.Office365.Features
                                 }
 
                                 // cleanup attachments of the failing event (messages snapshot from events snapshots)
-                                if (newEvent != null)
-                                    await _eventProvider.CleanupAsync(userId, current.parentCalendarId,
-                                        newEvent);
+                                try
+                                {
+                                    if (newEvent != null)
+                                        await _eventProvider.CleanupAsync(userId, current.parentCalendarId,
+                                            newEvent);
+                                }
+                                catch (Exception cleanupException)
+                                {
+                                    Logger.ErrorWithSource(cleanupException, "has thrown an exception", nameof(ExchangeCalendarsRestoreFeature), nameof(RestoreFlow));
+                                }
                             }
                             finally
                             {
@@ -373,7 +380,7 @@ namespace JalveBex.Core.Office365.Features
                                     // retry pass does not leave a duplicate; errors from this
                                     // cleanup are swallowed so they cannot hide the result of the
                                     // attempt.
-                                    if (newEvent != null && restored == false)
+                                    if (newEvent != null && restored == false && !_overwrite.Value)
                                         await _eventProvider.DeleteAsync(userId, current.parentCalendarId,
                                             newEvent.Id, token: task.CancellationSource.Token);
                                 }
