@@ -62,7 +62,7 @@ namespace JalveBex.Core.Office365.Features
                             // differs from the property it comes from.
                             Logger.Error("Files size don't match. File details: Name={dataContactId}.eml, TempGuid={dataMetadataResponseTempFileName}, Id={dataContactId}",
                                 data.Data.Id,
-                                data.MetadataResponse.TempGuid,
+                                data.MetadataResponse?.TempGuid,
                                 data.Data.Id);
 
                             // Size mismatches are recorded against the contact id and the item
