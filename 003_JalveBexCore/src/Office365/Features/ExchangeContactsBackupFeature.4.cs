@@ -236,7 +236,7 @@ namespace JalveBex.Core.Office365.Features
             throw saved.ErrorException;
           }
 
-          return (params_.contact, params_.action, true, false, null);
+          return (params_.contact, params_.action, true, false, (Exception)null);
         })
         .RecoverWithRetries(Configuration.Retries, new Predicate<Exception>[] { exception => !(exception is SelridorTaskCanceledException) },
           (exception, flow) => flow.Select(current => (current.contact, current.action, false, false, (Exception)exception)));
