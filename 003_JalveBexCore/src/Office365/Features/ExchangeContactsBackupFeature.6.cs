@@ -167,7 +167,7 @@ namespace JalveBex.Core.Office365.Features
                     // which sends the whole batch to the catch below.
                     var item = changedItemsDict[sendMetadataFile.ExternalSourceId];
 
-                    successItems.Add((item.item, item.changeType, item.fileExtension, sendMetadataFile, false));
+                    successItems.Add((item.item, item.changeType, item.fileExtension, sendMetadataFile, sendMetadataFile.IsValid));
                 }
 
                 return failedResponseItems.Concat(successItems).ToList();
