@@ -402,9 +402,9 @@ namespace JalveBex.Core.Office365.Features
                 var availableContactFolders = await _providerBase.GetIncrementalChangesAsync(_destinationAccount.Id, null, token: task.CancellationSource.Token)
                                                                           .ToListAsync();
 
-                // Keys are lowercase display names, so matching ignores case. Two mailbox folders
-                // whose names differ only in case make ToDictionary throw.
-                directoryGuidAndCorrespondingContactFolderPairs = availableContactFolders.ToDictionary(kvp => kvp.DisplayName.ToLower(), kvp => kvp);
+                // Keys are lowercase display names, so matching ignores case. When mailbox folders
+                // have names that differ only in case, the first one is used.
+                directoryGuidAndCorrespondingContactFolderPairs = availableContactFolders.GroupBy(kvp => kvp.DisplayName.ToLower()).ToDictionary(g => g.Key, g => g.First());
             }
 
             // What the selected containers hold besides the contact folders (the contact lists, the
@@ -503,10 +503,16 @@ namespace JalveBex.Core.Office365.Features
                                                                                                            // Tags the new contact with its original Id, then
                                                                                                            // records the new mailbox id so that later runs can
                                                                                                            // match it through the new-id map.
-                                                                                                           await _contactProvider.SetAdditionalDataAsync(userId, importedContact.Id, current.Contact.Id);
-                                                                                                           await UpdateObjectNewExternalSourceId(entryPoint, importedContact?.Id, current.Data.ParentGuid, task);
-
                                                                                                            restored = true;
+                                                                                                           try
+                                                                                                           {
+                                                                                                               await _contactProvider.SetAdditionalDataAsync(userId, importedContact.Id, current.Contact.Id);
+                                                                                                               await UpdateObjectNewExternalSourceId(entryPoint, importedContact?.Id, current.Data.ParentGuid, task);
+                                                                                                           }
+                                                                                                           catch (Exception ex) when (!TaskStateHandler.ShouldInterruptTask(ex))
+                                                                                                           {
+                                                                                                               Logger.ErrorWithSource(ex, "has thrown an exception", nameof(ExchangeContactsRestoreFeature), nameof(Sender));
+                                                                                                           }
                                                                                                            break;
                                                                                                        case Office365ChangeType.Update:
                                                                                                            // The contact is updated at the id it got from an
