@@ -67,7 +67,8 @@ namespace JalveBex.Core.Office365.Features
 
         /// <summary>
         /// Removes backed-up copies of messages deleted from the mailbox. Each tuple holds the
-        /// message, Delete, whether the store delete succeeded, false, and any error.
+        /// message, Delete, whether the store delete succeeded, whether it was skipped (no
+        /// backed-up copy), and any error.
         /// </summary>
         private async Task<List<(Message, Office365ChangeType, bool, bool, Exception)>> RemoveItems(NameAndGuidListRecord container, IEnumerable<Message> messages)
         {
@@ -78,6 +79,13 @@ namespace JalveBex.Core.Office365.Features
                 try
                 {
                     Logger.Verbose("Remove message (directSender) {message}", current.message.Id);
+                    // A message with no backed-up object has nothing to delete: it is reported as
+                    // a success with skip set, as the other versions of this feature do.
+                    if (current.objectDetails == null)
+                    {
+                        return (current.message, Office365ChangeType.Delete, true, true, (Exception)null);
+                    }
+
                     // isDeleted false here means the lookup failed, so the store is left alone and
                     // the result reports the message as not deleted.
                     if (!current.isDeleted)
@@ -153,7 +161,7 @@ namespace JalveBex.Core.Office365.Features
                         }
                         else
                         {
-                            result.Add((existingEmails[message.Key], null, true));
+                            result.Add((existingEmails[message.Key], null, false));
                         }
                     }
 
