@@ -287,7 +287,8 @@ namespace JalveBex.Core.Office365.Features
       {
         var rootContainer = targetContainers[containerGuid];
         var descendantsAndItself = targetContainers.Where(item =>
-          item.Value.Path.StartsWith(rootContainer.Path + "/" + rootContainer.Name) &&
+          (item.Value.Path == rootContainer.Path + "/" + rootContainer.Name ||
+           item.Value.Path.StartsWith(rootContainer.Path + "/" + rootContainer.Name + "/")) &&
           !item.Value.Deleted
         ).OrderBy(item => item.Value.Path.Count(c => c == '/')).ThenBy(item => item.Value.Name).ToList();
 
@@ -313,15 +314,20 @@ namespace JalveBex.Core.Office365.Features
           [rootContainer.Guid] = result
         };
 
+        var allCreated = true;
         foreach (var item in descendantsAndItself)
         {
           _totalContainersCount.Next();
 
           ProtectedObjectDetails createContainer = CreateContainer(task, newTargetContainers[item.Value.Parent.Guid], item.Value.Name, 
               DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), item.Value.ExternalSourceId);
-          // A failed child creation stops the loop, but the method still returns true. Any
+          // A failed child creation stops the loop and the method returns false. Any
           // descendants not yet recreated are left marked Deleted.
-          if (createContainer == null) break;
+          if (createContainer == null)
+          {
+            allCreated = false;
+            break;
+          }
 
           newTargetContainers.TryAdd(item.Value.Guid, createContainer);
 
@@ -345,7 +351,7 @@ namespace JalveBex.Core.Office365.Features
         });
         newTargetContainers.Clear();
 
-        return true;
+        return allCreated;
       }
       catch (SelridorTaskCanceledException) { throw; }
       catch (Exception e)
