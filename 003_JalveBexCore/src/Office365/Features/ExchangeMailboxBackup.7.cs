@@ -57,7 +57,7 @@ namespace JalveBex.Core.Office365.Features
                 // and also has the deleted folder's name. A folder with that name anywhere else is
                 // kept.
                 containers.changedOrNewItems = containers
-                    .changedOrNewItems.Where(s => s.item.Path != "/" + CloudName.Value + "/" + FeatureName.Value || s.item.Name != deletedItemsFolder.DisplayName).ToList();
+                    .changedOrNewItems.Where(s => deletedItemsFolder == null || s.item.Path != "/" + CloudName.Value + "/" + FeatureName.Value || s.item.Name != deletedItemsFolder.DisplayName).ToList();
             }
 
             // Returns true to keep the container and false to drop it. When a container is
@@ -69,7 +69,7 @@ namespace JalveBex.Core.Office365.Features
                     // Path "/a/b/Inbox/x" splits into "", "a", "b", "Inbox", "x", so Skip(3)
                     // yields "Inbox". A null Path gives a null folder name.
                     var folder = container.Path?.Split('/').Skip(3).Take(1).FirstOrDefault();
-                    if (folder == deletedItemsFolder.DisplayName || container.ExternalSourceId == deletedItemsFolder.Id) 
+                    if (deletedItemsFolder != null && (folder == deletedItemsFolder.DisplayName || container.ExternalSourceId == deletedItemsFolder.Id)) 
                     {
                         if (this.SynchonizationTokens.TryRemove(
                             OptionalPropertiesNames.LocalSynchronizationToken + container.ExternalSourceId, out _))
@@ -372,9 +372,17 @@ namespace JalveBex.Core.Office365.Features
             }
 
             var defaultMailFolders = await this.RetriableOperation(sourceAccount.Id, sourceAccountGraph => sourceAccountGraph.MailFolders.Request().GetAsync());
-            foreach (var folder in defaultMailFolders)
+            while (defaultMailFolders != null && defaultMailFolders.Count > 0)
             {
-                await GetChildFolders(folder);
+                foreach (var folder in defaultMailFolders)
+                {
+                    await GetChildFolders(folder);
+                }
+
+                var nextFoldersPageRequest = defaultMailFolders.NextPageRequest;
+                defaultMailFolders = nextFoldersPageRequest == null
+                    ? null
+                    : await this.RetriableOperation(sourceAccount.Id, client => nextFoldersPageRequest.GetAsync());
             }
 
             var wellKnownMailSearchFolders = new List<WellKnownFolder>();
@@ -465,7 +473,16 @@ namespace JalveBex.Core.Office365.Features
             {
                 try
                 {
-                    var changedItems = await this.RetriableOperation(sourceAccount.Id, client => client.MailFolders[mailFolder.Id].Messages.Delta().Request().GetAsync());
+                    var changedItems = new List<Message>();
+                    var deltaPage = await this.RetriableOperation(sourceAccount.Id, client => client.MailFolders[mailFolder.Id].Messages.Delta().Request().GetAsync());
+                    while (deltaPage != null)
+                    {
+                        changedItems.AddRange(deltaPage);
+                        var nextDeltaPageRequest = deltaPage.NextPageRequest;
+                        deltaPage = nextDeltaPageRequest == null
+                            ? null
+                            : await this.RetriableOperation(sourceAccount.Id, client => nextDeltaPageRequest.GetAsync());
+                    }
                     {
                         // Each attachment check starts only when the sequence below pulls that
                         // message, so the checks run one after another.
