@@ -78,7 +78,7 @@ public sealed partial class OneDriveBackupFeature : BackupFeatureAkkaBase<Micros
     {
         // Assumes lastVersion and parent are non-null; a moved item keeps its Id but gets a
         // different parent Guid.
-        return item.Id == lastVersion.ExternalSourceId && lastVersion.ParentGuid != parent.Guid;
+        return (item.Id == lastVersion.ExternalSourceId || item.Id == lastVersion.NewExternalSourceId) && lastVersion.ParentGuid != parent.Guid;
     }
 
     private static bool IsRemoved(ProtectedObjectDetails item)
@@ -88,14 +88,14 @@ public sealed partial class OneDriveBackupFeature : BackupFeatureAkkaBase<Micros
 
     private static bool IsRenamed(DriveItem item, ProtectedObjectDetails lastVersion)
     {
-        return item.Id == lastVersion.ExternalSourceId && item.Name != lastVersion.Name;
+        return (item.Id == lastVersion.ExternalSourceId || item.Id == lastVersion.NewExternalSourceId) && item.Name != lastVersion.Name;
     }
 
     private bool IsSynchronized(DriveItem item, ProtectedObjectDetails lastVersion, ProtectedObjectDetails parent)
     {
         // A null lastVersion makes the Id comparison fail, so the Name check never reads through
         // null.
-        if (item.Id != lastVersion?.ExternalSourceId ||
+        if ((item.Id != lastVersion?.ExternalSourceId && item.Id != lastVersion?.NewExternalSourceId) ||
             item.Name != lastVersion.Name ||
             IsDeleted(item) != lastVersion.Deleted)
         {
