@@ -74,7 +74,7 @@ public sealed partial class OneDriveBackupFeature(
                             // rethrows rather than records.
                             ArgumentNullException.ThrowIfNull(workingContainer.Path, "workingContainer.Path");
 
-                            if (workingContainer.Path.StartsWith(deletedDirectoryFullPath))
+                            if (workingContainer.Path == deletedDirectoryFullPath || workingContainer.Path.StartsWith(deletedDirectoryFullPath + "/"))
                             {
                                 workingContainer.Deleted = true;
 
@@ -97,7 +97,7 @@ public sealed partial class OneDriveBackupFeature(
                     var children = WorkingContainers.Where(c =>
                         {
                             ArgumentNullException.ThrowIfNull(c.Path, "c.Path");
-                            return !c.Deleted && c.Path.StartsWith(lastVersionFullPath2);
+                            return !c.Deleted && (c.Path == lastVersionFullPath2 || c.Path.StartsWith(lastVersionFullPath2 + "/"));
                         })
                         .OrderBy(c => c.Path.Count(ch => ch == '/'));
                     // Materialises the lazy query before WorkingContainers is changed below.
