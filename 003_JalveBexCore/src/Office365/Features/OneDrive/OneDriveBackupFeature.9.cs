@@ -52,9 +52,9 @@ public sealed partial class OneDriveBackupFeature : BackupFeatureAkkaBase<DriveI
                     foreach (var workingContainer in workingContainers)
                     {
                         ArgumentNullException.ThrowIfNull(workingContainer.Path);
-                        // A plain prefix match. It also marks siblings whose path starts with the
-                        // same text, such as "/a/bc" for "/a/b".
-                        if (!workingContainer.Path.StartsWith(delPath)) continue;
+                        // Matches the folder's own path or a path below it, so a sibling such as
+                        // "/a/bc" is not matched for "/a/b".
+                        if (workingContainer.Path != delPath && !workingContainer.Path.StartsWith(delPath + "/")) continue;
                         workingContainer.Deleted = true;
                         Logger.Debug(
                             "{@ContainerType} '{@DirectoryName}', path '{@DirectoryPath}', " +
@@ -77,7 +77,8 @@ public sealed partial class OneDriveBackupFeature : BackupFeatureAkkaBase<DriveI
                     var sourceByPathContainers = workingContainers.Where(c =>
                     {
                         ArgumentNullException.ThrowIfNull(c.Path);
-                        return !c.Deleted && c.Path.StartsWith(lastVersionFullPath2);
+                        return !c.Deleted && (c.Path == lastVersionFullPath2 ||
+                                              c.Path.StartsWith(lastVersionFullPath2 + "/"));
                     }).OrderBy(c => c.Path.Count(ch => ch == '/')).ToDictionary(kvp => kvp.Guid, kvp => kvp);
 
                     //если перемещаем, удаляем старую папку
@@ -92,26 +93,26 @@ public sealed partial class OneDriveBackupFeature : BackupFeatureAkkaBase<DriveI
                         s.ParentGuid == folder.Parent.Guid);
                     if (par?.Deleted == true)
                     {
-                        // Revival returns early. Subfolders of the moved folder are not recreated
-                        // on this path.
+                        // The revived folder is added to workingContainers below, and subfolders of
+                        // the moved folder are then recreated under it.
                         folder.LastVersion = await UpdateContainerAsync(task, par.Guid, deleted: false,
                             externalSourceId: folder.folder.Id);
                         if (!IsExists(folder.LastVersion))
                             break;
 
-                        workingContainers.Add(folder.LastVersion);
                         AddContainerToSynchronizeEventHandler.Invoke(this, folder.LastVersion);
-                        return (folder.folder, folder.action, true, false, null);
                     }
-
-                    // The timestamp is checked before any create call, so a missing value throws
-                    // before anything is created in the store.
-                    _ = folder.folder.LastModifiedDateTime ??
-                        throw new InvalidOperationException("Missing LastModifiedDateTime");
-                    folder.LastVersion = await CreateContainerAsync(task, folder.Parent, folder.folder.Name,
-                        folder.folder.LastModifiedDateTime!.Value
-                            .ToUniversalTime().ToUnixTimeMilliseconds(), folder.folder.Id);
-                    AddContainerToSynchronizeEventHandler.Invoke(this, folder.LastVersion);
+                    else
+                    {
+                        // The timestamp is checked before any create call, so a missing value throws
+                        // before anything is created in the store.
+                        _ = folder.folder.LastModifiedDateTime ??
+                            throw new InvalidOperationException("Missing LastModifiedDateTime");
+                        folder.LastVersion = await CreateContainerAsync(task, folder.Parent, folder.folder.Name,
+                            folder.folder.LastModifiedDateTime!.Value
+                                .ToUniversalTime().ToUnixTimeMilliseconds(), folder.folder.Id);
+                        AddContainerToSynchronizeEventHandler.Invoke(this, folder.LastVersion);
+                    }
                     if (IsExists(folder.LastVersion))
                     {
                         workingContainers.Add(folder.LastVersion);
