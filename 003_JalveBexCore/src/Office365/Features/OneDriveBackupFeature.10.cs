@@ -191,7 +191,6 @@ namespace JalveBex.Core.Office365.Features
                 if (dupSet.TryGetValue(i.Item1.ParentReference.Path, out var dup))
                 {
                     await ProcessBatchAsync().ConfigureAwait(false);
-                    processed.Add(dup);
                     processed.Add(i);
                     dupSet.Add(i.Item1.ParentReference.Path, i);
                 }
