@@ -63,12 +63,12 @@ public partial class DocumentLibraryBackupFeature : IAsyncDisposable, IBackupTas
                         {
                             protectedContainers.Remove(decoratedDriveItem.LastVersion);
                             if (decoratedDriveItem.Parent == null) throw new InvalidOperationException("Missing Parent");
-                            // A deleted container with the same parent and old name is revived in
+                            // A deleted container with the same parent and new name is revived in
                             // place rather than creating a duplicate. SingleOrDefault throws if
                             // more than one container matches, and that lands in the catch below.
                             var deleteFolder = protectedContainers.SingleOrDefault(x =>
                                 x.ParentGuid == decoratedDriveItem.Parent.Guid &&
-                                x.Name == decoratedDriveItem.LastVersion.Name);
+                                x.Name == decoratedDriveItem.DriveItem.Name);
 
                             if (deleteFolder is {Deleted: true})
                             {
