@@ -155,7 +155,7 @@ public partial class DocumentLibraryBackupFeature : IAsyncDisposable, IBackupTas
                             // Descendants are matched by path prefix and flagged only in memory,
                             // with no container call for them. For example, "/Docs/A" flags
                             // "/Docs/A/B".
-                            if (i.Path != null && i.Path.StartsWith(path))
+                            if (i.Path != null && (i.Path == path || i.Path.StartsWith(path + "/")))
                             {
                                 i.Deleted = true;
 
