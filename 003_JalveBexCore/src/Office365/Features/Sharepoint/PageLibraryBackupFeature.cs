@@ -303,7 +303,12 @@ namespace JalveBex.Core.Office365.Features.Sharepoint
 				var filtered = duplicateItems.Select(s => s.Item).ToList();
 				var dictionary = filtered.ToDictionary(d => d.Page.ExternalSourceId);
 
+				results.AddRange(dictionary.Values
+					.Where(item => !item.Page.LastModifiedDateTime.HasValue)
+					.Select(item => new DetailsBackupPageItem(item.Page, item.Action, null, NotValid(item.Page.ExternalSourceId))));
+
 				var request = dictionary.Values
+					.Where(item => item.Page.LastModifiedDateTime.HasValue)
 					.Select(item => new FileMetadataRequest(
 						item.Page.ExternalSourceId,
 						item.Page.FileName,
