@@ -111,7 +111,7 @@ namespace JalveBex.Core.Office365.Features.SharePoint
                 .SelectAwait(async lastVersion =>
                 {
                     var itemInfo = JsonConvert.DeserializeObject<PageMetadata>(lastVersion.Metadata.Value);
-                    if (cloudPagesIds.Contains(lastVersion.NewExternalSourceId ?? lastVersion.ExternalSourceId))
+                    if (!overwrite && cloudPagesIds.Contains(lastVersion.NewExternalSourceId ?? lastVersion.ExternalSourceId))
                     {
                         _featureHelper.PushDiagnosticData(taskDetails, null, null, null,
                             new Counter(null, null, null, 1, null, null));
@@ -306,13 +306,15 @@ namespace JalveBex.Core.Office365.Features.SharePoint
             if (itemCustom == null)
             {
                 itemCustom = sitePage.ToListItem(list);
-                itemCustom["PageLayoutType"] = sitePage.PageLayoutType.ToString();
-                itemCustom["CanvasContent1"] = sitePage.CanvasContent1;
             }
+
+            itemCustom["PageLayoutType"] = sitePage.PageLayoutType.ToString();
+            itemCustom["CanvasContent1"] = sitePage.CanvasContent1;
 
             itemCustom["Title"] = sitePage.Title;
             itemCustom["BannerImageUrl"] = sitePage.BannerImageUrl;
             itemCustom.Update();
+            context.Load(itemCustom.File, f => f.UniqueId);
             await context.ExecuteQueryAsync();
 
             return itemCustom;
