@@ -253,14 +253,13 @@ namespace JalveBex.Core.Office365.Features.Teams.Backup
                 {
                     if (chatMessageAndAction.TeamsEmail?.UniqueId == null)
                     {
-                        // Graph fills in Members only when they are requested or expanded; this
-                        // request expands nothing, so the member test below may fail and mark the
-                        // chat for a preview update.
+                        // Graph fills in Members only when they are requested or expanded; the
+                        // request below expands them so the member test can use them.
                         return chatMessageAndAction;
                     }
 
                     var chatMessage =
-                        (await _graphProvider.GraphClient.Me.Chats[chatMessageAndAction.TeamsEmail.UniqueId].Request().GetAsync(
+                        (await _graphProvider.GraphClient.Me.Chats[chatMessageAndAction.TeamsEmail.UniqueId].Request().Expand("members").GetAsync(
                             cloudTask.CancellationSource.Token)) ?? throw new TeamsFolderNotFoundException(chatMessageAndAction.TeamsEmail.UniqueId);
 
                     // A chat counts as one with a second participant only if it is one-on-one or a
@@ -329,8 +328,8 @@ namespace JalveBex.Core.Office365.Features.Teams.Backup
 
                                 _featureHelper.Logger.Warning("{Message}, count: {Count}", ex.Message, counter);
 
-                                // This null stays in the chat list, so the ThrowIfNull below fails
-                                // the whole group whenever any chat in it was not found.
+                                // This null is dropped from the chat list before the backup items
+                                // are built.
                                 return null;
                             }
                         })
@@ -342,7 +341,7 @@ namespace JalveBex.Core.Office365.Features.Teams.Backup
                         teamChatsIds.Contains(details.ExternalSourceId) ||
                         details.Name == "userChats").ToList();
 
-                    var backupItems = chats.Select(x =>
+                    var backupItems = chats.Where(x => x != null).Select(x =>
                         {
                             ArgumentNullException.ThrowIfNull(x);
 
