@@ -148,9 +148,10 @@ namespace JalveBex.Core.Office365.Features.Teams.Backup
 
                 result = null;
             }
-            catch
+            catch (Exception ex)
             {
-                // All other types of exceptions are ignored
+                // All other types of exceptions are logged and the message is skipped
+                this._featureHelper.Logger.Warning("Failed to prepare chat message '{MessageId}' [{ExMessage}]", message?.Id, ex.Message);
                 result = null;
             }
 
