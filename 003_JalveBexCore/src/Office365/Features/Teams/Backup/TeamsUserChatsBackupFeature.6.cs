@@ -128,7 +128,7 @@ namespace JalveBex.Core.Office365.Features.Teams.Backup
                 featureHelper.Logger.Verbose("Finish Decorate message {ExternalSourceId} - {Action}", messageUniqueId, operation);
 
                 return new DetailsBackupMessage(ewsMessage, operation, 
-                    null, sourceId, null, message.MessageCalendarMethod, message.Exception,
+                    message.AttachmentsInformation, sourceId, null, message.MessageCalendarMethod, message.Exception,
                     message.TeamsEmail, sourceParent, message.TeamsChatMessage);
             }
             catch (Exception ex)
