@@ -166,8 +166,9 @@ public partial class TeamsUserChatsBackupFeature : BackupFeatureBase, IBackupTas
             _featureHelper.Logger.Warning("Chat access forbidden [{ExMessage}]", ex.Message);
             return null;
         }
-        catch
+        catch (Exception ex)
         {
+            _featureHelper.Logger.Error(ex, "Failed to create chat message backup for message '{MessageId}' {ExMessage}", message?.Id, ex.Message);
             return null;
         }
     }
