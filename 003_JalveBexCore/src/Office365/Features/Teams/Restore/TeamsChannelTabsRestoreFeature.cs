@@ -170,9 +170,9 @@ public class
     private async Task RenameTeamsTabAsync(ITeamsCloudTask cloudTask, ProtectedObjectDetails teamsChannelContainer,
         string externalSourceId, TeamsTabMetadata metadata, CancellationToken? token = null)
     {
-        // Unlike the create call, this addresses the channel by its original id, not the new one.
+        // Like the create call, this addresses the channel by its new id when one was recorded.
         await GraphProvider.GraphClient.Teams[cloudTask.TeamId]
-            .Channels[teamsChannelContainer.ExternalSourceId]
+            .Channels[teamsChannelContainer.NewExternalSourceId ?? teamsChannelContainer.ExternalSourceId]
             .Tabs[externalSourceId]
             .Request()
             .UpdateAsync(new TeamsTab() { DisplayName = metadata.DisplayName }, token ?? CancellationToken.None);
