@@ -155,8 +155,8 @@ public class TeamsBackupTask(FeatureHelper.Factory featureHelperFactory,
         var teamsOwners = await graphProvider.GraphClient.Groups[cloudTask.TeamId].Owners
             .Request()
             .GetAsync(cloudTask.CancellationSource.Token);
-        // Cast throws if a returned directory object is not a User.
-        var owner = teamsOwners.CurrentPage.Cast<User>().FirstOrDefault();
+        // Directory objects that are not a User are skipped.
+        var owner = teamsOwners.CurrentPage.OfType<User>().FirstOrDefault();
         return owner?.Mail ?? throw new OwnerNotExistException(cloudTask.TeamId);
     }
 
