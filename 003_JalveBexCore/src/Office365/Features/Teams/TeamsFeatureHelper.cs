@@ -194,9 +194,9 @@ public static class TeamsFeatureHelper
         foreach (var imgTag in hostedImages)
         {
             // The hosted content id is the second-to-last URL segment, because the last segment is
-            // the "$value" content path. Segment text keeps its trailing '/'.
+            // the "$value" content path. Segment text keeps its trailing '/', which is trimmed.
             var content = await GetHostedContentAsync(graphProvider, message,
-                new Uri(imgTag.Source!).Segments[^2], featureHelper, cloudTask.CancellationSource.Token);
+                new Uri(imgTag.Source!).Segments[^2].TrimEnd('/'), featureHelper, cloudTask.CancellationSource.Token);
             imgTag.SetAttribute(AttributeNames.Src, EncodeToBase64(content));
         }
         
@@ -340,14 +340,14 @@ public static class TeamsFeatureHelper
     {
         using var ms = new MemoryStream();
         await mimePart.Content.DecodeToAsync(ms);
-        var bitmap = SKBitmap.Decode(new SKMemoryStream(ms.ToArray()));
+        using var bitmap = SKBitmap.Decode(new SKMemoryStream(ms.ToArray()));
         // If the data cannot be decoded as a bitmap, the result is an empty string, not an error.
         if (bitmap == null) return string.Empty;
         // Height is scaled to keep the aspect ratio at a fixed width of 200 in integer math: an
         // 800x600 photo becomes 200x150. Images smaller than 200 wide are scaled up, not kept.
         var info = new SKImageInfo(DefaultImageWidth, bitmap.Height * DefaultImageWidth / bitmap.Width);
         using var resizedBitmap = bitmap.Resize(info, SKFilterQuality.Medium);
-        var encodedImage = resizedBitmap?.Encode(imageFormat, 90);
+        using var encodedImage = resizedBitmap?.Encode(imageFormat, 90);
         return encodedImage == null
             ? string.Empty
             : $"data:{mimePart.ContentType.MimeType};base64,{Convert.ToBase64String(encodedImage.ToArray(), 0, (int)encodedImage.Size)}";
@@ -358,13 +358,13 @@ public static class TeamsFeatureHelper
         SKEncodedImageFormat imageFormat = SKEncodedImageFormat.Jpeg)
     {
         if (stream == null) return string.Empty;
-        var bitmap = SKBitmap.Decode(new SKMemoryStream(stream.ToArray()));
+        using var bitmap = SKBitmap.Decode(new SKMemoryStream(stream.ToArray()));
         if (bitmap == null) return string.Empty;
         // Same fixed-width scaling as for MIME parts: a 4000x3000 photo becomes 200x150, so the
         // embedded data URI stays small.
         var info = new SKImageInfo(DefaultImageWidth, bitmap.Height * DefaultImageWidth / bitmap.Width);
         using var resizedBitmap = bitmap.Resize(info, SKFilterQuality.High);
-        var encodedImage = resizedBitmap?.Encode(imageFormat, 90);
+        using var encodedImage = resizedBitmap?.Encode(imageFormat, 90);
         return encodedImage == null
             ? string.Empty
             : $"data:image/{imageFormat};base64,{Convert.ToBase64String(encodedImage.ToArray(), 0, (int)encodedImage.Size)}";
