@@ -78,19 +78,21 @@ public static class TeamsMessagesFeatureHelper
                 })
                 .SelectAsync( 1, async current =>
                 {
-                    var stream = await stageProvider.GetReadStreamAsync(
+                    using var stream = await stageProvider.GetReadStreamAsync(
                         new GuidStreamParameters(current.Guid, current.LastVersion.Guid), token);
 
-                    return (current, stream, teamsProtectedApiSupported);
+                    return (current, length: stream.Length, teamsProtectedApiSupported);
                 })
-                .Where(current => current.stream.Length > 0)
+                .Where(current => current.length > 0)
                 .Select(current =>
                 {
                     return (current.current, current.current.EmailMetadata);
                 })
                         .SelectAsync(1,async current =>
                         {
-                            var message = await current.EmailMetadata.MessageToMimeMessageAsync(token);
+                            var message = current.EmailMetadata == null
+                                ? null
+                                : await current.EmailMetadata.MessageToMimeMessageAsync(token);
                             return (current.current, message, current.EmailMetadata);
                         })
                 .Where(
@@ -153,11 +155,11 @@ public static class TeamsMessagesFeatureHelper
                         if (sender is not null && !string.IsNullOrEmpty(sender.Name))
                         {
                             current.Item2.From = $"{sender.Name} ({sender.Address})";
-                            var fullName = sender.Name.Split(" ");
+                            var fullName = sender.Name.Split(" ", StringSplitOptions.RemoveEmptyEntries);
                             if(fullName.Length == 2)
                             {
                                 // Two words give first and last initials, e.g. "Anna Berg" gives
-                                // "AB"; an empty word from a double space makes Substring throw.
+                                // "AB"; empty words from extra spaces are skipped.
                                 current.Item2.Initials = $"{fullName[0].Substring(0, 1)}{fullName[1].Substring(0, 1)}";
                             }
                             else
@@ -172,7 +174,7 @@ public static class TeamsMessagesFeatureHelper
                                 {
                                     // A single-word name gives one uppercased letter, e.g. "anna"
                                     // gives "A".
-                                    current.Item2.Initials = $"{sender.Name.Substring(0, 1).ToUpper()}";
+                                    current.Item2.Initials = $"{(fullName.Length == 1 ? fullName[0] : sender.Name).Substring(0, 1).ToUpper()}";
                                 }
                             }
                         }
