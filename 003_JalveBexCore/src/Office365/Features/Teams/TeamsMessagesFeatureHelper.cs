@@ -85,7 +85,16 @@ namespace JalveBex.Core.Office365.Features.Teams
                     Object = current,
                     Stream = await stageProvider.GetReadStreamAsync(new GuidStreamParameters(current.Guid, current.LastVersion.Guid), token)
                 })
-               .Where(current => current.Stream.Length > 0)
+               .Where(current =>
+               {
+                   if (current.Stream.Length > 0)
+                   {
+                       return true;
+                   }
+
+                   current.Stream.Dispose();
+                   return false;
+               })
                .SelectAsync(1, async current =>
                {
                    try
@@ -100,6 +109,10 @@ namespace JalveBex.Core.Office365.Features.Teams
                        // Any parse or metadata failure fails the whole stream, not just this
                        // message.
                        throw new InvalidOperationException("Couldn't get emails metadata", ex);
+                   }
+                   finally
+                   {
+                       current.Stream.Dispose();
                    }
                })
                .Where(current =>
