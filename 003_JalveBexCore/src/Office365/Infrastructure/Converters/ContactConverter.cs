@@ -31,7 +31,7 @@ public static class ContactConverter
             NickName = contact.NickName,
             Note = contact.PersonalNotes,
             Categories = contact.Categories?.ToArray(),
-            BirthDay = contact.Birthday.GetValueOrDefault().DateTime,
+            BirthDay = contact.Birthday?.DateTime,
             Telephones = GetPhones(contact),
             Addresses = GetAddresses(contact),
             Emails = GetEmails(contact)
@@ -71,13 +71,13 @@ public static class ContactConverter
     private static IEnumerable<Address> GetAddresses(Contact contact)
     {
         // Always writes home, work and other addresses, even when the contact has none of them.
-        // Country also fills Region, and the other address is typed as International.
+        // State fills Region, and the other address is typed as International.
         var addresses = new List<Address>
         {
             new()
             {
                 Country = contact.HomeAddress?.CountryOrRegion,
-                Region = contact.HomeAddress?.CountryOrRegion,
+                Region = contact.HomeAddress?.State,
                 Locality = contact.HomeAddress?.City,
                 Street = contact.HomeAddress?.Street,
                 PostalCode = contact.HomeAddress?.PostalCode,
@@ -86,7 +86,7 @@ public static class ContactConverter
             new()
             {
                 Country = contact.BusinessAddress?.CountryOrRegion,
-                Region = contact.BusinessAddress?.CountryOrRegion,
+                Region = contact.BusinessAddress?.State,
                 Locality = contact.BusinessAddress?.City,
                 Street = contact.BusinessAddress?.Street,
                 PostalCode = contact.BusinessAddress?.PostalCode,
@@ -95,7 +95,7 @@ public static class ContactConverter
             new()
             {
                 Country = contact.OtherAddress?.CountryOrRegion,
-                Region = contact.OtherAddress?.CountryOrRegion,
+                Region = contact.OtherAddress?.State,
                 Locality = contact.OtherAddress?.City,
                 Street = contact.OtherAddress?.Street,
                 PostalCode = contact.OtherAddress?.PostalCode,
