@@ -533,17 +533,26 @@ namespace JalveBex.Core.Office365.Infrastructure.Handlers
         }
 
         /// <summary>
-        /// Throws instead of returning false when the body is empty or does not deserialize.
-        /// Because this is called from HandleError, such a body makes HandleError throw as well.
+        /// Returns false when the body is empty or does not deserialize, so the fallback code
+        /// stays in place.
         /// </summary>
         private static bool HandleMsalServiceException(MsalServiceException exception, ref ErrorCode errorCode)
         {
             if (string.IsNullOrEmpty(exception.ResponseBody))
-                throw new InvalidOperationException("Empty ResponseBody for MsalClientException");
+                return false;
 
-            var body = JsonConvert.DeserializeObject<MsalServiceExceptionResponseBody>(exception.ResponseBody) ??
-                       throw new InvalidOperationException(
-                           $"Can't deserialize value '{exception.ResponseBody}' to MsalServiceExceptionResponseBody");
+            MsalServiceExceptionResponseBody body;
+            try
+            {
+                body = JsonConvert.DeserializeObject<MsalServiceExceptionResponseBody>(exception.ResponseBody);
+            }
+            catch (JsonException)
+            {
+                return false;
+            }
+
+            if (body == null)
+                return false;
 
             if (body.ErrorCodes.Contains("700016"))
             {
