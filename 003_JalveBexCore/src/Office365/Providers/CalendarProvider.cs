@@ -40,7 +40,7 @@ public class CalendarProvider : ExchangeProvider<Microsoft.Graph.Event>, ICalend
             if (metadata != null)
             {
                 if (metadata.TryGetValue("hexColor", out var _hexColor)) {
-                    calendar.HexColor = _hexColor.ToString();
+                    calendar.HexColor = _hexColor?.ToString();
                 }
 
                 if (metadata.TryGetValue("color", out var _color) && _color != null)
