@@ -76,7 +76,9 @@ public partial class EWSProvider(
             // Throttling is retried inside CatchEwsThrottlingAsync, and onThrottling is told the
             // delay, so the hang watch spans the waits as well as the bind itself.
             responses = await CatchEwsThrottlingAsync(
-                () => _exchangeService.BindToItems(itemIds, new PropertySet(ItemSchema.Id)), onThrottling,
+                () => _exchangeService.BindToItems(itemIds, isTeams
+                    ? new PropertySet(BasePropertySet.FirstClassProperties, ItemSchema.MimeContent)
+                    : new PropertySet(BasePropertySet.FirstClassProperties)), onThrottling,
                 cancellationToken);
         }
         finally
