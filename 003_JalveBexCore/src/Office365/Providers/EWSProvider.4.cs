@@ -69,8 +69,8 @@ public partial class EWSProvider : IEWSProvider
         }
 
         /// <summary>
-        /// Yields every contact group in all contacts folders, with members expanded. Each item is
-        /// cast to ContactGroup, so a plain contact in these folders would throw.
+        /// Yields every contact group in all contacts folders, with members expanded. Items that
+        /// are not contact groups, such as plain contacts, are skipped.
         /// </summary>
         public virtual async IAsyncEnumerable<ContactGroup> GetContactGroups()
         {
@@ -88,8 +88,12 @@ public partial class EWSProvider : IEWSProvider
                     continue;
                 }
                 
-                FindItemsResults<Item> itemsResults =
-                    await CatchEwsThrottlingAsync(() => _exchangeService.FindItems(contactFolder.Id, new ItemView(int.MaxValue)));
+                var itemView = new ItemView(int.MaxValue);
+                FindItemsResults<Item> itemsResults;
+                do
+                {
+                itemsResults =
+                    await CatchEwsThrottlingAsync(() => _exchangeService.FindItems(contactFolder.Id, itemView));
                 
                 if (!itemsResults.Items.Any())
                 {
@@ -109,7 +113,10 @@ public partial class EWSProvider : IEWSProvider
 
                 foreach (Item item in itemsResults.Items)
                 {
-                    var contactGroup = (ContactGroup)item;
+                    if (item is not ContactGroup contactGroup)
+                    {
+                        continue;
+                    }
 
                     // One expand request per group.
                     ExpandGroupResults result = await CatchEwsThrottlingAsync(() => _exchangeService.ExpandGroup(contactGroup.Id));
@@ -121,6 +128,9 @@ public partial class EWSProvider : IEWSProvider
                     
                     yield return contactGroup;
                 }
+
+                itemView.Offset = itemsResults.NextPageOffset ?? 0;
+                } while (itemsResults.MoreAvailable);
             }                        
         }
     }
