@@ -50,12 +50,23 @@ namespace JalveBex.Core.Office365.Providers
                     continue;
                 }
                 
-                // The token is saved per page, before any folder is yielded, so the next call
-                // continues after this page.
-                SynchronizationToken = new SynchronizationToken(changes.SyncState);
-
                 foreach (var folderChange in changes)
                 {
+                    // A delete change carries no folder, only its id
+                    if (folderChange.ChangeType == ChangeType.Delete)
+                    {
+                        if (!deletedFolderIds.Contains(folderChange.FolderId.UniqueId))
+                        {
+                            yield return new FolderChangeAdditionalData
+                            {
+                                Id = folderChange.FolderId.UniqueId,
+                                IsDeleted = true
+                            };
+                        }
+
+                        continue;
+                    }
+
                     // Only process the changes we care about
                     if (folderChange.ChangeType is not (ChangeType.Create or ChangeType.Delete or ChangeType.Update) ||
                         folderChange.Folder == null)
@@ -91,6 +102,10 @@ namespace JalveBex.Core.Office365.Providers
                         yield return data;
                     }
                 }
+
+                // The token is saved per page, after all of its folders are yielded, so the next
+                // call continues after this page.
+                SynchronizationToken = new SynchronizationToken(changes.SyncState);
             } while (!cancellationToken.IsCancellationRequested && (changes == null || changes.MoreChangesAvailable));
         }
     }
