@@ -55,8 +55,7 @@ public partial class EWSProvider : IEWSProvider
         // ids as they are yielded.
         var unprotectedHash = new HashSet<string>();
         
-        var unprotectedItemsArray = unprotectedItems
-            .Values
+        var unprotectedItemsArray = (unprotectedItems?.Values ?? Enumerable.Empty<EmailMessage>())
             .Where(w => !unprotectedHash.Contains(w.Id.UniqueId))
             .ToList();
 
