@@ -30,12 +30,11 @@ public partial class EWSProvider : IEWSProvider
         
         KeyValuePair<string, object> mailMetaData = new ("mailFolderDetails", kvp.Equals(default(KeyValuePair<WellKnownMailFolderName, (string, string, ushort?)>)) ? new MailFolderMetadata(WellKnownMailFolder.SortingPriority(WellKnownFolderName.Calendar), mailFolder.DisplayName, null) : new MailFolderMetadata(kvp.Value.Item3,kvp.Value.Item2, kvp.Key.ToString()));
 
-        // An existing non-empty dictionary without the key only gets the entry added. If the
-        // dictionary is null, empty or already holds "mailFolderDetails", it is replaced and ends
-        // up holding only this entry.
-        if (mailFolder.AdditionalData != null && mailFolder.AdditionalData.Any() && !mailFolder.AdditionalData.ContainsKey("mailFolderDetails"))
+        // An existing dictionary gets the "mailFolderDetails" entry added or updated, keeping its
+        // other entries. If the dictionary is null, a new one is created holding only this entry.
+        if (mailFolder.AdditionalData != null)
         {
-            mailFolder.AdditionalData.Add(mailMetaData); // add array key mailFolersDetails with object MailFolderMetadata
+            mailFolder.AdditionalData[mailMetaData.Key] = mailMetaData.Value; // add array key mailFolersDetails with object MailFolderMetadata
             return; 
         }
         mailFolder.AdditionalData = new Dictionary<string, object>();
@@ -99,9 +98,9 @@ public partial class EWSProvider : IEWSProvider
 
     private Task<FindFoldersResults> GetContactFolders()
     {
-        // Shallow traversal returns only the direct children of Root whose folder class is exactly
+        // Deep traversal returns every folder under MsgFolderRoot whose folder class is exactly
         // "IPF.Contact". int.MaxValue asks for every match in a single page.
-        return _exchangeService.FindFolders(WellKnownFolderName.Root, new SearchFilter.IsEqualTo(FolderSchema.FolderClass, "IPF.Contact"),
-            new FolderView(int.MaxValue){Traversal = FolderTraversal.Shallow});
+        return _exchangeService.FindFolders(WellKnownFolderName.MsgFolderRoot, new SearchFilter.IsEqualTo(FolderSchema.FolderClass, "IPF.Contact"),
+            new FolderView(int.MaxValue){Traversal = FolderTraversal.Deep});
     }
 }
