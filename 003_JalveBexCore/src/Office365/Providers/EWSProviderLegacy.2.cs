@@ -229,9 +229,9 @@ namespace JalveBex.Core.Office365.Providers
 
             foreach (GetItemResponse getItemResponse in getItemResponses)
             {
-                // The id is read before the result is checked, so a failed response must still
-                // carry an item with an id.
-                string messageId = getItemResponse.Item.Id.UniqueId;
+                // The id is read before the result is checked. A failed response may carry no
+                // item, and then the id is empty.
+                string messageId = getItemResponse.Item?.Id?.UniqueId ?? string.Empty;
                 // Any failed response is logged and skipped. Only ids from successful responses
                 // are yielded.
                 if (!getItemResponse.Result.Equals(ServiceResult.Success))
