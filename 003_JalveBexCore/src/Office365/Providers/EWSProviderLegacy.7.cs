@@ -40,9 +40,9 @@ namespace JalveBex.Core.Office365.Providers
             [CanBeNull] ICloudTask cloudTask)
         {
             var unprotectedHash = new HashSet<string>();
-            // Only valid held items are kept in this list, so the second pass over invalid ones
-            // finds nothing here and every held item is yielded directly.
-            var unprotectedItemsToRemove = unprotectedItems.Values.Where(w => w.IsValid).ToList();
+            // All held items are kept in this list; valid ones are yielded directly and invalid
+            // ones are fetched in the second pass.
+            var unprotectedItemsToRemove = unprotectedItems.Values.ToList();
             foreach (var validItem in unprotectedItemsToRemove.Where(w => w.IsValid))
             {
                 // Held ids go into unprotectedHash so the change log below does not report the
