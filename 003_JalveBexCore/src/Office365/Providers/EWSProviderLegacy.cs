@@ -399,9 +399,8 @@ namespace JalveBex.Core.Office365.Providers
                 {
                     var folderChangeAdditionalData = new FolderChangeAdditionalData(change);
                     // Folders listed for partial sync are keyed by the folder id string. A change
-                    // whose Folder is absent yields a null key, and the null-conditional chain
-                    // then keeps the unmodified change data.
-                    if (synchronizationToken?.FoldersForPartialySync?.TryGetValue((change.Folder as Folder)?.Id?.ToString(), out var additionalData) == true)
+                    // whose Folder is absent has no key and keeps the unmodified change data.
+                    if ((change.Folder as Folder)?.Id?.ToString() is string folderKey && synchronizationToken?.FoldersForPartialySync?.TryGetValue(folderKey, out var additionalData) == true)
                     {
                         folderChangeAdditionalData.Apply(additionalData);
                     }
@@ -679,10 +678,9 @@ namespace JalveBex.Core.Office365.Providers
 
             var items = await BindToItems(itemIds, isTeams, cancellationToken);
 
-            // Responses without an Item are dropped before the switch. Because of that, the
-            // ErrorItemNotFound branch and the warning for failed results are reached only for
-            // responses that still carry an Item.
-            var responses = items.Where(m => m.Item != null).ToList();
+            // Every response goes through the switch, so failed results, including those without
+            // an Item, are logged with their error message.
+            var responses = items.ToList();
             foreach (var response in responses)
             {
                 switch (response.Result)
