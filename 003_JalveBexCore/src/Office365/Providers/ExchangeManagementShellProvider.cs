@@ -141,7 +141,7 @@ namespace JalveBex.Core.Office365.Providers
                      // The finally block runs even when the connection or the query fails.
                      if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                     {
-                        await ph.InvokeCommandAsync("Get-ExecutionPolicy", new KeyValuePair<string, object>(null, currExecutionPolicy));
+                        await ph.InvokeCommandAsync("Set-ExecutionPolicy", new KeyValuePair<string, object>("", currExecutionPolicy));
                     }
 
                     // The session is removed only if New-PSSession succeeded.
