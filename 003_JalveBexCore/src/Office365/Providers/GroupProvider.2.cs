@@ -57,12 +57,20 @@ public class GroupProvider(ILogger logger, IMSGraphProvider graphProvider) : Exc
 
         // A stored token is used only when it is set and the probe succeeds. Otherwise the delta
         // request runs without options and reads all groups from the start.
-        if (synchronizationToken is not null && synchronizationToken.IsSet && await IsTokenValidAsync())
+        if (synchronizationToken is not null && synchronizationToken.IsSet)
         {
+            var previousToken = SynchronizationToken;
             SynchronizationToken = synchronizationToken;
-            var queryOption = GetQueryOption(SynchronizationToken);
-            if (queryOption is not null)
-                queryOptions.Add(queryOption);
+            if (await IsTokenValidAsync())
+            {
+                var queryOption = GetQueryOption(SynchronizationToken);
+                if (queryOption is not null)
+                    queryOptions.Add(queryOption);
+            }
+            else
+            {
+                SynchronizationToken = previousToken;
+            }
         }
 
         var groups = await _graphProvider.GraphClient.Groups.Delta()
