@@ -62,7 +62,13 @@ public class GroupProvider : ExchangeProvider<Group>, IGroupProvider
         // query starts from the beginning.
         if (synchronizationToken != null && synchronizationToken.IsSet)
         {
-            if (await IsTokenValidAsync())
+            var previousToken = SynchronizationToken;
+            SynchronizationToken = synchronizationToken;
+            if (!await IsTokenValidAsync())
+            {
+                SynchronizationToken = previousToken;
+            }
+            else
             {
                 SynchronizationToken = synchronizationToken;
 
