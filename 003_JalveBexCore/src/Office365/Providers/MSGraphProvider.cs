@@ -107,10 +107,10 @@ namespace JalveBex.Core.Office365.Providers
 
             var batchRequest = new BatchRequestContent(batchRequests.Select(s =>
             {
-                Uri url = new(s.Url);
+                Uri url = new(s.Url, UriKind.RelativeOrAbsolute);
                 // A URL that parses but is not https is treated as relative and prefixed with the
                 // v1.0 base URL, so batch steps always target v1.0 unless given a full https URL.
-                if (url.Scheme != Uri.UriSchemeHttps)
+                if (!url.IsAbsoluteUri || url.Scheme != Uri.UriSchemeHttps)
                     url = new Uri(GraphClient.BaseUrl + s.Url);
 
                 return new BatchRequestStep(
