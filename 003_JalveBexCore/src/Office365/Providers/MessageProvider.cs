@@ -378,7 +378,7 @@ namespace JalveBex.Core.Office365.Providers
                     DateTimeReceived = message.ReceivedDateTime?.UtcDateTime,
                     DateTimeSent = message.SentDateTime?.UtcDateTime,
                     Subject = message.Subject,
-                    From = message.From.EmailAddress.Address,
+                    From = message.From?.EmailAddress?.Address,
                     To = message.ToRecipients.Select((s)=>s.EmailAddress.Address).ToList(),
                     Cc = message.CcRecipients.Select((s)=>s.EmailAddress.Address).ToList(),
                     Bcc = message.BccRecipients.Select((s)=>s.EmailAddress.Address).ToList(),
