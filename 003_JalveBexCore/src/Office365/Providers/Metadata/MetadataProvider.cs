@@ -93,14 +93,12 @@ public abstract class MetadataProvider<T> where T : Entity
         foreach (var chunk in chunks)
         {
             var idsInBatch = chunk.ToList();
-            string? lastTmpId = null;
             var batchRequests = idsInBatch.Select(idMap =>
             {
                 var uri = GetMetadataURI(msUserId, idMap.OrginalId);
-                // Each request depends on the previous one, so Graph runs a batch in order; the
-                // chain restarts with null in every chunk.
-                var request = new BatchRequest(idMap.TmpId, uri.AbsoluteUri, lastTmpId);
-                lastTmpId = idMap.TmpId;
+                // Requests in a batch are independent, so one missing item does not affect the
+                // others in the same chunk.
+                var request = new BatchRequest(idMap.TmpId, uri.AbsoluteUri, null);
                 return request;
             }).ToList();
 
