@@ -67,10 +67,10 @@ public class FilesystemStorageProvider : StorageProvider
     {
         if (string.IsNullOrEmpty(path))
         {
-            path = "/";
+            path = string.Empty;
         }
         return await Directory
-            .EnumerateFiles(path, "*", SearchOption.AllDirectories)
+            .EnumerateFiles(Path.Combine(_storagePath, path), "*", SearchOption.AllDirectories)
             .ToAsyncEnumerable()
             .ToListAsync(cancellationToken);
     }
