@@ -34,6 +34,8 @@ namespace JalveBex.Core.Office365.Providers.StorageProviders.Microfocus
 
         private readonly ConcurrentDictionary<string, ConcurrentQueue<RestoreObject>> _objectsToRestore = new();
 
+        private readonly object _restoreQueueLock = new();
+
         private readonly TimeSpan _defaultWaitTime = TimeSpan.FromSeconds(1);
 
         private readonly List<Task<List<MicrofocusStorageObject>>> _runningBackups = new();
@@ -118,10 +120,24 @@ namespace JalveBex.Core.Office365.Providers.StorageProviders.Microfocus
             Task.WaitAll(_workerTask);
 
             Task[] runningTasks = _runningBackups.ToArray();
-            Task.WaitAll(runningTasks);
+            try
+            {
+                Task.WaitAll(runningTasks);
+            }
+            catch (AggregateException e)
+            {
+                _logger.WarningWithSource(e, "waiting for running backups");
+            }
 
             runningTasks = _runningRestore.ToArray();
-            Task.WaitAll(runningTasks);
+            try
+            {
+                Task.WaitAll(runningTasks);
+            }
+            catch (AggregateException e)
+            {
+                _logger.WarningWithSource(e, "waiting for running restores");
+            }
 
             _disposeCancellationTokenSource.Dispose();
 
@@ -167,7 +183,10 @@ namespace JalveBex.Core.Office365.Providers.StorageProviders.Microfocus
 
             // Requests are grouped per session because one CLI restore call serves a single
             // session and mount point.
-            _objectsToRestore.GetOrAdd(sessionId, _ => new ConcurrentQueue<RestoreObject>()).Enqueue(restoreObject);
+            lock (_restoreQueueLock)
+            {
+                _objectsToRestore.GetOrAdd(sessionId, _ => new ConcurrentQueue<RestoreObject>()).Enqueue(restoreObject);
+            }
 
             var finishObject = await WaitForFinishRestoreAsync(restoreObject, cancellationToken);
             if (!finishObject.Restored)
@@ -419,6 +438,20 @@ namespace JalveBex.Core.Office365.Providers.StorageProviders.Microfocus
                     DetermineBackupResult();
                 }
             }
+            catch (Exception e)
+            {
+                _logger.ErrorWithSource(e, "throws exception");
+
+                foreach (var storageObject in result)
+                {
+                    storageObject.BackedUp = false;
+                }
+
+                foreach (var stageObject in stageObjects.Where(s => result.All(r => r.TempGuid != s.TempGuid)).ToList())
+                {
+                    result.Add(new MicrofocusStorageObject(new StorageObject(false, stageObject.TempGuid, stageObject.Guid, stageObject.VersionGuid, stageObject.Size)));
+                }
+            }
             finally
             {
                 foreach (var tempPath in batchPaths)
@@ -484,10 +517,9 @@ namespace JalveBex.Core.Office365.Providers.StorageProviders.Microfocus
                 }
 
                 var restoreFiles = restoreObjects.Select(s => new MicroFocusCliWrapper.RestoreFile(s.BackupPath, s.RestoreFilename!)).ToList();
-                // ToDictionary throws on duplicate BackupPath, so two pending requests for the
-                // same file in one batch fail the whole batch outside the handled wrapper
-                // exceptions.
-                var filesByPathDictionary = restoreObjects.ToDictionary(kv => kv.BackupPath);
+                // A lookup keeps every request for a BackupPath, so two pending requests for the
+                // same file in one batch are both resolved.
+                var filesByPathDictionary = restoreObjects.ToLookup(kv => kv.BackupPath);
 
                 var restoreResult = await _cliWrapper.RestoreFilesAsync(sessionId, mountPoint, restoreFiles, _disposeCancellationTokenSource.Token);
 
@@ -500,9 +532,11 @@ namespace JalveBex.Core.Office365.Providers.StorageProviders.Microfocus
 
                 foreach (var failedFile in restoreResult.NotRestoredFiles)
                 {
-                    var restoreObject = filesByPathDictionary[failedFile.Filename];
-                    restoreObject.Restored = false;
-                    restoreObject.Reason = failedFile.Reason;
+                    foreach (var restoreObject in filesByPathDictionary[failedFile.Filename])
+                    {
+                        restoreObject.Restored = false;
+                        restoreObject.Reason = failedFile.Reason;
+                    }
                 }
 
                 return restoreObjects;
@@ -559,9 +593,13 @@ namespace JalveBex.Core.Office365.Providers.StorageProviders.Microfocus
             var restoreObjects = new List<RestoreObject>();
             var undergoingObjects = new List<RestoreObject>();
 
-            if (!_objectsToRestore.TryRemove(sessionId, out var objectsQueue))
+            ConcurrentQueue<RestoreObject>? objectsQueue;
+            lock (_restoreQueueLock)
             {
-                throw new InvalidOperationException($"Can't find session: '{sessionId}' in collection");
+                if (!_objectsToRestore.TryRemove(sessionId, out objectsQueue))
+                {
+                    throw new InvalidOperationException($"Can't find session: '{sessionId}' in collection");
+                }
             }
 
             int i = 0;
