@@ -195,9 +195,17 @@ namespace JalveBex.Core.Office365.Providers.StorageProviders.S3
             {
                 amazonS3Config.RegionEndpoint = RegionEndpoint.USEast1;
             }
+            else if (string.IsNullOrEmpty(config.EndpointUrl))
+            {
+                amazonS3Config.RegionEndpoint = RegionEndpoint.GetBySystemName(response.Location.Value);
+            }
+            else
+            {
+                amazonS3Config.AuthenticationRegion = response.Location.Value;
+            }
 
-            // Only a client with the default region is reconfigured to us-east-1; for any other
-            // mismatch, the new client uses the same settings as the old one.
+            // The new client targets the region reported for the bucket; with a custom endpoint,
+            // only the signing region changes.
             s3Client.Dispose();
             return new AmazonS3Client(credentials, amazonS3Config);
         }
