@@ -109,7 +109,7 @@ namespace JalveBex.Core.Office365.Providers.TeamsProviders
             httpRequestMessage.Method = HttpMethod.Post;
             httpRequestMessage.Content = CreateStringContent(new MigrationChatMessage
             {
-                CreatedDateTime = DateTimeOffset.UtcNow,
+                CreatedDateTime = migrationInformation.CreatedDateTime,
                 From = new MigrationChatIdentity
                 {
                     User = new MigrationChatUser
