@@ -25,7 +25,7 @@ public interface ISharePointTaskDetails : IOffice365TaskDetails
                 return SiteStatus.SiteId;
             }
 
-            return SiteExternalSourceId;
+            return Site?.ExternalSourceId;
         }
     }
 }
