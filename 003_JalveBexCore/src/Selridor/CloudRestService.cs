@@ -338,8 +338,7 @@ public class CloudRestService : ICloudRestService
             Data.SelridorSettings selridorSettings,
             CancellationToken cancellationToken)
     {
-        // Never returns null. If fetching fails, the result is an empty list, and every local
-        // service is then treated as new and posted.
+        // Never returns null. If fetching fails, the exception is passed on to the caller.
         var serverServices = await GetCloudServiceFromServerAsync(cancellationToken);
         // A lookup rather than a dictionary, so duplicate service names from the server do not
         // throw; only the first match is used.
@@ -592,11 +591,9 @@ public class CloudRestService : ICloudRestService
         catch (Exception ex)
         {
             Logger.ErrorWithSource(ex, "has thrown an exception", nameof(CloudRestService), nameof(GetCloudServiceFromServerAsync));
+            // Errors, including cancellation, are logged and passed on to the caller.
+            throw;
         }
-
-        // Errors, including cancellation, end in an empty list, which the caller treats as "server
-        // has no services".
-        return new List<ServiceListRecord>();
     }
 
     private async Task UpdateAgentAsync(AgentRequest updateAgentRequest, string agentGuid,
