@@ -10,7 +10,6 @@ namespace JalveBex.Core.Selridor.DTO.Response
         /// The protected entity. "FILESYSTEM" , "MICROSOFT365DATA"
         /// </summary>
         [JsonProperty("protectedEntityType")]
-        [JsonConverter(typeof(StringEnumConverter))]
         public string ProtectedEntity { get; set; }
         [Newtonsoft.Json.JsonProperty("protectedEntityGuid")]
         public string ProtectedEntityGuid { get; set; }
