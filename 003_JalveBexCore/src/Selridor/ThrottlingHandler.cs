@@ -32,7 +32,7 @@ namespace JalveBex.Core.Selridor
         {
             _mediator = options.Mediator;
             _delay = options.DelayAsync ?? Task.Delay;
-            _taskId = options.TaskId;
+            _taskId = options.TaskId ?? string.Empty;
             _rng = options.RandomInt ?? ThreadSafeRandom.Next;
             _requestsLimit = options.RequestLimit;
             _timeLimit = options.TimeLimit;
@@ -67,7 +67,7 @@ namespace JalveBex.Core.Selridor
             lock (_memoryCache)
             {
                 var timestampNow = _utcNow();
-                // Passing a null task id as the cache key throws.
+                // A null task id was made empty in the constructor, so the cache key is never null.
                 if (!(_memoryCache.Get(_taskId) is CacheItemRequest memory))
                 {
                     // Starts a new window with this request counted; the entry is dropped from the
