@@ -93,7 +93,7 @@ public class SelridorAgent
             {
                 BoundedCapacity = _configuration.JobConcurrencySize,
                 MaxDegreeOfParallelism = _configuration.JobConcurrencySize,
-                CancellationToken = cancellationToken
+                CancellationToken = CancellationToken.None
             });
 
         while (!cancellationToken.IsCancellationRequested)
@@ -116,6 +116,11 @@ public class SelridorAgent
                     continue;
                 }
                 Logger.Information("Synchronization");
+                List<string> tasksBeforeRequest;
+                lock (_processingTasks)
+                {
+                    tasksBeforeRequest = new List<string>(_processingTasks);
+                }
                 using var restService = _restServiceFactory(null);
                 var (taskDetails, runningTasksFromServer, lastErrorCode) = await restService.GetNextTaskAsync(_configuration.Credentials.Guid);
                 
@@ -136,7 +141,7 @@ public class SelridorAgent
                 {
                     if (runningTasksFromServer != null)
                     {
-                        EnsureRunningTasksConsistency(runningTasksFromServer);
+                        EnsureRunningTasksConsistency(runningTasksFromServer.FindAll(x => !tasksBeforeRequest.Contains(x)));
                     }
 
                     // Wait before retrying, in case of an error or no tasks available
@@ -154,14 +159,14 @@ public class SelridorAgent
                     _processingTasks.Add(taskDetails.Guid);
                 }
 
-                await taskProcessingBlock.SendAsync((taskDetails, taskLogger), cancellationToken);
-                
                 if (runningTasksFromServer != null)
                 {
                     // Runs after the new task is tracked, so only ids the agent never took are
                     // reported.
-                    EnsureRunningTasksConsistency(runningTasksFromServer);
+                    EnsureRunningTasksConsistency(runningTasksFromServer.FindAll(x => !tasksBeforeRequest.Contains(x)));
                 }
+
+                await taskProcessingBlock.SendAsync((taskDetails, taskLogger), cancellationToken);
             }
             catch (Exception ex)
             {
