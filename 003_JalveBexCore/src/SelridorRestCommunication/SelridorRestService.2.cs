@@ -449,6 +449,11 @@ namespace JalveBex.Core.SelridorRestCommunication
             Logger.Information("Updating agent data");
             var urlBuilder = new UrlBuilder($"agent/agents/{agentGuid}");
             var agentDetails = await _restClient.SendRequestAsync<AgentRequest, AgentDetails>(urlBuilder.Build(), HttpMethod.Put, updateAgentRequest);
+            if (agentDetails == null)
+            {
+                Logger.Warning("Agent data could not be updated on the server");
+                return updateAgentRequest.Name;
+            }
             
             return agentDetails.Name;   
         }
