@@ -207,10 +207,9 @@ namespace JalveBex.Core.SelridorRestCommunication
             // A missing content body and a non-zero error code are both treated as failure.
             if (response?.Content == null || response?.ErrorCode != 0)
             {
-                // Only a cancellation code is raised as an exception; every other failure returns
-                // null. This dereferences the response without a null check, so a null response
-                // throws here.
-                if (response.ErrorCode == (int)StatusCode.TASK_CANCELLED)
+                // Only a cancellation code is raised as an exception; every other failure,
+                // including a null response, returns null.
+                if (response?.ErrorCode == (int)StatusCode.TASK_CANCELLED)
                 {
                     throw new SelridorTaskCanceledException();
                 }
@@ -244,7 +243,7 @@ namespace JalveBex.Core.SelridorRestCommunication
             // failures return an empty list instead of null.
             if (response?.Content == null || response?.ErrorCode != 0)
             {
-                if (response.ErrorCode == (int)StatusCode.TASK_CANCELLED)
+                if (response?.ErrorCode == (int)StatusCode.TASK_CANCELLED)
                 {
                     throw new SelridorTaskCanceledException();
                 }
