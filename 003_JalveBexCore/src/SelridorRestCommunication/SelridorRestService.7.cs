@@ -30,7 +30,7 @@ namespace JalveBex.Core.SelridorRestCommunication
             while (true)
             {
                 var urlBuilder = new UrlBuilder("agent/protected-entity/site");
-                urlBuilder.AddParam(QueryStringKey.FirstResult, (++lastSiteId).ToString());
+                urlBuilder.AddParam(QueryStringKey.FirstResult, (lastSiteId + 1).ToString());
                 urlBuilder.AddParam(QueryStringKey.MaxResults, 25u.ToString());
 
                 RestResponseObject<IEnumerable<SharePointSiteResponse>> response
@@ -52,6 +52,8 @@ namespace JalveBex.Core.SelridorRestCommunication
                 {
                     yield return site;
                 }
+
+                lastSiteId += 25;
 
                 if (response.Content.OrEmptyIfNull().Count() != 25)
                 {
