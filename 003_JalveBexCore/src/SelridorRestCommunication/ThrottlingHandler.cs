@@ -147,13 +147,13 @@ namespace JalveBex.Core.SelridorRestCommunication
                     return delay;
                 }
 
-                // Once the count reaches the limit, callers wait out the rest of the window
-                // instead of counting further.
+                // Once the count reaches the limit, callers wait for the later window their slot
+                // falls in, and are still counted.
                 if (cacheItemRequest.Count >= _requestsLimit)
                 {
-                    // Time left in the window; with a 60 second limit and a window that started 45
-                    // seconds ago, this is 15 seconds.
-                    var timeToStop = _timeLimit - (now - cacheItemRequest.Timestamp);
+                    // Time until the window of this request's slot starts; with a 60 second limit and
+                    // a window that started 45 seconds ago, the next window is 15 seconds away.
+                    var timeToStop = TimeSpan.FromTicks(_timeLimit.Ticks * (cacheItemRequest.Count / _requestsLimit)) - (now - cacheItemRequest.Timestamp);
 
                     // A window that has already passed is dropped, so the next request starts a
                     // new one; this request goes ahead at once.
@@ -168,6 +168,9 @@ namespace JalveBex.Core.SelridorRestCommunication
                     delay = timeToStop + TimeSpan.FromMilliseconds(_rng(1000, 30000));
 
                     Logger.Warning("Request limit exceeded for taskId {taskId}. Waiting specific time {delay}", _taskId, (int) delay.TotalMilliseconds);
+
+                    cacheItemRequest.Count++;
+                    _memoryCache[_taskId] = cacheItemRequest;
                 }
                 else
                 {
