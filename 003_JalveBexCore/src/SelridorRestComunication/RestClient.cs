@@ -1074,9 +1074,9 @@ namespace JalveBex.Core.SelridorRestComunication
                             WebExceptionHandling(response, method.Method, address.ToString());
                             if (retry)
                             {
-                                // Thread.Sleep blocks the calling thread for the full five
-                                // seconds, even though this method is async.
-                                Thread.Sleep(TimeSpan.FromSeconds(5));
+                                // Task.Delay waits five seconds without blocking the calling
+                                // thread.
+                                await Task.Delay(TimeSpan.FromSeconds(5));
                                 // The retry passes retry false, so at most two requests are sent.
                                 // After a second 401, collection stays null.
                                 return await this.SendRequestWithSelridorCollectionResponseAsync<TResponse, TRequest>(
@@ -1352,7 +1352,7 @@ namespace JalveBex.Core.SelridorRestComunication
 
             // The error body is parsed only when it is non-empty and declared as JSON. Otherwise
             // just the URL, method and status code are logged.
-            if (!string.IsNullOrEmpty(content) && webResponse.Content.Headers.ContentType.MediaType.Contains("application/json"))
+            if (!string.IsNullOrEmpty(content) && webResponse.Content.Headers.ContentType?.MediaType?.Contains("application/json") == true)
             {
                 LogErrorResponse(content, url, method);
             }
@@ -1460,7 +1460,7 @@ namespace JalveBex.Core.SelridorRestComunication
             dataTask.Wait();
             var content = dataTask.Result;
 
-            if (!string.IsNullOrEmpty(content) && webResponse.Content.Headers.ContentType.MediaType.Contains("application/json"))
+            if (!string.IsNullOrEmpty(content) && webResponse.Content.Headers.ContentType?.MediaType?.Contains("application/json") == true)
             {
                 LogErrorResponse(content, url, method);
             }
