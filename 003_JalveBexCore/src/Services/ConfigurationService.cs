@@ -202,6 +202,9 @@ namespace JalveBex.Core.Services
             
             try
             {
+                var baseName = request.Name;
+                var attempt = 0;
+
                 // Loops only on the name-conflict code; every other outcome returns or throws.
                 while (true)
                 {
@@ -242,9 +245,10 @@ namespace JalveBex.Core.Services
                         cancellationToken.ThrowIfCancellationRequested();
 
                         // New agent registration request
+                        attempt++;
                         request = new AgentRequest()
                         {
-                            Name = request.Name,
+                            Name = $"{baseName}-{attempt}",
                             Os = request.Os,
                             Path = request.Path,
                             Version = request.Version,
