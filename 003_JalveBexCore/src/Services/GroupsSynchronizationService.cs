@@ -64,9 +64,13 @@ public class GroupsSynchronizationService : IGroupsSynchronizationService
     public async Task<JobResult> ImportCloudGroupsAsync(IOffice365TaskDetails taskDetails,
         ISelridorRestService selridorRestService, IAsyncEnumerable<Office365GroupRequest> microsoft356GroupRequests, bool onlyTeamsGroup)
     {
-        // Only groups whose TeamsGroup flag equals onlyTeamsGroup take part, so a run with true
-        // never adds or deletes non-Teams groups, and a run with false never touches Teams groups.
-        List<Office365GroupRequest> cloudGroups = await microsoft356GroupRequests.Where(g => g.TeamsGroup == onlyTeamsGroup).ToListAsync();
+        // Only groups whose TeamsGroup flag equals onlyTeamsGroup are added or restored, while the
+        // delete pass compares stored groups against every group read from the tenant.
+        List<Office365GroupRequest> allCloudGroups = await microsoft356GroupRequests.ToListAsync();
+        List<Office365GroupRequest> cloudGroups = allCloudGroups.Where(g => g.TeamsGroup == onlyTeamsGroup).ToList();
+        var allCloudGroupIds = new HashSet<string>(
+            allCloudGroups.Select(s => s.GroupGuid),
+            StringComparer.OrdinalIgnoreCase);
 
         // Group ids are compared case-insensitively here and in every lookup below.
         var cloudGroupIds = new HashSet<string>(
@@ -119,7 +123,7 @@ public class GroupsSynchronizationService : IGroupsSynchronizationService
         // deleted. localGroups is the list fetched before the add pass, so groups added in this
         // run are never deleted here.
         List<Microsoft365GroupResponse> deletedCloudGroups = localGroups
-            .Where(w => !w.Deleted && !cloudGroupIds.Contains(w.GroupId)).ToList();
+            .Where(w => !w.Deleted && !allCloudGroupIds.Contains(w.GroupId)).ToList();
 
         // A false result from the delete call counts toward Total but not Success, and nothing is
         // logged.
