@@ -135,7 +135,7 @@ public sealed class SitesSynchronizationService : ISitesSynchronizationService
 
 		// importedSites was fetched before the add pass, so sites added in this run are not
 		// deleted here. A false result from the delete counts toward Total only.
-		var deletedSites = importedSites.Where(w => !w.Deleted && !cloudSiteIds.Contains(w.ExternalSourceId)).ToList();
+		var deletedSites = importedSites.Where(w => cloudSitesResult.IsFullySuccessful != false && !w.Deleted && !cloudSiteIds.Contains(w.ExternalSourceId)).ToList();
 		foreach (SharePointSiteResponse deletedSite in deletedSites)
 		{
 			jobResult.Total++;
@@ -166,12 +166,12 @@ public sealed class SitesSynchronizationService : ISitesSynchronizationService
 			jobResult.Total++;
 			try
 			{
-				// A failed restore or link leaves the loop, so the remaining sites are neither
-				// processed nor counted.
+				// A failed restore or link skips this site only; the remaining sites are still
+				// processed and counted.
 				if (importedSite.Deleted && !await selridorRestService.UndeleteSelridorSiteToServiceAsync(importedSite.Guid))
 				{
 					Logger.Error("Could not assigned the deleted site: {SelridorSiteId}", importedSite.ExternalSourceId);
-					break;
+					continue;
 				}
 
 				if (importedSite.Service == null)
@@ -183,7 +183,7 @@ public sealed class SitesSynchronizationService : ISitesSynchronizationService
 					{
 						Logger.Error("Could not assigned site: {SelridorSiteId} to serviceConfig",
 							importedSite.ExternalSourceId);
-						break;
+						continue;
 					}
 				}
 
