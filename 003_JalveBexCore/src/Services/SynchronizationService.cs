@@ -81,7 +81,9 @@ public class SynchronizationService(
 
             // A user task resolves its feature again here. For a Failure state this logs 100%
             // progress before the state is sent. The feature is disposed when this block ends.
-            if (cloudTask.Type == TaskType.UserTask)
+            if (cloudTask.Type == TaskType.UserTask
+                && !string.IsNullOrWhiteSpace(cloudTask.FeatureName)
+                && !string.IsNullOrWhiteSpace(cloudTask.CloudSpConfiguration?.ServiceName))
             {
                 IUserCloudTask? userCloudTask = cloudTask as IUserCloudTask;
                 ArgumentNullException.ThrowIfNull(userCloudTask, nameof(userCloudTask));
