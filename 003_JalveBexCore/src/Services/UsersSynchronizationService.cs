@@ -265,7 +265,7 @@ public class UsersSynchronizationService : IUsersSynchronizationService
             {
                 externalId = cloudUser.ExternalSourceId;
             }
-            else if (cloudUser.ExternalSourceId != externalId)
+            else if (cloudUser.ExternalSourceId != null && cloudUser.ExternalSourceId != externalId)
             {
                 throw new InvalidOperationException($"User: {cloudUser.Email} has different {nameof(SelridorUserRequest.ExternalSourceId)} fields");
             }
