@@ -33,8 +33,8 @@ public class Repository<T> : IDisposable, IRepository<T> where T : BaseEntity
 
     public void UpdateEntity(T entity)
     {
-        // Attach tracks the entity as unchanged, so edits made before this call are not saved
-        // unless marked modified.
-        context.Attach(entity);
+        // Update tracks the entity as modified, so edits made before this call are saved
+        // on SaveChanges.
+        context.Update(entity);
     }
 }
