@@ -144,13 +144,13 @@ public partial class DocumentLibraryBackupFeature : IAsyncDisposable, IBackupTas
                 throw new InvalidOperationException("LastVersion cannot be null");
             }
             
-            // Example: Path "/drive/root:/A" and Name "B" give "/drive/root:/A/B". StartsWith also
-            // matches a sibling such as "/drive/root:/A/B2".
+            // Example: Path "/drive/root:/A" and Name "B" give "/drive/root:/A/B". The folder's own
+            // path or a path below it matches, not a sibling such as "/drive/root:/A/B2".
             string lastVersionPath = $"{decoratedDriveItem.LastVersion.Path}/{decoratedDriveItem.LastVersion.Name}";
 
             // Now, verify its subfolders
             foreach (var c in protectedContainers
-                         .Where(c => c != null && c.Path != null && c.Path.StartsWith(lastVersionPath))
+                         .Where(c => c != null && c.Path != null && (c.Path == lastVersionPath || c.Path.StartsWith(lastVersionPath + "/")))
                          .OrderBy(c => c.Path.Count(ch => ch == '/')))
             {
                 await ReprocessContainer(task, httpMessageHandler, concurrentBackupResult,
