@@ -259,7 +259,7 @@ internal partial class ExchangeMailboxBackupFeature
     /// <summary>
     /// Removes the container and makes it again under its new parent (the old one when only
     /// renamed) with its new name (the old one when only moved), with the live folders below it,
-    /// parents first.
+    /// parents first; false when one of them could not be made again.
     /// </summary>
     private async Task<bool> MoveOrRenameContainerAsync(ICloudTask task, ConcurrentDictionary<string, ProtectedObjectDetails> targetContainers,
         string containerGuid, ProtectedObjectDetails newParent = null, string newName = null)
@@ -306,7 +306,7 @@ internal partial class ExchangeMailboxBackupFeature
             targetContainers[made.Guid] = made;
         }
 
-        return true;
+        return newContainers.Count == items.Count + 1;
     }
 
     #endregion
