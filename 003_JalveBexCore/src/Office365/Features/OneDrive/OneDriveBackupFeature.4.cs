@@ -117,29 +117,27 @@ public sealed partial class OneDriveBackupFeature(
                             s.ParentGuid == folder.Parent.Guid);
                         if (parent != null && parent.Deleted)
                         {
-                            // A previously deleted container is restored in place. In this branch
-                            // the collected descendants are not recreated.
+                            // A previously deleted container is restored in place, and the
+                            // collected descendants are then recreated under it.
                             folder.LastVersion = await UpdateContainerAsync(Task, parent.Guid, false, folder.folder.Id);
-                            if (IsExists(folder.LastVersion))
+                            if (!IsExists(folder.LastVersion))
                             {
-                                WorkingContainers.Add(folder.LastVersion);
-                                isCompleted = true;
-                                
-                                AddContainerToSynchronizeEventHandler(this, folder.LastVersion);
+                                break;
                             }
-                            break;
                         }
-
-                        if (folder.folder.LastModifiedDateTime == null)
+                        else
                         {
-                            throw new InvalidOperationException("Missing LastModifiedDateTime");
+                            if (folder.folder.LastModifiedDateTime == null)
+                            {
+                                throw new InvalidOperationException("Missing LastModifiedDateTime");
+                            }
+
+                            // The modified time is stored as Unix milliseconds in UTC, so
+                            // 1970-01-01T00:00:01Z becomes 1000.
+                            folder.LastVersion = await CreateContainerAsync(Task, folder.Parent, folder.folder.Name,
+                                new DateTimeOffset(folder.folder.LastModifiedDateTime.Value.UtcDateTime).ToUnixTimeMilliseconds(),
+                                folder.folder.Id);
                         }
-                        
-                        // The modified time is stored as Unix milliseconds in UTC, so
-                        // 1970-01-01T00:00:01Z becomes 1000.
-                        folder.LastVersion = await CreateContainerAsync(Task, folder.Parent, folder.folder.Name,
-                            new DateTimeOffset(folder.folder.LastModifiedDateTime.Value.UtcDateTime).ToUnixTimeMilliseconds(),
-                            folder.folder.Id);
 
                         AddContainerToSynchronizeEventHandler(this, folder.LastVersion);
 
