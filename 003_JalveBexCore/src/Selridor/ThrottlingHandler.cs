@@ -81,13 +81,13 @@ namespace JalveBex.Core.Selridor
                     return delay;
                 }
 
-                // Once the cap is reached the count stops growing; requests wait until the window
-                // started at Timestamp has passed.
+                // Once the cap is reached, requests wait for the later window their slot falls in,
+                // and are still counted.
                 if (memory.Count >= _requestsLimit)
                 {
-                    // Time left in the window; for example, a 60 s limit with 45 s elapsed leaves
-                    // 15 s.
-                    var expirationTimeSpan = _timeLimit - (timestampNow - memory.Timestamp);
+                    // Time until the window of this request's slot starts; for example, a 60 s
+                    // limit with 45 s elapsed leaves 15 s for the first request over the limit.
+                    var expirationTimeSpan = TimeSpan.FromTicks(_timeLimit.Ticks * (memory.Count / _requestsLimit)) - (timestampNow - memory.Timestamp);
 
                     if (expirationTimeSpan < TimeSpan.Zero)
                     {
@@ -102,8 +102,6 @@ namespace JalveBex.Core.Selridor
                     delay = expirationTimeSpan + TimeSpan.FromMilliseconds(_rng(1000, 30000));
                     Logger.Warning("Request limit exceeded for taskId {taskId}. Waiting specific time {delay}", _taskId,
                         (int)delay.TotalMilliseconds);
-
-                    return delay;
                 }
 
                 memory.Count++;
