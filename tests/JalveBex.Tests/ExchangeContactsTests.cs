@@ -80,6 +80,8 @@ public class ExchangeContactsTests
         Assert.Subset(Posted(first, "/dir/metadata").ToHashSet(), new HashSet<string> { "contacts", "Contacts", "Suppliers", "Contact list" });
         var staged = Staged(staging, DateTime.MinValue);
         Assert.Contains(staged, s => s.StartsWith("BEGIN:VCARD") && s.Contains("FN:Northwind Sales") && s.Contains("sales@northwind.example"));
+        // The address's state is its vCard region, beside the city; the country stands last.
+        Assert.Contains(staged, s => s.Contains("FN:Northwind Sales") && s.Contains("Seattle;WA;98101;United States"));
         Assert.Contains(staged, s => s.Contains("\"Project team\"") && s.Contains("bob.lee@contoso.onmicrosoft.com"));
 
         var grady = Contacts()["Grady Archie"].Contact.GetProperty("id").GetString();
@@ -118,6 +120,11 @@ public class ExchangeContactsTests
             .GetProperty("folders")[0].GetProperty("props").GetProperty("Id").GetString();
         var list = ContactGroups($$"""{ "id": "{{listFolder}}" }""")["Project team"];
         Assert.Equal("Success", Ews($$"""{ "operation": "DeleteItem", "itemIds": ["{{list.Id}}"], "deleteMode": "HardDelete" }""").GetProperty("result").GetString());
+        // A folder below Suppliers whose name differs from it only in case.
+        var suppliers = Json(AgentRun.Graph(HttpMethod.Get, $"users/{Adele}/contactFolders/delta")).GetProperty("value").EnumerateArray()
+            .Single(f => f.GetProperty("displayName").GetString() == "Suppliers").GetProperty("id").GetString();
+        Assert.True(AgentRun.Graph(HttpMethod.Post, $"users/{Adele}/contactFolders/{suppliers}/childFolders",
+            new StringContent("""{ "displayName": "suppliers" }""", Encoding.UTF8, "application/json")).IsSuccessStatusCode);
         // Adele's feature container: what a restore of her contacts names.
         var office365 = run.ServerState().GetProperty("Objects").EnumerateObject().Select(o => o.Value)
             .Single(o => o.GetProperty("Name").GetString() == "office365").GetProperty("Guid").GetString();
