@@ -18,7 +18,7 @@ namespace JalveBex.Core.Office365.Features.OneDrive;
 public sealed partial class OneDriveBackupFeature : BackupFeatureAkkaBase<Microsoft.Graph.DriveItem, Microsoft.Graph.DriveItem>, IBackupTask
 {
     // Another version of ExecuteDriveFolderAction, written for change types and store calls this code does not
-    // have; the one built is in OneDriveBackupFeature.4.cs (the helpers below are built).
+    // have; the one built is in OneDriveBackupFeature.FolderAction.cs (the helpers below are built).
 #if ONEDRIVE_FOLDER_CHANGE_FLOW
     /// <summary>
     /// Runs each folder change one at a time (parallelism 1) and turns every failure into a result
