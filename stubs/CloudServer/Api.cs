@@ -1,6 +1,6 @@
 // Stand-in for the agent's management server, for running and testing the agent here; not the real server.
-// The calls of shared/cloud-api.md. Every answer is built from what the agent (or the tasks file) stored;
-// the only fixed values are the agent-config numbers cloud-api.md gives and the server version "3.18".
+// The calls the agent makes of its management server. Every answer is built from what the agent (or the
+// tasks file) stored; the only fixed values are the agent-config numbers and the server version "3.18".
 
 using System.Security.Cryptography;
 using System.Text;
@@ -248,7 +248,7 @@ public sealed partial class Api
             ("agentConfig", AgentConfigOf(a)));
     }
 
-    /// <summary>The remote agent config; the numbers are the ones cloud-api.md gives.</summary>
+    /// <summary>The remote agent config, with fixed numbers.</summary>
     private static JsonObject AgentConfigOf(AgentRec a)
     {
         return new JsonObject

@@ -1,6 +1,6 @@
 // Stand-in for the agent's management server, for running and testing the agent here; not the real server.
-// Start: https on localhost:<port> with a self-signed certificate made at start, the calls of
-// shared/cloud-api.md, and a JSON-lines record of the calls that carry task state, progress, metadata,
+// Start: https on localhost:<port> with a self-signed certificate made at start, the calls the agent
+// makes of its management server, and a JSON-lines record of the calls that carry task state, progress, metadata,
 // optional properties, ready-to-store and the protected entities of an import.
 
 using System.Net;
