@@ -34,11 +34,11 @@ public sealed class KeywordReplacingTextFormatter : ITextFormatter
     {
         using var buffWriter = new StringWriter();
         _textFormatter.Format(logEvent, buffWriter);
-        var output1 = buffWriter.ToString();
+        var formattedOutput = buffWriter.ToString();
 
         // Replacements run in dictionary order on the already replaced text, so a later key can
         // match the value an earlier key wrote.
-        var hiddenOutput = _replacements.Aggregate(output1, (current, kvp) =>
+        var hiddenOutput = _replacements.Aggregate(formattedOutput, (current, kvp) =>
             current.Replace(kvp.Key, kvp.Value, StringComparison.OrdinalIgnoreCase));
 
         output.Write(hiddenOutput);

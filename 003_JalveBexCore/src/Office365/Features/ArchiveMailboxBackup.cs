@@ -1554,9 +1554,9 @@ namespace JalveBex.Core.Office365.Features
                 return response;
             }
 
-            var root1 = await _ewsProvider.GetArchiveRootIdAsync();
+            var archiveRootId = await _ewsProvider.GetArchiveRootIdAsync();
 
-            response = await CreateContainer(task, cloud, featureName, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), root1);
+            response = await CreateContainer(task, cloud, featureName, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), archiveRootId);
 
             if (response == null)
             {

@@ -209,9 +209,9 @@ public class ContactFolderProvider(ILogger logger, IMSGraphProvider graphProvide
 
         // If no page ever yields a token, the property keeps the caller's token when it validated,
         // or its earlier value otherwise.
-        if (result != null && SynchronizationTokenHelper.TrySetToken(result, out var token1))
+        if (result != null && SynchronizationTokenHelper.TrySetToken(result, out var lastPageToken))
         {
-            SynchronizationToken = token1;
+            SynchronizationToken = lastPageToken;
         }
     }
 

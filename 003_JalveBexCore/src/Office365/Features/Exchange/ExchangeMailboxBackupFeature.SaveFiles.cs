@@ -101,12 +101,12 @@ namespace JalveBex.Core.Office365.Features.Exchange
                 {
                     // A failed fetch keeps the metadata ids, but has no stream and is flagged as
                     // not downloaded.
-                    var stageObject2 = new StageObject<MessageItem>(protectedObjectFile, data1,
+                    var failedStageObject = new StageObject<MessageItem>(protectedObjectFile, data1,
                         office365ChangeType, null, data1.Id, false,
                         metadataResponse?.ProtectedObjectGuid ?? string.Empty,
                         metadataResponse?.ProtectedObjectVersionGuid ?? string.Empty, exceedsSizeLimit, exception,
                         string.Empty);
-                    files.Add(stageObject2);
+                    files.Add(failedStageObject);
                 }
 
                 // Successful responses are matched by id the same way. A requested id that gets no
@@ -148,14 +148,14 @@ namespace JalveBex.Core.Office365.Features.Exchange
                             "Files size don't match. File details: Name={DataMessageId}.eml, TempGuid={DataMetadataResponseTempFileName}, Id={DataMessageId}",
                             downloadResult.Item.Item2.Id, downloadResult.Item.Item5?.ProtectedObjectVersionGuid, downloadResult.Item.Item2.Id);
                         ErrorHandler.SetError(downloadResult.Item.Item2.Id, exception);
-                        var stageObject2 = new StageObject<MessageItem>(downloadResult.Item.Item1,
+                        var failedStageObject = new StageObject<MessageItem>(downloadResult.Item.Item1,
                             downloadResult.Item.Item2, downloadResult.Item.Item3, null,
                             downloadResult.Item.Item2.Id, false, downloadResult.Item.Item5?.ProtectedObjectGuid ?? string.Empty,
                             downloadResult.Item.Item5?.ProtectedObjectVersionGuid ?? string.Empty,
                             downloadResult.Item.Item6,
                             downloadResult.Item.Item7, string.Empty);
 
-                        files.Add(stageObject2);
+                        files.Add(failedStageObject);
                         _featureHelper.SetProgress(task, downloadResult.Response.Content.Length);
                         continue;
                     }
@@ -168,13 +168,13 @@ namespace JalveBex.Core.Office365.Features.Exchange
 
                     // This stage object is marked as downloaded. It carries the staged filename,
                     // or an empty string when none was produced.
-                    var stageObject3 = new StageObject<MessageItem>(downloadResult.Item.Item1, downloadResult.Item.Item2,
+                    var downloadedStageObject = new StageObject<MessageItem>(downloadResult.Item.Item1, downloadResult.Item.Item2,
                         downloadResult.Item.Item3, null, downloadResult.Item.Item2.Id, true,
                         downloadResult.Item.Item5?.ProtectedObjectGuid ?? string.Empty,
                         downloadResult.Item.Item5?.ProtectedObjectVersionGuid ?? string.Empty,
                         downloadResult.Item.Item6, downloadResult.Item.Item7, filename ?? String.Empty);
 
-                    files.Add(stageObject3);
+                    files.Add(downloadedStageObject);
                 }
             }
             catch (Exception ex)

@@ -91,18 +91,18 @@ public sealed partial class OneDriveBackupFeature(
                 case Office365ChangeType.Move:
                 {
                     ArgumentNullException.ThrowIfNull(folder.LastVersion, "folder.LastVersion");
-                    var lastVersionFullPath2 = $"{folder.LastVersion.Path}/{folder.LastVersion.Name}";
+                    var lastVersionFullPath = $"{folder.LastVersion.Path}/{folder.LastVersion.Name}";
                     // Descendants are collected before the old container is removed. They are
                     // sorted by the number of '/' so that parents come before their children.
                     var children = WorkingContainers.Where(c =>
                         {
                             ArgumentNullException.ThrowIfNull(c.Path, "c.Path");
-                            return !c.Deleted && (c.Path == lastVersionFullPath2 || c.Path.StartsWith(lastVersionFullPath2 + "/"));
+                            return !c.Deleted && (c.Path == lastVersionFullPath || c.Path.StartsWith(lastVersionFullPath + "/"));
                         })
                         .OrderBy(c => c.Path.Count(ch => ch == '/'));
                     // Materialises the lazy query before WorkingContainers is changed below.
                     // Enumerating it during those changes would throw. Duplicate Guids throw here.
-                    var children2 = children.ToDictionary(kvp => kvp.Guid, kvp => kvp);
+                    var childrenByGuid = children.ToDictionary(kvp => kvp.Guid, kvp => kvp);
                     
                     var isDeleted = RemoveContainerAsync(Task, folder.LastVersion, CancellationToken.None).GetAwaiter().GetResult();
                     if (isDeleted)
@@ -152,7 +152,7 @@ public sealed partial class OneDriveBackupFeature(
                             {
                                 [folder.LastVersion.Guid] = folder.LastVersion
                             };
-                            foreach (var child in children2)
+                            foreach (var child in childrenByGuid)
                             {
                                 // Direct children point at the removed container, which is not a
                                 // key here, so they fall back to the new folder. A child whose
