@@ -121,8 +121,7 @@ public class ExchangeContactsTests
         var list = ContactGroups($$"""{ "id": "{{listFolder}}" }""")["Project team"];
         Assert.Equal("Success", Ews($$"""{ "operation": "DeleteItem", "itemIds": ["{{list.Id}}"], "deleteMode": "HardDelete" }""").GetProperty("result").GetString());
         // A folder below Suppliers whose name differs from it only in case.
-        var suppliers = Json(AgentRun.Graph(HttpMethod.Get, $"users/{Adele}/contactFolders/delta")).GetProperty("value").EnumerateArray()
-            .Single(f => f.GetProperty("displayName").GetString() == "Suppliers").GetProperty("id").GetString();
+        var suppliers = contacts["Northwind Sales"].Contact.GetProperty("parentFolderId").GetString();
         Assert.True(AgentRun.Graph(HttpMethod.Post, $"users/{Adele}/contactFolders/{suppliers}/childFolders",
             new StringContent("""{ "displayName": "suppliers" }""", Encoding.UTF8, "application/json")).IsSuccessStatusCode);
         // Adele's feature container: what a restore of her contacts names.
