@@ -33,7 +33,7 @@ internal class ArchiveMailboxBackupTask : IFeature {
         try {
             var taskDetails = new OfficeTaskDetails(task, configuration);
             var email = taskDetails.UserSettings.User.Email;
-            var featureHelper = _featureHelperFactory(task.FeatureId);
+            var featureHelper = _featureHelperFactory(task.Guid);
             var ewsProvider = _ewsProviderFactory(Logger, configuration, taskDetails.Config, email, featureHelper);
 
             // A null or empty root folder id means the archive cannot be reached, so the task
