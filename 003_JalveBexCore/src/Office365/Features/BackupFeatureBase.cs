@@ -241,9 +241,9 @@ namespace JalveBex.Core.Office365.Features
 
                 await Task.Delay(5 * 1000);
 
-                // The success flag is inverted before it is passed on; a maintainer should check
-                // what SetTaskStatusAndProgress expects before changing either side.
-                SetTaskStatusAndProgress(taskDetails, success: !backupContainersSuccess);
+                // SetTaskStatusAndProgress takes whether any error occurred, the inverse of the
+                // containers' success.
+                SetTaskStatusAndProgress(taskDetails, anyErrorOccurred: !backupContainersSuccess);
             }
             catch (SelridorTaskCanceledException)
             {
@@ -318,7 +318,7 @@ namespace JalveBex.Core.Office365.Features
                          Logger.Information("Backed up '0' of '0' {ItemTypeValue} from '{currentContainerPath}{ConstantsPathSeparator}{currentContainerName}' location)", ItemType.Value, current.Path, "/", current.Name);
                      }
                      return (current, hasChanges);
-                 }).Where(current => current.hasChanges).Buffer(5, OverflowStrategy.Fail).Select(c => c.current)//Detect any changes made from the last sync
+                 }).Where(current => current.hasChanges).Buffer(5, OverflowStrategy.Backpressure).Select(c => c.current)//Detect any changes made from the last sync
                     .SelectAsync(1, async (container) =>
                     {
                         Logger.Information("Backing up incremental changes from '{containerPath}{ConstantsPathSeparator}{containerName}' location", container.Path, "/", container.Name);
