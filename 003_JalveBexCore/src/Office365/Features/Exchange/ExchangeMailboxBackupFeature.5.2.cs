@@ -487,7 +487,7 @@ namespace JalveBex.Core.Office365.Features.Exchange
                     await foreach (var remain in _lightningClient.GetBackupItemListAsync($"$filter=parentItemVersionGuid eq '{task.BackupGuid}' and itemType ne 'Folder'", guid: task.BackupGuid))
                     {
                         targetMessages.TryAdd(remain.Guid, new MessageItem() { Id = remain.Name, Size = remain.LastHistoryItem.Size });
-                        currentItems.Remove(remain.LastHistoryItem.Guid);
+                        currentItems.Remove(remain.Guid);
                     }
 
                     foreach (var value in currentItems.Values)
@@ -547,9 +547,9 @@ namespace JalveBex.Core.Office365.Features.Exchange
 
                 var filesMetadataResult = await filesMetadata.Select(d =>
                 {
-                    // Skipped when the history item Guid differs from the metadata action, or when
+                    // Skipped when the history item Guid already equals the metadata action, or when
                     // a size-zero source would overwrite a non-empty stored copy.
-                    if (d.Item1.LastHistoryItem.Guid != d.MetadataAction || d.Item2.Size == 0 && (targetMessages.TryGetValue(d.Item1.Guid, out var tv) && tv.Size != 0))
+                    if (d.Item1.LastHistoryItem.Guid == d.MetadataAction || d.Item2.Size == 0 && (targetMessages.TryGetValue(d.Item1.Guid, out var tv) && tv.Size != 0))
                     {
                         Logger.Warning("Skip send metadata for duplicate {Item}", d.Item2.Id);
                         return (d.Item1, d.Item2, d.ChangeType, d.MetadataAction, default, Skipped: true, default(Exception));
@@ -740,8 +740,8 @@ namespace JalveBex.Core.Office365.Features.Exchange
 
                     yield return externalItem;
                 }
-                // containersResult[0] throws when the folder list is empty.
-                if (backupStart == null || DateTimeOffset.FromUnixTimeMilliseconds(containersResult[0].LastVersion.CreationDate) >= backupStart.Value)
+                // An empty folder list leaves the kind unchanged unless there is no backupStart.
+                if (backupStart == null || containersResult.Length > 0 && DateTimeOffset.FromUnixTimeMilliseconds(containersResult[0].LastVersion.CreationDate) >= backupStart.Value)
                 {
                     backupProjectTree.Kind = ProtectedObjectKind.do_not_use_4;
                 }
