@@ -49,7 +49,7 @@ public sealed partial class OneDriveBackupFeature : BackupFeatureAkkaBase<DriveI
                 var (osObject, eventType, lastVersion, parent) = input;
 
                 // Without a stored record, a None or Deleted item was never backed up and passes
-                // through unflagged. Anything else is treated as Created.
+                // through unflagged. Anything else passes on as Created, with no record to update.
                 if (!IsExists(lastVersion))
                 {
                     if (eventType is Office365ChangeType.None or Office365ChangeType.Deleted)
@@ -57,7 +57,7 @@ public sealed partial class OneDriveBackupFeature : BackupFeatureAkkaBase<DriveI
                         return (osObject, eventType, false, false, default(Exception));
                     }
 
-                    eventType = Office365ChangeType.Created;
+                    return (osObject, Office365ChangeType.Created, false, false, default(Exception));
                 }
 
                 try
