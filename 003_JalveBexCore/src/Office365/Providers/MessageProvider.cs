@@ -197,14 +197,13 @@ namespace JalveBex.Core.Office365.Providers
                     throw;
 
                 var attachments = await GetAttachmentsInformationAsync(userId, messageId);
-                // A message whose attachment list contains this calendar stub keeps its original
-                // access-denied error, so the caller does not report it as an unsupported
-                // attachment.
-                if (attachments.Any(a => a.Name == "not supported calendar message.ics"))
+                // A message whose attachment list lacks this calendar stub keeps its original
+                // access-denied error.
+                if (!attachments.Any(a => a.Name == "not supported calendar message.ics"))
                     throw;
 
-                // Access denied with no such stub is reported as an unsupported attachment,
-                // letting callers tell it apart from a plain failure.
+                // Access denied with the stub is reported as an unsupported attachment, letting
+                // callers tell it apart from a plain failure.
                 throw new AttachmentNotSupportedException();
             }
             finally
