@@ -324,10 +324,8 @@ namespace JalveBex.Core.SelridorRestCommunication
 
         public async Task<SiteMetadata> GetSiteMetadataAsync(string siteId, CancellationToken? cancellationToken = default)
         {
-            string endpoint = $"{Constants.ProtectedEntity.BaseEndpoint}/{Constants.ProtectedEntity.Site}/{Sites.Metadata}";
+            string endpoint = $"{Constants.ProtectedEntity.BaseEndpoint}/{Constants.ProtectedEntity.Site}/{siteId}/{Sites.Metadata}";
 
-            // The siteId argument is not part of the endpoint, so this request is the same for
-            // every site.
             var response = await _restClient.SendRequestWithRestResponseAsync<SiteMetadata>(endpoint, HttpMethod.Get, token: cancellationToken);
 
             if (response?.ErrorCode != (int)StatusCode.SUCCESS)
