@@ -597,16 +597,16 @@ namespace JalveBex.Core.SelridorRestComunication
                     return true;
                 }
 
-                // Not-found on ASSIGN and already-assigned on UNASSIGN are both taken as success
+                // Not-found on UNASSIGN and already-assigned on ASSIGN are both taken as success
                 // by this method.
                 if (response.ErrorCode == (int)ServerErrorCode.UserNotFound &&
-                    request.Operation == ServiceSynchronizationOperation.ASSIGN)
+                    request.Operation == ServiceSynchronizationOperation.UNASSIGN)
                 {
                     return true;
                 }
 
                 if (response.ErrorCode == (int)ServerErrorCode.UserAlreadyAssigned &&
-                    request.Operation == ServiceSynchronizationOperation.UNASSIGN)
+                    request.Operation == ServiceSynchronizationOperation.ASSIGN)
                 {
                     return true;
                 }
