@@ -179,11 +179,16 @@ namespace JalveBex.Core.Office365.Features.Teams.Backup
                     contentPage?.AdditionalData?.TryGetValue("@odata.nextLink", out var nextPageUrl);
                     contentPage?.AdditionalData?.TryGetValue("@odata.deltaLink", out deltaUrl);
 
+                    // Without a delta link the channel's stored state is left as it was.
+                    if (deltaUrl == null)
+                    {
+                        break;
+                    }
+
                     string sourceDeltaState;
                     object tempValue;
                     // The delta link may arrive as a single JSON value or as a one-element array;
-                    // Single() throws if the array holds zero or several entries, and a missing
-                    // link leaves deltaUrl null so GetType() throws.
+                    // Single() throws if the array holds zero or several entries.
                     switch (deltaUrl.GetType().Name)
                     {
                         case nameof(JValue):
