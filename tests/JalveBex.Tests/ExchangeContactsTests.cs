@@ -87,6 +87,10 @@ public class ExchangeContactsTests
         var grady = Contacts()["Grady Archie"].Contact.GetProperty("id").GetString();
         Assert.True(AgentRun.Graph(HttpMethod.Patch, $"users/{Adele}/contacts/{grady}",
             new StringContent("""{ "businessPhones": ["+1 555 0143"] }""", Encoding.UTF8, "application/json")).IsSuccessStatusCode);
+        // A new folder below Suppliers, which is already in the backup.
+        var suppliers = Contacts()["Northwind Sales"].Contact.GetProperty("parentFolderId").GetString();
+        Assert.True(AgentRun.Graph(HttpMethod.Post, $"users/{Adele}/contactFolders/{suppliers}/childFolders",
+            new StringContent("""{ "displayName": "Local suppliers" }""", Encoding.UTF8, "application/json")).IsSuccessStatusCode);
         var changedAt = DateTime.UtcNow;
         run.SetTasks($"[{AgentRun.UserTask("cb1", "EXCHANGE CONTACTS BACKUP", AdeleMail, Adele)}," +
                      $"{AgentRun.UserTask("cb2", "EXCHANGE CONTACTS BACKUP", AdeleMail, Adele)}," +
@@ -97,6 +101,7 @@ public class ExchangeContactsTests
 
         Assert.Equal("COMPLETED", AgentRun.FinalState(all, "cb2").GetProperty("type").GetString());
         Assert.Equal(["Grady Archie.vcf"], Posted(second, "/file/metadata"));
+        Assert.Contains("Local suppliers", Posted(second, "/dir/metadata"));
         Assert.Contains("+1 555 0143", Assert.Single(Staged(staging, changedAt)));
         var noMailbox = AgentRun.FinalState(all, "cb3");
         Assert.Equal("FAILED", noMailbox.GetProperty("type").GetString());

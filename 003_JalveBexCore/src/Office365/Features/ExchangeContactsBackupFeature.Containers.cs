@@ -124,9 +124,8 @@ namespace JalveBex.Core.Office365.Features
                         // a count.
                         if (string.IsNullOrWhiteSpace(contactFolder.DisplayName)) continue;
 
-                        // A new folder that has a known parent in the backup is neither created
-                        // nor yielded here.
-                        if (anotherParentContainer == null)
+                        // A new folder is created under the root container, like every other folder,
+                        // whether or not its parent is in the backup.
                         {
                             createdContainer = await CreateContainerAsync(task, protectedRootContactFolder, contactFolder.DisplayName,
                                 DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), contactFolder.Id);
