@@ -70,7 +70,8 @@ public static class CalendarEventConverter
                 TimeZoneInfo.FindSystemTimeZoneById(sourceEvent.Start.TimeZone).Id, sourceEvent.IsAllDay != true),
             End = new CalDateTime(Convert.ToDateTime(sourceEvent.End.DateTime),
                 TimeZoneInfo.FindSystemTimeZoneById(sourceEvent.End.TimeZone).Id, sourceEvent.IsAllDay != true),
-            Priority = (Int32)sourceEvent.Importance.GetValueOrDefault(),
+            // iCalendar priorities: 1 is the highest, 5 normal, 9 the lowest and 0 undefined.
+            Priority = sourceEvent.Importance switch { Importance.High => 1, Importance.Normal => 5, Importance.Low => 9, _ => 0 },
             Status = sourceEvent.IsCancelled.GetValueOrDefault() ? "CANCELLED" : "CONFIRMED",
             Attachments = GetAttachments(sourceEvent),
             Organizer = GetOrganizer(sourceEvent),
