@@ -55,16 +55,16 @@ public partial class TeamsChannelMessageBackupFeature : BackupFeatureBase, IBack
                 yield return await ToDetailsBackupMessageAsync(teamsChatMessage, cloudTask, channelGuid, privateChannel);
             }
 
+            //Always save the sync token if possible
+            //We do this here in the case that the store output has an error during processing, we can pick back up at the last successfully processed batch
+            if (SynchronizationTokenHelper.TrySetToken(collectionPage, out var newSynchronizationToken))
+                SynchronizationTokens[OptionalPropertiesNames.LocalSynchronizationToken + channelGuid] = newSynchronizationToken;
+
             // An empty page also ends paging, even if a next-page request exists.
             if (collectionPage?.NextPageRequest is null || collectionPage.Count <= 0)
                 break;
 
             collectionPage = await collectionPage.NextPageRequest.GetAsync(token);
-
-            //Always save the sync token if possible
-            //We do this here in the case that the store output has an error during processing, we can pick back up at the last successfully processed batch
-            if (SynchronizationTokenHelper.TrySetToken(collectionPage, out var newSynchronizationToken))
-                SynchronizationTokens[OptionalPropertiesNames.LocalSynchronizationToken + channelGuid] = newSynchronizationToken;
         }
     }
 
