@@ -98,6 +98,8 @@ public class UserChatsTests
         var conversation = TabConversation(chat.GetProperty("id").GetString()!);
         Assert.Contains("Launch is on the 1st.", conversation);
         Assert.Contains("The banner:", conversation);
+        // The conversation's temporary file is gone once it is uploaded.
+        Assert.DoesNotContain(Directory.GetFiles(Path.GetTempPath(), "*.tmp"), f => File.ReadAllText(f).Contains("Launch is on the 1st."));
 
         // The user's whole chats (the task's "userChats" container): each deleted chat, the one-on-one too, is made again with its conversation.
         AgentRun.Graph(HttpMethod.Delete, $"chats/{chat.GetProperty("id").GetString()}").EnsureSuccessStatusCode();

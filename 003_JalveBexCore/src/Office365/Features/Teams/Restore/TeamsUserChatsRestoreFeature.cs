@@ -136,10 +136,8 @@ public class TeamsUserChatsRestoreFeature : TeamsRestoreFeature
                 if (userChatProtectedObject.Type == ProtectedObjectType.TeamsUserChat)
                 {
                     // The timestamp gives each restore its own file name, so repeated restores
-                    // leave earlier tabs pointing at their own files. The pattern uses a 12-hour
-                    // clock with no AM/PM marker, so two runs twelve hours apart produce the same
-                    // name, and the upload's replace behaviour overwrites the earlier file.
-                    var fileName = $"RESTORE_{DateTimeOffset.UtcNow:dd_MM_yyyy_hh_mm_ss}.html";
+                    // leave earlier tabs pointing at their own files.
+                    var fileName = $"RESTORE_{DateTimeOffset.UtcNow:dd_MM_yyyy_HH_mm_ss_fff}.html";
 
                     await CreateMessagesAndChannelTabsAsync(cloudTask, stageProvider, userChatProtectedObject, cloudTask.UserEmail, fileName, cloudTask.CancellationSource.Token);
                 }
@@ -151,9 +149,9 @@ public class TeamsUserChatsRestoreFeature : TeamsRestoreFeature
                         .ToList();
                     foreach (var container in containersToBackup)
                     {
-                        // The name is built per container, but two containers handled within the
-                        // same second share a name and the later upload replaces the earlier one.
-                        var fileName = $"RESTORE_{DateTimeOffset.UtcNow:dd_MM_yyyy_hh_mm_ss}.html";
+                        // The name is built per container; the milliseconds keep the names of
+                        // containers handled one after another apart.
+                        var fileName = $"RESTORE_{DateTimeOffset.UtcNow:dd_MM_yyyy_HH_mm_ss_fff}.html";
 
                         await CreateMessagesAndChannelTabsAsync(cloudTask, stageProvider, container, cloudTask.UserEmail, fileName, cloudTask.CancellationSource.Token);
                     }
@@ -292,7 +290,7 @@ public class TeamsUserChatsRestoreFeature : TeamsRestoreFeature
     private async Task<FileStream> OpenFileStreamAsync(string content)
     {
         // GetTempFileName creates an empty file, so appending writes the content from its start.
-        // The file is not deleted after the stream is disposed.
+        // The file is deleted when the stream is disposed.
         string pathToFile = Path.GetTempFileName();
 
         await using (StreamWriter writer = File.AppendText(pathToFile))
@@ -303,6 +301,6 @@ public class TeamsUserChatsRestoreFeature : TeamsRestoreFeature
             writer.Close();
         }
 
-        return File.OpenRead(pathToFile);
+        return new FileStream(pathToFile, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose);
     }
 }
