@@ -32,11 +32,11 @@ public class VolumeStatusProvider : IVolumeStatusProvider
 
     private static string? ResolveVolumePath(string stagingPath)
     {
-        // Longest root first, so the most specific prefix wins. StartsWith here is
-        // culture-sensitive and case-sensitive.
+        // Longest root first, so the most specific prefix wins; whole path segments are matched.
+        // StartsWith here is culture-sensitive and case-sensitive.
         return Directory.GetLogicalDrives()
             .OrderByDescending(s => s.Length)
-            .FirstOrDefault(stagingPath.StartsWith);
+            .FirstOrDefault(drive => (stagingPath + Path.DirectorySeparatorChar).StartsWith(drive.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar));
     }
 
     /// <summary>

@@ -107,15 +107,17 @@ internal sealed class StagingSpaceMonitorService(
         }
 
         volume.MinFreeSpacePerc = stagingMinFree;
+        volume.LastTimeNeeded = DateTime.UtcNow;
     }
 
     private VolumeStatus? FindVolumeForStagingPath(string stagingPath)
     {
         // The longest matching mount path wins, so a staging path under a nested mount resolves to
-        // that mount and not to its parent. The match is a plain ordinal prefix check.
+        // that mount and not to its parent. The match is an ordinal prefix check on whole path
+        // segments, so "/mnt/data" does not hold "/mnt/data2".
         var existingVolume = _volumes
             .OrderByDescending(v => v.VolumePath.Length)
-            .FirstOrDefault(v => stagingPath.StartsWith(v.VolumePath, StringComparison.Ordinal));
+            .FirstOrDefault(v => (stagingPath + Path.DirectorySeparatorChar).StartsWith(v.VolumePath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal));
 
         if (existingVolume != null)
             return existingVolume;
