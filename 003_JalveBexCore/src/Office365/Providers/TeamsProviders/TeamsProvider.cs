@@ -170,6 +170,16 @@ namespace JalveBex.Core.Office365.Providers.TeamsProviders
             // read from it. When parsing fails, the method returns null rather than throwing.
             if (TryParseId(httpResponseMessage?.Headers.Location.OriginalString, out var id))
             {
+                // The Location header also names the creation's operation, "/teams('id')/operations('x')";
+                // the team can be used only once that operation has left NotStarted and InProgress.
+                var operationRequest = _graphProvider.GraphClient.Teams[id].Operations[httpResponseMessage.Headers.Location.OriginalString.Split("operations('")[1].TrimEnd('\'', ')')].Request();
+                TeamsAsyncOperation operation;
+                while ((operation = await operationRequest.GetAsync(token ?? CancellationToken.None)).Status is TeamsAsyncOperationStatus.NotStarted or TeamsAsyncOperationStatus.InProgress)
+                    await Task.Delay(TimeSpan.FromSeconds(10), token ?? CancellationToken.None);
+
+                if (operation.Status != TeamsAsyncOperationStatus.Succeeded)
+                    throw new InvalidOperationException($"Failed to create team: {operation.Error?.Message} ({operation.Error?.Code})");
+
                 // Once migration is completed, no more historical content can be imported into the
                 // team. Callers that still have to import channels or messages pass
                 // IsCompletedMigration as false and complete the team later.
