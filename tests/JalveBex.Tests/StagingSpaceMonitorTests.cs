@@ -26,12 +26,14 @@ public class StagingSpaceMonitorTests
 
     /// <summary>
     /// Whether the check for space on the staging path waited, that is found too little free space.
+    /// A check that finds enough space returns at once; half the wait tells the two apart, as a
+    /// timer may end a little before its whole interval by the clock.
     /// </summary>
     private static bool Waits(StagingSpaceMonitorService monitor, string stagingPath)
     {
-        var started = DateTime.UtcNow;
+        var started = System.Diagnostics.Stopwatch.StartNew();
         monitor.CheckAndWaitForStagingSpace(stagingPath).Wait();
-        return DateTime.UtcNow - started >= WaitForStaging;
+        return started.Elapsed >= WaitForStaging / 2;
     }
 
     [Fact]
