@@ -517,7 +517,7 @@ namespace JalveBex.Core.Office365.Features
                 }
                 catch(Exception e) 
                 {
-                    this.Logger.Warning(e, "Exception for mail folder");
+                    await this.HandleErrorAsync(task, $"Error during the listing of messages in mail folder {mailFolder.Id}", e);
                     return (new List<(Message, ProtectedObjectDetails, bool)>(), new List<(Message, ProtectedObjectDetails, bool)>());
                 }
             }
