@@ -234,7 +234,7 @@ public static class CalendarEventConverter
             },
             Interval = sourceEvent.Recurrence.Pattern.Interval ?? 0,
             FirstDayOfWeek = (System.DayOfWeek?)sourceEvent.Recurrence.Pattern.FirstDayOfWeek ?? System.DayOfWeek.Monday,
-            ByDay = sourceEvent.Recurrence.Pattern.DaysOfWeek?.Select(day => new WeekDay((System.DayOfWeek)day, sourceEvent.Recurrence.Pattern.Type is RecurrencePatternType.RelativeMonthly or RecurrencePatternType.RelativeYearly ? sourceEvent.Recurrence.Pattern.Index switch
+            ByDay = sourceEvent.Recurrence.Pattern.DaysOfWeek?.Select(day => sourceEvent.Recurrence.Pattern.Type is RecurrencePatternType.RelativeMonthly or RecurrencePatternType.RelativeYearly ? new WeekDay((System.DayOfWeek)day, sourceEvent.Recurrence.Pattern.Index switch
                 {
                     null => Ical.Net.FrequencyOccurrence.Last,
                     WeekIndex.First => Ical.Net.FrequencyOccurrence.First,
@@ -243,8 +243,8 @@ public static class CalendarEventConverter
                     WeekIndex.Fourth => Ical.Net.FrequencyOccurrence.Fourth,
                     WeekIndex.Last => Ical.Net.FrequencyOccurrence.Last,
                     _ => FrequencyOccurrenceDefault,
-                }
-                : FrequencyOccurrenceDefault)).ToList() ?? new List<WeekDay>(),
+                })
+                : new WeekDay((System.DayOfWeek)day)).ToList() ?? new List<WeekDay>(),
             ByMonthDay = GetDefaultValues(sourceEvent.Recurrence.Pattern.DayOfMonth).ToList(),
             ByMonth = GetDefaultValues(sourceEvent.Recurrence.Pattern.Month).ToList(),
             Until = sourceEvent.Recurrence.Range.EndDate == null ? null : new CalDateTime(System.DateTime.Parse(sourceEvent.Recurrence.Range.EndDate.ToString()!), false)
@@ -254,11 +254,12 @@ public static class CalendarEventConverter
     }
 
     /// <summary>
-    /// Turns an optional number into a list holding zero or one item.
+    /// Turns an optional number into a list holding zero or one item. Zero, which the service
+    /// reports for a day of month or month that the pattern does not use, gives an empty list.
     /// </summary>
     private static IEnumerable<Int32> GetDefaultValues(Int32? value)
     {
-        if (value is not null) return new List<Int32> { value.Value };
+        if (value is not null and not 0) return new List<Int32> { value.Value };
 
         return Enumerable.Empty<Int32>();
     }
