@@ -834,7 +834,7 @@ namespace JalveBex.Core.Office365.Features.Exchange
                     targetBackup = new Office365ItemChange<ProtectedObjectDetails, ProtectedObjectDetails>()
                     {
                         ChangeType = Office365ChangeType.Delete | Office365ChangeType.Update,
-                        Container = targetContainers.Values.SingleOrDefault(c => c.ExternalSourceId == targetContainers[message.ParentFolderId ?? string.Empty].ExternalSourceId),
+                        Container = targetContainers.TryGetValue(message.ParentFolderId ?? string.Empty, out var removedParent) ? targetContainers.Values.SingleOrDefault(c => c.ExternalSourceId == removedParent.ExternalSourceId) : null,
                         Item = target
                     };
 
@@ -843,11 +843,11 @@ namespace JalveBex.Core.Office365.Features.Exchange
                 return;
             }
 
-            // parent may be null here, and the ! below throws when the parent folder is unknown.
+            // parent is null when the parent folder is unknown; the change then has no container.
             var parent = targetContainers.ContainsKey(message.ParentFolderId!) ? targetContainers[message.ParentFolderId!] : null;
             if (targetContainers.TryGetValue(message.Id, out target))
             {
-                if (target.ParentGuid == parent!.Guid)
+                if (target.ParentGuid == parent?.Guid)
                 {
                     targetBackup = new Office365ItemChange<ProtectedObjectDetails, ProtectedObjectDetails>()
                     {
@@ -861,7 +861,7 @@ namespace JalveBex.Core.Office365.Features.Exchange
                     targetBackup = new Office365ItemChange<ProtectedObjectDetails, ProtectedObjectDetails>()
                     {
                         ChangeType = Office365ChangeType.Update | Office365ChangeType.Move,
-                        Container = targetContainers.Values.SingleOrDefault(c => c.ExternalSourceId == parent!.ExternalSourceId),
+                        Container = parent == null ? null : targetContainers.Values.SingleOrDefault(c => c.ExternalSourceId == parent.ExternalSourceId),
                         Item = target
                     };
                 }
@@ -871,7 +871,7 @@ namespace JalveBex.Core.Office365.Features.Exchange
                 targetBackup = new Office365ItemChange<ProtectedObjectDetails, ProtectedObjectDetails>()
                 {
                     ChangeType = Office365ChangeType.Add,
-                    Container = targetContainers.Values.SingleOrDefault(c => c.ExternalSourceId == parent.ExternalSourceId),
+                    Container = parent == null ? null : targetContainers.Values.SingleOrDefault(c => c.ExternalSourceId == parent.ExternalSourceId),
                     Item = new ProtectedObjectDetails()
                     {
                         ExternalSourceId = message.Id,
