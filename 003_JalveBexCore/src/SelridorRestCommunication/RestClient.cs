@@ -2,6 +2,7 @@ using JalveBex.Core.Infrastructure.Extensions;
 using JalveBex.Core.Infrastructure.Helpers;
 using JalveBex.Core.SelridorRestCommunication.DTO;
 using JalveBex.Core.SelridorRestCommunication.DTO.Response;
+using JalveBex.Core.SelridorRestCommunication.Enum;
 using Newtonsoft.Json;
 using Serilog;
 using System;
@@ -746,7 +747,7 @@ namespace JalveBex.Core.SelridorRestCommunication
             HttpMethod method, RequestType requestBody, Dictionary<string, string> headers)
         {
             // Starts non-null, so an error reply returns an object with only ErrorCode set, and a
-            // swallowed exception returns an empty object rather than null.
+            // swallowed network or HTTP failure returns one with ErrorCode UnexpectedErrorHasOccurred.
             RestResponseObject<ResponseType> restResponse = new RestResponseObject<ResponseType>();
             var address = new Uri($"https://{_server}/api/{url}");
             string strResponse = null;
@@ -817,6 +818,7 @@ namespace JalveBex.Core.SelridorRestCommunication
             catch (Exception e)
             {
                 Logger.Error(e, "Request Error");
+                restResponse.ErrorCode = (int) SelridorErrorCodes.UnexpectedErrorHasOccurred;
             }
 
             return restResponse;

@@ -13,6 +13,7 @@ using JalveBex.Core.Infrastructure.Extensions;
 using JalveBex.Core.Infrastructure.Helpers;
 using JalveBex.Core.SelridorRestComunication.DTO;
 using JalveBex.Core.SelridorRestComunication.DTO.Response;
+using JalveBex.Core.SelridorRestComunication.Enum;
 using Newtonsoft.Json;
 using Serilog;
 
@@ -785,9 +786,8 @@ namespace JalveBex.Core.SelridorRestComunication
         }
 
         /// <summary>
-        /// Network and HTTP failures are logged by the general catch. The caller then receives the
-        /// default-constructed Response, whose ErrorCode is 0, as if the call had succeeded with no
-        /// content.
+        /// Network and HTTP failures are logged by the general catch. The caller then receives a
+        /// Response with no content and ErrorCode UnexpectedErrorHasOccurred.
         /// </summary>
         public RestResponseObject<ResponseType> SendSelridorRequest<ResponseType, RequestType>(string url,
             HttpMethod method, RequestType requestBody, Dictionary<string, string> headers)
@@ -863,6 +863,7 @@ namespace JalveBex.Core.SelridorRestComunication
             catch (Exception e)
             {
                 Logger.Error(e, "Request Error");
+                Response.ErrorCode = (int) SelridorErrorCodes.UnexpectedErrorHasOccurred;
             }
 
             return Response;
